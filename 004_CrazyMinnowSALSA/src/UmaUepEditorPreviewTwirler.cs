@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace CrazyMinnow.SALSA
+{
+    /// <summary>
+    /// DEPRECATED
+    /// </summary>
+    public class UmaUepEditorPreviewTwirler : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Melritec.Spaces
+{
+	/// <summary>
+	/// Marker component with no behaviour of its own.
+	/// </summary>
+	public class SpacesTeleportMap : MonoBehaviour
+	{
+	}
+}

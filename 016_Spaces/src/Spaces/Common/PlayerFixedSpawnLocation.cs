@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Spaces.Common
+{
+    /// <summary>
+    /// Adds nothing; behaves exactly like PlayerSpawnLocation.
+    /// </summary>
+    public class PlayerFixedSpawnLocation : PlayerSpawnLocation
+    {
+    }
+}

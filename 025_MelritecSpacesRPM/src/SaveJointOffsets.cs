@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Melritec.Spaces.RPM
+{
+    /// <summary>
+    /// Holds no members; adding it to a GameObject changes no behaviour.
+    /// </summary>
+    public class SaveJointOffsets : MonoBehaviour
+    {
+    }
+}
