@@ -173,6 +173,7 @@ namespace UnityEngine
 
         internal static void AssetCreated(Object asset)
         {
+            if (assets.Contains(asset)) return;
             assets.Add(asset);
             if (asset is ScriptableObject so)
             {
