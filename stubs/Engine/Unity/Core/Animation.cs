@@ -24,9 +24,9 @@ namespace UnityEngine
         UpperChest = 54, LastBone = 55
     }
 
-    public class Motion : Object { public virtual float averageDuration => 0; public bool isLooping { get; set; } }
+    public partial class Motion : Object { public virtual float averageDuration => 0; public bool isLooping { get; set; } }
 
-    public sealed class AnimationEvent
+    public sealed partial class AnimationEvent
     {
         public string functionName { get; set; }
         public float time { get; set; }
@@ -36,7 +36,7 @@ namespace UnityEngine
         public Object objectReferenceParameter { get; set; }
     }
 
-    public sealed class AnimationClip : Motion
+    public sealed partial class AnimationClip : Motion
     {
         [SerializeField] float m_Length = 1f;
         [SerializeField] float m_FrameRate = 60f;
@@ -51,7 +51,7 @@ namespace UnityEngine
         public void SampleAnimation(GameObject go, float time) { }
     }
 
-    public class AnimatorControllerParameter
+    public partial class AnimatorControllerParameter
     {
         public string name { get; set; }
         public int nameHash => Animator.StringToHash(name);
@@ -62,13 +62,13 @@ namespace UnityEngine
     }
 
     /// <summary>A controller asset: the parameters and clips it declares (filled by whoever makes it, as the editor would).</summary>
-    public class RuntimeAnimatorController : Object
+    public partial class RuntimeAnimatorController : Object
     {
         public List<AnimatorControllerParameter> declaredParameters = new List<AnimatorControllerParameter>();
         public List<AnimationClip> declaredClips = new List<AnimationClip>();
         public AnimationClip[] animationClips => declaredClips.ToArray();
     }
-    public class AnimatorOverrideController : RuntimeAnimatorController
+    public partial class AnimatorOverrideController : RuntimeAnimatorController
     {
         readonly Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
@@ -79,7 +79,7 @@ namespace UnityEngine
         public int overridesCount => overrides.Count;
     }
 
-    public class Avatar : Object
+    public partial class Avatar : Object
     {
         public bool isHuman { get; set; } = true;
         public bool isValid { get; set; } = true;
@@ -287,7 +287,7 @@ namespace UnityEngine
         (Vector3 pos, Quaternion rot, float posW, float rotW) IK(AvatarIKGoal goal) => ik.TryGetValue(goal, out var e) ? e : (Vector3.zero, Quaternion.identity, 0f, 0f);
     }
 
-    public sealed class AnimationState : TrackedReference
+    public sealed partial class AnimationState : TrackedReference
     {
         public AnimationClip clip { get; internal set; }
         public string name { get; set; }
@@ -299,10 +299,10 @@ namespace UnityEngine
         public bool enabled { get; set; }
         public WrapMode wrapMode { get; set; }
     }
-    public class TrackedReference { }
+    public partial class TrackedReference { }
 
     /// <summary>Legacy Animation: plays its clips for their length in game time.</summary>
-    public sealed class Animation : Behaviour, IEnumerable
+    public sealed partial class Animation : Behaviour, IEnumerable
     {
         [SerializeField] AnimationClip m_Clip;
         [SerializeField] bool m_PlayAutomatically = true;

@@ -13,7 +13,7 @@ namespace UnityEngine
     public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
     public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
-    public sealed class AudioClip : Object
+    public sealed partial class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
         public delegate void PCMSetPositionCallback(int position);
@@ -65,14 +65,14 @@ namespace UnityEngine
         }
     }
 
-    public class AudioListener : Behaviour
+    public partial class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }
     }
 
     [RequireComponent(typeof(Transform))]
-    public sealed class AudioSource : Behaviour
+    public sealed partial class AudioSource : Behaviour
     {
         [SerializeField] AudioClip m_Clip;
         [SerializeField] float m_Volume = 1f;
@@ -181,7 +181,7 @@ namespace UnityEngine
         public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
     }
 
-    public static class AudioSettings
+    public static partial class AudioSettings
     {
         public static int outputSampleRate { get; set; } = 48000;
         public static double dspTime => Time.unscaledTimeAsDouble;
@@ -189,7 +189,7 @@ namespace UnityEngine
         public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
     }
 
-    public static class Microphone
+    public static partial class Microphone
     {
         /// <summary>A 16-bit PCM WAV file the stand-in device "hears"; silence when null.</summary>
         public static string SourceWavPath = Environment.GetEnvironmentVariable("SPACES_MIC_WAV");
@@ -286,11 +286,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object
+    public partial class AudioMixerGroup : Object
     {
         public AudioMixer audioMixer { get; set; }
     }
-    public class AudioMixer : Object
+    public partial class AudioMixer : Object
     {
         readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
         public AudioMixerGroup outputAudioMixerGroup { get; set; }

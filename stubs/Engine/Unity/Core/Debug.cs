@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
-    public static class Debug
+    public static partial class Debug
     {
         /// <summary>Where log lines are written; Host keeps standard output.</summary>
         public static TextWriter Output = Console.Out;

@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
         [NonSerialized] internal bool m_ActiveSelf = true;

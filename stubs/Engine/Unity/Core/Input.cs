@@ -37,7 +37,7 @@ namespace UnityEngine
         public float pressure { get; set; }
     }
 
-    public static class Cursor
+    public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
@@ -47,7 +47,7 @@ namespace UnityEngine
     /// The user's input for the stand-in engine: keys and mouse buttons pressed, held and released frame by frame.
     /// Host's key and click commands and the tests drive it; Input (and the input system stand-in) read it.
     /// </summary>
-    public static class EngineInput
+    public static partial class EngineInput
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
@@ -128,7 +128,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Input
+    public static partial class Input
     {
         public static bool GetKey(KeyCode key) => EngineInput.held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => EngineInput.down.Contains(key);

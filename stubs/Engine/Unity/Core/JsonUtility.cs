@@ -6,7 +6,7 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public static class JsonUtility
+    public static partial class JsonUtility
     {
         sealed class UnityFieldsResolver : DefaultContractResolver
         {

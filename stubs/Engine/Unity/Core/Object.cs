@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
-    public class Object
+    public partial class Object
     {
         static int nextInstanceId;
         [NonSerialized] internal int m_InstanceID = --nextInstanceId;

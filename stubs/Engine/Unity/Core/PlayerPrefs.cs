@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class PlayerPrefsException : System.Exception { public PlayerPrefsException(string error) : base(error) { } }
+    public partial class PlayerPrefsException : System.Exception { public PlayerPrefsException(string error) : base(error) { } }
 
-    public class PlayerPrefs
+    public partial class PlayerPrefs
     {
         static readonly Dictionary<string, object> values = new Dictionary<string, object>();
 

@@ -17,7 +17,7 @@ namespace UnityEngine
     public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
 
     [Serializable]
-    public class Gradient
+    public partial class Gradient
     {
         [SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         [SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
@@ -42,7 +42,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class MaterialPropertyBlock
+    public sealed partial class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
         public bool isEmpty => props.Count == 0;
@@ -131,16 +131,16 @@ namespace UnityEngine
         public Bounds localBounds { get => LocalBounds; set { } }
     }
 
-    public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+    public partial class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
 
-    public sealed class MeshFilter : Component
+    public sealed partial class MeshFilter : Component
     {
         [SerializeField] Mesh m_Mesh;
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public Mesh mesh { get => m_Mesh ??= new Mesh(); set => m_Mesh = value; }
     }
 
-    public sealed class Mesh : Object
+    public sealed partial class Mesh : Object
     {
         [SerializeField] Vector3[] m_Vertices = new Vector3[0];
         [SerializeField] Vector3[] m_Normals = new Vector3[0];
@@ -192,7 +192,7 @@ namespace UnityEngine
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
-    public class SkinnedMeshRenderer : Renderer
+    public partial class SkinnedMeshRenderer : Renderer
     {
         [SerializeField] Mesh m_Mesh;
         [SerializeField] Transform[] m_Bones = new Transform[0];
@@ -216,7 +216,7 @@ namespace UnityEngine
     }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bones2 = 2, Bones4 = 4 }
 
-    public sealed class SpriteRenderer : Renderer
+    public sealed partial class SpriteRenderer : Renderer
     {
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Color m_Color = Color.white;
@@ -231,7 +231,7 @@ namespace UnityEngine
         protected override Bounds LocalBounds => m_Sprite != null ? m_Sprite.bounds : new Bounds(Vector3.zero, new Vector3(m_Size.x, m_Size.y, 0));
     }
 
-    public sealed class LineRenderer : Renderer
+    public sealed partial class LineRenderer : Renderer
     {
         [SerializeField] List<Vector3> m_Positions = new List<Vector3>();
         [SerializeField] float m_StartWidth = 1f, m_EndWidth = 1f;
@@ -266,7 +266,7 @@ namespace UnityEngine
         public void Simplify(float tolerance) { }
     }
 
-    public sealed class TrailRenderer : Renderer
+    public sealed partial class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
         public float startWidth { get; set; } = 1f;

@@ -8,7 +8,7 @@ namespace UnityEngine
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
@@ -124,7 +124,7 @@ namespace UnityEngine
         public void ResetAspect() { }
     }
 
-    public sealed class Shader : Object
+    public sealed partial class Shader : Object
     {
         Shader() { }
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();

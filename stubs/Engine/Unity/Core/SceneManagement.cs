@@ -43,7 +43,7 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => handle;
     }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         static readonly List<SceneData> scenes = new List<SceneData>();
         static SceneData active;

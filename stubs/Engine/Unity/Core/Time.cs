@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Time: game time advanced by a fixed step per frame (deterministic).
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         static double s_Time, s_FixedTime, s_Unscaled, s_LevelLoad;
         static float s_DeltaTime, s_UnscaledDelta;

@@ -16,7 +16,7 @@ namespace UnityEngine.Events
     public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
 
     [Serializable]
-    public class ArgumentCache
+    public partial class ArgumentCache
     {
         [SerializeField] internal Object m_ObjectArgument;
         [SerializeField] internal int m_IntArgument;
@@ -36,7 +36,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public abstract class UnityEventBase
+    public abstract partial class UnityEventBase
     {
         [SerializeField] List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
         [NonSerialized] readonly List<Delegate> m_Runtime = new List<Delegate>();
@@ -136,7 +136,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent : UnityEventBase
+    public partial class UnityEvent : UnityEventBase
     {
         protected override Type[] ArgumentTypes => Type.EmptyTypes;
         public void AddListener(UnityAction call) => AddCall(call);
@@ -146,7 +146,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
+    public partial class UnityEvent<T0> : UnityEventBase
     {
         protected override Type[] ArgumentTypes => new[] { typeof(T0) };
         public void AddListener(UnityAction<T0> call) => AddCall(call);
@@ -156,7 +156,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
+    public partial class UnityEvent<T0, T1> : UnityEventBase
     {
         protected override Type[] ArgumentTypes => new[] { typeof(T0), typeof(T1) };
         public void AddListener(UnityAction<T0, T1> call) => AddCall(call);
@@ -166,7 +166,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
+    public partial class UnityEvent<T0, T1, T2> : UnityEventBase
     {
         protected override Type[] ArgumentTypes => new[] { typeof(T0), typeof(T1), typeof(T2) };
         public void AddListener(UnityAction<T0, T1, T2> call) => AddCall(call);
@@ -176,7 +176,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent<T0, T1, T2, T3> : UnityEventBase
+    public partial class UnityEvent<T0, T1, T2, T3> : UnityEventBase
     {
         protected override Type[] ArgumentTypes => new[] { typeof(T0), typeof(T1), typeof(T2), typeof(T3) };
         public void AddListener(UnityAction<T0, T1, T2, T3> call) => AddCall(call);

@@ -27,7 +27,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public class AnimationCurve
+    public partial class AnimationCurve
     {
         [SerializeField] List<Keyframe> m_Keys = new List<Keyframe>();
         public WrapMode preWrapMode = WrapMode.ClampForever;

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public static class Random
+    public static partial class Random
     {
         static System.Random rng = new System.Random(0);
         static int seed;

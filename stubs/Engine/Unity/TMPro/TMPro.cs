@@ -15,15 +15,15 @@ namespace TMPro
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
-    public class TMP_FontAsset : ScriptableObject { }
-    public class TMP_SpriteAsset : ScriptableObject { }
+    public partial class TMP_FontAsset : ScriptableObject { }
+    public partial class TMP_SpriteAsset : ScriptableObject { }
 
-    public class TMP_TextInfo
+    public partial class TMP_TextInfo
     {
         public int characterCount, wordCount, lineCount, pageCount;
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract partial class TMP_Text : MaskableGraphic
     {
         [SerializeField] protected string m_text = "";
         [SerializeField] protected float m_fontSize = 36f;
@@ -110,10 +110,10 @@ namespace TMPro
         public void SetAllDirtyText() { }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
+    public partial class TextMeshProUGUI : TMP_Text { }
+    public partial class TextMeshPro : TMP_Text { }
 
-    public class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
+    public partial class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
         public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
         public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
@@ -219,7 +219,7 @@ namespace TMPro
         public void SetGlobalPointSize(float size) { pointSize = size; }
     }
 
-    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable] public class OptionData
         {
@@ -286,7 +286,7 @@ namespace TMPro
 namespace UnityEngine
 {
     public enum TouchScreenKeyboardType { Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5, NamePhonePad = 6, EmailAddress = 7, Social = 9, Search = 10, DecimalPad = 11 }
-    public class TouchScreenKeyboard
+    public partial class TouchScreenKeyboard
     {
         public enum Status { Visible = 0, Done = 1, Canceled = 2, LostFocus = 3 }
         public static bool isSupported => false;

@@ -26,7 +26,7 @@ namespace UnityEngine.EventSystems
 
     public enum MoveDirection { Left = 0, Up = 1, Right = 2, Down = 3, None = 4 }
 
-    public abstract class AbstractEventData
+    public abstract partial class AbstractEventData
     {
         protected bool m_Used;
         public virtual void Reset() { m_Used = false; }
@@ -34,7 +34,7 @@ namespace UnityEngine.EventSystems
         public virtual bool used => m_Used;
     }
 
-    public class BaseEventData : AbstractEventData
+    public partial class BaseEventData : AbstractEventData
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
@@ -42,7 +42,7 @@ namespace UnityEngine.EventSystems
         public BaseInputModule currentInputModule => m_EventSystem?.currentInputModule;
     }
 
-    public class AxisEventData : BaseEventData
+    public partial class AxisEventData : BaseEventData
     {
         public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; }
@@ -67,7 +67,7 @@ namespace UnityEngine.EventSystems
         public void Clear() { this = default; }
     }
 
-    public class PointerEventData : BaseEventData
+    public partial class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
@@ -107,13 +107,13 @@ namespace UnityEngine.EventSystems
         public override string ToString() => $"<b>Position</b>: {position}\n<b>button</b>: {button}\n<b>pointerEnter</b>: {pointerEnter}\n<b>pointerPress</b>: {pointerPress}";
     }
 
-    public abstract class UIBehaviour : MonoBehaviour
+    public abstract partial class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
         public bool IsDestroyed() => this == null;
     }
 
-    public abstract class BaseRaycaster : UIBehaviour
+    public abstract partial class BaseRaycaster : UIBehaviour
     {
         public abstract Camera eventCamera { get; }
         public virtual int sortOrderPriority => int.MinValue;
@@ -121,7 +121,7 @@ namespace UnityEngine.EventSystems
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
     }
 
-    public abstract class BaseInputModule : UIBehaviour
+    public abstract partial class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem => GetComponent<EventSystem>();
         public abstract void Process();
@@ -133,7 +133,7 @@ namespace UnityEngine.EventSystems
         public virtual bool IsPointerOverGameObject(int pointerId) => false;
     }
 
-    public class EventSystem : UIBehaviour
+    public partial class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> systems = new List<EventSystem>();
         static EventSystem s_Current;
@@ -182,7 +182,7 @@ namespace UnityEngine.EventSystems
         static EventSystem() { Engine.Resetting += ResetAll; }
     }
 
-    public static class ExecuteEvents
+    public static partial class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 

@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     [RequireComponent(typeof(RectTransform))]
-    public sealed class Canvas : Behaviour
+    public sealed partial class Canvas : Behaviour
     {
         [SerializeField] RenderMode m_RenderMode;
         [SerializeField] Camera m_Camera;
@@ -29,7 +29,7 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() { }
     }
 
-    public sealed class CanvasGroup : Behaviour
+    public sealed partial class CanvasGroup : Behaviour
     {
         [SerializeField] float m_Alpha = 1f;
         [SerializeField] bool m_Interactable = true;
@@ -41,7 +41,7 @@ namespace UnityEngine
         public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
     }
 
-    public sealed class CanvasRenderer : Component
+    public sealed partial class CanvasRenderer : Component
     {
         public bool cull { get; set; }
         public void SetAlpha(float alpha) { }
@@ -53,7 +53,7 @@ namespace UnityEngine
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public abstract class Graphic : UIBehaviour
+    public abstract partial class Graphic : UIBehaviour
     {
         [SerializeField] protected Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
@@ -73,12 +73,12 @@ namespace UnityEngine.UI
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
     }
 
-    public abstract class MaskableGraphic : Graphic
+    public abstract partial class MaskableGraphic : Graphic
     {
         public bool maskable { get; set; } = true;
     }
 
-    public class Image : MaskableGraphic
+    public partial class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
@@ -107,7 +107,7 @@ namespace UnityEngine.UI
         public float alphaHitTestMinimumThreshold { get; set; }
     }
 
-    public class RawImage : MaskableGraphic
+    public partial class RawImage : MaskableGraphic
     {
         [SerializeField] Texture m_Texture;
         [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
@@ -116,7 +116,7 @@ namespace UnityEngine.UI
         public Texture mainTexture => m_Texture;
     }
 
-    public class Text : MaskableGraphic
+    public partial class Text : MaskableGraphic
     {
         [SerializeField] protected string m_Text = "";
         [SerializeField] int m_FontSize = 14;
@@ -159,7 +159,7 @@ namespace UnityEngine.UI
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
 
@@ -209,7 +209,7 @@ namespace UnityEngine.UI
         public Selectable FindSelectableOnDown() => m_Navigation.selectOnDown;
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
@@ -228,7 +228,7 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class ToggleGroup : UIBehaviour
+    public partial class ToggleGroup : UIBehaviour
     {
         [SerializeField] bool m_AllowSwitchOff;
         internal readonly List<Toggle> m_Toggles = new List<Toggle>();
@@ -259,7 +259,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public enum ToggleTransition { None = 0, Fade = 1 }
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
@@ -299,7 +299,7 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
-    public class Slider : Selectable, IDragHandler
+    public partial class Slider : Selectable, IDragHandler
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
@@ -336,7 +336,7 @@ namespace UnityEngine.UI
         public virtual void OnDrag(PointerEventData eventData) { }
     }
 
-    public class Scrollbar : Selectable
+    public partial class Scrollbar : Selectable
     {
         [Serializable] public class ScrollEvent : UnityEvent<float> { }
         [SerializeField] float m_Value;
@@ -348,7 +348,7 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float input) => m_Value = Mathf.Clamp01(input);
     }
 
-    public class ScrollRect : UIBehaviour, IScrollHandler, IDragHandler, IBeginDragHandler, IEndDragHandler
+    public partial class ScrollRect : UIBehaviour, IScrollHandler, IDragHandler, IBeginDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
         public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
@@ -381,7 +381,7 @@ namespace UnityEngine.UI
         public virtual void OnEndDrag(PointerEventData eventData) { }
     }
 
-    public class InputField : Selectable, ISubmitHandler, IPointerClickHandler
+    public partial class InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
         public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
         public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
@@ -435,7 +435,7 @@ namespace UnityEngine.UI
         public void ForceLabelUpdate() { }
     }
 
-    public class Dropdown : Selectable, IPointerClickHandler
+    public partial class Dropdown : Selectable, IPointerClickHandler
     {
         [Serializable] public class OptionData
         {
@@ -490,7 +490,7 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }
 
-    public static class LayoutRebuilder
+    public static partial class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
         public static void MarkLayoutForRebuild(RectTransform rect) { }
