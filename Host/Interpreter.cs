@@ -178,8 +178,19 @@ namespace Host
             GameObject go = objects.TryGetValue(parts[0], out var g) && g ? g : AllGameObjects().FirstOrDefault(x => x.name == parts[0] && x.transform.parent == null)
                 ?? AllGameObjects().FirstOrDefault(x => x.name == parts[0]);
             if (go == null || parts.Length == 1) return go;
-            var t = go.transform.Find(string.Join("/", parts.Skip(1)));
-            return t != null ? t.gameObject : null;
+            var t = go.transform;
+            // "#n" picks the n-th child (from the end when negative), e.g. the last chat bubble: container/#-1.
+            foreach (var part in parts.Skip(1))
+            {
+                if (part.StartsWith("#") && int.TryParse(part.Substring(1), out int i))
+                {
+                    if (i < 0) i += t.childCount;
+                    t = i >= 0 && i < t.childCount ? t.GetChild(i) : null;
+                }
+                else t = t.Find(part);
+                if (t == null) return null;
+            }
+            return t.gameObject;
         }
 
         static IEnumerable<GameObject> AllGameObjects() => Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject);

@@ -289,8 +289,7 @@ namespace Melritec.Spaces.Clara
                     OnMessageEnd?.Invoke();
                 },
                 contextMode: null,
-                recallableContexts: recallableContext,
-                streamHeader: null
+                recallableContexts: recallableContext
             );
 
             // Wait for response to complete
@@ -425,7 +424,6 @@ namespace Melritec.Spaces.Clara
                 },
                 systemPrompt: systemPrompt,
                 runtimeContextOverride: null,
-                suppressRecallSuffix: false,
                 recalledContext: runtimeContextOverride,
                 onLimitReached: (limitError) =>
                 {
@@ -525,9 +523,9 @@ namespace Melritec.Spaces.Clara
         /// <summary>
         /// Request TTS for arbitrary text (e.g. speaking a selected choice on the phone).
         /// Routes to the AI Gateway proxy. Voice is whatever the gateway has configured.
-        /// onSuccess receives base64 WAV data. onError receives error message.
+        /// onComplete receives base64 WAV data. onError receives error message.
         /// </summary>
-        public IEnumerator RequestTTS(string text, Action<string> onSuccess, Action<string> onError)
+        public IEnumerator RequestTTS(string text, Action<string> onComplete, Action<string> onError)
         {
             // This guard covers the case where Awake found no usable gateway configuration.
             if (gatewayClient == null)
@@ -536,9 +534,8 @@ namespace Melritec.Spaces.Clara
                 yield break;
             }
 
-            // Passing null for emotion and voice leaves both choices to the gateway's
-            // configuration.
-            yield return gatewayClient.RequestTTS(text, onSuccess, onError, emotion: null, voice: null);
+            // Passing no voice preset leaves the voice to the gateway's configuration.
+            yield return gatewayClient.RequestTTS(text, onComplete, onError, voicePreset: null);
         }
     }
 }

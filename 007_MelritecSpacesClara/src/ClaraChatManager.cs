@@ -145,7 +145,7 @@ namespace Melritec.Spaces.Clara
         {
             if (chatUI != null)
             {
-                Subscribe(h => chatUI.OnMessageSubmitted += h, h => chatUI.OnMessageSubmitted -= h, HandleUserMessage);
+                Subscribe<string>(h => chatUI.OnMessageSubmitted += h, h => chatUI.OnMessageSubmitted -= h, HandleUserMessage);
                 Subscribe(h => chatUI.OnRestartRequested += h, h => chatUI.OnRestartRequested -= h, HandleRestartRequest);
                 Subscribe(h => chatUI.OnChatOpened += h, h => chatUI.OnChatOpened -= h, HandleChatOpened);
                 Subscribe(h => chatUI.OnChatClosed += h, h => chatUI.OnChatClosed -= h, HandleChatClosed);
@@ -153,17 +153,17 @@ namespace Melritec.Spaces.Clara
 
             if (aiService != null)
             {
-                Subscribe(h => aiService.OnTokenReceived += h, h => aiService.OnTokenReceived -= h, HandleAIToken);
-                Subscribe(h => aiService.OnResponseComplete += h, h => aiService.OnResponseComplete -= h, HandleAIResponseComplete);
-                Subscribe(h => aiService.OnError += h, h => aiService.OnError -= h, HandleAIError);
-                Subscribe(h => aiService.OnLimitReached += h, h => aiService.OnLimitReached -= h, HandleAILimitReached);
+                Subscribe<string>(h => aiService.OnTokenReceived += h, h => aiService.OnTokenReceived -= h, HandleAIToken);
+                Subscribe<string>(h => aiService.OnResponseComplete += h, h => aiService.OnResponseComplete -= h, HandleAIResponseComplete);
+                Subscribe<string>(h => aiService.OnError += h, h => aiService.OnError -= h, HandleAIError);
+                Subscribe<ClaraGatewayClient.GatewayLimitError>(h => aiService.OnLimitReached += h, h => aiService.OnLimitReached -= h, HandleAILimitReached);
                 Subscribe(h => aiService.OnMessageEnd += h, h => aiService.OnMessageEnd -= h, HandleAIMessageEnd);
             }
 
             if (sttService != null)
             {
-                Subscribe(h => sttService.OnError += h, h => sttService.OnError -= h, HandleSTTError);
-                Subscribe(h => sttService.OnLimitReached += h, h => sttService.OnLimitReached -= h, HandleSTTLimitReached);
+                Subscribe<string>(h => sttService.OnError += h, h => sttService.OnError -= h, HandleSTTError);
+                Subscribe<ClaraGatewayClient.GatewayLimitError>(h => sttService.OnLimitReached += h, h => sttService.OnLimitReached -= h, HandleSTTLimitReached);
                 Log("Subscribed to STT events for chat error display");
             }
 
@@ -172,9 +172,9 @@ namespace Melritec.Spaces.Clara
                 Subscribe(h => ttsService.OnSpeechComplete += h, h => ttsService.OnSpeechComplete -= h, HandleSpeechComplete);
                 // Scheduling and dispatch of speech-synced function calls are forwarded to the
                 // streaming handler, which ties function execution to TTS timing.
-                Subscribe(h => ttsService.OnSpeechSyncedCallScheduled += h, h => ttsService.OnSpeechSyncedCallScheduled -= h,
+                Subscribe<string>(h => ttsService.OnSpeechSyncedCallScheduled += h, h => ttsService.OnSpeechSyncedCallScheduled -= h,
                           rawCall => streaming?.OnSpeechSyncedCallScheduled(rawCall));
-                Subscribe(h => ttsService.OnSpeechSyncedCallReady += h, h => ttsService.OnSpeechSyncedCallReady -= h,
+                Subscribe<string>(h => ttsService.OnSpeechSyncedCallReady += h, h => ttsService.OnSpeechSyncedCallReady -= h,
                           rawCall => streaming?.DispatchSpeechSyncedCall(rawCall));
                 Log("Subscribed to TTS events for conversation state tracking");
             }

@@ -117,8 +117,8 @@ namespace Melritec.Spaces.Clara
 
         public ClaraGatewayClient(
             string gatewayUrl,
-            string apiKey,
-            string userId = null,
+            string gatewayApiKey,
+            string userIdentity = null,
             bool debugMode = false,
             Func<string> spacesBackendUrlProvider = null,
             Func<string> spacesUserUuidProvider = null,
@@ -126,8 +126,8 @@ namespace Melritec.Spaces.Clara
             Func<string> workspaceIdProvider = null)
         {
             this.gatewayUrl = gatewayUrl;
-            this.apiKey = apiKey;
-            this.userId = userId;
+            this.apiKey = gatewayApiKey;
+            this.userId = userIdentity;
             this.debugMode = debugMode;
             this.spacesBackendUrlProvider = spacesBackendUrlProvider;
             this.spacesUserUuidProvider = spacesUserUuidProvider;
@@ -194,7 +194,7 @@ namespace Melritec.Spaces.Clara
             Action<string> onComplete,
             Action<string> onError,
             Action<bool> onRagDecision = null,
-            bool ttsEnabled = false,
+            bool requestTTS = false,
             Action<string, string, ClaraFunctionMark[]> onAudioChunk = null,
             Action onAudioComplete = null,
             string systemPrompt = null,
@@ -208,7 +208,8 @@ namespace Melritec.Spaces.Clara
             // filtered for the variant.
             string contextMode = null,
             RecallableContext[] recallableContexts = null,
-            string[] enabledTools = null)
+            string[] enabledTools = null,
+            string recalledContext = null)
         {
             if (string.IsNullOrEmpty(gatewayUrl))
             {
@@ -283,8 +284,8 @@ namespace Melritec.Spaces.Clara
             {
                 message = userMessage,
                 history = gatewayHistory.ToArray(),
-                tts_enabled = ttsEnabled,
-                runtime_context = runtimeContext,
+                tts_enabled = requestTTS,
+                runtime_context = runtimeContext ?? recalledContext,
                 local_function_tools = localFunctionTools,
                 world = world,
                 situation = situation,

@@ -619,11 +619,11 @@ namespace Melritec.Spaces.Clara.STT
             // here.
             if (chatManager != null && !chatUI.IsChatOpen)
             {
-                chatManager.OpenChat(forceExclusive: false);
+                chatManager.OpenChat();
             }
             else if (chatUI != null && !chatUI.IsChatOpen)
             {
-                chatUI.OpenChat(showAllContent: false);
+                chatUI.OpenChat();
             }
 
             if (currentState == State.Idle)

@@ -1,0 +1,95 @@
+using System;
+
+namespace Melritec.Spaces.Clara
+{
+    /// <summary>
+    /// Turns gateway failures (AI reply, voice input, NPC) into one user-facing Clara chat message
+    /// each. A limit notice is followed by the plain error of the same failure; the chat manager
+    /// marks that error to be swallowed once so the user sees a single message.
+    /// </summary>
+    internal sealed class ClaraGatewayErrorReporter
+    {
+        private readonly ClaraStreamingMessageHandler streaming;
+        private readonly Action<string> addClaraMessage;
+        private bool suppressNextAIError;
+
+        public ClaraGatewayErrorReporter(ClaraStreamingMessageHandler streaming, Action<string> addClaraMessage)
+        {
+            this.streaming = streaming;
+            this.addClaraMessage = addClaraMessage;
+        }
+
+        public void ShowAIError(string error)
+        {
+            // The open reply bubble is closed first, so its text stays above the error message.
+            CloseStream();
+            addClaraMessage(string.Format(ClaraStrings.Get("Clara.Error.AI"), error));
+        }
+
+        public void ShowAILimit(ClaraGatewayClient.GatewayLimitError limitError)
+        {
+            CloseStream();
+            addClaraMessage(LimitText(limitError));
+        }
+
+        public void ShowSTTError(string error)
+        {
+            addClaraMessage(string.Format(ClaraStrings.Get("Clara.Error.Stt"), error));
+        }
+
+        public void ShowSTTLimit(ClaraGatewayClient.GatewayLimitError limitError)
+        {
+            addClaraMessage(ClaraStrings.Get("Clara.Limit.Voice") + " " + LimitText(limitError));
+        }
+
+        public void ShowNpcError(string npcName, string error)
+        {
+            addClaraMessage(npcName + ": " + string.Format(ClaraStrings.Get("Clara.Error.AI"), error));
+        }
+
+        public void ShowNpcLimit(string npcName, ClaraGatewayClient.GatewayLimitError limitError)
+        {
+            addClaraMessage(npcName + ": " + LimitText(limitError));
+        }
+
+        public void MarkSuppressNextAIError()
+        {
+            suppressNextAIError = true;
+        }
+
+        /// <summary>True once after MarkSuppressNextAIError, then false again.</summary>
+        public bool TryConsumeAIErrorSuppression()
+        {
+            if (!suppressNextAIError)
+            {
+                return false;
+            }
+            suppressNextAIError = false;
+            return true;
+        }
+
+        private void CloseStream()
+        {
+            if (streaming != null && streaming.IsStreaming)
+            {
+                streaming.EndStream();
+            }
+        }
+
+        /// <summary>Whose limit it is (this user or the whole application), then when to try again.</summary>
+        private static string LimitText(ClaraGatewayClient.GatewayLimitError limitError)
+        {
+            string text = ClaraStrings.Get(limitError != null && limitError.IsClientLimit ? "Clara.Limit.Client" : "Clara.Limit.User");
+            int seconds = limitError?.retry_after_seconds ?? 0;
+            if (seconds <= 0)
+            {
+                return text;
+            }
+            // Rounded up, so "in 1 minute" never comes too early.
+            string wait = seconds < 3600
+                ? string.Format(ClaraStrings.Get("Clara.Time.Minutes"), (seconds + 59) / 60)
+                : string.Format(ClaraStrings.Get("Clara.Time.Hours"), (seconds + 3599) / 3600);
+            return text + " " + string.Format(ClaraStrings.Get("Clara.Limit.RetryIn"), wait);
+        }
+    }
+}
