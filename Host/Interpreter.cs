@@ -25,7 +25,7 @@ namespace Host
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         readonly TextWriter output;
         readonly Dictionary<string, GameObject> objects = new Dictionary<string, GameObject>();
-        readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        readonly Dictionary<string, object> assets = new Dictionary<string, object>();
         readonly List<Component> created = new List<Component>();
         Selectable focusedField;
 
@@ -113,9 +113,13 @@ namespace Host
         void Asset(List<string> words)
         {
             string name = Arg(words, 1);
-            var t = TypeByName(Arg(words, 2), typeof(Object));
+            System.Type t;
+            try { t = TypeByName(Arg(words, 2), typeof(Object)); }
+            catch (ArgumentException) { t = TypeByName(Arg(words, 2), typeof(object)); }
             if (!Engine.IsLoading) Engine.BeginLoad();
-            assets[name] = BlankAsset(t, name);
+            // A plain [Serializable] class (inspector data) is made with its defaults, as the serializer would.
+            if (!typeof(Object).IsAssignableFrom(t)) { var data = Activator.CreateInstance(t, true); Serializer.InitDefaults(data); assets[name] = data; }
+            else assets[name] = BlankAsset(t, name);
         }
 
         static Object BlankAsset(System.Type t, string name)
@@ -245,6 +249,8 @@ namespace Host
         }
         static System.Type MemberType(MemberInfo m) => m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
         static object GetMember(object o, MemberInfo m) => m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o);
+        /// <summary>A member's value, or with a number an element of a list or array ("items.0.field").</summary>
+        static object Step(object o, string name) => o is IList list && int.TryParse(name, out int i) ? list[i] : GetMember(o, FindMember(o.GetType(), name));
         static void SetMember(object o, MemberInfo m, object v)
         {
             if (m is FieldInfo f) f.SetValue(o, v);
@@ -261,6 +267,13 @@ namespace Host
 
         void SetPath(object obj, string[] path, int i, List<string> words, string raw)
         {
+            if (obj is IList list && i < path.Length - 1 && int.TryParse(path[i], out int index))
+            {
+                var item = list[index] ?? throw new ArgumentException($"{path[i]} is null");
+                SetPath(item, path, i + 1, words, raw);
+                list[index] = item;
+                return;
+            }
             var m = FindMember(obj.GetType(), path[i]);
             if (i < path.Length - 1)
             {
@@ -311,6 +324,7 @@ namespace Host
             if (word == "null" && !t.IsValueType) return null;
             var inv = CultureInfo.InvariantCulture;
             if (t == typeof(string)) return Unquote(word);
+            if (!t.IsValueType && assets.TryGetValue(word, out var data) && t.IsInstanceOfType(data)) return data;
             if (t == typeof(bool)) return bool.Parse(word);
             if (t.IsEnum) return Enum.Parse(t, word.Replace('|', ','), true);
             if (t.IsPrimitive || t == typeof(decimal)) return Convert.ChangeType(word, t, inv);
@@ -330,7 +344,6 @@ namespace Host
             }
             if (typeof(Object).IsAssignableFrom(t) || t.IsInterface)
             {
-                if (assets.TryGetValue(word, out var a) && t.IsInstanceOfType(a)) return a;
                 var parts = word.Split('.');
                 var go = ResolveGameObject(parts[0]);
                 if (t == typeof(GameObject) || t == typeof(Object)) return parts.Length > 1 ? (object)FindComponent(go, parts[1]) ?? go : go;
@@ -353,14 +366,19 @@ namespace Host
 
         void Call(List<string> words)
         {
-            var (target, path) = ResolveTarget(Arg(words, 1));
+            // "Type.Method" calls a static method when no object or asset has that name.
+            string spec = Arg(words, 1), first = spec.Split('.')[0];
+            System.Type StaticType() { try { return TypeByName(first, typeof(object)); } catch (ArgumentException) { throw new ArgumentException($"no object or type '{first}'"); } }
+            var (target, path) = assets.ContainsKey(first) || FindGameObject(first) != null ? ResolveTarget(spec)
+                : (StaticType(), spec.Split('.').Skip(1).ToArray());
             if (path.Length == 0) throw new ArgumentException("call needs a method");
-            for (int i = 0; i < path.Length - 1; i++) target = GetMember(target, FindMember(target.GetType(), path[i]));
+            for (int i = 0; i < path.Length - 1; i++) target = Step(target, path[i]);
             string name = path[path.Length - 1];
             var args = words.Skip(2).ToList();
             var candidates = new List<MethodInfo>();
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-                candidates.AddRange(t.GetMethods(Members).Where(m => m.Name == name && !m.IsGenericMethodDefinition));
+            var flags = target is System.Type ? Members & ~BindingFlags.Instance | BindingFlags.Static : Members;
+            for (var t = target as System.Type ?? target.GetType(); t != null; t = t.BaseType)
+                candidates.AddRange(t.GetMethods(flags).Where(m => m.Name == name && !m.IsGenericMethodDefinition));
             var method = candidates.FirstOrDefault(m => m.GetParameters().Length == args.Count)
                 ?? candidates.FirstOrDefault(m => m.GetParameters().Length > args.Count && m.GetParameters().Skip(args.Count).All(p => p.IsOptional))
                 ?? throw new ArgumentException($"{target.GetType().Name} has no method {name} taking {args.Count} argument(s)");
@@ -368,7 +386,7 @@ namespace Host
             var values = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
                 values[i] = i < args.Count ? Parse(ps[i].ParameterType, new List<string> { args[i] }, args[i]) : ps[i].DefaultValue;
-            var result = method.Invoke(target, values);
+            var result = method.Invoke(method.IsStatic ? null : target, values);
             if (result is IEnumerator routine && target is MonoBehaviour mb) mb.StartCoroutine(routine);
             else if (method.ReturnType != typeof(void)) output.WriteLine($"{words[1]} -> {Format(result)}");
         }
@@ -451,7 +469,7 @@ namespace Host
         void Print(string spec)
         {
             var (target, path) = ResolveTarget(spec);
-            for (int i = 0; i < path.Length; i++) target = GetMember(target, FindMember(target.GetType(), path[i]));
+            for (int i = 0; i < path.Length; i++) target = Step(target, path[i]);
             if (path.Length > 0 || !(target is Object)) { output.WriteLine($"{spec} = {Format(target)}"); return; }
             if (target is GameObject go)
             {
