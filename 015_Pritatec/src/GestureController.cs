@@ -60,15 +60,14 @@ namespace Pritatec
                 if (controller.grabbedBaseGrabbable != null)
                 {
                     // While an object is held, grabValue follows the button tied to its
-                    // grabButton. Any other grabButton value leaves grabValue at its previous
-                    // value.
-                    if (controller.grabbedBaseGrabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.Any)
+                    // grabButton.
+                    if (controller.grabbedBaseGrabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.Trigger)
                     {
-                        grabValue = controller.GripValue;
+                        grabValue = controller.TriggerValue;
                     }
                     else if (controller.grabbedBaseGrabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.Grip)
                     {
-                        grabValue = controller.TriggerValue;
+                        grabValue = controller.GripValue;
                     }
                     else if (controller.grabbedBaseGrabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.TriggerAndGrip)
                     {

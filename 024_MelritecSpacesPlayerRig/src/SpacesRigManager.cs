@@ -115,7 +115,7 @@ namespace Melritec.Spaces.PlayerRig
 		{
 			// A manual switch is refused while a rig change is in progress, and then the stored
 			// touch choice stays as it was.
-			if(CurrentState != RigChangeOperation.State.NotStarted)
+			if(CurrentState != State.Idle)
 			{
 				Debug.LogError ("Cannot activate rig. Activation already in progress");
 				return;
@@ -130,7 +130,7 @@ namespace Melritec.Spaces.PlayerRig
 
 		public void ActivateMobileRig ()
 		{
-			if(CurrentState != RigChangeOperation.State.NotStarted)
+			if(CurrentState != State.Idle)
 			{
 				Debug.LogError ("Cannot activate rig. Activation already in progress");
 				return;
@@ -143,7 +143,7 @@ namespace Melritec.Spaces.PlayerRig
 
 		public void ActivateDesktopRig ()
 		{
-			if(CurrentState != RigChangeOperation.State.NotStarted)
+			if(CurrentState != State.Idle)
 			{
 				Debug.LogError ("Cannot activate rig. Activation already in progress");
 				return;
