@@ -64,7 +64,7 @@ namespace Host
                     case "asset": Asset(words); break;
                     case "set": Set(words, RestAfter(line, 2)); break;
                     case "call": Call(words); break;
-                    case "click": Click(ResolveGameObject(Arg(words, 1))); break;
+                    case "click": Click(ResolveGameObject(Arg(words, 1)), words.Count > 2 ? words[2].ToLowerInvariant() : ""); break;
                     case "type": Type(ResolveGameObject(Arg(words, 1)), RestAfter(line, 2)); break;
                     case "key": Key(Arg(words, 1)); break;
                     case "step": Engine.Step(words.Count > 1 ? int.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
@@ -375,12 +375,25 @@ namespace Host
 
         // ---------------- User input ----------------
 
-        void Click(GameObject go)
+        /// <summary>
+        /// A UI object gets the pointer events at once. An object in the world (with a collider, outside a canvas) is
+        /// clicked with the mouse as a user would: the mouse rests over it for two frames, then the left button goes
+        /// down for a frame and up; "down" only presses (and holds), "up" moves there and releases.
+        /// </summary>
+        void Click(GameObject go, string phase)
         {
             if (focusedField != null && focusedField.gameObject != go) EndEdit();
             var es = EventSystem.current;
             var cam = Camera.main;
-            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(go.transform.position);
+            var body = go.GetComponentInChildren<Collider>();
+            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(body != null ? body.bounds.center : go.transform.position);
+            if (body != null && go.GetComponentInParent<Canvas>() == null)
+            {
+                Engine.Step(2);
+                if (phase != "up") { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
+                if (phase != "down") { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
+                return;
+            }
             var data = new PointerEventData(es)
             {
                 button = PointerEventData.InputButton.Left,

@@ -59,6 +59,7 @@ namespace UnityEngine
         static Physics()
         {
             Engine.FixedStep += Step;
+            MouseEvents.Init();
             Engine.Resetting += () => { colliders.Clear(); bodies.Clear(); ignored.Clear(); touching.Clear(); gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true; };
         }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
