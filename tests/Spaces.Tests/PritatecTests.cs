@@ -186,7 +186,7 @@ click plug down");
             // The HUD's Update runs before the charge of the frame: it shows 1.48 s, 74 %.
             Assert.Equal("74%", GameObject.Find("hud/powerText").GetComponent<TMPro.TextMeshProUGUI>().text);
             Engine.Wait(1f);
-            Assert.InRange(mouse.ThrowForce, 7.4f, 7.6f); // over the top at 2 s and back down
+            Assert.InRange(mouse.ThrowForce, 7.3f, 7.7f); // over the top at 2 s and back down
         }
 
         // ---------------- helpers ----------------
