@@ -189,6 +189,167 @@ click plug down");
             Assert.InRange(mouse.ThrowForce, 7.3f, 7.7f); // over the top at 2 s and back down
         }
 
+        [Fact] // D4, D5 through Host: a click flips the switch down, the button's click flips it back up
+        public void ClickFlipsTheSwitchAndPressesTheButtonFromHost()
+        {
+            string output = Host(@"
+new cam Camera
+set cam.tag MainCamera
+set cam.Transform.localPosition 0,1,-3
+new lamp FlipSwitch BoxCollider AudioSource
+set lamp.Transform.localPosition 0,1,0
+new bell VRButton SpriteRenderer
+set bell.Transform.localPosition 1,1,0
+set bell.VRButton.OnClick lamp.FlipSwitch.FlipUp
+click lamp
+print lamp.FlipSwitch.IsUp
+print lamp/switchAxis.Transform.localEulerAngles
+print lamp.AudioSource.pitch
+click bell
+print bell.VRButton.IsClicked
+print lamp.FlipSwitch.IsUp
+wait 0.2
+print bell.VRButton.IsClicked");
+            Assert.Contains("lamp.FlipSwitch.IsUp = False", output);
+            Assert.Contains("lamp/switchAxis.Transform.localEulerAngles = (30, 0, 0)", output);
+            Assert.Contains("lamp.AudioSource.pitch = 0.6", output);
+            Assert.Contains("OnMouseDown bell", output);
+            Assert.Contains("bell.VRButton.IsClicked = True", output);
+            Assert.True(output.LastIndexOf("lamp.FlipSwitch.IsUp = True") > output.IndexOf("OnMouseDown bell"));
+            Assert.EndsWith("bell.VRButton.IsClicked = False", output.Trim());
+        }
+
+        [Fact]
+        public void SwitchWithoutAudioWarnsAndAButtonWithOneSpriteOnlySwapsColours()
+        {
+            var sw = Make<FlipSwitch>("sw", ("isUp", false), ("switchAxis", new GameObject("axis").transform));
+            Assert.Contains("Warning: No AudioSource on switch, won't play flip sounds!", Logs);
+            Assert.Equal(30f, sw.Angle, 3);
+            sw.IsInteractable = false;
+            Messages(sw, "OnMouseDown");
+            Assert.False(sw.IsUp);
+
+            var button = Make<VRButton>("b", ("useSpriteSwap", true), ("defaultSprite", Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero)));
+            Assert.False(Get<bool>(button, "useSpriteSwap"));
+        }
+
+        [Fact] // D4
+        public void PressableGoesInOnMouseDownAndSpringsBackOnMouseUp()
+        {
+            var p = Pressable(0.02f);
+            var seen = new List<string>();
+            p.OnButtonPressed.AddListener(() => seen.Add("pressed"));
+            p.OnButtonReleased.AddListener(() => seen.Add("released"));
+            Messages(p, "OnMouseDown");
+            Assert.Equal(new Vector3(0, 0, 0.02f), p.transform.localPosition);
+            Messages(p, "OnMouseUp");
+            Engine.Wait(0.5f);
+            Assert.Equal(Vector3.zero, p.transform.localPosition);
+            Assert.Equal(new[] { "pressed", "released" }, seen);
+            Assert.Equal(new[] { "Button Pressed", "Button Released" }, Logs);
+        }
+
+        [Fact]
+        public void FarPressPressesAtFullSqueezeAndALockHoldsUntilReleased()
+        {
+            var hand = Hand(Vector3.zero);
+            var p = Pressable(0.02f, ("lockAtPressedState", true));
+            p.OnFarAnalogPress(0.5f, hand);
+            Assert.Equal(0.012f, p.transform.localPosition.z, 4); // Lerp(0.2, 1, 0.5) = 0.6 of the depth
+            Assert.False(p.IsButtonPressed);
+            p.OnFarAnalogPress(1f, hand);
+            Assert.True(p.IsButtonPressed && p.ButtonIsLockedOnPressedState);
+            p.OnFarRelease(hand);
+            p.OnFarAnalogPress(0f, hand);
+            Assert.True(p.IsButtonPressed);
+            p.ReleaseFromLockedState();
+            Engine.Wait(0.5f);
+            Assert.False(p.IsButtonPressed);
+
+            var flat = Pressable(0f);
+            flat.OnFarAnalogPress(1f, hand);
+            Messages(flat, "OnMouseDown");
+            Assert.True(flat.IsButtonPressed); // the mouse press still counts; the far press never moves it
+            Assert.Equal(Vector3.zero, flat.transform.localPosition);
+        }
+
+        [Fact] // D5
+        public void TurningAGrabbedKnobStopsAtItsLimits()
+        {
+            var knob = Body<Rotatable>("knob", Vector3.zero, ("useLimits", true), ("lowerLimit", -30f), ("upperLimit", 90f));
+            int upper = 0;
+            knob.OnUpperLimitReached.AddListener(() => upper++);
+            var hand = Hand(new Vector3(0, 0.1f, 0));
+            Engine.Step(1);
+            hand.Grab(knob);
+            hand.transform.position = new Vector3(-0.1f, 0.1f, 0);
+            Engine.Step(1);
+            Assert.Equal(45f, knob.TotalTurnedAngle, 2);
+            Assert.Equal(45f, knob.transform.localEulerAngles.z, 2);
+            hand.transform.position = new Vector3(-0.1f, -0.1f, 0);
+            Engine.Step(1);
+            Assert.Equal(90f, knob.TotalTurnedAngle, 2);
+            Assert.True(knob.IsUpperLimitReached);
+            Assert.Equal(1, upper);
+
+            hand.Release();
+            knob.SetTotalturnangle(-100f);
+            Assert.Equal(-30f, knob.TotalTurnedAngle, 2);
+            Assert.True(knob.IsLowerLimitReached);
+        }
+
+        [Fact]
+        public void RotarySwitchStepsWithSoundAndIgnoresBadOrGrabbedSteps()
+        {
+            var knob = Body<RotarySwitch>("rotary", Vector3.zero, ("stepSwitchSound", AudioClip.Create("click", 441, 1, 44100, false)));
+            knob.gameObject.AddComponent<AudioSource>();
+            knob.audioSource = knob.GetComponent<AudioSource>();
+            int offFlips = 0;
+            knob.Steps[1].onFlip.AddListener(() => offFlips++);
+            Engine.Step(1);
+            knob.SetToStep(1);
+            Assert.Equal(1, knob.CurrentStepId);
+            Assert.Equal(1, offFlips);
+            Assert.Equal(30f, knob.transform.localEulerAngles.z, 2);
+            Assert.True(knob.audioSource.isPlaying);
+            knob.SetToStep(5);
+            Assert.Equal(1, knob.CurrentStepId);
+            knob.OnGrab(Hand(Vector3.zero));
+            knob.SetToStep(0);
+            Assert.Equal(1, knob.CurrentStepId);
+        }
+
+        [Fact] // D6
+        public void DrawerFollowsThePullWithinItsTravelAndSpringsShut()
+        {
+            Engine.BeginLoad();
+            var cabinet = new GameObject("cabinet");
+            Engine.EndLoad();
+            var drawer = Body<KinematicPullable>("drawer", Vector3.zero);
+            drawer.transform.SetParent(cabinet.transform, false);
+            drawer.Setup();
+            int maxReached = 0;
+            drawer.OnMaxDistanceReached.AddListener(() => maxReached++);
+            var hand = Hand(Vector3.zero);
+            Engine.Step(1);
+            hand.Grab(drawer);
+            hand.transform.position = new Vector3(0, 0, -0.5f);
+            Engine.Step(1);
+            Assert.Equal(0.5f, drawer.distance, 3);
+            hand.transform.position = new Vector3(0, 0, -1.5f);
+            Engine.Step(1);
+            Assert.Equal(1f, drawer.distance, 3);
+            Assert.Equal(new Vector3(0, 0, -1), drawer.transform.localPosition);
+            Engine.Step(1);
+            Assert.Equal(1, maxReached);
+
+            hand.transform.position = new Vector3(0, 0, -0.1f);
+            Engine.Step(1);
+            hand.Release();
+            Engine.Wait(3f);
+            Assert.Equal(0f, drawer.distance); // released below 0.2 of the travel: pulled shut
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>An interactable body on the Interactable layer: a 0.2 m box with a Rigidbody (no gravity) and the component.</summary>
@@ -222,6 +383,23 @@ click plug down");
             Engine.EndLoad();
             return c;
         }
+
+        static Pressable Pressable(float depth, params (string field, object value)[] fields)
+        {
+            var panel = new GameObject("panel");
+            Engine.BeginLoad();
+            var go = new GameObject("push");
+            go.transform.SetParent(panel.transform, false);
+            var p = go.AddComponent<Pressable>();
+            Set(p, "pressDepth", depth);
+            foreach (var (f, v) in fields) Set(p, f, v);
+            Engine.EndLoad();
+            return p;
+        }
+
+        /// <summary>Sends a Unity message (OnMouseDown…) as the engine does.</summary>
+        static void Messages(Component c, string message) =>
+            c.GetType().GetMethod(message, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(c, null);
 
         static EngineXR.Device Device(bool right) => EngineXR.Connect(right ? "Right Controller" : "Left Controller",
             InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Controller | (right ? InputDeviceCharacteristics.Right : InputDeviceCharacteristics.Left));
