@@ -350,6 +350,80 @@ print bell.VRButton.IsClicked");
             Assert.Equal(0f, drawer.distance); // released below 0.2 of the travel: pulled shut
         }
 
+        [Fact] // D7
+        public void SnapFieldTakesOnlyItemsWithAFittingTagAndLocksOnSnap()
+        {
+            var plugTag = Asset<IdentificationTag>("plug");
+            var field = Field(Vector3.zero, ("idsThatFit", new List<IdentificationTag> { plugTag }), ("lockOnSnap", true));
+            int placed = 0;
+            field.OnItemPlaced.AddListener(() => placed++);
+            var stranger = Body<Snappable>("stranger", Vector3.zero, ("identificationTags", new List<IdentificationTag> { Asset<IdentificationTag>("other") }));
+            Engine.Step(2);
+            Assert.Null(field.snappedObject);
+
+            var plug = Body<Snappable>("plug", new Vector3(0.1f, 0, 0), ("identificationTags", new List<IdentificationTag>()));
+            Engine.BeginLoad();
+            new GameObject("label").AddComponent<Identification>().ID = plugTag; // a tag on a child counts when the list is empty
+            Engine.EndLoad();
+            GameObject.Find("label").transform.SetParent(plug.transform, false);
+            Engine.Step(2);
+            Assert.Same(plug, field.snappedObject);
+            Assert.True(field.IsItemInPlace);
+            Assert.Same(field, plug.CurrentSnapField);
+            Assert.Equal(1, placed);
+            Assert.False(field.GetComponent<Collider>().enabled || plug.Grabbable.enabled || plug.GetComponent<Collider>().enabled);
+            Engine.Wait(0.5f);
+            Assert.Equal(Vector3.zero, plug.transform.position);
+        }
+
+        [Fact]
+        public void ReleaseModeSnapsOnReleaseAndGrabbingAgainTakesTheItemOut()
+        {
+            var plugTag = Asset<IdentificationTag>("plug");
+            var field = Field(Vector3.zero, ("idsThatFit", new List<IdentificationTag> { plugTag }), ("snapOnContact", false));
+            int removed = 0;
+            field.OnItemRemoved.AddListener(() => removed++);
+            var plug = Body<Snappable>("plug", new Vector3(0, 0, 2), ("identificationTags", new List<IdentificationTag> { plugTag }));
+            var hand = Hand(new Vector3(0, 0, 2));
+            Engine.Step(1);
+            hand.Grab(plug.Grabbable);
+            hand.transform.position = Vector3.zero;
+            Engine.Step(2);
+            Assert.Same(plug, field.touchingSnappable);
+            Assert.False(field.IsItemInPlace);
+            hand.Release();
+            Assert.True(field.IsItemInPlace);
+
+            hand.Grab(plug.Grabbable);
+            Assert.False(field.IsItemInPlace);
+            Assert.Equal(1, removed);
+            Assert.Null(plug.CurrentSnapField);
+        }
+
+        [Fact]
+        public void ExternalSnapsReleasesAndYeet()
+        {
+            var field = Field(Vector3.zero);
+            field.ExtSnapObject(null);
+            Assert.Contains("Error: Cannot snap a null object to SnapField!", Logs);
+            field.ExtReleaseObject();
+            Assert.DoesNotContain(Logs, l => l.StartsWith("Snapfield.ReleaseObject"));
+
+            var ball = Body<Snappable>("ball", new Vector3(3, 0, 0));
+            field.ExtSnapObject(ball);
+            Assert.Same(field, ball.CurrentSnapField);
+            var other = Field(new Vector3(0, 2, 0));
+            other.SnapObjectRemote(ball); // taken over from the first field
+            Assert.Null(field.snappedObject);
+            Assert.Same(other, ball.CurrentSnapField);
+            var body = ball.GetComponent<Rigidbody>();
+            body.isKinematic = true;
+            other.YEET();
+            Assert.False(other.IsItemInPlace);
+            Assert.False(body.isKinematic);
+            Assert.Equal(-1f, body.velocity.y, 3); // an impulse of mass x 1 downwards
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>An interactable body on the Interactable layer: a 0.2 m box with a Rigidbody (no gravity) and the component.</summary>
@@ -382,6 +456,18 @@ print bell.VRButton.IsClicked");
             s.radius = 0.05f;
             Engine.EndLoad();
             return c;
+        }
+
+        static SnapField Field(Vector3 at, params (string field, object value)[] fields)
+        {
+            Engine.BeginLoad();
+            var go = new GameObject("field");
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().isTrigger = true;
+            var f = go.AddComponent<SnapField>();
+            foreach (var (name, v) in fields) Set(f, name, v);
+            Engine.EndLoad();
+            return f;
         }
 
         static Pressable Pressable(float depth, params (string field, object value)[] fields)
