@@ -229,7 +229,7 @@ print bell.VRButton.IsClicked");
             Messages(sw, "OnMouseDown");
             Assert.False(sw.IsUp);
 
-            var button = Make<VRButton>("b", ("useSpriteSwap", true), ("defaultSprite", Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero)));
+            var button = Bell(Vector3.zero, ("useSpriteSwap", true), ("defaultSprite", Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero)));
             Assert.False(Get<bool>(button, "useSpriteSwap"));
         }
 
@@ -424,6 +424,119 @@ print bell.VRButton.IsClicked");
             Assert.Equal(-1f, body.velocity.y, 3); // an impulse of mass x 1 downwards
         }
 
+        [Fact] // D2
+        public void FarBeamHoversAGrabbableAtADistanceAndPressesAButtonWithTheTrigger()
+        {
+            var box = Body<Grabbable>("box", new Vector3(0, 0, 5));
+            box.transform.localScale = Vector3.one * 5; // a 1 m box, its face at 4.5 m
+            var dev = Device(true);
+            var hand = Hand(Vector3.zero);
+            var far = hand.gameObject.AddComponent<SYLERIX_FarInteractor>();
+            Engine.Step(1);
+            Assert.Same(box, far.FarHoveredInteractable);
+            Assert.Same(box, hand.touchedInteractable);
+            Assert.True(hand.isFarHover);
+            Assert.Equal(4.48f, far.LastHit.Value.distance, 2); // the 2 cm sphere touches the face
+            Assert.True(hand.GetComponent<LineRenderer>().enabled);
+
+            var bell = Bell(new Vector3(0, 0, 2));
+            int clicks = 0;
+            bell.OnClick.AddListener(() => clicks++);
+            Engine.Step(1);
+            Assert.Null(far.FarHoveredInteractable);
+            Assert.Same(bell, far.FarHoveredButton);
+            dev.Set(CommonUsages.trigger, 0.5f);
+            Engine.Step(1);
+            Assert.Equal(0, clicks); // the face at Lerp(0.8, 0, 0.5) of its height
+            dev.Set(CommonUsages.trigger, 1f);
+            Engine.Step(1);
+            Assert.Equal(1, clicks);
+            Engine.Wait(0.2f);
+            Assert.Equal(0.1f, dev.impulses[dev.impulses.Count - 1].duration, 4); // a pulse of 1000
+        }
+
+        [Fact]
+        public void FarPointerModuleClicksAWorldCanvasButtonUnderTheBeam()
+        {
+            Engine.BeginLoad();
+            var events = new GameObject("events");
+            events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            events.AddComponent<SYLERIX_FarPointerInputModule>();
+            var canvas = new GameObject("canvas", typeof(RectTransform));
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            canvas.transform.position = new Vector3(0, 0, 3);
+            canvas.transform.localScale = Vector3.one * 0.01f;
+            var ok = new GameObject("ok", typeof(RectTransform));
+            ok.transform.SetParent(canvas.transform, false);
+            ok.AddComponent<UnityEngine.UI.Image>();
+            var button = ok.AddComponent<UnityEngine.UI.Button>();
+            Engine.EndLoad();
+            var seen = new List<string>();
+            button.onClick.AddListener(() => seen.Add("click"));
+            var dev = Device(true);
+            var hand = Hand(Vector3.zero);
+            var far = hand.gameObject.AddComponent<SYLERIX_FarInteractor>();
+            far.OnUIHoverEnter.AddListener(() => seen.Add("hover"));
+            far.OnUIClick.AddListener(() => seen.Add("ui click"));
+            Engine.Step(1);
+            Assert.True(far.IsAimingUI && far.IsBeamOnCanvas);
+            Assert.Equal(3f, far.LastHit.Value.distance, 3);
+
+            dev.Set(CommonUsages.trigger, 1f);
+            Engine.Step(1);
+            dev.Set(CommonUsages.trigger, 0f);
+            Engine.Step(1);
+            Assert.Equal(new[] { "hover", "ui click", "click" }, seen);
+            Assert.Null(hand.grabbedBaseGrabbable);
+        }
+
+        [Fact] // D8
+        public void MarkingOutlinesTheMeshAndHoverTintsItByPriority()
+        {
+            var cfg = Asset<HighlightingEffectConfiguration>("cfg",
+                ("markedSettings", new HighlightingEffectConfiguration.EffectCase
+                {
+                    effectType = HighlightingEffectConfiguration.EffectType.Outline,
+                    outlineConfig = new HighlightingEffectConfiguration.OutlineConfig { outlineWidth = 3, defaultColor = Color.white },
+                }),
+                ("hoveredInteractableSettings", new HighlightingEffectConfiguration.EffectCase
+                {
+                    effectType = HighlightingEffectConfiguration.EffectType.Highlight,
+                    highlightConfig = new HighlightingEffectConfiguration.HighlightConfig { highlightColor = Color.cyan },
+                }));
+            Engine.BeginLoad();
+            var crate = new GameObject("crate");
+            var mesh = crate.AddComponent<MeshRenderer>();
+            mesh.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            var item = crate.AddComponent<Interactable>();
+            crate.AddComponent<HighlightController>().config = cfg;
+            Engine.EndLoad();
+            var hc = crate.GetComponent<HighlightController>();
+
+            hc.MarkObject(Color.red);
+            var outline = crate.GetComponent<Outline>();
+            Assert.True(outline.enabled);
+            Assert.Equal(Color.red, outline.OutlineColor);
+            Assert.Equal(3f, outline.OutlineWidth);
+            Assert.Equal(3, mesh.sharedMaterials.Length); // mask and fill drawn over the mesh
+
+            var hand = Hand(Vector3.zero);
+            hand.TouchStart(item);
+            Assert.False(outline.enabled);
+            Assert.Equal("Shader Graphs/SimpleHighlightShaderGraph", mesh.sharedMaterial.shader.name);
+            Assert.Equal(Color.cyan, mesh.sharedMaterial.GetColor("HighlightColor"));
+            hand.TouchEnd();
+            Assert.True(outline.enabled);
+            Assert.Equal("Universal Render Pipeline/Lit", mesh.sharedMaterial.shader.name);
+
+            hc.UnmarkObject();
+            Assert.False(outline.enabled);
+            Assert.Single(mesh.sharedMaterials);
+            hc.enabled = false;
+            hc.MarkObject(Color.red);
+            Assert.False(outline.enabled); // no effect while the controller is disabled
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>An interactable body on the Interactable layer: a 0.2 m box with a Rigidbody (no gravity) and the component.</summary>
@@ -456,6 +569,22 @@ print bell.VRButton.IsClicked");
             s.radius = 0.05f;
             Engine.EndLoad();
             return c;
+        }
+
+        /// <summary>A sprite VR button: background sprite on the object, the touch sprite on a child.</summary>
+        static VRButton Bell(Vector3 at, params (string field, object value)[] fields)
+        {
+            Engine.BeginLoad();
+            var go = new GameObject("bell");
+            go.transform.position = at;
+            go.AddComponent<SpriteRenderer>();
+            var touch = new GameObject("touch").AddComponent<SpriteRenderer>();
+            touch.transform.SetParent(go.transform, false);
+            var b = go.AddComponent<VRButton>();
+            Set(b, "touchSpriteRenderer", touch);
+            foreach (var (f, v) in fields) Set(b, f, v);
+            Engine.EndLoad();
+            return b;
         }
 
         static SnapField Field(Vector3 at, params (string field, object value)[] fields)
