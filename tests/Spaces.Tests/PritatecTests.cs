@@ -537,6 +537,70 @@ print bell.VRButton.IsClicked");
             Assert.False(outline.enabled); // no effect while the controller is disabled
         }
 
+        [Fact] // D9
+        public void StickForwardAimsTheArcReleaseTeleportsAndSidewaysTurnsAroundTheHead()
+        {
+            Floor(0f);
+            var (porter, head, dev) = Porter();
+            var seen = new List<string>();
+            porter.OnTeleportStart.AddListener(() => seen.Add("start"));
+            porter.OnTeleportEnd.AddListener((p, q) => seen.Add("end"));
+            UnityEngine.Events.UnityAction<bool> onMove = m => seen.Add("move " + m);
+            Pritatec.Teleporter.Teleporter.OnMove += onMove;
+            try
+            {
+                var origin = GameObject.FindWithTag("PlayerOrigin").transform;
+                dev.Set(CommonUsages.primary2DAxis, new Vector2(0, 1));
+                Engine.Step(2);
+                dev.Set(CommonUsages.primary2DAxis, Vector2.zero);
+                Engine.Step(1);
+                // Thrown at 10 m/s from 1 m under a gravity of 9, in steps of 0.01 s: lands 4.66 m ahead,
+                // and the play area goes where the head stands there (offset -0.3, -0.2), 5 cm up.
+                Assert.Equal(new Vector3(-0.3f, 0.05f, 4.46f), origin.position, new VectorNear(0.01f));
+                Assert.Equal(new[] { "start", "move True", "end" }, seen);
+                Engine.Wait(0.32f);
+                Assert.Equal("move False", seen[seen.Count - 1]); // 0.3 s later
+
+                Vector3 headAt = head.position;
+                dev.Set(CommonUsages.primary2DAxis, new Vector2(1, 0));
+                Engine.Step(1);
+                Assert.Equal(30f, origin.eulerAngles.y, 2);
+                Assert.Equal(headAt, head.position, new VectorNear(0.001f));
+            }
+            finally { Pritatec.Teleporter.Teleporter.OnMove -= onMove; }
+        }
+
+        [Fact]
+        public void TeleportRefusesExcludedZonesAndSlopesAndWaitsForAPlayerOrigin()
+        {
+            var floor = Floor(0f);
+            var (porter, _, dev) = Porter();
+            var origin = GameObject.FindWithTag("PlayerOrigin");
+            Engine.BeginLoad();
+            var zone = new GameObject("no-go").AddComponent<Pritatec.Teleporter.TeleporterBoundaries>();
+            var box = new GameObject("box") { layer = 2 };
+            box.transform.SetParent(zone.transform, false);
+            box.transform.position = new Vector3(0, 0, 4.7f);
+            box.AddComponent<BoxCollider>().isTrigger = true;
+            Engine.EndLoad();
+            void Aim() { dev.Set(CommonUsages.primary2DAxis, new Vector2(0, 1)); Engine.Step(2); dev.Set(CommonUsages.primary2DAxis, Vector2.zero); Engine.Step(1); }
+            Aim();
+            Assert.Equal(Vector3.zero, origin.transform.position);
+
+            zone.gameObject.SetActive(false);
+            floor.transform.rotation = Quaternion.Euler(10, 0, 0);
+            Aim();
+            Assert.Equal(Vector3.zero, origin.transform.position);
+
+            origin.tag = "Untagged";
+            Object.Destroy(porter);
+            Engine.Step(1);
+            hand(origin).gameObject.AddComponent<Pritatec.Teleporter.Teleporter>();
+            Engine.Step(1);
+            Assert.Contains("Warning: Cannot find Tracking Origin Transform (Object tagged PlayerOrigin)", Logs);
+            static SYLERIX_Controller hand(GameObject o) => o.GetComponentInChildren<SYLERIX_Controller>();
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>An interactable body on the Interactable layer: a 0.2 m box with a Rigidbody (no gravity) and the component.</summary>
@@ -585,6 +649,46 @@ print bell.VRButton.IsClicked");
             foreach (var (f, v) in fields) Set(b, f, v);
             Engine.EndLoad();
             return b;
+        }
+
+        static GameObject Floor(float y)
+        {
+            var floor = new GameObject("floor") { tag = "Teleport" };
+            floor.AddComponent<BoxCollider>().size = new Vector3(40, 1, 40);
+            floor.transform.position = new Vector3(0, y - 0.5f, 0);
+            return floor;
+        }
+
+        /// <summary>A teleporter on the right XR hand at 1 m, the head camera at (0.3, 1.7, 0.2) under the player origin.</summary>
+        static (Pritatec.Teleporter.Teleporter, Transform head, EngineXR.Device) Porter()
+        {
+            var dev = Device(true);
+            var hand = Hand(new Vector3(0, 1, 0));
+            var head = new GameObject("head") { tag = "MainCamera" };
+            head.AddComponent<Camera>();
+            head.transform.SetParent(hand.transform.parent, false);
+            head.transform.position = new Vector3(0.3f, 1.7f, 0.2f);
+            Material Mat(string texture) => new Material(Shader.Find("Unlit")) { mainTexture = new Texture2D(1, 1) { name = texture } };
+            var dot = new GameObject("dot");
+            dot.AddComponent<MeshRenderer>();
+            Engine.BeginLoad();
+            var porter = hand.gameObject.AddComponent<Pritatec.Teleporter.Teleporter>();
+            porter.playerCamera = head.transform;
+            porter.teleporterGood = Mat("good");
+            porter.teleporterBad = Mat("bad");
+            porter.teleporterDot = dot;
+            porter.teleporterRoom = new GameObject("room");
+            porter.RaycastLayerMask = 1;
+            Engine.EndLoad();
+            return (porter, head.transform, dev);
+        }
+
+        sealed class VectorNear : IEqualityComparer<Vector3>
+        {
+            readonly float tolerance;
+            public VectorNear(float tolerance) { this.tolerance = tolerance; }
+            public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude <= tolerance;
+            public int GetHashCode(Vector3 v) => 0;
         }
 
         static SnapField Field(Vector3 at, params (string field, object value)[] fields)
