@@ -601,6 +601,234 @@ print bell.VRButton.IsClicked");
             static SYLERIX_Controller hand(GameObject o) => o.GetComponentInChildren<SYLERIX_Controller>();
         }
 
+        [Fact] // D10
+        public void AHandInAPointZoneBlendsToPointAndFallsBackToIdleAfterLeaving()
+        {
+            Engine.BeginLoad();
+            var zone = new GameObject("zone");
+            zone.AddComponent<BoxCollider>().isTrigger = true;
+            zone.AddComponent<GestureZone>().gesture = GestureController.GESTURE.POINT;
+            Engine.EndLoad();
+            Assert.Equal(2, zone.layer);
+            Assert.Contains(Logs, l => l.StartsWith("Warning: Setting GestureZone zone to layer Ignore Raycast"));
+            Device(true);
+            var hand = Hand(Vector3.zero);
+            Engine.BeginLoad();
+            var gestures = hand.gameObject.AddComponent<GestureController>();
+            gestures.animator = hand.gameObject.AddComponent<Animator>();
+            gestures.pointCursor = new GameObject("cursor");
+            Engine.EndLoad();
+            Engine.Wait(0.6f);
+            Assert.Equal(GestureController.GESTURE.POINT, gestures.GetGesture());
+            Assert.Equal(1f, gestures.animator.GetFloat("Point"), 3);
+            Assert.Equal(0f, gestures.animator.GetFloat("Idle"), 3);
+            Assert.True(gestures.pointCursor.activeSelf);
+
+            hand.transform.position = new Vector3(0, 3, 0);
+            Engine.Wait(0.06f);
+            Assert.Equal(GestureController.GESTURE.POINT, gestures.GetGesture());
+            Engine.Wait(0.1f);
+            Assert.Equal(GestureController.GESTURE.IDLE, gestures.GetGesture());
+            Assert.False(gestures.pointCursor.activeSelf);
+        }
+
+        [Fact]
+        public void HeldObjectClosesTheHandByItsOwnGrabButton()
+        {
+            var dev = Device(true);
+            var hand = Hand(Vector3.zero);
+            var gestures = hand.gameObject.AddComponent<GestureController>();
+            var box = Body<Grabbable>("box", Vector3.zero, ("grabButton", BaseGrabbable.INTERACTIONBUTTON.Grip));
+            Engine.Step(1);
+            hand.Grab(box);
+            dev.Set(CommonUsages.grip, 0.8f);
+            dev.Set(CommonUsages.trigger, 0.3f);
+            Engine.Step(1);
+            Assert.Equal(0.8f, gestures.grabValue);
+            box.grabButton = BaseGrabbable.INTERACTIONBUTTON.Trigger;
+            Engine.Step(1);
+            Assert.Equal(0.3f, gestures.grabValue);
+        }
+
+        [Fact] // D11
+        public void HeadNearAWallFadesToBlackByDistance()
+        {
+            Engine.BeginLoad();
+            var head = new GameObject("head");
+            head.AddComponent<Rigidbody>().isKinematic = true;
+            head.AddComponent<SphereCollider>().isTrigger = true;
+            var blackout = head.AddComponent<BlackoutTrigger>();
+            blackout.fadeMaterial = new Material(Shader.Find("Unlit/Transparent"));
+            blackout.fadeRenderer = new GameObject("fade").AddComponent<MeshRenderer>();
+            blackout.layerMask = 1 << 10;
+            Engine.EndLoad();
+            var wall = new GameObject("wall") { layer = 10 };
+            wall.AddComponent<BoxCollider>();
+            wall.transform.position = new Vector3(0.6f, 0, 0); // its face 0.10 m from the head
+            Engine.Step(2); // entered, then staying
+            Assert.Equal(0.5f, blackout.fadeMaterial.color.a, 4);
+            Assert.True(blackout.fadeRenderer.enabled);
+            wall.transform.position = new Vector3(5, 0, 0);
+            Engine.Step(1);
+            Assert.Equal(0f, blackout.fadeMaterial.color.a);
+            Assert.False(blackout.fadeRenderer.enabled);
+        }
+
+        [Fact]
+        public void FixedStepFollowsTheHeadsetRateAndControllerOffsetTheVendor()
+        {
+            EngineXR.headsetActive = true;
+            Make<SetFixedTimeStep>("timing");
+            Engine.Wait(1.1f);
+            Assert.Equal(1f / 90, Time.fixedDeltaTime, 6);
+            Assert.Contains(Logs, l => l.StartsWith("Setting fixedDeltaTime to 0.01111111"));
+
+            Engine.BeginLoad();
+            var anchor = new GameObject("anchor").transform;
+            var oculus = new GameObject("oculus").transform;
+            oculus.localPosition = new Vector3(0, -0.02f, 0.05f);
+            oculus.localRotation = Quaternion.Euler(40, 0, 0);
+            var offset = new GameObject("offset").AddComponent<ControllerOffset>();
+            offset.hand = ControllerOffset.Hand.Left;
+            offset.handAnchor = anchor;
+            offset.oculusHandOffset = oculus;
+            Engine.EndLoad();
+            Engine.Step(1);
+            EngineXR.Connect("Oculus Touch Controller", InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Right);
+            Assert.Contains("ControllerOffset: Device ignored, Wrong characterisctics", Logs);
+            Assert.Equal(Vector3.zero, anchor.localPosition);
+            EngineXR.Connect("Oculus Touch Controller", InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Left);
+            Assert.Equal(oculus.localPosition, anchor.localPosition);
+            Assert.Equal(40f, anchor.localEulerAngles.x, 3);
+        }
+
+        [Fact]
+        public void WithoutAHeadsetTheSwitcherStartsTheDesktopRigAtStandingHeight()
+        {
+            Engine.BeginLoad();
+            var vr = new GameObject("vr");
+            vr.transform.position = new Vector3(2, 0, 3);
+            var vrHead = new GameObject("vrHead");
+            vrHead.transform.SetParent(vr.transform, false);
+            vrHead.AddComponent<AudioListener>();
+            var desk = new GameObject("desk");
+            desk.AddComponent<MovementModeSelector>();
+            var deskHead = new GameObject("deskHead");
+            deskHead.transform.SetParent(desk.transform, false);
+            var switcher = new GameObject("switcher").AddComponent<XRDesktopSwitcher>();
+            switcher.localPlayerVR = vr; switcher.localPlayerHeadVR = vrHead;
+            switcher.localPlayerDesktop = desk; switcher.localPlayerHeadDesktop = deskHead;
+            var second = new GameObject("second").AddComponent<XRDesktopSwitcher>();
+            Engine.EndLoad();
+            int toDesktop = 0;
+            switcher.OnSwitchToDesktop.AddListener(() => toDesktop++);
+            Engine.Step(3);
+            Assert.Null(second.GetComponent<XRDesktopSwitcher>());
+            Assert.Same(switcher, XRDesktopSwitcher.Instance);
+            Assert.False(vr.activeSelf);
+            Assert.True(desk.activeSelf);
+            Assert.Equal(new Vector3(2, 0.9f, 3), desk.transform.position); // raised by half the 1.8 m StartHeight
+            Assert.NotNull(deskHead.GetComponent<AudioListener>());
+            Assert.Null(vrHead.GetComponent<AudioListener>());
+            Assert.Equal(1, toDesktop);
+            Assert.Equal(0, PlayerPrefs.GetInt("isFirstRun", 1));
+            Assert.False(switcher.IsVRActive);
+        }
+
+        [Fact] // D12
+        public void TouchGivesHapticAndSoundFeedbackUnlessSomethingIsHeld()
+        {
+            var dev = Device(true);
+            var hand = Hand(new Vector3(0, 5, 0));
+            Engine.BeginLoad();
+            var feedback = hand.gameObject.AddComponent<SYLERIX_InteractionFeedback>();
+            Set(feedback, "hoverSound", AudioClip.Create("tick", 4410, 1, 44100, false));
+            Engine.EndLoad();
+            var speaker = hand.GetComponents<AudioSource>()[1];
+            var held = Body<Grabbable>("held", new Vector3(0, 10, 0));
+            Body<Grabbable>("crate", Vector3.zero);
+            Engine.Step(1);
+            hand.Grab(held);
+            hand.transform.position = Vector3.zero;
+            Engine.Step(2);
+            Assert.Same(held, hand.grabbedBaseGrabbable);
+            Assert.False(speaker.isPlaying); // quiet while carrying something
+
+            hand.Release();
+            Engine.Step(2);
+            Assert.True(speaker.isPlaying);
+            Assert.Equal(0.01f, dev.impulses[dev.impulses.Count - 1].duration, 4); // hover pulse 100
+
+            var filter = new OneEuroFilterVector3(Vector3.zero, 1, 0);
+            Assert.Equal(0.0653f, filter.Filter(new Vector3(1, 0, 0), 1 / 90f).x, 4);
+            Assert.Equal(new Vector3(5, 0, 0), filter.Filter(new Vector3(5, 0, 0), 0f)); // no time: starts over
+        }
+
+        [Fact] // D13
+        public void SceneHelpersMoveToggleHideAndReturn()
+        {
+            Engine.BeginLoad();
+            var a = new GameObject("a").transform;
+            var b = new GameObject("b").transform;
+            b.position = new Vector3(0, 0, 2);
+            var ping = new GameObject("ping").AddComponent<PingPong>();
+            ping.mesh = new GameObject("mesh");
+            ping.a = a; ping.b = b; ping.speed = 0.5f;
+            Engine.EndLoad();
+            Engine.Wait(1f);
+            Assert.Equal(1f, ping.mesh.transform.position.z, 3);
+
+            var toggle = Make<Pritatec.Toggle>("toggle");
+            var fired = new List<string>();
+            toggle.stateA.AddListener(() => fired.Add("A"));
+            toggle.stateB.AddListener(() => fired.Add("B"));
+            toggle.DoToggle();
+            toggle.DoToggle();
+            toggle.SetStateA();
+            toggle.DoToggle();
+            Assert.Equal(new[] { "A", "B", "A", "B" }, fired);
+
+            var cam = new GameObject("cam") { tag = "MainCamera" };
+            cam.AddComponent<Camera>();
+            cam.transform.position = new Vector3(1, 1.7f, 1);
+            Engine.BeginLoad();
+            var marker = new GameObject("marker");
+            var sign = new GameObject("sign").AddComponent<MeshRenderer>();
+            sign.transform.SetParent(marker.transform, false);
+            var hider = sign.gameObject.AddComponent<GazeAttractorHider>();
+            Set(hider, "Renderers", new[] { sign });
+            Engine.EndLoad();
+            Engine.Step(1);
+            Assert.False(sign.enabled); // 1.41 m away on the ground, closer than 1.5
+            cam.transform.position = new Vector3(2, 1.7f, 0);
+            Engine.Step(1);
+            Assert.True(sign.enabled);
+        }
+
+        [Fact]
+        public void DroppedObjectReturnsTwoSecondsAfterTouchingAResetAreaUnlessGrabbed()
+        {
+            var floor = new GameObject("floor") { tag = "Reset" };
+            floor.AddComponent<BoxCollider>().size = new Vector3(10, 1, 10);
+            floor.transform.position = new Vector3(0, -0.5f, 0);
+            var ball = Body<Grabbable>("ball", new Vector3(0, 1, 0));
+            ball.gameObject.AddComponent<ReturnToStartPosition>();
+            var body = ball.GetComponent<Rigidbody>();
+            body.useGravity = true;
+            Engine.Wait(1f);
+            Assert.Equal(0.1f, ball.transform.position.y, 2); // fell and rests on the floor since 0.42 s
+            Engine.Wait(1.4f);
+            Assert.Equal(0.1f, ball.transform.position.y, 2);
+            Engine.Step(3);
+            Assert.True(ball.transform.position.y > 0.95f); // back at the start, falling again
+
+            Engine.Wait(1f);
+            var hand = Hand(ball.transform.position);
+            hand.Grab(ball);
+            Engine.Wait(2.5f);
+            Assert.Equal(0.1f, ball.transform.position.y, 2); // grabbing called the return off
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>An interactable body on the Interactable layer: a 0.2 m box with a Rigidbody (no gravity) and the component.</summary>
