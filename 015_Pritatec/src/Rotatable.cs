@@ -125,7 +125,7 @@ namespace Pritatec
             initialAngleOffset = CalculateAngleDifference(GetRotationNormal(false), GetVectorOnPlaneOfRotation(), c.attachTransform.position - transform.position);
             if (dontHideOnGrabOverride)
             {
-                interactor.ToggleControllerVisibility(true);
+                c.ToggleControllerVisibility(true);
             }
             base.OnGrab(c);
         }

@@ -276,12 +276,16 @@ print bell.VRButton.IsClicked");
         [Fact] // D5
         public void TurningAGrabbedKnobStopsAtItsLimits()
         {
-            var knob = Body<Rotatable>("knob", Vector3.zero, ("useLimits", true), ("lowerLimit", -30f), ("upperLimit", 90f));
+            var knob = Body<Rotatable>("knob", Vector3.zero, ("useLimits", true), ("lowerLimit", -30f), ("upperLimit", 90f), ("dontHideOnGrabOverride", true));
             int upper = 0;
             knob.OnUpperLimitReached.AddListener(() => upper++);
             var hand = Hand(new Vector3(0, 0.1f, 0));
+            hand.hideOnGrab = true;
+            hand.renderModel = new GameObject("model");
+            var model = hand.renderModel.AddComponent<MeshRenderer>();
             Engine.Step(1);
             hand.Grab(knob);
+            Assert.True(model.enabled); // the knob keeps the hand visible
             hand.transform.position = new Vector3(-0.1f, 0.1f, 0);
             Engine.Step(1);
             Assert.Equal(45f, knob.TotalTurnedAngle, 2);
