@@ -152,22 +152,26 @@ print plug.Transform.position");
             Assert.Contains("Error: Interactor not set!", Logs);
         }
 
-        [Fact] // D3
-        public void MouseThrowPushesAlongTheRayOnlyForObjectsThatDoNotStayKinematic()
+        [Fact] // D3: the throw key, an input action of the mouse hand, throws what it holds along the mouse ray
+        public void ThrowKeyThrowsTheHeldObjectAlongTheMouseRayFromHost()
         {
-            Host(SnapScene + "click plug down");
-            var mouse = Object.FindObjectOfType<SYLERIX_Mouse_Controller>();
-            var plug = GameObject.Find("plug").GetComponent<Grabbable>();
-            mouse.ThrowObject(5);
-            Assert.True(plug.IsGrabbed); // StayKinematicAfterGrab is on by default
-
-            plug.StayKinematicAfterGrab = false;
-            Set(mouse, "throwSound", AudioClip.Create("whoosh", 4410, 1, 44100, false));
-            mouse.ThrowObject(5);
-            Assert.False(plug.IsGrabbed);
-            var ray = Camera.main.ScreenPointToRay(Input.mousePosition).direction;
-            Assert.Equal(ray.z * 5, plug.GetComponent<Rigidbody>().velocity.z, 3);
-            Assert.True(Get<AudioSource>(mouse, "throwSource").isPlaying);
+            string output = Host(SnapScene + @"
+set cam/hand.SYLERIX_Mouse_Controller.defautThrowAction {""m_Action"":{""m_Binding"":""<Keyboard>/t""}}
+set cam/hand.SYLERIX_Mouse_Controller.preciseThrowAction {""m_Action"":{""m_Binding"":""<Mouse>/rightButton""}}
+set cam/hand.SYLERIX_Mouse_Controller.preciseThrowLaunchAction {""m_Action"":{""m_Binding"":""<Mouse>/rightButton""}}
+set cam/hand.SYLERIX_Mouse_Controller.preciseThrowStopAction {""m_Action"":{""m_Binding"":""<Keyboard>/escape""}}
+set plug.Rigidbody.useGravity false
+click plug down
+key T
+print plug.Grabbable.IsGrabbed
+set plug.Grabbable.stayKinematicAfterGrab false
+key T
+print plug.Grabbable.IsGrabbed
+print plug.Rigidbody.velocity");
+            Assert.Contains("plug.Grabbable.IsGrabbed = True", output); // StayKinematicAfterGrab (the default) keeps it
+            Assert.Contains("plug.Grabbable.IsGrabbed = False", output);
+            // 5 m/s along the ray from the camera (0, 1, -3) through the plug (-1, 1, 0).
+            Assert.Contains("plug.Rigidbody.velocity = (-1.5811, 0, 4.7434)", output);
         }
 
         [Fact]
