@@ -21,8 +21,8 @@ namespace Melritec.Spaces
         public TextMeshProUGUI textObject;
         public StickyNoteProperties.Size size;
         [SerializeField] private Image colorSwapIcon;
-        [SerializeField] private Toggle colorSwapAction;
-        [SerializeField] private Toggle sizeSwapAction;
+        [SerializeField] private UnityEngine.UI.Toggle colorSwapAction;
+        [SerializeField] private UnityEngine.UI.Toggle sizeSwapAction;
         [SerializeField] private GameObject actionButtons;
         [SerializeField] private GameObject actionContent;
         [SerializeField] private GameObject deleteButton;

@@ -27,8 +27,8 @@ namespace Melritec.Spaces
 
         public ScreenDrawing screenDrawing;
 
-        public Toggle backgroundToggle;
-        public Toggle lightingToggle;
+        public UnityEngine.UI.Toggle backgroundToggle;
+        public UnityEngine.UI.Toggle lightingToggle;
         public Material whiteBackground, darkBackground;
         private Shader unlit, lit;
         

@@ -13,10 +13,10 @@ public class DesktopCabelingManager : MonoBehaviour
 {
     [SerializeField] private SpacesPortHelper SpacesPortHelper;
     [SerializeField] private CableManager CableManager;
-    public Toggle darkBlue;
-    public Toggle lightBlue;
-    public Toggle black;
-    public Toggle yellowGreen;
+    public UnityEngine.UI.Toggle darkBlue;
+    public UnityEngine.UI.Toggle lightBlue;
+    public UnityEngine.UI.Toggle black;
+    public UnityEngine.UI.Toggle yellowGreen;
 
     [SerializeField] private FinishedCableDispenser cableDispenser;
 
@@ -37,7 +37,7 @@ public class DesktopCabelingManager : MonoBehaviour
     [SerializeField] private Color removalModeActiveLabelColor;
     [SerializeField] private Image removalModeButton;
     [SerializeField] private TMP_Text removalModeLabel;
-    [SerializeField] private Toggle removalModeToggle;
+    [SerializeField] private UnityEngine.UI.Toggle removalModeToggle;
 
 
     private UnityAction<bool> action;
