@@ -376,9 +376,10 @@ namespace Host
         // ---------------- User input ----------------
 
         /// <summary>
-        /// A UI object gets the pointer events at once. An object in the world (with a collider, outside a canvas) is
-        /// clicked with the mouse as a user would: the mouse rests over it for two frames, then the left button goes
-        /// down for a frame and up; "down" only presses (and holds), "up" moves there and releases.
+        /// A UI object gets the pointer events at once. An object in the world (a collider outside a canvas, seen by the
+        /// main camera) is clicked with the mouse as a user would: the mouse rests over it for two frames, then the left
+        /// button goes down for a frame and up, and the engine sends the OnMouse messages; "down" only presses (and
+        /// holds), "up" moves there and releases.
         /// </summary>
         void Click(GameObject go, string phase)
         {
@@ -386,14 +387,9 @@ namespace Host
             var es = EventSystem.current;
             var cam = Camera.main;
             var body = go.GetComponentInChildren<Collider>();
-            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(body != null ? body.bounds.center : go.transform.position);
-            if (body != null && go.GetComponentInParent<Canvas>() == null)
-            {
-                Engine.Step(2);
-                if (phase != "up") { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
-                if (phase != "down") { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
-                return;
-            }
+            bool world = cam != null && body != null && go.GetComponentInParent<Canvas>() == null;
+            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(world ? body.bounds.center : go.transform.position);
+            if (world) Engine.Step(2);
             var data = new PointerEventData(es)
             {
                 button = PointerEventData.InputButton.Left,
@@ -404,14 +400,21 @@ namespace Host
                 pointerCurrentRaycast = new RaycastResult { gameObject = go },
                 pointerPressRaycast = new RaycastResult { gameObject = go },
             };
-            data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
-            data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
-            SendMouse(go, "OnMouseDown");
-            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
-            SendMouse(go, "OnMouseUp");
-            SendMouse(go, "OnMouseUpAsButton");
-            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
-            ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
+            if (phase != "up")
+            {
+                data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
+                data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+                if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
+                else SendMouse(go, "OnMouseDown");
+            }
+            if (phase != "down")
+            {
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                if (world) { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
+                else { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
+                ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
+            }
             var sel = go.GetComponentInParent<Selectable>();
             if (sel is TMP_InputField || sel is InputField) focusedField = sel;
         }
