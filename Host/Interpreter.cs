@@ -64,7 +64,7 @@ namespace Host
                     case "asset": Asset(words); break;
                     case "set": Set(words, RestAfter(line, 2)); break;
                     case "call": Call(words); break;
-                    case "click": Click(ResolveGameObject(Arg(words, 1))); break;
+                    case "click": Click(ResolveGameObject(Arg(words, 1)), words.Count > 2 ? words[2].ToLowerInvariant() : ""); break;
                     case "type": Type(ResolveGameObject(Arg(words, 1)), RestAfter(line, 2)); break;
                     case "key": Key(Arg(words, 1)); break;
                     case "step": Engine.Step(words.Count > 1 ? int.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
@@ -393,12 +393,21 @@ namespace Host
 
         // ---------------- User input ----------------
 
-        void Click(GameObject go)
+        /// <summary>
+        /// A UI object gets the pointer events at once. An object in the world (a collider outside a canvas, seen by the
+        /// main camera) is clicked with the mouse as a user would: the mouse rests over it for two frames, then the left
+        /// button goes down for a frame and up, and the engine sends the OnMouse messages; "down" only presses (and
+        /// holds), "up" moves there and releases.
+        /// </summary>
+        void Click(GameObject go, string phase)
         {
             if (focusedField != null && focusedField.gameObject != go) EndEdit();
             var es = EventSystem.current;
             var cam = Camera.main;
-            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(go.transform.position);
+            var body = go.GetComponentInChildren<Collider>();
+            bool world = cam != null && body != null && go.GetComponentInParent<Canvas>() == null;
+            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(world ? body.bounds.center : go.transform.position);
+            if (world) Engine.Step(2);
             var data = new PointerEventData(es)
             {
                 button = PointerEventData.InputButton.Left,
@@ -409,14 +418,21 @@ namespace Host
                 pointerCurrentRaycast = new RaycastResult { gameObject = go },
                 pointerPressRaycast = new RaycastResult { gameObject = go },
             };
-            data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
-            data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
-            SendMouse(go, "OnMouseDown");
-            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
-            SendMouse(go, "OnMouseUp");
-            SendMouse(go, "OnMouseUpAsButton");
-            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
-            ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
+            if (phase != "up")
+            {
+                data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
+                data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+                if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
+                else SendMouse(go, "OnMouseDown");
+            }
+            if (phase != "down")
+            {
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                if (world) { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
+                else { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
+                ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
+            }
             var sel = go.GetComponentInParent<Selectable>();
             if (sel is TMP_InputField || sel is InputField) focusedField = sel;
         }
