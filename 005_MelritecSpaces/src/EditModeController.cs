@@ -1,10 +1,8 @@
 using Battlehub.RTCommon;
-using Battlehub.RTGizmos;
 using Melritec.Spaces.PlayerMovement;
 using Melritec.Spaces.SDK;
 using Melritec.Spaces.Utils;
 using Spaces.Common;
-using Unity.TouchFramework;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,4 +1,3 @@
-using GLTFast.Materials;
 using System;
 using System.Threading.Tasks;
 using GLTFast;
@@ -8,7 +7,6 @@ using UnityEngine.Networking;
 
 
 
-using GLTFast.Logging;
 
 using Debug = UnityEngine.Debug;
 

@@ -6,7 +6,6 @@ using Melritec.Spaces.SDK;
 using System.Collections.Generic;
 using Spaces.SyncVars;
 using Melritec.Spaces.PlayerMovement;
-using Oculus.Platform;
 #if !UNITY_ANDROID
 using Spaces.Desktop;
 #endif

@@ -15,7 +15,6 @@ using Spaces.Emoji;
 using Melritec.Spaces.Clara;
 using System;
 using System.Linq;
-using UnityEngine.TextCore;
 using Spaces.Common;
 using Melritec.Spaces.Voice;
 

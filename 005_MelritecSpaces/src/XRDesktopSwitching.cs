@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.XR;
 using UnityEngine.XR.Management;
-using Event = UnityEngine.Event;
 
 namespace Melritec.Spaces
 {

@@ -6,7 +6,6 @@ using Fusion;
 using Melritec.Spaces.SDK;
 using Melritec.Spaces.Platform;
 
-using Battlehub.RTEditor.Models;
 using UnityEngine.EventSystems;
 
 namespace Melritec.Spaces.MediaWallCtrl {

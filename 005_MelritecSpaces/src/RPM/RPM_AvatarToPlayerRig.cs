@@ -6,7 +6,6 @@ using Pritatec;
 using Melritec.Spaces.RPM.AvatarIK;
 using RootMotion.FinalIK;
 using System;
-using OculusSampleFramework;
 
 
 

@@ -1,6 +1,5 @@
 using Battlehub.RTCommon;
 using Battlehub.RTEditor;
-using Battlehub.RTEditor.Security;
 using Battlehub.RTEditor.ViewModels;
 using UnityWeld.Binding;
 

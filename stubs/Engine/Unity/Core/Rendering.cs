@@ -120,7 +120,7 @@ namespace UnityEngine
             return new Ray(transform.position, far - transform.position);
         }
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-        public void Render() { }
+        public void Render() => RenderTarget();
         public void ResetAspect() { }
     }
 

@@ -171,7 +171,8 @@ namespace UnityEngine
         {
             trigger = a.isTrigger || b.isTrigger;
             Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
-            if (ra == rb || ignored.Contains((a, b))) return false;
+            // A character controller meets triggers as a kinematic body does.
+            if ((ra == rb && !(trigger && (a is CharacterController || b is CharacterController))) || ignored.Contains((a, b))) return false;
             if ((ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions)) return false;
             return trigger || (ra != null && !ra.isKinematic) || (rb != null && !rb.isKinematic);
         }
