@@ -395,7 +395,8 @@ namespace Host
 
         /// <summary>
         /// A UI object gets the pointer events at once. An object in the world (a collider outside a canvas, seen by the
-        /// main camera) is clicked with the mouse as a user would: the mouse rests over it for two frames, then the left
+        /// main camera) is clicked with the mouse as a user would: the mouse rests over it for eight frames (a hand drops
+        /// what it touched before after six fixed steps), then the left
         /// button goes down for a frame and up, and the engine sends the OnMouse messages; "down" only presses (and
         /// holds), "up" moves there and releases.
         /// </summary>
@@ -407,7 +408,7 @@ namespace Host
             var body = go.GetComponentInChildren<Collider>();
             bool world = cam != null && body != null && go.GetComponentInParent<Canvas>() == null;
             if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(world ? body.bounds.center : go.transform.position);
-            if (world) Engine.Step(2);
+            if (world) Engine.Step(8);
             var data = new PointerEventData(es)
             {
                 button = PointerEventData.InputButton.Left,

@@ -1,5 +1,6 @@
 using System.Collections;
 using UnityEngine;
+using Pritatec;
 
 /// <summary>
 /// Resets transforms to start or target poses, taking network state authority first for objects

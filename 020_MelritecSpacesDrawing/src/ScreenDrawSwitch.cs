@@ -4,9 +4,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Fusion.Addons.Feedback;
 using Fusion;
-using Fusion.Addons.ScriptableUtilities;
-using Fusion.Addons.OVR.Interaction;
-using Melritec.Common;
 
 namespace Melritec.Spaces.Drawing
 {

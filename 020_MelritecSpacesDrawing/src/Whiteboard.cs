@@ -1,6 +1,3 @@
-using Fusion.Addons.Physics;
-using Fusion.Addons.ScriptableUtilities;
-using Melritec.Common;
 using UnityEngine;
 
 namespace Melritec.Spaces.Drawing

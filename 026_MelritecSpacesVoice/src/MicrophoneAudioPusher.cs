@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Photon.Voice;
 using UnityEngine;
-using UnityEngine.Profiling;
 
 /// <summary>
 /// Standalone microphone capture for both Photon Voice and Clara models.

@@ -7,9 +7,9 @@ namespace Spaces.Common
         public bool offlineMode = false;
 
         /// <summary>
-        /// This static property always returns false and never reads the instance or PlayerPrefs.
+        /// The instance's value, or the saved setting while there is no instance.
         /// </summary>
-        public static bool OfflineMode { get => false; }
+        public static bool OfflineMode { get => instance != null ? instance.offlineMode : PlayerPrefs.GetInt("Spaces.OfflineMode", 0) == 1; }
 
 
         // If available, use this setter instead of OfflineMode=.
