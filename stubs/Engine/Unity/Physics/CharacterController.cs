@@ -1,4 +1,4 @@
-// Stand-in for CharacterController (a capsule collider, taken as the box around it, that Move carries until it meets another collider) and Physics.SyncTransforms.
+// Stand-in for UnityEngine.CharacterController (a capsule taken as its box that Move slides along the other solid colliders, axis by axis) and Physics.SyncTransforms.
 using System;
 
 namespace UnityEngine
@@ -7,6 +7,8 @@ namespace UnityEngine
 
     public partial class CharacterController : Collider
     {
+        const float Skin = 0.001f;
+
         [SerializeField] Vector3 m_Center;
         [SerializeField] float m_Radius = 0.5f;
         [SerializeField] float m_Height = 2f;
@@ -15,8 +17,8 @@ namespace UnityEngine
         [SerializeField] float m_SkinWidth = 0.08f;
         [SerializeField] float m_MinMoveDistance = 0.001f;
         [NonSerialized] bool m_DetectCollisions = true;
-        [NonSerialized] Vector3 m_Velocity;
         [NonSerialized] CollisionFlags m_Flags;
+        [NonSerialized] Vector3 m_Velocity;
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
@@ -26,40 +28,44 @@ namespace UnityEngine
         public float skinWidth { get => m_SkinWidth; set => m_SkinWidth = value; }
         public float minMoveDistance { get => m_MinMoveDistance; set => m_MinMoveDistance = value; }
         public bool detectCollisions { get => m_DetectCollisions; set => m_DetectCollisions = value; }
-        /// <summary>The velocity of the last Move (its motion over that frame's time).</summary>
-        public Vector3 velocity => m_Velocity;
         public CollisionFlags collisionFlags => m_Flags;
         public bool isGrounded => (m_Flags & CollisionFlags.Below) != 0;
+        /// <summary>What the last Move covered, per second.</summary>
+        public Vector3 velocity => m_Velocity;
 
         internal override bool TryShape(out Shape shape)
         {
-            float h = Mathf.Max(m_Height, m_Radius * 2);
-            shape = Box(m_Center, new Vector3(m_Radius * 2, h, m_Radius * 2));
+            Vector3 size = Vector3.one * m_Radius * 2;
+            size.y = Mathf.Max(m_Height, m_Radius * 2);
+            shape = Box(m_Center, size);
             return true;
         }
 
-        /// <summary>Moves by motion, stopping where the controller meets a solid collider it did not touch before.</summary>
+        /// <summary>Moves along x, z, then y; on each axis it stops where it would sink into a solid collider outside its own hierarchy.</summary>
         public CollisionFlags Move(Vector3 motion)
         {
-            m_Flags = CollisionFlags.None;
-            m_Velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
-            if (motion.magnitude < m_MinMoveDistance) return m_Flags;
             var t = transform;
-            Vector3 from = t.position, to = from + motion;
-            var before = Physics.SolidsTouching(this);
-            t.position = to;
-            if (!enabled || !m_DetectCollisions || !Physics.SolidsTouching(this).Exists(c => !before.Contains(c))) return m_Flags;
-            float lo = 0, hi = 1;
-            for (int i = 0; i < 8; i++)
+            Vector3 start = t.position;
+            m_Flags = CollisionFlags.None;
+            if (motion.magnitude < m_MinMoveDistance) { m_Velocity = Vector3.zero; return m_Flags; }
+            foreach (int axis in new[] { 0, 2, 1 })
             {
-                float mid = (lo + hi) / 2;
-                t.position = Vector3.Lerp(from, to, mid);
-                if (Physics.SolidsTouching(this).Exists(c => !before.Contains(c))) hi = mid; else lo = mid;
+                if (motion[axis] == 0) continue;
+                Vector3 from = t.position, to = from;
+                to[axis] += motion[axis];
+                t.position = to;
+                if (!Blocked()) continue;
+                float lo = 0, hi = 1;
+                for (int i = 0; i < 12; i++)
+                {
+                    float mid = (lo + hi) / 2;
+                    t.position = Vector3.Lerp(from, to, mid);
+                    if (Blocked()) hi = mid; else lo = mid;
+                }
+                t.position = Vector3.Lerp(from, to, lo);
+                m_Flags |= axis != 1 ? CollisionFlags.Sides : motion.y < 0 ? CollisionFlags.Below : CollisionFlags.Above;
             }
-            t.position = Vector3.Lerp(from, to, lo);
-            m_Velocity = Time.deltaTime > 0 ? (t.position - from) / Time.deltaTime : Vector3.zero;
-            m_Flags = motion.y < 0 && Mathf.Abs(motion.y) >= new Vector2(motion.x, motion.z).magnitude ? CollisionFlags.Below
-                : motion.y > 0 && motion.y >= new Vector2(motion.x, motion.z).magnitude ? CollisionFlags.Above : CollisionFlags.Sides;
+            m_Velocity = Time.deltaTime > 0 ? (t.position - start) / Time.deltaTime : Vector3.zero;
             return m_Flags;
         }
 
@@ -69,19 +75,19 @@ namespace UnityEngine
             Move(new Vector3(speed.x, 0, speed.z) * Time.deltaTime + Physics.gravity * Time.deltaTime);
             return isGrounded;
         }
+
+        bool Blocked()
+        {
+            if (!TryShape(out var me)) return false;
+            foreach (var c in Physics.colliders)
+                if (c != this && c.Live && !c.isTrigger && !c.transform.IsChildOf(transform) && c.TryShape(out var s) && Shape.Overlap(me, s, -Skin)) return true;
+            return false;
+        }
     }
 
     public static partial class Physics
     {
         /// <summary>Transforms are read directly here, so there is nothing to sync.</summary>
         public static void SyncTransforms() { }
-
-        internal static System.Collections.Generic.List<Collider> SolidsTouching(Collider a)
-        {
-            var list = new System.Collections.Generic.List<Collider>();
-            foreach (var b in colliders)
-                if (b != a && b.Live && !b.isTrigger && !ignored.Contains((a, b)) && Touch(a, b, 0)) list.Add(b);
-            return list;
-        }
     }
 }
