@@ -232,7 +232,7 @@ public class Spaces360ViewPoint : MonoBehaviour
         inputReceiver.DisableEditHotkey();
         // These switches are only reversed by a full stop, so moving directly between spots keeps
         // the player in 360 mode.
-        inputReceiver.DisablePlayerMovement(SpacesInputReceiver.MovementOptions.RotationOnly);
+        inputReceiver.DisablePlayerMovement(SpacesInputReceiver.MovementOptions.Basic | SpacesInputReceiver.MovementOptions.BackStep);
         inputReceiver.EnableForcedFirstPerson();
         inputReceiver.EnableForcedNoFlight();
         inputReceiver.SwitchTo3DOF();
@@ -351,7 +351,7 @@ public class Spaces360ViewPoint : MonoBehaviour
         {
             currentViewPoint.inputReceiver.EnableMenuHotkey();
             currentViewPoint.inputReceiver.EnableEditHotkey();
-            currentViewPoint.inputReceiver.EnablePlayerMovement(SpacesInputReceiver.MovementOptions.RotationOnly);
+            currentViewPoint.inputReceiver.EnablePlayerMovement(SpacesInputReceiver.MovementOptions.Basic | SpacesInputReceiver.MovementOptions.BackStep);
             currentViewPoint.inputReceiver.DisableForcedFirstPerson();
             currentViewPoint.inputReceiver.DisableForcedNoFlight();
             currentViewPoint.inputReceiver.SwitchTo6DOF();

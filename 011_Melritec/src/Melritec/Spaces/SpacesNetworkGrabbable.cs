@@ -156,8 +156,8 @@ namespace Melritec.Spaces
 			switch (grabbable.grabType)
 			{
 				// Any other grab type keeps its current authority state on release.
-				case Grabbable.GRAB_TYPE.RELATIVE:
-				case Grabbable.GRAB_TYPE.ABSOLUTE:
+				case Grabbable.GRAB_TYPE.KINEMATIC:
+				case Grabbable.GRAB_TYPE.INSTANTANEOUS:
 					identity.KeepAuthority = false;
 					identity.ReleaseAuthority();
 					break;

@@ -1,5 +1,4 @@
 using Pritatec;
-using Pritatec.Extension;
 using UnityEngine;
 
 namespace Melritec.Spaces

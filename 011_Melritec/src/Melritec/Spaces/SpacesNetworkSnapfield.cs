@@ -1,5 +1,4 @@
 using Pritatec;
-using Pritatec.Extension;
 using System.Collections;
 using UnityEngine;
 

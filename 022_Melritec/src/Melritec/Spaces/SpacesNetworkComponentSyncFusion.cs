@@ -1,8 +1,6 @@
 using System;
-using Cysharp.Threading.Tasks;
 using Fusion;
 using Fusion.XR.Shared;
-using Melritec.Spaces.SDK.Adaptors.Kinematic;
 using UnityEngine;
 using UnityEngine.Scripting;
 using Pritatec;

@@ -1,4 +1,3 @@
-using Cysharp.Threading.Tasks;
 using Fusion;
 using Fusion.XR.Shared;
 using UnityEngine;

@@ -324,6 +324,7 @@ namespace UnityEngine
             var pending = pendingLoad.ToArray();
             pendingLoad.Clear();
             foreach (var o in pending) if (o is ScriptableObject so) AwakeAsset(so);
+            AfterDeserialize(pending);
             foreach (var o in pending)
             {
                 if (o is Transform t && Object.IsAlive(t) && t.gameObject.activeInHierarchy)

@@ -84,7 +84,7 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null)
+                    if (t != null && typeof(Component).IsAssignableFrom(t) && GetComponent(t) == null)
                         AddComponent(Engine.ConcreteTypeFor(t));
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;

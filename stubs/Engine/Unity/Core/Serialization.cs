@@ -138,6 +138,7 @@ namespace UnityEngine
                 clone = CloneHierarchy(srcGo, map);
                 clone.name = srcGo.name + "(Clone)";
                 Func<Object, Object> remap = o => o != null && map.TryGetValue(o, out var n) ? n : o;
+                foreach (var src in map.Keys) (src as ISerializationCallbackReceiver)?.OnBeforeSerialize();
                 foreach (var pair in map.ToArray())
                     if (pair.Key is Component sc && !(sc is Transform && sc.GetType() == typeof(Transform)))
                         Serializer.CopyInto(sc, pair.Value, remap);
