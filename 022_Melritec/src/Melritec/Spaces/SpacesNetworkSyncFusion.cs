@@ -75,9 +75,9 @@ namespace Melritec.Spaces
             {
                 if (HasStateAuthority)
                 {
-                    // Uses the identity cached by InitNetId; if the id was set without it, this
-                    // gets null.
-                    ConnectTo(spacesNetworkIdentity);
+                    // Uses the identity cached by InitNetId; an id set without it (in the
+                    // inspector) is looked up first.
+                    if (spacesNetworkIdentity == null) Setup(); else ConnectTo(spacesNetworkIdentity);
                 }
             }
 
