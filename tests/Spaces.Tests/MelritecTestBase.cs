@@ -18,6 +18,10 @@ namespace Spaces.Tests
             LearningRecordCache.LoadAllDelegate = null;
             foreach (var f in typeof(Melritec.Spaces.SDK.SpacesHelper).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
                 if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
+            var spots = typeof(Spaces360ViewPoint);
+            ((System.Collections.IList)spots.GetField("viewPoints", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            spots.GetField("currentViewPoint", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            spots.GetField("defaultsSaved", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         }
 
         /// <summary>A scene object with a network identity and the given components (fields set before Awake).</summary>
