@@ -251,6 +251,7 @@ namespace Spaces.Tests
             var networked = new GameObject("networked");
             networked.AddComponent<NetworkObject>();
             networked.AddComponent<NetworkRigidbody>();
+            networked.GetComponent<Rigidbody>().isKinematic = true;
             var gridless = new GameObject("gridless").transform;
             gridless.position = new Vector3(9, 0, 9);
             var field = Make<SnapField>("field");
