@@ -67,7 +67,7 @@ public class QuizHandler : NetworkBehaviour
     [Networked(OnChanged = nameof(OnCurrentQuestionNumberChanged))]
     [SerializeField]
     private int CurrentQuestionNumber {get;set;} = 0;
-    [Networked]
+    [Networked(OnChanged = nameof(OnShowEvaluationChanged))]
     [SerializeField]
     private NetworkBool ShowEvaluation {get;set;}
     /// <summary>

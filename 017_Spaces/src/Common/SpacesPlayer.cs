@@ -72,7 +72,7 @@ namespace Spaces.Common
         {
             // Requires a Fusion NetworkObject on the same GameObject; the player with input
             // authority counts as local.
-            get { return GetComponent<Fusion.NetworkObject>().HasInputAuthority; }
+            get { return GetComponent<global::Fusion.NetworkObject>().HasInputAuthority; }
         }
     }
 }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Scripting;
 using Fusion.XR.Shared;
-using Cysharp.Threading.Tasks;
 
 using Fusion;
 
@@ -10,7 +9,7 @@ using Pritatec;
 namespace Spaces.Demo
 {
     [RequireComponent(typeof(SnapField))]
-    public class SnapFieldSync : NetworkBehaviour
+    public class SnapFieldSync : NetworkBehaviour, IStateAuthorityChanged
     {
         public SnapField snapfield;
 
@@ -26,11 +25,12 @@ namespace Spaces.Demo
             // Lets SnapField only accept items whose NetworkObject this peer has state authority
             // over.
             snapfield.IsValidItemNetworkDelegate = new System.Func<Snappable, bool>(IsValidNetworkItem);
+            snapfield.OnItemPlaced.AddListener(SyncOnItemPlaced);
+            snapfield.OnItemRemoved.AddListener(SyncOnItemRemoved);
         }
 
         void OnDisable()
         {
-            // These listeners are removed here; the registration that matches is not in OnEnable.
             snapfield.OnItemPlaced.RemoveListener(SyncOnItemPlaced);
             snapfield.OnItemRemoved.RemoveListener(SyncOnItemRemoved);
 

@@ -20,19 +20,19 @@ namespace Spaces.Fusion
     /// A var's slot is its position in the matching list, so every peer must build the lists in the
     /// same order for slot i to mean the same var everywhere.
     /// </summary>
-    [Networked, Capacity(64)]
+    [Networked(OnChanged = nameof(OnNetBoolArrayChanged)), Capacity(64)]
     public NetworkArray<NetworkBool> NetBoolArray { get; }
 
-    [Networked, Capacity(32)]
+    [Networked(OnChanged = nameof(OnNetIntArrayChanged)), Capacity(32)]
     public NetworkArray<int> NetIntArray { get; }
 
-    [Networked, Capacity(32)]
+    [Networked(OnChanged = nameof(OnNetFloatArrayChanged)), Capacity(32)]
     public NetworkArray<float> NetFloatArray { get; }
 
     /// <summary>
     /// Each string slot holds up to 128 characters.
     /// </summary>
-    [Networked, Capacity(8)]
+    [Networked(OnChanged = nameof(OnNetStringArrayChanged)), Capacity(8)]
     public NetworkArray<NetworkString<_128>> NetStringArray { get; }
 
     public List<BoolVar> boolVars = new List<BoolVar>();

@@ -67,7 +67,7 @@ namespace Spaces.Fusion
         if(grabbable.connectedRigidbody != null)
         {
           Debug.Log("Rigidbody is kinematic: " + grabbable.connectedRigidbody.isKinematic);
-          if(grabbable.grabType == Grabbable.GRAB_TYPE.PHYSICS || grabbable.grabType == Grabbable.GRAB_TYPE.PHYSICS_KINEMATIC)
+          if(grabbable.grabType == Grabbable.GRAB_TYPE.FORCE || grabbable.grabType == Grabbable.GRAB_TYPE.NEWTON)
           {
             grabbable.connectedRigidbody.isKinematic = true;
           }
@@ -96,11 +96,11 @@ namespace Spaces.Fusion
       StopAllCoroutines();
       switch (grabbable.grabType)
       {
-        case Grabbable.GRAB_TYPE.PARENTED:
+        case Grabbable.GRAB_TYPE.INSTANTANEOUS:
         case Grabbable.GRAB_TYPE.KINEMATIC:
           break;
-        case Grabbable.GRAB_TYPE.PHYSICS:
-        case Grabbable.GRAB_TYPE.PHYSICS_KINEMATIC:
+        case Grabbable.GRAB_TYPE.FORCE:
+        case Grabbable.GRAB_TYPE.NEWTON:
           // We have to give the bimanual user the next frame to assume control before releasing authority
           if (grabbable.connectedRigidbody.isKinematic)
           {

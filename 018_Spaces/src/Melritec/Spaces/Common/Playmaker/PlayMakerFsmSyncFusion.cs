@@ -39,31 +39,31 @@ namespace Melritec.Spaces.Common.Playmaker
         /// Each networked array holds 64 slots and string arrays hold 8, so an FSM with more synced
         /// variables of one type than this overflows the arrays when synced.
         /// </summary>
-        [Networked, Capacity(64)]
+        [Networked(OnChanged = nameof(OnNetBoolArrayChanged)), Capacity(64)]
         NetworkArray<NetworkBool> NetBoolArray { get; }
-        [Networked, Capacity(64)]
+        [Networked(OnChanged = nameof(OnNetFloatArrayChanged)), Capacity(64)]
         NetworkArray<float> NetFloatArray { get; }
-        [Networked, Capacity(64)]
+        [Networked(OnChanged = nameof(OnNetIntArrayChanged)), Capacity(64)]
         NetworkArray<int> NetIntArray { get; }
-        [Networked, Capacity(64)]
+        [Networked(OnChanged = nameof(OnNetVector2ArrayChanged)), Capacity(64)]
         NetworkArray<Vector2> NetVector2Array { get; }
-        [Networked, Capacity(64), SerializeField]
+        [Networked(OnChanged = nameof(OnNetVector3ArrayChanged)), Capacity(64), SerializeField]
         NetworkArray<Vector3> NetVector3Array { get; }
-        [Networked, Capacity(64), SerializeField]
+        [Networked(OnChanged = nameof(OnNetColorArrayChanged)), Capacity(64), SerializeField]
         NetworkArray<Color> NetColorArray { get; }
-        [Networked, Capacity(64), SerializeField]
+        [Networked(OnChanged = nameof(OnNetRectArrayChanged)), Capacity(64), SerializeField]
         NetworkArray<Rect> NetRectArray { get; }
-        [Networked, Capacity(64), SerializeField]
+        [Networked(OnChanged = nameof(OnNetQuaternionArrayChanged)), Capacity(64), SerializeField]
         NetworkArray<Quaternion> NetQuaternionArray { get; }
         /// <summary>
         /// Each string slot is a NetworkString&lt;_128&gt;, so the networked copy holds at most 128
         /// characters per string.
         /// </summary>
-        [Networked, Capacity(8)]
+        [Networked(OnChanged = nameof(OnNetStringArrayChanged)), Capacity(8)]
         NetworkArray<NetworkString<_128>> NetStringArray { get; }
 
 
-        [Networked, SerializeField]
+        [Networked(OnChanged = nameof(OnFSMNetIdChanged)), SerializeField]
         public uint FSMNetId { get; set; }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Melritec.Spaces.Common.Playmaker
         /// <summary>
         /// Minus one means no state has been synced yet, and TryJumpToSyncState ignores it.
         /// </summary>
-        [Networked, SerializeField]
+        [Networked(OnChanged = nameof(OnActiveStateIndexChanged)), SerializeField]
         public int ActiveStateIndex { get; set; } = -1;
 
         [UnityEngine.Scripting.Preserve]
