@@ -1,4 +1,4 @@
-// Stand-in for PlayMaker's PlayMakerFSM component and its Fsm: holds the events sent to it (the state machine itself is not run here).
+// Stand-in for PlayMaker's PlayMakerFSM component and its Fsm: holds the events sent to it (its states run in Fsm.States.cs).
 using System;
 using System.Collections.Generic;
 using HutongGames.PlayMaker;
