@@ -979,9 +979,4 @@ namespace Melritec.Spaces
         }
         #endregion HOTKEY FUNCTIONS
     }
-
-    public static class SpacesWebGLPointerLock
-    {
-        public static void SetWanted(bool value) { }
-    }
 }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Pool;
 
 /// <summary>
 /// WireEndEvent overrided to being serializable via UnityEditor and remain visible in Inspector

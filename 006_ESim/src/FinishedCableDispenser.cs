@@ -1,4 +1,3 @@
-using Pritatec.VR;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.Events;

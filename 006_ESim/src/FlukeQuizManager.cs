@@ -501,6 +501,7 @@ public class FlukeQuizManager : MonoBehaviour
         else
         {
             Debug.Log("<color=red>Incorrect Answer</color>");
+            quizAttemptCounter++;
             button.disabledColor = wrongAnswerColor;
             this.OnWrongAnswer.Invoke();
 

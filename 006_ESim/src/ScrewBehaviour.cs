@@ -30,7 +30,6 @@ public class ScrewBehaviour : MonoBehaviour
     public UnityEvent OnTightlyScrewed, OnLooselyScrewed;
 
     private Coroutine rotateRoutine;
-    private bool screwedEventHasBeenInvoked = false;
 
     public int IsRotationBlocked { get {  return isRotationBlocked; } }
     public bool IsTightlyScrewed { get { return isTightlyScrewed; } }
@@ -144,14 +143,10 @@ public class ScrewBehaviour : MonoBehaviour
         if(isTightlyScrewed != (totalRotation <= 0.5f * maxRotation))
         {
             isTightlyScrewed = (totalRotation <= 0.5f * maxRotation);
-            // Only the first state change after AutoRotateRoutine resets the flag fires an event;
-            // state changes after that stay silent until the next auto-rotate.
-            if (!screwedEventHasBeenInvoked)
-            {
-                if (IsTightlyScrewed) OnTightlyScrewed?.Invoke();
-                else OnLooselyScrewed?.Invoke();
-            }
-            screwedEventHasBeenInvoked = true;
+            // Every change between tight and loose fires its event, whether turned by hand or by
+            // AutoRotateScrew.
+            if (IsTightlyScrewed) OnTightlyScrewed?.Invoke();
+            else OnLooselyScrewed?.Invoke();
         }
     }
 
@@ -166,7 +161,6 @@ public class ScrewBehaviour : MonoBehaviour
     {
         Debug.Log("AUTO ROTATE SCREW ROUTINE: " + name);
         float t = 0;
-        screwedEventHasBeenInvoked = false;
 
         // When tight, the first loop uses up all of t, so the second loop is skipped; when loose,
         // only the second loop runs, so each call switches the screw between tight and loose.

@@ -13,14 +13,14 @@ public class Screwdriver : MonoBehaviour
     private void OnEnable()
     {
         baseGrabbable = GetComponent<BaseGrabbable>();
-        baseGrabbable.OnGrabbedEvent.AddListener( () => ToggleTeleportOnGrab(false) );
-        baseGrabbable.OnGrabbedEvent.AddListener( () => ToggleTeleportOnGrab(true) );
+        baseGrabbable.OnGrabbedEvent.AddListener(DisableTeleport);
+        baseGrabbable.OnReleased += EnableTeleport;
     }
     
     private void OnDisable()
     {
-        baseGrabbable.OnGrabbedEvent.RemoveListener( () => ToggleTeleportOnGrab(false) );
-        baseGrabbable.OnGrabbedEvent.RemoveListener( () => ToggleTeleportOnGrab(true) );
+        baseGrabbable.OnGrabbedEvent.RemoveListener(DisableTeleport);
+        baseGrabbable.OnReleased -= EnableTeleport;
     }
 
     private Vector2 lastthumbstickAxis = Vector3.zero;
@@ -82,6 +82,11 @@ public class Screwdriver : MonoBehaviour
     {
         baseGrabbable.interactor.GetComponent<Pritatec.Teleporter.Teleporter>().enabled = isON;
     }
+
+    // The releasing hand is passed in, because the interactor is already cleared on release.
+    private void DisableTeleport() => ToggleTeleportOnGrab(false);
+    private void EnableTeleport(SYLERIX_Controller controller, Interactable interactable) =>
+        controller.GetComponent<Pritatec.Teleporter.Teleporter>().enabled = true;
     
     private void FindClosestScrewInVicinity()
     {

@@ -17,7 +17,7 @@ public class SettingsManager : MonoBehaviour
     [Tooltip("The URP asset to change the render scaling on")]
     public UniversalRenderPipelineAsset urpAsset;
     [SerializeField]
-    FlightCameraController flightCameraController;
+    Melritec.Spaces.PlayerMovement.DesktopFlightController flightCameraController;
     [SerializeField] AudioMixer mixer;
 
     [System.Serializable]

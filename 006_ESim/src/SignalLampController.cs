@@ -27,7 +27,7 @@ public class SignalLampController : MonoBehaviour{
   /// </summary>
   private bool schuetzeEngaged = false;
 
-  private void Awake() {
+  private void OnEnable() {
     onButton.OnButtonPressed.AddListener(pressedOnButton);
     offButton.OnButtonPressed.AddListener(pressedOffButton);
     distribution.OnSwitchedOff.AddListener(pressedOffButton);

@@ -111,9 +111,7 @@ public class SnapField_Wire : SnapField
         if (sameScrewSnapField != null && sameScrewSnapField.snappedObject != null)
         {
             sameScrewSnapField.snappedObject.TryGetComponent<WireEndController>(out temp);
-            // This branch logs snappedObject.name from this field rather than the partner's end,
-            // which may be null here.
-            if (temp == null) Debug.Log(snappedObject.name + " WireENd is null!");
+            if (temp == null) Debug.Log(sameScrewSnapField.snappedObject.name + " WireENd is null!");
             if (temp.OtherEnd == null) Debug.Log(temp.name + " OtherEnd is null!");
             if (temp.OtherEnd.gameObject == null) Debug.Log(temp.OtherEnd.name + " GameObject is null!");
 

@@ -32,7 +32,10 @@ public class WorkStationPower : MonoBehaviour
         isOpen = false;
         powerSwitchIsOn = false;
         startPressed = false;
+    }
 
+    private void OnEnable()
+    {
         // Subscribe to the event
         pressableStartButton.OnButtonPressed.AddListener(StartButtonPressed);
         pressableStopButton.OnButtonPressed.AddListener(StopButtonPressed);
@@ -52,10 +55,6 @@ public class WorkStationPower : MonoBehaviour
         }
     }
 
-    /// <summary>
-    /// Listeners come off in OnDisable but go on only in Awake, so after the object is disabled and
-    /// enabled again the switch and buttons no longer reach this component.
-    /// </summary>
     private void OnDisable()
     {
         pressableStartButton.OnButtonPressed.RemoveListener(StartButtonPressed);

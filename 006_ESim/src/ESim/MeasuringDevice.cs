@@ -110,7 +110,7 @@ namespace ESim {
         }
 
         public bool evaluatePhaseAndVoltage(ENode mp1, ENode mp2) {
-            if (mp1 != null && mp2 != null && mp1.phase!=ENode.Phase.UNDEFINED && mp2.phase!=ENode.Phase.UNDEFINED) {
+            if (mp1 != null && mp2 != null && mp1.phase!=ENode.Phase.None && mp2.phase!=ENode.Phase.None) {
                 // Equal angles, or one side at zero potential, give a plain potential difference
                 // with no rotation, e.g. 230 against 0 reads 230.
                 if (mp1.phaseAngle == mp2.phaseAngle || mp1.voltagePotential == 0 || mp2.voltagePotential == 0) {

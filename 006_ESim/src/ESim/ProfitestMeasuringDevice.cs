@@ -662,7 +662,7 @@ namespace ESim
             // The checks run in priority order, and the first failing check picks the icon and
             // returns 0. Icons 1, 3 and 5 mean a missing or neutral node; icons 0, 2 and 4 mean a
             // dead node; icons 8 to 10 mean two nodes on the same phase.
-            if (node1 == null || node1.phase == ENode.Phase.neutral)
+            if (node1 == null || node1.phase == ENode.Phase.N)
             {
                 activeMenu.secondaryIcons[1].SetActive(true);
                 return 0;
@@ -673,7 +673,7 @@ namespace ESim
                 return 0;
             }
 
-            if (node2 == null || node2.phase == ENode.Phase.neutral)
+            if (node2 == null || node2.phase == ENode.Phase.N)
             {
                 activeMenu.secondaryIcons[3].SetActive(true);
                 return 0;
@@ -684,7 +684,7 @@ namespace ESim
                 return 0;
             }
 
-            if (node3 == null || node3.phase == ENode.Phase.neutral)
+            if (node3 == null || node3.phase == ENode.Phase.N)
             {
                 activeMenu.secondaryIcons[5].SetActive(true);
                 return 0;
@@ -756,7 +756,7 @@ namespace ESim
 
             // A loop needs a return conductor that is neither neutral nor on the same phase as
             // node1; otherwise popup 3 is shown.
-            if (mp == null || mp.phase == ENode.Phase.neutral || node1.phase == mp.phase)
+            if (mp == null || mp.phase == ENode.Phase.N || node1.phase == mp.phase)
             {
                 openPopUp(3);
                 return -1f;
@@ -816,7 +816,7 @@ namespace ESim
                     {
                         measuredValue += mp.GetResistanceToNode(mp.distributionNode) + conductorResistanceToTrafo;
                     }
-                    Debug.Log("Impedance " + node1.name + " -> HAK -> trafo -> HAK -> " + node2.name + ": " + measuredValue);
+                    Debug.Log("Impedance " + node1.name + " -> HAK -> trafo -> HAK -> " + mp.name + ": " + measuredValue);
                 }
             }
             return measuredValue;

@@ -1,0 +1,7 @@
+namespace Melritec.Spaces
+{
+    public static class SpacesWebGLPointerLock
+    {
+        public static void SetWanted(bool value) { }
+    }
+}
