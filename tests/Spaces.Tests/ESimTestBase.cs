@@ -24,10 +24,13 @@ namespace Spaces.Tests
             Engine.BeginLoad();
             var c = new GameObject(name).AddComponent<T>();
             foreach (var (f, v) in fields) Set(c, f, v);
-            bind.Invoke(null, new object[] { c });
+            Bind(c);
             Engine.EndLoad();
             return c;
         }
+
+        /// <summary>Fills the engine-typed fields left empty, as Host does when a scene loads.</summary>
+        protected static void Bind(Component c) => bind.Invoke(null, new object[] { c });
 
         protected static ENode Node(string name, ENode.Phase phase = ENode.Phase.None, bool source = false) =>
             Make<ENode>(name, ("_phase", phase), ("startDistribution", source));

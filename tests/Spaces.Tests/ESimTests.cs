@@ -208,7 +208,354 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(398.37f.ToString(), tester.formattedMeasuredValue); // nothing read until told so
         }
 
+        // ---------------- C3: installation tester ----------------
+
+        [Fact] // C3
+        public void InstallationTesterReadsVoltageLiveAndTheLoopImpedanceOnStart()
+        {
+            var (l1, l2, _, n) = Phases();
+            var p = Profitest(null, null);
+            Engine.Step(1);
+            Assert.Equal(ProfitestMeasuringDevice.Measurements.RLo, Get<ProfitestMeasuringDevice.Measurements>(p, "activeMeasurementMenu"));
+            Assert.Equal("0.00", Value(p, "rLo", 1)); // not calibrated
+            p.SetNode1(l1);
+            p.SetNode2(n);
+            p.SetMeasurement(7);
+            Assert.Equal(("230", "50.0", "230"), (Value(p, "u1", 0), Value(p, "u1", 1), p.formattedMeasuredValue));
+            p.SetNode2(l2);
+            Assert.Equal("398.37", Value(p, "u1", 0));
+
+            var supply = Node("supply", L1, source: true);
+            var socket = Node("socket");
+            Wire(supply, socket).resistance = 0.1f;
+            var earth = Node("earth", PE, source: true);
+            var pe = Node("pe");
+            Wire(earth, pe).resistance = 0.1f;
+            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            Engine.Step(1);
+            p.SetNode1(socket);
+            p.SetNode2(pe);
+            p.SetMeasurement(10);
+            p.startButton(); // the first press switches the screen on
+            Assert.True(Get<GameObject>(p, "screen").activeSelf);
+            Engine.Wait(0.3f);
+            p.startButton();
+            Assert.True(p.walkingIcon.activeSelf);
+            Engine.Wait(1.1f);
+            Assert.Equal(("1", "153.33", "230"), (Value(p, "zLPE", 0), Value(p, "zLPE", 1), Value(p, "zLPE", 3))); // 0.1 + 0.4 + 0.1 + 0.4 Ω; 230 V / 1.5 Ω
+            Assert.Contains("Impedance socket -> HAK -> trafo -> HAK -> pe: 1", Logs);
+        }
+
+        [Fact]
+        public void InstallationTesterRefusesLiveDeadOrNeutralProbesWithItsPopups()
+        {
+            var (l1, _, _, n) = Phases();
+            var dead = Node("dead");
+            var p = Profitest(null, null);
+            Engine.Step(1);
+            p.SetNode1(l1);
+            p.SetNode2(n);
+            p.Evaluate(); // RLo on live probes
+            Assert.Equal(4, OpenPopUp(p));
+            p.SetMeasurement(10);
+            p.SetNode1(dead);
+            p.SetNode2(l1);
+            p.Evaluate();
+            Assert.Equal(2, OpenPopUp(p)); // only the return is live
+            p.SetNode2(dead);
+            p.Evaluate();
+            Assert.Equal(1, OpenPopUp(p));
+            p.SetNode1(l1);
+            p.SetNode2(n);
+            p.Evaluate();
+            Assert.Equal(3, OpenPopUp(p)); // neutral is no loop return
+            Assert.Equal("- -", Value(p, "zLPE", 0));
+
+            p.SetMeasurement(0); // RE: a live third probe refuses too
+            p.SetNode3(l1);
+            p.Evaluate();
+            Assert.Equal(4, OpenPopUp(p));
+        }
+
+        [Fact]
+        public void InstallationTesterTripsTheRcdOnlyAcrossItsCircuitAndIgnoresBouncedPresses()
+        {
+            var (rcd, supply, guarded) = RcdCircuit();
+            var pe = Node("pe", PE);
+            var p = Profitest(rcd, null);
+            Engine.Step(1);
+            p.SetNode1(supply);
+            p.SetNode2(pe);
+            p.SetMeasurement(8);
+            p.iButton();
+            p.iButton(); // within the cooldown: ignored
+            Engine.Wait(3.2f);
+            Assert.Equal("- - m", Value(p, "iN", 0)); // both outside the RCD: nothing trips
+            Assert.Equal(L1, guarded.phase);
+
+            p.SetNode1(guarded);
+            p.iButton();
+            Engine.Wait(3.2f);
+            Assert.Equal("        18 m", Value(p, "iN", 0));
+            Assert.True(Get<FlipSwitch>(rcd, "flipSwitch").IsUp);
+            Assert.Equal(None, guarded.phase);
+
+            rcd.flipRCDSwitch(true);
+            p.SetMeasurement(10); // the loop test trips it as well, and shows popup 1 instead of a value
+            p.Evaluate();
+            Assert.Equal(1, OpenPopUp(p));
+            Assert.False(rcd.isSwitchedOn);
+        }
+
+        // ---------------- C4, C5: multifunction tester with snap-on probes, and its quiz ----------------
+
+        [Fact] // C4
+        public void MultifunctionTesterReadsTheNodesItsProbesAreSnappedTo()
+        {
+            var b = new FlukeBench();
+            var (l1, _, _, n) = Phases();
+            var (a, far) = (Node("A", L1), Node("B", L1));
+            var w = Wire(a, far);
+            w.calculateResistance = false;
+            w.resistance = 0.5f;
+            Engine.Step(1);
+            Assert.True(Get<GameObject>(b.screen, "mainScreen").activeSelf);
+            Assert.False(b.PE.gameObject.activeSelf || b.SchuKo.gameObject.activeSelf);
+
+            b.fluke.SetMode(4);
+            b.Snap(b.L, l1);
+            b.Snap(b.N, n);
+            Assert.Equal((FlukeController.SampleMode.V, 230f), (b.Last.mode, b.Last.value));
+            Assert.Equal(new[] { l1, n }, b.Last.nodes);
+            Assert.Equal("   Quiz Time!   ", Get<TextMeshProUGUI>(b.screen, "uMeasuredVoltText").text);
+
+            b.fluke.SetMode(0);
+            b.Snap(b.L, a);
+            b.Snap(b.N, far);
+            b.fluke.StartOnButtonPressed();
+            Assert.Equal((FlukeController.SampleMode.RLO, 0.5f), (b.Last.mode, b.Last.value));
+
+            b.fluke.SetMode(1); // the RCD test takes the plug: the single probes go back and hide
+            Assert.True(b.SchuKo.gameObject.activeSelf);
+            Assert.False(b.L.gameObject.activeSelf);
+            Assert.Null(b.L.GetComponent<Snappable>().CurrentSnapField);
+            b.fluke.StartOnButtonPressed();
+            Assert.Equal(-1f, b.Last.value); // not plugged in
+            b.Snap(b.SchuKo, Node("socket"));
+            b.fluke.StartOnButtonPressed();
+            Assert.Equal((FlukeController.SampleMode.DELTA_T, 18f), (b.Last.mode, b.Last.value));
+            Assert.Null(b.Last.nodes);
+            Assert.False(b.rcd.isSwitchedOn);
+            b.fluke.StartOnButtonPressed();
+            Assert.Equal(-1f, b.Last.value); // tripped already
+        }
+
+        [Fact]
+        public void MultifunctionTesterFormatsItsValuesAndChecksThePhaseOrder()
+        {
+            var screen = Built<ProfitestScreenController>("screen");
+            Assert.Equal(new[] { "0.5 Ω", "---", "> 1MΩ", "1.5 S", "2.5 MΩ", "23.7 mA", "230 V" }, new[] {
+                screen.formatMeasuredValue(0.5f, FlukeController.SampleMode.RLO), screen.formatMeasuredValue(-1f, FlukeController.SampleMode.V),
+                screen.formatMeasuredValue(-1f, FlukeController.SampleMode.RISO), screen.formatMeasuredValue(1500f, FlukeController.SampleMode.DELTA_T),
+                screen.formatMeasuredValue(2500f, FlukeController.SampleMode.RISO), screen.formatMeasuredValue(23.7f, FlukeController.SampleMode.I_DELTA_N),
+                screen.formatMeasuredValue(230f, FlukeController.SampleMode.V) });
+            screen.SetUMeasureValue(230f, 50f, -1);
+            Assert.Equal(("230 V", "50 Hz", "321"), (Get<TextMeshProUGUI>(screen, "uMeasuredVoltText").text, Get<TextMeshProUGUI>(screen, "uMeasuredHZText").text,
+                Get<TextMeshProUGUI>(screen, "phaseMeasuredRotationText").text));
+            screen.SetRLOMeasureValue(1.23456f);
+            Assert.Equal("1.235Ω", Get<TextMeshProUGUI>(screen, "rloMeasuredOhmText").text);
+
+            var (l1, l2, l3, n) = Phases();
+            Assert.Equal(new[] { 1, 1, -1, 0, 0 }, new[] { FlukeController.EvaluatePhaseRotation(l1, l2, l3), FlukeController.EvaluatePhaseRotation(l2, l3, l1),
+                FlukeController.EvaluatePhaseRotation(l1, l3, l2), FlukeController.EvaluatePhaseRotation(l1, l1, l2), FlukeController.EvaluatePhaseRotation(l1, l2, n) });
+            var fluke = new FlukeBench().fluke;
+            Assert.False(fluke.EvaluateVoltage(Node("plus", plus), l1)); // DC against AC reads nothing
+            Assert.True(fluke.EvaluateVoltage(Node("plus2", plus), Node("minus", minus)));
+        }
+
+        [Fact] // C5
+        public void MeasurementQuizAsksForTheReadingAndPassesTheTaskState()
+        {
+            var b = new FlukeBench();
+            var (l1, _, _, n) = Phases();
+            var done = new GameObject("done");
+            done.SetActive(false);
+            var fsm = Make<PlayMakerFSM>("fsm");
+            Make<MeasurementStateController>("states", ("fSM", fsm), ("quizManager", b.quiz), ("fsmEvent_AllConditionsMet", "all"),
+                ("fsmEvent_AllConditionsMetAtLeastOnce", "all once"), ("measurementStates", new[] { new MeasurementStateController.MeasurementState {
+                    Name = "socket", sampleMode = FlukeController.SampleMode.V, eNodeL = n, eNodeN = l1, InterchangeableProbePlacement = true,
+                    fsmEventName = "socket measured", feedbackGO = done, onConditionMet = new UnityEngine.Events.UnityEvent() } }));
+            Engine.Step(1);
+            b.fluke.SetMode(4);
+            b.Snap(b.L, l1);
+            b.Snap(b.N, n);
+            Engine.Step(2);
+            Assert.Equal("Welchen Wert erwarten Sie für diese V Messung?", Get<TextMeshProUGUI>(b.quiz, "questionTMP").text);
+            Assert.Equal(new[] { "0 V", "24 V", "230 V", "398.37 V" }, b.Answers().Select(x => x.GetComponentInChildren<TextMeshProUGUI>().text));
+            Assert.Equal("1/1", Get<TextMeshProUGUI>(b.quiz, "counterTMP").text);
+
+            b.Answers()[1].OnClick.Invoke();
+            Assert.Equal("Falsch: Wiederholen Sie bitte die V Messung.", Get<TextMeshProUGUI>(b.quiz, "questionTMP").text);
+            Assert.Equal(Color.red, b.Answers()[1].disabledColor);
+            Assert.Empty(fsm.Fsm.ReceivedEvents);
+
+            b.fluke.StartOnButtonPressed(); // measure again, answer right
+            Engine.Step(2);
+            b.Answers()[2].OnClick.Invoke();
+            Assert.Equal(Color.green, b.Answers()[2].disabledColor);
+            Assert.All(b.Answers(), x => Assert.False(x.IsInteractable));
+            Assert.Equal("230 V", Get<TextMeshProUGUI>(b.screen, "uMeasuredVoltText").text);
+            Assert.Equal(new[] { "socket measured", "all once", "all" }, fsm.Fsm.ReceivedEvents);
+            Assert.True(done.activeSelf);
+            Assert.Contains("Measurement state V socket is met!", Logs);
+        }
+
+        [Fact] // mended: wrong answers were never counted, so the solution showed at once or never
+        public void QuizRevealsTheSolutionOnlyAfterTheAllowedWrongTries()
+        {
+            var b = new FlukeBench();
+            Set(b.quiz, "nrOfTriesUntilSolutionIsShown", 2);
+            var (l1, _, _, n) = Phases();
+            Engine.Step(1);
+            b.fluke.SetMode(4);
+            b.Snap(b.L, l1);
+            b.Snap(b.N, n);
+            Engine.Step(2);
+            b.Answers()[0].OnClick.Invoke();
+            Assert.NotEqual(Color.green, b.Answers()[2].disabledColor);
+            b.fluke.StartOnButtonPressed(); // the same measurement again keeps the count
+            Engine.Step(2);
+            b.Answers()[3].OnClick.Invoke();
+            Assert.Equal(Color.green, b.Answers()[2].disabledColor);
+
+            b.Snap(b.N, Node("N2", L2)); // another measurement starts a fresh count
+            Engine.Step(2);
+            b.Answers()[0].OnClick.Invoke();
+            Assert.NotEqual(Color.green, b.Answers()[3].disabledColor);
+        }
+
+        [Fact] // mended: the tester listed its phase-rotation probes as L, PE, N while the task states read L, N, PE
+        public void PhaseRotationTaskChecksEachProbeOnItsOwnNode()
+        {
+            var b = new FlukeBench();
+            var (l1, l2, l3, _) = Phases();
+            var fsm = Make<PlayMakerFSM>("fsm");
+            var state = new MeasurementStateController.MeasurementState { sampleMode = FlukeController.SampleMode.PHASE_ROT, eNodeL = l1, eNodeN = l3, eNodePE = l2, fsmEventName = "rotation" };
+            Make<MeasurementStateController>("states", ("fSM", fsm), ("quizManager", b.quiz), ("measurementStates", new[] { state }));
+            Engine.Step(1);
+            b.fluke.SetMode(3);
+            b.Snap(b.L, l1);
+            b.Snap(b.PE, l2);
+            b.Snap(b.N, l3);
+            Assert.Equal((FlukeController.SampleMode.PHASE_ROT, 1f), (b.Last.mode, b.Last.value));
+            Engine.Step(2);
+            b.Answers()[2].OnClick.Invoke(); // "123"
+            Assert.Equal("rotation", fsm.Fsm.ReceivedEvents[0]);
+
+            b.ProbeRemoved(b.N);
+            Assert.False(Get<GameObject>(b.quiz, "QuizCanvas").activeSelf);
+        }
+
         // ---------------- helpers ----------------
+
+        static string Value(ProfitestMeasuringDevice p, string menu, int i) =>
+            Get<ProfitestMeasuringDevice.ProfitestMenu>(p, menu).values[i].textField.text;
+        static int OpenPopUp(ProfitestMeasuringDevice p) => System.Array.FindIndex(Get<GameObject[]>(p, "popUps"), g => g.activeSelf);
+
+        /// <summary>The installation tester with every menu (four values, two help screens, eleven status icons), five popups, six voltage markers and five context buttons.</summary>
+        static ProfitestMeasuringDevice Profitest(RCD rcd, ENode ground)
+        {
+            Engine.BeginLoad();
+            var p = new GameObject("profitest").AddComponent<ProfitestMeasuringDevice>();
+            GameObject[] Many(string name, int count) => Enumerable.Range(0, count).Select(i => Child(p, name + i)).ToArray();
+            foreach (var (field, m) in new[] { ("rE", 0), ("rLo", 1), ("rIso", 2), ("iN", 3), ("iF", 4), ("zLPE", 5), ("zLN", 6), ("u1", 7), ("u3", 8), ("none", 9) })
+                Set(p, field, new ProfitestMeasuringDevice.ProfitestMenu
+                {
+                    measurement = (ProfitestMeasuringDevice.Measurements)m,
+                    measurementScreen = Child(p, field),
+                    values = Enumerable.Range(0, 4).Select(i => new ProfitestMeasuringDevice.MeasuredValue { textField = Child(p, field + i).AddComponent<TextMeshPro>(), notMeasured = "---", standardValue = "- -" }).ToArray(),
+                    helpScreens = Many(field + "help", 2), submenus = Many(field + "sub", 2), submenuValues = new TextMeshPro[0],
+                    secondaryIcons = Many(field + "icon", 11), enabledContextButtonIndices = new[] { 1 },
+                });
+            Set(p, "popUps", Many("popUp", 5));
+            Set(p, "subMenuMarkers", Many("marker", 6));
+            Set(p, "contextButtonColliders", Enumerable.Range(0, 5).Select(i => { var b = Child(p, "button" + i); b.AddComponent<Pressable>(); return b.AddComponent<BoxCollider>(); }).ToArray());
+            Set(p, "rcd", rcd ?? Built<RCD>("rcd"));
+            Set(p, "groundMP", ground ?? Node("ground", NPE));
+            Bind(p);
+            Engine.EndLoad();
+            return p;
+        }
+
+        /// <summary>The multifunction tester on its screen and quiz, four probes (mouse tools with highlights) and the RCD of its socket circuit.</summary>
+        sealed class FlukeBench
+        {
+            public readonly FlukeController fluke;
+            public readonly ProfitestScreenController screen;
+            public readonly FlukeQuizManager quiz;
+            public readonly Probe L, N, PE, SchuKo;
+            public readonly RCD rcd;
+            public (List<ENode> nodes, FlukeController.SampleMode mode, float value) Last;
+
+            public FlukeBench()
+            {
+                rcd = RcdCircuit().rcd;
+                var config = Asset<HighlightingEffectConfiguration>("highlight");
+                Engine.BeginLoad();
+                var tools = new GameObject("tools").AddComponent<DesktopInteractionManager>();
+                Probe Probe(string name, ProbeType type)
+                {
+                    var go = new GameObject(name);
+                    go.AddComponent<Rigidbody>();
+                    go.AddComponent<Grabbable>();
+                    go.AddComponent<Snappable>();
+                    go.AddComponent<MouseTool>().DesktopInteractionManager = tools;
+                    go.AddComponent<HighlightController>().config = config;
+                    var p = go.AddComponent<Probe>();
+                    p.probeType = type;
+                    Set(p, "_desktopInteractionManager", tools);
+                    return p;
+                }
+                (L, N, PE, SchuKo) = (Probe("L", ProbeType.Single), Probe("N", ProbeType.Single), Probe("PE", ProbeType.Single), Probe("SchuKo", ProbeType.SchuKo));
+                screen = new GameObject("screen").AddComponent<ProfitestScreenController>();
+                Set(screen, "screens", Enumerable.Range(0, 7).Select(i => Child(screen, "screen" + i)).ToArray());
+                Bind(screen);
+                fluke = new GameObject("fluke").AddComponent<FlukeController>();
+                quiz = new GameObject("quiz").AddComponent<FlukeQuizManager>();
+                var panel = new GameObject("panel", typeof(RectTransform));
+                var answers = Child(panel.transform, "answers");
+                var button = new GameObject("answer").AddComponent<VRUIButton>();
+                button.bgImage = button.gameObject.AddComponent<UnityEngine.UI.Image>();
+                button.touchSpriteImage = Child(button, "touch").AddComponent<UnityEngine.UI.Image>();
+                Child(button, "label").AddComponent<TextMeshProUGUI>();
+                foreach (var (f, v) in new (string, object)[] { ("AnswerParent", answers), ("VRButtonPrefab", button.gameObject), ("screenController", screen), ("fluke", fluke) }) Set(quiz, f, v);
+                Bind(quiz);
+                foreach (var (f, v) in new (string, object)[] { ("screenController", screen), ("probeL", L), ("probeN", N), ("probePE", PE), ("probeSchuKo", SchuKo), ("rcd", rcd), ("quizManager", quiz) }) Set(fluke, f, v);
+                Bind(fluke);
+                Engine.EndLoad();
+                fluke.OnMeasurement += (nodes, mode, value) => Last = (nodes, mode, value);
+            }
+
+            /// <summary>Snaps the probe onto a probe point of the node (a snap field with the node and the point on it).</summary>
+            public void Snap(Probe probe, ENode node)
+            {
+                var point = node.GetComponent<ProbePoint>();
+                if (point == null)
+                {
+                    Engine.BeginLoad();
+                    node.gameObject.AddComponent<SnapField>();
+                    point = node.gameObject.AddComponent<ProbePoint>();
+                    point.hint = Child(node, "hint");
+                    Engine.EndLoad();
+                }
+                point.SnapField.ExtSnapObject(probe.GetComponent<Snappable>());
+            }
+
+            public void ProbeRemoved(Probe probe) => probe.GetComponent<Snappable>().CurrentSnapField.ExtReleaseObject();
+
+            public List<VRUIButton> Answers() => Enumerable.Range(0, Get<GameObject>(quiz, "AnswerParent").transform.childCount)
+                .Select(i => Get<GameObject>(quiz, "AnswerParent").transform.GetChild(i).GetComponent<VRUIButton>()).ToList();
+        }
 
         internal static (ENode l1, ENode l2, ENode l3, ENode n) Phases() => (Node("L1", L1), Node("L2", L2), Node("L3", L3), Node("N", N));
 
