@@ -132,9 +132,9 @@ public class WireScrewedPoint : WirePlacementPoint
 
         // In VR, the shared screw stays highlighted while the other field still holds a wire, and
         // the screw stays enabled.
-        if (SpacesPortHelper.IsVRModeActive() && wireSnapfield.sameScrewSnapField != null && wireSnapfield.snappedObject != null)
+        if (SpacesPortHelper.IsVRModeActive() && wireSnapfield.sameScrewSnapField != null && wireSnapfield.prevSnappedObject != null)
         {
-            wireSnapfield.snappedObject.gameObject.GetComponentInParent<WireController>()?.UnregisterWireScrewedPoint(this);
+            wireSnapfield.prevSnappedObject.gameObject.GetComponentInParent<WireController>()?.UnregisterWireScrewedPoint(this);
 
             if (wireSnapfield.sameScrewSnapField.snappedObject == null)
                 screw.GetComponent<HighlightController>().UnmarkObject();
@@ -142,8 +142,8 @@ public class WireScrewedPoint : WirePlacementPoint
             return;
         }
 
-        if (wireSnapfield != null && wireSnapfield.snappedObject != null)
-            wireSnapfield.snappedObject.gameObject.GetComponentInParent<WireController>()?.UnregisterWireScrewedPoint(this);
+        if (wireSnapfield != null && wireSnapfield.prevSnappedObject != null)
+            wireSnapfield.prevSnappedObject.gameObject.GetComponentInParent<WireController>()?.UnregisterWireScrewedPoint(this);
 
         screw.GetComponent<HighlightController>().UnmarkObject();
         screw.enabled = false;

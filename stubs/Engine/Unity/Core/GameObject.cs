@@ -86,7 +86,7 @@ namespace UnityEngine
                 foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (t != null && typeof(Component).IsAssignableFrom(t) && GetComponent(t) == null)
                         AddComponent(Engine.ConcreteTypeFor(t));
-            var c = (Component)Activator.CreateInstance(componentType, true);
+            var c = Engine.NewComponent(componentType);
             c.m_GameObject = this;
             components.Add(c);
             Serializer.InitDefaults(c);

@@ -167,7 +167,7 @@ namespace UnityEngine
             foreach (var c in src.components)
             {
                 if (c is Transform || !Object.IsAlive(c)) continue;
-                var nc = (Component)Activator.CreateInstance(c.GetType(), true);
+                var nc = Engine.NewComponent(c.GetType());
                 nc.m_GameObject = go;
                 go.components.Add(nc);
                 Engine.ComponentAdded(nc);

@@ -1,0 +1,460 @@
+using System.Collections.Generic;
+using System.Linq;
+using Pritatec;
+using Spaces.Common;
+using Spaces.Demo;
+using UnityEngine;
+using UnityEngine.XR;
+using Xunit;
+using static WireEndController.WireEndState;
+
+namespace Spaces.Tests
+{
+    /// <summary>Part 006: cables, cutting, wire ends, screw terminals and the wiring checks.</summary>
+    public class ESimCablingTests : ESimTest
+    {
+        [Fact] // C6
+        public void LyingCableIsWeldedAndFollowsTheEndThatIsHeld()
+        {
+            var wire = NewWire("wire", Vector3.zero, new Vector3(0.5f, 0, 0));
+            var states = new List<string>();
+            Engine.Step(2);
+            var (end0, end1, body) = (wire.OneEnd.gameObject, wire.OtherEnd.gameObject, wire.transform.GetChild(2).gameObject);
+            Assert.Same(body.GetComponent<Rigidbody>(), end0.GetComponent<FixedJoint>().connectedBody);
+            Assert.NotNull(end1.GetComponent<FixedJoint>());
+            Assert.NotEmpty(body.GetComponents<SphereCollider>()); // segment colliders along the drawn line
+            Assert.Same(wire, end1.GetComponent<WireEndController>().OtherEnd.OwnWire);
+
+            wire.OnGrabStateChanged.AddListener(() => states.Add("changed"));
+            var (hand, _) = Hand(Vector3.zero);
+            Engine.Step(1);
+            hand.Grab(end0.GetComponent<Grabbable>());
+            Engine.Step(1);
+            Assert.Null(end0.GetComponent<FixedJoint>());
+            Assert.Same(end0.GetComponent<Rigidbody>(), end1.GetComponent<KinematicJoint>().targetRB);
+            Assert.Same(end0.GetComponent<Rigidbody>(), body.GetComponent<KinematicJoint>().targetRB);
+            Assert.True(end1.GetComponent<BoxCollider>().isTrigger);
+            hand.transform.position = new Vector3(0, 1, 0);
+            Engine.Step(3);
+            Assert.Equal(end0.transform.position + new Vector3(0.5f, 0, 0), end1.transform.position);
+            Assert.Equal(1f, end0.transform.position.y, 2);
+
+            hand.Release();
+            Engine.Step(1);
+            Assert.NotNull(end0.GetComponent<FixedJoint>());
+            Assert.False(end1.GetComponent<BoxCollider>().isTrigger);
+            Assert.Equal(new[] { "changed", "changed" }, states);
+
+            var field = Make<SnapField>("field");
+            field.ExtSnapObject(end1.GetComponent<Snappable>());
+            Assert.True(body.GetComponent<Rigidbody>().isKinematic && end0.GetComponent<Grabbable>().StayKinematicAfterGrab);
+            Engine.Step(1);
+            Assert.DoesNotContain(body.GetComponents<SphereCollider>(), c => c);
+        }
+
+        [Fact]
+        public void CableCollidersFollowTheLineLength()
+        {
+            Engine.BeginLoad();
+            var go = new GameObject("cable");
+            var draw = go.AddComponent<DrawCable>();
+            var colliders = go.AddComponent<CableCollider>();
+            Engine.EndLoad();
+            draw.Setup();
+            draw.Line.positionCount = 21;
+            draw.Line.SetPositions(Enumerable.Range(0, 21).Select(i => new Vector3(i / 20f, 0, 0)).ToArray());
+            colliders.UpdateCollider();
+            var spheres = go.GetComponents<SphereCollider>();
+            Assert.Equal(20, spheres.Length); // 1 m / 5 cm
+            Assert.All(spheres, s => Assert.Equal(0.025f, s.radius));
+            Assert.Equal(new Vector3(1, 0, 0), spheres[19].center);
+            colliders.RemoveColliders();
+            Engine.Step(1);
+            Assert.Empty(go.GetComponents<SphereCollider>());
+
+            var dispenserLine = Make<DispenserCableColliders>("dispenser line");
+            var line = dispenserLine.gameObject.AddComponent<LineRenderer>();
+            line.positionCount = 250;
+            Engine.Wait(0.2f);
+            Assert.Equal(100, dispenserLine.transform.childCount);
+
+            var wire = NewWire("wire", Vector3.zero, Vector3.right);
+            var point = Terminal("point", Vector3.zero);
+            wire.RegisterWireScrewedPoint(point);
+            wire.RegisterWireScrewedPoint(point);
+            wire.UnregisterWireScrewedPoint(Terminal("other", Vector3.up));
+            Assert.Contains("Error: WireScrewedPoint already registered", Logs);
+            Assert.Contains("Error: WireScrewedPoint not registered", Logs);
+        }
+
+        // ---------------- C7: dispensing and cutting ----------------
+
+        [Fact] // C7
+        public void CuttingTheDispenserWireFreesItAndFeedsANewOne()
+        {
+            var dispenser = Dispenser();
+            var cut = new List<string>();
+            dispenser.OnWireCut.AddListener(() => cut.Add("cut"));
+            Engine.Step(2);
+            var first = dispenser.CurrentWire.GetComponent<WireController>();
+            Assert.False(first.OtherEnd.gameObject.activeSelf);
+            var initiator = Make<CutWireInitiator>("cut here", ("lineGOs", new List<GameObject> { Get<GameObject>(dispenser, "drawWire") }));
+            initiator.transform.position = new Vector3(0.004f, 0.5f, 0); // 4 mm beside the wire
+
+            dispenser.IsWireInteractable = false;
+            initiator.CheckForAWireToCut();
+            Assert.Empty(cut);
+            dispenser.IsWireInteractable = true;
+            initiator.CheckForAWireToCut();
+            Assert.Equal(new[] { "cut" }, cut);
+            Assert.True(first.OtherEnd.gameObject.activeSelf && !first.IsConnectedToDispenser);
+            Assert.Equal(0.5f, first.OtherEnd.transform.position.y, 3);
+            Assert.NotSame(first.gameObject, dispenser.CurrentWire);
+            Assert.Equal(0.5f, dispenser.CurrentWire.transform.position.y, 3);
+
+            initiator.transform.position = new Vector3(0.1f, 0.3f, 0); // out of reach
+            initiator.CheckForAWireToCut();
+            Assert.Single(cut);
+        }
+
+        [Fact] // C7: the VR cutter cuts where its jaws are when the trigger is pressed while held
+        public void HeldCutterCutsOnTheTrigger()
+        {
+            var dispenser = Dispenser();
+            Engine.Step(2);
+            var first = dispenser.CurrentWire;
+            Engine.BeginLoad();
+            var go = new GameObject("cutter");
+            go.transform.position = new Vector3(0, 0.4f, 0);
+            go.AddComponent<Rigidbody>().isKinematic = true;
+            go.AddComponent<Grabbable>();
+            go.AddComponent<MouseTool>().DesktopInteractionManager = Built<DesktopInteractionManager>("tools");
+            var cutter = go.AddComponent<CableCutter>();
+            cutter.drawCables.Add(Get<GameObject>(dispenser, "drawWire").GetComponent<DrawCable>());
+            Bind(cutter);
+            Engine.EndLoad();
+            var (hand, device) = Hand(new Vector3(0, 0.4f, 0));
+            Engine.Step(1);
+            hand.Grab(go.GetComponent<Grabbable>());
+            device.Set(CommonUsages.trigger, 0.5f);
+            Engine.Step(1);
+            Assert.Equal(7.5f, Get<Transform>(cutter, "cutPartLeft").localEulerAngles.y, 2);
+            Assert.Same(first, dispenser.CurrentWire); // no trigger press yet
+            device.Set(CommonUsages.triggerButton, true);
+            Engine.Step(2);
+            Assert.NotSame(first, dispenser.CurrentWire);
+            Assert.Equal(0.4f, dispenser.CurrentWire.transform.position.y, 2);
+        }
+
+        [Fact] // C7
+        public void CableMachineFeedsOneFinishedCableAtATime()
+        {
+            var black = NewWire("black cable", new Vector3(0, 1, 0), new Vector3(0.1f, 1, 0), active: false);
+            var machine = Built<FinishedCableDispenser>("machine", ("blackCablePrefab", black.gameObject));
+            Engine.Step(1);
+            machine.DispenseBlackCable();
+            machine.DispenseBlackCable(); // still feeding: ignored
+            Engine.Wait(1.1f);
+            Assert.True(Get<ParticleSystem>(machine, "smoke").isPlaying);
+            Engine.Wait(2.3f);
+            var cables = Object.FindObjectsOfType<WireController>();
+            var cable = Assert.Single(cables);
+            Assert.Equal(new Vector3(-0.01f, 0.87f, 0), cable.OneEnd.transform.position, new VectorNear(0.002f));
+            Assert.Equal(cable.OneEnd.transform.position, cable.transform.GetChild(2).position);
+            Assert.False(Get<ParticleSystem>(machine, "smoke").isPlaying);
+
+            machine.DispenseBlackCable(); // the cable left lying is dropped for the new one
+            Engine.Wait(3.4f);
+            Assert.Contains("Cable still in dispenser, drop it", Logs);
+            Assert.False(cable.OneEnd.GetComponent<Rigidbody>().isKinematic);
+            Assert.Equal(2, Object.FindObjectsOfType<WireController>().Length);
+        }
+
+        // ---------------- C8: wire ends ----------------
+
+        [Fact] // C8
+        public void WireEndIsStrippedFittedAndCrimpedInThatOrder()
+        {
+            var end = NewWire("wire", Vector3.zero, Vector3.right).OneEnd;
+            var clip = Make<ChangeWireEnd>("clipping point", ("changeToState", Clipped));
+            var box = clip.gameObject.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = Vector3.one * 0.05f;
+            clip.transform.position = new Vector3(0, 0.5f, 0);
+            var events = new List<WireEndController.WireEndState>();
+            clip.OnWireEndChanged = new WireEndEvent();
+            clip.OnWireEndChanged.AddListener(events.Add);
+            int changes = 0;
+            end.OnEndStateChanged += () => changes++;
+            Engine.Step(1);
+            Assert.False(end.ChangeEndState(Crimped));
+            Assert.False(end.ChangeEndState(FerrulePlaced));
+            Assert.Equal(0, changes);
+
+            clip.transform.position = Vector3.zero; // the jaws close on the end
+            Engine.Step(2);
+            Assert.Equal(Clipped, end.EndState);
+            Assert.Equal(new[] { Clipped }, events);
+            Assert.True(end.clipped.activeSelf && !end.unclipped.activeSelf);
+            Assert.True(end.ChangeEndState(FerrulePlaced));
+            Assert.True(end.ChangeEndState(Crimped));
+            Assert.True(end.crimped.activeSelf && !end.ferrulePlaced.activeSelf);
+            Assert.False(end.ChangeEndState(Clipped));
+            Assert.True(end.ChangeEndState(Unclipped)); // always allowed: a fresh end
+            Assert.Equal(4, changes);
+
+            end.isStrand = false; // a solid wire takes a ferrule straight away
+            Assert.True(end.ChangeEndState(FerrulePlaced));
+        }
+
+        [Fact] // C8
+        public void FerruleDispenserHandsOutAFreshFerrule()
+        {
+            Engine.BeginLoad();
+            var ferrule = new GameObject("ferrule");
+            ferrule.AddComponent<Rigidbody>().isKinematic = true;
+            ferrule.AddComponent<Grabbable>();
+            ferrule.SetActive(false);
+            var box = new GameObject("ferrule box");
+            box.transform.position = new Vector3(0, 1, 0);
+            box.AddComponent<Rigidbody>().isKinematic = true;
+            box.AddComponent<Grabbable>();
+            Set(box.AddComponent<FerruleDispenser>(), "ferrule", ferrule);
+            Engine.EndLoad();
+            var (hand, _) = Hand(new Vector3(0, 1, 0));
+            Engine.Step(1);
+            hand.Grab(box.GetComponent<Grabbable>());
+            Engine.Step(2);
+            Assert.False(box.GetComponent<Grabbable>().IsGrabbed);
+            var held = hand.grabbedBaseGrabbable;
+            Assert.NotNull(held);
+            Assert.NotSame(ferrule, held.gameObject);
+            Assert.Equal("ferrule(Clone)", held.name);
+        }
+
+        // ---------------- C9, C10: screw terminals ----------------
+
+        [Fact] // C9
+        public void TighteningTheScrewFixesTheSnappedWireAndLooseningFreesIt()
+        {
+            var point = Terminal("X1", Vector3.zero);
+            var wire = NewWire("wire", Vector3.zero, Vector3.right);
+            Port();
+            int fixedChanges = 0;
+            point.OnWireFixedChanged += () => fixedChanges++;
+            Engine.Step(1);
+            var screw = point.screw;
+            Assert.False(screw.enabled);
+            Assert.DoesNotContain(screw, ScrewBehaviour.AllActiveScrews);
+
+            point.wireSnapfield.ExtSnapObject(wire.OneEnd.GetComponent<Snappable>());
+            Assert.True(screw.enabled && wire.OneEnd.IsAttached);
+            Assert.Contains(screw, ScrewBehaviour.AllActiveScrews);
+            Assert.Equal(new[] { point }, wire.connectedWireScrewedPoints);
+            Assert.True(screw.GetComponent<HighlightController>().IsMarked);
+
+            screw.AutoRotateScrew();
+            Engine.Wait(0.4f);
+            Assert.True(screw.IsTightlyScrewed && point.IsWireFixed && point.wireSnapfield.IsLocked);
+            Assert.False(wire.OneEnd.GetComponent<Grabbable>().IsInteractable);
+            Assert.False(screw.GetComponent<HighlightController>().IsMarked);
+            Assert.Contains("WireScrewedPoint: ManageFixedWireBool: Wire is fixed", Logs);
+
+            screw.AutoRotateScrew();
+            Engine.Wait(0.4f);
+            Assert.False(screw.IsTightlyScrewed || point.IsWireFixed || point.wireSnapfield.IsLocked);
+            Assert.False(wire.OneEnd.GetComponent<Grabbable>().IsInteractable); // only a VR hand may take it off again
+            Assert.Equal(2, fixedChanges);
+
+            point.wireSnapfield.ExtReleaseObject();
+            Assert.False(screw.enabled || wire.OneEnd.IsAttached);
+            Assert.Empty(wire.connectedWireScrewedPoints);
+        }
+
+        [Fact] // mended: after the first change by hand the screw stayed silent until the next automatic turn
+        public void ScrewTurnsBetweenItsLimitsAndReportsEveryChange()
+        {
+            var screw = Make<ScrewBehaviour>("screw", ("loosePosOffset", new Vector3(0, 0, 0.01f)));
+            var events = new List<string>();
+            screw.OnTightlyScrewed.AddListener(() => events.Add("tight"));
+            screw.OnLooselyScrewed.AddListener(() => events.Add("loose"));
+            Assert.Equal((2, false), (screw.IsRotationBlocked, screw.IsTightlyScrewed)); // starts loose: 720°
+            screw.RotateScrew(-400);
+            Assert.Equal(0.01f * 320 / 720, screw.transform.localPosition.z, 5);
+            screw.RotateScrew(100);
+            screw.RotateScrew(-100);
+            screw.RotateScrew(-1000);
+            Assert.Equal(1, screw.IsRotationBlocked);
+            Assert.Equal(new[] { "tight", "loose", "tight" }, events);
+
+            int active = 0;
+            screw.OnScrewIsActiveChanged.AddListener(() => active++);
+            screw.SetScrewInteractability(false);
+            screw.RotateScrew(720);
+            Assert.True(screw.IsTightlyScrewed);
+            Assert.Equal(1, active);
+        }
+
+        [Fact] // mended: the teleporter was switched on again by the same grab that switched it off
+        public void ScrewdriverTurnsTheNearScrewWithTheStickAndPausesTeleporting()
+        {
+            var (hand, device) = Hand(Vector3.zero);
+            Engine.BeginLoad();
+            hand.gameObject.AddComponent<AudioSource>();
+            var porter = hand.gameObject.AddComponent<Pritatec.Teleporter.Teleporter>();
+            Bind(porter);
+            var driver = new GameObject("screwdriver");
+            driver.AddComponent<Rigidbody>().isKinematic = true;
+            driver.AddComponent<Grabbable>();
+            var tip = Child(driver.transform, "tip");
+            Set(driver.AddComponent<Screwdriver>(), "driverPoint", tip.transform);
+            Engine.EndLoad();
+            var screw = Make<ScrewBehaviour>("screw", ("startScrewAsLoose", false));
+            Engine.Step(1);
+            screw.enabled = true; // a wire lies under it
+            hand.Grab(driver.GetComponent<Grabbable>());
+            Assert.False(porter.enabled);
+            device.Set(CommonUsages.primary2DAxis, new Vector2(1, 0));
+            Engine.Step(1);
+            device.Set(CommonUsages.primary2DAxis, new Vector2(0, 1));
+            Engine.Step(1);
+            Assert.Equal(90f, TotalRotation(screw), 3); // a quarter turn of the stick loosens by 90°
+            device.Set(CommonUsages.primary2DAxis, new Vector2(1, 0)); // back: tightens, and at 0° it stops
+            Engine.Step(2);
+            Assert.Equal(0f, TotalRotation(screw));
+            device.Set(CommonUsages.primary2DAxis, new Vector2(0, -1));
+            Engine.Step(1);
+            Assert.Equal(0f, TotalRotation(screw));
+
+            hand.Release();
+            Assert.True(porter.enabled);
+        }
+
+        [Fact] // C9
+        public void DrillTurnsTheScrewItTouches()
+        {
+            var screw = Make<ScrewBehaviour>("screw");
+            Engine.BeginLoad();
+            var drill = new GameObject("drill");
+            drill.AddComponent<Rigidbody>().isKinematic = true;
+            drill.AddComponent<Grabbable>();
+            var controller = drill.AddComponent<ElectricDrillController>();
+            Bind(controller);
+            Engine.EndLoad();
+            var (hand, _) = Hand(Vector3.zero);
+            Engine.Step(1);
+            screw.enabled = true;
+            hand.Grab(drill.GetComponent<Grabbable>());
+            Engine.Step(1);
+            var animator = Get<Animator>(controller, "animator");
+            Assert.True(animator.IsTriggerSet("Clockwise") && screw.ScrewIsCurrentlyRotating);
+            Engine.Wait(0.4f);
+            Assert.True(screw.IsTightlyScrewed && animator.IsTriggerSet("Stop"));
+            Engine.Wait(0.3f); // after the cooldown it works the same screw again: loosens it
+            Assert.True(animator.IsTriggerSet("CounterClockwise"));
+        }
+
+        [Fact] // C9
+        public void WireFixedAtBothPointsIsSwappedForThePlacedOne()
+        {
+            var (a, b) = (Terminal("A", Vector3.zero), Terminal("B", Vector3.right));
+            var wire = NewWire("wire", Vector3.zero, Vector3.right);
+            var other = NewWire("other", Vector3.up, Vector3.one);
+            var placed = new GameObject("placed");
+            var placement = Make<PlacedWire>("placement", ("wirePointA", a), ("wirePointB", b), ("placedWireGO", placed));
+            var seen = new List<string>();
+            placement.OnWirePlaced.AddListener(() => seen.Add("placed"));
+            placement.OnWireRemoved.AddListener(() => seen.Add("removed"));
+            Port();
+            Engine.Step(1);
+            a.wireSnapfield.ExtSnapObject(wire.OneEnd.GetComponent<Snappable>());
+            b.wireSnapfield.ExtSnapObject(other.OneEnd.GetComponent<Snappable>());
+            Tighten(a, b);
+            Assert.Empty(seen); // two different wires
+
+            b.screw.AutoRotateScrew();
+            Engine.Wait(0.4f);
+            b.wireSnapfield.ExtReleaseObject();
+            b.wireSnapfield.ExtSnapObject(wire.OtherEnd.GetComponent<Snappable>());
+            Tighten(b);
+            Assert.Equal(new[] { "placed" }, seen);
+            Assert.True(placed.activeSelf);
+            Assert.False(wire.gameObject.activeSelf);
+
+            a.screw.AutoRotateScrew();
+            Engine.Wait(0.4f);
+            Assert.Equal(new[] { "placed", "removed" }, seen);
+            Assert.True(wire.gameObject.activeSelf && !placed.activeSelf);
+        }
+
+        [Fact] // C10
+        public void TerminalCheckersReportTheRightCableAndJoinTwoEndsOfOne()
+        {
+            var (a, b) = (Terminal("A", Vector3.zero), Terminal("B", Vector3.right));
+            var wire = NewWire("wire", Vector3.zero, Vector3.right);
+            var mesh = new GameObject("fixed wire");
+            mesh.SetActive(false);
+            var right = Make<CorrectCableChecker>("right", ("snapField", a.wireSnapfield), ("screwBehaviour", a.screw), ("correctObject", wire.OneEnd.gameObject));
+            var same = Make<SameCableChecker>("same", ("snapField_1", a.wireSnapfield), ("snapField_2", b.wireSnapfield), ("screwBehaviour_1", a.screw),
+                ("screwBehaviour_2", b.screw), ("cableMesh", mesh));
+            var seen = new List<string>();
+            right.correctCablePlaced.AddListener(() => seen.Add("right"));
+            right.correctCableRemoved.AddListener(() => seen.Add("removed"));
+            same.sameCablePlaced.AddListener(() => seen.Add("same"));
+            Port();
+            Engine.Step(1);
+            a.wireSnapfield.ExtSnapObject(wire.OneEnd.GetComponent<Snappable>());
+            b.wireSnapfield.ExtSnapObject(wire.OtherEnd.GetComponent<Snappable>());
+            Tighten(a);
+            Assert.Equal(new[] { "right" }, seen);
+            Assert.Contains("Not all screws are tightened", Logs);
+            a.screw.AutoRotateScrew();
+            Engine.Wait(0.4f);
+            Assert.Equal(new[] { "right", "removed" }, seen);
+            Tighten(a, b);
+            Assert.Equal(new[] { "right", "removed", "right", "same" }, seen);
+            Assert.True(mesh.activeSelf);
+            Assert.Null(a.wireSnapfield.snappedObject);
+            Assert.True(wire == null);
+        }
+
+        // ---------------- helpers ----------------
+
+        /// <summary>Turns the screws of the points tight (each takes 0.3 s).</summary>
+        static void Tighten(params WireScrewedPoint[] points)
+        {
+            foreach (var p in points) p.screw.AutoRotateScrew();
+            Engine.Wait(0.4f);
+        }
+
+        static float TotalRotation(ScrewBehaviour screw) => Get<float>(screw, "totalRotation");
+
+        /// <summary>A wire dispenser at the origin: its line runs from an anchor 1 m up down to the spawned wire's first end.</summary>
+        static WireDispenseController Dispenser()
+        {
+            var template = NewWire("dispenser wire", Vector3.zero, new Vector3(0, -0.3f, 0), dispenser: true, active: false);
+            Engine.BeginLoad();
+            var dispenser = new GameObject("dispenser").AddComponent<WireDispenseController>();
+            var line = Child(dispenser, "line");
+            line.AddComponent<DrawCable>();
+            line.AddComponent<CurveCalculation>();
+            line.AddComponent<Cable>();
+            line.AddComponent<CableCollider>();
+            var anchor = Child(dispenser, "anchor");
+            anchor.transform.position = Vector3.up;
+            anchor.transform.rotation = Quaternion.Euler(180, 0, 0); // the line leaves it downwards
+            foreach (var (f, v) in new (string, object)[] { ("wirePrefab", template.gameObject), ("drawWire", line), ("ownWireAnchor", anchor.transform) }) Set(dispenser, f, v);
+            Bind(dispenser);
+            Engine.EndLoad();
+            return dispenser;
+        }
+
+        sealed class VectorNear : IEqualityComparer<Vector3>
+        {
+            readonly float tolerance;
+            public VectorNear(float tolerance) { this.tolerance = tolerance; }
+            public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude <= tolerance;
+            public int GetHashCode(Vector3 v) => 0;
+        }
+    }
+}
