@@ -418,6 +418,91 @@ namespace Spaces.Tests
             Assert.True(wire == null);
         }
 
+        // ---------------- C11, C12: wiring checks ----------------
+
+        [Fact] // C11
+        public void FixedWireBecomesACableMeshThatIsCheckedAgainstTheExpectedWiring()
+        {
+            var cabinet = new Cabinet();
+            var (m1, m2) = (cabinet.Mesh(cabinet.k1), cabinet.Mesh(cabinet.k2));
+            cabinet.states.correctConnectionsEasy.Add(new CableConnection(m1, m2, WireController.WIRECOLOR.Black));
+            cabinet.states.correctConnectionsHard.Add(new CableConnection(m1, cabinet.Mesh(cabinet.k3), WireController.WIRECOLOR.Black));
+            Engine.Step(1);
+            cabinet.Connect(cabinet.wire, cabinet.k1, cabinet.k2);
+            Assert.True(m1.gameObject.activeSelf && m2.gameObject.activeSelf);
+            Assert.Same(cabinet.black, m1.MeshRenderer.sharedMaterial);
+            Assert.False(cabinet.wire.OneEnd.gameObject.activeSelf); // the loose wire is hidden
+            m1.grabbable.OnHoverStartEvent.Invoke();
+            Assert.True(m2.GetComponent<HighlightController>().IsMarked);
+
+            cabinet.states.TestCorrectness();
+            Assert.Equal(new[] { "correct" }, cabinet.results);
+            cabinet.states.correctConnectionsEasy[0].cableColor = WireController.WIRECOLOR.DarkBlue;
+            cabinet.states.TestCorrectness();
+            cabinet.states.ShowWrongConnections();
+            Assert.Equal("wrong", cabinet.results[1]);
+            Assert.Same(cabinet.states.wrongColorMaterial, m1.MeshRenderer.sharedMaterial);
+
+            cabinet.difficulty.SelectDifficultyMode(1);
+            Assert.True(cabinet.difficulty.IsEasyModeActive); // chosen, not yet applied
+            cabinet.difficulty.UpdateDifficultyMode();
+            Assert.Equal(1, PlayerPrefs.GetInt("SternDreieckAnlauf_DifficultyMode"));
+            cabinet.states.ShowMissingConnections(); // the hard list wants K1 to K3: K3's mesh shows as missing
+            Assert.True(cabinet.Mesh(cabinet.k3).isMissing && cabinet.Mesh(cabinet.k3).gameObject.activeSelf);
+
+            cabinet.desk.ToggleRemovalMode(); // grabbing the mesh in removal mode takes the wire out
+            m1.grabbable.OnGrabbedEvent.Invoke();
+            Engine.Wait(0.4f);
+            Assert.True(cabinet.wire == null);
+            Assert.False(m1.gameObject.activeSelf || m2.gameObject.activeSelf);
+            Assert.Empty(cabinet.states.currentConnections);
+            Assert.False(cabinet.k1.screw.IsTightlyScrewed);
+        }
+
+        [Fact] // C11
+        public void ExpectedWiringIsExportedAsCsv()
+        {
+            var cabinet = new Cabinet();
+            cabinet.states.correctConnectionsHard.Add(new CableConnection(cabinet.Mesh(cabinet.k1), cabinet.Mesh(cabinet.k2), WireController.WIRECOLOR.YellowGreen));
+            var box = cabinet.ControlBox(out var plug);
+            var export = Make<WriteCableConnectionsToCSV>("export", ("CorrectCableingStateManager", cabinet.states), ("BedienkastenCableing", box));
+            Engine.Step(1);
+            export.filePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Kabelverbindungen-" + System.Guid.NewGuid() + ".csv");
+            export.PrintConnectionsCSV();
+            Assert.Equal("Schaltschrank:;\nFarbe:;Knotenpunkt-Anschlüsse:\ngrün/gelb;K1;K2;\n\nBedienkasten:;\nFarbe:;Knotenpunkt-Anschlüsse:\n-;X3:5;X3 5;\n",
+                System.IO.File.ReadAllText(export.filePath).Replace(System.Environment.NewLine, "\n"));
+            System.IO.File.Delete(export.filePath);
+        }
+
+        [Fact] // C12
+        public void ControlBoxChecksItsOneEndedCables()
+        {
+            var cabinet = new Cabinet();
+            var box = cabinet.ControlBox(out var plug);
+            var results = new List<string>();
+            box.everythingCorrect.AddListener(() => results.Add("correct"));
+            box.somethingWrong.AddListener(() => results.Add("wrong"));
+            var field = box.correctConnectionsHard[0].connection1;
+            var foreign = NewWire("foreign", Vector3.up, Vector3.one);
+            Engine.Step(2);
+            box.TestCorrectness(); // nothing plugged: the screw is missing
+            box.ShowMissingConnections();
+            var screwLight = field.point.screw.GetComponent<HighlightController>();
+            Assert.True(screwLight.IsMarked);
+            Assert.Equal("wrong highlight", screwLight.config.name);
+
+            field.ExtSnapObject(plug.GetComponent<Snappable>());
+            box.TestCorrectness();
+            Assert.False(screwLight.IsMarked);
+            Assert.Equal("highlight", screwLight.config.name);
+
+            field.sameScrewSnapField.ExtSnapObject(foreign.OneEnd.GetComponent<Snappable>());
+            box.TestCorrectness();
+            box.ShowWrongConnections();
+            Assert.Equal(Color.red, foreign.GetComponentInChildren<LineRenderer>().material.color);
+            Assert.Equal(new[] { "wrong", "correct", "wrong" }, results);
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>Turns the screws of the points tight (each takes 0.3 s).</summary>
@@ -447,6 +532,55 @@ namespace Spaces.Tests
             Bind(dispenser);
             Engine.EndLoad();
             return dispenser;
+        }
+
+        /// <summary>A cabinet: terminals K1–K3 with cable meshes, a black wire, and the managers of cable materials, expected wiring, difficulty and desktop cabling.</summary>
+        sealed class Cabinet
+        {
+            public readonly WireScrewedPoint k1 = Terminal("K1", Vector3.zero, true), k2 = Terminal("K2", Vector3.right, true), k3 = Terminal("K3", Vector3.left, true);
+            public readonly WireController wire = NewWire("wire", Vector3.zero, Vector3.right);
+            public readonly CorrectCableingStateManager states;
+            public readonly DifficultyManager difficulty = Built<DifficultyManager>("difficulty");
+            public readonly DesktopCabelingManager desk;
+            public readonly Material black;
+            public readonly List<string> results = new List<string>();
+
+            public Cabinet()
+            {
+                PlayerPrefs.DeleteAll();
+                var port = Port();
+                var cables = Built<CableManager>("cables");
+                black = cables.BlackCable;
+                states = Built<CorrectCableingStateManager>("states", ("_difficultyManager", difficulty));
+                states.everythingCorrect.AddListener(() => results.Add("correct"));
+                states.somethingWrong.AddListener(() => results.Add("wrong"));
+                var machine = Built<FinishedCableDispenser>("machine", ("blackCablePrefab", wire.gameObject));
+                desk = Built<DesktopCabelingManager>("desk", ("SpacesPortHelper", port), ("CableManager", cables), ("cableDispenser", machine));
+            }
+
+            public CableMeshController Mesh(WireScrewedPoint point) => Get<GameObject>(point.GetComponent<CableMeshHandler>(), "cableMesh").GetComponent<CableMeshController>();
+
+            /// <summary>Snaps the wire's ends into the two terminals and tightens both.</summary>
+            public void Connect(WireController w, WireScrewedPoint a, WireScrewedPoint b)
+            {
+                a.wireSnapfield.ExtSnapObject(w.OneEnd.GetComponent<Snappable>());
+                b.wireSnapfield.ExtSnapObject(w.OtherEnd.GetComponent<Snappable>());
+                Tighten(a, b);
+            }
+
+            /// <summary>The control box's checker: one expected one-ended cable ("plug End 5") in terminal "a b X3 5", which shares its screw with a twin field.</summary>
+            public CorrectCableingStateManagerOneEnded ControlBox(out GameObject plug)
+            {
+                var (x3, twin) = (Terminal("a b X3 5", new Vector3(0, -1, 0)), Terminal("twin", new Vector3(0, -1.1f, 0)));
+                x3.wireSnapfield.sameScrewSnapField = twin.wireSnapfield;
+                twin.screw = x3.screw;
+                plug = NewWire("plug", new Vector3(0, -2, 0), new Vector3(1, -2, 0)).OneEnd.gameObject;
+                plug.name = "plug End 5";
+                var expected = new[] { new BedienkastenCableConnection { correctOneEndedCable = plug, connection1 = x3.wireSnapfield } };
+                Port();
+                return Make<CorrectCableingStateManagerOneEnded>("control box", ("_difficultyManager", difficulty), ("correctConnectionsEasy", expected),
+                    ("correctConnectionsHard", expected), ("wrongHighlightConfig", Asset<HighlightingEffectConfiguration>("wrong highlight")));
+            }
         }
 
         sealed class VectorNear : IEqualityComparer<Vector3>

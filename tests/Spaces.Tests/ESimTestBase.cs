@@ -74,7 +74,7 @@ namespace Spaces.Tests
             WireEndController End(string n, Vector3 at) { var e = Part(n, at).AddComponent<WireEndController>(); Bind(e); return e; }
             var (end0, end1) = (End("end0", a), End("end1", b));
             var body = Part("body", (a + b) / 2);
-            body.AddComponent<DrawCable>();
+            Set(body.AddComponent<DrawCable>(), "cableMaterial", new Material(Shader.Find("Unlit")) { name = name });
             body.AddComponent<CurveCalculation>().SetAnchors(Child(end0, "anchor").transform, Child(end1, "anchor").transform);
             body.AddComponent<Cable>();
             body.AddComponent<CableCollider>();
@@ -85,7 +85,7 @@ namespace Spaces.Tests
             return w;
         }
 
-        /// <summary>A screw terminal: a wire snap field (a 5 cm trigger box) with its screw point and a highlightable screw.</summary>
+        /// <summary>A screw terminal: a wire snap field (a 5 cm trigger box) with its screw point and a highlightable screw; with a mesh handler, its hidden cable mesh named Kabel and the terminal name.</summary>
         protected static WireScrewedPoint Terminal(string name, Vector3 at, bool meshHandler = false)
         {
             Engine.BeginLoad();
@@ -100,6 +100,16 @@ namespace Spaces.Tests
             var point = go.AddComponent<WireScrewedPoint>();
             point.screw = screw.AddComponent<ScrewBehaviour>();
             point.wireSnapfield = field;
+            if (meshHandler)
+            {
+                var mesh = new GameObject("Kabel " + name);
+                mesh.SetActive(false);
+                mesh.AddComponent<MeshRenderer>();
+                mesh.AddComponent<Grabbable>();
+                mesh.AddComponent<HighlightController>().config = Config;
+                mesh.AddComponent<CableMeshController>();
+                Set(go.AddComponent<CableMeshHandler>(), "cableMesh", mesh);
+            }
             Engine.EndLoad();
             return point;
         }
