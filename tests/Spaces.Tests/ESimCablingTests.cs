@@ -503,6 +503,90 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "wrong", "correct", "wrong" }, results);
         }
 
+        // ---------------- C13, C14: desktop tools and cabling ----------------
+
+        [Fact] // C13
+        public void PickedToolFollowsTheMouseAndIsUsedWithAClick()
+        {
+            var cam = Camera();
+            var end = Built<WireEndController>("wire end");
+            end.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.02f;
+            var tools = Built<DesktopInteractionManager>("tools", ("_spacesPortHelper", Port()));
+            Engine.BeginLoad();
+            var pliers = new GameObject("pliers");
+            pliers.transform.position = new Vector3(0, -1, 0);
+            pliers.AddComponent<Rigidbody>().isKinematic = true;
+            pliers.AddComponent<BoxCollider>();
+            pliers.AddComponent<Grabbable>();
+            pliers.AddComponent<MouseTool>().DesktopInteractionManager = tools;
+            var clipping = pliers.AddComponent<ClippingTool>();
+            Bind(clipping);
+            Set(Get<GameObject>(clipping, "clippingPoint").AddComponent<ChangeWireEnd>(), "changeToState", Clipped);
+            var mouse = new GameObject("mouse").AddComponent<SYLERIX_Mouse_Controller>();
+            mouse.enabled = false;
+            Engine.EndLoad();
+            Engine.Step(1);
+
+            mouse.Grab(pliers.GetComponent<Grabbable>());
+            Assert.Same(pliers.GetComponent<MouseTool>(), tools.ActiveTool);
+            Assert.True(tools.ReturnToolButton.activeSelf);
+            Assert.False(pliers.GetComponent<BoxCollider>().enabled);
+            pliers.transform.position = new Vector3(3, 3, 3);
+            Engine.Step(1); // the frame of the pick ignores the click
+            EngineInput.mousePosition = cam.WorldToScreenPoint(end.transform.position);
+            EngineInput.Tap(KeyCode.Mouse0);
+            Engine.Step(2);
+            Assert.Equal(Clipped, end.EndState);
+
+            tools.SetActiveTool(pliers.GetComponent<MouseTool>()); // the same tool again: nothing happens
+            tools.ResetTool();
+            Assert.Null(tools.ActiveTool);
+            Assert.False(tools.ReturnToolButton.activeSelf);
+            Assert.Equal(new Vector3(0, -1, 0), pliers.transform.position);
+            Assert.True(pliers.GetComponent<BoxCollider>().enabled);
+            tools.ResetTool();
+            Assert.Equal(2, Logs.Count(l => l.StartsWith("What is happening?")));
+        }
+
+        [Fact] // C14
+        public void DraggingFromOneTerminalToAnotherLaysAScrewedCable()
+        {
+            var cam = Camera();
+            var (x, y) = (Terminal("X", Vector3.zero), Terminal("Y", new Vector3(0.5f, 0, 0)));
+            var template = NewWire("black", Vector3.zero, Vector3.right, active: false);
+            template.transform.GetChild(2).gameObject.AddComponent<DesktopCableRemover>();
+            var port = Port();
+            var machine = Built<FinishedCableDispenser>("machine", ("blackCablePrefab", template.gameObject));
+            var desk = Built<DesktopCabelingManager>("desk", ("SpacesPortHelper", port), ("CableManager", Built<CableManager>("cables")), ("cableDispenser", machine));
+            desk.black.isOn = true;
+            Engine.Step(1);
+            void MouseAt(Vector3 p) { EngineInput.mousePosition = cam.WorldToScreenPoint(p); Engine.Step(1); }
+
+            MouseAt(Vector3.zero);
+            Assert.Same(x.wireSnapfield, desk.currentHitSnapField);
+            Assert.True(x.screw.GetComponent<HighlightController>().IsMarked);
+            EngineInput.Press(KeyCode.Mouse0);
+            Engine.Step(1);
+            MouseAt(new Vector3(0.25f, 0.3f, 0)); // over nothing: the preview follows the mouse
+            Assert.True(Get<LineRenderer>(desk, "lineRenderer").enabled);
+            Assert.Equal(40, Get<LineRenderer>(desk, "lineRenderer").positionCount);
+            MouseAt(new Vector3(0.5f, 0, 0));
+            EngineInput.Release(KeyCode.Mouse0);
+            Engine.Step(1);
+            Engine.Wait(0.4f);
+            var cable = Assert.Single(Object.FindObjectsOfType<WireController>());
+            Assert.Same(cable.OneEnd.GetComponent<Snappable>(), x.wireSnapfield.snappedObject);
+            Assert.Same(cable.OtherEnd.GetComponent<Snappable>(), y.wireSnapfield.snappedObject);
+            Assert.True(x.screw.IsTightlyScrewed && y.screw.IsTightlyScrewed);
+            Assert.False(Get<LineRenderer>(desk, "lineRenderer").enabled);
+
+            desk.ToggleRemovalMode();
+            Assert.Equal(Get<Color>(desk, "removalModeActiveButtonColor"), Get<UnityEngine.UI.Image>(desk, "removalModeButton").color);
+            cable.transform.GetChild(2).GetComponent<Grabbable>().OnGrabbedEvent.Invoke();
+            Engine.Step(1);
+            Assert.True(cable == null);
+        }
+
         // ---------------- helpers ----------------
 
         /// <summary>Turns the screws of the points tight (each takes 0.3 s).</summary>
@@ -581,6 +665,13 @@ namespace Spaces.Tests
                 return Make<CorrectCableingStateManagerOneEnded>("control box", ("_difficultyManager", difficulty), ("correctConnectionsEasy", expected),
                     ("correctConnectionsHard", expected), ("wrongHighlightConfig", Asset<HighlightingEffectConfiguration>("wrong highlight")));
             }
+        }
+
+        static Camera Camera()
+        {
+            var cam = new GameObject("camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            cam.transform.position = new Vector3(0, 0, -2);
+            return cam;
         }
 
         sealed class VectorNear : IEqualityComparer<Vector3>
