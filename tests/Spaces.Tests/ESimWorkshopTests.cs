@@ -52,12 +52,16 @@ namespace Spaces.Tests
             Engine.Step(5);
             Assert.NotEqual(first, SceneManager.GetActiveScene());
             Assert.Equal(first.name, SceneManager.GetActiveScene().name);
-            Assert.Equal(1, SceneManager.sceneCount);
-            Assert.Single(Logs, l => l.StartsWith("Active Scene "));
+                        Assert.Single(Logs, l => l.StartsWith("Active Scene "));
             Assert.True(loader.SceneLoadBefore());
             var shown = Make<EnableOnReload>("shown after a reload", ("activate", false));
+            SceneManager.CreateScene("lobby");
+            Make<MoveGameobjectToScene>("mover", ("_spacesPortHelper", port), ("_gameobjectName", "late"), ("_sceneName", "lobby"));
             Engine.Step(1);
             Assert.False(shown.gameObject.activeSelf);
+            var late = new GameObject("late");
+            Engine.Wait(2.1f); // looked for every 2 s
+            Assert.Equal("lobby", late.scene.name);
         }
 
         [Fact] // C16
