@@ -271,6 +271,19 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(3, OpenPopUp(p)); // neutral is no loop return
             Assert.Equal("- -", Value(p, "zLPE", 0));
 
+            var (far, near) = (Node("far"), Node("near")); // dead nodes 0.5 Ω apart: RLo adds the probes' 0.45 Ω until calibrated
+            var link = Wire(far, near);
+            Engine.Step(1);
+            link.resistance = 0.5f;
+            p.SetMeasurement(1);
+            p.SetNode1(far);
+            p.SetNode2(near);
+            p.Evaluate();
+            Assert.Equal(("0.95", "0.00"), (Value(p, "rLo", 0), Value(p, "rLo", 1)));
+            p.Calibrate(true);
+            p.Evaluate();
+            Assert.Equal(("0.5", "0.45"), (Value(p, "rLo", 0), Value(p, "rLo", 1)));
+
             p.SetMeasurement(0); // RE: a live third probe refuses too
             p.SetNode3(l1);
             p.Evaluate();
