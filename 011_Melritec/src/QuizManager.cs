@@ -329,6 +329,7 @@ public class QuizManager : MonoBehaviour
         else
         {
             Debug.Log("<color=red>Incorrect Answer</color>");
+            quizAttemptCounter++;
             button.disabledColor = wrongAnswerColor;
             OnWrongAnswer.Invoke();
 

@@ -331,7 +331,7 @@ namespace Spaces.Tests
             Assert.False(quiz.CheckAnswer(0));
             Assert.False(quiz.CheckAnswer(5)); // no such answer
             Assert.Equal(Color.red, answers.GetChild(0).GetComponent<VRUIButton>().disabledColor);
-            Assert.NotEqual(Color.green, answers.GetChild(1).GetComponent<VRUIButton>().disabledColor); // one try left: not revealed
+            Assert.Equal(Color.green, answers.GetChild(1).GetComponent<VRUIButton>().disabledColor); // the one allowed wrong try reveals it
 
             quiz.NextQuestion();
             Assert.Equal(-2, quiz.currentQuestionIndex);
