@@ -25,7 +25,7 @@ namespace Host
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         readonly TextWriter output;
         readonly Dictionary<string, GameObject> objects = new Dictionary<string, GameObject>();
-        readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        readonly Dictionary<string, object> assets = new Dictionary<string, object>();
         readonly List<Component> created = new List<Component>();
         Selectable focusedField;
 
@@ -64,7 +64,7 @@ namespace Host
                     case "asset": Asset(words); break;
                     case "set": Set(words, RestAfter(line, 2)); break;
                     case "call": Call(words); break;
-                    case "click": Click(ResolveGameObject(Arg(words, 1))); break;
+                    case "click": Click(ResolveGameObject(Arg(words, 1)), words.Count > 2 ? words[2].ToLowerInvariant() : ""); break;
                     case "type": Type(ResolveGameObject(Arg(words, 1)), RestAfter(line, 2)); break;
                     case "key": Key(Arg(words, 1)); break;
                     case "step": Engine.Step(words.Count > 1 ? int.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
@@ -113,9 +113,13 @@ namespace Host
         void Asset(List<string> words)
         {
             string name = Arg(words, 1);
-            var t = TypeByName(Arg(words, 2), typeof(Object));
+            System.Type t;
+            try { t = TypeByName(Arg(words, 2), typeof(Object)); }
+            catch (ArgumentException) { t = TypeByName(Arg(words, 2), typeof(object)); }
             if (!Engine.IsLoading) Engine.BeginLoad();
-            assets[name] = BlankAsset(t, name);
+            // A plain [Serializable] class (inspector data) is made with its defaults, as the serializer would.
+            if (!typeof(Object).IsAssignableFrom(t)) { var data = Activator.CreateInstance(t, true); Serializer.InitDefaults(data); assets[name] = data; }
+            else assets[name] = BlankAsset(t, name);
         }
 
         static Object BlankAsset(System.Type t, string name)
@@ -256,6 +260,8 @@ namespace Host
         }
         static System.Type MemberType(MemberInfo m) => m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
         static object GetMember(object o, MemberInfo m) => m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o);
+        /// <summary>A member's value, or with a number an element of a list or array ("items.0.field").</summary>
+        static object Step(object o, string name) => o is IList list && int.TryParse(name, out int i) ? list[i] : GetMember(o, FindMember(o.GetType(), name));
         static void SetMember(object o, MemberInfo m, object v)
         {
             if (m is FieldInfo f) f.SetValue(o, v);
@@ -272,6 +278,13 @@ namespace Host
 
         void SetPath(object obj, string[] path, int i, List<string> words, string raw)
         {
+            if (obj is IList list && i < path.Length - 1 && int.TryParse(path[i], out int index))
+            {
+                var item = list[index] ?? throw new ArgumentException($"{path[i]} is null");
+                SetPath(item, path, i + 1, words, raw);
+                list[index] = item;
+                return;
+            }
             var m = FindMember(obj.GetType(), path[i]);
             if (i < path.Length - 1)
             {
@@ -322,6 +335,7 @@ namespace Host
             if (word == "null" && !t.IsValueType) return null;
             var inv = CultureInfo.InvariantCulture;
             if (t == typeof(string)) return Unquote(word);
+            if (!t.IsValueType && assets.TryGetValue(word, out var data) && t.IsInstanceOfType(data)) return data;
             if (t == typeof(bool)) return bool.Parse(word);
             if (t.IsEnum) return Enum.Parse(t, word.Replace('|', ','), true);
             if (t.IsPrimitive || t == typeof(decimal)) return Convert.ChangeType(word, t, inv);
@@ -341,7 +355,6 @@ namespace Host
             }
             if (typeof(Object).IsAssignableFrom(t) || t.IsInterface)
             {
-                if (assets.TryGetValue(word, out var a) && t.IsInstanceOfType(a)) return a;
                 var parts = word.Split('.');
                 var go = ResolveGameObject(parts[0]);
                 if (t == typeof(GameObject) || t == typeof(Object)) return parts.Length > 1 ? (object)FindComponent(go, parts[1]) ?? go : go;
@@ -364,14 +377,19 @@ namespace Host
 
         void Call(List<string> words)
         {
-            var (target, path) = ResolveTarget(Arg(words, 1));
+            // "Type.Method" calls a static method when no object or asset has that name.
+            string spec = Arg(words, 1), first = spec.Split('.')[0];
+            System.Type StaticType() { try { return TypeByName(first, typeof(object)); } catch (ArgumentException) { throw new ArgumentException($"no object or type '{first}'"); } }
+            var (target, path) = assets.ContainsKey(first) || FindGameObject(first) != null ? ResolveTarget(spec)
+                : (StaticType(), spec.Split('.').Skip(1).ToArray());
             if (path.Length == 0) throw new ArgumentException("call needs a method");
-            for (int i = 0; i < path.Length - 1; i++) target = GetMember(target, FindMember(target.GetType(), path[i]));
+            for (int i = 0; i < path.Length - 1; i++) target = Step(target, path[i]);
             string name = path[path.Length - 1];
             var args = words.Skip(2).ToList();
             var candidates = new List<MethodInfo>();
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-                candidates.AddRange(t.GetMethods(Members).Where(m => m.Name == name && !m.IsGenericMethodDefinition));
+            var flags = target is System.Type ? Members & ~BindingFlags.Instance | BindingFlags.Static : Members;
+            for (var t = target as System.Type ?? target.GetType(); t != null; t = t.BaseType)
+                candidates.AddRange(t.GetMethods(flags).Where(m => m.Name == name && !m.IsGenericMethodDefinition));
             var method = candidates.FirstOrDefault(m => m.GetParameters().Length == args.Count)
                 ?? candidates.FirstOrDefault(m => m.GetParameters().Length > args.Count && m.GetParameters().Skip(args.Count).All(p => p.IsOptional))
                 ?? throw new ArgumentException($"{target.GetType().Name} has no method {name} taking {args.Count} argument(s)");
@@ -379,19 +397,29 @@ namespace Host
             var values = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
                 values[i] = i < args.Count ? Parse(ps[i].ParameterType, new List<string> { args[i] }, args[i]) : ps[i].DefaultValue;
-            var result = method.Invoke(target, values);
+            var result = method.Invoke(method.IsStatic ? null : target, values);
             if (result is IEnumerator routine && target is MonoBehaviour mb) mb.StartCoroutine(routine);
             else if (method.ReturnType != typeof(void)) output.WriteLine($"{words[1]} -> {Format(result)}");
         }
 
         // ---------------- User input ----------------
 
-        void Click(GameObject go)
+        /// <summary>
+        /// A UI object gets the pointer events at once. An object in the world (a collider outside a canvas, seen by the
+        /// main camera) is clicked with the mouse as a user would: the mouse rests over it for eight frames (a hand drops
+        /// what it touched before after six fixed steps), then the left
+        /// button goes down for a frame and up, and the engine sends the OnMouse messages; "down" only presses (and
+        /// holds), "up" moves there and releases.
+        /// </summary>
+        void Click(GameObject go, string phase)
         {
             if (focusedField != null && focusedField.gameObject != go) EndEdit();
             var es = EventSystem.current;
             var cam = Camera.main;
-            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(go.transform.position);
+            var body = go.GetComponentInChildren<Collider>();
+            bool world = cam != null && body != null && go.GetComponentInParent<Canvas>() == null;
+            if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(world ? body.bounds.center : go.transform.position);
+            if (world) Engine.Step(8);
             var data = new PointerEventData(es)
             {
                 button = PointerEventData.InputButton.Left,
@@ -402,14 +430,21 @@ namespace Host
                 pointerCurrentRaycast = new RaycastResult { gameObject = go },
                 pointerPressRaycast = new RaycastResult { gameObject = go },
             };
-            data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
-            data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
-            SendMouse(go, "OnMouseDown");
-            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
-            SendMouse(go, "OnMouseUp");
-            SendMouse(go, "OnMouseUpAsButton");
-            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
-            ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
+            if (phase != "up")
+            {
+                data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
+                data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+                if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
+                else SendMouse(go, "OnMouseDown");
+            }
+            if (phase != "down")
+            {
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                if (world) { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
+                else { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
+                ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
+            }
             var sel = go.GetComponentInParent<Selectable>();
             if (sel is TMP_InputField || sel is InputField) focusedField = sel;
         }
@@ -462,7 +497,7 @@ namespace Host
         void Print(string spec)
         {
             var (target, path) = ResolveTarget(spec);
-            for (int i = 0; i < path.Length; i++) target = GetMember(target, FindMember(target.GetType(), path[i]));
+            for (int i = 0; i < path.Length; i++) target = Step(target, path[i]);
             if (path.Length > 0 || !(target is Object)) { output.WriteLine($"{spec} = {Format(target)}"); return; }
             if (target is GameObject go)
             {

@@ -138,6 +138,7 @@ namespace UnityEngine
                 clone = CloneHierarchy(srcGo, map);
                 clone.name = srcGo.name + "(Clone)";
                 Func<Object, Object> remap = o => o != null && map.TryGetValue(o, out var n) ? n : o;
+                foreach (var src in map.Keys) (src as ISerializationCallbackReceiver)?.OnBeforeSerialize();
                 foreach (var pair in map.ToArray())
                     if (pair.Key is Component sc && !(sc is Transform && sc.GetType() == typeof(Transform)))
                         Serializer.CopyInto(sc, pair.Value, remap);
@@ -166,7 +167,7 @@ namespace UnityEngine
             foreach (var c in src.components)
             {
                 if (c is Transform || !Object.IsAlive(c)) continue;
-                var nc = (Component)Activator.CreateInstance(c.GetType(), true);
+                var nc = Engine.NewComponent(c.GetType());
                 nc.m_GameObject = go;
                 go.components.Add(nc);
                 Engine.ComponentAdded(nc);

@@ -1,19 +1,13 @@
-// Stand-in for UnityEngine.EventSystems.EventTrigger: runs the callbacks of the entries whose event type it receives.
+// Stand-in for UnityEngine.EventSystems.EventTrigger: a list of entries, each a pointer event type and the callbacks it runs.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-    public enum EventTriggerType
-    {
-        PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5, Drop = 6, Scroll = 7,
-        UpdateSelected = 8, Select = 9, Deselect = 10, Move = 11, InitializePotentialDrag = 12, BeginDrag = 13, EndDrag = 14,
-        Submit = 15, Cancel = 16
-    }
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick }
 
-    public partial class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
-        IPointerClickHandler, IDragHandler, IDropHandler, IScrollHandler, IBeginDragHandler, IEndDragHandler, ISubmitHandler, ICancelHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler
     {
         [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
 
@@ -27,10 +21,10 @@ namespace UnityEngine.EventSystems
         [SerializeField] List<Entry> m_Delegates = new List<Entry>();
         public List<Entry> triggers { get => m_Delegates; set => m_Delegates = value; }
 
-        void Execute(EventTriggerType id, BaseEventData eventData)
+        void Execute(EventTriggerType id, BaseEventData data)
         {
-            foreach (var entry in m_Delegates.ToArray())
-                if (entry.eventID == id) entry.callback?.Invoke(eventData);
+            foreach (var e in m_Delegates.ToArray())
+                if (e.eventID == id) e.callback?.Invoke(data);
         }
 
         public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
@@ -38,12 +32,5 @@ namespace UnityEngine.EventSystems
         public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
         public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
         public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-        public virtual void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Execute(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Execute(EventTriggerType.Scroll, eventData);
-        public virtual void OnBeginDrag(PointerEventData eventData) => Execute(EventTriggerType.BeginDrag, eventData);
-        public virtual void OnEndDrag(PointerEventData eventData) => Execute(EventTriggerType.EndDrag, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Execute(EventTriggerType.Submit, eventData);
-        public virtual void OnCancel(BaseEventData eventData) => Execute(EventTriggerType.Cancel, eventData);
     }
 }
