@@ -10,7 +10,6 @@ namespace UnityEngine.Networking
     public partial class DownloadHandler : IDisposable
     {
         public bool isDone { get; private set; }
-        public string error { get; protected set; }
         public byte[] data => GetData();
         public string text => GetText();
 
@@ -36,7 +35,6 @@ namespace UnityEngine.Networking
         readonly MemoryStream buffer = new MemoryStream();
         protected override bool ReceiveData(byte[] data, int dataLength) { buffer.Write(data, 0, dataLength); return true; }
         protected override byte[] GetData() => buffer.ToArray();
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
     }
 
     /// <summary>Base for handlers that process the body themselves as it streams in.</summary>
@@ -50,7 +48,6 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress { get; internal set; }
         public virtual void Dispose() { }
     }
 
@@ -70,13 +67,9 @@ namespace UnityEngine
         readonly string boundary = "standin" + Guid.NewGuid().ToString("N");
         bool multipart;
 
-        public void AddField(string fieldName, string value) => AddField(fieldName, value, Encoding.UTF8);
-        public void AddField(string fieldName, string value, Encoding e) =>
-            parts.Add(new Part { name = fieldName, content = e.GetBytes(value ?? "") });
+        public void AddField(string fieldName, string value) => parts.Add(new Part { name = fieldName, content = Encoding.UTF8.GetBytes(value ?? "") });
         public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        public void AddBinaryData(string fieldName, byte[] contents) => AddBinaryData(fieldName, contents, null, null);
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName) => AddBinaryData(fieldName, contents, fileName, null);
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
+        public void AddBinaryData(string fieldName, byte[] contents, string fileName = null, string mimeType = null)
         {
             multipart = true;
             parts.Add(new Part { name = fieldName, content = contents ?? new byte[0], fileName = fileName ?? "file.dat", mime = mimeType ?? "application/octet-stream" });

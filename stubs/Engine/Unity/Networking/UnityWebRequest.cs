@@ -26,9 +26,7 @@ namespace UnityEngine.Networking
 
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
         public const string kHttpVerbDELETE = "DELETE";
-        public const string kHttpVerbHEAD = "HEAD";
 
         /// <summary>Longest a frame waits for the network while a request is open (real milliseconds).</summary>
         public static int FrameWaitMilliseconds = 500;
@@ -66,32 +64,26 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         /// <summary>Seconds until the request is given up; 0 = no limit.</summary>
         public int timeout { get; set; }
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public bool isModifiable => operation == null;
         public float uploadProgress { get; private set; } = -1f;
         public float downloadProgress => isDone ? 1f : contentLength > 0 ? (float)downloadedBytes / contentLength : operation == null ? -1f : 0f;
         public ulong downloadedBytes { get; private set; }
-        public ulong uploadedBytes { get; private set; }
 
         public void SetRequestHeader(string name, string value)
         {
-            if (!isModifiable) throw new InvalidOperationException("UnityWebRequest has already been sent and its request headers cannot be altered");
+            if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent and its request headers cannot be altered");
             requestHeaders[name] = value;
         }
         public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
         public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -177,8 +169,9 @@ namespace UnityEngine.Networking
             Interlocked.Increment(ref posted);
             Engine.SynchronizationContext.Post(_ =>
             {
+                if (gen != generation) return;
                 Interlocked.Decrement(ref posted);
-                if (gen == generation) action();
+                action();
             }, null);
             arrived.Release();
         }
@@ -198,7 +191,6 @@ namespace UnityEngine.Networking
             responseHeaders = headers;
             contentLength = length;
             uploadProgress = 1f;
-            uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
             if (length >= 0) downloadHandler?.ContentLength((ulong)length);
         }
 
@@ -237,8 +229,8 @@ namespace UnityEngine.Networking
         public void Dispose()
         {
             Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
             cancel?.Dispose();
             cancel = null;
         }
@@ -247,8 +239,6 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, System.Text.Encoding.UTF8.GetBytes(bodyData));
 
         /// <summary>A form POST: url-encoded fields, or multipart when the form holds binary data.</summary>
         public static UnityWebRequest Post(string uri, WWWForm formData)
@@ -263,6 +253,5 @@ namespace UnityEngine.Networking
         }
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+");
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace('+', ' '));
     }
 }
