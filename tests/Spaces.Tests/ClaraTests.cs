@@ -170,6 +170,50 @@ step");
             Assert.False(chat.IsConversationActive);
         }
 
+        [Fact]
+        public void ASharedConversationOfAnotherPeerIsShownAsItStreams()
+        {
+            BuildScene();
+            var chat = Find<ClaraChatManager>();
+            var tokens = new List<string>();
+            chat.OnClaraStreamingToken += tokens.Add;
+
+            chat.AddRemoteUserMessage("Ann", "Wo geht es hin?");
+            chat.StartRemoteStreamingMessage();
+            Assert.False(Get<bool>(Find<ClaraChatUI>(), "isSendingEnabled"));
+            chat.AppendToRemoteStreamingMessage("Nach ");
+            chat.AppendToRemoteStreamingMessage("links.");
+            Assert.Equal("Nach links.", Bubbles().Last());
+            chat.FinalizeRemoteStreamingMessage("Nach links, dann geradeaus.");
+            chat.FinalizeRemoteStreamingMessage("Error: Zeitüberschreitung");
+
+            Assert.Equal(new[] { "Nach ", "links." }, tokens);
+            Assert.Equal(new[] { "Wo geht es hin?", "Nach links, dann geradeaus.", "Error: Zeitüberschreitung" }, Bubbles().Skip(1));
+            Assert.Equal("Ann", chat.GetConversationHistory()[1].SenderName);
+            Assert.Equal(4, chat.MessageCount);
+            Assert.True(Get<bool>(Find<ClaraChatUI>(), "isSendingEnabled"));
+        }
+
+        [Fact]
+        public void ANewLanguageRetranslatesOnlyAnUntouchedWelcome()
+        {
+            BuildScene();
+            var english = new Dictionary<string, string> { ["Clara.Chat.Welcome"] = "Hello, I am Clara.", ["Clara.Mode.Private"] = "Private" };
+            try
+            {
+                ClaraStrings.SetStrings(english);
+                Engine.Step();
+                Assert.Equal(new[] { "Hello, I am Clara." }, Bubbles());
+                Assert.Equal("Private", Get<TMP_Text>(Find<ClaraChatUI>(), "modeText").text);
+                Find<ClaraChatManager>().AddClaraMessage("Noch etwas");
+                ClaraStrings.SetStrings(null);
+                Engine.Step();
+                Assert.Equal(new[] { "Hello, I am Clara.", "Noch etwas" }, Bubbles());
+                Assert.Equal("Kein Mikrofon verfügbar.", ClaraStrings.Get("Clara.Mic.NoneAvailable"));
+            }
+            finally { ClaraStrings.SetStrings(null); }
+        }
+
         [Fact] // E2
         public void ChatPanelSubmitsTrimmedInputAndPlacesBubblesBySender()
         {
