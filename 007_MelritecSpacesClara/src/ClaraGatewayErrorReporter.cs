@@ -29,7 +29,7 @@ namespace Melritec.Spaces.Clara
         public void ShowAILimit(ClaraGatewayClient.GatewayLimitError limitError)
         {
             CloseStream();
-            addClaraMessage(LimitText(limitError));
+            addClaraMessage(ClaraGatewayLimitFormatter.Format(limitError));
         }
 
         public void ShowSTTError(string error)
@@ -39,7 +39,7 @@ namespace Melritec.Spaces.Clara
 
         public void ShowSTTLimit(ClaraGatewayClient.GatewayLimitError limitError)
         {
-            addClaraMessage(ClaraStrings.Get("Clara.Limit.Voice") + " " + LimitText(limitError));
+            addClaraMessage(ClaraStrings.Get("Clara.Limit.Voice") + " " + ClaraGatewayLimitFormatter.Format(limitError));
         }
 
         public void ShowNpcError(string npcName, string error)
@@ -49,7 +49,7 @@ namespace Melritec.Spaces.Clara
 
         public void ShowNpcLimit(string npcName, ClaraGatewayClient.GatewayLimitError limitError)
         {
-            addClaraMessage(npcName + ": " + LimitText(limitError));
+            addClaraMessage(npcName + ": " + ClaraGatewayLimitFormatter.Format(limitError));
         }
 
         public void MarkSuppressNextAIError()
@@ -74,22 +74,6 @@ namespace Melritec.Spaces.Clara
             {
                 streaming.EndStream();
             }
-        }
-
-        /// <summary>Whose limit it is (this user or the whole application), then when to try again.</summary>
-        private static string LimitText(ClaraGatewayClient.GatewayLimitError limitError)
-        {
-            string text = ClaraStrings.Get(limitError != null && limitError.IsClientLimit ? "Clara.Limit.Client" : "Clara.Limit.User");
-            int seconds = limitError?.retry_after_seconds ?? 0;
-            if (seconds <= 0)
-            {
-                return text;
-            }
-            // Rounded up, so "in 1 minute" never comes too early.
-            string wait = seconds < 3600
-                ? string.Format(ClaraStrings.Get("Clara.Time.Minutes"), (seconds + 59) / 60)
-                : string.Format(ClaraStrings.Get("Clara.Time.Hours"), (seconds + 3599) / 3600);
-            return text + " " + string.Format(ClaraStrings.Get("Clara.Limit.RetryIn"), wait);
         }
     }
 }

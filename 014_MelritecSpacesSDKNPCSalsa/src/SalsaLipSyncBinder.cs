@@ -28,17 +28,9 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
         // VisemeShape enum is driven by other logic.
         private static readonly VisemeShape[] AmplitudeOrder = new VisemeShape[]
         {
-            VisemeShape.Ax,
-            VisemeShape.Ah,
-            VisemeShape.Ae,
-            VisemeShape.Eh,
-            VisemeShape.Ih,
-            VisemeShape.Iy,
-            VisemeShape.Ao,
-            VisemeShape.Oh,
-            VisemeShape.Oo,
-            VisemeShape.Uh,
-            VisemeShape.Uw,
+            VisemeShape.Small,
+            VisemeShape.Medium,
+            VisemeShape.Large,
         };
 
         void Start()
@@ -122,7 +114,7 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
         }
 
         /// <summary>
-        /// Zero out the viseme blend shapes and apply each bone's VT pose so the rig starts
+        /// Zero out the viseme blend shapes and apply each bone's Rest pose so the rig starts
         /// from a known pose. Idempotent — safe to call when the rig is already at rest.
         /// Runs synchronously before <c>AddComponent&lt;Salsa&gt;()</c>.
         /// </summary>
@@ -158,23 +150,23 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
                 }
             }
 
-            // Apply the end pose of the first VT binding found for each bone.
+            // Apply the end pose of the first Rest binding found for each bone.
             var bones = new HashSet<Transform>();
             foreach (var binding in config.BoneVisemes)
             {
                 if (binding.bone == null) continue;
                 bones.Add(binding.bone);
             }
-            // Bones with no VT binding keep their current pose, and that pose becomes their viseme
+            // Bones with no Rest binding keep their current pose, and that pose becomes their viseme
             // start pose.
             foreach (var bone in bones)
             {
                 VisemeBoneBinding? bindToApply = null;
                 foreach (var binding in config.BoneVisemes)
                 {
-                    // VT is not in AmplitudeOrder, so its bone pose only serves as the rest pose
+                    // Rest is not in AmplitudeOrder, so its bone pose only serves as the rest pose
                     // here and is never registered as a viseme.
-                    if (binding.shape != VisemeShape.VT) continue;
+                    if (binding.shape != VisemeShape.Rest) continue;
                     if (binding.bone != bone) continue;
                     bindToApply = binding;
                     break;
@@ -215,7 +207,7 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
 
         /// <summary>
         /// Viseme order follows AmplitudeOrder, and shapes with no valid binding are left out
-        /// entirely, so the list can be shorter than eleven.
+        /// entirely, so the list can be shorter than three.
         /// </summary>
         private void BuildVisemes(Salsa salsa, LipSyncConfig config)
         {
@@ -315,7 +307,7 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
                         helper.maxShape = Mathf.Clamp01(binding.maxShape);
 
                         var comp = expData.components[j];
-                        comp.controlType = ExpressionComponent.ControlType.BLENDSHAPE;
+                        comp.controlType = ExpressionComponent.ControlType.Shape;
                         comp.durationOn = settings.visemeDurationOn;
                         comp.durationHold = settings.visemeDurationHold;
                         comp.durationOff = settings.visemeDurationOff;
@@ -334,7 +326,7 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
                         var binding = boneList[i];
                         var helper = expData.controllerVars[j];
                         helper.bone = binding.bone;
-                        // The start pose is the bone's local pose at this moment, which is the VT
+                        // The start pose is the bone's local pose at this moment, which is the Rest
                         // rest pose applied in Start for bones that have one.
                         helper.startTform = new TformBase(
                             binding.bone.localPosition,
@@ -355,7 +347,7 @@ namespace Melritec.Spaces.SDK.NPC.Salsa
                         helper.StoreStartTform();
 
                         var comp = expData.components[j];
-                        comp.controlType = ExpressionComponent.ControlType.BONES;
+                        comp.controlType = ExpressionComponent.ControlType.Bone;
                         comp.durationOn = settings.visemeDurationOn;
                         comp.durationHold = settings.visemeDurationHold;
                         comp.durationOff = settings.visemeDurationOff;

@@ -485,7 +485,7 @@ namespace Melritec.Spaces.SDK.NPC
 
             // Scripted calls send prior history only when the request asks for it. Otherwise they
             // send an empty list.
-            var scriptedHistory = ((request.Layers & ScriptedSpeechLayers.ConversationHistory) != 0)
+            var scriptedHistory = ((request.Layers & ClaraScriptedContextLayers.OwnHistory) != 0)
                 ? GetTrimmedForGateway()
                 : new System.Collections.Generic.List<ChatMessage>();
 
@@ -601,7 +601,7 @@ namespace Melritec.Spaces.SDK.NPC
             var list = new System.Collections.Generic.List<string>();
             // Each layer flag enables a fixed group of tool names. Flags not listed here add
             // nothing.
-            if ((layers & NPCContextLayers.UserContext) != 0)
+            if ((layers & NPCContextLayers.Session) != 0)
             {
                 list.Add("get_session_context");
                 list.Add("get_user_context");

@@ -156,7 +156,7 @@ namespace Melritec.Spaces.SDK.NPC
                 return;
             }
 
-            AddBubble(new ClaraChatMessage(ClaraChatMessage.Sender.Him, text));
+            AddBubble(new ClaraChatMessage(ClaraChatMessage.Sender.Clara, text));
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace Melritec.Spaces.SDK.NPC
                 return;
             }
 
-            var msg = new ClaraChatMessage(ClaraChatMessage.Sender.Player, message)
+            var msg = new ClaraChatMessage(ClaraChatMessage.Sender.User, message)
             {
                 SenderName = string.IsNullOrEmpty(senderName) ? "Player" : senderName
             };
@@ -265,7 +265,7 @@ namespace Melritec.Spaces.SDK.NPC
 
             if (!string.IsNullOrEmpty(fullResponse))
             {
-                var msg = new ClaraChatMessage(ClaraChatMessage.Sender.Him, fullResponse);
+                var msg = new ClaraChatMessage(ClaraChatMessage.Sender.Clara, fullResponse);
                 AddBubble(msg);
             }
         }
@@ -303,7 +303,7 @@ namespace Melritec.Spaces.SDK.NPC
             // Add is at most MaxVisibleBubbles.
             TrimToMaxVisible();
 
-            var message = new ClaraChatMessage(ClaraChatMessage.Sender.Him, "");
+            var message = new ClaraChatMessage(ClaraChatMessage.Sender.Clara, "");
             var bubble = Instantiate(bubblePrefab, messageContainer);
             bubble.SetMaxDisplayCharacters(NpcMaxDisplayCharacters);
             bubble.Initialize(message);

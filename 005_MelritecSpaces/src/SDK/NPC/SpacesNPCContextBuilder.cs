@@ -90,9 +90,9 @@ namespace Melritec.Spaces.SDK.NPC
                 }
             }
 
-            // The Events flag yields the objects section from the scene's ClaraContextProvider
+            // The Objects flag yields the objects section from the scene's ClaraContextProvider
             // components.
-            if (layers.HasFlag(NPCContextLayers.Events))
+            if (layers.HasFlag(NPCContextLayers.Objects))
             {
                 string eventsCtx = GetObjectsContext();
                 if (!string.IsNullOrEmpty(eventsCtx))

@@ -187,13 +187,13 @@ namespace Melritec.Spaces.SDK.NPC
                     // A target with no active trigger is still deferred as SPEECH_SYNC.
                     // FireTrigger looks it up again at fire time, so a trigger that becomes active
                     // later can still be hit.
-                    var timing = trigger != null ? trigger.TriggerTiming : ClaraEventTriggerTiming.SPEECH_SYNC;
+                    var timing = trigger != null ? trigger.TriggerTiming : ClaraEventTriggerTiming.SpeechPosition;
 
                     // Queue for immediate firing unless the trigger asks to be held.
                     string rawCallText = "[[" + call + "]]";
                     switch (timing)
                     {
-                        case ClaraEventTriggerTiming.SPEECH_SYNC:
+                        case ClaraEventTriggerTiming.SpeechPosition:
                             // Defer — will fire when the matching mark is reached during playback.
                             deferredSpeechSync.Add(new DeferredTrigger
                             {
@@ -201,7 +201,7 @@ namespace Melritec.Spaces.SDK.NPC
                             });
                             break;
 
-                        case ClaraEventTriggerTiming.END_OF_SPEECH:
+                        case ClaraEventTriggerTiming.EndOfSpeech:
                             deferredEndOfSpeech.Add(new DeferredTrigger
                             {
                                 Target = target, Value = value, RawCallText = rawCallText

@@ -626,7 +626,7 @@ namespace Melritec.Spaces.SDK.NPC
                 return;
             }
 
-            instance.ThinkingIndicator.CurrentState = ClaraThinkingIndicator.ThinkingState.Hidden;
+            instance.ThinkingIndicator.CurrentState = ClaraThinkingIndicator.ThinkingState.Idle;
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace Melritec.Spaces.SDK.NPC
             var action = instance.HybridMic.HandlePointerDown(stt.IsRecording, stt.IsProcessing);
             switch (action)
             {
-                case HybridMicButton.MicAction.StartNew:
+                case HybridMicButton.MicAction.StartRecording:
                     // The owner is set before StartRecording so that OnRecordingStarted, the
                     // transcription callback and any error or limit callback already find this NPC
                     // as recordingNpc.
@@ -698,7 +698,7 @@ namespace Melritec.Spaces.SDK.NPC
                     stt.SuppressNextAutoSubmit();
                     stt.StartRecording();
                     break;
-                case HybridMicButton.MicAction.StopAndSend:
+                case HybridMicButton.MicAction.StopRecording:
                     stt.StopRecording();
                     break;
             }
@@ -734,13 +734,13 @@ namespace Melritec.Spaces.SDK.NPC
 
             switch (action)
             {
-                case HybridMicButton.MicAction.StopAndSend:
+                case HybridMicButton.MicAction.StopRecording:
                     stt.StopRecording();
                     break;
                 // A discarded clip never produces a transcription callback, so ownership is
                 // released here by hand; without it recordingNpc would stay set until Update
                 // noticed the idle STT.
-                case HybridMicButton.MicAction.StopAndDiscard:
+                case HybridMicButton.MicAction.CancelRecording:
                     stt.CancelRecording();
                     OnNPCRecordingComplete();
                     break;

@@ -185,7 +185,7 @@ namespace Melritec.Spaces.SDK.NPC.Networking
         {
             if (!networkObject.HasStateAuthority)
             {
-                SetThinkingState(ThinkingState.Speaking);
+                SetThinkingState(ThinkingState.Responding);
             }
         }
 
@@ -241,7 +241,7 @@ namespace Melritec.Spaces.SDK.NPC.Networking
         {
             if (!networkObject.HasStateAuthority) return;
 
-            SetThinkingState(ThinkingState.Speaking);
+            SetThinkingState(ThinkingState.Responding);
 
             networkObject.RPC_StreamToken(token);
             // Bumping StreamVersion marks new stream content in the networked state.
@@ -294,7 +294,7 @@ namespace Melritec.Spaces.SDK.NPC.Networking
 
         private void HandlePlaybackClipStarted(AudioClip clip)
         {
-            SetThinkingState(ThinkingState.Speaking);
+            SetThinkingState(ThinkingState.Responding);
             // Set locally on every client before the authority check, so the speaking state can
             // clear idle correctly.
             instance.Config.IsSpeaking = true;
