@@ -60,12 +60,12 @@ namespace Melritec.Spaces
         {
             if (state)
             {
-                HotkeyManager.Instance.DisablePlayerMovement(SpacesInputReceiver.MovementOptions.Ground);
+                HotkeyManager.Instance.DisablePlayerMovement(SpacesInputReceiver.MovementOptions.Basic);
                 HotkeyManager.Instance.DisableToggleFlightModeHotkey();
             }
             else
             {
-                HotkeyManager.Instance.EnablePlayerMovement(SpacesInputReceiver.MovementOptions.Ground);
+                HotkeyManager.Instance.EnablePlayerMovement(SpacesInputReceiver.MovementOptions.Basic);
                 HotkeyManager.Instance.EnableToggleFlightModeHotkey();
             }
             

@@ -3,7 +3,6 @@ using UnityEngine;
 using static Melritec.Spaces.JournalTextField;
 using static Melritec.Spaces.JournalImageField;
 using Fusion;
-using ExitGames.Client.Photon;
 using UnityEngine.UI;
 using TMPro;
 

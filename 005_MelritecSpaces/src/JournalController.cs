@@ -7,9 +7,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.Events;
-using Melritec.Spaces.Platform.ServerCommunicationCore;
+using static Melritec.Spaces.Platform.ServerCommunicationCore;
 using Melritec.Spaces.Platform;
-using Melritec.Spaces.Playmaker;
 using Melritec.Spaces.PlayerRig;
 using Melritec.Spaces.Utils;
 using UnityEngine.Networking;
@@ -95,7 +94,7 @@ namespace Melritec.Spaces {
         {
             get
             {
-                return SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.XR;
+                return SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.VR;
             }
         }
 
@@ -171,7 +170,7 @@ namespace Melritec.Spaces {
                 return;
             }
 
-            if (rigManager.CurrentRigType == SpacesPlayerRigType.XR)
+            if (rigManager.CurrentRigType == SpacesPlayerRigType.VR)
             {
                 if (inWorldJournalPanel != null)
                 {
@@ -226,7 +225,7 @@ namespace Melritec.Spaces {
 
             // State here is VR when we get here, so we don't want to enable hotkeys because
             // journal was opened in VR with disabled hotkeys
-            if (rigManager.CurrentRigType != SpacesPlayerRigType.XR)
+            if (rigManager.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.EnableMenuHotkey();
             }
@@ -783,7 +782,7 @@ namespace Melritec.Spaces {
             MediaController.MediaType[] filter = new MediaController.MediaType[] { MediaController.MediaType.jpg, MediaController.MediaType.png };
             (inWorldMode ? inWorldMediaFilter : mediaFilter).SetFilterValue(filter);
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.DisableHotkeysAndRig();
             }
@@ -812,7 +811,7 @@ namespace Melritec.Spaces {
 
             (inWorldMode ? inWorldMediaBrowser : mediaBrowser).SetActive(false);
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.EnableHotkeysAndRig();
             }
@@ -892,7 +891,7 @@ namespace Melritec.Spaces {
         {
             JournalMenuInteraction.CloseAllMenus();
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.DisableHotkeysAndRig();
             }
@@ -940,7 +939,7 @@ namespace Melritec.Spaces {
 
             if (textField == null) return;
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.EnableHotkeysAndRig();
             }
@@ -955,7 +954,7 @@ namespace Melritec.Spaces {
 
         public void OnXRTitleFieldFocusStart()
         {
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 return;
             }
@@ -977,7 +976,7 @@ namespace Melritec.Spaces {
 
         public void OnXRTitleFieldFocusEnd()
         {
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 return;
             }

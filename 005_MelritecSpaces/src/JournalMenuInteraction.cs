@@ -329,9 +329,8 @@ namespace Melritec.Spaces
 
             if (toggleCoroutine != null)
             {
-                // toggleCoroutine is not cleared here, so ToggleMenu stays blocked after re-enable
-                // until it is reset elsewhere.
                 StopCoroutine(toggleCoroutine);
+                toggleCoroutine = null;
             }
 
             if (hintCoroutine != null)

@@ -11,8 +11,6 @@ using Melritec.Spaces.Utils;
 using Melritec.Spaces.Platform;
 using Fusion.XR.Shared;
 using Melritec.Spaces.MediaWallCtrl;
-using Melritec.Spaces.UI;
-using Melritec.Spaces.RuntimeEditor;
 using Battlehub.RTCommon;
 using Battlehub.RTEditor;
 using Battlehub.UIControls.DockPanels;
@@ -514,7 +512,7 @@ namespace Melritec.Spaces
                         {
                             Debug.Log("Successfully retrieved backend URL for media wall image: " + url, this.gameObject);   
                             var newContent = new MediaWall.MediaContent();
-                            newContent.type = MediaWall.ContentType.Image;
+                            newContent.type = MediaWall.ContentType.IMAGE;
                             newContent.fileURL = url;
                             mediaWall.mediaContent.Add(newContent);
                         }

@@ -1,7 +1,5 @@
-using Spaces.Common.Math.Extensions;
 using Spaces.Utils;
 using UnityEngine;
-using Debug = Spaces.Utils.Debug;
 
 namespace Melritec.Spaces
 {

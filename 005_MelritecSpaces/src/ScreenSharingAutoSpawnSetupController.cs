@@ -21,7 +21,7 @@ namespace Melritec.Spaces
         [Networked(OnChanged = nameof(OnSizeChanged)), UnitySerializeField]
         private float size { get; set; }
         [Networked(OnChanged = nameof(OnStartButtonTransformChanged))]
-        private TransformStruct startButtonTransform { get; set; }
+        private NetworkTransformStruct startButtonTransform { get; set; }
 
         /// <summary>
         /// Wires the start button to InitScreenShare. screenSharingSetup is set only here and
@@ -49,7 +49,7 @@ namespace Melritec.Spaces
             size = screenData.size;
             // A local struct shadowing the property. It is filled, then assigned as a whole so the
             // networked value changes once.
-            TransformStruct startButtonTransform = new TransformStruct();
+            NetworkTransformStruct startButtonTransform = new NetworkTransformStruct();
             startButtonTransform.position = screenData.vrStartButton.position;
             startButtonTransform.rotation = screenData.vrStartButton.rotation;
             startButtonTransform.scale = screenData.vrStartButton.localScale;

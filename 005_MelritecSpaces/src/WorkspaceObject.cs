@@ -682,7 +682,7 @@ namespace Melritec.Spaces
 
         public void RequestAuthority()
         {
-            Object.ReleaseStateAuthority();
+            Object.RequestStateAuthority();
         }
 
         /// <summary>

@@ -37,11 +37,11 @@ namespace Melritec.Spaces.Drawing
 
                     GameObject prefab;
                     // The colour-change flag and the mode together pick one of four prefabs;
-                    // SURFACE selects the 2D variants.
+                    // _2D selects the 2D variants.
                     if (pen.allowColorChange)
-                        prefab = pen.mode == DrawingPen.Mode.SURFACE ? _2DPenColorChangeablePrefab : _3DPenColorChangeablePrefab;
+                        prefab = pen.mode == DrawingPen.Mode._2D ? _2DPenColorChangeablePrefab : _3DPenColorChangeablePrefab;
                     else
-                        prefab = pen.mode == DrawingPen.Mode.SURFACE ? _2DPenPrefab : _3DPenPrefab;
+                        prefab = pen.mode == DrawingPen.Mode._2D ? _2DPenPrefab : _3DPenPrefab;
 
                     if (prefab == null)
                     {

@@ -40,8 +40,8 @@ namespace Melritec.Spaces.Drawing
                     // Looked up per placeholder; if no NetworkRunner exists the Spawn call below
                     // throws.
                     var runner = FindObjectOfType<NetworkRunner>();
-                    // Any size other than Regular uses the large prefab.
-                    GameObject prefab = location.size == Whiteboard.Size.Regular ? WhiteboardPrefab : WhiteboardLargePrefab;
+                    // Any size other than Small uses the large prefab.
+                    GameObject prefab = location.size == Whiteboard.Size.Small ? WhiteboardPrefab : WhiteboardLargePrefab;
 
                     // A missing prefab stops the whole loop, so placeholders after this one stay
                     // unspawned and visible.

@@ -346,11 +346,11 @@ namespace Melritec.Spaces.MediaWallCtrl {
             bool containsVideo = false;
             foreach (MediaWall.MediaContent content in mediaWallContent.mediaContent) {
                 switch (content.type) {
-                    case MediaWall.ContentType.Video:
+                    case MediaWall.ContentType.VIDEO:
                         containsVideo = true;
                         SetupVideoPage(content);
                         break;
-                    case MediaWall.ContentType.Image:
+                    case MediaWall.ContentType.IMAGE:
                         SetupImagePage(content);
                         break;
                 }
@@ -399,11 +399,11 @@ namespace Melritec.Spaces.MediaWallCtrl {
                 }
                 
                 switch (content.type) {
-                    case MediaWall.ContentType.Video:
+                    case MediaWall.ContentType.VIDEO:
                         containsVideo = true;
                         SetupVideoPage(content);
                         break;
-                    case MediaWall.ContentType.Image:
+                    case MediaWall.ContentType.IMAGE:
                         SetupImagePage(content);
                         break;
                 }
