@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using Spaces.SyncVars;
 using Melritec.Spaces.PlayerMovement;
 #if !UNITY_ANDROID
-using Spaces.Desktop;
 #endif
 using Melritec.Spaces.Voice;
 using System;
@@ -179,6 +178,10 @@ namespace Melritec.Spaces
         {
             RoomController.instance.OnRoomLoaded += ConnectInputReceivers;
             SceneManager.sceneLoaded += ConnectInputReceiversOnSceneLoad;
+            // Content teleports through TeleportHelper; the player is moved here (once, however
+            // often the scene is reloaded).
+            TeleportHelper.OnTeleportPlayerTo -= TeleportController.TeleportPlayerTo;
+            TeleportHelper.OnTeleportPlayerTo += TeleportController.TeleportPlayerTo;
             controllers = FindObjectsOfType<SYLERIX_XR_Controller>(true);
         }
 
@@ -264,14 +267,14 @@ namespace Melritec.Spaces
         /// Disables player/Desktop controller movement.
         ///</summary>
         ///<param name="options">Specified the types of movement to disable. All types disabled by default</param>
-        public void DisablePlayerMovement(SpacesInputReceiver.MovementOptions options = SpacesInputReceiver.MovementOptions.Walk | SpacesInputReceiver.MovementOptions.Snap | SpacesInputReceiver.MovementOptions.BackStep)
+        public void DisablePlayerMovement(SpacesInputReceiver.MovementOptions options = SpacesInputReceiver.MovementOptions.Basic | SpacesInputReceiver.MovementOptions.SnapTurn | SpacesInputReceiver.MovementOptions.BackStep)
         {
             movementModeController.EnableMovement(false);
 
             rightTeleporter.teleportEnabled = false;
             leftTeleporter.teleportEnabled = false;
 
-            if ((options & SpacesInputReceiver.MovementOptions.Snap) != 0)
+            if ((options & SpacesInputReceiver.MovementOptions.SnapTurn) != 0)
             {
                 rightTeleporter.snapTurnEnabled = false;
                 leftTeleporter.snapTurnEnabled = false;
@@ -288,14 +291,14 @@ namespace Melritec.Spaces
         /// Enables player/Desktop controller movement.
         ///</summary>
         ///<param name="options">Specifies the types of movement to enable. All types enabled by default</param>
-        public void EnablePlayerMovement(SpacesInputReceiver.MovementOptions options = SpacesInputReceiver.MovementOptions.Walk | SpacesInputReceiver.MovementOptions.Snap | SpacesInputReceiver.MovementOptions.BackStep)
+        public void EnablePlayerMovement(SpacesInputReceiver.MovementOptions options = SpacesInputReceiver.MovementOptions.Basic | SpacesInputReceiver.MovementOptions.SnapTurn | SpacesInputReceiver.MovementOptions.BackStep)
         {
             movementModeController.EnableMovement(true);
 
             rightTeleporter.teleportEnabled = true;
             leftTeleporter.teleportEnabled = true;
 
-            if ((options & SpacesInputReceiver.MovementOptions.Snap) != 0)
+            if ((options & SpacesInputReceiver.MovementOptions.SnapTurn) != 0)
             {
                 rightTeleporter.snapTurnEnabled = true;
                 leftTeleporter.snapTurnEnabled = true;

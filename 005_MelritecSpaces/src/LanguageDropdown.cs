@@ -190,6 +190,7 @@ namespace Melritec.Spaces
             // Setting this raises SelectedLocaleChanged, which calls back into
             // SetDropdownSelection.
             LocalizationSettings.SelectedLocale = selectedLocale;
+            SDK.SpacesHelper.NotifyLanguageChanged(localeCode);
         }
 
         private void OnDestroy()

@@ -32,7 +32,7 @@ namespace Melritec.Spaces
                 {
                     GameObject tmpQuiz;
 
-                    if (holder.type == LinkButton.ButtonType.ws)
+                    if (holder.type == LinkButton.ButtonType._3D)
                     {
                         tmpQuiz = Instantiate(VRButtonPrefab, holder.transform.position, holder.transform.rotation);
                         tmpQuiz.transform.SetParent(holder.transform);

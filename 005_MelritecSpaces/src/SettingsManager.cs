@@ -259,7 +259,7 @@ namespace Melritec.Spaces
         {
             if (LocalRecorder.MicrophoneType == Recorder.MicType.Photon)
             {
-                return Platform.CreateAudioInEnumerator(LocalRecorder.Logger);
+                return Photon.Voice.Platform.CreateAudioInEnumerator(LocalRecorder.Logger);
             }
             else
             {
@@ -736,18 +736,18 @@ namespace Melritec.Spaces
             // the current tab unchanged.
             if (SpacesRigManager.Instance == null)
             {
-                currentRigType = SpacesPlayerRigType.PC;
+                currentRigType = SpacesPlayerRigType.Desktop;
             }
             else
             {
                 currentRigType = SpacesRigManager.Instance.CurrentRigType;
             }
 
-            if (currentRigType == SpacesPlayerRigType.PC)
+            if (currentRigType == SpacesPlayerRigType.Desktop)
             {
                 ShowTabObjects(HelpDesktop);
             }
-            else if (currentRigType == SpacesPlayerRigType.Oculus)
+            else if (currentRigType == SpacesPlayerRigType.VR)
             {
                 ShowTabObjects(HelpVR);
             }

@@ -5,13 +5,11 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Scripting;
 using Melritec.Spaces.RPM;
-using Melritec.Spaces.SpacesUI;
 using Melritec.Spaces;
 using Melritec.Spaces.Clara.STT;
 using Melritec.Spaces.Clara.TTS;
 using Melritec.Spaces.SDK;
 using Melritec.Spaces.Utils;
-using Spaces.Emoji;
 using Melritec.Spaces.Clara;
 using System;
 using System.Linq;
@@ -32,7 +30,7 @@ namespace Melritec.Spaces
     [Networked(OnChanged = nameof(AvatarIdentifierChanged))]
     NetworkString<_32> AvatarIdentifierSync { get; set; }
     [Networked(OnChanged = nameof(PlayerInfoChanged))]
-    private ref PlayerInfoNetworkStruct PlayerInfoRef => ref MakeRef<PlayerInfoNetworkStruct>();
+    public ref PlayerInfoNetworkStruct PlayerInfoRef => ref MakeRef<PlayerInfoNetworkStruct>();
 
     public global::Spaces.SyncVars.BoolVar MuteBoolVar;
     public AudioSource playerVoiceAudioSource;

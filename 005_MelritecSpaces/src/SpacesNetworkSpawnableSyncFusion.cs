@@ -1,15 +1,11 @@
 using UnityEngine;
 using Spaces;
-using Spaces.Environment;
 using Spaces.Fusion;
 using Spaces.Utils;
 using Fusion;
 using Debug = Spaces.Utils.Debug;
-using Spaces.Common.Playmaker;
 using System;
-using Spaces.Environment.Factory;
 using Melritec.Spaces.Common.Playmaker;
-using Melritec.Spaces.Common.Networking;
 
 namespace Melritec.Spaces
 {

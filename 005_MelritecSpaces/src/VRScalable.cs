@@ -162,15 +162,15 @@ namespace Melritec.Spaces
 
             // Each button mode accepts a held button, a recent press within the grace time, or the
             // negative grace window while held.
-            if (grabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.TRIGGER &&
+            if (grabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.Trigger &&
                 (controller.TriggerPressed || controller.isWithinTriggerDownGraceTime || controller.isWithinGrabNegativeGraceTime && controller.TriggerPressed))
                 return true;
             
-            if (grabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.GRIP &&
+            if (grabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.Grip &&
                 (controller.GripPressed || controller.isWithinGripDownGraceTime ||  controller.isWithinGrabNegativeGraceTime && controller.GripPressed))
                 return true;
 
-            if (grabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.BOTH
+            if (grabbable.grabButton == BaseGrabbable.INTERACTIONBUTTON.TriggerAndGrip
                 && (controller.TriggerPressed || controller.GripPressed || controller.isWithinGripDownGraceTime || controller.isWithinTriggerDownGraceTime 
                     || controller.isWithinGrabNegativeGraceTime && (controller.TriggerPressed || controller.GripPressed)))
                 return true;

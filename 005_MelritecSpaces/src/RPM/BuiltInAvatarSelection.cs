@@ -60,9 +60,9 @@ namespace Melritec.Spaces.RPM
 	            foreach(var data in templatePagesData[i])
 		        {
                     var template = Instantiate(thumbnailPrefab, page.transform);
-		            // The thumbnail asset name is captured separately as the id passed to the
-		            // callback, so the object name carries an extra prefix.
-		            template.name = "BuiltIn Avatar"+data.thumbnail.name;
+		            // The object is named after the thumbnail asset, which is the avatar id the
+		            // lookups below compare with.
+		            template.name = data.thumbnail.name;
                     template.GetComponent<AvatarThumbnailBehaviour>().AssignThumbnail(data.thumbnail);
 		            thumbnailButtons[i].Add(template);
 
@@ -77,8 +77,7 @@ namespace Melritec.Spaces.RPM
         }
 	    private void JumpToSelectedBuiltInAvatar(string avatarID) 
 	    {
-	  	    // Compares object names with the avatar id; because names get a prefix in SetupPages,
-	  	    // this lookup only matches if the ids are written that way.
+	  	    // Compares object names with the avatar id (SetupPages names each thumbnail by id).
 	  	    var temp = thumbnailButtons.SelectMany(x => x).ToList().Find(y => y.name == avatarID);
 		    if(temp == null) 
 		    {

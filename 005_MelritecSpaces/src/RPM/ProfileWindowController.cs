@@ -7,6 +7,7 @@ using Melritec.Spaces.Platform;
 using Melritec.Spaces.PlayerRig;
 using Spaces.Common;
 using Spaces.Utils;
+using Debug = UnityEngine.Debug;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -150,7 +151,7 @@ namespace Melritec.Spaces.RPM
         private void UpdateProfileWindow()
         {
             Debug.Log("UpdateProfileWindow");
-            heightCallibrationButton.gameObject.SetActive((SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.AvatarEditor));
+            heightCallibrationButton.gameObject.SetActive((SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.VR));
 
 
             // A guest whose displayed name is only the guest suffix has no name yet, so the name

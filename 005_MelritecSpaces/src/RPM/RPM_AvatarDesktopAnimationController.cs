@@ -557,7 +557,7 @@ namespace Melritec.Spaces.RPM
             // Only the local player's instance computes movement and writes the networked structs.
             // Every other instance receives them through the OnChanged callbacks.
             if (localCharacterController == null|| !spacesAvatarSyncFusion.isLocalPlayer()) return;
-            if (Utils.Singleton<GamemodeManager>.Instance.gameMode == GameMode.Desktop)
+            if (Utils.Singleton<GamemodeManager>.Instance.gameMode == GamemodeManager.Gamemode.Default)
             {
                 // Only desktop mode publishes the pointing target, and UpdateIkVectors copies it
                 // onto the IK target on other clients.
@@ -570,7 +570,7 @@ namespace Melritec.Spaces.RPM
 
             // Movement needs both real character velocity and held axis input. Being pushed
             // without input, or pressing into a wall at zero velocity, both count as idle.
-            var isMoving = Utils.Singleton<GamemodeManager>.Instance.gameMode == GameMode.Desktop
+            var isMoving = Utils.Singleton<GamemodeManager>.Instance.gameMode == GamemodeManager.Gamemode.Default
                            && localCharacterController.velocity.magnitude > 0
                            && (Input.GetAxis(VERTICAL) != 0 || Input.GetAxis(HORIZONTAL) != 0);
 

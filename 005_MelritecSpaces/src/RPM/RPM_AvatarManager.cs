@@ -23,7 +23,7 @@ namespace Melritec.Spaces.RPM
         /// async void: exceptions from the load are not observable by the caller; results arrive
         /// only through the callbacks.
         /// </summary>
-        public async void LoadAvatar(string avatarID, Action callbackOnSuccess, Action callbackOnFail)
+        public async void LoadAvatar(string avatarID, Action callbackOnSuccess, Action callbackOnFail = null)
         {
             CompletionEventArgs args = await avatarLoader.GetAvatar(avatarID, Lod.Medium, TextureAtlas.Medium);
 

@@ -145,9 +145,9 @@ namespace Melritec.Spaces.RPM
                 var controllers = FindObjectsOfType<ControllerOffset>();
                 foreach (var c in controllers)
                 {
-                    if (c.hand == ControllerOffset.Hand.LeftHand)
+                    if (c.hand == ControllerOffset.Hand.Left)
                         avatarIK.leftHandAnchor = c.handAnchor;
-                    else if (c.hand == ControllerOffset.Hand.RightHand)
+                    else if (c.hand == ControllerOffset.Hand.Right)
                         avatarIK.rightHandAnchor = c.handAnchor;
                 }
             }

@@ -13,7 +13,7 @@ namespace Fusion
 
     /// <summary>A player of the session; the default value is "no player".</summary>
     [Serializable]
-    public struct PlayerRef : IEquatable<PlayerRef>
+    public partial struct PlayerRef : IEquatable<PlayerRef>
     {
         [SerializeField] int raw; // 0: none, else PlayerId + 1
 

@@ -1,6 +1,5 @@
 using Fusion;
 using Melritec.Spaces;
-using Melritec.Spaces.Objects;
 using UnityEngine;
 
 namespace Melritec.Spaces.Common.Playmaker

@@ -28,5 +28,11 @@ namespace Melritec.Spaces.SDK
 			IsRoomFullyLoaded = true;
 			OnRoomFullyLoaded?.Invoke();
 		}
+
+		/// <summary>Reports the app's new language code to the content.</summary>
+		public static void NotifyLanguageChanged(string languageCode)
+		{
+			OnLanguageChanged?.Invoke(languageCode);
+		}
 	}
 }
