@@ -76,20 +76,7 @@ namespace Melritec.Spaces.Clara
             }
         }
 
-        /// <summary>Whose limit it is (this user or the whole application), then when to try again.</summary>
         private static string LimitText(ClaraGatewayClient.GatewayLimitError limitError)
-        {
-            string text = ClaraStrings.Get(limitError != null && limitError.IsClientLimit ? "Clara.Limit.Client" : "Clara.Limit.User");
-            int seconds = limitError?.retry_after_seconds ?? 0;
-            if (seconds <= 0)
-            {
-                return text;
-            }
-            // Rounded up, so "in 1 minute" never comes too early.
-            string wait = seconds < 3600
-                ? string.Format(ClaraStrings.Get("Clara.Time.Minutes"), (seconds + 59) / 60)
-                : string.Format(ClaraStrings.Get("Clara.Time.Hours"), (seconds + 3599) / 3600);
-            return text + " " + string.Format(ClaraStrings.Get("Clara.Limit.RetryIn"), wait);
-        }
+            => ClaraGatewayLimitFormatter.Format(limitError);
     }
 }

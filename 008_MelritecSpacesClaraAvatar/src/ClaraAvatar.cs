@@ -1,5 +1,4 @@
 using UnityEngine;
-using Melritec.Spaces.SDK.ClaraContext;
 
 namespace Melritec.Spaces.Clara.Avatar
 {

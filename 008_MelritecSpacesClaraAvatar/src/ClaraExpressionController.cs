@@ -159,14 +159,14 @@ namespace Melritec.Spaces.Clara.Avatar
                 defaultEyeIndex = (int)defaultEyes;
                 defaultMouthIndex = (int)defaultMouth;
                 silentMouthIndex = (int)ClaraMouth.NormalSmile;
-                blinkEyeIndex = (int)ClaraEyes.LineEyes;
+                blinkEyeIndex = (int)ClaraEyes.HorizontalLines;
             }
             else
             {
                 defaultEyeIndex = (int)ClaraHumanoidEyes.CircleEyes;
                 defaultMouthIndex = (int)ClaraHumanoidMouth.ClosedSmile;
                 silentMouthIndex = (int)ClaraHumanoidMouth.ClosedSmile;
-                blinkEyeIndex = (int)ClaraHumanoidEyes.ClosedEyes;
+                blinkEyeIndex = (int)ClaraHumanoidEyes.BothClosed;
             }
 
             // The offsets are applied before the current indices are stored; both take the same
@@ -222,14 +222,14 @@ namespace Melritec.Spaces.Clara.Avatar
                 defaultEyeIndex = (int)ClaraHumanoidEyes.CircleEyes;
                 defaultMouthIndex = (int)ClaraHumanoidMouth.ClosedSmile;
                 silentMouthIndex = (int)ClaraHumanoidMouth.ClosedSmile;
-                blinkEyeIndex = (int)ClaraHumanoidEyes.ClosedEyes;
+                blinkEyeIndex = (int)ClaraHumanoidEyes.BothClosed;
             }
             else
             {
                 defaultEyeIndex = (int)defaultEyes;
                 defaultMouthIndex = (int)defaultMouth;
                 silentMouthIndex = (int)ClaraMouth.NormalSmile;
-                blinkEyeIndex = (int)ClaraEyes.LineEyes;
+                blinkEyeIndex = (int)ClaraEyes.HorizontalLines;
             }
             // Switching modes drops any shape set before, since indices from one sheet do not map
             // onto the other.
@@ -558,6 +558,21 @@ namespace Melritec.Spaces.Clara.Avatar
         //  indexing.
         // ───────────────────────────────────────────────────────
 
+        /// <summary>Humanoid presets in ClaraExpression order (Neutral … Love).</summary>
+        private static readonly (ClaraHumanoidEyes eyes, ClaraHumanoidMouth mouth)[] HumanoidExpressionPresets =
+        {
+            (ClaraHumanoidEyes.CircleEyes, ClaraHumanoidMouth.ClosedSmile),
+            (ClaraHumanoidEyes.Cute, ClaraHumanoidMouth.BigOpenSmile),
+            (ClaraHumanoidEyes.SquintEyes, ClaraHumanoidMouth.LippsPressed),
+            (ClaraHumanoidEyes.SquintEyes, ClaraHumanoidMouth.WWMouth),
+            (ClaraHumanoidEyes.CircleEyes, ClaraHumanoidMouth.OMouth),
+            (ClaraHumanoidEyes.BothClosed, ClaraHumanoidMouth.ClosedSmile),
+            (ClaraHumanoidEyes.SquintEyes, ClaraHumanoidMouth.CircleMouth),
+            (ClaraHumanoidEyes.RightWink, ClaraHumanoidMouth.OpenSmile),
+            (ClaraHumanoidEyes.BothClosed, ClaraHumanoidMouth.WWMouth),
+            (ClaraHumanoidEyes.Hearts, ClaraHumanoidMouth.OpenSmile),
+        };
+
         /// <summary>Compat property; always reports Neutral.</summary>
         public ClaraExpression CurrentExpression => ClaraExpression.Neutral;
 
@@ -565,8 +580,18 @@ namespace Melritec.Spaces.Clara.Avatar
         /// enum into blob-sheet eye + mouth indices.</summary>
         public void SetExpression(ClaraExpression expression)
         {
-            // These presets always use legacy blob-sheet indices, even in humanoid mode; a value
-            // with no case leaves the face unchanged.
+            // The humanoid sheet holds 8 shapes, so humanoid mode takes the humanoid preset of the
+            // same expression; the switch below holds the legacy blob-sheet presets. A value with
+            // no preset leaves the face unchanged.
+            if (isHumanoid)
+            {
+                if ((uint)expression < (uint)HumanoidExpressionPresets.Length)
+                {
+                    SetHumanoidEyes(HumanoidExpressionPresets[(int)expression].eyes);
+                    SetHumanoidMouth(HumanoidExpressionPresets[(int)expression].mouth);
+                }
+                return;
+            }
             switch (expression)
             {
                 case ClaraExpression.Neutral:

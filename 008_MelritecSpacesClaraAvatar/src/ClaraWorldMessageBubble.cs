@@ -139,7 +139,7 @@ namespace Melritec.Spaces.Clara.Avatar
                     bgColor = userBackgroundColor;
                     textColor = userTextColor;
                     break;
-                case ClaraChatMessage.Sender.SpeechClip:
+                case ClaraChatMessage.Sender.ClaraSpeechClip:
                     bgColor = speechClipBackgroundColor;
                     textColor = speechClipTextColor;
                     break;

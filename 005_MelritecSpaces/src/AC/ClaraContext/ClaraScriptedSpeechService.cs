@@ -39,7 +39,7 @@ namespace Melritec.Spaces.AC.ClaraContext
             // Suppress means nothing is delivered.
             var router = FindRouter();
             // Without a router every clip is delivered as Personal.
-            var route = router != null ? router.GetSpeechClipTarget(request.SourcePosition) : Melritec.Spaces.ClaraContext.SpeechClipTarget.Personal;
+            var route = router != null ? router.GetSpeechClipTarget(request.SourcePosition) : Melritec.Spaces.ClaraContext.SpeechClipTarget.PersonalClara;
             if (route == Melritec.Spaces.ClaraContext.SpeechClipTarget.Suppress)
             {
                 if (debugMode) Debug.Log("[ClaraScriptedSpeechService] Router said Suppress — ignored.");
@@ -56,17 +56,17 @@ namespace Melritec.Spaces.AC.ClaraContext
 
             // Only personal clips touch the avatar and chat; stationary clips go straight to the
             // service.
-            if (route == Melritec.Spaces.ClaraContext.SpeechClipTarget.Personal)
+            if (route == Melritec.Spaces.ClaraContext.SpeechClipTarget.PersonalClara)
             {
                 // Apply the visibility rule for personal clips: show Clara
-                // unless the manual override is enabled.
+                // unless the user switched the avatar off.
                 ApplyVisibilityRuleForPersonalClara();
 
                 // Ensure we're listening for the streaming response. The chat display
                 // doesn't need to be open.
                 EnsureChatPanelReceivesStreamingResponse(request.OpenChat);
             }
-            else if (route == Melritec.Spaces.ClaraContext.SpeechClipTarget.Stationary && debugMode)
+            else if (route == Melritec.Spaces.ClaraContext.SpeechClipTarget.StationaryClara && debugMode)
             {
                 Debug.Log("[ClaraScriptedSpeechService] Stationary route — delivering via active ClaraAIService.");
             }
@@ -102,12 +102,12 @@ namespace Melritec.Spaces.AC.ClaraContext
             // The extended recall category is requested only when NPC conversation context is
             // present.
             var recallCategory = string.IsNullOrEmpty(request.NpcConversationsContext) ? null : "extended";
-            bool retixGrounding = ((request.Layers & Melritec.Spaces.ClaraContext.ClaraScriptedContextLayers.RetiXapsWorkspace) != 0);
+            bool retixGrounding = ((request.Layers & Melritec.Spaces.ClaraContext.ClaraScriptedContextLayers.OwnHistory) != 0);
             // Stationary speech is marked as coming from a global NPC; every other route as from
             // the user.
-            var origin = route == Melritec.Spaces.ClaraContext.SpeechClipTarget.Stationary
-                ? Melritec.Spaces.Clara.ClaraRequestOrigin.GlobalNPC
-                : Melritec.Spaces.Clara.ClaraRequestOrigin.User;
+            var origin = route == Melritec.Spaces.ClaraContext.SpeechClipTarget.StationaryClara
+                ? Melritec.Spaces.Clara.ClaraRequestOrigin.Stationary
+                : Melritec.Spaces.Clara.ClaraRequestOrigin.Personal;
             // Null lets the service use its default system prompt; otherwise the minimal prompt
             // stops any persona.
             var systemPrompt = request.IncludeDefaultSystemPrompt ? null : MinimalSystemPrompt;
@@ -192,7 +192,7 @@ namespace Melritec.Spaces.AC.ClaraContext
         /// <summary>
         /// Apply the visibility rule for inbound Clara responses to a personal speech
         /// clip: show Clara via the first <see cref="Melritec.Spaces.Clara.Avatar.ClaraVisibilityController"/>
-        /// found, unless its manual override is enabled.
+        /// found, unless the user switched the avatar off.
         /// </summary>
         private static void ApplyVisibilityRuleForPersonalClara()
         {
@@ -205,8 +205,9 @@ namespace Melritec.Spaces.AC.ClaraContext
                 return;
             }
 
-            // A manual override leaves visibility unchanged, including leaving Clara hidden.
-            if (!ctrl.ManualOverrideEnabled) ctrl.Show();
+            // ManualOverrideEnabled is the avatar switch (on = shown with the chat); a user who
+            // switched her off keeps her hidden.
+            if (ctrl.ManualOverrideEnabled) ctrl.Show();
         }
 
         private static void EnsureChatPanelReceivesStreamingResponse(bool openChat)

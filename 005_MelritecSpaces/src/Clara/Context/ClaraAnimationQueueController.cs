@@ -26,12 +26,12 @@ namespace Melritec.Spaces.Clara.Context
         private static readonly Dictionary<string, ClaraBodyAnimation> AnimationNameMap = new Dictionary<string, ClaraBodyAnimation>(StringComparer.OrdinalIgnoreCase)
         {
             // One-shot gestures
-            { "wave", ClaraBodyAnimation.Wave },
-            { "wave2", ClaraBodyAnimation.Wave3 },
-            { "wave3", ClaraBodyAnimation.Wave5 },
-            { "laugh", ClaraBodyAnimation.Laugh },
+            { "wave", ClaraBodyAnimation.Wave0 },
+            { "wave2", ClaraBodyAnimation.Wave1 },
+            { "wave3", ClaraBodyAnimation.Wave2 },
+            { "laugh", ClaraBodyAnimation.Laughing },
             { "nod", ClaraBodyAnimation.Nod },
-            { "head_shake", ClaraBodyAnimation.Shake },
+            { "head_shake", ClaraBodyAnimation.HeadShake },
             { "shrug", ClaraBodyAnimation.Shrug },
             { "thumbs_up", ClaraBodyAnimation.ThumbsUp },
             { "thumbs_down", ClaraBodyAnimation.ThumbsDown },
@@ -41,13 +41,13 @@ namespace Melritec.Spaces.Clara.Context
 
             // Dance animations
             { "chicken_dance", ClaraBodyAnimation.ChickenDance },
-            { "maraschino", ClaraBodyAnimation.Maraschino },
-            { "hip_hop", ClaraBodyAnimation.HipHop },
+            { "maraschino", ClaraBodyAnimation.MarschinoStep },
+            { "hip_hop", ClaraBodyAnimation.HipHop1 },
             { "hip_hop_2", ClaraBodyAnimation.HipHop2 },
             { "hip_hop_3", ClaraBodyAnimation.HipHop3 },
-            { "rumba", ClaraBodyAnimation.Rumba },
-            { "samba", ClaraBodyAnimation.Samba },
-            { "twist", ClaraBodyAnimation.Twist },
+            { "rumba", ClaraBodyAnimation.RumbaDance },
+            { "samba", ClaraBodyAnimation.SambaDance },
+            { "twist", ClaraBodyAnimation.TwistDance },
         };
 
         /// <summary>
@@ -55,12 +55,12 @@ namespace Melritec.Spaces.Clara.Context
         /// </summary>
         private static readonly Dictionary<ClaraBodyAnimation, string> AnimationDisplayNames = new Dictionary<ClaraBodyAnimation, string>
         {
-            { ClaraBodyAnimation.Wave, "wave" },
-            { ClaraBodyAnimation.Wave3, "wave (variant 2)" },
-            { ClaraBodyAnimation.Wave5, "wave (variant 3)" },
-            { ClaraBodyAnimation.Laugh, "laughing" },
+            { ClaraBodyAnimation.Wave0, "wave" },
+            { ClaraBodyAnimation.Wave1, "wave (variant 2)" },
+            { ClaraBodyAnimation.Wave2, "wave (variant 3)" },
+            { ClaraBodyAnimation.Laughing, "laughing" },
             { ClaraBodyAnimation.Nod, "nod" },
-            { ClaraBodyAnimation.Shake, "head shake" },
+            { ClaraBodyAnimation.HeadShake, "head shake" },
             { ClaraBodyAnimation.Shrug, "shrug" },
             { ClaraBodyAnimation.ThumbsUp, "thumbs up" },
             { ClaraBodyAnimation.ThumbsUp2, "thumbs up" },
@@ -70,20 +70,20 @@ namespace Melritec.Spaces.Clara.Context
             { ClaraBodyAnimation.Yawn, "yawn" },
             { ClaraBodyAnimation.Stumble, "stumble" },
             { ClaraBodyAnimation.ChickenDance, "chicken dance" },
-            { ClaraBodyAnimation.Maraschino, "maraschino step" },
-            { ClaraBodyAnimation.HipHop, "hip hop" },
+            { ClaraBodyAnimation.MarschinoStep, "maraschino step" },
+            { ClaraBodyAnimation.HipHop1, "hip hop" },
             { ClaraBodyAnimation.HipHop2, "hip hop (variant 2)" },
             { ClaraBodyAnimation.HipHop3, "hip hop (variant 3)" },
-            { ClaraBodyAnimation.Rumba, "rumba" },
-            { ClaraBodyAnimation.Samba, "samba" },
-            { ClaraBodyAnimation.Twist, "twist" },
+            { ClaraBodyAnimation.RumbaDance, "rumba" },
+            { ClaraBodyAnimation.SambaDance, "samba" },
+            { ClaraBodyAnimation.TwistDance, "twist" },
             { ClaraBodyAnimation.Hello, "hello" },
-            { ClaraBodyAnimation.SignLanguage, "thumbs up" },
-            { ClaraBodyAnimation.Fist, "win" },
-            { ClaraBodyAnimation.Clapping, "laughing" },
-            { ClaraBodyAnimation.LookingAround, "looking around" },
-            { ClaraBodyAnimation.Dance, "dance" },
-            { ClaraBodyAnimation.Dance2, "dance (variant 2)" },
+            { ClaraBodyAnimation.Thumb, "thumbs up" },
+            { ClaraBodyAnimation.Win, "win" },
+            { ClaraBodyAnimation.Laught, "laughing" },
+            { ClaraBodyAnimation.LookingFor, "looking around" },
+            { ClaraBodyAnimation.Dance0, "dance" },
+            { ClaraBodyAnimation.Dance1, "dance (variant 2)" },
             { ClaraBodyAnimation.Jump, "jump" },
         };
 
@@ -363,7 +363,7 @@ namespace Melritec.Spaces.Clara.Context
                 yield return new WaitForSeconds(loopDuration);
 
                 // Transition to idle before releasing override to prevent visible clip change
-                animationController.PlayBodyAnimation(ClaraBodyAnimation.Idle);
+                animationController.PlayBodyAnimation(ClaraBodyAnimation.Reset);
             }
             else
             {
@@ -442,7 +442,7 @@ namespace Melritec.Spaces.Clara.Context
             if (isProcessing)
             {
                 // Snap back to idle before clearing the override
-                animationController.PlayBodyAnimation(ClaraBodyAnimation.Idle);
+                animationController.PlayBodyAnimation(ClaraBodyAnimation.Reset);
             }
 
             isProcessing = false;
@@ -534,8 +534,8 @@ namespace Melritec.Spaces.Clara.Context
         /// </summary>
         private bool TryResolveAnimation(string name, out ClaraBodyAnimation animation)
         {
-            // Friendly names are checked first, so "wave2" resolves to Wave3 and "head_shake" to
-            // Shake. Lookups ignore case.
+            // Friendly names are checked first, so "wave2" resolves to Wave1 and "head_shake" to
+            // HeadShake. Lookups ignore case.
             if (AnimationNameMap.TryGetValue(name, out animation))
             {
                 return true;

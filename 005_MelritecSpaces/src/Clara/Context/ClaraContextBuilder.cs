@@ -504,10 +504,10 @@ namespace Melritec.Spaces.Clara.Context
 
         /// <summary>
         /// Emit the requested context layers, joined with blank lines in the order
-        /// <see cref="ClaraScriptedContextLayers.FunctionTools"/> →
-        /// <see cref="ClaraScriptedContextLayers.World"/> →
+        /// <see cref="ClaraScriptedContextLayers.Functions"/> →
+        /// <see cref="ClaraScriptedContextLayers.Workspace"/> →
         /// <see cref="ClaraScriptedContextLayers.Session"/> →
-        /// <see cref="ClaraScriptedContextLayers.Object"/>.
+        /// <see cref="ClaraScriptedContextLayers.Objects"/>.
         /// </summary>
         public string BuildScriptedLayers(ClaraScriptedContextLayers layers)
         {
@@ -515,11 +515,11 @@ namespace Melritec.Spaces.Clara.Context
 
             // The layers are flags, so several can be combined. They are always emitted in this
             // fixed order, whatever order the caller combined them in.
-            if ((layers & ClaraScriptedContextLayers.FunctionTools) != 0)
+            if ((layers & ClaraScriptedContextLayers.Functions) != 0)
             {
                 AppendSection(sb, ClaraFunctionContextProvider.Instance?.BuildContextDescription());
             }
-            if ((layers & ClaraScriptedContextLayers.World) != 0)
+            if ((layers & ClaraScriptedContextLayers.Workspace) != 0)
             {
                 AppendSection(sb, BuildWorkspaceSection());
             }
@@ -527,7 +527,7 @@ namespace Melritec.Spaces.Clara.Context
             {
                 AppendSection(sb, ClaraSessionContextProvider.Instance?.BuildContextDescription());
             }
-            if ((layers & ClaraScriptedContextLayers.Object) != 0)
+            if ((layers & ClaraScriptedContextLayers.Objects) != 0)
             {
                 AppendSection(sb, BuildObjectContextSection());
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using UnityEngine;
-using Melritec.Spaces.Clara.Interaction;
 using Melritec.Spaces.ClaraContext;
 
 namespace Melritec.Spaces.Clara.Context

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Melritec.Spaces.ClaraContext;
-using Melritec.Spaces.Clara.Interaction;
 using Pritatec;
 
 namespace Melritec.Spaces.Clara.Context

@@ -89,7 +89,7 @@ namespace Melritec.Spaces.Clara.Networking
 
         /// <summary>
         /// Exit the zone. Returns true if authority release was deferred (AI/TTS still active).
-        /// Call CompleteTeardown() from the view controller when the deferred release completes.
+        /// Call ForceCleanup() from the view controller when the deferred release completes.
         /// </summary>
         public bool ExitZone()
         {
@@ -175,7 +175,7 @@ namespace Melritec.Spaces.Clara.Networking
             if (chatManager != null)
             {
                 chatManager.SuppressAIProcessing = false;
-                chatManager.RequestOrigin = ClaraRequestOrigin.DirectChat;
+                chatManager.RequestOrigin = ClaraRequestOrigin.Personal;
             }
             if (aiService != null)
                 aiService.SuppressHistoryUpdates = false;
@@ -205,7 +205,7 @@ namespace Melritec.Spaces.Clara.Networking
             if (isZoneOwner && chatManager != null)
             {
                 chatManager.SuppressAIProcessing = false;
-                chatManager.RequestOrigin = ClaraRequestOrigin.SharedContext;
+                chatManager.RequestOrigin = ClaraRequestOrigin.Stationary;
             }
             if (aiService != null)
                 aiService.SuppressHistoryUpdates = false;
@@ -336,13 +336,13 @@ namespace Melritec.Spaces.Clara.Networking
             isZoneOwner = true;
 
             // Create function parser to filter function calls from streamed display text
-            streamingFunctionParser = new ClaraFunctionParser(filterFunctionCalls: false);
+            streamingFunctionParser = new ClaraFunctionParser();
 
             // Chat manager settings
             if (chatManager != null)
             {
                 chatManager.SuppressAIProcessing = false;  // We run the AI
-                chatManager.RequestOrigin = ClaraRequestOrigin.SharedContext;
+                chatManager.RequestOrigin = ClaraRequestOrigin.Stationary;
                 chatManager.LocalSenderName = networkObject.PlayerCount > 1 ? localPlayerName : null;
 
                 // Listen for locally-submitted user messages (e.g. from UI)
@@ -403,7 +403,7 @@ namespace Melritec.Spaces.Clara.Networking
             if (chatManager != null)
             {
                 chatManager.SuppressAIProcessing = true;   // Owner runs the AI
-                chatManager.RequestOrigin = ClaraRequestOrigin.SharedContext;
+                chatManager.RequestOrigin = ClaraRequestOrigin.Stationary;
                 chatManager.LocalSenderName = networkObject.PlayerCount > 1 ? localPlayerName : null;
 
                 // Listen for locally-submitted user messages to route to owner
@@ -471,7 +471,7 @@ namespace Melritec.Spaces.Clara.Networking
             if (chatManager != null)
             {
                 chatManager.SuppressAIProcessing = false;
-                chatManager.RequestOrigin = ClaraRequestOrigin.DirectChat;
+                chatManager.RequestOrigin = ClaraRequestOrigin.Personal;
                 chatManager.LocalSenderName = null;
             }
 
@@ -718,10 +718,10 @@ namespace Melritec.Spaces.Clara.Networking
             if (!isZoneOwner || networkObject == null) return;
             // Tokens from requests with another origin, such as direct chat, are not sent to the
             // zone.
-            if (aiService == null || aiService.ActiveRequestOrigin != ClaraRequestOrigin.SharedContext) return;
+            if (aiService == null || aiService.ActiveRequestOrigin != ClaraRequestOrigin.Stationary) return;
 
             if (streamingFunctionParser == null)
-                streamingFunctionParser = new ClaraFunctionParser(filterFunctionCalls: false);
+                streamingFunctionParser = new ClaraFunctionParser();
 
             // Text held back as a possible function call is sent later by FlushBuffer in
             // HandleLocalResponseComplete.
@@ -737,7 +737,7 @@ namespace Melritec.Spaces.Clara.Networking
         private void HandleLocalResponseComplete(string fullResponse)
         {
             if (networkObject == null) return;
-            if (aiService == null || aiService.ActiveRequestOrigin != ClaraRequestOrigin.SharedContext) return;
+            if (aiService == null || aiService.ActiveRequestOrigin != ClaraRequestOrigin.Stationary) return;
 
             // Flush any remaining buffered text from the streaming parser
             string flushedText = streamingFunctionParser?.FlushBuffer();
@@ -746,7 +746,7 @@ namespace Melritec.Spaces.Clara.Networking
             streamingFunctionParser = null;
 
             // Send clean response as authoritative final text (no function calls)
-            var completeResult = new ClaraFunctionParser(filterFunctionCalls: false).ParseComplete(fullResponse);
+            var completeResult = new ClaraFunctionParser().ParseComplete(fullResponse);
             networkObject.RPC_ResponseComplete(completeResult.DisplayText);
 
             if (networkObject.HasStateAuthority)
@@ -776,7 +776,7 @@ namespace Melritec.Spaces.Clara.Networking
         private void HandleLocalError(string error)
         {
             if (networkObject == null) return;
-            if (aiService == null || aiService.ActiveRequestOrigin != ClaraRequestOrigin.SharedContext) return;
+            if (aiService == null || aiService.ActiveRequestOrigin != ClaraRequestOrigin.Stationary) return;
 
             networkObject.RPC_ClaraError(error);
             if (networkObject.HasStateAuthority)
@@ -815,7 +815,7 @@ namespace Melritec.Spaces.Clara.Networking
             // The queued message was already added to chat when it was queued, so only the
             // streaming reply is started here.
             chatManager.StartClaraStreamingMessage();
-            aiService.ProcessMessage(message, ClaraRequestOrigin.SharedContext);
+            aiService.ProcessMessage(message, ClaraRequestOrigin.Stationary);
         }
 
         // Owner receives a remote client's typed message via RPC
@@ -855,7 +855,7 @@ namespace Melritec.Spaces.Clara.Networking
 
             // Trigger streaming display and AI processing
             chatManager.StartClaraStreamingMessage();
-            aiService.ProcessMessage(message, ClaraRequestOrigin.SharedContext);
+            aiService.ProcessMessage(message, ClaraRequestOrigin.Stationary);
         }
 
         // Proxy receives user message from other players
@@ -944,7 +944,7 @@ namespace Melritec.Spaces.Clara.Networking
             Debug.Log($"[StationaryClaraNetworkBridge] Received SpeechClip broadcast: {text.Length} chars, isOwner={isZoneOwner}");
 
             // Read-only: add to chat like a Clara message
-            chatManager.AddSpeechClipMessage(text, readOnly: true);
+            chatManager.AddSpeechClipMessage(text, isForStationaryClara: true);
 
             // Owner plays TTS
             if (isZoneOwner && ttsService != null)
@@ -1039,7 +1039,7 @@ namespace Melritec.Spaces.Clara.Networking
                 }
                 else if (msgObj.IsSpeechClip)
                 {
-                    chatManager.AddSpeechClipMessage(content, readOnly: true);
+                    chatManager.AddSpeechClipMessage(content, isForStationaryClara: true);
                     logger?.AddAssistantMessage(content);
                 }
                 else

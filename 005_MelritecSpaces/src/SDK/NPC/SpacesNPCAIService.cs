@@ -485,7 +485,7 @@ namespace Melritec.Spaces.SDK.NPC
 
             // Scripted calls send prior history only when the request asks for it. Otherwise they
             // send an empty list.
-            var scriptedHistory = ((request.Layers & ScriptedSpeechLayers.ConversationHistory) != 0)
+            var scriptedHistory = ((request.Layers & ClaraScriptedContextLayers.OwnHistory) != 0)
                 ? GetTrimmedForGateway()
                 : new System.Collections.Generic.List<ChatMessage>();
 

@@ -1,0 +1,18 @@
+// Stand-in for Fusion's player lookups on the runner: which players are valid (the one local peer) and the object each player registered.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Fusion
+{
+    public partial class NetworkRunner
+    {
+        [System.NonSerialized] readonly Dictionary<PlayerRef, NetworkObject> playerObjects = new Dictionary<PlayerRef, NetworkObject>();
+
+        public bool IsPlayerValid(PlayerRef player) => IsRunning && player == LocalPeer;
+
+        public void SetPlayerObject(PlayerRef player, NetworkObject obj) => playerObjects[player] = obj;
+
+        public NetworkObject GetPlayerObject(PlayerRef player) =>
+            playerObjects.TryGetValue(player, out var obj) && obj != null ? obj : null;
+    }
+}
