@@ -58,14 +58,14 @@ namespace Melritec.Spaces.Clara.Context
             spawner = new StationaryClaraAvatarSpawner(registry, claraNetworkObjectPrefab, () => activeZone);
             bridge = GetComponent<StationaryClaraNetworkBridge>();
             if (bridge == null) bridge = gameObject.AddComponent<StationaryClaraNetworkBridge>();
-
-            SpacesHelper.OnRoomLoadingStarted += HandleRoomLoadingStarted;
-            SpacesHelper.OnRoomFullyLoaded += HandleRoomFullyLoaded;
         }
 
         private void Start()
         {
-            // A room loaded before this manager existed is set up now.
+            SpacesHelper.OnRoomLoadingStarted += HandleRoomLoadingStarted;
+            SpacesHelper.OnRoomFullyLoaded += HandleRoomFullyLoaded;
+            // Subscribed here rather than in Awake, so a room that finished loading before Start
+            // is set up once, by this check, and its avatars are not spawned twice.
             if (SpacesHelper.IsRoomFullyLoaded) HandleRoomFullyLoaded();
         }
 
