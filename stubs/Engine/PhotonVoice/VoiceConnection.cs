@@ -22,8 +22,8 @@ namespace Photon.Voice.Unity
     }
 
     /// <summary>
-    /// The voice client of the scene. With one local peer no remote voice ever arrives, so a speaker is linked only to a
-    /// remote voice of its user data that arrived earlier, which never happens here.
+    /// The voice client of the scene, as one local peer: a recorder added to transmit comes back as a voice of its user
+    /// data (a loopback), and a speaker links to the voice carrying its user data.
     /// </summary>
     public partial class VoiceConnection : VoiceComponent
     {
@@ -41,6 +41,10 @@ namespace Photon.Voice.Unity
         {
             if (recorder == null || recorders.Contains(recorder)) return false;
             recorders.Add(recorder);
+            var link = new RemoteVoiceLink();
+            link.VoiceInfo.UserData = recorder.UserData;
+            remoteVoices.Add(link);
+            RemoteVoiceAdded?.Invoke(link);
             return true;
         }
 
