@@ -95,7 +95,7 @@ namespace Melritec.Spaces {
         {
             get
             {
-                return SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.XR;
+                return SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.VR;
             }
         }
 
@@ -171,7 +171,7 @@ namespace Melritec.Spaces {
                 return;
             }
 
-            if (rigManager.CurrentRigType == SpacesPlayerRigType.XR)
+            if (rigManager.CurrentRigType == SpacesPlayerRigType.VR)
             {
                 if (inWorldJournalPanel != null)
                 {
@@ -226,7 +226,7 @@ namespace Melritec.Spaces {
 
             // State here is VR when we get here, so we don't want to enable hotkeys because
             // journal was opened in VR with disabled hotkeys
-            if (rigManager.CurrentRigType != SpacesPlayerRigType.XR)
+            if (rigManager.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.EnableMenuHotkey();
             }
@@ -783,7 +783,7 @@ namespace Melritec.Spaces {
             MediaController.MediaType[] filter = new MediaController.MediaType[] { MediaController.MediaType.jpg, MediaController.MediaType.png };
             (inWorldMode ? inWorldMediaFilter : mediaFilter).SetFilterValue(filter);
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.DisableHotkeysAndRig();
             }
@@ -812,7 +812,7 @@ namespace Melritec.Spaces {
 
             (inWorldMode ? inWorldMediaBrowser : mediaBrowser).SetActive(false);
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.EnableHotkeysAndRig();
             }
@@ -892,7 +892,7 @@ namespace Melritec.Spaces {
         {
             JournalMenuInteraction.CloseAllMenus();
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.DisableHotkeysAndRig();
             }
@@ -940,7 +940,7 @@ namespace Melritec.Spaces {
 
             if (textField == null) return;
 
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 Singleton<HotkeyManager>.Instance.EnableHotkeysAndRig();
             }
@@ -955,7 +955,7 @@ namespace Melritec.Spaces {
 
         public void OnXRTitleFieldFocusStart()
         {
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 return;
             }
@@ -977,7 +977,7 @@ namespace Melritec.Spaces {
 
         public void OnXRTitleFieldFocusEnd()
         {
-            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.XR)
+            if (SpacesRigManager.Instance.CurrentRigType != SpacesPlayerRigType.VR)
             {
                 return;
             }

@@ -12,7 +12,6 @@ using Melritec.Spaces.PlayerRig;
 using UnityEngine.EventSystems;
 using Spaces.Common;
 using Melritec.Spaces.Utils;
-using Spaces.Network.Fusion;
 
 namespace Melritec.Spaces
 {
@@ -545,9 +544,9 @@ namespace Melritec.Spaces
                 SpacesPlatformClient.instance.CheckInviteCode((SpacesPlatformClient.ApiMessage msg) => {
                     // A valid code opens the entering popup for the workspace returned by the
                     // check.
-                    FindObjectOfType<RoomEnteringPopup>().Show(msg.workspace);
+                    FindObjectOfType<RoomEnteringPopup>(true).Show(msg.workspace);
                 }, (string errormsg) => {
-                    FindObjectOfType<global::Spaces.Common.InfoPopup>().ShowText(invalidCodeText.GetLocalizedString());
+                    FindObjectOfType<global::Spaces.Common.InfoPopup>().ShowText(invalidCodeText.GetLocalizedString(), 5);
                 }, enteredCode);
             });
         }

@@ -108,7 +108,7 @@ namespace Melritec.Spaces
             {
                 Debug.Log("Event Participants are not allowed to add media objects.");
                 global::Spaces.Common.InfoPopup pop = FindObjectOfType<global::Spaces.Common.InfoPopup>();
-                pop?.ShowText("permission denied");
+                pop?.ShowText("permission denied", 5);
                 return;
             }
 

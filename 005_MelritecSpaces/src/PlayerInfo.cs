@@ -145,7 +145,7 @@ namespace Melritec.Spaces
 
             // In the XR rig the chat panel sits in the parent player menu and must be opened
             // explicitly.
-            if (SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.XRRig)
+            if (SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.VR)
             {
                 GetComponentInParent<PlayerMenu>().OpenChatPanel();
             }

@@ -96,7 +96,7 @@ namespace Melritec.Spaces
         public void TriggerScreenshotSequence()
         {
             vrActive = PlayerRig.SpacesRigManager.Instance != null &&
-                        PlayerRig.SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.ML_HandRig;
+                        PlayerRig.SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.VR;
             StartCoroutine(ScreenshotSequence());
         }
 

@@ -736,18 +736,18 @@ namespace Melritec.Spaces
             // the current tab unchanged.
             if (SpacesRigManager.Instance == null)
             {
-                currentRigType = SpacesPlayerRigType.PC;
+                currentRigType = SpacesPlayerRigType.Desktop;
             }
             else
             {
                 currentRigType = SpacesRigManager.Instance.CurrentRigType;
             }
 
-            if (currentRigType == SpacesPlayerRigType.PC)
+            if (currentRigType == SpacesPlayerRigType.Desktop)
             {
                 ShowTabObjects(HelpDesktop);
             }
-            else if (currentRigType == SpacesPlayerRigType.Oculus)
+            else if (currentRigType == SpacesPlayerRigType.VR)
             {
                 ShowTabObjects(HelpVR);
             }

@@ -21,7 +21,7 @@ namespace Melritec.Spaces.PlayerRig
         public override IEnumerator ActivateRig(SpacesPlayerRig rig, SpacesPlayerRig previousRig = null)
         {
             CurrentTargetRig = rig;
-            _activationState = RigActivationState.ActivationInProgress;
+            _activationState = RigActivationState.Activating;
 
             if (previousRig != null)
             {
@@ -54,14 +54,14 @@ namespace Melritec.Spaces.PlayerRig
             rig.MainCamera.fieldOfView = 60;
 
             CurrentTargetRig.GetComponentInChildren<SYLERIX_ScreenFader>().FadeIn();
-            _activationState = RigActivationState.ActivationComplete;
+            _activationState = RigActivationState.Active;
             yield break;
         }
 
         public override IEnumerator DeactivateRig(SpacesPlayerRig rig)
         {
             CurrentTargetRig = rig;
-            _activationState = RigActivationState.DeactivationInProgress;
+            _activationState = RigActivationState.Deactivating;
 
             CurrentTargetRig.gameObject.SetActive(false);
 

@@ -35,7 +35,7 @@ namespace Melritec.Spaces.PlayerRig
                 yield break;
             }
 
-            _activationState = RigActivationState.ActivationInProgress;
+            _activationState = RigActivationState.Activating;
 
             Debug.Log("Initializing XR Loader...");
             if (XRGeneralSettings.Instance == null)
@@ -86,7 +86,7 @@ namespace Melritec.Spaces.PlayerRig
             }
 
             CurrentTargetRig.GetComponentInChildren<SYLERIX_ScreenFader>().FadeIn();
-            _activationState = RigActivationState.ActivationComplete;
+            _activationState = RigActivationState.Active;
         }
 
         public override IEnumerator DeactivateRig(SpacesPlayerRig rig)
@@ -94,13 +94,13 @@ namespace Melritec.Spaces.PlayerRig
             CurrentTargetRig = rig;
             // Only a rig that finished activating can be deactivated. Calling this mid-activation
             // logs an error and does nothing.
-            if (_activationState != RigActivationState.ActivationComplete)
+            if (_activationState != RigActivationState.Active)
             {
                 Debug.LogError("Rig can only be deactivated, when it is active.", this);
                 yield break;
             }
 
-            _activationState = RigActivationState.DeactivationInProgress;
+            _activationState = RigActivationState.Deactivating;
 
             Debug.Log("Stopping VR...");
 

@@ -150,7 +150,7 @@ namespace Melritec.Spaces.RPM
         private void UpdateProfileWindow()
         {
             Debug.Log("UpdateProfileWindow");
-            heightCallibrationButton.gameObject.SetActive((SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.AvatarEditor));
+            heightCallibrationButton.gameObject.SetActive((SpacesRigManager.Instance.CurrentRigType == SpacesPlayerRigType.Other));
 
 
             // A guest whose displayed name is only the guest suffix has no name yet, so the name

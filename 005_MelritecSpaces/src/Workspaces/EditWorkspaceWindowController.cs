@@ -404,7 +404,7 @@ namespace Melritec.Spaces.Workspaces
             if (LocalPlayer.IsEventParticipant)
             {
                 Debug.Log("Event Participants are not allowed to add media objects.");
-                FindObjectOfType<InfoPopup>()?.ShowText("permission denied");
+                FindObjectOfType<InfoPopup>()?.ShowText("permission denied", 5);
                 return;
             }
             Platform.SpacesPlatformClient.instance.CreateWorkspace(msg =>

@@ -28,7 +28,7 @@ namespace Fusion
         public string ErrorMessage { get; internal set; }
     }
 
-    public class SessionInfo
+    public partial class SessionInfo
     {
         public string Name { get; internal set; }
         public bool IsValid => Name != null;

@@ -33,7 +33,7 @@ namespace UnityEngine
     public partial class AssetBundle : Object
     {
         public bool isStreamedSceneAssetBundle { get; private set; }
-        public string[] GetAllScenePaths() => new string[0];
+        public string[] GetAllScenePaths() => scenePaths ?? new string[0];
         public void Unload(bool unloadAllLoadedObjects) => DestroyImmediate(this);
 
         /// <summary>No bundles are loadable here.</summary>

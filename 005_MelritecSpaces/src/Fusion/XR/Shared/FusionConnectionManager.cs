@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using System.Threading.Tasks;
 using Fusion.XR.Shared.Rig;
-using Player;
 using Melritec.Spaces;
 using Spaces.Common;
 using System.Collections.Generic;
@@ -191,7 +190,7 @@ namespace Fusion.XR.Shared
             {
                 // Runs after the state update, so indicators show "disconnected" before the room
                 // changes.
-                roomController.GotoStartroom(includeSession: false);
+                roomController.GotoStartroom(keepTargetRoom: false);
             }
         }
 
