@@ -2,13 +2,15 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace Servers
 {
     /// <summary>
     /// Settings come from the command line (or environment): --port (default 5080, 0 = any free port) and each
-    /// service's own keys (see ClaraGateway). Each service maps its endpoints under its own path prefix.
+    /// service's own keys (see ClaraGateway, PlatformStore, LobbyApi). Each service maps its endpoints under its own
+    /// path prefix: /clara, /platform, /lobby.
     /// </summary>
     public static class StandInServers
     {
@@ -18,8 +20,11 @@ namespace Servers
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             int port = builder.Configuration.GetValue("port", 5080);
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+            builder.Services.AddSingleton<PlatformStore>();
             var app = builder.Build();
             ClaraGateway.Map(app);
+            PlatformApi.Map(app);
+            LobbyApi.Map(app);
             return app;
         }
 
