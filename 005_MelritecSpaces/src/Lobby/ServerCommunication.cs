@@ -121,7 +121,7 @@ namespace Melritec.Spaces.Lobby
         {
             WWWForm form = new WWWForm();
             form.AddField("client_id", client_id);
-            this.SendPostRequest<String>(BaseURL + API_POST_KEEP_ALIVE, form, callbackOnSuccess, callbackOnFail);
+            this.SendPostRequest<ApiMessage>(BaseURL + API_POST_KEEP_ALIVE, form, msg => callbackOnSuccess?.Invoke(msg.message), callbackOnFail);
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace Melritec.Spaces.Lobby
         {
             WWWForm form = new WWWForm();
             form.AddField("client_id", client_id);
-            this.SendPostRequest<String>(BaseURL + API_POST_LEAVE_SESSION, form, callbackOnSuccess, callbackOnFail);
+            this.SendPostRequest<ApiMessage>(BaseURL + API_POST_LEAVE_SESSION, form, msg => callbackOnSuccess?.Invoke(msg.message), callbackOnFail);
         }
 
         /// <summary>

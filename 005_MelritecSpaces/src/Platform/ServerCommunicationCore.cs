@@ -264,7 +264,7 @@ namespace Melritec.Spaces.Platform
                         callbackOnFail?.Invoke("Failed to parse response data.");
                     }
                 }
-                catch (System.ArgumentException ex)
+                catch (System.Exception ex) when (ex is System.ArgumentException || ex is JsonException)
                 {
                     Debug.LogException(ex);
                     callbackOnFail?.Invoke(ex.Message);
