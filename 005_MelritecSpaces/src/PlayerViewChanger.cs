@@ -6,8 +6,8 @@ using UnityEngine;
 namespace Melritec.Spaces
 {
     /// <summary>
-    /// First- or third-person view of the desktop player: the camera moves from the head back
-    /// along its view to the target distance (0 = first person). The view hotkey toggles it;
+    /// First- or third-person view of the desktop player: the camera (a child of the head's pivot)
+    /// moves back along the view to the target distance (0 = first person). The view hotkey toggles it;
     /// content can force first person. In first person the local player's own avatar is hidden.
     /// </summary>
     public class PlayerViewChanger : MonoBehaviour
