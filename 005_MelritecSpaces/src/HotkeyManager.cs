@@ -178,10 +178,6 @@ namespace Melritec.Spaces
         {
             RoomController.instance.OnRoomLoaded += ConnectInputReceivers;
             SceneManager.sceneLoaded += ConnectInputReceiversOnSceneLoad;
-            // Content teleports through TeleportHelper; the player is moved here (once, however
-            // often the scene is reloaded).
-            TeleportHelper.OnTeleportPlayerTo -= TeleportController.TeleportPlayerTo;
-            TeleportHelper.OnTeleportPlayerTo += TeleportController.TeleportPlayerTo;
             controllers = FindObjectsOfType<SYLERIX_XR_Controller>(true);
         }
 
