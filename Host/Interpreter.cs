@@ -437,6 +437,8 @@ namespace Host
                 if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
                 else SendMouse(go, "OnMouseDown");
             }
+            // A release alone goes to the object that took the press, as after a "down" on it.
+            if (phase == "up") data.pointerPress = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             if (phase != "down")
             {
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);

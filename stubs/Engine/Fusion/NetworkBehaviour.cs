@@ -86,10 +86,10 @@ namespace Fusion
     [AttributeUsage(AttributeTargets.Parameter)]
     public sealed class RpcTargetAttribute : Attribute { }
 
-    /// <summary>Who sent an RPC (the local player here).</summary>
+    /// <summary>Who sent an RPC: an RPC runs on the peer that calls it, so the local player here.</summary>
     public struct RpcInfo
     {
-        public PlayerRef Source;
+        public PlayerRef Source => NetworkRunner.LocalPeer;
     }
 
     // Attributes the weaver leaves on its output.
