@@ -51,6 +51,7 @@ namespace Melritec.Spaces.SDK.NPC.Networking
             this.debugMode = debugMode;
 
             Subscribe();
+            WireVoiceBroadcaster();
 
             if (instance.PlaybackQueue != null)
             {
@@ -231,6 +232,19 @@ namespace Melritec.Spaces.SDK.NPC.Networking
         private void HandleAuthorityChanged()
         {
             Log($"Authority changed. HasStateAuthority: {networkObject.HasStateAuthority}");
+            WireVoiceBroadcaster();
+        }
+
+        /// <summary>
+        /// The voice broadcaster beside the network object takes its role from the state authority: the
+        /// authority transmits the NPC's TTS, every other client hears it through the speaker.
+        /// </summary>
+        private void WireVoiceBroadcaster()
+        {
+            var voiceBroadcaster = networkObject.GetComponent<SpacesNPCVoiceBroadcaster>();
+            if (voiceBroadcaster == null) return;
+            if (networkObject.HasStateAuthority) voiceBroadcaster.InitializeAsAuthority(instance.Config.AudioSource);
+            else voiceBroadcaster.InitializeAsRemote();
         }
 
         #endregion
