@@ -102,5 +102,161 @@ print npc.AudioSource.isPlaying");
             Engine.Wait(1);
             Assert.Equal(2, BubbleTexts().Count);
         }
+            [Fact] // B7 (a line said through the SpacesNPC API: the manager's handler speaks it with the gateway's TTS)
+        public void SaidLineIsSpokenThroughTheNpcAudioAndShownOnce()
+        {
+            Host(NpcScene(GatewayServer.Shared.Url));
+            var npc = Npc.Config;
+            int started = 0, stopped = 0;
+            npc.OnTalkingStarted.AddListener(() => started++);
+            npc.OnTalkingStopped.AddListener(() => stopped++);
+            bool complete = false;
+            string busy = null;
+            npc.DeliverManualSpeech(new ClaraManualSpeechRequest { Text = "Willkommen im Labor.", OnComplete = () => complete = true });
+            npc.DeliverManualSpeech(new ClaraManualSpeechRequest { Text = "Noch etwas.", OnError = e => busy = e });
+
+            Assert.Equal("NPC is busy", busy);
+            Assert.True(StepUntil(() => npc.AudioSource.isPlaying));
+            Assert.Equal(new[] { "Willkommen im Labor." }, BubbleTexts());
+            Assert.False(complete);
+            Assert.True(StepUntil(() => complete));
+            Assert.False(npc.AudioSource.isPlaying);
+            Assert.Equal((1, 1), (started, stopped));
+            Assert.Equal(new[] { "assistant: Willkommen im Labor." }, npc.GetConversationHistory().Select(m => m.Role + ": " + m.Content));
+        }
+
+        [Fact]
+        public void WithoutGatewayConfigNoNpcIsWiredAndItsSpeechIsRefused()
+        {
+            Host(@"
+new manager SpacesNPCManager
+new npc SpacesNPC
+step
+call manager.SpacesNPCManager.OnSceneLoaded");
+            var npc = Object.FindObjectOfType<SpacesNPC>();
+            var errors = new List<string>();
+            npc.DeliverManualSpeech(new ClaraManualSpeechRequest { Text = "Halt!", OnError = errors.Add });
+            npc.DeliverManualSpeech(new ClaraManualSpeechRequest { Text = "  ", OnError = errors.Add });
+
+            Assert.Contains("Error: [SpacesNPCManager] No IClaraGatewayConfig found. NPCs will not function.", Logs);
+            Assert.Empty(SpacesNPCManager.Instance.NPCInstances);
+            Assert.Equal(new[] { "No manual speech handler wired", "Text is empty" }, errors);
+        }
+
+        [Fact]
+        public void NpcContextHoldsTheSectionsOfItsLayersOnly()
+        {
+            var workspace = Asset<ClaraWorkspaceContext>("ws", ("workspaceName", "Elektrolabor"), ("workspaceDescription", "Schaltungen bauen"));
+            Make<ClaraWorkspaceContextHolder>("holder", ("workspaceContext", workspace), ("lectureIndex", -1));
+            Make<ClaraContextProvider>("lamp", ("description", "leuchtet bei Strom"));
+            Make<ClaraEventTrigger>("Licht", ("activeInContext", true));
+            Make<ClaraEventTrigger>("Klingel");
+            var npc = Make<SpacesNPC>("npc", ("contextLayers", NPCContextLayers.Workspace | NPCContextLayers.Functions | NPCContextLayers.Objects));
+
+            string context = new SpacesNPCContextBuilder(npc).BuildRuntimeContext();
+            Assert.StartsWith("## Laufzeitkontext\n\n### Arbeitsraum\nName: Elektrolabor\nBeschreibung: Schaltungen bauen\n\n\n### Funktionen\n", context);
+            Assert.Contains("<trigger-event event-id=\"Licht\" name=\"Licht\" />\n", context);
+            Assert.DoesNotContain("Klingel", context);
+            Assert.EndsWith("\n\n### Objekte\n- lamp: leuchtet bei Strom", context);
+            // Layers that find nothing in the scene leave only the heading: no context at all.
+            Set(npc, "contextLayers", NPCContextLayers.Step | NPCContextLayers.Focus);
+            Assert.Null(new SpacesNPCContextBuilder(npc).BuildRuntimeContext());
+        }
+
+        [Fact]
+        public void InlineCallsFireAtTheirSpeechMarkOnArrivalOrAfterTheSpeech()
+        {
+            Host(NpcScene(GatewayServer.Shared.Url, @"
+new lamp ClaraEventTrigger
+set lamp.ClaraEventTrigger.activeInContext true
+set lamp.ClaraEventTrigger.eventName Licht
+new door ClaraEventTrigger
+set door.ClaraEventTrigger.activeInContext true
+set door.ClaraEventTrigger.eventName Tuer
+set door.ClaraEventTrigger.triggerTiming EndOfSpeech
+new radio ClaraEventTrigger
+set radio.ClaraEventTrigger.activeInContext true
+set radio.ClaraEventTrigger.eventName Musik
+set radio.ClaraEventTrigger.triggerTiming Instant
+set npc.SpacesNPC.contextLayers Functions"));
+            var fired = new Dictionary<string, float>();
+            var started = new Dictionary<string, float>();
+            float emptied = 0;
+            Action<string> onFired = id => fired[id] = Time.time;
+            ClaraEventTrigger.OnEventTriggered += onFired;
+            Npc.PlaybackQueue.OnSentencePlaybackStarted += s => started[s] = Time.time;
+            Npc.PlaybackQueue.OnQueueEmpty += () => emptied = Time.time;
+            try
+            {
+                Send("Licht, Tuer und Musik bitte");
+                Assert.True(StepUntil(() => fired.Count == 3 && Idle(), 20));
+            }
+            finally { ClaraEventTrigger.OnEventTriggered -= onFired; }
+
+            // Said at once when the call streams in, before its sentence is heard.
+            Assert.True(fired["Musik"] < started["Gut, ich löse Musik aus."]);
+            // "Gut, " of the 24 characters of a 1.45 s sentence: the mark lies 0.3 s into it.
+            Assert.InRange(fired["Licht"] - started["Gut, ich löse Licht aus."], 0.28f, 0.34f);
+            Assert.True(fired["Tuer"] >= emptied && emptied > started.Values.Max());
+            Assert.EndsWith("Gut, ich löse Licht aus.", BubbleTexts().Last().Split(" Gut, ich löse Tuer aus.")[0]);
+            Assert.DoesNotContain("[[", BubbleTexts().Last());
+        }
+
+        [Fact]
+        public void BusyNpcRejectsAnotherSenderAndReleasesAuthorityOnceIdle()
+        {
+            Host(NpcScene(GatewayServer.Shared.Url));
+            var net = Npc.NetworkObject;
+            Send("Erste Frage");
+            Assert.True(net.IsResponding);
+            var owner = net.AuthorityPlayer;
+            net.RPC_SubmitUserMessage("Ben", "Zweite Frage");
+
+            Assert.Equal("[Player:1]", owner.ToString());
+            Assert.Contains("[SpacesNPCNetworkObject] Rejecting message from Ben — NPC is busy (authority: [Player:1])", Logs);
+            Assert.True(StepUntil(() => net.AuthorityPlayer == global::Fusion.PlayerRef.None, 10));
+            Assert.True(Idle());
+            Assert.Equal(new[] { "Erste Frage", "Du hast „Erste Frage“ gesagt." }, BubbleTexts());
+        }
+
+        [Fact]
+        public void VoiceBroadcasterTransmitsOnTheAuthorityAndListensOnceAuthorityMovesAway()
+        {
+            Host(NpcScene(GatewayServer.Shared.Url));
+            var caster = Npc.NetworkObject.GetComponent<SpacesNPCVoiceBroadcaster>();
+            var state = caster.GetComponent<global::Fusion.NetworkObject>();
+            var recorder = Get<Photon.Voice.Unity.Recorder>(caster, "recorder");
+            var speaker = Get<Photon.Voice.Unity.Speaker>(caster, "speaker");
+
+            Assert.True(caster.IsAuthority && caster.IsTransmitting);
+            Assert.Equal(state.Id, recorder.UserData);
+            Assert.False(speaker.IsLinked);
+            state.ReleaseStateAuthority();
+            Assert.False(caster.IsAuthority || caster.IsTransmitting);
+            Assert.True(speaker.IsLinked);
+        }
+
+        [Fact] // G29 (error popup: a usage limit refuses the NPC's reply and the voice input)
+        public void UsageLimitIsShownInTheNpcPopupForSixSecondsAndDropsTheReply()
+        {
+            using var limited = new GatewayServer("--Gateway:Limit=0");
+            Host(NpcScene(limited.Url));
+            var popup = Object.FindObjectOfType<SpacesNPCMessagePopup>();
+            var text = popup.GetComponentInChildren<TMP_Text>();
+            var group = popup.GetComponent<CanvasGroup>();
+            Send("Hallo");
+            Assert.True(StepUntil(() => group.alpha == 1f));
+
+            Assert.StartsWith("Du hast dein Nutzungslimit erreicht. Versuche es in ", text.text);
+            Assert.True(Idle());
+            Assert.Equal(new[] { "Hallo" }, BubbleTexts());
+            Engine.Wait(7);
+            Assert.Equal(0f, group.alpha);
+            // The voice input's limit shows once, though the STT also reports an error after it.
+            Host("click npc/worldUIAnchor/#0/button down\nwait 1\nclick npc/worldUIAnchor/#0/button up");
+            Assert.True(StepUntil(() => group.alpha == 1f));
+            Engine.Wait(1);
+            Assert.Equal(2, Logs.Count(l => l.StartsWith("[SpacesNPCMessagePopup] Show: \"Du hast dein Nutzungslimit", StringComparison.Ordinal)));
+        }
     }
 }
