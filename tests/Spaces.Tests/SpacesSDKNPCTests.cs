@@ -5,6 +5,7 @@ using Melritec.Spaces.Clara.TTS;
 using Melritec.Spaces.ClaraContext;
 using Melritec.Spaces.SDK.NPC;
 using Melritec.Spaces.SDK.NPC.Networking;
+using Spaces.Common;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -257,6 +258,103 @@ set npc.SpacesNPC.contextLayers Functions"));
             Assert.True(StepUntil(() => group.alpha == 1f));
             Engine.Wait(1);
             Assert.Equal(2, Logs.Count(l => l.StartsWith("[SpacesNPCMessagePopup] Show: \"Du hast dein Nutzungslimit", StringComparison.Ordinal)));
+        }
+            static AudioClip Clip(float seconds) => AudioClip.Create("speech", (int)(24000 * seconds), 1, 24000, false);
+
+        [Fact] // G30 (the gaze driver the manager adds to an NPC with eyes)
+        public void GazeTurnsToWhoeverSpeaksStaysWhileTheNpcAnswersThenWanders()
+        {
+            SpacesPlayer.allPlayers = null;
+            Engine.BeginLoad();
+            var manager = new GameObject("manager").AddComponent<SpacesNPCManager>();
+            var npc = new GameObject("npc").AddComponent<SpacesNPC>();
+            var eyes = npc.gameObject.AddComponent<EyesConfig>();
+            var ben = new GameObject("ben");
+            ben.AddComponent<SpacesPlayer>();
+            var head = new GameObject("head").transform;
+            head.SetParent(ben.transform, false);
+            ben.AddComponent<Melritec.Spaces.SpacesAvatarSyncFusion>().HeadAnchor = head;
+            var voice = new GameObject("voice").AddComponent<AudioSource>();
+            voice.transform.SetParent(ben.transform, false);
+            voice.gameObject.AddComponent<Photon.Voice.Unity.Speaker>();
+            Engine.EndLoad();
+            manager.GetType().GetMethod("OnSceneLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(manager, null);
+            Engine.Step(2);
+
+            Assert.NotNull(npc.GetComponent<Melritec.Spaces.SDK.NPC.Runtime.SpeakerLookTargetDriver>());
+            Assert.Null(npc.GetComponent<Melritec.Spaces.SDK.NPC.Runtime.HumanoidLookAtIK>());
+            // Nobody speaks: a point 3-6 m ahead of a spot 1.5 m up, at most 8° below or 5° above it.
+            var idle = eyes.LookTarget;
+            Assert.Equal("_IdleLookTarget_npc", idle.name);
+            Assert.InRange(idle.position.z, 2.5f, 6f);
+            Assert.InRange(idle.position.y, 0.6f, 2.1f);
+
+            voice.clip = Clip(0.5f);
+            voice.Play();
+            Engine.Step();
+            Assert.Same(head, eyes.LookTarget);
+            // Ben stopped; the NPC answers: she keeps looking at him past the one-second hold.
+            Engine.Wait(0.8f);
+            npc.IsSpeaking = true;
+            Engine.Wait(2);
+            Assert.Same(head, eyes.LookTarget);
+            npc.IsSpeaking = false;
+            Engine.Wait(1.1f);
+            Assert.Same(idle, eyes.LookTarget);
+
+            // Another script's target wins until somebody starts speaking.
+            var door = new GameObject("door").transform;
+            eyes.LookTarget = door;
+            Engine.Wait(1);
+            Assert.Same(door, eyes.LookTarget);
+            voice.Play();
+            Engine.Step();
+            Assert.Same(head, eyes.LookTarget);
+        }
+
+        [Fact]
+        public void HumanoidEyesFollowTheTargetAndTheHeadTargetIsSoftClamped()
+        {
+            Engine.BeginLoad();
+            var npc = new GameObject("npc");
+            npc.AddComponent<Animator>().avatar = new Avatar();
+            Transform Bone(string name, Transform parent, Vector3 at)
+            {
+                var t = new GameObject(name).transform;
+                t.SetParent(parent, false);
+                t.localPosition = at;
+                return t;
+            }
+            var head = Bone("Head", Bone("Neck", Bone("Spine", Bone("Hips", npc.transform, new Vector3(0, 1, 0)), new Vector3(0, 0.3f, 0)), new Vector3(0, 0.2f, 0)), new Vector3(0, 0.1f, 0));
+            var leftEye = Bone("LeftEye", head, new Vector3(-0.03f, 0.05f, 0.08f));
+            Bone("RightEye", head, new Vector3(0.03f, 0.05f, 0.08f));
+            var face = new GameObject("face").AddComponent<SkinnedMeshRenderer>();
+            face.sharedMesh = new Mesh();
+            face.sharedMesh.AddBlendShapes("lookUpL", "lookDownL", "lookUpR", "lookDownR");
+            var eyes = npc.AddComponent<EyesConfig>();
+            foreach (var (field, value) in new (string, object)[] { ("eyesRenderer", face), ("headFactor", 0f), ("bodyFactor", 0f), ("leftBlendUp", "lookUpL"),
+                ("leftBlendDown", "lookDownL"), ("rightBlendUp", "lookUpR"), ("rightBlendDown", "lookDownR") })
+                Set(eyes, field, value);
+            // Eye bones that face forward (+z): pitch about x, yaw about y, no base turn; a positive x turn looks down.
+            var ik = npc.AddComponent<Melritec.Spaces.SDK.NPC.Runtime.HumanoidLookAtIK>();
+            foreach (var (field, value) in new (string, object)[] { ("eyePitchAxis", Vector3.right), ("eyeYawAxis", Vector3.up), ("eyeBaseRotationEuler", Vector3.zero), ("invertEyeVertical", true) })
+                Set(ik, field, value);
+            var target = new GameObject("target").transform;
+            target.position = head.position + new Vector3(0, 0.8f, 2f);
+            eyes.LookTarget = target;
+            Engine.EndLoad();
+            Engine.Wait(1.5f);
+
+            // The eye looks at the target but for its small saccade offset (at most 3.5° by 1.5°).
+            Assert.InRange(Vector3.Angle(leftEye.forward, target.position - leftEye.position), 0f, 3.9f);
+            Assert.Equal(new[] { 100f, 0f, 100f, 0f }, Enumerable.Range(0, 4).Select(face.GetBlendShapeWeight));
+
+            // Far to the side (90°) the head is aimed short of its 60° limit, easing in over the outer 30%.
+            target.position = head.position + new Vector3(3f, 0, 0);
+            Engine.Wait(3);
+            ik.GetType().GetMethod("OnAnimatorIK", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(ik, new object[] { 0 });
+            var aim = npc.GetComponent<Animator>().LookAtPosition - head.position;
+            Assert.InRange(Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg, 58f, 60f);
         }
     }
 }
