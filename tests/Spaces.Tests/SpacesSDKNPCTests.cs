@@ -127,6 +127,20 @@ print npc.AudioSource.isPlaying");
         }
 
         [Fact]
+        public void ScriptedMomentSendsItsPreambleAndOnlyTheReplyEntersTheHistory()
+        {
+            Host(NpcScene(GatewayServer.Shared.Url));
+            var npc = Npc.Config;
+            npc.DeliverScriptedSpeech(new ClaraScriptedSpeechRequest { Instruction = "Begrüße die Gruppe", DynamicData = "Gruppe: 3 Personen" });
+            Assert.True(StepUntil(() => npc.HasConversation && Idle()));
+
+            var history = npc.GetConversationHistory();
+            Assert.Equal("assistant", history.Single().Role);
+            Assert.StartsWith("Du hast „Begrüße die Gruppe“ gesagt. Dazu weiß ich: # Scripted Speech This is a scripted, unprompted moment", history[0].Content);
+            Assert.Equal(history[0].Content, BubbleTexts().Single());
+        }
+
+        [Fact]
         public void WithoutGatewayConfigNoNpcIsWiredAndItsSpeechIsRefused()
         {
             Host(@"
