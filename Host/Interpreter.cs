@@ -28,6 +28,7 @@ namespace Host
         readonly Dictionary<string, object> assets = new Dictionary<string, object>();
         readonly List<Component> created = new List<Component>();
         Selectable focusedField;
+        GameObject pressed;
 
         public bool Echo { get; set; }
 
@@ -437,8 +438,9 @@ namespace Host
                 if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
                 else SendMouse(go, "OnMouseDown");
             }
-            // A release alone goes to the object that took the press, as after a "down" on it.
-            if (phase == "up") data.pointerPress = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+            // A release alone goes to the object that took the last press ("down"), as the pointer's press stays with it.
+            if (phase == "down") pressed = data.pointerPress;
+            else if (phase == "up") { data.pointerPress = pressed; pressed = null; }
             if (phase != "down")
             {
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
