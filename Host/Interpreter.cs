@@ -28,8 +28,15 @@ namespace Host
         readonly Dictionary<string, object> assets = new Dictionary<string, object>();
         readonly List<Component> created = new List<Component>();
         Selectable focusedField;
+        bool started;
 
         public bool Echo { get; set; }
+
+        /// <summary>A run whose first command is not new/asset/set starts the application (its first scene, see AppScene).</summary>
+        public bool StartsApp { get; set; }
+
+        /// <summary>Building a scene: each new root object is a new object, even where one of that name is already loaded.</summary>
+        internal bool BuildsScene { get; set; }
 
         public Interpreter(TextWriter output) { this.output = output; }
 
@@ -57,7 +64,9 @@ namespace Host
             string cmd = words[0].ToLowerInvariant();
             try
             {
-                if (cmd != "new" && cmd != "asset" && cmd != "set") Flush();
+                bool editing = cmd == "new" || cmd == "asset" || cmd == "set";
+                if (!started) { started = true; if (StartsApp && !editing) AppScene.Start(); }
+                if (!editing) Flush();
                 switch (cmd)
                 {
                     case "new": New(words); break;
@@ -90,7 +99,7 @@ namespace Host
         {
             string path = Arg(words, 1);
             if (!Engine.IsLoading) Engine.BeginLoad();
-            GameObject go = FindGameObject(path);
+            GameObject go = BuildsScene && !path.Contains('/') ? (objects.TryGetValue(path, out var own) ? own : null) : FindGameObject(path);
             if (go == null)
             {
                 int slash = path.LastIndexOf('/');
@@ -160,15 +169,18 @@ namespace Host
                 else if (typeof(Component).IsAssignableFrom(t))
                 {
                     var child = Child(c, name, typeof(Transform));
-                    value = child.gameObject.AddComponent(Engine.ConcreteTypeFor(t));
+                    value = child.GetComponent(t) is Component placed && placed ? placed : child.gameObject.AddComponent(Engine.ConcreteTypeFor(t));
                 }
                 else value = BlankAsset(Engine.ConcreteTypeFor(t), name);
                 f.SetValue(c, value);
             }
         }
 
+        /// <summary>The owner's descendant of that name (an object the scene placed there), else a new child.</summary>
         static Transform Child(Component owner, string name, System.Type transformType)
         {
+            var placed = owner.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t != owner.transform && t.name == name);
+            if (placed != null) return placed;
             var go = transformType == typeof(RectTransform) ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
             go.transform.SetParent(owner.transform, false);
             return go.transform;

@@ -13,7 +13,7 @@ namespace Host
         {
             Debug.Output = Console.Out;
             Engine.Reset();
-            var interpreter = new Interpreter(Console.Out) { Echo = Console.IsInputRedirected };
+            var interpreter = new Interpreter(Console.Out) { Echo = Console.IsInputRedirected, StartsApp = true };
             interpreter.Run(Console.In);
             return 0;
         }

@@ -1,0 +1,257 @@
+using System;
+using System.IO;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    /// <summary>
+    /// The application's first scene, Main_XR_Fusion, as the scene file would hold it: written as Host's editor lines
+    /// and built whenever the scene loads (at start, and on every room change, when RoomController reloads it by name).
+    /// Engine-typed fields the lines leave empty are bound to the object's child of the field's name, made if missing.
+    /// The customization asset points the platform client and the assistant at the stand-in servers (ServerUrl).
+    /// </summary>
+    public static class AppScene
+    {
+        public const string Name = "Main_XR_Fusion";
+
+        /// <summary>Base URL of the stand-in servers (environment SPACES_SERVER, default http://127.0.0.1:5080).</summary>
+        public static string ServerUrl = Environment.GetEnvironmentVariable("SPACES_SERVER") ?? "http://127.0.0.1:5080";
+
+        /// <summary>Loads the scene as the player does at start (it is built in the next frame).</summary>
+        public static void Start()
+        {
+            SceneManager.SceneBuilders[Name] = Build;
+            SceneManager.sceneLoaded += AddFloor;
+            SceneManager.LoadScene(Name);
+            Engine.Step(1);
+        }
+
+        /// <summary>A room (an empty scene of its name, no bundles here) gets a floor to stand on.</summary>
+        static void AddFloor(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name == Name) return;
+            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
+            floor.size = new Vector3(100, 1, 100);
+            floor.transform.position = new Vector3(0, -0.5f, 0);
+            SceneManager.MoveGameObjectToScene(floor.gameObject, scene);
+        }
+
+        static void Build(Scene scene)
+        {
+            var output = new StringWriter();
+            var editor = new Interpreter(output) { BuildsScene = true };
+            editor.Run(new StringReader(Lines.Replace("{server}", ServerUrl.TrimEnd('/'))));
+            if (output.ToString().Length > 0) Debug.LogError(Name + ": " + output);
+        }
+
+        const string Lines = @"
+# Customization: the platform and the assistant's gateway of the stand-in servers; the start room is built in.
+asset customization CustomizationSetting
+set customization.ServerBaseURL {server}/platform/
+set customization.defaultAuthToken guest-token
+set customization.claraGatewayUrl {server}/clara
+set customization.claraGatewayApiKey local-key
+set customization.startRoom Startroom
+set customization.startRoomLoadMode BuiltIn
+set customization.networkRoomPrefix spaces
+asset muted BoolVar
+
+# Prefabs (an inactive holder, as prefabs are not in the scene)
+new prefabs
+set prefabs.active false
+new prefabs/roomButton RoomButton Spaces_UI_Button
+set prefabs/roomButton.RoomButton.button prefabs/roomButton
+new prefabs/roomButton/thumbnail Image AssetBundlePreview
+set prefabs/roomButton/thumbnail.AssetBundlePreview.image prefabs/roomButton/thumbnail
+new prefabs/workspaceEntry WorkspaceListEntry
+new prefabs/workspaceEntry/workspaceThumbnail Image AssetBundlePreview
+set prefabs/workspaceEntry/workspaceThumbnail.AssetBundlePreview.image prefabs/workspaceEntry/workspaceThumbnail
+new prefabs/templateButton TemplateButton
+new prefabs/templateButton/thumbnail Image AssetBundlePreview
+set prefabs/templateButton/thumbnail.AssetBundlePreview.image prefabs/templateButton/thumbnail
+new prefabs/user UserUIElement
+new prefabs/user/button Button
+new prefabs/avatar NetworkObject SpacesAvatarSyncFusion SpacesPlayer
+set prefabs/avatar.SpacesAvatarSyncFusion.MuteBoolVar muted
+new prefabs/syncvarSyncer NetworkObject FusionSyncvarSyncer
+new prefabs/workspaceSyncer NetworkObject WorkspaceSyncer
+set prefabs.active false
+
+
+# Dialogs, help and the in-world player menu
+new modal ModalInputDialog
+new confirm ConfirmDialog
+new help FirstTimeUserHelpUI
+set help.active false
+new onScreenHelp OnScreenHelp
+new playerMenu PlayerMenu
+new playerMenu/menuPanel
+set playerMenu/menuPanel.active false
+new playerMenu/menuPanel/mainMenuButton Button
+
+# Boot and state
+new customizationLoader CustomizationLoader
+set customizationLoader.CustomizationLoader.customizationSetting customization
+new platform SpacesPlatformClient
+new localPlayer LocalPlayer
+new roomLoadingHelper RoomLoadingHelper AudioSource
+new config SpacesConfig
+new contentList ContentListManager
+new accessCache UserAccessCache
+new eventSystem EventSystem
+new infoPopup InfoPopup
+new services WorkspaceController LearningRecordStore TalritroTrackingProvider EventInfoLoader GlobalEvents
+
+# Player rigs: desktop (active without a headset), mobile, VR with its two controllers
+new rigs SpacesRigManager
+new rigs/desktop SpacesDesktopPlayerRig DesktopPlayerRigActivator SpacesDesktopPlayerController DesktopMovementModeController LocalPlayerHandsController
+new rigs/desktop/head
+new rigs/desktop/head/camera Camera AudioListener PlayerViewChanger DesktopFlightController
+set rigs/desktop/head/camera.tag MainCamera
+new rigs/desktop/head/camera/fader SYLERIX_Oculus_ScreenFader
+set rigs/desktop.SpacesDesktopPlayerRig._root rigs/desktop
+set rigs/desktop.SpacesDesktopPlayerRig._head rigs/desktop/head
+set rigs/desktop.SpacesDesktopPlayerRig._camera rigs/desktop/head/camera
+set rigs/desktop.DesktopPlayerRigActivator._localHandsController rigs/desktop
+set rigs/desktop.SpacesDesktopPlayerController.cameraTransform rigs/desktop/head
+set rigs/desktop/head/camera.DesktopFlightController.firstPerson rigs/desktop
+set rigs/desktop.DesktopMovementModeController.walkController rigs/desktop
+set rigs/desktop.DesktopMovementModeController.flightController rigs/desktop/head/camera
+set rigs/desktop/head/camera.PlayerViewChanger.cameraTransform rigs/desktop/head/camera
+new rigs/mobile SpacesMobilePlayerRig
+set rigs/mobile.active false
+new rigs/mobile/camera Camera
+set rigs/mobile.SpacesMobilePlayerRig._root rigs/mobile
+set rigs/mobile.SpacesMobilePlayerRig._head rigs/mobile/camera
+set rigs/mobile.SpacesMobilePlayerRig._camera rigs/mobile/camera
+new rigs/vr SpacesVRPlayerRig
+set rigs/vr.active false
+new rigs/vr/camera Camera
+new rigs/vr/left SYLERIX_XR_Controller Teleporter
+new rigs/vr/right SYLERIX_XR_Controller Teleporter
+set rigs/vr.SpacesVRPlayerRig._root rigs/vr
+set rigs/vr.SpacesVRPlayerRig._head rigs/vr/camera
+set rigs/vr.SpacesVRPlayerRig._camera rigs/vr/camera
+set rigs.SpacesRigManager._desktopRig._rig rigs/desktop
+set rigs.SpacesRigManager._desktopRig._customActivator rigs/desktop
+set rigs.SpacesRigManager._mobileRig._rig rigs/mobile
+set rigs.SpacesRigManager._vrRig._rig rigs/vr
+new spawner PlayerSpawner
+new hotkeys HotkeyManager
+set hotkeys.HotkeyManager.muteBool muted
+set hotkeys.HotkeyManager.desktopPlayerController rigs/desktop
+set hotkeys.HotkeyManager.xr_rig rigs/vr
+set hotkeys.HotkeyManager.leftTeleporter rigs/vr/left
+set hotkeys.HotkeyManager.rightTeleporter rigs/vr/right
+set hotkeys.HotkeyManager.firstTimeUserHelpUI help
+
+# Networking: the session and its voice; the local user's avatar is spawned from the prefab
+new network FusionConnectionManager NetworkRunner FusionVoiceClient
+set network.FusionConnectionManager.userPrefab prefabs/avatar
+
+# Login: e-mail registration, event login, guest; then the name and ID of a new user
+new welcome WelcomeUI
+set welcome.active false
+new welcome/container_loginScreen
+new welcome/container_loginScreen/container_appUserlogin
+new welcome/container_loginScreen/container_appUserlogin/emailButton Button
+set welcome/container_loginScreen/container_appUserlogin/emailButton.Button.onClick welcome.WelcomeUI.StartRegister
+new welcome/container_loginScreen/container_appUserlogin/codeButton Button
+set welcome/container_loginScreen/container_appUserlogin/codeButton.Button.onClick welcome.WelcomeUI.StartRegistrationCode
+new welcome/container_loginScreen/container_appUserlogin/container_button_login_as_event_user
+new welcome/container_loginScreen/container_appUserlogin/container_button_login_as_event_user/eventLoginButton Button
+set welcome/container_loginScreen/container_appUserlogin/container_button_login_as_event_user/eventLoginButton.Button.onClick welcome.WelcomeUI.SwitchToEventUserLogin
+new welcome/container_loginScreen/container_guestLogin
+new welcome/container_loginScreen/container_guestLogin/guestButton Button
+set welcome/container_loginScreen/container_guestLogin/guestButton.Button.onClick welcome.WelcomeUI.Login
+new welcome/container_loginScreen/container_eventUserLogin
+new welcome/container_loginScreen/container_eventUserLogin/eventCodeButton Button
+set welcome/container_loginScreen/container_eventUserLogin/eventCodeButton.Button.onClick welcome.WelcomeUI.StartEditEventCode
+new welcome/container_loginScreen/container_eventUserLogin/usernameButton Button
+set welcome/container_loginScreen/container_eventUserLogin/usernameButton.Button.onClick welcome.WelcomeUI.StartEditUsername
+new welcome/container_loginScreen/container_eventUserLogin/loginCodeButton Button
+set welcome/container_loginScreen/container_eventUserLogin/loginCodeButton.Button.onClick welcome.WelcomeUI.StartEditLoginCode
+new welcome/container_loginScreen/container_eventUserLogin/container_button_login_with_email
+new welcome/container_loginScreen/container_eventUserLogin/container_button_login_with_email/emailLoginButton Button
+set welcome/container_loginScreen/container_eventUserLogin/container_button_login_with_email/emailLoginButton.Button.onClick welcome.WelcomeUI.SwitchToAppUserLogin
+new welcome/container_additionalUserInfos
+new welcome/container_additionalUserInfos/userNameButton Button
+new welcome/container_additionalUserInfos/uniqueUsernameButton Button
+new welcome/container_additionalUserInfos/finishButton Button
+set welcome/container_additionalUserInfos/finishButton.Button.onClick welcome.WelcomeUI.FinalizeRegistration
+new welcome/container_additionalUserInfos/logoutButton Button
+set welcome/container_additionalUserInfos/logoutButton.Button.onClick welcome.WelcomeUI.Logout
+
+# Main menu: its pages, the rooms list, the workspaces browser and editor, the popups
+new menu MainMenuUI
+new menu/button_Workspaces Button Image
+new menu/button_Workspaces/icon Image
+new menu/button_Workspaces/label Text
+new menu/button_Content Button Image
+new menu/button_Content/icon Image
+new menu/button_Content/label Text
+new menu/button_MediaCenter Button Image
+new menu/button_MediaCenter/icon Image
+new menu/button_MediaCenter/label Text
+new menu/button_Logout Button
+new menu/button_Leave Button
+set menu/button_Logout.Button.onClick menu.MainMenuUI.OnButtonLogout
+set menu/button_Leave.Button.onClick menu.MainMenuUI.OnButtonLeave
+new menu/content_LearningSpaces
+new menu/content_LearningSpaces/rooms RoomListManager
+set menu/content_LearningSpaces/rooms.RoomListManager.RoomButtonPrefab prefabs/roomButton
+new menu/content_Workspaces WorkspaceUIController
+new menu/content_Workspaces/workspacePage
+new menu/content_Workspaces/workspacePage/workspacesHolder
+new menu/content_Workspaces/templatePage
+new menu/content_Workspaces/templatePage/templatesHolder
+new menu/content_Workspaces/editWindow EditWorkspaceWindowController
+set menu/content_Workspaces/editWindow.EditWorkspaceWindowController.workspaceUIController menu/content_Workspaces
+set menu/content_Workspaces/editWindow.EditWorkspaceWindowController.confirmDialog confirm
+set menu/content_Workspaces/editWindow.EditWorkspaceWindowController.userSuggestionUIPrefab prefabs/user
+set menu/content_Workspaces/editWindow.EditWorkspaceWindowController.userListPrefab prefabs/user
+new menu/content_Workspaces/createWorkspaceButton Button
+new menu/content_Workspaces/publicButton Button
+new menu/content_Workspaces/sharedButton Button
+new menu/content_Workspaces/privateButton Button
+set menu/content_Workspaces.WorkspaceUIController.publicFilter.filterButton menu/content_Workspaces/publicButton
+set menu/content_Workspaces.WorkspaceUIController.publicFilter.buttonUnderscore menu/content_Workspaces/publicButton
+set menu/content_Workspaces.WorkspaceUIController.sharedFilter.filterButton menu/content_Workspaces/sharedButton
+set menu/content_Workspaces.WorkspaceUIController.sharedFilter.buttonUnderscore menu/content_Workspaces/sharedButton
+set menu/content_Workspaces.WorkspaceUIController.privateFilter.filterButton menu/content_Workspaces/privateButton
+set menu/content_Workspaces.WorkspaceUIController.privateFilter.buttonUnderscore menu/content_Workspaces/privateButton
+set menu/content_Workspaces/publicButton.Button.onClick menu/content_Workspaces.WorkspaceUIController.ShowPublicWorkspaces
+set menu/content_Workspaces/sharedButton.Button.onClick menu/content_Workspaces.WorkspaceUIController.ShowSharedWorkspaces
+set menu/content_Workspaces/privateButton.Button.onClick menu/content_Workspaces.WorkspaceUIController.ShowPrivateWorkspaces
+set menu/content_Workspaces/createWorkspaceButton.Button.onClick menu/content_Workspaces.WorkspaceUIController.OpenTemplatePage
+set menu/content_Workspaces.WorkspaceUIController.workspaceListEntryPrefab prefabs/workspaceEntry
+set menu/content_Workspaces.WorkspaceUIController.templateButtonPrefab prefabs/templateButton
+set menu/content_Workspaces.WorkspaceUIController.templateButtonPrefabCustomWorkspace prefabs/templateButton
+new menu/content_Settings Melritec.Spaces.SettingsManager
+new menu/roomEnteringPopup RoomEnteringPopup
+new menu/mediumEditingPopup MediumEditingPopup
+set playerMenu/menuPanel/mainMenuButton.Button.onClick menu.MainMenuUI.OpenMenu
+
+# Runtime editor of the edit mode
+new editMode EditModeController
+set editMode.EditModeController.playerMenu playerMenu
+set editMode.EditModeController.playerCamera rigs/desktop/head/camera
+set editMode.EditModeController._FPController rigs/desktop
+new editMode/editor RuntimeEditor
+new editMode/editorCamera Camera RTECamera
+new gamemode GamemodeManager
+
+# Room controller and the hand-off from the start room to login and menu
+new startMenu StartMenuUI
+set startMenu.StartMenuUI.welcomeUI welcome
+set startMenu.StartMenuUI.mainMenu menu
+new roomController RoomController RoomControllerSDKLink
+set roomController.RoomController.startMenu startMenu
+set roomController.RoomController.firstTimeUserHelpUI help
+set roomController.RoomController.playerSpawner spawner
+set roomController.RoomController.SyncvarSyncerPrefab prefabs/syncvarSyncer
+set roomController.RoomController.WorkspaceSyncerPrefab prefabs/workspaceSyncer
+";
+    }
+}
