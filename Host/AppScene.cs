@@ -55,6 +55,14 @@ set customization.claraGatewayApiKey local-key
 set customization.startRoom Startroom
 set customization.startRoomLoadMode BuiltIn
 set customization.networkRoomPrefix spaces
+set customization.showEventUserLogin true
+asset avatar-builtin-1 Sprite
+asset avatar-builtin-2 Sprite
+asset avatars RPM_BuiltInAvatarList
+set avatars.builtInAvatar {} {}
+set avatars.builtInAvatar.0.thumbnail avatar-builtin-1
+set avatars.builtInAvatar.1.thumbnail avatar-builtin-2
+set customization.builtinAvatarList avatars
 asset muted BoolVar
 
 # Prefabs (an inactive holder, as prefabs are not in the scene)
@@ -104,8 +112,8 @@ new infoPopup InfoPopup
 new services WorkspaceController LearningRecordStore TalritroTrackingProvider EventInfoLoader GlobalEvents
 
 # Player rigs: desktop (active without a headset), mobile, VR with its two controllers
-new rigs SpacesRigManager
-new rigs/desktop SpacesDesktopPlayerRig DesktopPlayerRigActivator SpacesDesktopPlayerController DesktopMovementModeController LocalPlayerHandsController
+new rigs SpacesRigManager DesktopPlayerRigActivator MobilePlayerRigActivator LocalPlayerHandsController
+new rigs/desktop SpacesDesktopPlayerRig SpacesDesktopPlayerController DesktopMovementModeController
 new rigs/desktop/head
 new rigs/desktop/head/camera Camera AudioListener PlayerViewChanger DesktopFlightController
 set rigs/desktop/head/camera.tag MainCamera
@@ -113,7 +121,8 @@ new rigs/desktop/head/camera/fader SYLERIX_Oculus_ScreenFader
 set rigs/desktop.SpacesDesktopPlayerRig._root rigs/desktop
 set rigs/desktop.SpacesDesktopPlayerRig._head rigs/desktop/head
 set rigs/desktop.SpacesDesktopPlayerRig._camera rigs/desktop/head/camera
-set rigs/desktop.DesktopPlayerRigActivator._localHandsController rigs/desktop
+set rigs.DesktopPlayerRigActivator._localHandsController rigs
+set rigs.MobilePlayerRigActivator._localHandsController rigs
 set rigs/desktop.SpacesDesktopPlayerController.cameraTransform rigs/desktop/head
 set rigs/desktop/head/camera.DesktopFlightController.firstPerson rigs/desktop
 set rigs/desktop.DesktopMovementModeController.walkController rigs/desktop
@@ -122,6 +131,7 @@ set rigs/desktop/head/camera.PlayerViewChanger.cameraTransform rigs/desktop/head
 new rigs/mobile SpacesMobilePlayerRig
 set rigs/mobile.active false
 new rigs/mobile/camera Camera
+new rigs/mobile/camera/fader SYLERIX_Oculus_ScreenFader
 set rigs/mobile.SpacesMobilePlayerRig._root rigs/mobile
 set rigs/mobile.SpacesMobilePlayerRig._head rigs/mobile/camera
 set rigs/mobile.SpacesMobilePlayerRig._camera rigs/mobile/camera
@@ -134,7 +144,8 @@ set rigs/vr.SpacesVRPlayerRig._root rigs/vr
 set rigs/vr.SpacesVRPlayerRig._head rigs/vr/camera
 set rigs/vr.SpacesVRPlayerRig._camera rigs/vr/camera
 set rigs.SpacesRigManager._desktopRig._rig rigs/desktop
-set rigs.SpacesRigManager._desktopRig._customActivator rigs/desktop
+set rigs.SpacesRigManager._desktopRig._customActivator rigs.DesktopPlayerRigActivator
+set rigs.SpacesRigManager._mobileRig._customActivator rigs.MobilePlayerRigActivator
 set rigs.SpacesRigManager._mobileRig._rig rigs/mobile
 set rigs.SpacesRigManager._vrRig._rig rigs/vr
 new spawner PlayerSpawner
@@ -153,6 +164,14 @@ set network.FusionConnectionManager.userPrefab prefabs/avatar
 # Login: e-mail registration, event login, guest; then the name and ID of a new user
 new welcome WelcomeUI
 set welcome.active false
+set welcome.WelcomeUI.emailPlaceholder {""m_TableEntryReference"":""E-mail address""}
+set welcome.WelcomeUI.codePlaceholder {""m_TableEntryReference"":""Code""}
+set welcome.WelcomeUI.registrationCodePlaceholder {""m_TableEntryReference"":""Code from the e-mail""}
+set welcome.WelcomeUI.confirmationCodeSent {""m_TableEntryReference"":""A code was sent to {0}.""}
+set welcome.WelcomeUI.invalidEmail {""m_TableEntryReference"":""Please enter a valid e-mail address.""}
+set welcome.WelcomeUI.displayNamePlaceholder {""m_TableEntryReference"":""Name""}
+set welcome.WelcomeUI.userIdPlaceholder {""m_TableEntryReference"":""ID""}
+set welcome.WelcomeUI.selectNameAndId {""m_TableEntryReference"":""Please choose a name and an ID.""}
 new welcome/container_loginScreen
 new welcome/container_loginScreen/container_appUserlogin
 new welcome/container_loginScreen/container_appUserlogin/emailButton Button
@@ -185,6 +204,12 @@ set welcome/container_additionalUserInfos/logoutButton.Button.onClick welcome.We
 
 # Main menu: its pages, the rooms list, the workspaces browser and editor, the popups
 new menu MainMenuUI
+set menu.MainMenuUI.enterInviteCodeText {""m_TableEntryReference"":""Invite code""}
+set menu.MainMenuUI.invalidCodeText {""m_TableEntryReference"":""This code is not valid.""}
+set menu.MainMenuUI.logoutDialogTitle {""m_TableEntryReference"":""Log out""}
+set menu.MainMenuUI.logoutDialogAllDevices {""m_TableEntryReference"":""On all devices""}
+set menu.MainMenuUI.logoutDialogConfirmButton {""m_TableEntryReference"":""Log out""}
+set menu.MainMenuUI.logoutDialogCancelButton {""m_TableEntryReference"":""Cancel""}
 new menu/button_Workspaces Button Image
 new menu/button_Workspaces/icon Image
 new menu/button_Workspaces/label Text

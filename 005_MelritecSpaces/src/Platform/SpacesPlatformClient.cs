@@ -20,7 +20,7 @@ namespace Melritec.Spaces.Platform
     /// </summary>
     public class SpacesPlatformClient : ServerCommunicationCore
     {
-        public const string PPREF_AUTH_TOKEN = "Spaces.User.AuthToken";
+        public const string PPREF_AUTH_TOKEN = "Spaces.Authorization.Token";
         public const string PPREF_TALRITRO_JWT = "Spaces.User.Talritro.JWT";
         public const string PPREF_GUEST_ORG_NAME = "Spaces.Guest.OrgName";
         public const string PPREF_GUEST_ORG_ID = "Spaces.Guest.OrgId";

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Melritec.Spaces;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Servers;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Spaces.Tests
+{
+    /// <summary>The stand-in servers in-process on a free port, with the platform's store at hand (codes the platform mails).</summary>
+    public sealed class PlatformServer
+    {
+        static readonly Lazy<PlatformServer> shared = new Lazy<PlatformServer>(() => new PlatformServer());
+        public static PlatformServer Shared => shared.Value;
+
+        readonly WebApplication app;
+        /// <summary>http://127.0.0.1:PORT, what Host's SPACES_SERVER holds.</summary>
+        public string Url { get; }
+        public PlatformStore Store => app.Services.GetRequiredService<PlatformStore>();
+
+        PlatformServer()
+        {
+            app = StandInServers.Create(new[] { "--port=0" });
+            System.Threading.Tasks.Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
+            Url = app.Urls.First();
+        }
+
+        /// <summary>The code the platform sent to the address last.</summary>
+        public string CodeFor(string email) { lock (Store) return Store.RegistrationCodes.Last(c => c.Value == email).Key; }
+
+        /// <summary>An event's login code for the role.</summary>
+        public (string eventCode, string loginCode) EventCodes(string role)
+        {
+            lock (Store) { var ev = Store.Events[0]; return (ev.code, ev.loginCodes.First(c => c.Value == role).Key); }
+        }
+    }
+
+    /// <summary>
+    /// Base of the tests of the application's start: Host builds the first scene, as the app does, against the
+    /// in-process servers. The project's static events and flags (one process per run in the app) start clear.
+    /// </summary>
+    public abstract class AppTest : EngineTest
+    {
+        protected static PlatformServer Server => PlatformServer.Shared;
+        readonly StringWriter output = new StringWriter();
+        readonly global::Host.Interpreter host;
+
+        protected AppTest()
+        {
+            foreach (var t in typeof(RoomController).Assembly.GetTypes())
+                foreach (var e in t.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    t.GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
+            LocalPlayer.OnLocalDisplayNameChanged = LocalPlayer.OnLocalUniqueNameChanged = LocalPlayer.OnLocalAvatarIDChanged = null;
+            LocalPlayer.HasLoggedIn = false;
+            LearningRecordCache.Clear();
+            typeof(RoomController).GetProperty("InStartroom").SetValue(null, true);
+            typeof(RoomController).GetMethod("ResetRoomTransitionDepth", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            global::Host.AppScene.ServerUrl = Server.Url;
+            host = new global::Host.Interpreter(output) { StartsApp = true };
+        }
+
+        /// <summary>Runs typed commands in the app (the first ones start it) and returns what they printed and logged.</summary>
+        protected string App(string lines)
+        {
+            var prev = Debug.Output;
+            Debug.Output = output;
+            output.GetStringBuilder().Clear();
+            try { host.Run(new StringReader(lines)); }
+            finally { Debug.Output = prev; }
+            return output.ToString();
+        }
+
+        protected static T Find<T>() where T : Object => Object.FindObjectOfType<T>(true);
+
+        protected const string Email = "welcome/container_loginScreen/container_appUserlogin/emailButton";
+        protected const string Code = "welcome/container_loginScreen/container_appUserlogin/codeButton";
+        protected const string Guest = "welcome/container_loginScreen/container_guestLogin/guestButton";
+        protected const string EventLogin = "welcome/container_loginScreen/container_eventUserLogin";
+        protected const string EmailLogin = EventLogin + "/container_button_login_with_email/emailLoginButton";
+
+        /// <summary>Typed input into the dialog a button opens.</summary>
+        protected static string Input(string button, string text) => $"click {button}\ntype modal/inputField {text}\nkey Return\nwait 0.5\n";
+
+        /// <summary>A new user registers by e-mail with the code the platform sent, gives name and ID, and reaches the main menu.</summary>
+        protected string Register(string email, string name)
+        {
+            string log = App("wait 1\nclick " + EmailLogin + "\n" + Input(Email, email));
+            return log + App(Input(Code, Server.CodeFor(email))
+                + Input("welcome/container_additionalUserInfos/userNameButton", name)
+                + Input("welcome/container_additionalUserInfos/uniqueUsernameButton", name)
+                + "click welcome/container_additionalUserInfos/finishButton\nwait 1\n");
+        }
+    }
+}
