@@ -56,6 +56,8 @@ set customization.startRoom Startroom
 set customization.startRoomLoadMode BuiltIn
 set customization.networkRoomPrefix spaces
 set customization.showEventUserLogin true
+set customization.hasMainCampus true
+set customization.campusName Melritec Campus
 asset avatar-builtin-1 Sprite
 asset avatar-builtin-2 Sprite
 asset avatars RPM_BuiltInAvatarList
@@ -223,6 +225,9 @@ new menu/button_Logout Button
 new menu/button_Leave Button
 set menu/button_Logout.Button.onClick menu.MainMenuUI.OnButtonLogout
 set menu/button_Leave.Button.onClick menu.MainMenuUI.OnButtonLeave
+new menu/content_Campus
+new menu/content_Campus/enterCampusButton Button
+set menu/content_Campus/enterCampusButton.Button.onClick menu.MainMenuUI.EnterCampus
 new menu/content_LearningSpaces
 new menu/content_LearningSpaces/rooms RoomListManager
 set menu/content_LearningSpaces/rooms.RoomListManager.RoomButtonPrefab prefabs/roomButton

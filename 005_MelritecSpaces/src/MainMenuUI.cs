@@ -205,8 +205,8 @@ namespace Melritec.Spaces
             // GetComponentsInChildren includes the button's own Image at index 0, so index 1 is
             // the first Image below it. Every button passed here needs at least one child Image
             // and a child Text, or these lines throw.
-            button.GetComponentsInChildren<Image>()[1].color = new Color(1, 1, 1, 1);
-            button.GetComponentInChildren<Text>().color = new Color(1, 1, 1, 1);
+            button.GetComponentsInChildren<Image>(true)[1].color = new Color(1, 1, 1, 1);
+            button.GetComponentInChildren<Text>(true).color = new Color(1, 1, 1, 1);
         }
 
         void SetButtonDisabled(Button button)
@@ -217,8 +217,8 @@ namespace Melritec.Spaces
             color.a = 0;
             button.GetComponent<Image>().color = color;
             
-            button.GetComponentsInChildren<Image>()[1].color = new Color(1, 1, 1, 0.5f);
-            button.GetComponentInChildren<Text>().color = new Color(1, 1, 1, 0.5f);
+            button.GetComponentsInChildren<Image>(true)[1].color = new Color(1, 1, 1, 0.5f);
+            button.GetComponentInChildren<Text>(true).color = new Color(1, 1, 1, 0.5f);
         }
 
         public void UpdateScreen()

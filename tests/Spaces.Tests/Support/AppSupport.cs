@@ -85,6 +85,46 @@ namespace Spaces.Tests
         /// <summary>Typed input into the dialog a button opens.</summary>
         protected static string Input(string button, string text) => $"click {button}\ntype modal/inputField {text}\nkey Return\nwait 0.5\n";
 
+        /// <summary>
+        /// A user (with a built-in avatar) who signed in on an earlier run (token, e-mail and profile kept): the app starts straight into the
+        /// main menu. Returns the platform's record of the user.
+        /// </summary>
+        protected PlatformStore.User SignedIn(string name, string eventRole = null)
+        {
+            PlatformStore.User user;
+            string token;
+            lock (Server.Store)
+            {
+                user = Server.Store.NewUser(name.ToLowerInvariant() + "." + System.Guid.NewGuid().ToString("N") + "@example.org", Server.Store.DefaultOrg.id);
+                user.username = name;
+                user.unique_username = Server.Store.UniqueName(name, user);
+                user.rpm_avatar_id = "avatar-builtin-1";
+                token = Server.Store.IssueToken(user);
+                if (eventRole != null)
+                {
+                    user.event_code = Server.Store.Events[0].code;
+                    user.event_role = eventRole;
+                    user.talritro_jwt = "jwt." + user.uuid;
+                    PlayerPrefs.SetString("Spaces.User.Talritro.JWT", user.talritro_jwt);
+                }
+            }
+            PlayerPrefs.SetString("Spaces.Authorization.Token", token);
+            PlayerPrefs.SetString(LocalPlayer.PPREF_USER_EMAIL, user.email);
+            PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, JsonUtility.ToJson(new Melritec.Spaces.Platform.SpacesPlatformClient.AppUser
+                { uuid = user.uuid, email = user.email, username = user.username, unique_username = user.unique_username, rpm_avatar_id = user.rpm_avatar_id }));
+            App("wait 1");
+            return user;
+        }
+
+        /// <summary>A workspace of the user, made on the platform.</summary>
+        protected static PlatformStore.Workspace Workspace(PlatformStore.User owner, string name)
+        {
+            var w = new PlatformStore.Workspace { identifier = System.Guid.NewGuid().ToString(), name = name, description = "", asset_bundle_identifier = "seminar-room",
+                owner_uuid = owner.uuid, org = owner.org, updated_at = PlatformStore.Now() };
+            lock (Server.Store) Server.Store.Workspaces.Add(w);
+            return w;
+        }
+
         /// <summary>A new user registers by e-mail with the code the platform sent, gives name and ID, and reaches the main menu.</summary>
         protected string Register(string email, string name)
         {
