@@ -66,6 +66,9 @@ set avatars.builtInAvatar.0.thumbnail avatar-builtin-1
 set avatars.builtInAvatar.1.thumbnail avatar-builtin-2
 set customization.builtinAvatarList avatars
 asset muted BoolVar
+asset mixer AudioMixer
+asset mixerGroup AudioMixerGroup
+set mixerGroup.audioMixer mixer
 
 # Prefabs (an inactive holder, as prefabs are not in the scene)
 new prefabs
@@ -259,6 +262,16 @@ set menu/content_Workspaces.WorkspaceUIController.workspaceListEntryPrefab prefa
 set menu/content_Workspaces.WorkspaceUIController.templateButtonPrefab prefabs/templateButton
 set menu/content_Workspaces.WorkspaceUIController.templateButtonPrefabCustomWorkspace prefabs/templateButton
 new menu/content_Settings Melritec.Spaces.SettingsManager
+new menu/content_Settings/generalTabButton Image Button
+set menu/content_Settings.SettingsManager.PreviousButtonImage menu/content_Settings/generalTabButton
+set menu/content_Settings.SettingsManager.masterMixer mixerGroup
+set menu/content_Settings.SettingsManager.voiceMixer mixerGroup
+set menu/content_Settings.SettingsManager.spatialMixer mixerGroup
+set menu/content_Settings.SettingsManager.nonspatialMixer mixerGroup
+set menu/content_Settings.SettingsManager.ambientMixer mixerGroup
+set menu/content_Settings.SettingsManager.sfxMixer mixerGroup
+set menu/content_Settings.SettingsManager.musicMixer mixerGroup
+set menu/content_Settings.SettingsManager.uiMixer mixerGroup
 new menu/roomEnteringPopup RoomEnteringPopup
 new menu/mediumEditingPopup MediumEditingPopup
 set playerMenu/menuPanel/mainMenuButton.Button.onClick menu.MainMenuUI.OpenMenu

@@ -1,7 +1,9 @@
 using System.Linq;
 using Fusion;
 using Melritec.Spaces;
+using Melritec.Spaces.Customization;
 using Melritec.Spaces.Platform;
+using Melritec.Spaces.PlayerRig;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -17,7 +19,7 @@ namespace Spaces.Tests
         [Fact] // H1 (and the run: register, menu, content list, a room, a workspace)
         public void TypedInputRegistersReachesTheMenuAndEntersARoomAndAWorkspace()
         {
-            string log = App("wait 1\nclick " + EmailLogin + "\n" + Input(Code, "WRONG1") + "print welcome/messageText.TextMeshProUGUI.text");
+            string log = App("wait 1\nclick " + EmailLogin + "\n" + Typed(Code, "WRONG1") + "print welcome/messageText.TextMeshProUGUI.text");
             Assert.Contains("welcome/messageText.TextMeshProUGUI.text = The code is not valid. Please check the e-mail or request a new code.", log);
 
             log = Register("ann@example.org", "Ann");
@@ -56,9 +58,9 @@ namespace Spaces.Tests
         public void EventLoginSignsInTheParticipantAndReturnsToTheStartRoom()
         {
             var (eventCode, loginCode) = Server.EventCodes("participant");
-            string log = App("wait 1\n" + Input(EventLogin + "/eventCodeButton", eventCode.ToLowerInvariant()) + Input(EventLogin + "/usernameButton", "Bea"));
+            string log = App("wait 1\n" + Typed(EventLogin + "/eventCodeButton", eventCode.ToLowerInvariant()) + Typed(EventLogin + "/usernameButton", "Bea"));
             Assert.DoesNotContain("event_login", log); // posted only once all three fields are filled
-            log = App(Input(EventLogin + "/loginCodeButton", loginCode) + "wait 2");
+            log = App(Typed(EventLogin + "/loginCodeButton", loginCode) + "wait 2");
             Assert.Contains("EventRole changed! New Role: participant", log);
             Assert.Contains("Success: Welcome to Demo Event.", log);
             Assert.Contains("Load Scene: Main_XR_Fusion", log);
@@ -131,7 +133,7 @@ namespace Spaces.Tests
             lock (Server.Store) atelier.invite_code = "K7PQ2M";
             LocalPlayer.Logout();
             var guest = SignedIn("Gina");
-            string log = App(Input("menu/button_Enter_Code", "XXXXXX") + "print infoPopup/lable.TextMeshProUGUI.text\n" + Input("menu/button_Enter_Code", "k7pq2m"));
+            string log = App(Typed("menu/button_Enter_Code", "XXXXXX") + "print infoPopup/lable.TextMeshProUGUI.text\n" + Typed("menu/button_Enter_Code", "k7pq2m"));
             Assert.Contains("infoPopup/lable.TextMeshProUGUI.text = This code is not valid.", log);
             Assert.Equal("Atelier", RoomEnteringPopup.Instance.roomName.text);
             lock (Server.Store) Assert.Contains(guest.uuid, atelier.access); // the code gave access
@@ -147,7 +149,7 @@ namespace Spaces.Tests
             lock (Server.Store) { ida = Server.Store.NewUser("ida@example.org", owner.org); ida.username = "Ida"; ida.unique_username = "ida"; }
             var atelier = Workspace(owner, "Atelier");
             string entry = "click menu/button_Workspaces\nwait 0.5\nclick menu/content_Workspaces/workspacePage/workspacesHolder/#0/openWorkSpacePopupButton\n";
-            App(entry + "click menu/roomEnteringPopup/editButton\nwait 0.5\n" + Input(Editor + "/editWorkspaceName", "Atelier Nord") + "click " + Editor + "/editButton\nwait 0.5");
+            App(entry + "click menu/roomEnteringPopup/editButton\nwait 0.5\n" + Typed(Editor + "/editWorkspaceName", "Atelier Nord") + "click " + Editor + "/editButton\nwait 0.5");
             lock (Server.Store) Assert.Equal("Atelier Nord", atelier.name);
             Assert.Equal("Atelier Nord", RoomEnteringPopup.Instance.roomName.text);
 
@@ -230,6 +232,52 @@ namespace Spaces.Tests
             PlayerPrefs.DeleteKey("Spaces.User.Talritro.JWT"); // a user who did not sign in through the event
             Assert.Contains("Error: Cannot send talritro Tracking Data: Missing JWT, user not logging in as talritro user.",
                 App("call tracking.TalritroTrackingHelper.SubmitTracking lab FINISH_QUIZ quiz1 7 10 2"));
+        }
+    
+        [Fact] // G22
+        public void TheCustomizationPointsAtTheServersAndColoursTheButtons()
+        {
+            var owner = SignedIn("Nele");
+            var loader = Find<CustomizationLoader>();
+            Assert.Equal(Server.Url + "/clara", loader.ClaraGatewayUrl);
+            Assert.Equal(Server.Url + "/platform/", loader.SpacesBackendUrl);
+            Assert.Equal(owner.uuid, loader.SpacesUserUuid);
+            Assert.Null(loader.CurrentWorkspaceId); // in the start room
+            App("new colored Image CustomColor\nnew colored/label TextMeshProUGUI\nstep");
+            Assert.Equal((Color)new Color32(38, 209, 105, 255), GameObject.Find("colored").GetComponent<Image>().color);
+            Assert.Equal(Color.black, GameObject.Find("colored/label").GetComponent<TMPro.TextMeshProUGUI>().color);
+
+            var atelier = Workspace(owner, "Atelier");
+            App("call roomController.RoomController.EnterWorkspace " + atelier.identifier + " false\nwait 3");
+            Assert.Equal(atelier.identifier, Find<CustomizationLoader>().CurrentWorkspaceId);
+            Assert.Null(Find<CustomizationLoader>().CurrentContentId);
+        }
+
+        [Fact] // G23
+        public void TheMenuSwitchesFromTheTouchRigBackToTheDesktopRig()
+        {
+            SignedIn("Ole");
+            var rigs = Find<SpacesRigManager>();
+            var camera = rigs.DesktopRig.MainCamera;
+            rigs.ActivateMobileRig();
+            Assert.False(Input.simulateMouseWithTouches);
+            Assert.False(rigs.DesktopRig.gameObject.activeSelf);
+            App("click menu/button_Settings\nwait 0.5\nclick menu/desktopModeButton\nwait 0.5");
+            Assert.Same(rigs.DesktopRig, rigs.CurrentRig);
+            Assert.True(Input.simulateMouseWithTouches && rigs.DesktopRig.gameObject.activeSelf && !rigs.MobileRig.gameObject.activeSelf);
+            Assert.Equal(60, camera.fieldOfView);
+        }
+
+        [Fact]
+        public void AWorkspaceThePlatformDoesNotKnowFailsBackToTheStartRoom()
+        {
+            SignedIn("Paul");
+            string log = App("call roomController.RoomController.EnterWorkspace no-such-workspace true\nwait 2\nprint roomController/loadingRoomUI/messageText.TMP_Text.text\nwait 3");
+            Assert.Contains("Warning: HTTP/1.1 404 Not Found", log);
+            Assert.Contains("Warning: Failed to fetch AssetBundleIdentifier for Workspace: no-such-workspace", log);
+            Assert.Contains("Warning: RoomController: Room load failed — clearing target room state and falling back to startroom.", log);
+            Assert.True(RoomController.InStartroom && Find<MainMenuUI>().gameObject.activeSelf);
+            Assert.Null(Find<RoomLoadingHelper>().workspaceIdentifier);
         }
     }
 }

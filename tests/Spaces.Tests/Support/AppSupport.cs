@@ -83,7 +83,7 @@ namespace Spaces.Tests
         protected const string EmailLogin = EventLogin + "/container_button_login_with_email/emailLoginButton";
 
         /// <summary>Typed input into the dialog a button opens.</summary>
-        protected static string Input(string button, string text) => $"click {button}\ntype modal/inputField {text}\nkey Return\nwait 0.5\n";
+        protected static string Typed(string button, string text) => $"click {button}\ntype modal/inputField {text}\nkey Return\nwait 0.5\n";
 
         /// <summary>
         /// A user (with a built-in avatar) who signed in on an earlier run (token, e-mail and profile kept): the app starts straight into the
@@ -128,10 +128,10 @@ namespace Spaces.Tests
         /// <summary>A new user registers by e-mail with the code the platform sent, gives name and ID, and reaches the main menu.</summary>
         protected string Register(string email, string name)
         {
-            string log = App("wait 1\nclick " + EmailLogin + "\n" + Input(Email, email));
-            return log + App(Input(Code, Server.CodeFor(email))
-                + Input("welcome/container_additionalUserInfos/userNameButton", name)
-                + Input("welcome/container_additionalUserInfos/uniqueUsernameButton", name)
+            string log = App("wait 1\nclick " + EmailLogin + "\n" + Typed(Email, email));
+            return log + App(Typed(Code, Server.CodeFor(email))
+                + Typed("welcome/container_additionalUserInfos/userNameButton", name)
+                + Typed("welcome/container_additionalUserInfos/uniqueUsernameButton", name)
                 + "click welcome/container_additionalUserInfos/finishButton\nwait 1\n");
         }
     }
