@@ -43,7 +43,7 @@ namespace Spaces.Tests
     /// Base of the tests of the application's start: Host builds the first scene, as the app does, against the
     /// in-process servers. The project's static events and flags (one process per run in the app) start clear.
     /// </summary>
-    public abstract class AppTest : EngineTest
+    public abstract class AppTest : EngineTest, IDisposable
     {
         protected static PlatformServer Server => PlatformServer.Shared;
         readonly StringWriter output = new StringWriter();
@@ -51,9 +51,7 @@ namespace Spaces.Tests
 
         protected AppTest()
         {
-            foreach (var t in typeof(RoomController).Assembly.GetTypes())
-                foreach (var e in t.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                    t.GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
+            ClearStaticEvents();
             LocalPlayer.OnLocalDisplayNameChanged = LocalPlayer.OnLocalUniqueNameChanged = LocalPlayer.OnLocalAvatarIDChanged = null;
             LocalPlayer.HasLoggedIn = false;
             LearningRecordCache.Clear();
@@ -61,6 +59,20 @@ namespace Spaces.Tests
             typeof(RoomController).GetMethod("ResetRoomTransitionDepth", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
             global::Host.AppScene.ServerUrl = Server.Url;
             host = new global::Host.Interpreter(output) { StartsApp = true };
+        }
+
+        /// <summary>The app's objects are gone after the test, but the static events would still call them.</summary>
+        void IDisposable.Dispose()
+        {
+            Dispose();
+            ClearStaticEvents();
+        }
+
+        static void ClearStaticEvents()
+        {
+            foreach (var t in typeof(RoomController).Assembly.GetTypes())
+                foreach (var e in t.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    t.GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
         }
 
         /// <summary>Runs typed commands in the app (the first ones start it) and returns what they printed and logged.</summary>
