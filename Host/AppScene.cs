@@ -8,7 +8,7 @@ namespace Host
     /// <summary>
     /// The application's first scene, Main_XR_Fusion, as the scene file would hold it: written as Host's editor lines
     /// and built whenever the scene loads (at start, and on every room change, when RoomController reloads it by name).
-    /// Engine-typed fields the lines leave empty are bound to the object's child of the field's name, made if missing.
+    /// Engine-typed fields the lines leave empty are bound to the object's descendant of the field's name, made if missing.
     /// The customization asset points the platform client and the assistant at the stand-in servers (ServerUrl).
     /// </summary>
     public static class AppScene
@@ -58,6 +58,7 @@ set customization.networkRoomPrefix spaces
 set customization.showEventUserLogin true
 set customization.hasMainCampus true
 set customization.campusName Melritec Campus
+set customization.campusAssetBundleIdentifier campus
 asset avatar-builtin-1 Sprite
 asset avatar-builtin-2 Sprite
 asset avatars RPM_BuiltInAvatarList

@@ -26,6 +26,7 @@ namespace Spaces.Tests
             Assert.Contains("Success: Registration complete.", log);
             Assert.True(Find<MainMenuUI>().gameObject.activeSelf);
             Assert.False(LocalPlayer.IsGuest);
+            Assert.Equal("ann", LocalPlayer.Instance.LocalUniqueUserName); // the ID typed as "Ann" is sent in lower case
 
             log = App("click menu/button_Content\nwait 0.5\nprint menu/content_LearningSpaces/rooms/#0/labelText.TextMeshProUGUI.text\n"
                 + "print menu/content_LearningSpaces/rooms/#1/labelText.TextMeshProUGUI.text\n"
@@ -77,7 +78,8 @@ namespace Spaces.Tests
         [Fact]
         public void GuestsRegisteredAndReturningUsersAreToldApart()
         {
-            App("wait 1\nclick " + EmailLogin + "\nclick " + Guest + "\nwait 1");
+            string log = App("wait 1\nclick " + EmailLogin + "\n" + Typed(Email, "carl@example.org.") + "print welcome/messageText.TextMeshProUGUI.text\nclick " + Guest + "\nwait 1");
+            Assert.Contains("welcome/messageText.TextMeshProUGUI.text = Please enter a valid e-mail address.", log);
             Assert.True(LocalPlayer.IsGuest && LocalPlayer.HasLoggedIn);
             Assert.Matches("^guest#[0-9]{8}$", LocalPlayer.GetLocalUniqueUserName());
             var menu = Find<MainMenuUI>();
@@ -92,7 +94,7 @@ namespace Spaces.Tests
             Assert.Equal("carl@example.org", PlayerPrefs.GetString(LocalPlayer.PPREF_USER_EMAIL));
             Assert.Equal("Carl", LocalPlayer.GetLocalPlayerName(true));
 
-            string log = App("click menu/button_Logout\nclick confirm/confirmButton\nwait 2");
+            log = App("click menu/button_Logout\nclick confirm/confirmButton\nwait 2");
             Assert.Contains("Performing Logout", log);
             Assert.True(LocalPlayer.IsGuest && !LocalPlayer.HasLoggedIn);
             Assert.False(PlayerPrefs.HasKey("Spaces.Authorization.Token"));
