@@ -179,7 +179,7 @@ namespace Host
         /// <summary>The owner's descendant of that name (an object the scene placed there), else a new child.</summary>
         static Transform Child(Component owner, string name, System.Type transformType)
         {
-            var placed = owner.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t != owner.transform && t.name == name);
+            var placed = owner.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t != owner.transform && t.name == name && transformType.IsInstanceOfType(t));
             if (placed != null) return placed;
             var go = transformType == typeof(RectTransform) ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
             go.transform.SetParent(owner.transform, false);
