@@ -155,6 +155,7 @@ set rigs.SpacesRigManager._mobileRig._customActivator rigs.MobilePlayerRigActiva
 set rigs.SpacesRigManager._mobileRig._rig rigs/mobile
 set rigs.SpacesRigManager._vrRig._rig rigs/vr
 new spawner PlayerSpawner
+new media MediaController
 new hotkeys HotkeyManager
 set hotkeys.HotkeyManager.muteBool muted
 set hotkeys.HotkeyManager.desktopPlayerController rigs/desktop

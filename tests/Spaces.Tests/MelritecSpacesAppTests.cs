@@ -39,7 +39,7 @@ namespace Spaces.Tests
             Assert.False(RoomController.InStartroom);
             Assert.Equal(GameMode.Single, Find<NetworkRunner>().GameMode);
 
-            log = App("key Escape\nclick playerMenu/menuPanel/mainMenuButton\nwait 0.5\nclick menu/button_Workspaces\n"
+            log = App("key Escape\nclick playerMenu/menuPanel/mainMenuButton\nwait 0.5\nclick menu/button_Workspaces\nwait 0.5\n"
                 + "click menu/content_Workspaces/createWorkspaceButton\nwait 0.5\n"
                 + "click menu/content_Workspaces/templatePage/templatesHolder/#0/templateButton\n"
                 + "type menu/content_Workspaces/editWindow/createWorkspaceName Werkraum\n"
