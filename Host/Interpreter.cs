@@ -77,7 +77,7 @@ namespace Host
             catch (Exception e)
             {
                 if (e is TargetInvocationException tie && tie.InnerException != null) e = tie.InnerException;
-                output.WriteLine("error: " + e.Message);
+                output.WriteLine("error: " + e.Message); if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) output.WriteLine(e.StackTrace);
             }
             return true;
         }
@@ -260,8 +260,10 @@ namespace Host
         }
         static System.Type MemberType(MemberInfo m) => m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
         static object GetMember(object o, MemberInfo m) => m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o);
-        /// <summary>A member's value, or with a number an element of a list or array ("items.0.field").</summary>
-        static object Step(object o, string name) => o is IList list && int.TryParse(name, out int i) ? list[i] : GetMember(o, FindMember(o.GetType(), name));
+        /// <summary>A member's value (a static one of a type), or with a number an element of a list or array ("items.0.field").</summary>
+        static object Step(object o, string name) => o is IList list && int.TryParse(name, out int i) ? list[i]
+            : o is System.Type st ? GetMember(null, st.GetField(name, Members & ~BindingFlags.Instance | BindingFlags.Static) ?? (MemberInfo)st.GetProperty(name, Members & ~BindingFlags.Instance | BindingFlags.Static) ?? throw new ArgumentException($"{st.Name} has no static '{name}'"))
+            : GetMember(o, FindMember(o.GetType(), name));
         static void SetMember(object o, MemberInfo m, object v)
         {
             if (m is FieldInfo f) f.SetValue(o, v);
@@ -362,6 +364,10 @@ namespace Host
                 if (comp == null || !t.IsInstanceOfType(comp)) throw new ArgumentException($"'{word}' has no {t.Name}");
                 return comp;
             }
+            // A value type made from a bool or string (a networked bool or string) takes the word as that.
+            var from = t.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == t
+                && (m.GetParameters()[0].ParameterType == typeof(bool) || m.GetParameters()[0].ParameterType == typeof(string)));
+            if (from != null) return from.Invoke(null, new[] { ParseOne(from.GetParameters()[0].ParameterType, word, raw) });
             if (!t.IsValueType || (t.Attributes & TypeAttributes.Serializable) != 0) return JsonUtility.FromJson(raw, t);
             throw new ArgumentException($"cannot read a {t.Name} from '{word}'");
         }

@@ -12,7 +12,7 @@ namespace Servers
     /// What the platform stand-in holds. Organisations, their rooms (locations) and the workspace
     /// templates are built in; everything else comes from what clients post. Codes the platform
     /// would send out (registration codes by e-mail, the codes of an event) are written to the
-    /// console and kept here. Settings: Platform:GuestToken (default "guest-token").
+    /// console and kept here. Settings: Platform:GuestToken (default "guest-token"), Platform:DemoToken (a demo user's token and workspace "demo-workspace").
     /// Callers lock on the store while they read or change it.
     /// </summary>
     public sealed class PlatformStore
@@ -114,6 +114,17 @@ namespace Servers
             Events.Add(demo);
             Console.WriteLine($"Platform stand-in: event \"{demo.name}\" has the code {demo.code}; login codes: "
                 + string.Join(", ", demo.loginCodes.Select(c => c.Value + " " + c.Key)));
+
+            // A signed-in user with one workspace for scripted runs (setting Platform:DemoToken): the token is theirs.
+            string demoToken = configuration.GetSection("Platform").GetValue<string>("DemoToken", null);
+            if (!string.IsNullOrEmpty(demoToken))
+            {
+                var user = NewUser("demo@example.com", campus.id);
+                user.username = "Demo";
+                user.unique_username = "demo";
+                Tokens[demoToken] = user.uuid;
+                Workspaces.Add(new Workspace { identifier = "demo-workspace", name = "Demo", description = "", asset_bundle_identifier = "seminar-room", owner_uuid = user.uuid, org = campus.id, updated_at = Now() });
+            }
         }
 
         public Org DefaultOrg => Orgs[0];

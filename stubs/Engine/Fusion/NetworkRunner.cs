@@ -186,8 +186,9 @@ namespace Fusion
                 NetworkedProperties.Allocate(b);
                 b.CopyBackingFieldsToState(true);
             }
-            onBeforeSpawned?.Invoke(this, no);
+            // Values set before the spawn (onBeforeSpawned) differ from the inspector's, so their handlers run after the first tick.
             foreach (var b in behaviours) snapshots[b] = NetworkedProperties.Snapshot(b);
+            onBeforeSpawned?.Invoke(this, no);
             foreach (var b in behaviours) b.Spawned();
         }
 
