@@ -240,6 +240,9 @@ namespace Host
             {
                 var own = matches.Where(t => t.Assembly.GetName().Name == "Spaces").ToList();
                 if (own.Count == 1) return own[0];
+                // A process with more assemblies (a test run) may hold other types of the same name: the engine's count.
+                var engine = matches.Where(t => t.Assembly == typeof(Object).Assembly).ToList();
+                if (engine.Count == 1) return engine[0];
                 throw new ArgumentException($"'{name}' is ambiguous: {string.Join(", ", matches.Select(t => t.FullName))}");
             }
             return matches[0];
