@@ -227,7 +227,7 @@ new dialog ModalInputDialog
 new prefabs
 call prefabs.SetActive false
 asset wood Material
-new prefabs/row ModifiableObjectListEntry Toggle Image
+new prefabs/row ModifiableObjectListEntry UnityEngine.UI.Toggle Image
 new prefabs/chair NetworkObject WorkspaceObject Grabbable ModifiableObject MeshRenderer
 set prefabs/chair.WorkspaceObject._workspaceObjectType BuiltIn
 set prefabs/chair.MeshRenderer.sharedMaterial wood

@@ -1,4 +1,4 @@
-// Stand-in for the glTF loader (GLTFast): checks a glTF/GLB file and makes its nodes an empty GameObject hierarchy (no meshes, materials or animation).
+// Stand-in for the glTF loader (GLTFast): checks a glTF/GLB file and makes its nodes a GameObject hierarchy; a mesh is the box of its positions' bounds (no materials or animation).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,7 +54,7 @@ namespace GLTFast
 
         public Task<bool> InstantiateMainSceneAsync(Transform parent) => InstantiateSceneAsync(parent, (int?)gltf?["scene"] ?? 0);
 
-        /// <summary>Makes the scene's nodes children of parent, named and placed as in the file.</summary>
+        /// <summary>Makes the scene's nodes children of parent, named and placed as in the file; mesh nodes get a renderer.</summary>
         public Task<bool> InstantiateSceneAsync(Transform parent, int sceneIndex = 0)
         {
             if (gltf == null) return Task.FromResult(false);
@@ -78,7 +78,26 @@ namespace GLTFast
             if (n["translation"] is JArray p && p.Count == 3) t.localPosition = new Vector3(-(float)p[0], (float)p[1], (float)p[2]);
             if (n["rotation"] is JArray r && r.Count == 4) t.localRotation = new Quaternion((float)r[0], -(float)r[1], -(float)r[2], (float)r[3]);
             if (n["scale"] is JArray s && s.Count == 3) t.localScale = new Vector3((float)s[0], (float)s[1], (float)s[2]);
+            if (n["mesh"] != null) MeshBox((int)n["mesh"], t.gameObject);
             if (n["children"] is JArray children) foreach (var c in children) Node(nodes, (int)c, t, names, depth + 1);
+        }
+
+        // The mesh as the box its POSITION accessors' min/max span (a glTF file gives them), with a renderer, so it has bounds.
+        void MeshBox(int index, GameObject go)
+        {
+            Vector3? min = null, max = null;
+            foreach (var p in gltf["meshes"]?[index]?["primitives"] as JArray ?? new JArray())
+                if (p["attributes"]?["POSITION"] is JToken a && gltf["accessors"]?[(int)a] is JToken acc && acc["min"] is JArray lo && acc["max"] is JArray hi)
+                {
+                    var l = new Vector3(-(float)hi[0], (float)lo[1], (float)lo[2]); var h = new Vector3(-(float)lo[0], (float)hi[1], (float)hi[2]);
+                    min = min.HasValue ? Vector3.Min(min.Value, l) : l; max = max.HasValue ? Vector3.Max(max.Value, h) : h;
+                }
+            if (!min.HasValue) return;
+            var mesh = new Mesh { name = (string)gltf["meshes"][index]["name"] ?? "Mesh-" + index };
+            Vector3 a0 = min.Value, a1 = max.Value;
+            mesh.vertices = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) == 0 ? a0.x : a1.x, (i & 2) == 0 ? a0.y : a1.y, (i & 4) == 0 ? a0.z : a1.z)).ToArray();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
         }
     }
 

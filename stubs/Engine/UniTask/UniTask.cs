@@ -55,9 +55,9 @@ namespace Cysharp.Threading.Tasks
         public static UniTask NextFrame(PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) => Yield(timing, cancellationToken);
 
         public static UniTask RunOnThreadPool(Action action, bool configureAwait = true, CancellationToken cancellationToken = default)
-            => Resume(Task.Run(action, cancellationToken));
+            => Resume(Loop.Track(Task.Run(action, cancellationToken)));
         public static UniTask<T> RunOnThreadPool<T>(Func<T> func, bool configureAwait = true, CancellationToken cancellationToken = default)
-            => Resume(Task.Run(func, cancellationToken));
+            => Resume(Loop.Track(Task.Run(func, cancellationToken)));
         public static UniTask WhenAll(params UniTask[] tasks) => new UniTask(Task.WhenAll(Array.ConvertAll(tasks, t => t.AsTask())));
 
         /// <summary>A thread-pool task whose awaiters resume on the player loop (UniTask's configureAwait).</summary>
@@ -119,7 +119,7 @@ namespace Cysharp.Threading.Tasks
         static Loop()
         {
             Engine.EarlyUpdate += Poll;
-            Engine.Resetting += () => waits.Clear();
+            Engine.Resetting += () => { waits.Clear(); lock (pool) pool.Clear(); };
         }
 
         public static UniTask Wait(Func<bool> done, CancellationToken ct)
@@ -129,8 +129,16 @@ namespace Cysharp.Threading.Tasks
             return new UniTask(tcs.Task);
         }
 
+        static readonly List<Task> pool = new List<Task>();
+
+        /// <summary>Thread-pool work: while some runs, each frame waits a little for it (as it takes real time, like a dialog).</summary>
+        public static T Track<T>(T task) where T : Task { lock (pool) pool.Add(task); return task; }
+
         static void Poll()
         {
+            Task[] running;
+            lock (pool) { pool.RemoveAll(t => t.IsCompleted); running = pool.ToArray(); }
+            if (running.Length > 0) Task.WaitAny(running, 50);
             foreach (var w in waits.ToArray())
             {
                 bool finished;
