@@ -221,5 +221,131 @@ set cam.Camera.clearFlags SolidColor
             Assert.False(called);
             Assert.Empty(Server.Store.Media);
         }
+
+        /// <summary>Page prefabs of the media walls (an image page, a video page with its player, a dot) and the local avatar the walls measure distance to.</summary>
+        const string WallPrefabs = @"
+new wallPrefabs
+call wallPrefabs.SetActive false
+new wallPrefabs/page ImageController
+new wallPrefabs/video VideoController
+new wallPrefabs/video/loadingCircle Image TurnImage
+set wallPrefabs/video.VideoController.loadingCircle wallPrefabs/video/loadingCircle
+new wallPrefabs/dot Image
+asset mute BoolVar
+new avatar NetworkObject SpacesAvatarSyncFusion
+set avatar.SpacesAvatarSyncFusion.MuteBoolVar mute
+";
+
+        [Fact] // H9: the wall's images and links are kept on its workspace object; only 32-character ids are looked up
+        public void MediaWallKeepsItsImagesAndLinksOnTheWorkspaceObject()
+        {
+            Host(Workspace(WallPrefabs + @"
+new wall NetworkObject WorkspaceObject ExposeToEditor MediaWallContentManager
+set wall.Transform.localPosition 0,0,4
+new wall/screen MediaWall MediaWallController
+new wall/screen/link UILinkButton
+set wall/screen.SpacesNetworkIdentity.netId 41
+set wall/screen.MediaWallController.imagePagePrefab wallPrefabs/page
+set wall/screen.MediaWallController.listPointPrefab wallPrefabs/dot
+set wall/screen.MediaWallController.linkButton wall/screen/link
+"));
+            string id = Upload(Bytes(Poster), ".png", "poster.png");
+            var wall = Find<MediaWallContentManager>();
+            var wo = wall.GetComponent<WorkspaceObject>();
+            var pages = Get<Transform>(Find<MediaWallController>(), "pageHolder");
+            wall.AddMedia(id);
+            wall.AddMedia("short");
+            wall.AddMedia(new string('f', 32));
+            Engine.StepUntil(() => pages.childCount == 1 && pages.GetChild(0).GetComponent<ImageController>() is var page && Get<Image>(page, "ownImage").sprite != null, 5f);
+
+            Assert.Equal(new[] { id, "short", new string('f', 32) }, wo.mediaWallImageIds);
+            Assert.Equal(new[] { "", "", "" }, wo.mediaWallURLs);
+            Assert.Equal(1, pages.childCount); // the short id is not looked up, the unknown one fails
+            Assert.Contains("Error: Failed to retrieve backend URL for media wall image: " + new string('f', 32), Logs);
+
+            var rows = wall.MediaItemsDisplay;
+            Assert.Equal("Image 2", rows[1].displayName);
+            rows[0].url = "example.com\n";
+            wall.MediaItemsDisplay = rows;
+            Engine.Wait(1.2f);
+            Assert.Equal("https://example.com", wo.mediaWallURLs[0]);
+            Assert.Contains("Warning: URL for Image 1 was automatically corrected from 'example.com\n' to 'https://example.com'", Logs);
+            Assert.Equal("https://example.com", Find<UILinkButton>().url);
+            Assert.Equal("www.x.de", new MediaItem("i", "www.x.de").GetValidatedUrl());
+
+            wo.Object.ReleaseStateAuthority(); // someone else held the wall: clearing asks for authority and waits for it
+            wall.ResetMediaList();
+            Engine.Wait(0.5f);
+            Assert.True(wo.HasStateAuthority);
+            Assert.Empty(wo.mediaWallImageIds);
+            Assert.Equal(0, pages.childCount);
+        }
+
+        [Fact] // G17 through Host: a room's wall placeholder gets a networked wall with a page per item, paged for everyone
+        public void PlaceholderWallShowsAPagePerItemNearThePlayerFromHost()
+        {
+            Host(Workspace(WallPrefabs + @"
+new rooms RoomController
+set rooms.RoomController.enabled false
+new wallPrefabs/wall NetworkObject MediaWallController
+set wallPrefabs/wall.MediaWallController.imagePagePrefab wallPrefabs/page
+set wallPrefabs/wall.MediaWallController.videoPagePrefab wallPrefabs/video
+set wallPrefabs/wall.MediaWallController.listPointPrefab wallPrefabs/dot
+new spawner MediaWallSpawner
+set spawner.MediaWallSpawner.mediaWallPrefab wallPrefabs/wall
+new placeholder MediaWall MeshRenderer
+set placeholder.SpacesNetworkIdentity.netId 9
+set placeholder.Transform.localPosition 0,1,20
+"));
+            string id = Upload(Bytes(Poster), ".png", "poster.png");
+            Find<MediaWall>().mediaContent = new System.Collections.Generic.List<MediaWall.MediaContent>
+            {
+                new MediaWall.MediaContent { type = MediaWall.ContentType.IMAGE, fileURL = id },
+                new MediaWall.MediaContent { type = MediaWall.ContentType.VIDEO, fileURL = "https://drive.google.com/file/d/ABC_123/view" },
+                new MediaWall.MediaContent { type = MediaWall.ContentType.IMAGE, fileURL = "" },
+            };
+            ((System.Action)typeof(RoomController).GetField("OnNewRoomLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))();
+            var wall = Find<MediaWallController>();
+            var pages = Get<Transform>(wall, "pageHolder");
+            Engine.StepUntil(() => pages.childCount == 2, 5f);
+
+            Assert.Equal(new Vector3(0, 1, 20), wall.transform.position);
+            Assert.False(Object.FindObjectsOfType<MediaWall>(true).Single().gameObject.activeSelf); // the placeholder is hidden
+            Assert.Contains("Error: MW URL is null or empty. Content: ", Logs);
+            Assert.Equal("https://drive.google.com/uc?export=download&id=ABC_123", Get<UnityEngine.Video.VideoPlayer>(pages.GetChild(1).GetComponent<VideoController>(), "ownVC").url);
+            Assert.False(pages.gameObject.activeSelf); // 20 m away, the radius is 6.5
+            Find<SpacesAvatarSyncFusion>().transform.position = new Vector3(0, 0, 15);
+            Engine.StepUntil(() => Get<Image>(pages.GetChild(0).GetComponent<ImageController>(), "ownImage").sprite != null, 5f);
+            Assert.True(pages.gameObject.activeSelf);
+            Find<SpacesAvatarSyncFusion>().transform.position = Vector3.zero;
+            Engine.Step();
+            Assert.False(pages.gameObject.activeSelf);
+
+            string output = Host("click wall(Clone)/nextButton\nstep 2\ncall wall(Clone)/pointListHolder/#1.Image.color.ToString\nclick wall(Clone)/nextButton\nstep 2");
+            Assert.Contains("-> RGBA(1.000, 1.000, 1.000, 1.000)", output);
+            Assert.Equal(new[] { true, false }, Enumerable.Range(0, 2).Select(i => pages.GetChild(i).gameObject.activeSelf)); // wrapped to the first page
+        }
+
+        [Fact] // H9: the culler turns off the walls farther than 50 m from the camera, checked every half second
+        public void WallsFarFromTheCameraAreCulled()
+        {
+            Host(Workspace(@"
+new rooms RoomController
+set rooms.RoomController.enabled false
+new cam Camera
+set cam.tag MainCamera
+new near MediaWallController
+set near.Transform.localPosition 0,0,40
+new far MediaWallController
+set far.Transform.localPosition 0,0,60
+new culler MediaWallCuller
+"));
+            ((System.Action<string>)typeof(RoomController).GetField("OnRoomLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))("room");
+            Engine.Wait(0.1f);
+            Assert.Equal((true, false), (Find<MediaWallController>("near").gameObject.activeSelf, GameObject.Find("far") != null));
+            Find<Camera>().transform.position = new Vector3(0, 0, 20);
+            Engine.Wait(0.6f);
+            Assert.True(Object.FindObjectsOfType<MediaWallController>(true).All(w => w.gameObject.activeSelf));
+        }
     }
 }
