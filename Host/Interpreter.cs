@@ -77,7 +77,7 @@ namespace Host
             catch (Exception e)
             {
                 if (e is TargetInvocationException tie && tie.InnerException != null) e = tie.InnerException;
-                output.WriteLine("error: " + e.Message); if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) output.WriteLine(e.StackTrace);
+                output.WriteLine("error: " + e.Message);
             }
             return true;
         }

@@ -113,7 +113,8 @@ namespace Servers
                 : store.LearningRecords.Where(r => r.Key.Item1 == c.user.uuid && r.Key.Item2 == c.Query("location")).Select(r => r.Value).ToArray() }));
             On("POST", PlatformEndpoints.LearningRecords, Access.User, c => StoreLearningRecord(store, c));
             On("DELETE", PlatformEndpoints.LearningRecords, Access.User, c => DeleteLearningRecords(store, c));
-            On("GET", PlatformEndpoints.EventJournal, Access.User, c => store.Journals.TryGetValue(c.user.uuid, out var j) ? Ok(new { journal = j }) : NotFound("Journal"));
+            // A user who never saved a journal gets none (null), which the app takes as an empty journal it may save.
+            On("GET", PlatformEndpoints.EventJournal, Access.User, c => Ok(new { journal = store.Journals.TryGetValue(c.user.uuid, out var j) ? j : null }));
             On("PUT", PlatformEndpoints.EventJournal, Access.User, c => { store.Journals[c.user.uuid] = new PlatformStore.Journal { title = c.Form("title"), JSON = c.Form("JSON") }; return Ok(new { message = "Journal saved." }); });
             On("GET", PlatformEndpoints.EventJournalExport, Access.User, c => store.Journals.TryGetValue(c.user.uuid, out var j)
                 ? File(Pdf(j.title, j.JSON), "application/pdf", (string.IsNullOrEmpty(j.title) ? "Journal" : j.title) + ".pdf") : NotFound("Journal"));

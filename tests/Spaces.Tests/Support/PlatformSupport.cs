@@ -49,6 +49,7 @@ namespace Spaces.Tests
             SetStatic(typeof(MediaListFilter), "filterValue", ~0);
             SetStatic(typeof(JournalController), "cachedJournalJson", null);
             SetStatic(typeof(JournalController), "journalModifiedSinceLastSave", false);
+            ((System.Collections.IList)typeof(JournalMenuInteraction).GetField("allMenus", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             ((System.Collections.IDictionary)typeof(MediaPreview).GetField("thumbnailURLCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         }
 
