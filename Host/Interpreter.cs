@@ -253,6 +253,9 @@ namespace Host
             {
                 var own = matches.Where(t => t.Assembly.GetName().Name == "Spaces").ToList();
                 if (own.Count == 1) return own[0];
+                // A process with more assemblies (a test run) may hold other types of the same name: the engine's count.
+                var engine = matches.Where(t => t.Assembly == typeof(Object).Assembly).ToList();
+                if (engine.Count == 1) return engine[0];
                 throw new ArgumentException($"'{name}' is ambiguous: {string.Join(", ", matches.Select(t => t.FullName))}");
             }
             return matches[0];
@@ -273,8 +276,10 @@ namespace Host
         }
         static System.Type MemberType(MemberInfo m) => m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
         static object GetMember(object o, MemberInfo m) => m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o);
-        /// <summary>A member's value, or with a number an element of a list or array ("items.0.field").</summary>
-        static object Step(object o, string name) => o is IList list && int.TryParse(name, out int i) ? list[i] : GetMember(o, FindMember(o.GetType(), name));
+        /// <summary>A member's value (a static one of a type), or with a number an element of a list or array ("items.0.field").</summary>
+        static object Step(object o, string name) => o is IList list && int.TryParse(name, out int i) ? list[i]
+            : o is System.Type st ? GetMember(null, st.GetField(name, Members & ~BindingFlags.Instance | BindingFlags.Static) ?? (MemberInfo)st.GetProperty(name, Members & ~BindingFlags.Instance | BindingFlags.Static) ?? throw new ArgumentException($"{st.Name} has no static '{name}'"))
+            : GetMember(o, FindMember(o.GetType(), name));
         static void SetMember(object o, MemberInfo m, object v)
         {
             if (m is FieldInfo f) f.SetValue(o, v);
@@ -375,6 +380,10 @@ namespace Host
                 if (comp == null || !t.IsInstanceOfType(comp)) throw new ArgumentException($"'{word}' has no {t.Name}");
                 return comp;
             }
+            // A value type made from a bool or string (a networked bool or string) takes the word as that.
+            var from = t.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == t
+                && (m.GetParameters()[0].ParameterType == typeof(bool) || m.GetParameters()[0].ParameterType == typeof(string)));
+            if (from != null) return from.Invoke(null, new[] { ParseOne(from.GetParameters()[0].ParameterType, word, raw) });
             if (!t.IsValueType || (t.Attributes & TypeAttributes.Serializable) != 0) return JsonUtility.FromJson(raw, t);
             throw new ArgumentException($"cannot read a {t.Name} from '{word}'");
         }
