@@ -129,14 +129,14 @@ print chat/messageInputField.TMP_InputField.text");
         public void GatewayFailuresAreReportedInTheChat()
         {
             // No key configured: the client refuses to send.
-            BuildScene(extra: "set gateway.ClaraGatewaySettings.claraGatewayApiKey \"\"");
+            BuildScene(extra: "set custom.claraGatewayApiKey \"\"");
             Find<ClaraChatManager>().SubmitMessage("Hallo");
             Assert.True(StepUntil(() => !Find<ClaraChatManager>().IsConversationActive));
             Assert.Equal("Entschuldigung, das hat nicht geklappt: Gateway API key not configured", Bubbles().Last());
 
             // A wrong key: the gateway answers 401 with its error text.
             Engine.Reset();
-            BuildScene(extra: "set gateway.ClaraGatewaySettings.claraGatewayApiKey falsch");
+            BuildScene(extra: "set custom.claraGatewayApiKey falsch");
             Find<ClaraChatManager>().SubmitMessage("Hallo");
             Assert.True(StepUntil(() => !Find<ClaraChatManager>().IsConversationActive));
             Assert.Equal("Entschuldigung, das hat nicht geklappt: Invalid API key", Bubbles().Last());

@@ -51,9 +51,12 @@ namespace Spaces.Tests
 
         /// <summary>The assistant's scene as Host lines: gateway config, chat (UI, AI service, manager), voice output, voice input.</summary>
         protected static string Scene(string url, string extra = "") => $@"
-new gateway ClaraGatewaySettings
-set gateway.ClaraGatewaySettings.claraGatewayUrl {url}
-set gateway.ClaraGatewaySettings.claraGatewayApiKey local-key
+asset custom CustomizationSetting
+set custom.claraGatewayUrl {url}
+set custom.claraGatewayApiKey local-key
+new gateway CustomizationLoader
+set gateway.CustomizationLoader.customizationSetting custom
+new localPlayer LocalPlayer
 new prefabs
 new prefabs/bubble ClaraChatMessageUI HorizontalLayoutGroup
 new chat ClaraChatUI ClaraAIService ClaraChatManager
