@@ -365,5 +365,92 @@ set clara.ClaraModelSwitcher.humanoidMouthRenderer clara/humanoid/mouth")));
             chat.OpenChat();
             Assert.False(visibility.IsVisible);
         }
+    
+        [Fact] // F7
+        public void GrabbedSheStopsFollowingAndStaysWhereSheWasDropped()
+        {
+            Host(Scene(GatewayServer.Shared.Url, AvatarWith(@"
+new player
+set player.tag PlayerOrigin
+new cam Camera
+set cam.tag MainCamera
+set cam.Transform.localPosition 0,1.6,-3
+new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
+set cam/hand.layer 2
+set cam/hand.SphereCollider.isTrigger true
+set cam/hand.SphereCollider.radius 0.05
+set cam/hand.Rigidbody.isKinematic true
+set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
+set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+new clara ClaraGrabHandler Grabbable BoxCollider Rigidbody CharacterController
+set clara.layer 8
+set clara.Rigidbody.isKinematic true
+set clara.CharacterController.height 1.2
+set clara.Grabbable.connectedRigidbody clara
+set clara.Grabbable.rbToApplyForceOn clara
+new spot BoxCollider
+set spot.Transform.localPosition 1.5,1.6,2") + @"
+wait 2
+click clara down"));
+            var clara = Find<ClaraAvatar>();
+            Assert.Null(clara.GetComponent<CharacterController>());
+            Host("click spot up");
+            Vector3 dropped = clara.transform.position;
+            Assert.Equal(1.2f, clara.GetComponent<CharacterController>().height);
+            Head.position = new Vector3(0, 1.6f, -3f); // 4.3 m away: she would follow, but rests for 3 s after the release
+            Engine.Wait(2.5f);
+            Assert.Equal(dropped, clara.transform.position);
+            Head.position = new Vector3(0, 1.6f, -1.5f);
+            Engine.Wait(2f);
+            Assert.InRange(Flat(clara.transform.position, dropped), 0f, 0.15f); // the drop spot is her new anchor
+        }
+    
+        /// <summary>The texts of the avatar's speech bubbles, oldest first.</summary>
+        static List<string> WorldBubbles() => Find<ClaraWorldUI>().GetComponentsInChildren<ClaraWorldMessageBubble>()
+            .Select(b => b.GetComponentInChildren<TMPro.TMP_InputField>().text.Trim()).ToList();
+
+        internal const string WorldUI = @"
+new prefabs/worldBubble ClaraWorldMessageBubble
+new clara/ui ClaraWorldUI
+set clara/ui.ClaraWorldUI.messageBubblePrefab prefabs/worldBubble";
+
+        [Fact] // F8
+        public void TheConversationShowsInSpeechBubblesOverHerHead()
+        {
+            string output = Host(Scene(GatewayServer.Shared.Url, AvatarWith(WorldUI)) + @"
+type chat/messageInputField Hallo
+key Return
+wait 3
+print clara/ui/messageContainer/#0/messageInput.TMP_InputField.text
+print clara/ui/messageContainer/#0/backgroundImage.Image.color
+print clara/ui/messageContainer/#1/messageInput.TMP_InputField.text");
+
+            Assert.Contains("#0/messageInput.TMP_InputField.text = Hallo", output);
+            Assert.Contains("#0/backgroundImage.Image.color = RGBA(0.200, 0.400, 0.800, 0.900)", output);
+            Assert.Contains("#1/messageInput.TMP_InputField.text = Du hast „Hallo“ gesagt.", output);
+        }
+
+        [Fact] // F8 rules
+        public void TwoBubblesAtMostLongTextsCutAndTheSpinnerFollowsTheTurn()
+        {
+            Host(Scene(GatewayServer.Shared.Url, AvatarWith(WorldUI + "\nnew clara/ui/spinner ClaraThinkingIndicator")));
+            var chat = Find<ClaraChatManager>();
+            var spinner = Find<ClaraThinkingIndicator>();
+            var states = new List<ClaraThinkingIndicator.ThinkingState>();
+            string text = new string('x', 250);
+            chat.SubmitMessage(text);
+            StepUntil(() =>
+            {
+                if (states.LastOrDefault() != spinner.CurrentState) states.Add(spinner.CurrentState);
+                return states.Count > 1 && spinner.CurrentState == ClaraThinkingIndicator.ThinkingState.Idle;
+            });
+            Engine.Wait(1f); // the evicted bubble fades out
+            Assert.Equal(new[] { text.Substring(0, 200) + "...", ("Du hast „" + text).Substring(0, 200) + "..." }, WorldBubbles());
+            Assert.Equal(new[] { ClaraThinkingIndicator.ThinkingState.Thinking, ClaraThinkingIndicator.ThinkingState.Responding, ClaraThinkingIndicator.ThinkingState.Idle }, states);
+            chat.SubmitMessage("Und?");
+            Assert.True(StepUntil(() => !chat.IsConversationActive));
+            Engine.Wait(1f);
+            Assert.Equal(new[] { "Einen Moment, ich denke nach.", "Du hast „Und?“ gesagt." }, WorldBubbles()); // "Und?" made way
+        }
     }
 }
