@@ -35,7 +35,7 @@ namespace Servers
 
         static readonly JsonSerializerOptions Json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         static readonly Regex Markup = new Regex(@"\[\[[^\]]*\]\]");
-        static readonly Regex ObjectLine = new Regex(@"^\s*(?<name>[^\r\n]+?) \(ID: (?<id>[\w\-]+)\)", RegexOptions.Multiline);
+        static readonly Regex ObjectLine = new Regex(@"^\s*(?:- )?(?<name>[^\r\n]+?) \(ID: (?<id>[\w\-]+)\)", RegexOptions.Multiline);
         static readonly Regex TriggerTag = new Regex("<trigger-event event-id=\"(?<id>[^\"]+)\" name=\"(?<name>[^\"]*)\"");
 
         public static void Map(WebApplication app)
@@ -130,7 +130,8 @@ namespace Servers
         /// The reply's segments (each a list of sentences). A request that offers recallable contexts and carries no
         /// runtime context gets only the recall of the first; a question is first answered by a short "thinking"
         /// segment; the answer repeats the message, counts the history, quotes the runtime context, and points at
-        /// the objects or fires the trigger events of the context that the message names.
+        /// the objects (of the context or its slices' object list) or fires the trigger events of the context that the message
+        /// names.
         /// </summary>
         static List<List<string>> BuildReply(JsonElement request, string message)
         {
@@ -149,7 +150,8 @@ namespace Servers
             int history = request.TryGetProperty("history", out var h) && h.ValueKind == JsonValueKind.Array ? h.GetArrayLength() : 0;
             if (history > 0) answer.Add($"Wir haben schon {history} Nachrichten gewechselt.");
             if (runtime != null) answer.Add($"Dazu weiß ich: {Shorten(runtime, 80)}");
-            string context = (Text(request, "world") ?? "") + "\n" + (Text(request, "local_function_tools") ?? "");
+            string objects = request.TryGetProperty("context_slices", out var slices) && slices.ValueKind == JsonValueKind.Object ? Text(slices, "object_list") : null;
+            string context = (Text(request, "world") ?? "") + "\n" + (Text(request, "local_function_tools") ?? "") + "\n" + objects;
             foreach (Match m in ObjectLine.Matches(context))
                 if (Names(message, m)) answer.Add($"Schau, [[point:target={m.Groups["id"].Value}]]dort ist {m.Groups["name"].Value}.");
             foreach (Match m in TriggerTag.Matches(context))
