@@ -29,7 +29,8 @@ set clara/pointer.ClaraPointingController.interactionBeamObject clara/pointer/be
 set context.ClaraFunctionExecutor.pointingController clara/pointer
 new microscope ClaraContextProvider
 set microscope.ClaraContextProvider.displayName Mikroskop
-set microscope.Transform.localPosition 3,1,4";
+set microscope.Transform.localPosition 3,1,4
+new clara/queue ClaraAnimationQueueController";
 
         static void BuildAssistant(string extra = "") => Host(Manager + Scene(GatewayServer.Shared.Url, ClaraAvatarTests.AvatarWith(Pointer + "\n" + extra)));
 
@@ -106,6 +107,132 @@ set sample.Transform.localPosition 0.5,1.6,2");
             Engine.Wait(2.1f);
             Assert.True(outline == null || !outline.enabled);
             Assert.False(GameObject.Find("beam") != null && GameObject.Find("beam").activeInHierarchy);
+        }
+    
+        /// <summary>A desktop player's mouse (right hand) and a microscope that can be picked up.</summary>
+        const string Mouse = @"
+new player
+set player.tag PlayerOrigin
+new cam Camera
+set cam.tag MainCamera
+set cam.Transform.localPosition 3,1,1
+new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
+set cam/hand.layer 2
+set cam/hand.SphereCollider.isTrigger true
+set cam/hand.SphereCollider.radius 0.05
+set cam/hand.Rigidbody.isKinematic true
+set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
+set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+set cam/hand.SYLERIX_Mouse_Controller.isRightHand true
+new microscope BoxCollider Rigidbody Grabbable
+set microscope.layer 8
+set microscope.Rigidbody.isKinematic true
+set microscope.Grabbable.connectedRigidbody microscope
+set microscope.Grabbable.rbToApplyForceOn microscope";
+
+        [Fact] // F13
+        public void WhatTheUserPicksUpIsWhatSheHearsAbout()
+        {
+            BuildAssistant(Mouse);
+            Host("click microscope down");
+            var focus = ClaraFocusTracker.Instance;
+            var microscope = GameObject.Find("microscope").GetComponent<ClaraContextProvider>();
+
+            Assert.Same(microscope, focus.GetGrabbedObject(0));
+            Assert.Same(microscope, focus.ResolveDeictic("dies hier"));
+            Assert.Equal("Hält gerade: Mikroskop (ID: Mikroskop)\n\nWenn der Nutzer \"dies\"/\"das hier\" sagt, ist vermutlich \"Mikroskop\" gemeint.",
+                focus.BuildContextDescription().Replace("\r", ""));
+            Assert.Equal("Hält gerade: Mikroskop (ID: Mikroskop)", ClaraContextBuilder.Instance.BuildRuntimeContextParts().Situation.Split('\n')[0]);
+            Assert.Equal("<recent_actions>\n- [gerade] Mikroskop betrachtet\n- [gerade] Mikroskop gegriffen\n</recent_actions>",
+                ClaraEventStream.Instance.BuildContextDescription().Replace("\r", ""));
+        }
+
+        [Fact] // F13 rules
+        public void HoversCountAfterHalfASecondAndOldActionsAreSummedUp()
+        {
+            BuildAssistant();
+            var stream = ClaraEventStream.Instance;
+            var focus = ClaraFocusTracker.Instance;
+            var microscope = GameObject.Find("microscope");
+            focus.NotifyHoverEnter(microscope);
+            Engine.Wait(0.3f);
+            Assert.Null(focus.GetHoveredObject());
+            Engine.Wait(0.3f);
+            Assert.Same(microscope.GetComponent<ClaraContextProvider>(), focus.GetHoveredObject());
+            focus.NotifyObjectGrabbed(microscope, 0);
+            focus.NotifyObjectGrabbed(microscope, 2);
+            focus.NotifyObjectGrabbed(new GameObject("no provider"), 1);
+            Engine.Wait(61f);
+            var lamp = Make<ClaraContextProvider>("Lampe");
+            focus.NotifyHoverEnter(lamp.gameObject);
+            Engine.Wait(0.6f);
+
+            Assert.Equal("<recent_actions>\n- [gerade] Lampe betrachtet\n</recent_actions>\n<history_summary>\n- Mikroskop mehrfach untersucht\n</history_summary>",
+                stream.BuildContextDescription().Replace("\r", ""));
+            Assert.Equal("Hält gerade: Mikroskop (ID: Mikroskop)\nMaus schwebt über: Lampe (ID: Lampe)\n\nWenn der Nutzer \"dies\"/\"das hier\" sagt, ist vermutlich \"Mikroskop\" gemeint; mit \"das da\"/\"dort\" eher \"Lampe\".",
+                focus.BuildContextDescription().Replace("\r", ""));
+        }
+
+        [Fact] // F14
+        public void TheRequestCarriesWhoTheUserIsTheStepAndTheFunctions()
+        {
+            BuildAssistant();
+            var builder = ClaraContextBuilder.Instance;
+            ClaraStepTracker.Instance.SetCurrentStep("Kabel anschließen", "S1");
+            var parts = builder.BuildRuntimeContextParts();
+
+            Assert.Equal("<user>\nNutzername: Nutzer\n</user>\n\n<steps>\n<current_step status=\"aktiv\">\nKabel anschließen\n</current_step>\n</steps>", parts.World.Replace("\r", ""));
+            Assert.StartsWith("<local_functions>", parts.LocalFunctionTools);
+            Assert.Contains("<animation_state>", parts.LocalFunctionTools);
+            var slices = builder.GetContextSlices();
+            Assert.Equal("- Mikroskop (ID: Mikroskop)", slices.object_list);
+            Assert.StartsWith("<user_info>\nName: Nutzer\nPlattform: PC\nEingabemodus: Eine Hand\n", slices.user_context.Replace("\r", ""));
+            Assert.Equal("<session_info>\nRaum: Startbereich (keine anderen Spieler, kein Chat)\nModus: Einzelspieler\nSitzungsdauer: 0 Minuten\n</session_info>", slices.session_context.Replace("\r", ""));
+            Assert.Contains("- [gerade] Schritt gestartet: Kabel anschließen", slices.event_stream);
+        }
+
+        [Fact] // F14 rules
+        public void OverBudgetTheLeastImportantSectionsGoFirstAndVisitsAreListed()
+        {
+            BuildAssistant();
+            var builder = ClaraContextBuilder.Instance;
+            ClaraStepTracker.Instance.SetCurrentStep("Schritt eins", "S1");
+            ClaraStepTracker.Instance.SetCurrentStep("Schritt zwei", "S2");
+            Assert.Contains("<completed_steps shown=\"1\" total=\"1\">\n<step n=\"1\" status=\"abgeschlossen\">\nSchritt eins\n</step>", builder.BuildRuntimeContextParts().World.Replace("\r", ""));
+
+            int tools = builder.BuildRuntimeContextParts().LocalFunctionTools.Length;
+            Set(builder, "maxContextTokens", tools / 4 + 30); // room for the functions, user and focus, not for the steps too
+            var parts = builder.BuildRuntimeContextParts();
+            Assert.Equal("<user>\nNutzername: Nutzer\n</user>", parts.World.Replace("\r", ""));
+            Assert.NotEmpty(parts.LocalFunctionTools);
+
+            RecentVisitsStore.Record("workspace", "ws-1", "Zell-Labor");
+            RecentVisitsStore.Record("content", "c-7", "Werkstatt", "bundle-7");
+            RecentVisitsStore.Record("workspace", "ws-1", "Zell-Labor");
+            var lines = builder.GetContextSlices().recent_visits.Replace("\r", "").Split('\n');
+            Assert.Equal(3, lines.Length);
+            Assert.StartsWith("- type=workspace | identifier=ws-1 | name=Zell-Labor | besucht=", lines[1]);
+            Assert.EndsWith(" | asset_bundle_identifier=bundle-7", lines[2]);
+        }
+
+        [Fact] // F16
+        public void ABuiltInRoomSheNamesOpensInTheEnteringPopup()
+        {
+            BuildAssistant(@"
+new lists ContentListManager
+new popup RoomEnteringPopup
+new room RoomController RoomLoadingHelper
+set custom.rooms {""label"":""Werkstatt"",""roomName"":""Workshop""}
+call popup.SetActive false");
+            Run("[[enter_space:type=content,identifier=Workshop]][[enter_space:type=workspace]][[enter_space:type=campus]][[enter_space:type=moon]][[take_screenshot]]");
+
+            var popup = RoomEnteringPopup.Instance;
+            Assert.True(popup.gameObject.activeSelf);
+            Assert.Equal("Werkstatt", popup.roomName.text);
+            Assert.Contains("Warning: [EnterSpaceClaraHandler] type=workspace requires identifier — ignoring.", Logs);
+            Assert.Contains("Warning: [EnterSpaceClaraHandler] type=campus but no event campus is configured for this user — ignoring.", Logs);
+            Assert.Contains("Warning: [EnterSpaceClaraHandler] Unknown type 'moon' — expected workspace | content | startroom | campus.", Logs);
+            Assert.Contains(Logs, l => l.StartsWith("Warning: [TakeScreenshotClaraHandler] ScreenshotController.instance is null"));
         }
     }
 }
