@@ -234,5 +234,131 @@ call popup.SetActive false");
             Assert.Contains("Warning: [EnterSpaceClaraHandler] Unknown type 'moon' — expected workspace | content | startroom | campus.", Logs);
             Assert.Contains(Logs, l => l.StartsWith("Warning: [TakeScreenshotClaraHandler] ScreenshotController.instance is null"));
         }
+    
+        /// <summary>Raises one of the room controller's events, as loading or leaving a room does.</summary>
+        static void Raise(string roomEvent) =>
+            ((System.Action)typeof(RoomController).GetField(roomEvent, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))();
+
+        [Fact] // F17
+        public void SwitchedOffByTheCustomizationClaraComesBackInARoomThatUsesHer()
+        {
+            BuildAssistant(@"
+set custom.enableClara false
+new menu PlayerMenu
+new room RoomController RoomLoadingHelper");
+            var chat = Find<ClaraChatUI>();
+            var toggle = (UnityEngine.UI.Button)typeof(ClaraChatUI).GetField("personalClaraToggleButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(chat);
+            var tab = GameObject.Find("menu").transform.Find("claraTab").gameObject;
+            var gate = ClaraFeatureGate.Instance;
+            var changes = new List<bool>();
+            gate.OnClaraEnabledChanged += changes.Add;
+            chat.OpenChat();
+            Assert.False(gate.IsClaraEnabled);
+            Assert.False(toggle.gameObject.activeSelf);
+            Assert.False(tab.activeSelf);
+            Assert.False(Object.FindObjectOfType<ClaraVisibilityController>(true).IsVisible);
+
+            Raise("OnSceneLoaded"); // the room holds the microscope with its context
+            Assert.True(gate.IsClaraEnabled);
+            Assert.True(toggle.gameObject.activeSelf);
+            Assert.True(tab.activeSelf);
+            Raise("OnRoomLeft");
+            Assert.Equal(new[] { true, false }, changes);
+            Assert.False(tab.activeSelf);
+        }
+
+        [Fact] // F17 rules
+        public void AGuestHasNoPersonalClaraOutsideAStationaryZone()
+        {
+            Host(Manager.Replace("call PlayerPrefs.SetString Spaces.User.Email nutzer@example.org", "") + Scene(GatewayServer.Shared.Url, ClaraAvatarTests.Avatar));
+            var chat = Find<ClaraChatManager>();
+            Assert.True(ClaraGuestGate.IsGuest);
+            chat.SubmitMessage("Hallo");
+            Engine.Wait(1f);
+            Assert.Equal(new[] { ClaraStrings.Get("Clara.Chat.Welcome") }, Bubbles());
+            Assert.False(Object.FindObjectOfType<ClaraVisibilityController>(true).IsVisible);
+
+            PlayerPrefs.SetString(LocalPlayer.PPREF_USER_EMAIL, "nutzer@example.org");
+            Assert.False(ClaraGuestGate.IsPersonalClaraBlocked());
+        }
+
+        [Fact] // F19
+        public void AScriptedMomentMakesHerSpeakWithTheSessionAndAuthorData()
+        {
+            string output = Host(Manager + Scene(GatewayServer.Shared.Url, ClaraAvatarTests.AvatarWith(@"
+new speech ClaraScriptedSpeechService
+new moment ClaraScriptedSpeech
+set moment.ClaraScriptedSpeech.instruction Begrüße den Nutzer")) + @"
+call moment.ClaraScriptedSpeech.Trigger
+wait 2
+print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
+            Assert.Contains("#-1/messageInput.TMP_InputField.text = Du hast „Begrüße den Nutzer“ gesagt. Dazu weiß ich: <scripted_speech> This is a scripted, unprompted moment", output);
+            Assert.True(Find<ClaraChatUI>().IsChatOpen);
+            Assert.True(Object.FindObjectOfType<ClaraVisibilityController>(true).IsVisible);
+        }
+
+        [Fact] // F19 rules
+        public void ScriptedSpeechCarriesTheLayersAndAuthorDataAndSkipsEmptyRequests()
+        {
+            BuildAssistant("new speech ClaraScriptedSpeechService");
+            var service = Find<ClaraScriptedSpeechService>();
+            service.Speak(new ClaraScriptedSpeechRequest { Instruction = "  " });
+            Assert.Contains("Warning: [ClaraScriptedSpeechService] Empty request — ignored.", Logs);
+
+            service.Speak(new ClaraScriptedSpeechRequest { Instruction = "Erkläre den Raum", Layers = ClaraScriptedContextLayers.Session | ClaraScriptedContextLayers.Objects, DynamicData = "Temperatur 21 °C", OpenChat = false });
+            var cached = ClaraResponseContextCache.List();
+            Assert.Single(cached);
+            Assert.StartsWith("Scripted speech at ", cached[0].Item2);
+            ClaraResponseContextCache.TryGet(cached[0].Item1, out string runtime);
+            Assert.Contains("</scripted_speech>\n\n<session_info>\nRaum: Startbereich", runtime.Replace("\r", ""));
+            Assert.Contains("<objects>\n- Mikroskop (ID: Mikroskop)\n</objects>", runtime.Replace("\r", ""));
+            Assert.EndsWith("<author_data>\nTemperatur 21 °C\n</author_data>\n\n", runtime.Replace("\r", ""));
+            Assert.False(Find<ClaraChatUI>().IsChatOpen);
+        }
+
+        [Fact] // F20
+        public void HerMemoryKeepsTheExchangeAndDropsTheOldestOverItsLimit()
+        {
+            BuildAssistant();
+            var chat = Find<ClaraChatManager>();
+            var history = ClaraConversationHistory.Instance;
+            chat.SubmitMessage("Hallo");
+            Assert.True(StepUntil(() => !chat.IsConversationActive));
+            Assert.Equal(new[] { "user:Hallo", "assistant:Du hast „Hallo“ gesagt." }, history.GetMessagesForAPI().Select(m => m.Role + ":" + m.Content));
+
+            Set(history, "maxHistoryCharacters", 100);
+            history.Clear();
+            history.AddUserMessage(new string('a', 60));
+            history.AddClaraMessage(new string('b', 50));
+            history.AddUserMessage(new string('c', 30));
+            history.AddClaraMessage("");
+            history.AddClaraMessage(new string('d', 20));
+            Assert.Equal(new[] { 30, 20 }, history.GetMessagesForAPI().Select(m => m.Content.Length));
+            for (int i = 0; i < 50; i++) history.AddUserMessage("m" + i);
+            Assert.Equal(50, history.Count);
+            Assert.Equal("m0", history.GetHistory()[0].Content);
+        }
+
+        [Fact] // F20 rules
+        public void ASnapshotBringsThePersonalConversationBackIntoTheChat()
+        {
+            BuildAssistant();
+            var chat = Find<ClaraChatManager>();
+            var history = ClaraConversationHistory.Instance;
+            history.AddUserMessage("Wo ist das Labor?");
+            history.AddClaraMessage("Im ersten Stock. [[point:target=Mikroskop]]");
+            var snapshot = new PersonalClaraHistorySnapshot();
+            snapshot.Restore(chat); // nothing saved yet: nothing happens
+            Assert.Equal(2, history.Count);
+            snapshot.Save();
+            history.Clear();
+            history.AddUserMessage("Etwas anderes");
+
+            snapshot.Restore(chat);
+            Engine.Step();
+            Assert.False(snapshot.HasSnapshot);
+            Assert.Equal(new[] { "Wo ist das Labor?", "Im ersten Stock. [[point:target=Mikroskop]]" }, history.GetHistory().Select(e => e.Content));
+            Assert.Equal(new[] { ClaraStrings.Get("Clara.Chat.Welcome"), "Wo ist das Labor?", "Im ersten Stock." }, Bubbles());
+        }
     }
 }

@@ -45,6 +45,11 @@ namespace Spaces.Tests
             ClaraDebugLog.SetActive(false);
             ClaraGuestGate.IsLocalUserGuest = null;
             ClaraGuestGate.IsLocalUserInStationaryZone = null;
+            // The room state the app shares through statics: no room loaded, no room controller.
+            foreach (var f in new[] { "OnRoomLoadingStarted", "OnRoomFullyLoaded" })
+                typeof(Melritec.Spaces.SDK.SpacesHelper).GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            typeof(Melritec.Spaces.SDK.SpacesHelper).GetProperty("IsRoomFullyLoaded").SetValue(null, false);
+            Melritec.Spaces.RoomController.instance = null;
             typeof(ClaraScriptedSpeech).GetField("tokens", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, (float)ClaraScriptedSpeech.BucketCapacity);
             typeof(ClaraScriptedSpeech).GetField("lastRefillTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0f);
         }
