@@ -360,5 +360,59 @@ print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
             Assert.Equal(new[] { "Wo ist das Labor?", "Im ersten Stock. [[point:target=Mikroskop]]" }, history.GetHistory().Select(e => e.Content));
             Assert.Equal(new[] { ClaraStrings.Get("Clara.Chat.Welcome"), "Wo ist das Labor?", "Im ersten Stock." }, Bubbles());
         }
+    
+        /// <summary>A shared Fusion session with voice chat (recorder, the user's mute switch) and the coordinator that shares its microphone.</summary>
+        const string VoiceChat = @"
+new runner NetworkRunner
+call runner.NetworkRunner.StartGame {""GameMode"":2}
+asset muted BoolVar
+new voiceChat FusionVoiceClient Recorder MuteRecorder
+set voiceChat.FusionVoiceClient.primaryRecorder voiceChat
+set voiceChat.MuteRecorder.muteBool muted
+set voiceChat.MuteRecorder.enabled false
+new micShare ClaraVoiceChatCoordinator
+";
+
+        [Fact] // F18
+        public void WhileInVoiceChatHerSpeechInputRecordsFromTheSameMicrophone()
+        {
+            string output = Host(Manager + VoiceChat + Scene(GatewayServer.Shared.Url) + @"
+step 5
+click mic/recordButton
+wait 2
+click mic/recordButton
+wait 2
+print chat/messagesContainer/#-2/messageInput.TMP_InputField.text
+print voiceChat.Recorder.SourceType
+print voiceChat.Recorder.IsCurrentlyTransmitting");
+            Assert.Contains("#-2/messageInput.TMP_InputField.text = Ich habe zwei Sekunden lang gesprochen.", output);
+            Assert.Contains("voiceChat.Recorder.SourceType = Factory", output);
+            Assert.Contains("IsCurrentlyTransmitting = True", output);
+            Assert.InRange(Find<Recorder>().FramesSent, 200, 260); // 20 ms frames all along
+        }
+
+        [Fact] // F18 rules
+        public void MutingStopsTransmittingAMomentLaterAndUnmutingResumesAtOnce()
+        {
+            Host(Manager + VoiceChat + Scene(GatewayServer.Shared.Url) + "step 5");
+            var recorder = Find<Recorder>();
+            var muted = (global::Spaces.SyncVars.BoolVar)Find<Melritec.Spaces.MuteRecorder>().muteBool;
+            var coordinator = Find<ClaraVoiceChatCoordinator>();
+            Assert.Same(coordinator, Find<Melritec.Spaces.Clara.STT.ClaraMicrophoneService>().ExternalProvider);
+
+            muted.ChangeValue(true);
+            Assert.True(recorder.TransmitEnabled);
+            Engine.Wait(0.12f);
+            Assert.False(recorder.TransmitEnabled);
+            muted.ChangeValue(false);
+            Assert.True(recorder.TransmitEnabled);
+
+            coordinator.StartRecording(16000, 20);
+            Engine.Wait(0.1f);
+            var (samples, rate) = coordinator.StopRecording();
+            Assert.Equal(16000, rate);
+            Assert.InRange(samples.Length, 1280, 1920); // 0.1 s at 48 kHz, resampled
+            Assert.Equal((null, 0), coordinator.StopRecording());
+        }
     }
 }
