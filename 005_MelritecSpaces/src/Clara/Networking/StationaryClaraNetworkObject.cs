@@ -48,7 +48,7 @@ namespace Melritec.Spaces.Clara.Networking
         public int MessageCounter { get; set; }
 
         [Networked, Capacity(8)]
-        public NetworkArray<PlayerRef> ZonePlayers => default;
+        public NetworkArray<PlayerRef> ZonePlayers { get; }
 
         public event Action OnZoneIdUpdated;
         public event Action OnZoneOwnerUpdated;
