@@ -194,8 +194,18 @@ set microscope.Grabbable.rbToApplyForceOn microscope";
         [Fact] // F14 rules
         public void OverBudgetTheLeastImportantSectionsGoFirstAndVisitsAreListed()
         {
-            BuildAssistant();
+            BuildAssistant(@"
+new views PlayerViewChanger
+new rig
+new rig/pivot
+new rig/pivot/moves DesktopMovementModeController SpacesDesktopPlayerController DesktopFlightController
+set rig/pivot/moves.DesktopMovementModeController.walkController rig/pivot/moves
+set rig/pivot/moves.DesktopMovementModeController.flightController rig/pivot/moves");
             var builder = ClaraContextBuilder.Instance;
+            PlayerViewChanger.Instance.ToggleCameraZoom();
+            Assert.Contains("Kameramodus: Dritte Person", ClaraSessionContextProvider.Instance.BuildContextDescription());
+            Find<Melritec.Spaces.PlayerMovement.DesktopMovementModeController>().ToggleMovementMode();
+            Assert.Contains("Kameramodus: Flugmodus", ClaraSessionContextProvider.Instance.BuildContextDescription());
             ClaraStepTracker.Instance.SetCurrentStep("Schritt eins", "S1");
             ClaraStepTracker.Instance.SetCurrentStep("Schritt zwei", "S2");
             Assert.Contains("<completed_steps shown=\"1\" total=\"1\">\n<step n=\"1\" status=\"abgeschlossen\">\nSchritt eins\n</step>", builder.BuildRuntimeContextParts().World.Replace("\r", ""));
