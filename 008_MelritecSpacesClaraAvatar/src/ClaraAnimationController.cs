@@ -17,8 +17,8 @@ namespace Melritec.Spaces.Clara.Avatar
         /// <summary>Base state while silent (the locomotion blend tree driven by Speed).</summary>
         private const string IdleStateName = "Idle";
 
-        /// <summary>Speed (m/s) above which Clara counts as moving.</summary>
-        private const float MovingSpeedThreshold = 0.1f;
+        /// <summary>Share of the blend tree's full speed above which Clara counts as moving; her hover bob stays below it.</summary>
+        private const float MovingBlendThreshold = 0.1f;
 
         /// <summary>Dances loop until stopped; every other body animation plays once.</summary>
         private static readonly ClaraBodyAnimation[] LoopAnimations =
@@ -77,7 +77,12 @@ namespace Melritec.Spaces.Clara.Avatar
 
         public ClaraAnimationState CurrentState => isTalking
             ? ClaraAnimationState.Talking
-            : (followBehavior != null && followBehavior.Speed > MovingSpeedThreshold ? ClaraAnimationState.Moving : ClaraAnimationState.Idle);
+            : (NormalizedSpeed > MovingBlendThreshold ? ClaraAnimationState.Moving : ClaraAnimationState.Idle);
+
+        /// <summary>Follow speed on the blend tree's scale (1.0 = AnimationSpeedNormalization m/s).</summary>
+        private float NormalizedSpeed => followBehavior != null
+            ? followBehavior.Speed / Mathf.Max(0.01f, config != null ? config.AnimationSpeedNormalization : 1f)
+            : 0f;
 
         public bool IsTalking => isTalking;
 
@@ -107,7 +112,7 @@ namespace Melritec.Spaces.Clara.Avatar
         {
             if (animator != null && config != null && followBehavior != null && followBehavior.enabled)
             {
-                animator.SetFloat(SpeedParam, followBehavior.Speed / Mathf.Max(0.01f, config.AnimationSpeedNormalization));
+                animator.SetFloat(SpeedParam, NormalizedSpeed);
             }
 
             if (pendingHello && Time.time >= helloTime)

@@ -253,6 +253,21 @@ new clara/queue ClaraAnimationQueueController"));
             Assert.Contains("Warning: [ClaraAnimationQueueController] animate: unknown animation 'moonwalk'", Logs);
         }
 
+        [Fact] // F4 rules
+        public void LeftAloneSheSometimesPlaysAnIdleAnimationWhichTalkingEnds()
+        {
+            var clara = Alone(new Vector3(0, 1.6f, 2), new Vector3(0, 1.6f, 0));
+            var body = clara.GetComponent<ClaraAnimationController>();
+            var played = new List<ClaraBodyAnimation>();
+            body.OnBodyAnimationTriggered += a => played.Add((ClaraBodyAnimation)a);
+            Engine.Wait(61f);
+            Assert.Single(played);
+            Assert.Contains(played[0], new[] { ClaraBodyAnimation.LookingFor, ClaraBodyAnimation.DontKnow, ClaraBodyAnimation.Dance0, ClaraBodyAnimation.Dance1 });
+            body.SetTalking(true);
+            Assert.Equal("Talk", State(clara));
+            Assert.Null(body.CurrentPlayingAnimation);
+        }
+
         [Fact] // F5
         public void SwitchingToTheHumanoidModelMovesBodyFaceAndBeamAndIsRemembered()
         {

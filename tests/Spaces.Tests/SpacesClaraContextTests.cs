@@ -93,6 +93,9 @@ set sample.Transform.localPosition 0.5,1.6,2");
             Engine.Wait(1.5f);
             var clara = Find<ClaraAvatar>().transform.position;
             Assert.InRange(new Vector2(clara.x, clara.z).magnitude - new Vector2(0.5f, 2).magnitude, 0.3f, 0.6f);
+            Run("[[point:target=Mikroskop]][[stop_point]]");
+            Assert.False(pointer.IsPointing);
+            Assert.Equal(0, pointer.QueuedPointingCount);
         }
 
         [Fact] // F15 rules
