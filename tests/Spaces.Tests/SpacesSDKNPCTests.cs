@@ -22,9 +22,11 @@ namespace Spaces.Tests
         /// player. The room's load is what the room controller's events would start.
         /// </summary>
         static string NpcScene(string url, string extra = "") => $@"
-new gateway ClaraGatewaySettings
-set gateway.ClaraGatewaySettings.claraGatewayUrl {url}
-set gateway.ClaraGatewaySettings.claraGatewayApiKey local-key
+asset custom CustomizationSetting
+set custom.claraGatewayUrl {url}
+set custom.claraGatewayApiKey local-key
+new gateway CustomizationLoader
+set gateway.CustomizationLoader.customizationSetting custom
 asset micConfig ClaraSTTConfig
 new mic ClaraSTTService
 set mic.ClaraSTTService.config micConfig

@@ -45,15 +45,23 @@ namespace Spaces.Tests
             ClaraDebugLog.SetActive(false);
             ClaraGuestGate.IsLocalUserGuest = null;
             ClaraGuestGate.IsLocalUserInStationaryZone = null;
+            // The room state the app shares through statics: no room loaded, no room controller.
+            foreach (var f in new[] { "OnRoomLoadingStarted", "OnRoomFullyLoaded" })
+                typeof(Melritec.Spaces.SDK.SpacesHelper).GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            typeof(Melritec.Spaces.SDK.SpacesHelper).GetProperty("IsRoomFullyLoaded").SetValue(null, false);
+            Melritec.Spaces.RoomController.instance = null;
             typeof(ClaraScriptedSpeech).GetField("tokens", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, (float)ClaraScriptedSpeech.BucketCapacity);
             typeof(ClaraScriptedSpeech).GetField("lastRefillTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0f);
         }
 
         /// <summary>The assistant's scene as Host lines: gateway config, chat (UI, AI service, manager), voice output, voice input.</summary>
         protected static string Scene(string url, string extra = "") => $@"
-new gateway ClaraGatewaySettings
-set gateway.ClaraGatewaySettings.claraGatewayUrl {url}
-set gateway.ClaraGatewaySettings.claraGatewayApiKey local-key
+asset custom CustomizationSetting
+set custom.claraGatewayUrl {url}
+set custom.claraGatewayApiKey local-key
+new gateway CustomizationLoader
+set gateway.CustomizationLoader.customizationSetting custom
+new localPlayer LocalPlayer
 new prefabs
 new prefabs/bubble ClaraChatMessageUI HorizontalLayoutGroup
 new chat ClaraChatUI ClaraAIService ClaraChatManager
