@@ -118,6 +118,8 @@ namespace Servers
             On("GET", PlatformEndpoints.EventJournalExport, Access.User, c => store.Journals.TryGetValue(c.user.uuid, out var j)
                 ? File(Pdf(j.title, j.JSON), "application/pdf", (string.IsNullOrEmpty(j.title) ? "Journal" : j.title) + ".pdf") : NotFound("Journal"));
             On("POST", PlatformEndpoints.TalritroTracking, Access.Anyone, c => Track(store, c));
+            // The avatar files the avatar loader (005 RPM_AvatarLoader) asks for under the base URL.
+            On("GET", "avatars/{id}", Access.Anyone, c => Avatar(c.Id));
         }
 
         static async Task Handle(HttpContext ctx, PlatformStore store, Access access, Func<Call, Reply> handler)
@@ -469,6 +471,36 @@ namespace Servers
         }
 
         /// <summary>A one-page PDF with the title and the journal's text.</summary>
+        /// <summary>
+        /// An avatar id of the avatar service's form (24 lower case letters and digits, or 6 capitals and digits) has
+        /// a full-body avatar: its model "ID.glb" (a GLB with the armature node), its metadata "ID.json" and its
+        /// render "ID.png".
+        /// </summary>
+        static Reply Avatar(string file)
+        {
+            string id = Path.GetFileNameWithoutExtension(file), ext = Path.GetExtension(file);
+            if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^([a-z0-9]{24}|[A-Z0-9]{6})$"))
+                return NotFound("Avatar");
+            switch (ext)
+            {
+                case ".glb":
+                    var json = Encoding.UTF8.GetBytes($"{{\"asset\":{{\"version\":\"2.0\"}},\"scenes\":[{{\"name\":\"{id}\",\"nodes\":[0]}}],\"nodes\":[{{\"name\":\"Armature\"}}]}}");
+                    int padded = (json.Length + 3) / 4 * 4;
+                    var glb = new byte[20 + padded];
+                    Encoding.ASCII.GetBytes("glTF").CopyTo(glb, 0);
+                    BitConverter.GetBytes(2u).CopyTo(glb, 4);
+                    BitConverter.GetBytes((uint)glb.Length).CopyTo(glb, 8);
+                    BitConverter.GetBytes((uint)padded).CopyTo(glb, 12);
+                    BitConverter.GetBytes(0x4E4F534Au).CopyTo(glb, 16);
+                    for (int i = json.Length; i < padded; i++) glb[20 + i] = (byte)' ';
+                    json.CopyTo(glb, 20);
+                    return File(glb, "model/gltf-binary");
+                case ".json": return File(Encoding.UTF8.GetBytes("{\"bodyType\":\"fullbody\",\"outfitGender\":\"masculine\"}"), "application/json");
+                case ".png": return File(ThumbnailPng, "image/png");
+                default: return NotFound("Avatar file");
+            }
+        }
+
         static byte[] Pdf(string title, string text)
         {
             static string Escape(string s) => new string((s ?? "").Select(ch => ch < 32 || ch > 126 ? '?' : ch).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
