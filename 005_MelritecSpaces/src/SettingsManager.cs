@@ -79,9 +79,8 @@ namespace Melritec.Spaces
         public Button defaultVolumeButton;
 
         /// <summary>
-        /// Defaults are linear slider values, for example 1 for full volume. OnDefaultVolumeButton
-        /// passes them through ConvertToDB, but LoadVolumeSettings uses them directly as dB when no
-        /// key is saved.
+        /// Defaults are linear slider values, for example 1 for full volume; they are converted to
+        /// dB wherever they are applied.
         /// </summary>
         [SerializeField] [Header("Default Volume Values")]
         private float masterVolumeDefault;
@@ -538,14 +537,14 @@ namespace Melritec.Spaces
         public void LoadVolumeSettings()
         { 
             // The fallback 0f is never used, because HasKey is checked first.
-            float masterVol = PlayerPrefs.HasKey(SETTINGS_MASTER_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MASTER_VOLUME, 0f) : masterVolumeDefault;
-            float voiceVol = PlayerPrefs.HasKey(SETTINGS_VOICE_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_VOICE_VOLUME, 0f) : voiceVolumeDefault;
-            float spatialVol = PlayerPrefs.HasKey(SETTINGS_SPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SPATIAL_VOLUME, 0f) : spatialVolumeDefault;
-            float nonspatialVol = PlayerPrefs.HasKey(SETTINGS_NONSPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_NONSPATIAL_VOLUME, 0f) : nonspatialVolumeDefault;
-            float ambientVol = PlayerPrefs.HasKey(SETTINGS_AMBIENT_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_AMBIENT_VOLUME, 0f) : ambientVolumeDefault;
-            float sfxVol = PlayerPrefs.HasKey(SETTINGS_SFX_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SFX_VOLUME, 0f) : sfxVolumeDefault;
-            float musicVol = PlayerPrefs.HasKey(SETTINGS_MUSIC_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MUSIC_VOLUME, 0f) : musicVolumeDefault;
-            float uiVol = PlayerPrefs.HasKey(SETTINGS_UI_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_UI_VOLUME, 0f) : uiVolumeDefault;
+            float masterVol = PlayerPrefs.HasKey(SETTINGS_MASTER_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MASTER_VOLUME, 0f) : ConvertToDB(masterVolumeDefault);
+            float voiceVol = PlayerPrefs.HasKey(SETTINGS_VOICE_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_VOICE_VOLUME, 0f) : ConvertToDB(voiceVolumeDefault);
+            float spatialVol = PlayerPrefs.HasKey(SETTINGS_SPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SPATIAL_VOLUME, 0f) : ConvertToDB(spatialVolumeDefault);
+            float nonspatialVol = PlayerPrefs.HasKey(SETTINGS_NONSPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_NONSPATIAL_VOLUME, 0f) : ConvertToDB(nonspatialVolumeDefault);
+            float ambientVol = PlayerPrefs.HasKey(SETTINGS_AMBIENT_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_AMBIENT_VOLUME, 0f) : ConvertToDB(ambientVolumeDefault);
+            float sfxVol = PlayerPrefs.HasKey(SETTINGS_SFX_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SFX_VOLUME, 0f) : ConvertToDB(sfxVolumeDefault);
+            float musicVol = PlayerPrefs.HasKey(SETTINGS_MUSIC_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MUSIC_VOLUME, 0f) : ConvertToDB(musicVolumeDefault);
+            float uiVol = PlayerPrefs.HasKey(SETTINGS_UI_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_UI_VOLUME, 0f) : ConvertToDB(uiVolumeDefault);
             
             // set the values and db values
             masterMixer.audioMixer.SetFloat(SETTINGS_MASTER_VOLUME, masterVol);

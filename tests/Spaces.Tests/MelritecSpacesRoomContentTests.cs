@@ -1,0 +1,127 @@
+using System.Linq;
+using Melritec.Spaces;
+using Fusion;
+using Servers;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Xunit;
+
+namespace Spaces.Tests
+{
+    /// <summary>Part 005: what a loaded room gets from the spawners: portals, link buttons, quizzes, sync components.</summary>
+    public class MelritecSpacesRoomContentTests : RoomTest
+    {
+        [Fact] // H15
+        public void PortalsCheckTheSignedInUsersWorkspaceAccess()
+        {
+            var server = PlatformServer.Shared;
+            var (ann, token) = server.SignIn("Ann");
+            var (bob, _) = server.SignIn("Bob");
+            lock (server.Store)
+            {
+                string org = server.Store.DefaultOrg.id;
+                server.Store.Workspaces.Add(new PlatformStore.Workspace { identifier = "ann-ws", owner_uuid = ann.uuid, org = org });
+                var shared = new PlatformStore.Workspace { identifier = "bob-shared", owner_uuid = bob.uuid, org = org };
+                shared.access.Add(ann.uuid);
+                server.Store.Workspaces.Add(shared);
+                server.Store.Workspaces.Add(new PlatformStore.Workspace { identifier = "bob-ws", owner_uuid = bob.uuid, org = org });
+            }
+            string output = Run(Room($@"
+call PlayerPrefs.SetString Spaces.User.AuthToken {token}
+new access UserAccessCache
+new portals PortalSpawner
+new own Portal
+set own.Portal.workspaceIdentifier ann-ws
+set own.Portal.allowPublicAccess false
+new shared Portal
+set shared.Portal.workspaceIdentifier bob-shared
+set shared.Portal.allowPublicAccess false
+new closed Portal
+set closed.Portal.workspaceIdentifier bob-ws
+set closed.Portal.allowPublicAccess false
+") + @"
+call closed.PortalHandler.EnterPortal
+call shared.PortalHandler.EnterPortal
+");
+            Assert.Contains("UserAccessCache: Workspace cache updated with 2 accessible workspaces.", output);
+            Assert.Contains("Player entered portal: closed\nPortalHandler: User does not have access to this portal destination.", output);
+            Assert.Contains("EnterWorkspace, workspace_identifier: bob-shared", output);
+            var helper = Find<RoomLoadingHelper>();
+            Assert.Equal("bob-shared", helper.workspaceIdentifier);
+            Assert.True(helper.loadRoomOnStartup);
+        }
+    
+        [Fact] // H16
+        public void LinkButtonPlaceholdersBecomeButtonsThatOpenTheirLinkAfterConfirmation()
+        {
+            Run(Room(@"
+new dialog ConfirmDialog
+new links LinkButtonSpawner
+new prefabs/uiLink UILinkButton Button
+set prefabs/uiLink.Button.onClick prefabs/uiLink.UILinkButton.OpenConfirmDialog
+set links.LinkButtonSpawner.UIButtonPrefab prefabs/uiLink
+new shop LinkButton
+new shop/preview
+set shop.LinkButton.url https://shop.example.org
+set shop.LinkButton.label Shop
+set shop.LinkButton.useBackground false
+") + @"
+click shop/uiLink(Clone)
+click dialog/confirmButton
+");
+            var button = GameObject.Find("shop").GetComponentInChildren<UILinkButton>();
+            Assert.Equal(1, GameObject.Find("shop").transform.childCount);
+            Assert.Equal("Shop", button.label.text);
+            Assert.False(button.buttonImage.enabled);
+            Assert.Contains("OpenURL: https://shop.example.org", Logs);
+        }
+
+        [Fact]
+        public void ALinkTypedIntoTheEditorIsCorrectedToAWebAddress()
+        {
+            Engine.BeginLoad();
+            var go = new GameObject("link", typeof(NetworkObject), typeof(WorkspaceObject), typeof(LinkButtonSettings));
+            new GameObject("button", typeof(UILinkButton)).transform.SetParent(go.transform);
+            Engine.EndLoad();
+            var settings = go.GetComponent<LinkButtonSettings>();
+            settings.LinkUrl = "example.com\n";
+            Assert.Equal("https://example.com", go.GetComponentInChildren<UILinkButton>().url);
+            Assert.Equal("Warning: URL was automatically corrected from 'example.com\n' to 'https://example.com'", Logs.Last());
+            settings.LinkUrl = "www.x.de";
+            Assert.Equal("www.x.de", go.GetComponent<WorkspaceObject>().link.ToString());
+            go.GetComponentInChildren<UILinkButton>().url = "";
+            go.GetComponentInChildren<UILinkButton>().OpenUrl();
+            Assert.Equal("Error: No url was assigned to open", Logs.Last());
+        }
+    
+        [Fact] // H17
+        public void EachQuizHolderGetsANetworkedQuizWithItsQuestionsAndOnePopupExists()
+        {
+            Run(Room(@"
+asset q1 QuizData
+set q1.QuizQuestion Wie viel Volt?
+new quizzes QuizSpawner
+new prefabs/quiz NetworkObject QuizHandler
+new prefabs/quiz/zone QuizZone BoxCollider
+set prefabs/quiz.QuizHandler.QuizZone prefabs/quiz/zone
+new prefabs/quizPopup QuizPopup
+set quizzes.QuizSpawner.quizPrefab prefabs/quiz
+set quizzes.QuizSpawner.quizPopupPrefab prefabs/quizPopup
+new stationA QuizHolder
+set stationA.QuizHolder.quizData q1
+set stationA.Transform.localPosition 3,0,0
+new stationB QuizHolder
+set stationB.QuizHolder.quizData q1
+"));
+            foreach (var holder in Object.FindObjectsOfType<QuizHolder>())
+            {
+                var quiz = holder.GetComponentInChildren<QuizHandler>();
+                Assert.Same(holder.quizData[0], quiz.quizData[0]);
+                Assert.Equal(holder.transform.position, quiz.transform.position);
+                Assert.NotNull(quiz.Object);
+            }
+            Assert.Single(Object.FindObjectsOfType<Pritatec.QuizPopup>());
+            Assert.Contains("QuizHandler (quiz(Clone)): No players anymore, end quiz.", Logs);
+        }
+    }
+}
