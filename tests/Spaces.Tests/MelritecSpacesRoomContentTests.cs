@@ -1,6 +1,7 @@
 using System.Linq;
 using Melritec.Spaces;
 using Fusion;
+using Melritec.Spaces.Common.Playmaker;
 using Servers;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -122,6 +123,57 @@ set stationB.QuizHolder.quizData q1
             }
             Assert.Single(Object.FindObjectsOfType<Pritatec.QuizPopup>());
             Assert.Contains("QuizHandler (quiz(Clone)): No players anymore, end quiz.", Logs);
+        }
+    
+        [Fact] // H18, G32
+        public void TheFirstUserSpawnsOneSyncerOfTheRightKindPerNetworkedComponent()
+        {
+            string states = string.Concat(Enumerable.Range(0, 65).Select(i => $"new state{i} SpacesNetworkActiveState\nset state{i}.SpacesNetworkActiveState.netId {i + 100}\n"));
+            Run(Room(states + @"
+new syncers SpacesNetworkComponentSyncSpawner SpacesNetworkVariableSyncSpawner SpacesNetworkEventSyncSpawner SpacesNetworkActiveStateSyncSpawner SpacesNetworkSpawnableSyncSpawner PlayMakerFSMSyncSpawner
+new prefabs/componentSync NetworkObject SpacesNetworkComponentSyncFusion
+new prefabs/variableSync NetworkObject SpacesNetworkVariableSyncFusion
+new prefabs/eventSync NetworkObject SpacesNetworkEventSyncFusion
+new prefabs/activeSync NetworkObject SpacesNetworkActiveStateSyncFusion
+new prefabs/spawnableSync NetworkObject SpacesNetworkSpawnableSyncFusion
+new prefabs/fsmSync NetworkObject PlayMakerFsmSyncFusion
+set syncers.SpacesNetworkComponentSyncSpawner.spacesNetworkComponentSyncPrefab prefabs/componentSync
+set syncers.SpacesNetworkVariableSyncSpawner.spacesNetworkVariableSyncPrefab prefabs/variableSync
+set syncers.SpacesNetworkEventSyncSpawner.spacesNetworkEventSyncPrefab prefabs/eventSync
+set syncers.SpacesNetworkActiveStateSyncSpawner.spacesNetworkActiveStateSyncPrefab prefabs/activeSync
+set syncers.SpacesNetworkSpawnableSyncSpawner.spacesNetworkSpawnableSyncPrefab prefabs/spawnableSync
+set syncers.PlayMakerFSMSyncSpawner.PlayMakerFSMSyncerPrefab prefabs/fsmSync
+new crate SpacesNetworkIdentity SpacesNetworkTransform
+set crate.SpacesNetworkIdentity.netId 11
+new lamp SpacesNetworkIdentity SpacesNetworkBool
+set lamp.SpacesNetworkIdentity.netId 12
+new bell SpacesNetworkIdentity SpacesNetworkEvent
+set bell.SpacesNetworkIdentity.netId 13
+new door SpacesNetworkIdentity SpacesNetworkPlayMakerFSM PlayMakerFSM
+set door.SpacesNetworkIdentity.netId 14
+set door.PlayMakerFSM.FsmName DoorFSM
+new spawnControl SpacesNetworkRuntimeSpawnController
+") + @"
+new prefabs/ball SpacesNetworkIdentity SpacesNetworkSpawnable SpacesNetworkBool
+set prefabs/ball.SpacesNetworkSpawnable.spawnableIdString 6f1c1b1e-1111-4222-8333-944455556666
+asset table SpacesNetworkPrefabTable
+set table.spacesNetworkSpawnables prefabs/ball
+set spawnControl.SpacesNetworkRuntimeSpawnController.prefabTable table
+new ballSpawner SpacesNetworkRuntimeSpawner
+set ballSpawner.SpacesNetworkRuntimeSpawner.prefab prefabs/ball
+step
+call ballSpawner.SpacesNetworkRuntimeSpawner.Spawn 1
+step 2
+");
+            string[] Names<T>() where T : Component => Object.FindObjectsOfType<T>().Select(c => c.name).OrderBy(n => n).ToArray();
+            Assert.Equal(new[] { "SYNCER - crate" }, Names<SpacesNetworkComponentSyncFusion>());
+            Assert.Equal(new[] { "EVENT-SYNCER - bell" }, Names<SpacesNetworkEventSyncFusion>());
+            Assert.Equal(new[] { "FSM-SYNCER - door - DoorFSM" }, Names<PlayMakerFsmSyncFusion>());
+            Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Length);
+            var ball = Object.FindObjectsOfType<SpacesNetworkSpawnable>().Single(b => b.gameObject.activeInHierarchy);
+            Assert.Equal(new[] { "Spawnable-SYNCER - " + ball.name }, Names<SpacesNetworkSpawnableSyncFusion>());
+            // The lamp's syncer at the room's start, the spawned ball's through its spawnable syncer.
+            Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkVariableSyncFusion>().Length);
         }
     }
 }
