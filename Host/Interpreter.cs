@@ -437,6 +437,8 @@ namespace Host
                 if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
                 else SendMouse(go, "OnMouseDown");
             }
+            // Released alone ("up"), the press went to the object under the pointer now.
+            if (phase == "up") data.pointerPress = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             if (phase != "down")
             {
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);

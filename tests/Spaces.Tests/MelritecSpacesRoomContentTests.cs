@@ -27,8 +27,8 @@ namespace Spaces.Tests
                 server.Store.Workspaces.Add(shared);
                 server.Store.Workspaces.Add(new PlatformStore.Workspace { identifier = "bob-ws", owner_uuid = bob.uuid, org = org });
             }
-            string output = Run(Room($@"
-call PlayerPrefs.SetString Spaces.User.AuthToken {token}
+            PlayerPrefs.SetString(Melritec.Spaces.Platform.SpacesPlatformClient.PPREF_AUTH_TOKEN, token);
+            string output = Run(Room(@"
 new access UserAccessCache
 new portals PortalSpawner
 new own Portal

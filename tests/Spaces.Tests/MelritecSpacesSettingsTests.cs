@@ -9,29 +9,11 @@ namespace Spaces.Tests
     /// <summary>Part 005: the settings panel, language, hotkeys and the input-field lock.</summary>
     public class MelritecSpacesSettingsTests : RoomTest
     {
-        const string Settings = @"
-asset mixer AudioMixer
-asset group AudioMixerGroup
-set group.audioMixer mixer
-new settings Melritec.Spaces.SettingsManager
-new settings/tab Image Button
-set settings.SettingsManager.PreviousButtonImage settings/tab
-set settings.SettingsManager.masterMixer group
-set settings.SettingsManager.voiceMixer group
-set settings.SettingsManager.spatialMixer group
-set settings.SettingsManager.nonspatialMixer group
-set settings.SettingsManager.ambientMixer group
-set settings.SettingsManager.sfxMixer group
-set settings.SettingsManager.musicMixer group
-set settings.SettingsManager.uiMixer group
-set settings.SettingsManager.masterVolumeDefault 1
-set settings.SettingsManager.voiceVolumeDefault 0.5
-";
 
         [Fact] // H4
         public void MasterSliderInARoomSetsTheMixerAndStoresDecibels()
         {
-            string output = Run(Room(Settings) + @"
+            string output = Run(Room(SettingsPanel) + @"
 print settings/masterVolumeSlider.Slider.value
 print settings/voiceVolumeSlider.Slider.value
 print mixer.parameters

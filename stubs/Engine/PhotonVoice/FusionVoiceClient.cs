@@ -1,4 +1,4 @@
-// Stand-in for Photon Voice's Fusion integration (Photon.Voice.Fusion): FusionVoiceClient, which has joined voice while it is enabled and a Fusion session is connected.
+// Stand-in for Photon Voice's Fusion integration (Photon.Voice.Fusion): FusionVoiceClient, which has joined voice while it is enabled and a Fusion session is connected, and records through its primary recorder while joined.
 using Fusion;
 using Photon.Realtime;
 using UnityEngine;
@@ -12,11 +12,19 @@ namespace Photon.Voice.Fusion
             if (this == null) { Engine.EarlyUpdate -= Poll; return; }
             bool connected = false;
             foreach (var runner in Object.FindObjectsOfType<NetworkRunner>()) connected |= runner.IsConnectedToServer;
-            Client.State = connected && isActiveAndEnabled ? ClientState.Joined : ClientState.Disconnected;
+            SetState(connected && isActiveAndEnabled ? ClientState.Joined : ClientState.Disconnected);
+        }
+
+        /// <summary>The primary recorder starts recording when voice joins and stops when it leaves.</summary>
+        void SetState(ClientState state)
+        {
+            if (Client.State == state) return;
+            Client.State = state;
+            if (PrimaryRecorder != null) PrimaryRecorder.RecordingEnabled = state == ClientState.Joined;
         }
 
         internal override void EngineEnable() { base.EngineEnable(); Engine.EarlyUpdate += Poll; }
-        internal override void EngineDisable() { base.EngineDisable(); Engine.EarlyUpdate -= Poll; Client.State = ClientState.Disconnected; }
+        internal override void EngineDisable() { base.EngineDisable(); Engine.EarlyUpdate -= Poll; SetState(ClientState.Disconnected); }
         internal override void EngineDestroy() { base.EngineDestroy(); Engine.EarlyUpdate -= Poll; }
     }
 }

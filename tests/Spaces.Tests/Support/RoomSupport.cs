@@ -53,7 +53,7 @@ namespace Spaces.Tests
     {
         protected RoomTest()
         {
-            foreach (var t in new[] { typeof(LocalPlayer), typeof(SettingsManager), typeof(SpacesVoiceSyncFusion), typeof(PushToTalkController), typeof(RoomController) })
+            foreach (var t in new[] { typeof(LocalPlayer), typeof(Melritec.Spaces.SettingsManager), typeof(SpacesVoiceSyncFusion), typeof(PushToTalkController), typeof(RoomController) })
                 foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
@@ -112,6 +112,7 @@ new hands LocalPlayerHandsController
 new view PlayerViewChanger
 new workspace WorkspaceController
 new gamemode GamemodeManager
+new events GlobalEvents
 asset mute BoolVar
 new voice Recorder MuteRecorder
 set voice.MuteRecorder.muteBool mute
@@ -146,6 +147,26 @@ new network FusionConnectionManager NetworkRunner FusionVoiceClient
 set network.FusionConnectionManager.userPrefab prefabs/player
 set network.FusionVoiceClient.primaryRecorder voice
 wait 4
+";
+
+        /// <summary>The settings panel (all its mixer groups on one mixer, master default 1, voice default 0.5).</summary>
+        protected const string SettingsPanel = @"
+asset mixer AudioMixer
+asset group AudioMixerGroup
+set group.audioMixer mixer
+new settings Melritec.Spaces.SettingsManager
+new settings/tab Image Button
+set settings.SettingsManager.PreviousButtonImage settings/tab
+set settings.SettingsManager.masterMixer group
+set settings.SettingsManager.voiceMixer group
+set settings.SettingsManager.spatialMixer group
+set settings.SettingsManager.nonspatialMixer group
+set settings.SettingsManager.ambientMixer group
+set settings.SettingsManager.sfxMixer group
+set settings.SettingsManager.musicMixer group
+set settings.SettingsManager.uiMixer group
+set settings.SettingsManager.masterVolumeDefault 1
+set settings.SettingsManager.voiceVolumeDefault 0.5
 ";
 
         /// <summary>Runs Host lines; the output also goes to the file SPACES_TEST_OUTPUT names, if set.</summary>

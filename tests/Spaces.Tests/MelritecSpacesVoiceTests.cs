@@ -1,0 +1,101 @@
+using System.Linq;
+using Fusion.XR.Zone;
+using Melritec.Spaces;
+using Melritec.Spaces.Voice;
+using Photon.Voice.Unity;
+using Spaces.SyncVars;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Spaces.Tests
+{
+    /// <summary>Part 005: push-to-talk, the host's mute-all, voice zones, the megaphone and global chat.</summary>
+    public class MelritecSpacesVoiceTests : RoomTest
+    {
+        static bool Muted => Find<MuteRecorder>().muteBool.Value;
+
+        [Fact] // G18
+        public void PushToTalkOpensTheMicOnlyWhileHeldAndNeverOnTheDesktopRig()
+        {
+            Run(Room(SettingsPanel + @"
+new mobile SpacesMobilePlayerRig
+set mobile.active false
+new mobile/head Camera
+set mobile.SpacesMobilePlayerRig._root mobile
+set mobile.SpacesMobilePlayerRig._head mobile/head
+set mobile.SpacesMobilePlayerRig._camera mobile/head
+set rigs.SpacesRigManager._mobileRig._rig mobile
+new ptt PushToTalkController
+set ptt.PushToTalkController._muteVar mute
+new micButtons MicButtonSwitch
+new pttButton PushToTalkButton
+") + "click settings/pushToTalkToggle\n");
+            var buttons = Find<MicButtonSwitch>().transform;
+            Assert.True(Melritec.Spaces.SettingsManager.UsePushToTalk);
+            Assert.False(PushToTalkController.PushToTalkEnabled); // desktop rig
+            Assert.Equal(1f, buttons.GetComponentInChildren<CanvasGroup>().alpha); // voice joined
+            Find<Melritec.Spaces.PlayerRig.SpacesRigManager>().ActivateMobileRig();
+            Assert.True(PushToTalkController.PushToTalkEnabled);
+            Assert.True(Muted);
+            Assert.True(buttons.Find("pushToTalkButton").gameObject.activeSelf && !buttons.Find("muteButton").gameObject.activeSelf);
+
+            Host("click pttButton down");
+            Engine.Wait(0.25f);
+            Assert.True(Muted);
+            Engine.Wait(0.1f);
+            Assert.False(Muted);
+            Assert.True(Find<Recorder>().TransmitEnabled);
+            Host("click pttButton up");
+            Assert.True(Muted);
+            Assert.False(Find<Recorder>().TransmitEnabled);
+        }
+    
+        const string Host_ = "{\"username\":\"Ann\",\"event_user\":{\"event_role\":\"host\"}}";
+
+        [Fact] // G19, H19
+        public void TheEventHostMutesEveryoneElseAndOnlyTheHostCanLiftIt()
+        {
+            PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, Host_);
+            Run(Room(@"
+new muteAll MuteAllToggleButton
+new muteAll/button Spaces_UI_Button
+set muteAll.MuteAllToggleButton._button muteAll/button
+new chat ChatController
+new row PlayerInfo
+new row/mic MicrophoneDisplay Toggle
+set row/mic.MicrophoneDisplay.muteBool mute
+new row/global BoolVarToggleDisplay Toggle
+set row.PlayerInfo.localMicInfo row/mic
+set row.PlayerInfo.globalVoiceChatBoolVarDisplay row/global
+"));
+            var avatar = Find<SpacesAvatarSyncFusion>();
+            Host("call row.PlayerInfo.ConnectToPlayer player(Clone).SpacesAvatarSyncFusion");
+            Engine.Wait(0.2f);
+            var row = Find<PlayerInfo>().transform;
+            Assert.Equal("Ann (Gast)", row.Find("nameObject").GetComponent<TMPro.TMP_Text>().text);
+            Assert.True(row.Find("isHostIcon").gameObject.activeSelf);
+            Assert.False(row.Find("openPrivateTextChatButton").gameObject.activeSelf); // no messages to oneself
+            var button = Find<MuteAllToggleButton>().GetComponentInChildren<CanvasGroup>();
+            Assert.Equal(0f, button.alpha);
+
+            SpacesVoiceSyncFusion.ForceMuteOthers(true);
+            Engine.Step(2);
+            Assert.True(SpacesVoiceSyncFusion.MuteAllActive);
+            Assert.True(button.alpha == 1 && button.interactable);
+            Assert.True(Find<Recorder>().TransmitEnabled); // the host keeps talking
+            Assert.False(avatar.GetPlayerIsMuted());
+
+            // Once not a host any more, the next mute change silences the microphone.
+            LocalPlayer.Instance.SetLocalAppUser(JsonUtility.FromJson<Melritec.Spaces.Platform.SpacesPlatformClient.AppUser>(Host_.Replace("host", "participant")));
+            Find<MuteRecorder>().muteBool.ToggleValue();
+            Find<MuteRecorder>().muteBool.ToggleValue();
+            Assert.False(Find<Recorder>().TransmitEnabled);
+            LocalPlayer.Instance.SetLocalAppUser(JsonUtility.FromJson<Melritec.Spaces.Platform.SpacesPlatformClient.AppUser>(Host_));
+            Host("click muteAll/button");
+            Engine.Step(2);
+            Assert.False(SpacesVoiceSyncFusion.MuteAllActive);
+            Assert.Equal(0f, button.alpha);
+        }
+    }
+}
