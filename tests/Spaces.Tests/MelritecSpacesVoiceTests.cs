@@ -1,6 +1,7 @@
 using System.Linq;
 using Fusion.XR.Zone;
 using Melritec.Spaces;
+using Melritec.Spaces.Networking;
 using Melritec.Spaces.Voice;
 using Photon.Voice.Unity;
 using Spaces.SyncVars;
@@ -96,6 +97,43 @@ set row.PlayerInfo.globalVoiceChatBoolVarDisplay row/global
             Engine.Step(2);
             Assert.False(SpacesVoiceSyncFusion.MuteAllActive);
             Assert.Equal(0f, button.alpha);
+        }
+    
+        [Fact] // G20
+        public void AudioZonesGetTheirOwnGroupsTheMegaphoneGroupIsJoinedAndGlobalChatSwitchesTheRecorder()
+        {
+            Run(Room(@"
+new zones AudioZoneSpawner
+new prefabs/bubble NetworkObject Zone
+set zones.AudioZoneSpawner.ChatBubblePrefab prefabs/bubble
+new zoneA AudioZone
+set zoneA.AudioZone.radius 8
+new zoneB AudioZone
+set zoneB.AudioZone.radius 5
+new megaphone MegaphoneSubscriptionManager
+set megaphone.MegaphoneSubscriptionManager.voiceConnection network
+set megaphone.MegaphoneSubscriptionManager.megaphoneGroup 9
+asset globalChat BoolVar
+new global SwitchToGlobalZone
+set global.SwitchToGlobalZone.recorder voice
+set global.SwitchToGlobalZone.useGlobalChat globalChat
+set global.SwitchToGlobalZone.globalInterestGroup 1
+"));
+            var zones = Object.FindObjectsOfType<Zone>().Where(z => z.gameObject.activeInHierarchy).OrderBy(z => z.PhotonVoiceInterestGroup).ToArray();
+            Assert.Equal(new byte[] { 3, 4 }, zones.Select(z => z.PhotonVoiceInterestGroup));
+            Assert.Equal(new[] { 8f, 5f }, zones.Select(z => z.size).OrderByDescending(x => x));
+            Assert.Equal(new byte[] { 9 }, Find<Photon.Voice.Fusion.FusionVoiceClient>().Client.Groups);
+
+            var recorder = Find<Recorder>();
+            var globalChat = Find<SwitchToGlobalZone>().useGlobalChat;
+            recorder.InterestGroup = 4; // standing in zone B
+            globalChat.ChangeValue(true);
+            Assert.Equal(1, recorder.InterestGroup);
+            globalChat.ChangeValue(false);
+            Assert.Equal(4, recorder.InterestGroup);
+            recorder.RecordingEnabled = false; // kept for the next room while the recorder is off
+            globalChat.ChangeValue(true);
+            Assert.Equal(4, recorder.InterestGroup);
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Spaces.Tests
     {
         protected RoomTest()
         {
-            foreach (var t in new[] { typeof(LocalPlayer), typeof(Melritec.Spaces.SettingsManager), typeof(SpacesVoiceSyncFusion), typeof(PushToTalkController), typeof(RoomController) })
+            foreach (var t in new[] { typeof(LocalPlayer), typeof(Melritec.Spaces.SettingsManager), typeof(SpacesVoiceSyncFusion), typeof(PushToTalkController), typeof(RoomController), typeof(Melritec.Spaces.PlayerRig.SpacesRigManager) })
                 foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
@@ -140,12 +140,12 @@ set prefabs/player/avatar.RPM_Avatar2DAnimationController.spacesAvatarSyncFusion
 set prefabs/player/avatar.RPM_Avatar2DAnimationController.rightShoulder prefabs/player/avatar/limits
 set prefabs/player/avatar.RPM_Avatar2DAnimationController.interactionVisuals prefabs/player/avatar/visuals
 new prefabs/player/emotes EmoteSpawner
-{extra}
-set prefabs/player/ikTarget.name ""IK Target""
-set prefabs/player/ikHandTarget.name ""IK Hand Target""
 new network FusionConnectionManager NetworkRunner FusionVoiceClient
 set network.FusionConnectionManager.userPrefab prefabs/player
 set network.FusionVoiceClient.primaryRecorder voice
+{extra}
+set prefabs/player/ikTarget.name ""IK Target""
+set prefabs/player/ikHandTarget.name ""IK Hand Target""
 wait 4
 ";
 
