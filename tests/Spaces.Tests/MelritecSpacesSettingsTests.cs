@@ -32,5 +32,53 @@ print settings/renderScalingText.TextMeshProUGUI.text
             Assert.Contains("mixer.parameters = {MasterVolume: -6.0206, VoiceVolume: -6.0206,", output);
             Assert.Contains("settings/renderScalingText.TextMeshProUGUI.text = 105%", output);
         }
+    
+        [Fact] // H5, H22, H25
+        public void HotkeysMuteFlyEditAndToggleClaraButNotWhileAnInputFieldHasFocus()
+        {
+            Run(Room(@"
+set custom.allowEditModeForGuests true
+new walker SpacesDesktopPlayerController
+new walker/pivot
+new walker/pivot/flight DesktopFlightController
+set walker/pivot/flight.DesktopFlightController.firstPerson walker
+new movement DesktopMovementModeController
+set movement.DesktopMovementModeController.walkController walker
+set movement.DesktopMovementModeController.flightController walker/pivot/flight
+new hotkeys HotkeyManager
+set hotkeys.HotkeyManager.muteBool mute
+set hotkeys.HotkeyManager.firstTimeUserHelpUI help
+new field TMP_InputField SpacesInputFieldSettings
+new prefabs/bubble ClaraChatMessageUI HorizontalLayoutGroup
+new chat ClaraChatUI ClaraAIService ClaraChatManager
+set chat.ClaraChatUI.messagePrefab prefabs/bubble
+asset micConfig ClaraSTTConfig
+new mic ClaraSTTService
+set mic.ClaraSTTService.config micConfig
+new claraKeys ClaraHotkeyHandler
+"));
+            var hotkeys = Find<HotkeyManager>();
+            var movement = Find<Melritec.Spaces.PlayerMovement.DesktopMovementModeController>();
+            var chat = Find<Melritec.Spaces.Clara.ClaraChatManager>();
+            Host("key M\nkey Q\nstep\nkey F\nkey Y");
+            Assert.True(Find<MuteRecorder>().muteBool.Value);
+            Assert.Equal(Melritec.Spaces.PlayerMovement.DesktopMovementModeController.MovementMode.Flight, movement.CurrentMode);
+            Assert.Equal(GamemodeManager.Gamemode.Edit, GamemodeManager.Instance.gameMode);
+            Assert.True(chat.IsChatOpen); // a tap toggles the assistant's chat
+            Assert.False(Get<bool>(hotkeys, "enableMenuHotkey")); // the open chat takes Escape
+            EngineInput.Press(KeyCode.Q); // no recording while flying
+            Engine.Wait(0.2f);
+            Assert.False(Find<Melritec.Spaces.Clara.STT.ClaraSTTService>().IsRecording);
+            EngineInput.Release(KeyCode.Q);
+
+            Host("type field Hallo\nkey M\nkey Y");
+            Assert.True(Find<MuteRecorder>().muteBool.Value);
+            Assert.Equal(GamemodeManager.Gamemode.Edit, GamemodeManager.Instance.gameMode);
+            Assert.False(movement.MovementEnabled);
+            Find<TMPro.TMP_InputField>().DeactivateInputField();
+            Assert.True(hotkeys.HotkeysEnabled && movement.MovementEnabled);
+            Host("key M");
+            Assert.False(Find<MuteRecorder>().muteBool.Value);
+        }
     }
 }
