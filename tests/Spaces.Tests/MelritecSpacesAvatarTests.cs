@@ -1,5 +1,6 @@
 using Melritec.Spaces;
 using Melritec.Spaces.RPM;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -40,6 +41,72 @@ wait 2
             Assert.NotNull(avatar.HeadTop_End);
             Assert.Equal("RPM Custom Avatar: " + B, GameObject.Find("previewAvatarHolder").transform.GetChild(0).name);
             Assert.True(GameObject.Find(B).transform.Find("selectionBorder").gameObject.activeSelf);
+
+            // G26: walking on the desktop rig drives the avatar's animator through the networked flags.
+            Find<Melritec.Spaces.MobileControls.Spaces2DPlayerController>().moveInput = new Vector2(0, 1);
+            Engine.Wait(0.2f);
+            Assert.True(avatar.AvatarGO.GetComponent<Animator>().GetBool("IsWalking"));
+            Assert.False(avatar.AvatarGO.GetComponent<Animator>().GetBool("IsIdle"));
+        }
+    
+        [Fact] // G27
+        public void AnEmoteClickedInTheListAppearsInFrontOfTheFirstPersonCameraWithACooldown()
+        {
+            PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, $"{{\"username\":\"Ann\",\"rpm_avatar_id\":\"{A}\"}}");
+            Run(Room(@"
+asset wave Sprite
+asset english EmotesContainer
+set english.languageCode en
+set english.emotes {""name"":""Wave""} {""name"":""Clap""}
+set english.emotes.0.image wave
+new prefabs/emote EmoteBehaviour
+new prefabs/emote/canvas Canvas
+new prefabs/emoteButton Button Image
+new prefabs/emoteButton/icon Image
+new prefabs/emoteButton/label TextMeshProUGUI
+new emoteList EmoteListController
+set emoteList.EmoteListController.languageContainers english
+set emoteList.EmoteListController.emoteButtonPrefab prefabs/emoteButton
+set prefabs/player/emotes.EmoteSpawner.languageContainers english
+set prefabs/player/emotes.EmoteSpawner.emotePrefab prefabs/emote
+") + @"
+click emoteList/emoteContentHolder/#0
+click emoteList/emoteContentHolder/#1
+");
+            Assert.Equal(new[] { "Wave Emote Button", "Clap Emote Button" }, Find<Melritec.Spaces.Emote.EmoteListController>().transform.Find("emoteContentHolder").Cast<Transform>().Select(t => t.name));
+            var emote = Find<Melritec.Spaces.Emote.EmoteBehaviour>();
+            var cam = Camera.main.transform;
+            Assert.Equal(cam.position + cam.forward * 0.2f, emote.transform.position); // first person, desktop
+            Assert.Equal(0.3f, emote.GetComponentInChildren<Canvas>().transform.localScale.x, 3);
+            Assert.Equal("wave", emote.transform.Find("image").GetComponent<UnityEngine.UI.Image>().sprite.name);
+            Assert.Contains(Logs, l => l == "Emotespawn is on cooldown. Remaining time: 0.20");
+            Find<Melritec.Spaces.Emote.EmoteSpawner>().RpcSpawnEmote("Dance");
+            Assert.Equal("Error: Emote 'Dance' not found in container for language en", Logs.Last());
+        }
+    
+        [Fact] // G26
+        public void AVrUsersAvatarGetsIkAndIsScaledToTheBodyHeight()
+        {
+            PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, $"{{\"username\":\"Ann\",\"rpm_avatar_id\":\"{A}\"}}");
+            LocalPlayer.LocalUserBodyHeight = 1.87f;
+            EngineXR.headsetActive = true;
+            try
+            {
+                Run(Room(@"
+new vr SpacesVRPlayerRig
+set vr.active false
+new vr/head Camera
+set vr.SpacesVRPlayerRig._root vr
+set vr.SpacesVRPlayerRig._head vr/head
+set vr.SpacesVRPlayerRig._camera vr/head
+set rigs.SpacesRigManager._vrRig._rig vr
+"));
+            }
+            finally { EngineXR.headsetActive = false; }
+            var rig = Find<RPM_AvatarToPlayerRig>();
+            Assert.NotNull(rig.AvatarGO.GetComponent<RootMotion.FinalIK.VRIK>());
+            Assert.Equal(1.1f, rig.AvatarGO.transform.localScale.x, 3);
+            Assert.Equal(Vector3.zero, rig.AvatarGO.GetComponent<RPM_AvatarRigReferences>().GetHead.localScale); // not in the own view
         }
     }
 }

@@ -136,6 +136,9 @@ new prefabs/player/avatar/limits/arm/foreArm/hand RotationLimitPolygonal
 new prefabs/player/avatar/visuals
 new prefabs/player/avatar/visuals/beam InteractionBeam LineRenderer
 set prefabs/player/avatar.RPM_AvatarToPlayerRig.spacesAvatarSyncFusion prefabs/player
+asset handOffsets JointOffsets
+set prefabs/player/avatar.RPM_AvatarToPlayerRig.leftHandJointOffsets handOffsets
+set prefabs/player/avatar.RPM_AvatarToPlayerRig.rightHandJointOffsets handOffsets
 set prefabs/player/avatar.RPM_Avatar2DAnimationController.spacesAvatarSyncFusion prefabs/player
 set prefabs/player/avatar.RPM_Avatar2DAnimationController.rightShoulder prefabs/player/avatar/limits
 set prefabs/player/avatar.RPM_Avatar2DAnimationController.interactionVisuals prefabs/player/avatar/visuals
