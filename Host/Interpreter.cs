@@ -413,7 +413,6 @@ namespace Host
         /// </summary>
         void Click(GameObject go, string phase)
         {
-            if (focusedField != null && focusedField.gameObject != go) EndEdit();
             var es = EventSystem.current;
             var cam = Camera.main;
             var body = go.GetComponentInChildren<Collider>();
@@ -434,6 +433,8 @@ namespace Host
             {
                 data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
                 data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+                // The field being typed in loses focus once the press has selected what was clicked.
+                if (focusedField != null && focusedField.gameObject != go) EndEdit();
                 if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
                 else SendMouse(go, "OnMouseDown");
             }
@@ -441,6 +442,7 @@ namespace Host
             if (phase == "up") data.pointerPress = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             if (phase != "down")
             {
+                if (focusedField != null && focusedField.gameObject != go) EndEdit();
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                 if (world) { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
                 else { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }

@@ -53,7 +53,7 @@ namespace Spaces.Tests
     {
         protected RoomTest()
         {
-            foreach (var t in new[] { typeof(LocalPlayer), typeof(Melritec.Spaces.SettingsManager), typeof(SpacesVoiceSyncFusion), typeof(PushToTalkController), typeof(RoomController), typeof(Melritec.Spaces.PlayerRig.SpacesRigManager) })
+            foreach (var t in new[] { typeof(LocalPlayer), typeof(Melritec.Spaces.SettingsManager), typeof(SpacesVoiceSyncFusion), typeof(PushToTalkController), typeof(RoomController), typeof(Melritec.Spaces.PlayerRig.SpacesRigManager), typeof(global::Spaces.Common.SpacesPlayer) })
                 foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
