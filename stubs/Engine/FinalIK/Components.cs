@@ -1,4 +1,4 @@
-// Stand-in for the IK library's components (RootMotion.FinalIK): IK components holding their solver, the VR body's bone references, calibration, twist relaxer and rotation limits, as data; nothing is solved or limited.
+// Stand-in for the IK library's components (RootMotion.FinalIK): IK components holding their solver, the VR body's bone references, calibration, twist relaxer and rotation limits, as data; nothing is solved, a hinge limits its joint's angle.
 using System;
 using UnityEngine;
 
@@ -86,12 +86,23 @@ namespace RootMotion.FinalIK
         public TwistSolver[] twistSolvers = new TwistSolver[0];
     }
 
-    /// <summary>A joint's rotation limit, as data: Apply leaves the rotation as it is.</summary>
+    /// <summary>A joint's rotation limit: Apply puts the local rotation within the limit (relative to the default local rotation); true when it changed it.</summary>
     public abstract partial class RotationLimit : MonoBehaviour
     {
         public Vector3 axis = Vector3.forward;
         public Quaternion defaultLocalRotation = Quaternion.identity;
-        public bool Apply() => false;
+
+        public bool Apply()
+        {
+            var relative = Quaternion.Inverse(defaultLocalRotation) * transform.localRotation;
+            var limited = LimitRotation(relative);
+            if (Quaternion.Angle(limited, relative) < 1e-4f) return false;
+            transform.localRotation = defaultLocalRotation * limited;
+            return true;
+        }
+
+        /// <summary>The limited rotation; only a hinge limits here, the others keep it.</summary>
+        protected virtual Quaternion LimitRotation(Quaternion rotation) => rotation;
     }
 
     public partial class RotationLimitSpline : RotationLimit
@@ -106,6 +117,17 @@ namespace RootMotion.FinalIK
         public float min = -45f;
         public float max = 90f;
         public float zeroAxisDisplayOffset;
+
+        /// <summary>Turns about the axis only (the swing off it is removed), by an angle within min..max when limits are used.</summary>
+        protected override Quaternion LimitRotation(Quaternion rotation)
+        {
+            var hinge = Quaternion.FromToRotation(rotation * axis, axis) * rotation;
+            hinge.ToAngleAxis(out float angle, out Vector3 turnAxis);
+            if (angle > 180f) angle -= 360f;
+            if (Vector3.Dot(turnAxis, axis) < 0) angle = -angle;
+            if (useLimits) angle = Mathf.Clamp(angle, min, max);
+            return Quaternion.AngleAxis(angle, axis);
+        }
     }
 
     public partial class RotationLimitPolygonal : RotationLimit
