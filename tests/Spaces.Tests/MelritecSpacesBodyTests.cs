@@ -4,6 +4,7 @@ using Pritatec;
 using RootMotion.FinalIK;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Spaces.Tests
 {
@@ -118,6 +119,50 @@ set box.Grabbable.rbToApplyForceOn box
             Engine.Step(1);
             Assert.False(Cursor.visible);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        }
+    
+        [Fact] // H26
+        public void TheFusionSampleHostSpawnsAPlayerThatWalksDiagonallyWithWAndD()
+        {
+            Run(@"
+new prefabs
+set prefabs.active false
+new prefabs/player NetworkObject CharacterController NetworkCharacterControllerPrototype Player
+new spawner BasicSpawner
+set spawner.BasicSpawner._playerPrefab.prefab prefabs/player
+call spawner.BasicSpawner.StartGame Host
+");
+            var player = Find<Melritec.Spaces.Player>().transform;
+            var start = player.position;
+            Assert.Equal(1f, start.y);
+            Assert.Equal(0f, start.x % 3f);
+            EngineInput.Press(KeyCode.W);
+            EngineInput.Press(KeyCode.D);
+            Engine.Wait(1f);
+            var moved = player.position - start;
+            Assert.Equal(5f / Mathf.Sqrt(2), moved.x, 1); // 5 u/s along the normalised direction
+            Assert.Equal(moved.x, moved.z, 3);
+        }
+    
+        [Fact] // G34
+        public void TheMobileMenuButtonTogglesTheMainMenuInTheStartRoom()
+        {
+            Run(@"
+asset custom CustomizationSetting
+new customization CustomizationLoader
+set customization.CustomizationLoader.customizationSetting custom
+new local LocalPlayer
+new welcome WelcomeUI
+set welcome.active false
+new mainmenu MainMenuUI
+new menuButton MenuUIButtonHandler
+step
+click menuButton/mainMenuButton
+");
+            var menu = Object.FindObjectOfType<MainMenuUI>(true).gameObject;
+            Assert.True(menu.activeSelf);
+            Host("click menuButton/mainMenuButton");
+            Assert.False(menu.activeSelf);
         }
     }
 }
