@@ -49,6 +49,8 @@ namespace Melritec.Spaces
         public void OnSelectedLocaleChanged(Locale locale)
         {
             SetDropdownSelection();
+            // Content (SpacesNetworkEvent's language event) hears of each change of the language.
+            SDK.SpacesHelper.NotifyLanguageChanged(locale.Identifier.Code);
         }
         
         private void SetDropdownSelection()
@@ -190,7 +192,6 @@ namespace Melritec.Spaces
             // Setting this raises SelectedLocaleChanged, which calls back into
             // SetDropdownSelection.
             LocalizationSettings.SelectedLocale = selectedLocale;
-            SDK.SpacesHelper.NotifyLanguageChanged(localeCode);
         }
 
         private void OnDestroy()

@@ -47,6 +47,14 @@ wait 2
             Engine.Wait(0.2f);
             Assert.True(avatar.AvatarGO.GetComponent<Animator>().GetBool("IsWalking"));
             Assert.False(avatar.AvatarGO.GetComponent<Animator>().GetBool("IsIdle"));
+
+            // An id of no known form is not loaded, and the current avatar stays.
+            bool failed = false;
+            Find<RPM_AvatarManager>().LoadAvatar("abc", null, () => failed = true);
+            Engine.Step(2);
+            Assert.True(failed);
+            Assert.Contains("Error: Avatar ID does not match known id pattern. ID: abc", Logs);
+            Assert.Equal("RPM Custom Avatar: " + B, avatar.AvatarGO.name);
         }
     
         [Fact] // G27
@@ -107,6 +115,44 @@ set rigs.SpacesRigManager._vrRig._rig vr
             Assert.NotNull(rig.AvatarGO.GetComponent<RootMotion.FinalIK.VRIK>());
             Assert.Equal(1.1f, rig.AvatarGO.transform.localScale.x, 3);
             Assert.Equal(Vector3.zero, rig.AvatarGO.GetComponent<RPM_AvatarRigReferences>().GetHead.localScale); // not in the own view
+        }
+    
+        [Fact]
+        public void ThePickerShowsTwelveAvatarsAPageAndOpensOnThePageOfTheCurrentOne()
+        {
+            PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, "{\"rpm_avatar_id\":\"avatar14\"}");
+            Run(@"
+new local LocalPlayer
+new prefabs
+set prefabs.active false
+new prefabs/thumbnail AvatarThumbnailBehaviour Image Button
+new picker BuiltInAvatarSelection
+set picker.BuiltInAvatarSelection.thumbnailPrefab prefabs/thumbnail
+step
+");
+            var avatars = Enumerable.Range(0, 30).Select(i =>
+            {
+                var sprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
+                sprite.name = "avatar" + i;
+                return new BuiltInAvatar { thumbnail = sprite };
+            }).ToList();
+            string chosen = null;
+            var picker = Find<BuiltInAvatarSelection>();
+            picker.SetupBuiltInAvatarPages(avatars, id => chosen = id);
+            var pages = picker.transform.Find("pageContainer").Cast<Transform>().ToList();
+            Assert.Equal(new[] { 12, 12, 6 }, pages.Select(p => p.childCount));
+            Assert.Equal(new[] { false, true, false }, pages.Select(p => p.gameObject.activeSelf));
+            Assert.True(pages[1].Find("avatar14/selectionBorder").gameObject.activeSelf);
+            var counter = picker.transform.Find("pageCounter").GetComponent<TMPro.TMP_Text>();
+            Assert.Equal("2/3", counter.text);
+            Host("click picker/nextPageButton\nclick picker/nextPageButton");
+            Assert.Equal("1/3", counter.text); // wraps around
+            Host("click picker/pageContainer/#0/avatar3");
+            Assert.Equal("avatar3", chosen);
+
+            Assert.Equal(A, RPM_AvatarLoader.IsolateAvatarID($"https://models.example/{A}.glb"));
+            Assert.Equal(RPM_AvatarLoader.CODEMATCH.SHORTCODE, RPM_AvatarLoader.DoesIDMatchRPMPattern("ABC123"));
+            Assert.Equal(RPM_AvatarLoader.CODEMATCH.NO_MATCH, RPM_AvatarLoader.DoesIDMatchRPMPattern("abc"));
         }
     }
 }

@@ -80,5 +80,29 @@ new claraKeys ClaraHotkeyHandler
             Host("key M");
             Assert.False(Find<MuteRecorder>().muteBool.Value);
         }
+    
+        [Fact]
+        public void TheLanguageDropdownFollowsTheLocaleAndAChoiceIsAnnouncedToContent()
+        {
+            var german = UnityEngine.Localization.Locale.CreateLocale("de");
+            UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.AddLocale(german);
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = german;
+            var announced = new System.Collections.Generic.List<string>();
+            Melritec.Spaces.SDK.SpacesHelper.OnLanguageChanged += announced.Add;
+            try
+            {
+                Run(@"
+new language LanguageDropdown
+set language.LanguageDropdown.supportedLanguages {""localeCode"":""en"",""displayName"":""English""} {""localeCode"":""de"",""displayName"":""Deutsch""}
+step
+print language/dropdown.TMP_Dropdown.value
+set language/dropdown.TMP_Dropdown.value 0
+");
+                Assert.Equal("en", UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale.Identifier.Code);
+                Assert.Equal(new[] { "en" }, announced);
+                Assert.Contains("Set dropdown selection to index 1 for locale de", Logs);
+            }
+            finally { Melritec.Spaces.SDK.SpacesHelper.OnLanguageChanged -= announced.Add; }
+        }
     }
 }

@@ -131,6 +131,15 @@ set global.SwitchToGlobalZone.globalInterestGroup 1
             Assert.Equal(1, recorder.InterestGroup);
             globalChat.ChangeValue(false);
             Assert.Equal(4, recorder.InterestGroup);
+            // H19: a player in global chat is heard everywhere alike.
+            var avatar = Find<SpacesAvatarSyncFusion>();
+            avatar.SetPlayerIsInGlobalChat(true);
+            Engine.Step(2);
+            Assert.Equal(0f, avatar.playerVoiceAudioSource.spatialBlend);
+            avatar.SetPlayerIsInGlobalChat(false);
+            Engine.Step(2);
+            Assert.Equal(1f, avatar.playerVoiceAudioSource.spatialBlend);
+
             recorder.RecordingEnabled = false; // kept for the next room while the recorder is off
             globalChat.ChangeValue(true);
             Assert.Equal(4, recorder.InterestGroup);
