@@ -47,6 +47,7 @@ call shared.PortalHandler.EnterPortal
             Assert.Contains("UserAccessCache: Workspace cache updated with 2 accessible workspaces.", output);
             Assert.Contains("Player entered portal: closed\nPortalHandler: User does not have access to this portal destination.", output);
             Assert.Contains("EnterWorkspace, workspace_identifier: bob-shared", output);
+            Assert.Equal(3, Object.FindObjectsOfType<PortalHandler>().Length); // one handler per portal
             var helper = Find<RoomLoadingHelper>();
             Assert.Equal("bob-shared", helper.workspaceIdentifier);
             Assert.True(helper.loadRoomOnStartup);
@@ -174,6 +175,14 @@ step 2
             Assert.Equal(new[] { "Spawnable-SYNCER - " + ball.name }, Names<SpacesNetworkSpawnableSyncFusion>());
             // The lamp's syncer at the room's start, the spawned ball's through its spawnable syncer.
             Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkVariableSyncFusion>().Length);
+
+            var lamp = GameObject.Find("lamp").GetComponent<SpacesNetworkIdentity>();
+            Find<SpacesNetworkComponentSyncSpawner>().SpawnStuffDuringRuntime(null);
+            Assert.Equal("Error: Identity is null!", Logs.Last());
+            Find<SpacesNetworkComponentSyncSpawner>().SpawnStuffDuringRuntime(lamp);
+            Assert.Equal("Error: Component is null!", Logs.Last());
+            Find<PlayMakerFSMSyncSpawner>().SpawnStuffDuringRuntime(lamp);
+            Assert.Equal("Error: Component is null!", Logs.Last());
         }
     }
 }

@@ -144,5 +144,16 @@ set global.SwitchToGlobalZone.globalInterestGroup 1
             globalChat.ChangeValue(true);
             Assert.Equal(4, recorder.InterestGroup);
         }
+    
+        [Fact]
+        public void WithoutVoiceOrAControllerTheMicControlsReportItAndStayDimmed()
+        {
+            PushToTalkController.StartTalking();
+            Assert.Equal("Error: Push-to-talk not available. No instance of PushToTalkController found.", Logs.Last());
+            SpacesVoiceSyncFusion.ForceMuteOthers(true);
+            Assert.Equal("Error: Local player instance not set. Cannot mute others while not connected to voice chat.", Logs.Last());
+            Run(Room("new micButtons MicButtonSwitch\n", multiUser: false));
+            Assert.Equal(0.25f, Find<MicButtonSwitch>().GetComponentInChildren<CanvasGroup>().alpha); // single user: no voice
+        }
     }
 }
