@@ -150,6 +150,8 @@ step
             Host("click picker/pageContainer/#0/avatar3");
             Assert.Equal("avatar3", chosen);
 
+            Assert.Null(AvatarController.BuiltInAvatars); // neither a customization nor a resource holds the list
+            Assert.Equal("Error: Built in avatar List could not be loaded!", Logs.Last());
             Assert.Equal(A, RPM_AvatarLoader.IsolateAvatarID($"https://models.example/{A}.glb"));
             Assert.Equal(RPM_AvatarLoader.CODEMATCH.SHORTCODE, RPM_AvatarLoader.DoesIDMatchRPMPattern("ABC123"));
             Assert.Equal(RPM_AvatarLoader.CODEMATCH.NO_MATCH, RPM_AvatarLoader.DoesIDMatchRPMPattern("abc"));

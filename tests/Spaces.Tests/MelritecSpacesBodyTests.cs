@@ -33,6 +33,21 @@ set box.Grabbable.rbToApplyForceOn box
             Assert.False(Find<Grabbable>().IsGrabbed);
         }
 
+        [Fact]
+        public void TheInteractionBeamBendsFromTheHandToItsTarget()
+        {
+            var target = new GameObject("target").transform;
+            target.position = new Vector3(2, 0, 0);
+            var beam = Make<InteractionBeam>("beam", ("target", target));
+            Engine.Step(1);
+            var line = beam.GetComponent<LineRenderer>();
+            var control = Vector3.Lerp(Vector3.zero, new Vector3(1, 0, 0), Time.deltaTime * beam.lerpRate); // lags behind the midpoint
+            float t = 10 / 19f;
+            Assert.Equal(Vector3.zero, line.GetPosition(0));
+            Assert.Equal(target.position, line.GetPosition(19));
+            Assert.Equal(((1 - t) * (1 - t) * Vector3.zero + 2 * (1 - t) * t * control + t * t * target.position).x, line.GetPosition(10).x, 4);
+        }
+
         [Fact] // H23
         public void TheLocalBodysHelpersPlaceRigsHandsAndLimitJoints()
         {
