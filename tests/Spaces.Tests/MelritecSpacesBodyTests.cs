@@ -121,7 +121,7 @@ set box.Grabbable.rbToApplyForceOn box
         }
 
         [Fact] // G36
-        public void SampleUtilitiesCheckTheGroundLockTheCursorAndScrollWithTheThumbstick()
+        public void SampleUtilitiesCheckTheGroundAndLockTheCursor()
         {
             new GameObject("floor").AddComponent<BoxCollider>().size = new Vector3(10, 0.2f, 10);
             var feet = Make<ReadyPlayerMe.Samples.GroundCheck>("feet", ("groundMask", (LayerMask)~0));
