@@ -435,7 +435,6 @@ namespace Host
         /// </summary>
         void Click(GameObject go, string phase)
         {
-            if (focusedField != null && focusedField.gameObject != go) EndEdit();
             var es = EventSystem.current;
             var cam = Camera.main;
             var body = go.GetComponentInChildren<Collider>();
@@ -456,14 +455,22 @@ namespace Host
             {
                 data.pointerEnter = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler) ?? go;
                 data.pointerPress = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+                // The field being typed in loses focus once the press has selected what was clicked.
+                if (focusedField != null && focusedField.gameObject != go) EndEdit();
                 if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
                 else SendMouse(go, "OnMouseDown");
             }
-            // A release alone goes to the object that took the last press ("down"), as the pointer's press stays with it.
+            // A release alone goes to the object that took the last press ("down"), as the pointer's press stays with it;
+            // without one, to the object under the pointer now.
             if (phase == "down") pressed = data.pointerPress;
-            else if (phase == "up") { data.pointerPress = pressed; pressed = null; }
+            else if (phase == "up")
+            {
+                data.pointerPress = pressed ?? ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+                pressed = null;
+            }
             if (phase != "down")
             {
+                if (focusedField != null && focusedField.gameObject != go) EndEdit();
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                 if (world) { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
                 else { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }

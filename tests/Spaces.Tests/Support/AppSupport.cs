@@ -29,6 +29,20 @@ namespace Spaces.Tests
             Url = app.Urls.First();
         }
 
+        /// <summary>The API's base URL as the customization setting holds it (ends in "/").</summary>
+        public string BaseUrl => Url + PlatformApi.Prefix + "/";
+
+        /// <summary>A signed-in user of the first organisation and the token its requests carry.</summary>
+        public (PlatformStore.User user, string token) SignIn(string name)
+        {
+            lock (Store)
+            {
+                var user = Store.NewUser(name + "@example.org", Store.DefaultOrg.id);
+                user.username = name;
+                return (user, Store.IssueToken(user));
+            }
+        }
+
         /// <summary>The code the platform sent to the address last.</summary>
         public string CodeFor(string email) { lock (Store) return Store.RegistrationCodes.Last(c => c.Value == email).Key; }
 
