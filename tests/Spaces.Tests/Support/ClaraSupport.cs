@@ -50,6 +50,7 @@ namespace Spaces.Tests
                 typeof(Melritec.Spaces.SDK.SpacesHelper).GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             typeof(Melritec.Spaces.SDK.SpacesHelper).GetProperty("IsRoomFullyLoaded").SetValue(null, false);
             Melritec.Spaces.RoomController.instance = null;
+            typeof(Melritec.Spaces.RoomController).GetProperty("InStartroom").SetValue(null, true);
             typeof(ClaraScriptedSpeech).GetField("tokens", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, (float)ClaraScriptedSpeech.BucketCapacity);
             typeof(ClaraScriptedSpeech).GetField("lastRefillTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0f);
         }

@@ -31,6 +31,8 @@ namespace Spaces.Tests
                 }
             typeof(RoomController).GetProperty(nameof(RoomController.InStartroom)).SetValue(null, true);
             typeof(SpacesVoiceSyncFusion).GetProperty(nameof(SpacesVoiceSyncFusion.MuteAllActive)).SetValue(null, false);
+            Melritec.Spaces.Clara.ClaraGuestGate.IsLocalUserGuest = null;
+            Melritec.Spaces.Clara.ClaraGuestGate.IsLocalUserInStationaryZone = null;
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace UnityEngine
         static long sequence;
         internal static long fixedStepCount;
         static bool inStep;
-        static readonly EngineSynchronizationContext syncContext = new EngineSynchronizationContext();
+        static EngineSynchronizationContext syncContext = new EngineSynchronizationContext();
 
         /// <summary>Raised by Reset so other stand-ins clear their static state.</summary>
         public static event Action Resetting;
@@ -54,14 +54,21 @@ namespace UnityEngine
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
-            // What the last run left behind is gone: static references to it now compare equal to null.
+            // What the last run left behind is destroyed, as leaving play mode does (OnDisable/OnDestroy run, so scripts
+            // can unregister from their statics); static references to it now compare equal to null.
+            inStep = false;
+            loadDepth = 0;
+            foreach (var go in gameObjects.ToArray()) if (!go.m_Destroyed && go.transform.m_Parent == null) DestroyNow(go);
+            foreach (var a in assets.ToArray()) if (!a.m_Destroyed) DestroyNow(a);
             foreach (var go in gameObjects) { go.m_Destroyed = true; foreach (var c in go.components) c.m_Destroyed = true; }
             foreach (var a in assets) a.m_Destroyed = true;
             gameObjects.Clear(); assets.Clear(); behaviours.Clear(); startQueue.Clear(); pendingLoad.Clear();
             destroyQueue.Clear(); timedDestroys.Clear();
             loadDepth = 0; fixedStepCount = 0; inStep = false;
             Coroutines.Reset();
+            // A fresh context: continuations of the last run's async work still in flight post to the old one and never run.
             syncContext.Clear();
+            syncContext = new EngineSynchronizationContext();
             Time.ResetClock();
             Random.InitState(0);
             PlayerPrefs.DeleteAll();
@@ -365,18 +372,22 @@ namespace UnityEngine
 
         internal static void DestroyNow(Object obj)
         {
-            if (obj == null || obj.m_Destroyed) return;
+            if (obj == null || obj.m_Destroyed || obj.m_Destroying) return;
+            obj.m_Destroying = true;
             switch (obj)
             {
                 case GameObject go:
                     {
+                        // As in Unity, OnDestroy runs while the object's components can still be found; they are gone after.
                         var all = Subtree(go).ToArray();
+                        foreach (var g in all) g.m_Destroying = true;
                         foreach (var g in all) foreach (var c in g.components.ToArray()) Disable(c);
                         foreach (var g in all)
                         {
                             Coroutines.StopAllOn(g);
-                            foreach (var c in g.components.ToArray()) DestroyComponentCore(c);
+                            foreach (var c in g.components.ToArray()) CallOnDestroy(c);
                         }
+                        foreach (var g in all) foreach (var c in g.components.ToArray()) MarkDestroyed(c);
                         var parent = go.transform.m_Parent;
                         if (parent != null) parent.m_Children.Remove(go.transform);
                         foreach (var g in all)
@@ -387,11 +398,13 @@ namespace UnityEngine
                         break;
                     }
                 case Transform _:
+                    obj.m_Destroying = false;
                     Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
                     break;
                 case Component c:
                     Disable(c);
-                    DestroyComponentCore(c);
+                    CallOnDestroy(c);
+                    MarkDestroyed(c);
                     c.gameObject?.components.Remove(c);
                     break;
                 case ScriptableObject so:
@@ -407,14 +420,16 @@ namespace UnityEngine
             }
         }
 
-        static void DestroyComponentCore(Component c)
+        static void CallOnDestroy(Component c)
+        {
+            if (c.m_Destroyed || !c.m_Awoken) return;
+            if (c is MonoBehaviour) Messages.Call(c, "OnDestroy");
+            try { c.EngineDestroy(); } catch (Exception e) { Debug.LogException(e, c); }
+        }
+
+        static void MarkDestroyed(Component c)
         {
             if (c.m_Destroyed) return;
-            if (c.m_Awoken)
-            {
-                if (c is MonoBehaviour) Messages.Call(c, "OnDestroy");
-                try { c.EngineDestroy(); } catch (Exception e) { Debug.LogException(e, c); }
-            }
             if (c is MonoBehaviour mb)
             {
                 Coroutines.StopAll(mb);

@@ -14,6 +14,7 @@ namespace UnityEngine
         static int nextInstanceId;
         [NonSerialized] internal int m_InstanceID = --nextInstanceId;
         [NonSerialized] internal bool m_Destroyed;
+        [NonSerialized] internal bool m_Destroying;
         [NonSerialized] string m_Name;
 
         public virtual string name { get => m_Name ?? ""; set => m_Name = value; }
