@@ -385,18 +385,7 @@ set clara.ClaraModelSwitcher.humanoidMouthRenderer clara/humanoid/mouth")));
         public void GrabbedSheStopsFollowingAndStaysWhereSheWasDropped()
         {
             Host(Scene(GatewayServer.Shared.Url, AvatarWith(@"
-new player
-set player.tag PlayerOrigin
-new cam Camera
-set cam.tag MainCamera
-set cam.Transform.localPosition 0,1.6,-3
-new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
-set cam/hand.layer 2
-set cam/hand.SphereCollider.isTrigger true
-set cam/hand.SphereCollider.radius 0.05
-set cam/hand.Rigidbody.isKinematic true
-set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
-set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+" + MousePlayer("0,1.6,-3") + @"
 new clara ClaraGrabHandler Grabbable BoxCollider Rigidbody CharacterController
 set clara.layer 8
 set clara.Rigidbody.isKinematic true

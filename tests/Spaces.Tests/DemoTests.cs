@@ -12,19 +12,8 @@ namespace Spaces.Tests
     {
         // The README's circuit: a battery and a lamp with two sockets each, two cables of two plugs each, all put in place
         // with the mouse; then the loop is closed, opened, and shorted with one cable.
-        internal const string CircuitScene = @"
-new player
-set player.tag PlayerOrigin
-new cam Camera
-set cam.tag MainCamera
-set cam.Transform.localPosition 0,1,-4
-new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
-set cam/hand.layer 2
-set cam/hand.SphereCollider.isTrigger true
-set cam/hand.SphereCollider.radius 0.05
-set cam/hand.Rigidbody.isKinematic true
-set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
-set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+        internal static readonly string CircuitScene = @"
+" + MousePlayer("0,1,-4") + @"
 asset plugTag IdentificationTag
 asset batteryInPlace BoolVar
 set batteryInPlace.defaultValue true

@@ -10,19 +10,8 @@ namespace Spaces.Tests
     public partial class PritatecTests : EngineTest
     {
         // The Host scene of the README: a mouse hand under the camera, a plug and a socket that accepts plugs.
-        const string SnapScene = @"
-new player
-set player.tag PlayerOrigin
-new cam Camera
-set cam.tag MainCamera
-set cam.Transform.localPosition 0,1,-3
-new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
-set cam/hand.layer 2
-set cam/hand.SphereCollider.isTrigger true
-set cam/hand.SphereCollider.radius 0.05
-set cam/hand.Rigidbody.isKinematic true
-set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
-set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+        static readonly string SnapScene = @"
+" + MousePlayer("0,1,-3") + @"
 asset plugTag IdentificationTag
 new plug BoxCollider Rigidbody Grabbable Snappable
 set plug.layer 8

@@ -19,19 +19,8 @@ namespace Spaces.Tests
         }
 
         // The README's desktop player: a mouse hand under the camera.
-        protected const string MouseHand = @"
-new player
-set player.tag PlayerOrigin
-new cam Camera
-set cam.tag MainCamera
-set cam.Transform.localPosition 0,1,-3
-new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
-set cam/hand.layer 2
-set cam/hand.SphereCollider.isTrigger true
-set cam/hand.SphereCollider.radius 0.05
-set cam/hand.Rigidbody.isKinematic true
-set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
-set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+        protected static readonly string MouseHand = @"
+" + MousePlayer("0,1,-3") + @"
 new plug BoxCollider Rigidbody Grabbable
 set plug.layer 8
 set plug.Transform.localPosition -1,1,0

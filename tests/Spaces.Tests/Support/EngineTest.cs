@@ -75,6 +75,22 @@ namespace Spaces.Tests
             throw new ArgumentException($"{target.GetType().Name} has no member {member}");
         }
 
+        /// <summary>Host lines of the README's desktop player: the camera at the position, a mouse hand under it.</summary>
+        protected static string MousePlayer(string cameraPosition) => $@"
+new player
+set player.tag PlayerOrigin
+new cam Camera
+set cam.tag MainCamera
+set cam.Transform.localPosition {cameraPosition}
+new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
+set cam/hand.layer 2
+set cam/hand.SphereCollider.isTrigger true
+set cam/hand.SphereCollider.radius 0.05
+set cam/hand.Rigidbody.isKinematic true
+set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
+set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
+";
+
         /// <summary>Runs Host commands as the start does and returns what they printed.</summary>
         protected static string Host(string script)
         {
