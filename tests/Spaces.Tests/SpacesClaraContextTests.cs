@@ -113,20 +113,7 @@ set sample.Transform.localPosition 0.5,1.6,2");
         }
     
         /// <summary>A desktop player's mouse (right hand) and a microscope that can be picked up.</summary>
-        const string Mouse = @"
-new player
-set player.tag PlayerOrigin
-new cam Camera
-set cam.tag MainCamera
-set cam.Transform.localPosition 3,1,1
-new cam/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
-set cam/hand.layer 2
-set cam/hand.SphereCollider.isTrigger true
-set cam/hand.SphereCollider.radius 0.05
-set cam/hand.Rigidbody.isKinematic true
-set cam/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera cam
-set cam/hand.SYLERIX_Mouse_Controller.trackingOriginTransform player
-set cam/hand.SYLERIX_Mouse_Controller.isRightHand true
+        static readonly string Mouse = MousePlayer("3,1,1") + @"set cam/hand.SYLERIX_Mouse_Controller.isRightHand true
 new microscope BoxCollider Rigidbody Grabbable
 set microscope.layer 8
 set microscope.Rigidbody.isKinematic true
