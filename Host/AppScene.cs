@@ -167,6 +167,9 @@ set hotkeys.HotkeyManager.firstTimeUserHelpUI help
 # Networking: the session and its voice; the local user's avatar is spawned from the prefab
 new network FusionConnectionManager NetworkRunner FusionVoiceClient
 set network.FusionConnectionManager.userPrefab prefabs/avatar
+new network/recorder Recorder MuteRecorder
+set network/recorder.MuteRecorder.muteBool muted
+set network.FusionVoiceClient.primaryRecorder network/recorder
 
 # Login: e-mail registration, event login, guest; then the name and ID of a new user
 new welcome WelcomeUI
