@@ -268,7 +268,7 @@ public class FlukeController : MonoBehaviour
         }
         if (currentMode == SampleMode.PHASE_ROT)
         {
-            OnMeasurement?.Invoke(new List<ENode>() { probeL.eNode, probeN.eNode, probePE.eNode }, currentMode, measuredPhaseRotation);
+            OnMeasurement?.Invoke(new List<ENode>() { probeL.eNode, probePE.eNode, probeN.eNode }, currentMode, measuredPhaseRotation);
         }
     }
 

@@ -7,10 +7,11 @@ namespace Melritec.Spaces.MobileControls
 	/// First-person walking for the desktop and mobile rigs on the CharacterController beside it.
 	/// moveInput walks relative to the yaw Rotation (x = strafe, y = forward), CameraRotation.y
 	/// pitches the SpacesPlayerCamera below within its limits, sprint and crouch change the speed,
-	/// and Jump leaves the ground.
+	/// and Jump leaves the ground. As a motion mode, activating it turns the walking on and deactivating it
+	/// stops the walking and clears the motion.
 	/// </summary>
 	[RequireComponent(typeof(CharacterController))]
-	public class Spaces2DPlayerController : MonoBehaviour, ISpaces2DPlayerController
+	public class Spaces2DPlayerController : MotionMode<Spaces2DPlayerController>, ISpaces2DPlayerController
 	{
 		[SerializeField]
 		private float _walkSpeed = 2f;
@@ -145,6 +146,19 @@ namespace Melritec.Spaces.MobileControls
 
 			_verticalSpeed = Mathf.Sqrt(2f * _jumpHeight * -Physics.gravity.y);
 			Jumped?.Invoke(this);
+		}
+
+		protected override void OnActivate()
+		{
+			enabled = true;
+			base.OnActivate();
+		}
+
+		protected override void OnDeactivate()
+		{
+			enabled = false;
+			ResetMotion();
+			base.OnDeactivate();
 		}
 
 		/// <summary>

@@ -453,17 +453,27 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             var b = new FlukeBench();
             var (l1, l2, l3, _) = Phases();
             var fsm = Make<PlayMakerFSM>("fsm");
-            var state = new MeasurementStateController.MeasurementState { sampleMode = FlukeController.SampleMode.PHASE_ROT, eNodeL = l1, eNodeN = l3, eNodePE = l2, fsmEventName = "rotation" };
+            // As the tooltips say: the L1 probe on eNodeL, the L2 probe on eNodeN, the L3 probe on eNodePE.
+            var state = new MeasurementStateController.MeasurementState { sampleMode = FlukeController.SampleMode.PHASE_ROT, eNodeL = l1, eNodeN = l2, eNodePE = l3, fsmEventName = "rotation" };
             Make<MeasurementStateController>("states", ("fSM", fsm), ("quizManager", b.quiz), ("measurementStates", new[] { state }));
             Engine.Step(1);
             b.fluke.SetMode(3);
             b.Snap(b.L, l1);
+            b.Snap(b.PE, l3);
+            b.Snap(b.N, l2);
+            Assert.Equal((FlukeController.SampleMode.PHASE_ROT, -1f), (b.Last.mode, b.Last.value)); // counter-clockwise
+            Engine.Step(2);
+            b.Answers()[0].OnClick.Invoke(); // "321"
+            b.ProbeRemoved(b.PE);
+            b.ProbeRemoved(b.N);
+            Assert.DoesNotContain(Logs, l => l.Contains("is met!"));
             b.Snap(b.PE, l2);
             b.Snap(b.N, l3);
             Assert.Equal((FlukeController.SampleMode.PHASE_ROT, 1f), (b.Last.mode, b.Last.value));
             Engine.Step(2);
             b.Answers()[2].OnClick.Invoke(); // "123"
-            Assert.Equal("rotation", fsm.Fsm.ReceivedEvents[0]);
+            Assert.Contains("Measurement state PHASE_ROT  is met!", Logs);
+            Assert.Equal("rotation", fsm.Fsm.ReceivedEvents[0]); // the first event: the counter-clockwise answer met nothing
 
             b.ProbeRemoved(b.N);
             Assert.False(Get<GameObject>(b.quiz, "QuizCanvas").activeSelf);

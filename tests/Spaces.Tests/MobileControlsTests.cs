@@ -199,30 +199,42 @@ namespace Spaces.Tests
             Assert.Equal(1, jumps);
         }
 
-        class WalkMode : MotionMode<WalkMode> { }
-        class FlyMode : MotionMode<FlyMode> { }
-
-        [Fact] // A16
-        public void MotionControllerKeepsOneModeActiveAndReportsThePreviousOne()
+        [Fact] // A16: the player's walking is the motion mode the controller switches
+        public void MotionControllerActivatesThePlayersWalkingAndSwitchesItOff()
         {
-            Engine.BeginLoad();
-            var go = new GameObject("motion");
-            var walk = go.AddComponent<WalkMode>();
-            var fly = go.AddComponent<FlyMode>();
-            var controller = go.AddComponent<MotionController>();
-            Set(controller, "_defaultMode", walk);
-            Engine.EndLoad();
-            var seen = new List<string>();
-            controller.motionModeChanged += (c, previous) => seen.Add("previous " + (previous == null ? "none" : previous.GetType().Name));
-            walk.isActiveChanged += m => seen.Add("walk " + m.IsActive);
-            ((MotionMode)fly).isActiveChanged += m => seen.Add("fly " + m.IsActive);
+            string output = Host(@"
+new floor BoxCollider
+set floor.BoxCollider.size 40,1,40
+set floor.Transform.localPosition 0,-0.5,0
+new stick VirtualThumbstick
+new pad VirtualTouchpad
+new player CharacterController Spaces2DPlayerController MobileWalkInputHandler MotionController
+set player.Transform.localPosition 0,1,0
+set player.MobileWalkInputHandler._walkVirtualStick stick
+set player.MobileWalkInputHandler._viewPad pad
+set player.MobileWalkInputHandler._playerController player
+set player.MotionController._defaultMode player
+step
+print player.Spaces2DPlayerController.IsActive
+call EngineInput.Press W
+wait 0.5
+print player.Transform.position
+call player.MotionController.SetMotionMode null
+wait 0.5
+print player.Spaces2DPlayerController.IsActive
+print player.Transform.position
+call player.MotionController.SetMotionMode player
+wait 0.5
+print player.Transform.position");
 
-            Engine.Step(1);
-            controller.SetMotionMode(fly);
-            controller.SetMotionMode(null);
-            walk.IsActive = false;
-
-            Assert.Equal(new[] { "walk True", "previous none", "walk False", "fly True", "previous WalkMode", "fly False", "previous FlyMode" }, seen);
+            Assert.Contains("player.Spaces2DPlayerController.IsActive = True", output);
+            Assert.Contains("player.Spaces2DPlayerController.IsActive = False", output);
+            var z = System.Text.RegularExpressions.Regex.Matches(output, @"position = \(0(?:\.0+)?, [\d.]+, ([\d.]+)\)");
+            Assert.Equal(3, z.Count);
+            float first = float.Parse(z[0].Groups[1].Value), stopped = float.Parse(z[1].Groups[1].Value), again = float.Parse(z[2].Groups[1].Value);
+            Assert.Equal(1f, first, 1); // 2 m/s for 0.5 s
+            Assert.Equal(first, stopped); // the held W no longer moves it
+            Assert.Equal(first + 1f, again, 1);
         }
     }
 }
