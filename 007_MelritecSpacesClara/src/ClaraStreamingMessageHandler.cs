@@ -153,7 +153,8 @@ namespace Melritec.Spaces.Clara
 
         private void Route(ClaraFunctionCall call)
         {
-            if (dispatchedAhead.Remove(call.RawText))
+            // recall_context is ClaraAIService's own: it reads the key from the full reply and asks again.
+            if (dispatchedAhead.Remove(call.RawText) || call.FunctionName == "recall_context")
             {
                 return;
             }

@@ -210,7 +210,7 @@ namespace Spaces.Tests
         [Fact]
         public void ARecallRequestInTheReplyFetchesTheContextAndAsksAgain()
         {
-            BuildScene(extra: "new memory TestConversationLogger");
+            BuildScene(extra: "new memory TestConversationLogger\nnew calls TestFunctionExecutor");
             ClaraResponseContextCache.Store("Die Lampe steht im Flur.", "Lampe");
             var ai = Find<ClaraAIService>();
             var chat = Find<ClaraChatManager>();
@@ -225,6 +225,7 @@ namespace Spaces.Tests
                 chat.GetConversationHistory().Last().Content);
             Assert.Equal(new[] { "Erinnere dich", chat.GetConversationHistory().Last().Content },
                 Find<TestConversationLogger>().Messages.Select(m => m.Content));
+            Assert.Empty(Find<TestFunctionExecutor>().Executed); // the recall is the service's own, not the executor's
         }
     }
 }
