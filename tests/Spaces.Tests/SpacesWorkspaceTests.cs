@@ -23,10 +23,22 @@ namespace Spaces.Tests
             return block.Replace("http://127.0.0.1:5080/platform/", serverUrl).Replace("tests/Spaces.Tests/Data/poster.png", Poster);
         }
 
+        /// <summary>Runs the lines as `dotnet run --project Host` does with them piped in (Program's start).</summary>
+        static string Piped(string script)
+        {
+            var (stdin, stdout, log) = (Console.In, Console.Out, Debug.Output);
+            var output = new StringWriter();
+            Console.SetIn(new StringReader(script));
+            Console.SetOut(output);
+            try { global::Host.Program.Main(new string[0]); }
+            finally { Console.SetIn(stdin); Console.SetOut(stdout); Debug.Output = log; }
+            return output.ToString();
+        }
+
         [Fact] // H7, H8, H9, H10 through Host: the README's run — upload, note, wall, save, re-entry
         public void NoteAndWallAreSavedWithTheSnapshotAndRestoredOnReentryFromHost()
         {
-            string output = Host(ReadmeScript(Server.Url));
+            string output = Piped(ReadmeScript(Server.Url));
 
             Assert.Contains("menu/library/#0/button.MediumButton.mediumName = poster.png", output);
             string snapshot = Server.Store.WorkspaceById("demo-workspace").snapshot;
