@@ -300,6 +300,190 @@ set roomController.RoomController.firstTimeUserHelpUI help
 set roomController.RoomController.playerSpawner spawner
 set roomController.RoomController.SyncvarSyncerPrefab prefabs/syncvarSyncer
 set roomController.RoomController.WorkspaceSyncerPrefab prefabs/workspaceSyncer
+
+# Room services, media centre, journal and rig parts (what the code finds through FindObjectOfType, singletons,
+# the room controller's events and inspector fields). Settings: linear default volumes (1 is 0 dB), the language.
+set menu/content_Settings.SettingsManager.masterVolumeDefault 1
+set menu/content_Settings.SettingsManager.voiceVolumeDefault 1
+set menu/content_Settings.SettingsManager.spatialVolumeDefault 1
+set menu/content_Settings.SettingsManager.nonspatialVolumeDefault 1
+set menu/content_Settings.SettingsManager.ambientVolumeDefault 1
+set menu/content_Settings.SettingsManager.sfxVolumeDefault 1
+set menu/content_Settings.SettingsManager.musicVolumeDefault 1
+set menu/content_Settings.SettingsManager.uiVolumeDefault 1
+new menu/content_Settings/language LanguageDropdown
+set menu/content_Settings/language.LanguageDropdown.supportedLanguages {""localeCode"":""en"",""displayName"":""English""} {""localeCode"":""de"",""displayName"":""Deutsch""}
+# Rig parts: the VR rig's activator and fader, the XR switch, height keys; the dialog's field holds the hotkeys while typed in
+new rigs/vr VRPlayerRigActivator
+new rigs/vr/camera/fader SYLERIX_Oculus_ScreenFader
+set rigs/vr.VRPlayerRigActivator._localHandsController rigs
+set rigs.SpacesRigManager._vrRig._customActivator rigs/vr.VRPlayerRigActivator
+new rigs XRDesktopSwitching
+set rigs.XRDesktopSwitching.localPlayerDesktop rigs/desktop
+set rigs.XRDesktopSwitching.localPlayerVR rigs/vr
+set rigs.XRDesktopSwitching.cameraDesktop rigs/desktop/head/camera
+set rigs.XRDesktopSwitching.localHandsController rigs
+new rigs/desktop HeightController
+new modal/inputField TMP_InputField SpacesInputFieldSettings
+# Voice: push-to-talk on the mute switch the recorder follows, the megaphone's group
+new network/pushToTalk PushToTalkController
+set network/pushToTalk.PushToTalkController._muteVar muted
+new network/megaphone MegaphoneSubscriptionManager
+set network/megaphone.MegaphoneSubscriptionManager.megaphoneGroup 2
+# Room services: each acts on the placeholders of every room loaded, spawning its prefab
+new roomServices QuizSpawner PortalSpawner LinkButtonSpawner ScreenSharingAutoSpawner MediaWallSpawner MediaWallCuller WhiteboardSpawner DrawingPenSpawner DrawController AudioZoneSpawner SpacesNPCManager
+new roomServices/syncers SpacesNetworkComponentSyncSpawner SpacesNetworkEventSyncSpawner SpacesNetworkVariableSyncSpawner SpacesNetworkActiveStateSyncSpawner SpacesNetworkSpawnableSyncSpawner PlayMakerFSMSyncSpawner
+new prefabs/quiz NetworkObject QuizHandler
+new prefabs/quiz/zone QuizZone BoxCollider
+set prefabs/quiz.QuizHandler.QuizZone prefabs/quiz/zone
+new prefabs/quizPopup QuizPopup
+set roomServices.QuizSpawner.quizPrefab prefabs/quiz
+set roomServices.QuizSpawner.quizPopupPrefab prefabs/quizPopup
+new prefabs/uiLink UILinkButton Button
+set prefabs/uiLink.Button.onClick prefabs/uiLink.UILinkButton.OpenConfirmDialog
+new prefabs/vrLink VRLinkButton
+new prefabs/vrLink/background SpriteRenderer
+set roomServices.LinkButtonSpawner.UIButtonPrefab prefabs/uiLink
+set roomServices.LinkButtonSpawner.VRButtonPrefab prefabs/vrLink
+new prefabs/screenCapture uWindowCaptureRecorder
+new prefabs/sharedScreen NetworkObject ScreenSharingAutoSpawnSetupController ScreenSharingController
+new prefabs/sharedScreen/emitter SpacesEmitterMenu
+new prefabs/sharedScreen/startButton VRButton
+new prefabs/sharedScreen/startButton/text TextMeshPro
+set prefabs/sharedScreen.ScreenSharingController.EmitterMenu prefabs/sharedScreen/emitter
+set prefabs/sharedScreen.ScreenSharingController.RecorderPrefab prefabs/screenCapture
+set roomServices.ScreenSharingAutoSpawner.screenSharingAutoSpawnPrefab prefabs/sharedScreen
+new prefabs/wallPage ImageController
+new prefabs/wallVideo VideoController
+new prefabs/wallVideo/loadingCircle Image TurnImage
+new prefabs/wallDot Image
+new prefabs/roomWall NetworkObject MediaWallController
+set prefabs/roomWall.MediaWallController.imagePagePrefab prefabs/wallPage
+set prefabs/roomWall.MediaWallController.videoPagePrefab prefabs/wallVideo
+set prefabs/roomWall.MediaWallController.listPointPrefab prefabs/wallDot
+set roomServices.MediaWallSpawner.mediaWallPrefab prefabs/roomWall
+new prefabs/whiteboard NetworkObject WhiteboardController Board BoxCollider
+set prefabs/whiteboard.WhiteboardController.board prefabs/whiteboard
+set prefabs/whiteboard.WhiteboardController.confirmDialog confirm
+set roomServices.WhiteboardSpawner.WhiteboardPrefab prefabs/whiteboard
+set roomServices.WhiteboardSpawner.WhiteboardLargePrefab prefabs/whiteboard
+new prefabs/pen NetworkObject Drawer Grabbable Rigidbody
+set roomServices.DrawingPenSpawner._2DPenPrefab prefabs/pen
+set roomServices.DrawingPenSpawner._3DPenPrefab prefabs/pen
+set roomServices.DrawingPenSpawner._2DPenColorChangeablePrefab prefabs/pen
+set roomServices.DrawingPenSpawner._3DPenColorChangeablePrefab prefabs/pen
+new prefabs/audioZone NetworkObject Zone
+set roomServices.AudioZoneSpawner.ChatBubblePrefab prefabs/audioZone
+new prefabs/npcState NetworkObject SpacesNPCNetworkObject SpacesNPCVoiceBroadcaster
+new prefabs/npcBubble ClaraWorldMessageBubble CanvasGroup
+set prefabs/npcBubble.ClaraWorldMessageBubble.canvasGroup prefabs/npcBubble
+new prefabs/npcMic
+new prefabs/npcMic/button Image Button
+set roomServices.SpacesNPCManager.npcNetworkObjectPrefab prefabs/npcState
+set roomServices.SpacesNPCManager.npcBubblePrefab prefabs/npcBubble
+set roomServices.SpacesNPCManager.npcWorldUIPrefab prefabs/npcMic
+new prefabs/componentSync NetworkObject SpacesNetworkComponentSyncFusion
+new prefabs/eventSync NetworkObject SpacesNetworkEventSyncFusion
+new prefabs/variableSync NetworkObject SpacesNetworkVariableSyncFusion
+new prefabs/activeStateSync NetworkObject SpacesNetworkActiveStateSyncFusion
+new prefabs/spawnableSync NetworkObject SpacesNetworkSpawnableSyncFusion
+new prefabs/fsmSync NetworkObject PlayMakerFsmSyncFusion
+set roomServices/syncers.SpacesNetworkComponentSyncSpawner.spacesNetworkComponentSyncPrefab prefabs/componentSync
+set roomServices/syncers.SpacesNetworkEventSyncSpawner.spacesNetworkEventSyncPrefab prefabs/eventSync
+set roomServices/syncers.SpacesNetworkVariableSyncSpawner.spacesNetworkVariableSyncPrefab prefabs/variableSync
+set roomServices/syncers.SpacesNetworkActiveStateSyncSpawner.spacesNetworkActiveStateSyncPrefab prefabs/activeStateSync
+set roomServices/syncers.SpacesNetworkSpawnableSyncSpawner.spacesNetworkSpawnableSyncPrefab prefabs/spawnableSync
+set roomServices/syncers.PlayMakerFSMSyncSpawner.PlayMakerFSMSyncerPrefab prefabs/fsmSync
+# Media centre: the upload button, the type filter and the list under its scroll view; the placed media's prefabs
+new menu/content_MediaCenter
+new menu/content_MediaCenter/uploadButton Button
+new menu/content_MediaCenter/filter MediaListFilter
+new menu/content_MediaCenter/scroll ScrollRect
+new menu/content_MediaCenter/scroll/list MediaListManager
+new prefabs/mediaTypeToggle UnityEngine.UI.Toggle
+new prefabs/mediaTypeToggle/label TextMeshProUGUI
+new prefabs/mediaEntry Spaces_UI_Button
+new prefabs/mediaEntry/button MediumButton Image
+new prefabs/mediaEntry/button/preview MediaPreview Image
+set menu/content_MediaCenter/filter.MediaListFilter.filterTogglePrefab prefabs/mediaTypeToggle
+set menu/content_MediaCenter/scroll/list.MediaListManager.mediaLibraryEntryPrefab prefabs/mediaEntry
+set menu/content_MediaCenter/scroll/list.MediaListManager.mediaListFilter menu/content_MediaCenter/filter
+set menu/content_MediaCenter/scroll/list.MediaListManager.confirmDialog confirm
+set menu/content_MediaCenter/scroll/list.MediaListManager.uploadButton menu/content_MediaCenter/uploadButton
+set media.MediaController.uploadButton menu/content_MediaCenter/uploadButton
+asset mediumPaint Material
+new prefabs/image NetworkObject WorkspaceObject ModifiableObject
+new prefabs/image/quad MeshRenderer
+set prefabs/image/quad.MeshRenderer.sharedMaterial mediumPaint
+new prefabs/model NetworkObject WorkspaceObject ModifiableObject
+set media.MediaController.imagePrefab prefabs/image
+set media.MediaController.mediumPrefab prefabs/model
+new thumbnails ThumbnailCreator
+asset notePaper Material
+new prefabs/stickyNote NetworkObject WorkspaceObject BoxCollider Grabbable Deletable StickyNote
+set prefabs/stickyNote.WorkspaceObject._workspaceObjectType StickyNote
+set prefabs/stickyNote.StickyNote.scales 1,1,1 1.5,1.5,1 2,2,1
+new prefabs/stickyNote/noteMesh MeshRenderer
+set prefabs/stickyNote/noteMesh.MeshRenderer.sharedMaterial notePaper
+new prefabs/stickyNote/yellow Image
+new prefabs/stickyNote/blue Image
+set prefabs/stickyNote/yellow.Image.color #FFEB04
+set prefabs/stickyNote/blue.Image.color #2060FF
+set prefabs/stickyNote.StickyNote.colors prefabs/stickyNote/yellow prefabs/stickyNote/blue
+new prefabs/stickyNote/delete DeleteHandler
+set prefabs/stickyNote.StickyNote.deleteHandler prefabs/stickyNote/delete
+new prefabs/stickyNote/editButton Button
+set prefabs/stickyNote/editButton.Button.onClick prefabs/stickyNote.StickyNote.EditNote
+new prefabs/mediaWall NetworkObject WorkspaceObject ExposeToEditor MediaWallContentManager
+set prefabs/mediaWall.WorkspaceObject._workspaceObjectType BuiltIn
+new prefabs/mediaWall/screen MediaWall MediaWallController
+set prefabs/mediaWall/screen.SpacesNetworkIdentity.netId 41
+set prefabs/mediaWall/screen.MediaWallController.imagePagePrefab prefabs/wallPage
+set prefabs/mediaWall/screen.MediaWallController.listPointPrefab prefabs/wallDot
+new prefabs/wallBrowser ScrollRect
+new prefabs/wallBrowser/list MediaListManager
+set prefabs/wallBrowser/list.MediaListManager.mediaLibraryEntryPrefab prefabs/mediaEntry
+new editMode WindowManager
+new editMode/editor RegisterSpacesMediaBrowserRTEWindow
+set editMode/editor.RegisterSpacesMediaBrowserRTEWindow.m_prefab prefabs/wallBrowser
+# The runtime editor's list of placed objects
+new prefabs/objectRow ModifiableObjectListEntry UnityEngine.UI.Toggle Image
+new editMode/objectList ModifiableObjectList ScrollRect
+new editMode/objectList/content ToggleGroup
+set editMode/objectList.ModifiableObjectList.listEntryPrefab prefabs/objectRow
+set editMode/objectList.ModifiableObjectList.contentParent editMode/objectList/content
+# Journal (event users): the panel with its entries and screenshot and PDF buttons, its media browser, the button that
+# opens it; the screenshot controller and the UI's sound source it uses
+new prefabs/journalText JournalTextField
+new prefabs/journalText/field TMP_InputField
+new prefabs/journalImage JournalImageField
+new prefabs/journalImage/picture RawImage
+set prefabs/journalImage.JournalImageField.image prefabs/journalImage/picture
+new journal JournalController
+new journal/onScreenJournalPanel ScrollRect ScrollRectInputManager
+new journal/onScreenJournalPanel/contentParent
+new journal/onScreenJournalPanel/screenshotButton Button
+new journal/onScreenJournalPanel/pdfButton Button
+set journal/onScreenJournalPanel/screenshotButton.Button.onClick journal.JournalController.AddScreenshotOnTop
+set journal/onScreenJournalPanel/pdfButton.Button.onClick journal.JournalController.DownloadPDF
+new journal/filter MediaListFilter
+set journal/filter.MediaListFilter.filterTogglePrefab prefabs/mediaTypeToggle
+new journal/mediaBrowser ScrollRect
+new journal/mediaBrowser/list MediaListManager
+set journal/mediaBrowser/list.MediaListManager.isJournalBrowser true
+set journal/mediaBrowser/list.MediaListManager.mediaLibraryEntryPrefab prefabs/mediaEntry
+set journal/mediaBrowser/list.MediaListManager.mediaListFilter journal/filter
+set journal.JournalController.journalTextEntryPrefab prefabs/journalText
+set journal.JournalController.journalImageEntryPrefab prefabs/journalImage
+set journal.JournalController.scrollRectInputManager journal/onScreenJournalPanel
+set journal.JournalController.mediaFilter journal/filter
+new journalButton JournalToggleButton Button
+set journalButton.JournalToggleButton._button journalButton
+new uiSettings Spaces_UI_Settings
+new screenshots ScreenshotController
+# Prefabs the media controller loads by name, as from a Resources folder
+call Resources.Add MediaCenter/InteractiveMedia/StickyNote prefabs/stickyNote
+call Resources.Add MediaCenter/InteractiveMedia/MediaWall prefabs/mediaWall
 ";
     }
 }
