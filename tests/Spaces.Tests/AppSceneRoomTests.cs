@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
-using Fusion;
 using Melritec.Spaces;
-using Melritec.Spaces.Voice;
 using Photon.Voice.Fusion;
 using UnityEngine;
 using Xunit;
@@ -44,7 +42,7 @@ namespace Spaces.Tests
                 + $"click {List}/#0/button/addButton\nwait 1\n"
                 + "asset note WorkspaceObjectProperties\nset note.type StickyNote\nset note.name StickyNote\nset note.position 1,1.5,2\n"
                 + "call media.MediaController.CreateWorkspaceObject note\nstep\nclick StickyNote/editButton\ntype modal/inputField \"Bring the slides\"\nkey Return\n"
-                + "call services.WorkspaceController.SaveOnline\nwait 1\nclick menu/button_Leave\nwait 5\n");
+                + "call services.WorkspaceController.Save\nwait 1\nclick menu/button_Leave\nwait 5\n");
             Assert.Contains("#0/button.MediumButton.mediumName = poster.png", log);
             Assert.Contains("#1/button.MediumButton.mediumName = box.glb", log);
             Assert.Contains("#1/button/preview/image.Image.enabled = True", log);
