@@ -367,11 +367,21 @@ set prefabs/whiteboard.WhiteboardController.board prefabs/whiteboard
 set prefabs/whiteboard.WhiteboardController.confirmDialog confirm
 set roomServices.WhiteboardSpawner.WhiteboardPrefab prefabs/whiteboard
 set roomServices.WhiteboardSpawner.WhiteboardLargePrefab prefabs/whiteboard
+new prefabs/stroke2D NetworkObject WorkspaceObject Draw Grabbable
+set prefabs/stroke2D.WorkspaceObject._workspaceObjectType DrawLine2D
+new prefabs/stroke2D/tip SetupDraw SphereCollider Rigidbody
+set prefabs/stroke2D/tip.SphereCollider.radius 0.05
+set prefabs/stroke2D/tip.Rigidbody.isKinematic true
+new prefabs/stroke3D NetworkObject WorkspaceObject Draw Grabbable
+set prefabs/stroke3D.WorkspaceObject._workspaceObjectType DrawLine3D
 new prefabs/pen NetworkObject Drawer Grabbable Rigidbody
+set prefabs/pen.Drawer.drawPrefab prefabs/stroke2D
+new prefabs/pen3D NetworkObject Drawer Grabbable Rigidbody
+set prefabs/pen3D.Drawer.drawPrefab prefabs/stroke3D
 set roomServices.DrawingPenSpawner._2DPenPrefab prefabs/pen
-set roomServices.DrawingPenSpawner._3DPenPrefab prefabs/pen
+set roomServices.DrawingPenSpawner._3DPenPrefab prefabs/pen3D
 set roomServices.DrawingPenSpawner._2DPenColorChangeablePrefab prefabs/pen
-set roomServices.DrawingPenSpawner._3DPenColorChangeablePrefab prefabs/pen
+set roomServices.DrawingPenSpawner._3DPenColorChangeablePrefab prefabs/pen3D
 new prefabs/audioZone NetworkObject Zone
 set roomServices.AudioZoneSpawner.ChatBubblePrefab prefabs/audioZone
 new prefabs/npcState NetworkObject SpacesNPCNetworkObject SpacesNPCVoiceBroadcaster
@@ -484,6 +494,8 @@ new screenshots ScreenshotController
 # Prefabs the media controller loads by name, as from a Resources folder
 call Resources.Add MediaCenter/InteractiveMedia/StickyNote prefabs/stickyNote
 call Resources.Add MediaCenter/InteractiveMedia/MediaWall prefabs/mediaWall
+call Resources.Add ""Drawing/2D Draw"" prefabs/stroke2D
+call Resources.Add ""Drawing/3D Draw"" prefabs/stroke3D
 ";
     }
 }

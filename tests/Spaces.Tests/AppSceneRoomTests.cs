@@ -71,16 +71,19 @@ namespace Spaces.Tests
         }
 
         [Fact]
-        public void APortalAndAQuizHolderAddedToTheEnteredRoomGetTheirParts()
+        public void APortalAQuizHolderAndAPenAddedToTheEnteredRoomGetTheirParts()
         {
             SignedIn("Dan");
             EnterLab("asset q1 QuizData\nset q1.QuizQuestion Wie viel Volt?\nnew station QuizHolder\nset station.QuizHolder.quizData q1\n"
-                + "new door Portal\nset door.Portal.workspaceIdentifier team-room\n");
+                + "new door Portal\nset door.Portal.workspaceIdentifier team-room\nnew marker DrawingPen\nset marker.DrawingPen.mode _3D\n");
             var quiz = GameObject.Find("station").GetComponentInChildren<QuizHandler>();
             Assert.NotNull(quiz.Object); // spawned in the session
             Assert.Same(Object.FindObjectOfType<QuizHolder>().quizData[0], quiz.quizData[0]);
             Assert.NotNull(Pritatec.QuizPopup.Instance);
             Assert.NotNull(GameObject.Find("door").GetComponent<PortalHandler>());
+            var pen = Object.FindObjectOfType<Melritec.Spaces.Drawing.Drawer>();
+            pen.StartLine(Vector3.up);
+            Assert.Equal(WorkspaceObject.WorkspaceObjectType.DrawLine3D, Object.FindObjectOfType<Melritec.Spaces.Drawing.Draw>().GetComponent<WorkspaceObject>().workspaceObjectType);
         }
 
         [Fact]
