@@ -86,7 +86,7 @@ new prefabs/templateButton/thumbnail Image AssetBundlePreview
 set prefabs/templateButton/thumbnail.AssetBundlePreview.image prefabs/templateButton/thumbnail
 new prefabs/user UserUIElement
 new prefabs/user/button Button
-new prefabs/avatar NetworkObject SpacesAvatarSyncFusion SpacesPlayer
+new prefabs/avatar NetworkObject SpacesAvatarSyncFusion SpacesPlayer PersonalClaraGhostSync
 set prefabs/avatar.SpacesAvatarSyncFusion.MuteBoolVar muted
 new prefabs/syncvarSyncer NetworkObject FusionSyncvarSyncer
 new prefabs/workspaceSyncer NetworkObject WorkspaceSyncer
@@ -99,7 +99,7 @@ new confirm ConfirmDialog
 new help FirstTimeUserHelpUI
 set help.active false
 new onScreenHelp OnScreenHelp
-new playerMenu PlayerMenu
+new playerMenu PlayerMenu ClaraMenuBridge
 new playerMenu/menuPanel
 set playerMenu/menuPanel.active false
 new playerMenu/menuPanel/mainMenuButton Button
@@ -300,6 +300,109 @@ set roomController.RoomController.firstTimeUserHelpUI help
 set roomController.RoomController.playerSpawner spawner
 set roomController.RoomController.SyncvarSyncerPrefab prefabs/syncvarSyncer
 set roomController.RoomController.WorkspaceSyncerPrefab prefabs/workspaceSyncer
+
+# The assistant (Clara): chat, voice out and in, context and functions, personal avatar, stationary zones, screenshots
+asset claraVoiceConfig ClaraTTSConfig
+asset claraMicConfig ClaraSTTConfig
+asset claraConfig ClaraAvatarConfig
+asset claraFace Material
+new prefabs/claraMessage ClaraChatMessageUI HorizontalLayoutGroup
+new prefabs/claraBubble ClaraWorldMessageBubble
+new prefabs/claraGhost NetworkObject ClaraGhost ClaraAnimationController ClaraModelSwitcher Animator
+new prefabs/claraGhost/body MeshRenderer
+set prefabs/claraGhost.ClaraModelSwitcher.legacyAnimator prefabs/claraGhost
+set prefabs/claraGhost.ClaraModelSwitcher.humanoidAnimator prefabs/claraGhost
+set prefabs/avatar.PersonalClaraGhostSync.claraGhostPrefab prefabs/claraGhost
+new prefabs/claraZoneMessage NetworkObject ClaraNetMessageObject
+new prefabs/claraZone NetworkObject StationaryClaraNetworkObject StationaryClaraMovementSync StationaryClaraVoiceBroadcaster
+new prefabs/claraZone/recorder Recorder
+new prefabs/claraZone/speaker Speaker AudioSource
+new prefabs/claraZone/localPlaybackAudioSource AudioSource
+new prefabs/claraZone/clara ClaraAvatar
+new prefabs/claraZone/clara/body Animator MeshRenderer
+new prefabs/claraZone/clara/eyes MeshRenderer
+new prefabs/claraZone/clara/mouth MeshRenderer
+set prefabs/claraZone/clara/body.MeshRenderer.sharedMaterial claraFace
+set prefabs/claraZone/clara/eyes.MeshRenderer.sharedMaterial claraFace
+set prefabs/claraZone/clara/mouth.MeshRenderer.sharedMaterial claraFace
+set prefabs/claraZone/clara.ClaraAvatar.config claraConfig
+set prefabs/claraZone/clara.ClaraAvatar.playerTargetName none
+set prefabs/claraZone/clara.ClaraAnimationController.animator prefabs/claraZone/clara/body
+set prefabs/claraZone/clara.ClaraExpressionController.eyesRenderer prefabs/claraZone/clara/eyes
+set prefabs/claraZone/clara.ClaraExpressionController.mouthRenderer prefabs/claraZone/clara/mouth
+set prefabs/claraZone.StationaryClaraNetworkObject.messageObjectPrefab prefabs/claraZoneMessage
+set prefabs/claraZone.StationaryClaraNetworkObject.primaryColorRenderer prefabs/claraZone/clara/body
+set prefabs/claraZone.StationaryClaraNetworkObject.secondaryColorRenderer1 prefabs/claraZone/clara/eyes
+set prefabs/claraZone.StationaryClaraNetworkObject.secondaryColorRenderer2 prefabs/claraZone/clara/mouth
+set prefabs/claraZone.StationaryClaraNetworkObject.humanoidSecondaryColorRenderer1 prefabs/claraZone/clara/eyes
+set prefabs/claraZone.StationaryClaraNetworkObject.humanoidSecondaryColorRenderer2 prefabs/claraZone/clara/mouth
+new claraChat ClaraChatUI ClaraAIService ClaraChatManager ClaraHotkeyHandler
+set claraChat.ClaraChatUI.messagePrefab prefabs/claraMessage
+new claraChat/restartPopup ClaraRestartPopup
+set claraChat.ClaraChatUI.restartPopup claraChat/restartPopup
+new claraVoice ClaraTTSService
+new claraVoice/audioSource AudioSource
+set claraVoice.ClaraTTSService.config claraVoiceConfig
+new claraMic ClaraSTTService ClaraVoiceChatCoordinator
+set claraMic.ClaraSTTService.config claraMicConfig
+new claraContext ClaraContextManager ClaraFeatureGate ClaraFunctionContextProvider ClaraSessionContextProvider ClaraUserContextProvider ClaraStepTracker ClaraFocusTracker ClaraConversationHistory ClaraFunctionExecutor EnterSpaceClaraHandler TakeScreenshotClaraHandler ClaraScriptedSpeechService
+new screenshots ScreenshotController Spaces_UI_Settings
+new claraZones StationaryClaraManager
+set claraZones.StationaryClaraManager.claraNetworkObjectPrefab prefabs/claraZone
+set rigs/desktop/head.Transform.localPosition 0,1.6,0
+new rigs/desktop/head/LocalPlayerHead SphereCollider Rigidbody
+set rigs/desktop/head/LocalPlayerHead.layer 12
+set rigs/desktop/head/LocalPlayerHead.Rigidbody.isKinematic true
+new rigs/mobile/camera/LocalPlayerHead SphereCollider Rigidbody
+set rigs/mobile/camera/LocalPlayerHead.layer 12
+set rigs/mobile/camera/LocalPlayerHead.Rigidbody.isKinematic true
+new rigs/vr/camera/LocalPlayerHead SphereCollider Rigidbody
+set rigs/vr/camera/LocalPlayerHead.layer 12
+set rigs/vr/camera/LocalPlayerHead.Rigidbody.isKinematic true
+new claraAvatar ClaraAvatar ClaraVisibilityController ClaraModelSwitcher ClaraGrabHandler Grabbable BoxCollider Rigidbody
+set claraAvatar.layer 8
+set claraAvatar.Rigidbody.isKinematic true
+set claraAvatar.Grabbable.connectedRigidbody claraAvatar
+set claraAvatar.Grabbable.rbToApplyForceOn claraAvatar
+set claraAvatar.ClaraAvatar.config claraConfig
+set claraAvatar.ClaraVisibilityController.avatarRoot claraAvatar
+new claraAvatar/legacy Animator
+new claraAvatar/legacy/eyes MeshRenderer
+new claraAvatar/legacy/mouth MeshRenderer
+new claraAvatar/humanoid Animator AimIK LookAtIK
+new claraAvatar/humanoid/eyes MeshRenderer
+new claraAvatar/humanoid/mouth MeshRenderer
+set claraAvatar/legacy/eyes.MeshRenderer.sharedMaterial claraFace
+set claraAvatar/legacy/mouth.MeshRenderer.sharedMaterial claraFace
+set claraAvatar/humanoid/eyes.MeshRenderer.sharedMaterial claraFace
+set claraAvatar/humanoid/mouth.MeshRenderer.sharedMaterial claraFace
+set claraAvatar.ClaraAnimationController.animator claraAvatar/legacy
+set claraAvatar.ClaraExpressionController.eyesRenderer claraAvatar/legacy/eyes
+set claraAvatar.ClaraExpressionController.mouthRenderer claraAvatar/legacy/mouth
+set claraAvatar.ClaraSpeechDriver.voiceAudioSource claraVoice/audioSource
+set claraAvatar.ClaraModelSwitcher.legacyModelRoot claraAvatar/legacy
+set claraAvatar.ClaraModelSwitcher.humanoidModelRoot claraAvatar/humanoid
+set claraAvatar.ClaraModelSwitcher.legacyAnimator claraAvatar/legacy
+set claraAvatar.ClaraModelSwitcher.humanoidAnimator claraAvatar/humanoid
+set claraAvatar.ClaraModelSwitcher.humanoidAimIK claraAvatar/humanoid
+set claraAvatar.ClaraModelSwitcher.humanoidLookAtIK claraAvatar/humanoid
+set claraAvatar.ClaraModelSwitcher.legacyBeamOrigin claraAvatar/legacy
+set claraAvatar.ClaraModelSwitcher.humanoidBeamOrigin claraAvatar/humanoid
+set claraAvatar.ClaraModelSwitcher.legacyEyesRenderer claraAvatar/legacy/eyes
+set claraAvatar.ClaraModelSwitcher.legacyMouthRenderer claraAvatar/legacy/mouth
+set claraAvatar.ClaraModelSwitcher.humanoidEyesRenderer claraAvatar/humanoid/eyes
+set claraAvatar.ClaraModelSwitcher.humanoidMouthRenderer claraAvatar/humanoid/mouth
+new claraAvatar/pointer ClaraPointingController ClaraHighlightEffect ClaraAnimationQueueController
+new claraAvatar/pointer/beam InteractionBeam
+set claraAvatar/pointer.ClaraPointingController.interactionBeamObject claraAvatar/pointer/beam
+set claraContext.ClaraFunctionExecutor.pointingController claraAvatar/pointer
+new claraAvatar/ui ClaraWorldUI
+set claraAvatar/ui.ClaraWorldUI.messageBubblePrefab prefabs/claraBubble
+new playerMenu/menuPanel/claraTab Button
+new playerMenu/menuPanel/claraPanel ClaraVRPanel
+set playerMenu/menuPanel/claraPanel.active false
+set playerMenu/menuPanel/claraPanel.ClaraVRPanel.messagePrefab prefabs/claraMessage
+set playerMenu/menuPanel/claraTab.Button.onClick playerMenu/menuPanel/claraPanel.SetActive true
 ";
     }
 }

@@ -86,7 +86,7 @@ step
         protected static bool StepUntil(Func<bool> condition, float seconds = 10f) => Engine.StepUntil(condition, seconds);
 
         /// <summary>The texts of the chat bubbles, top to bottom.</summary>
-        protected static List<string> Bubbles() =>
+        internal static List<string> Bubbles() =>
             Find<ClaraChatUI>().MessagesContainer.Cast<Transform>().Where(t => t.gameObject.activeSelf)
                 .Select(t => t.GetComponentInChildren<TMPro.TMP_InputField>(true).text).ToList();
     }
