@@ -58,12 +58,12 @@ namespace Spaces.Tests
         [Fact]
         public void AParticipantWritesTheJournalWithAScreenshotAndExportsThePdf()
         {
-            SignedIn("Cleo", "participant");
+            var cleo = SignedIn("Cleo", "participant");
             string pdf = Path.Combine(Path.GetTempPath(), "journal-" + System.Guid.NewGuid().ToString("N") + ".pdf");
             App("click journalButton\nwait 1\ntype journal/onScreenJournalPanel/contentParent/#0/field \"Met the team\"\n"
                 + $"click journal/onScreenJournalPanel/screenshotButton\nwait 8\ncall StandaloneFileBrowser.SelectedPaths.Enqueue {pdf}\nclick journal/onScreenJournalPanel/pdfButton\nwait 2");
             string json, shot;
-            lock (Server.Store) (json, shot) = (Server.Store.Journals.Values.Single().JSON, Server.Store.Media.Single().identifier);
+            lock (Server.Store) (json, shot) = (Server.Store.Journals[cleo.uuid].JSON, Server.Store.Media.Single(m => m.owner_uuid == cleo.uuid).identifier);
             Assert.Equal("{\"title\":null,\"entries\":[{\"type\":\"image\",\"content\":\"" + shot + "\"},{\"type\":\"text\",\"content\":\"Met the team\"}]}",
                 Newtonsoft.Json.Linq.JObject.Parse(json).ToString(Newtonsoft.Json.Formatting.None));
             Assert.StartsWith("%PDF-1.4", File.ReadAllText(pdf));
@@ -93,18 +93,18 @@ namespace Spaces.Tests
             App("click menu/button_Settings\nwait 0.5\nclick menu/content_Settings/pushToTalkToggle"); // push-to-talk acts on touch and VR rigs only
             EnterLab();
             var recorder = Object.FindObjectOfType<FusionVoiceClient>().PrimaryRecorder;
-            App("key M");
+            App("key M\nwait 0.2"); // the assistant's voice coordinator mutes after 0.1 s of silence
             Assert.False(recorder.TransmitEnabled);
             App("key M");
             Assert.True(recorder.TransmitEnabled);
             Object.FindObjectOfType<Melritec.Spaces.PlayerRig.SpacesRigManager>().ActivateMobileRig();
-            Engine.Step(2);
+            Engine.Wait(0.2f);
             Assert.False(recorder.TransmitEnabled);
             EngineInput.Press(KeyCode.M);
             Engine.Wait(0.5f);
             Assert.True(recorder.TransmitEnabled);
             EngineInput.Release(KeyCode.M);
-            Engine.Step(2);
+            Engine.Wait(0.2f);
             Assert.False(recorder.TransmitEnabled);
         }
     }
