@@ -59,12 +59,12 @@ set customization.showEventUserLogin true
 set customization.hasMainCampus true
 set customization.campusName Melritec Campus
 set customization.campusAssetBundleIdentifier campus
-asset avatar-builtin-1 Sprite
-asset avatar-builtin-2 Sprite
+asset builtinavatar00000000001 Sprite
+asset builtinavatar00000000002 Sprite
 asset avatars RPM_BuiltInAvatarList
 set avatars.builtInAvatar {} {}
-set avatars.builtInAvatar.0.thumbnail avatar-builtin-1
-set avatars.builtInAvatar.1.thumbnail avatar-builtin-2
+set avatars.builtInAvatar.0.thumbnail builtinavatar00000000001
+set avatars.builtInAvatar.1.thumbnail builtinavatar00000000002
 set customization.builtinAvatarList avatars
 asset muted BoolVar
 asset mixer AudioMixer

@@ -66,7 +66,7 @@ namespace Spaces.Tests
             Assert.Contains("Success: Welcome to Demo Event.", log);
             Assert.Contains("Load Scene: Main_XR_Fusion", log);
             Assert.True(LocalPlayer.IsEventParticipant && !LocalPlayer.IsGuest);
-            Assert.StartsWith("avatar-builtin-", LocalPlayer.Instance.LocalAvatarIdentifier);
+            Assert.StartsWith("builtinavatar0000000000", LocalPlayer.Instance.LocalAvatarIdentifier);
             Assert.StartsWith("jwt.", PlayerPrefs.GetString("Spaces.User.Talritro.JWT"));
             Assert.True(Find<MainMenuUI>().gameObject.activeSelf);
             Assert.False(Find<MainMenuUI>().button_Workspaces.gameObject.activeSelf); // participants: no workspaces, no content

@@ -126,7 +126,7 @@ namespace Spaces.Tests
                 user = Server.Store.NewUser(name.ToLowerInvariant() + "." + System.Guid.NewGuid().ToString("N") + "@example.org", Server.Store.DefaultOrg.id);
                 user.username = name;
                 user.unique_username = Server.Store.UniqueName(name, user);
-                user.rpm_avatar_id = "avatar-builtin-1";
+                user.rpm_avatar_id = "builtinavatar00000000001";
                 token = Server.Store.IssueToken(user);
                 if (eventRole != null)
                 {
