@@ -124,10 +124,11 @@ namespace UnityEngine
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            // The object itself is always searched; only inactive children are skipped.
             yield return this;
             foreach (var ch in m_Transform.m_Children.ToArray())
-                foreach (var g in ch.gameObject.SelfAndDescendants(includeInactive)) yield return g;
+                if (includeInactive || ch.gameObject.activeInHierarchy)
+                    foreach (var g in ch.gameObject.SelfAndDescendants(includeInactive)) yield return g;
         }
         internal IEnumerable<GameObject> SelfAndAncestors(bool includeInactive)
         {
