@@ -30,6 +30,10 @@ namespace Fusion
         /// <summary>Copies the inspector's (serialized) values into the networked state at spawn.</summary>
         public virtual void CopyBackingFieldsToState(bool firstTime) { }
         public virtual void CopyStateToBackingFields() { }
+
+        /// <summary>The weaver's check at the top of each [Rpc] method: one sent to proxies only does not run on the state authority.</summary>
+        protected bool RpcRunsHere(System.Reflection.MethodBase rpc)
+            => !HasStateAuthority || ((RpcAttribute)Attribute.GetCustomAttribute(rpc, typeof(RpcAttribute))).Targets != RpcTargets.Proxies;
     }
 
     /// <summary>Called on every NetworkBehaviour of an object whose state authority changed.</summary>
@@ -71,7 +75,7 @@ namespace Fusion
     [Flags] public enum RpcTargets { StateAuthority = 1, InputAuthority = 2, Proxies = 4, All = 7 }
     public enum RpcChannel { Reliable, Unreliable }
 
-    /// <summary>Marks a remote procedure call; with one local peer the method simply runs here.</summary>
+    /// <summary>Marks a remote procedure call; with one local peer the method runs here (see NetworkBehaviour.RpcRunsHere).</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RpcAttribute : Attribute
     {
