@@ -27,8 +27,7 @@ namespace UnityEngine
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
                 var c = base.CreateObjectContract(objectType);
-                if (!objectType.IsValueType && objectType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
-                    c.DefaultCreator = () => Activator.CreateInstance(objectType, true);
+                if (!objectType.IsValueType && !objectType.IsAbstract) c.DefaultCreator = () => Serializer.New(objectType);
                 return c;
             }
         }
@@ -57,7 +56,7 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(json)) return null;
             if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
-            object target = type.IsValueType ? Activator.CreateInstance(type) : Activator.CreateInstance(type, true);
+            object target = Serializer.New(type);
             Serializer.InitDefaults(target);
             JsonConvert.PopulateObject(json, target, settings);
             return target;

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -68,6 +69,7 @@ namespace UnityEngine
                     v = DefaultFor(t, depth);
                     if (v != null) f.SetValue(obj, v);
                 }
+                else if (t.IsValueType && !t.IsPrimitive && !t.IsEnum && IsSerializableElement(t)) { InitDefaults(v, depth + 1); f.SetValue(obj, v); }
                 else if (!t.IsValueType && !typeof(Object).IsAssignableFrom(t) && !(v is IList) && t != typeof(string))
                     InitDefaults(v, depth + 1);
             }
@@ -78,11 +80,15 @@ namespace UnityEngine
             if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
             if (typeof(Object).IsAssignableFrom(t) || t.IsValueType || t.IsAbstract) return null;
-            if (depth >= MaxDepth || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
-            var o = Activator.CreateInstance(t, true);
+            if (depth >= MaxDepth) return null;
+            var o = New(t);
             InitDefaults(o, depth + 1);
             return o;
         }
+
+        /// <summary>A serialized object as Unity makes it: through its parameterless constructor, else with no constructor run (fields at their defaults).</summary>
+        internal static object New(Type t) => t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+            ? Activator.CreateInstance(t, true) : RuntimeHelpers.GetUninitializedObject(t);
 
         /// <summary>Copies the serialized fields of src into dst; UnityEngine.Object references go through remap.</summary>
         public static void CopyInto(object src, object dst, Func<Object, Object> remap)
@@ -114,7 +120,7 @@ namespace UnityEngine
             var t = v.GetType();
             if (t.IsPrimitive || t.IsEnum || depth > MaxDepth) return v;
             if (!IsSerializableElement(t)) return v;
-            object dst = t.IsValueType ? v : Activator.CreateInstance(t, true);
+            object dst = t.IsValueType ? v : New(t);
             foreach (var f in SerializedFields(t))
                 f.SetValue(dst, CloneValue(f.GetValue(v), remap, depth + 1));
             return dst;
