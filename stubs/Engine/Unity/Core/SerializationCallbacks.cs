@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.ISerializationCallbackReceiver: scripts hear before their fields are copied (Instantiate) and after they were filled (load, Instantiate).
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -19,11 +20,25 @@ namespace UnityEngine
             {
                 var targets = o is Transform t && Object.IsAlive(t) ? t.gameObject.components.ToArray() : new[] { o };
                 foreach (var x in targets)
-                    if (x is ISerializationCallbackReceiver r && Object.IsAlive(x))
-                    {
-                        try { r.OnAfterDeserialize(); } catch (System.Exception e) { Debug.LogException(e, x); }
-                    }
+                    if (Object.IsAlive(x)) AfterDeserialize(x, x, 0);
             }
         }
+
+        /// <summary>OnAfterDeserialize on every serialized value that hears it, nested [Serializable] ones (also in lists) first.</summary>
+        static void AfterDeserialize(object o, Object owner, int depth)
+        {
+            if (depth < 7)
+                foreach (var f in Serializer.SerializedFields(o.GetType()))
+                {
+                    var v = f.GetValue(o);
+                    if (v is IList items) { foreach (var item in items) if (Nested(item)) AfterDeserialize(item, owner, depth + 1); }
+                    else if (Nested(v)) { AfterDeserialize(v, owner, depth + 1); if (v.GetType().IsValueType) f.SetValue(o, v); }
+                }
+            if (o is ISerializationCallbackReceiver r)
+            {
+                try { r.OnAfterDeserialize(); } catch (System.Exception e) { Debug.LogException(e, owner); }
+            }
+        }
+        static bool Nested(object v) => v != null && !(v is Object) && !(v is string) && !v.GetType().IsPrimitive && !v.GetType().IsEnum;
     }
 }
