@@ -98,7 +98,7 @@ namespace Host
 
         void New(List<string> words)
         {
-            string path = Arg(words, 1);
+            string path = Unquote(Arg(words, 1));
             if (!Engine.IsLoading) Engine.BeginLoad();
             GameObject go = BuildsScene && !path.Contains('/') ? (objects.TryGetValue(path, out var own) ? own : null) : FindGameObject(path);
             if (go == null)
@@ -191,7 +191,7 @@ namespace Host
 
         GameObject FindGameObject(string path)
         {
-            var parts = path.Split('/');
+            var parts = Unquote(path).Split('/');
             GameObject go = objects.TryGetValue(parts[0], out var g) && g ? g : AllGameObjects().FirstOrDefault(x => x.name == parts[0] && x.transform.parent == null)
                 ?? AllGameObjects().FirstOrDefault(x => x.name == parts[0]);
             if (go == null || parts.Length == 1) return go;
@@ -217,7 +217,7 @@ namespace Host
         /// <summary>Splits "obj.Component.member.member" (or "asset.member") into the object and the member path.</summary>
         (object target, string[] path) ResolveTarget(string spec)
         {
-            var parts = spec.Split('.');
+            var parts = SplitPath(spec);
             if (assets.TryGetValue(parts[0], out var asset)) return (asset, parts.Skip(1).ToArray());
             var go = ResolveGameObject(parts[0]);
             if (parts.Length > 1)
@@ -226,6 +226,15 @@ namespace Host
                 if (comp != null) return (comp, parts.Skip(2).ToArray());
             }
             return (go, parts.Skip(1).ToArray());
+        }
+
+        /// <summary>"obj.member.member" split at its dots; a quoted object path ("SYNCER - drawer".Component) may hold spaces and dots.</summary>
+        static string[] SplitPath(string spec)
+        {
+            int end = spec.StartsWith("\"") ? spec.IndexOf('"', 1) : -1;
+            if (end < 0) return spec.Split('.');
+            string rest = spec.Substring(end + 1).TrimStart('.');
+            return new[] { spec.Substring(1, end - 1) }.Concat(rest.Length > 0 ? rest.Split('.') : new string[0]).ToArray();
         }
 
         static Component FindComponent(GameObject go, string typeName)
@@ -251,6 +260,8 @@ namespace Host
             if (matches.Count == 0) throw new ArgumentException($"no type '{name}'");
             if (matches.Count > 1)
             {
+                var exact = matches.Where(t => t.FullName == name).ToList();
+                if (exact.Count == 1) return exact[0];
                 var own = matches.Where(t => t.Assembly.GetName().Name == "Spaces").ToList();
                 if (own.Count == 1) return own[0];
                 // A process with more assemblies (a test run) may hold other types of the same name: the engine's count.
@@ -288,9 +299,20 @@ namespace Host
 
         void Set(List<string> words, string rawValue)
         {
+            var parts = SplitPath(Arg(words, 1));
+            var valueWords = words.Skip(2).ToList();
+            // "Type.field" sets a static field (as call reaches static members) when no object or asset has that name.
+            if (!assets.ContainsKey(parts[0]) && FindGameObject(parts[0]) == null)
+            {
+                System.Type st;
+                try { st = TypeByName(parts[0], typeof(object)); } catch (ArgumentException) { throw new ArgumentException($"no object or type '{parts[0]}'"); }
+                var field = parts.Length == 2 ? st.GetField(parts[1], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) : null;
+                if (field == null) throw new ArgumentException($"{st.Name} has no static field '{string.Join(".", parts.Skip(1))}'");
+                field.SetValue(null, Parse(field.FieldType, valueWords, rawValue));
+                return;
+            }
             var (target, path) = ResolveTarget(Arg(words, 1));
             if (path.Length == 0) throw new ArgumentException("set needs a field");
-            var valueWords = words.Skip(2).ToList();
             SetPath(target, path, 0, valueWords, rawValue);
         }
 
@@ -373,7 +395,7 @@ namespace Host
             }
             if (typeof(Object).IsAssignableFrom(t) || t.IsInterface)
             {
-                var parts = word.Split('.');
+                var parts = SplitPath(word);
                 var go = ResolveGameObject(parts[0]);
                 if (t == typeof(GameObject) || t == typeof(Object)) return parts.Length > 1 ? (object)FindComponent(go, parts[1]) ?? go : go;
                 var comp = parts.Length > 1 ? FindComponent(go, parts[1]) : go.GetComponent(t);
@@ -400,10 +422,10 @@ namespace Host
         void Call(List<string> words)
         {
             // "Type.Method" calls a static method when no object or asset has that name.
-            string spec = Arg(words, 1), first = spec.Split('.')[0];
+            string spec = Arg(words, 1), first = SplitPath(spec)[0];
             System.Type StaticType() { try { return TypeByName(first, typeof(object)); } catch (ArgumentException) { throw new ArgumentException($"no object or type '{first}'"); } }
             var (target, path) = assets.ContainsKey(first) || FindGameObject(first) != null ? ResolveTarget(spec)
-                : (StaticType(), spec.Split('.').Skip(1).ToArray());
+                : (StaticType(), SplitPath(spec).Skip(1).ToArray());
             if (path.Length == 0) throw new ArgumentException("call needs a method");
             for (int i = 0; i < path.Length - 1; i++) target = Step(target, path[i]);
             string name = path[path.Length - 1];
@@ -427,7 +449,7 @@ namespace Host
         // ---------------- User input ----------------
 
         /// <summary>
-        /// A UI object gets the pointer events at once. An object in the world (a collider outside a canvas, seen by the
+        /// A UI object (under a canvas) gets the pointer events only, at once. An object in the world (a collider outside a canvas, seen by the
         /// main camera) is clicked with the mouse as a user would: the mouse rests over it for eight frames (a hand drops
         /// what it touched before after six fixed steps), then the left
         /// button goes down for a frame and up, and the engine sends the OnMouse messages; "down" only presses (and
@@ -438,7 +460,7 @@ namespace Host
             var es = EventSystem.current;
             var cam = Camera.main;
             var body = go.GetComponentInChildren<Collider>();
-            bool world = cam != null && body != null && go.GetComponentInParent<Canvas>() == null;
+            bool ui = go.GetComponentInParent<Canvas>() != null, world = cam != null && body != null && !ui;
             if (cam != null) EngineInput.mousePosition = cam.WorldToScreenPoint(world ? body.bounds.center : go.transform.position);
             if (world) Engine.Step(8);
             var data = new PointerEventData(es)
@@ -458,7 +480,7 @@ namespace Host
                 // The field being typed in loses focus once the press has selected what was clicked.
                 if (focusedField != null && focusedField.gameObject != go) EndEdit();
                 if (world) { EngineInput.Press(KeyCode.Mouse0); Engine.Step(1); }
-                else SendMouse(go, "OnMouseDown");
+                else if (!ui) SendMouse(go, "OnMouseDown");
             }
             // A release alone goes to the object that took the last press ("down"), as the pointer's press stays with it;
             // without one, to the object under the pointer now.
@@ -473,7 +495,7 @@ namespace Host
                 if (focusedField != null && focusedField.gameObject != go) EndEdit();
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                 if (world) { EngineInput.Release(KeyCode.Mouse0); Engine.Step(1); }
-                else { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }
+                else if (!ui) { SendMouse(go, "OnMouseUp"); SendMouse(go, "OnMouseUpAsButton"); }
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
                 ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerExitHandler);
             }
