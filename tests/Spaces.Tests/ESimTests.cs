@@ -482,14 +482,15 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             var p = new GameObject("profitest").AddComponent<ProfitestMeasuringDevice>();
             GameObject[] Many(string name, int count) => Enumerable.Range(0, count).Select(i => Child(p, name + i)).ToArray();
             foreach (var (field, m) in new[] { ("rE", 0), ("rLo", 1), ("rIso", 2), ("iN", 3), ("iF", 4), ("zLPE", 5), ("zLN", 6), ("u1", 7), ("u3", 8), ("none", 9) })
-                Set(p, field, new ProfitestMeasuringDevice.ProfitestMenu
-                {
-                    measurement = (ProfitestMeasuringDevice.Measurements)m,
-                    measurementScreen = Child(p, field),
-                    values = Enumerable.Range(0, 4).Select(i => new ProfitestMeasuringDevice.MeasuredValue { textField = Child(p, field + i).AddComponent<TextMeshPro>(), notMeasured = "---", standardValue = "- -" }).ToArray(),
-                    helpScreens = Many(field + "help", 2), submenus = Many(field + "sub", 2), submenuValues = new TextMeshPro[0],
-                    secondaryIcons = Many(field + "icon", 11), enabledContextButtonIndices = new[] { 1 },
-                });
+            {
+                var menu = Get<ProfitestMeasuringDevice.ProfitestMenu>(p, field); // as the serializer made it: submenuValues left empty
+                menu.measurement = (ProfitestMeasuringDevice.Measurements)m;
+                menu.measurementScreen = Child(p, field);
+                menu.values = Enumerable.Range(0, 4).Select(i => new ProfitestMeasuringDevice.MeasuredValue { textField = Child(p, field + i).AddComponent<TextMeshPro>(), notMeasured = "---", standardValue = "- -" }).ToArray();
+                (menu.helpScreens, menu.submenus, menu.secondaryIcons) = (Many(field + "help", 2), Many(field + "sub", 2), Many(field + "icon", 11));
+                menu.enabledContextButtonIndices = new[] { 1 };
+                Set(p, field, menu);
+            }
             Set(p, "popUps", Many("popUp", 5));
             Set(p, "subMenuMarkers", Many("marker", 6));
             Set(p, "contextButtonColliders", Enumerable.Range(0, 5).Select(i => { var b = Child(p, "button" + i); b.AddComponent<Pressable>(); return b.AddComponent<BoxCollider>(); }).ToArray());

@@ -297,17 +297,21 @@ namespace Spaces.Tests
             Assert.Contains("STARTING CHAPTER: 2", Logs);
             Assert.Equal(0, ChapterSelection.ChapterManager.selectedChapter);
 
-            // The expiry gate: no date, an unreadable one and a past one all count as expired.
-            foreach (var date in new[] { "", "31/12/2099", "01.01.2020 00:00:00" })
-            {
-                var gate = Built<KillSwitch>("gate " + date, ("killDate", new KillSwitch.UDateTime()));
-                Set(gate.killDate, "_dateTime", date);
-                gate.killDate.OnAfterDeserialize(); // as the scene is read
-                Engine.Step(1);
-                Assert.True(gate.messageWhenExpired.activeSelf);
-            }
+            // The expiry gate reads its date as the scene is loaded: no date, an unreadable one and a past one all count as
+            // expired; a future one loads the next scene.
+            Host(@"
+new unset KillSwitch
+new unreadable KillSwitch
+set unreadable.KillSwitch.killDate._dateTime 31/12/2099
+new past KillSwitch
+set past.KillSwitch.killDate._dateTime ""01.01.2020 00:00:00""
+step
+");
             Assert.Equal(3, Logs.Count(l => l == "Warning: KillSwitch datetime reached -- Activating KillSwitch!"));
             Assert.DoesNotContain(Logs, l => l.Contains("Whithin usage period"));
+            Host("new future KillSwitch\nset future.KillSwitch.killDate._dateTime \"01.01.2999 00:00:00\"\nstep 2");
+            Assert.Contains("Warning: Whithin usage period, loading next scene.", Logs);
+            Assert.Equal("Scene1", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         }
 
         [Fact] // C24

@@ -158,7 +158,7 @@ print light.Value
             evt.Invoke();
             Assert.Equal(0, rang);
             Engine.Step(2); // the free authority is claimed first
-            Assert.True(rang > 0);
+            Assert.Equal(1, rang); // run here, and broadcast to the proxies only
             Assert.Contains("<color=cyan>bell: Event triggered from network</color>", Logs);
         }
 
