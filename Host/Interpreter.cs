@@ -128,7 +128,7 @@ namespace Host
             catch (ArgumentException) { t = TypeByName(Arg(words, 2), typeof(object)); }
             if (!Engine.IsLoading) Engine.BeginLoad();
             // A plain [Serializable] class (inspector data) is made with its defaults, as the serializer would.
-            if (!typeof(Object).IsAssignableFrom(t)) { var data = Activator.CreateInstance(t, true); Serializer.InitDefaults(data); assets[name] = data; }
+            if (!typeof(Object).IsAssignableFrom(t)) { var data = Serializer.New(t); Serializer.InitDefaults(data); assets[name] = data; }
             else assets[name] = BlankAsset(t, name);
         }
 

@@ -36,27 +36,6 @@ print player/hand.Teleporter.dotRenderer
             Assert.Contains("player/hand.Teleporter.dotRenderer = teleporterDot(Clone) (MeshRenderer)", output);
         }
 
-        [Fact] // the broadcast RPC goes to the proxies only; the syncer's own name has spaces, so its path is quoted
-        public void NetworkEventInvokedInASessionFiresItsListenerOnce()
-        {
-            string output = Host(@"
-asset rang IntVar
-new bell SpacesNetworkIdentity SpacesNetworkEvent
-set bell.SpacesNetworkIdentity.netId 8
-set bell.SpacesNetworkEvent.onEvent rang.Increment
-new syncer NetworkObject SpacesNetworkEventSyncFusion
-set syncer.SpacesNetworkEventSyncFusion._SpacesNetworkId 8
-new runner NetworkRunner
-call runner.NetworkRunner.StartGame {""GameMode"":2}
-call bell.SpacesNetworkEvent.Invoke
-step 2
-print rang.Value
-print ""EVENT-SYNCER - bell"".SpacesNetworkEventSyncFusion.HasStateAuthority
-");
-            Assert.Contains("rang.Value = 1", output);
-            Assert.Contains("\"EVENT-SYNCER - bell\".SpacesNetworkEventSyncFusion.HasStateAuthority = True", output);
-        }
-
         [Fact] // serialized data whose only constructors take arguments (CableConnection, QuizManager.Question) is typed in with set
         public void TypedCablingListAndQuizQuestionsAreUsed()
         {

@@ -162,6 +162,27 @@ print light.Value
             Assert.Contains("<color=cyan>bell: Event triggered from network</color>", Logs);
         }
 
+        [Fact] // D20 from Host, authority held: the broadcast goes to the proxies only; the syncer named itself with spaces (quoted path)
+        public void NetworkEventInvokedInASessionFiresItsListenerOnce()
+        {
+            string output = Host(@"
+asset rang IntVar
+new bell SpacesNetworkIdentity SpacesNetworkEvent
+set bell.SpacesNetworkIdentity.netId 8
+set bell.SpacesNetworkEvent.onEvent rang.Increment
+new syncer NetworkObject SpacesNetworkEventSyncFusion
+set syncer.SpacesNetworkEventSyncFusion._SpacesNetworkId 8
+new runner NetworkRunner
+call runner.NetworkRunner.StartGame {""GameMode"":2}
+call bell.SpacesNetworkEvent.Invoke
+step 2
+print rang.Value
+print ""EVENT-SYNCER - bell"".SpacesNetworkEventSyncFusion.HasStateAuthority
+");
+            Assert.Contains("rang.Value = 1", output);
+            Assert.Contains("\"EVENT-SYNCER - bell\".SpacesNetworkEventSyncFusion.HasStateAuthority = True", output);
+        }
+
         [Fact] // D21
         public void ActiveStateSyncerCarriesActiveStatesBothWays()
         {
