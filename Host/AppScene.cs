@@ -95,6 +95,8 @@ set prefabs.active false
 
 # Dialogs, help and the in-world player menu
 new modal ModalInputDialog
+# its field holds the hotkeys while typed in
+new modal/inputField TMP_InputField SpacesInputFieldSettings
 new confirm ConfirmDialog
 new help FirstTimeUserHelpUI
 set help.active false
@@ -121,6 +123,7 @@ new services WorkspaceController LearningRecordStore TalritroTrackingProvider Ev
 new rigs SpacesRigManager DesktopPlayerRigActivator MobilePlayerRigActivator LocalPlayerHandsController
 new rigs/desktop SpacesDesktopPlayerRig SpacesDesktopPlayerController DesktopMovementModeController
 new rigs/desktop/head
+set rigs/desktop/head.Transform.localPosition 0,1.6,0
 new rigs/desktop/head/camera Camera AudioListener PlayerViewChanger DesktopFlightController
 set rigs/desktop/head/camera.tag MainCamera
 new rigs/desktop/head/camera/fader SYLERIX_Oculus_ScreenFader
@@ -154,6 +157,26 @@ set rigs.SpacesRigManager._desktopRig._customActivator rigs.DesktopPlayerRigActi
 set rigs.SpacesRigManager._mobileRig._customActivator rigs.MobilePlayerRigActivator
 set rigs.SpacesRigManager._mobileRig._rig rigs/mobile
 set rigs.SpacesRigManager._vrRig._rig rigs/vr
+# the VR rig's activator and fader, the XR switch, height keys; a LocalPlayerHead (Player layer) in each rig, found by name
+new rigs/vr VRPlayerRigActivator
+new rigs/vr/camera/fader SYLERIX_Oculus_ScreenFader
+set rigs/vr.VRPlayerRigActivator._localHandsController rigs
+set rigs.SpacesRigManager._vrRig._customActivator rigs/vr.VRPlayerRigActivator
+new rigs XRDesktopSwitching
+set rigs.XRDesktopSwitching.localPlayerDesktop rigs/desktop
+set rigs.XRDesktopSwitching.localPlayerVR rigs/vr
+set rigs.XRDesktopSwitching.cameraDesktop rigs/desktop/head/camera
+set rigs.XRDesktopSwitching.localHandsController rigs
+new rigs/desktop HeightController
+new rigs/desktop/head/LocalPlayerHead SphereCollider Rigidbody
+set rigs/desktop/head/LocalPlayerHead.layer 12
+set rigs/desktop/head/LocalPlayerHead.Rigidbody.isKinematic true
+new rigs/mobile/camera/LocalPlayerHead SphereCollider Rigidbody
+set rigs/mobile/camera/LocalPlayerHead.layer 12
+set rigs/mobile/camera/LocalPlayerHead.Rigidbody.isKinematic true
+new rigs/vr/camera/LocalPlayerHead SphereCollider Rigidbody
+set rigs/vr/camera/LocalPlayerHead.layer 12
+set rigs/vr/camera/LocalPlayerHead.Rigidbody.isKinematic true
 new spawner PlayerSpawner
 new media MediaController
 new hotkeys HotkeyManager
@@ -170,6 +193,11 @@ set network.FusionConnectionManager.userPrefab prefabs/avatar
 new network/recorder Recorder MuteRecorder
 set network/recorder.MuteRecorder.muteBool muted
 set network.FusionVoiceClient.primaryRecorder network/recorder
+# push-to-talk on the mute switch the recorder follows, the megaphone's group
+new network/pushToTalk PushToTalkController
+set network/pushToTalk.PushToTalkController._muteVar muted
+new network/megaphone MegaphoneSubscriptionManager
+set network/megaphone.MegaphoneSubscriptionManager.megaphoneGroup 2
 
 # Login: e-mail registration, event login, guest; then the name and ID of a new user
 new welcome WelcomeUI
@@ -277,6 +305,17 @@ set menu/content_Settings.SettingsManager.ambientMixer mixerGroup
 set menu/content_Settings.SettingsManager.sfxMixer mixerGroup
 set menu/content_Settings.SettingsManager.musicMixer mixerGroup
 set menu/content_Settings.SettingsManager.uiMixer mixerGroup
+# linear default volumes (1 is 0 dB), the language
+set menu/content_Settings.SettingsManager.masterVolumeDefault 1
+set menu/content_Settings.SettingsManager.voiceVolumeDefault 1
+set menu/content_Settings.SettingsManager.spatialVolumeDefault 1
+set menu/content_Settings.SettingsManager.nonspatialVolumeDefault 1
+set menu/content_Settings.SettingsManager.ambientVolumeDefault 1
+set menu/content_Settings.SettingsManager.sfxVolumeDefault 1
+set menu/content_Settings.SettingsManager.musicVolumeDefault 1
+set menu/content_Settings.SettingsManager.uiVolumeDefault 1
+new menu/content_Settings/language LanguageDropdown
+set menu/content_Settings/language.LanguageDropdown.supportedLanguages {""localeCode"":""en"",""displayName"":""English""} {""localeCode"":""de"",""displayName"":""Deutsch""}
 new menu/roomEnteringPopup RoomEnteringPopup
 new menu/mediumEditingPopup MediumEditingPopup
 set playerMenu/menuPanel/mainMenuButton.Button.onClick menu.MainMenuUI.OpenMenu
@@ -301,35 +340,8 @@ set roomController.RoomController.playerSpawner spawner
 set roomController.RoomController.SyncvarSyncerPrefab prefabs/syncvarSyncer
 set roomController.RoomController.WorkspaceSyncerPrefab prefabs/workspaceSyncer
 
-# Room services, media centre, journal and rig parts (what the code finds through FindObjectOfType, singletons,
-# the room controller's events and inspector fields). Settings: linear default volumes (1 is 0 dB), the language.
-set menu/content_Settings.SettingsManager.masterVolumeDefault 1
-set menu/content_Settings.SettingsManager.voiceVolumeDefault 1
-set menu/content_Settings.SettingsManager.spatialVolumeDefault 1
-set menu/content_Settings.SettingsManager.nonspatialVolumeDefault 1
-set menu/content_Settings.SettingsManager.ambientVolumeDefault 1
-set menu/content_Settings.SettingsManager.sfxVolumeDefault 1
-set menu/content_Settings.SettingsManager.musicVolumeDefault 1
-set menu/content_Settings.SettingsManager.uiVolumeDefault 1
-new menu/content_Settings/language LanguageDropdown
-set menu/content_Settings/language.LanguageDropdown.supportedLanguages {""localeCode"":""en"",""displayName"":""English""} {""localeCode"":""de"",""displayName"":""Deutsch""}
-# Rig parts: the VR rig's activator and fader, the XR switch, height keys; the dialog's field holds the hotkeys while typed in
-new rigs/vr VRPlayerRigActivator
-new rigs/vr/camera/fader SYLERIX_Oculus_ScreenFader
-set rigs/vr.VRPlayerRigActivator._localHandsController rigs
-set rigs.SpacesRigManager._vrRig._customActivator rigs/vr.VRPlayerRigActivator
-new rigs XRDesktopSwitching
-set rigs.XRDesktopSwitching.localPlayerDesktop rigs/desktop
-set rigs.XRDesktopSwitching.localPlayerVR rigs/vr
-set rigs.XRDesktopSwitching.cameraDesktop rigs/desktop/head/camera
-set rigs.XRDesktopSwitching.localHandsController rigs
-new rigs/desktop HeightController
-new modal/inputField TMP_InputField SpacesInputFieldSettings
-# Voice: push-to-talk on the mute switch the recorder follows, the megaphone's group
-new network/pushToTalk PushToTalkController
-set network/pushToTalk.PushToTalkController._muteVar muted
-new network/megaphone MegaphoneSubscriptionManager
-set network/megaphone.MegaphoneSubscriptionManager.megaphoneGroup 2
+# Room services, media centre and journal (what the code finds through FindObjectOfType, singletons, the room
+# controller's events and inspector fields).
 # Room services: each acts on the placeholders of every room loaded, spawning its prefab
 new roomServices QuizSpawner PortalSpawner LinkButtonSpawner ScreenSharingAutoSpawner MediaWallSpawner MediaWallCuller WhiteboardSpawner DrawingPenSpawner DrawController AudioZoneSpawner SpacesNPCManager
 new roomServices/syncers SpacesNetworkComponentSyncSpawner SpacesNetworkEventSyncSpawner SpacesNetworkVariableSyncSpawner SpacesNetworkActiveStateSyncSpawner SpacesNetworkSpawnableSyncSpawner PlayMakerFSMSyncSpawner
@@ -491,7 +503,7 @@ new journalButton JournalToggleButton Button
 set journalButton.JournalToggleButton._button journalButton
 new uiSettings Spaces_UI_Settings
 new screenshots ScreenshotController
-# The assistant (Clara): chat, voice out and in, context and functions, personal avatar, stationary zones, screenshots
+# The assistant (Clara): chat, voice out and in, context and functions, personal avatar, stationary zones
 asset claraVoiceConfig ClaraTTSConfig
 asset claraMicConfig ClaraSTTConfig
 asset claraConfig ClaraAvatarConfig
@@ -538,16 +550,6 @@ set claraMic.ClaraSTTService.config claraMicConfig
 new claraContext ClaraContextManager ClaraFeatureGate ClaraFunctionContextProvider ClaraSessionContextProvider ClaraUserContextProvider ClaraStepTracker ClaraFocusTracker ClaraConversationHistory ClaraFunctionExecutor EnterSpaceClaraHandler TakeScreenshotClaraHandler ClaraScriptedSpeechService
 new claraZones StationaryClaraManager
 set claraZones.StationaryClaraManager.claraNetworkObjectPrefab prefabs/claraZone
-set rigs/desktop/head.Transform.localPosition 0,1.6,0
-new rigs/desktop/head/LocalPlayerHead SphereCollider Rigidbody
-set rigs/desktop/head/LocalPlayerHead.layer 12
-set rigs/desktop/head/LocalPlayerHead.Rigidbody.isKinematic true
-new rigs/mobile/camera/LocalPlayerHead SphereCollider Rigidbody
-set rigs/mobile/camera/LocalPlayerHead.layer 12
-set rigs/mobile/camera/LocalPlayerHead.Rigidbody.isKinematic true
-new rigs/vr/camera/LocalPlayerHead SphereCollider Rigidbody
-set rigs/vr/camera/LocalPlayerHead.layer 12
-set rigs/vr/camera/LocalPlayerHead.Rigidbody.isKinematic true
 new claraAvatar ClaraAvatar ClaraVisibilityController ClaraModelSwitcher ClaraGrabHandler Grabbable BoxCollider Rigidbody
 set claraAvatar.layer 8
 set claraAvatar.Rigidbody.isKinematic true

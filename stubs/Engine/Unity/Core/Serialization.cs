@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly ConcurrentDictionary<Type, FieldInfo[]> cache = new ConcurrentDictionary<Type, FieldInfo[]>();
-        const int MaxDepth = 7;
+        internal const int MaxDepth = 7;
 
         /// <summary>The fields Unity's serializer keeps for this type: public or [SerializeField], not static, readonly or [NonSerialized], of a serializable type.</summary>
         public static FieldInfo[] SerializedFields(Type type) => cache.GetOrAdd(type, t =>

@@ -27,7 +27,7 @@ namespace UnityEngine
         /// <summary>OnAfterDeserialize on every serialized value that hears it, nested [Serializable] ones (also in lists) first.</summary>
         static void AfterDeserialize(object o, Object owner, int depth)
         {
-            if (depth < 7)
+            if (depth < Serializer.MaxDepth)
                 foreach (var f in Serializer.SerializedFields(o.GetType()))
                 {
                     var v = f.GetValue(o);
