@@ -1,3 +1,5 @@
+using System;
+using Melritec.Spaces.MobileControls;
 using Melritec.Spaces.PlayerMovement.Mouselook;
 using UnityEngine;
 
@@ -6,10 +8,11 @@ namespace Melritec.Spaces.PlayerMovement
     /// <summary>
     /// Walking first-person player of the desktop rig: the mouse turns the body and tilts the
     /// camera, the axes walk, Shift runs, Ctrl held crouches, Space jumps from the ground, and
-    /// gravity pulls the CharacterController down.
+    /// gravity pulls the CharacterController down. Its state is read as the rig's 2D player
+    /// controller (the avatar's animation, the spawner's reset).
     /// </summary>
     [RequireComponent(typeof(CharacterController))]
-    public class SpacesDesktopPlayerController : MonoBehaviour
+    public class SpacesDesktopPlayerController : MonoBehaviour, ISpaces2DPlayerController
     {
         [SerializeField] private Transform cameraTransform;
         public SpacesMouseLook mouseLook;
@@ -28,6 +31,21 @@ namespace Melritec.Spaces.PlayerMovement
 
         private CharacterController characterController;
         private float verticalSpeed;
+        private bool isSprinting;
+        private bool isOnGround;
+        private Vector2 motionInput;
+
+        public event Action<ISpaces2DPlayerController> IsOnGroundChanged;
+        public event Action<ISpaces2DPlayerController> CrouchChanged;
+        public event Action<ISpaces2DPlayerController> SprintChanged;
+        public event Action<ISpaces2DPlayerController> Jumped;
+
+        public bool IsMoving => motionInput != Vector2.zero || new Vector2(Velocity.x, Velocity.z) != Vector2.zero;
+        public bool IsOnGround => isOnGround;
+        public bool IsCrouching => m_IsCrouching;
+        public bool IsSprinting => isSprinting;
+        public Vector3 Velocity => characterController.velocity;
+        public Vector2 MotionInput => motionInput;
 
         private void Awake()
         {
@@ -57,16 +75,31 @@ namespace Melritec.Spaces.PlayerMovement
                 return;
             }
 
-            m_IsCrouching = Input.GetKey(KeyCode.LeftControl);
+            bool crouching = Input.GetKey(KeyCode.LeftControl);
+            if (crouching != m_IsCrouching)
+            {
+                m_IsCrouching = crouching;
+                CrouchChanged?.Invoke(this);
+            }
             bool running = !m_IsCrouching && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
+            if (running != isSprinting)
+            {
+                isSprinting = running;
+                SprintChanged?.Invoke(this);
+            }
             float speed = m_IsCrouching ? crouchSpeed : running ? runSpeed : walkSpeed;
 
-            Vector3 input = Vector3.ClampMagnitude(new Vector3(Input.GetAxis("Horizontal"), 0f, Input.GetAxis("Vertical")), 1f);
+            motionInput = new Vector2(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"));
+            Vector3 input = Vector3.ClampMagnitude(new Vector3(motionInput.x, 0f, motionInput.y), 1f);
             Vector3 move = transform.TransformDirection(input) * speed;
 
             if (characterController.isGrounded)
             {
                 verticalSpeed = Input.GetKeyDown(KeyCode.Space) && !m_IsCrouching ? jumpSpeed : 0f;
+                if (verticalSpeed > 0f)
+                {
+                    Jumped?.Invoke(this);
+                }
             }
             else
             {
@@ -75,6 +108,21 @@ namespace Melritec.Spaces.PlayerMovement
             move.y = verticalSpeed;
 
             characterController.Move(move * Time.deltaTime);
+
+            if (characterController.isGrounded != isOnGround)
+            {
+                isOnGround = characterController.isGrounded;
+                IsOnGroundChanged?.Invoke(this);
+            }
+        }
+
+        /// <summary>
+        /// Drops the motion input and the fall, e.g. after the player was placed elsewhere.
+        /// </summary>
+        public void ResetMotion()
+        {
+            motionInput = Vector2.zero;
+            verticalSpeed = 0f;
         }
     }
 }
