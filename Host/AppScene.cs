@@ -88,6 +88,73 @@ new prefabs/user UserUIElement
 new prefabs/user/button Button
 new prefabs/avatar NetworkObject SpacesAvatarSyncFusion SpacesPlayer PersonalClaraGhostSync
 set prefabs/avatar.SpacesAvatarSyncFusion.MuteBoolVar muted
+# the player's head and hands (with their hand models), its name label and voice, and its avatar: loaded by the manager,
+# bound to the rig, animated on desktop with the right arm's limit templates and the pointing visuals, IK in VR, far-grab
+# beams; beside it the IK targets the desktop animation finds by name
+new prefabs/avatar/head
+new prefabs/avatar/leftHand
+new prefabs/avatar/leftHand/model SkinnedMeshRenderer
+new prefabs/avatar/rightHand
+new prefabs/avatar/rightHand/model SkinnedMeshRenderer
+new ""prefabs/avatar/IK Target"" DesktopAvatarIKTarget
+new ""prefabs/avatar/IK Hand Target"" HandTargetPositioner
+new prefabs/avatar/avatar RPM_AvatarManager RPM_AvatarToPlayerRig RPM_Avatar2DAnimationController LoadRPMAvatarIK RPM_AvatarVRFarGrabSync
+new prefabs/avatar/avatar/prefabRoot
+new prefabs/avatar/avatar/prefabRoot/infoCollider
+new prefabs/avatar/avatar/prefabRoot/infoLabel TextMeshPro
+new prefabs/avatar/avatar/prefabRoot/voiceVisualizer
+new prefabs/avatar/avatar/prefabRoot/speaker AudioSource
+new prefabs/avatar/avatar/trail
+new prefabs/avatar/avatar/ikProjectionSphere SphereCollider
+set prefabs/avatar/avatar/ikProjectionSphere.SphereCollider.isTrigger true
+new prefabs/avatar/avatar/rightShoulder RotationLimitSpline
+new prefabs/avatar/avatar/rightShoulder/arm RotationLimitSpline
+new prefabs/avatar/avatar/rightShoulder/arm/foreArm RotationLimitHinge
+new prefabs/avatar/avatar/rightShoulder/arm/foreArm/hand RotationLimitPolygonal
+new prefabs/avatar/avatar/interactionVisuals
+new prefabs/avatar/avatar/interactionVisuals/beam InteractionBeam
+new prefabs/avatar/avatar/interactionVisuals/particles ParticleSystem
+asset handJointOffsets JointOffsets
+asset avatarAnimations RuntimeAnimatorController
+asset flightHead Material
+asset beamMaterial Material
+set prefabs/avatar.SpacesAvatarSyncFusion.HeadAnchor prefabs/avatar/head
+set prefabs/avatar.SpacesAvatarSyncFusion.LeftHandAnchor prefabs/avatar/leftHand
+set prefabs/avatar.SpacesAvatarSyncFusion.RightHandAnchor prefabs/avatar/rightHand
+set prefabs/avatar.SpacesAvatarSyncFusion.playerNameText prefabs/avatar/avatar/prefabRoot/infoLabel
+set prefabs/avatar.SpacesAvatarSyncFusion.playerVoiceAudioSource prefabs/avatar/avatar/prefabRoot/speaker
+set ""prefabs/avatar/IK Target"".DesktopAvatarIKTarget.targetToFollow ""prefabs/avatar/IK Target""
+set ""prefabs/avatar/IK Hand Target"".HandTargetPositioner.target ""prefabs/avatar/IK Target""
+set ""prefabs/avatar/IK Hand Target"".HandTargetPositioner.sphereCollider prefabs/avatar/avatar/ikProjectionSphere
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.spacesAvatarSyncFusion prefabs/avatar
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.head prefabs/avatar/head
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.leftNetworkHand prefabs/avatar/leftHand
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.rightNetworkHand prefabs/avatar/rightHand
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.prefabRoot prefabs/avatar/avatar/prefabRoot
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.avatarInfoCollider prefabs/avatar/avatar/prefabRoot/infoCollider
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.avatarInfoLabel prefabs/avatar/avatar/prefabRoot/infoLabel
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.voiceVisualizer prefabs/avatar/avatar/prefabRoot/voiceVisualizer
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.speaker prefabs/avatar/avatar/prefabRoot/speaker
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.leftHandJointOffsets handJointOffsets
+set prefabs/avatar/avatar.RPM_AvatarToPlayerRig.rightHandJointOffsets handJointOffsets
+set prefabs/avatar/avatar/interactionVisuals/beam.InteractionBeam.target ""prefabs/avatar/IK Target""
+set prefabs/avatar/avatar/interactionVisuals/beam.InteractionBeam.handParticles prefabs/avatar/avatar/interactionVisuals/particles
+set prefabs/avatar/avatar/interactionVisuals/beam.LineRenderer.sharedMaterial beamMaterial
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.spacesAvatarSyncFusion prefabs/avatar
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.animController_F avatarAnimations
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.animController_M avatarAnimations
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.animController_F_3P avatarAnimations
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.animController_M_3P avatarAnimations
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.rightShoulder prefabs/avatar/avatar/rightShoulder
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.ikProjectionSphere prefabs/avatar/avatar/ikProjectionSphere
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.interactionVisuals prefabs/avatar/avatar/interactionVisuals
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.flightCamHeadMaterial flightHead
+set prefabs/avatar/avatar.RPM_Avatar2DAnimationController.trail prefabs/avatar/avatar/trail
+set prefabs/avatar/avatar.LoadRPMAvatarIK.centerEyeAnchor prefabs/avatar/head
+set prefabs/avatar/avatar.LoadRPMAvatarIK.leftHandAnchor prefabs/avatar/leftHand
+set prefabs/avatar/avatar.LoadRPMAvatarIK.rightHandAnchor prefabs/avatar/rightHand
+set prefabs/avatar/avatar.RPM_AvatarVRFarGrabSync.spacesAvatarSyncFusion prefabs/avatar
+set prefabs/avatar/avatar.RPM_AvatarVRFarGrabSync.beamMaterial beamMaterial
 new prefabs/syncvarSyncer NetworkObject FusionSyncvarSyncer
 new prefabs/workspaceSyncer NetworkObject WorkspaceSyncer
 set prefabs.active false
@@ -137,21 +204,90 @@ set rigs/desktop/head/camera.DesktopFlightController.firstPerson rigs/desktop
 set rigs/desktop.DesktopMovementModeController.walkController rigs/desktop
 set rigs/desktop.DesktopMovementModeController.flightController rigs/desktop/head/camera
 set rigs/desktop/head/camera.PlayerViewChanger.cameraTransform rigs/desktop/head/camera
-new rigs/mobile SpacesMobilePlayerRig
+# the rig's root is its point on the ground, so the walker's capsule stands on it
+set rigs/desktop.CharacterController.center 0,1,0
+# the desktop mouse hand (it grabs what the mouse points at), and the focus camera whiteboards and shared screens turn to
+new rigs/desktop/head/camera/hand SYLERIX_Mouse_Controller SphereCollider Rigidbody
+set rigs/desktop/head/camera/hand.layer 2
+set rigs/desktop/head/camera/hand.SphereCollider.isTrigger true
+set rigs/desktop/head/camera/hand.SphereCollider.radius 0.05
+set rigs/desktop/head/camera/hand.Rigidbody.isKinematic true
+asset throwSound AudioClip
+set rigs/desktop/head/camera/hand.SYLERIX_Mouse_Controller.screenPointToRayCamera rigs/desktop/head/camera
+set rigs/desktop/head/camera/hand.SYLERIX_Mouse_Controller.trackingOriginTransform rigs/desktop
+set rigs/desktop/head/camera/hand.SYLERIX_Mouse_Controller.attachTransform rigs/desktop/head/camera/hand
+set rigs/desktop/head/camera/hand.SYLERIX_Mouse_Controller.throwSource rigs/desktop/head/camera/hand
+set rigs/desktop/head/camera/hand.SYLERIX_Mouse_Controller.throwSound throwSound
+set rigs/desktop.SpacesDesktopPlayerRig._mouseController rigs/desktop/head/camera/hand
+new rigs/focus DesktopFocusManager
+new rigs/focus/camera Camera
+set rigs/focus/camera.active false
+set rigs/focus.DesktopFocusManager.focusCamera rigs/focus/camera
+set rigs/focus.DesktopFocusManager.desktopCamera rigs/desktop/head/camera
+# the mobile rig walks with the 2D player controller (its motion mode), driven by the on-screen controls
+new rigs/mobile SpacesMobilePlayerRig CharacterController Spaces2DPlayerController MotionController
 set rigs/mobile.active false
-new rigs/mobile/camera Camera
+new rigs/mobile/camera Camera SpacesPlayerCamera
+set rigs/mobile/camera.Transform.localPosition 0,1.6,0
 new rigs/mobile/camera/fader SYLERIX_Oculus_ScreenFader
 set rigs/mobile.SpacesMobilePlayerRig._root rigs/mobile
 set rigs/mobile.SpacesMobilePlayerRig._head rigs/mobile/camera
 set rigs/mobile.SpacesMobilePlayerRig._camera rigs/mobile/camera
+set rigs/mobile.MotionController._defaultMode rigs/mobile
+set rigs/mobile.CharacterController.center 0,1,0
+asset walkIcon Sprite
+asset runIcon Sprite
+new rigs/mobile/controls MobileControlsUI SpacesPlayerMobileInputHandler MobileWalkInputHandler
+new rigs/mobile/controls/walkModeButton Button
+new rigs/mobile/controls/walkModeButton/icon Image
+new rigs/mobile/controls/jumpButton Button
+new rigs/mobile/controls/walkStick VirtualThumbstick
+new rigs/mobile/controls/walkStick/frame Image
+new rigs/mobile/controls/walkStick/stick Image
+new rigs/mobile/controls/viewPad VirtualTouchpad
+new rigs/mobile/controls/menuButton Button MenuUIButtonHandler
+set rigs/mobile/controls.MobileControlsUI._walkModeButton rigs/mobile/controls/walkModeButton
+set rigs/mobile/controls.MobileControlsUI._walkModeIcon rigs/mobile/controls/walkModeButton/icon
+set rigs/mobile/controls.MobileControlsUI._walkSprite walkIcon
+set rigs/mobile/controls.MobileControlsUI._runSprite runIcon
+set rigs/mobile/controls.MobileControlsUI._jumpButton rigs/mobile/controls/jumpButton
+set rigs/mobile/controls/walkStick.VirtualThumbstick._stick rigs/mobile/controls/walkStick/stick
+set rigs/mobile/controls/walkStick.VirtualThumbstick._frame rigs/mobile/controls/walkStick/frame
+set rigs/mobile/controls.SpacesPlayerMobileInputHandler._playerController rigs/mobile
+set rigs/mobile/controls.SpacesPlayerMobileInputHandler._moveStick rigs/mobile/controls/walkStick
+set rigs/mobile/controls.MobileWalkInputHandler._walkVirtualStick rigs/mobile/controls/walkStick
+set rigs/mobile/controls.MobileWalkInputHandler._viewPad rigs/mobile/controls/viewPad
+set rigs/mobile/controls.MobileWalkInputHandler._playerController rigs/mobile
+set rigs/mobile/controls/menuButton.MenuUIButtonHandler._mainMenuButton rigs/mobile/controls/menuButton
 new rigs/vr SpacesVRPlayerRig
 set rigs/vr.active false
 new rigs/vr/camera Camera
-new rigs/vr/left SYLERIX_XR_Controller Teleporter
-new rigs/vr/right SYLERIX_XR_Controller Teleporter
+new rigs/vr/left SYLERIX_XR_Controller Teleporter ControllerOffset SYLERIX_FarInteractor LineRenderer
+new rigs/vr/right SYLERIX_XR_Controller Teleporter ControllerOffset SYLERIX_FarInteractor LineRenderer
 set rigs/vr.SpacesVRPlayerRig._root rigs/vr
 set rigs/vr.SpacesVRPlayerRig._head rigs/vr/camera
 set rigs/vr.SpacesVRPlayerRig._camera rigs/vr/camera
+# the controllers' hand offsets (their anchors the avatar's VR hands follow) and far interactors with their beams
+new rigs/vr/left/handAnchor
+new rigs/vr/right/handAnchor
+new rigs/vr/left/offset
+new rigs/vr/right/offset
+set rigs/vr/left.ControllerOffset.hand Left
+set rigs/vr/right.ControllerOffset.hand Right
+set rigs/vr/left.ControllerOffset.handAnchor rigs/vr/left/handAnchor
+set rigs/vr/right.ControllerOffset.handAnchor rigs/vr/right/handAnchor
+set rigs/vr/left.ControllerOffset.picoHandOffset rigs/vr/left/offset
+set rigs/vr/right.ControllerOffset.picoHandOffset rigs/vr/right/offset
+set rigs/vr/left.ControllerOffset.oculusHandOffset rigs/vr/left/offset
+set rigs/vr/right.ControllerOffset.oculusHandOffset rigs/vr/right/offset
+set rigs/vr/left.ControllerOffset.waveHandOffset rigs/vr/left/offset
+set rigs/vr/right.ControllerOffset.waveHandOffset rigs/vr/right/offset
+set rigs/vr/left.ControllerOffset.openXRHandOffset rigs/vr/left/offset
+set rigs/vr/right.ControllerOffset.openXRHandOffset rigs/vr/right/offset
+set rigs/vr/left.SYLERIX_FarInteractor.rayOrigin rigs/vr/left
+set rigs/vr/right.SYLERIX_FarInteractor.rayOrigin rigs/vr/right
+set rigs/vr/left.SYLERIX_FarInteractor.lineRenderer rigs/vr/left
+set rigs/vr/right.SYLERIX_FarInteractor.lineRenderer rigs/vr/right
 set rigs.SpacesRigManager._desktopRig._rig rigs/desktop
 set rigs.SpacesRigManager._desktopRig._customActivator rigs.DesktopPlayerRigActivator
 set rigs.SpacesRigManager._mobileRig._customActivator rigs.MobilePlayerRigActivator
@@ -261,9 +397,61 @@ new menu/button_Logout Button
 new menu/button_Leave Button
 set menu/button_Logout.Button.onClick menu.MainMenuUI.OnButtonLogout
 set menu/button_Leave.Button.onClick menu.MainMenuUI.OnButtonLeave
+# the touch-mode button switches to the mobile rig
+new menu/touchModeButton Button
+set menu.MainMenuUI.touchModeButton menu/touchModeButton
 new menu/content_Campus
 new menu/content_Campus/enterCampusButton Button
 set menu/content_Campus/enterCampusButton.Button.onClick menu.MainMenuUI.EnterCampus
+# the avatar page: a page of the built-in avatars' thumbnails to pick from, the preview, name, e-mail, organisation, height
+new menu/button_Avatar Button
+new menu/content_Avatar ProfileWindowController
+set menu.MainMenuUI.button_Avatar menu/button_Avatar
+set menu.MainMenuUI.content_Avatar menu/content_Avatar
+new prefabs/avatarPage
+new prefabs/avatarThumbnail AvatarThumbnailBehaviour Image Button
+new prefabs/avatarThumbnail/loading
+new prefabs/avatarThumbnail/selectionBorder
+set prefabs/avatarThumbnail.AvatarThumbnailBehaviour.thumbnail prefabs/avatarThumbnail
+set prefabs/avatarThumbnail.AvatarThumbnailBehaviour.loadingGO prefabs/avatarThumbnail/loading
+set prefabs/avatarThumbnail.AvatarThumbnailBehaviour.selectionBorder prefabs/avatarThumbnail/selectionBorder
+new menu/content_Avatar/builtIns BuiltInAvatarSelection
+new menu/content_Avatar/builtIns/pageContainer
+new menu/content_Avatar/builtIns/prevPageButton Button
+new menu/content_Avatar/builtIns/nextPageButton Button
+new menu/content_Avatar/builtIns/pageCounter TextMeshProUGUI
+set menu/content_Avatar/builtIns.BuiltInAvatarSelection.pageContainer menu/content_Avatar/builtIns/pageContainer
+set menu/content_Avatar/builtIns.BuiltInAvatarSelection.pageTemplate prefabs/avatarPage
+set menu/content_Avatar/builtIns.BuiltInAvatarSelection.thumbnailPrefab prefabs/avatarThumbnail
+set menu/content_Avatar/builtIns.BuiltInAvatarSelection.prevPageButton menu/content_Avatar/builtIns/prevPageButton
+set menu/content_Avatar/builtIns.BuiltInAvatarSelection.nextPageButton menu/content_Avatar/builtIns/nextPageButton
+set menu/content_Avatar/builtIns.BuiltInAvatarSelection.pageCounter menu/content_Avatar/builtIns/pageCounter
+new menu/content_Avatar/builtInTabButton Button
+new menu/content_Avatar/preview
+new menu/content_Avatar/loadingCircle
+new menu/content_Avatar/userName TextMeshProUGUI
+new menu/content_Avatar/userEmail TextMeshProUGUI
+new menu/content_Avatar/organization TextMeshProUGUI
+new menu/content_Avatar/switchOrgButton Button
+new menu/content_Avatar/height TMP_InputField
+new menu/content_Avatar/heightCalibrationButton Button
+asset previewAnimation RuntimeAnimatorController
+set menu/content_Avatar.ProfileWindowController.builtInAvatarWindow menu/content_Avatar/builtIns
+set menu/content_Avatar.ProfileWindowController.builtInAvatarTabButton menu/content_Avatar/builtInTabButton
+set menu/content_Avatar.ProfileWindowController.previewAvatarHolder menu/content_Avatar/preview
+set menu/content_Avatar.ProfileWindowController.previewLoadingCircle menu/content_Avatar/loadingCircle
+set menu/content_Avatar.ProfileWindowController.preview_F_AnimControl previewAnimation
+set menu/content_Avatar.ProfileWindowController.preview_M_AnimControl previewAnimation
+set menu/content_Avatar.ProfileWindowController.userNameText menu/content_Avatar/userName
+set menu/content_Avatar.ProfileWindowController.userEmailText menu/content_Avatar/userEmail
+set menu/content_Avatar.ProfileWindowController.organizationText menu/content_Avatar/organization
+set menu/content_Avatar.ProfileWindowController.switchOrgButton menu/content_Avatar/switchOrgButton
+set menu/content_Avatar.ProfileWindowController.userHeightInput menu/content_Avatar/height
+set menu/content_Avatar.ProfileWindowController.heightCallibrationButton menu/content_Avatar/heightCalibrationButton
+set menu/content_Avatar.ProfileWindowController.confirmDialog confirm
+set menu/content_Avatar.ProfileWindowController.cancelBtn {""m_TableEntryReference"":""Cancel""}
+set menu/content_Avatar.ProfileWindowController.saveBtn {""m_TableEntryReference"":""Save""}
+set menu/content_Avatar.ProfileWindowController.dialogTitle {""m_TableEntryReference"":""Organisation""}
 new menu/content_LearningSpaces
 new menu/content_LearningSpaces/rooms RoomListManager
 set menu/content_LearningSpaces/rooms.RoomListManager.RoomButtonPrefab prefabs/roomButton

@@ -75,6 +75,7 @@ namespace Host
                     case "set": Set(words, RestAfter(line, 2)); break;
                     case "call": Call(words); break;
                     case "click": Click(ResolveGameObject(Arg(words, 1)), words.Count > 2 ? words[2].ToLowerInvariant() : ""); break;
+                    case "drag": Drag((Vector2)ParseOne(typeof(Vector2), Arg(words, 1), Arg(words, 1))); break;
                     case "type": Type(ResolveGameObject(Arg(words, 1)), RestAfter(line, 2)); break;
                     case "key": Key(Arg(words, 1)); break;
                     case "step": Engine.Step(words.Count > 1 ? int.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
@@ -501,6 +502,15 @@ namespace Host
             }
             var sel = go.GetComponentInParent<Selectable>();
             if (sel is TMP_InputField || sel is InputField) focusedField = sel;
+        }
+
+        /// <summary>The pointer held by "click down" moves by the offset (screen pixels); what took the press gets the drag.</summary>
+        void Drag(Vector2 offset)
+        {
+            if (pressed == null) throw new ArgumentException("drag needs a pointer held by click <object> down");
+            EngineInput.mousePosition += (Vector3)offset;
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = EngineInput.mousePosition, pointerPress = pressed, pointerDrag = pressed, dragging = true };
+            ExecuteEvents.Execute(pressed, data, ExecuteEvents.dragHandler);
         }
 
         static void SendMouse(GameObject go, string message)
