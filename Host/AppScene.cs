@@ -90,6 +90,31 @@ new prefabs/avatar NetworkObject SpacesAvatarSyncFusion SpacesPlayer PersonalCla
 set prefabs/avatar.SpacesAvatarSyncFusion.MuteBoolVar muted
 new prefabs/syncvarSyncer NetworkObject FusionSyncvarSyncer
 new prefabs/workspaceSyncer NetworkObject WorkspaceSyncer
+# the player's voice sync (the host's mute-all) and emotes: the spawner with a set of emotes per language, shown by the
+# emote prefab (rising over its lifetime, its image on a canvas, its sound)
+new prefabs/avatar SpacesVoiceSyncFusion
+asset emoteWave Sprite
+asset emoteClap Sprite
+asset emotesEnglish EmotesContainer
+set emotesEnglish.languageCode en
+set emotesEnglish.emotes {""name"":""Wave""} {""name"":""Clap""}
+set emotesEnglish.emotes.0.image emoteWave
+set emotesEnglish.emotes.1.image emoteClap
+asset emotesGerman EmotesContainer
+set emotesGerman.languageCode de
+set emotesGerman.emotes {""name"":""Wave""} {""name"":""Clap""}
+set emotesGerman.emotes.0.image emoteWave
+set emotesGerman.emotes.1.image emoteClap
+new prefabs/emote EmoteBehaviour AudioSource
+new prefabs/emote/canvas Canvas
+new prefabs/emote/canvas/image Image
+set prefabs/emote.EmoteBehaviour.image prefabs/emote/canvas/image
+set prefabs/emote.EmoteBehaviour.aSource prefabs/emote
+set prefabs/emote.EmoteBehaviour.yPosOverLifetime {""m_Keys"":[{""m_Time"":0,""m_Value"":0},{""m_Time"":1,""m_Value"":0.5}]}
+set prefabs/emote.EmoteBehaviour.scaleOverLifetime {""m_Keys"":[{""m_Time"":0,""m_Value"":1},{""m_Time"":1,""m_Value"":1}]}
+new prefabs/avatar/emotes EmoteSpawner
+set prefabs/avatar/emotes.EmoteSpawner.languageContainers emotesEnglish emotesGerman
+set prefabs/avatar/emotes.EmoteSpawner.emotePrefab prefabs/emote
 set prefabs.active false
 
 
@@ -97,7 +122,8 @@ set prefabs.active false
 new modal ModalInputDialog
 # its field holds the hotkeys while typed in
 new modal/inputField TMP_InputField SpacesInputFieldSettings
-new confirm ConfirmDialog
+# on a canvas, which a focused whiteboard turns to the focus camera
+new confirm ConfirmDialog Canvas
 new help FirstTimeUserHelpUI
 set help.active false
 new onScreenHelp OnScreenHelp
@@ -105,6 +131,28 @@ new playerMenu PlayerMenu ClaraMenuBridge
 new playerMenu/menuPanel
 set playerMenu/menuPanel.active false
 new playerMenu/menuPanel/mainMenuButton Button
+# the text chat on the player menu's chat panel (Return opens it): the message log, the field typed in (host commands
+# start with /), the label of the private conversation's user
+new chat ChatController
+new playerMenu/chatPanel
+set playerMenu/chatPanel.active false
+new playerMenu/chatPanel/messageLog TextMeshProUGUI
+new playerMenu/chatPanel/inputField TMP_InputField SpacesInputFieldSettings
+new playerMenu/chatPanel/targetLabel TextMeshProUGUI
+set chat.ChatController.chatPanel playerMenu/chatPanel
+set chat.ChatController.inputField playerMenu/chatPanel/inputField
+set chat.ChatController.messageLog playerMenu/chatPanel/messageLog
+set chat.ChatController.targetLabel playerMenu/chatPanel/targetLabel
+set playerMenu.PlayerMenu.chatPanel playerMenu/chatPanel
+# the emote picker in the player menu: a button per emote of the language's set
+new prefabs/emoteButton Button Image
+new prefabs/emoteButton/icon Image
+new prefabs/emoteButton/label TextMeshProUGUI
+new playerMenu/menuPanel/emotes EmoteListController
+new playerMenu/menuPanel/emotes/content
+set playerMenu/menuPanel/emotes.EmoteListController.languageContainers emotesEnglish emotesGerman
+set playerMenu/menuPanel/emotes.EmoteListController.emoteButtonPrefab prefabs/emoteButton
+set playerMenu/menuPanel/emotes.EmoteListController.emoteContentHolder playerMenu/menuPanel/emotes/content
 
 # Boot and state
 new customizationLoader CustomizationLoader
@@ -193,11 +241,37 @@ set network.FusionConnectionManager.userPrefab prefabs/avatar
 new network/recorder Recorder MuteRecorder
 set network/recorder.MuteRecorder.muteBool muted
 set network.FusionVoiceClient.primaryRecorder network/recorder
-# push-to-talk on the mute switch the recorder follows, the megaphone's group
+# push-to-talk on the mute switch the recorder follows
 new network/pushToTalk PushToTalkController
 set network/pushToTalk.PushToTalkController._muteVar muted
-new network/megaphone MegaphoneSubscriptionManager
-set network/megaphone.MegaphoneSubscriptionManager.megaphoneGroup 2
+# global chat: while its switch is on, the recorder speaks into the megaphone's group
+asset globalChat BoolVar
+new network SwitchToGlobalZone
+set network.SwitchToGlobalZone.recorder network/recorder
+set network.SwitchToGlobalZone.useGlobalChat globalChat
+set network.SwitchToGlobalZone.globalInterestGroup 2
+# the voice controls on screen: the mic toggle or, with push-to-talk, the talk button (dimmed until voice joined), the
+# host's button that lifts mute-all, the session's connection state
+new voiceControls
+new voiceControls/mic MicButtonSwitch CanvasGroup
+new voiceControls/mic/muteButton MicrophoneDisplay Toggle
+set voiceControls/mic/muteButton.MicrophoneDisplay.muteBool muted
+new voiceControls/mic/pushToTalkButton PushToTalkButton Image
+set voiceControls/mic/pushToTalkButton.PushToTalkButton._buttonImage voiceControls/mic/pushToTalkButton
+set voiceControls/mic/pushToTalkButton.PushToTalkButton._defaultColor #FFFFFF
+set voiceControls/mic/pushToTalkButton.PushToTalkButton._activeColor #26D169
+set voiceControls/mic.MicButtonSwitch._muteButton voiceControls/mic/muteButton
+set voiceControls/mic.MicButtonSwitch._pushToTalkButton voiceControls/mic/pushToTalkButton
+set voiceControls/mic.MicButtonSwitch._canvasGroup voiceControls/mic
+new voiceControls/muteAll MuteAllToggleButton CanvasGroup
+new voiceControls/muteAll/button Spaces_UI_Button
+set voiceControls/muteAll.MuteAllToggleButton._canvasGroup voiceControls/muteAll
+set voiceControls/muteAll.MuteAllToggleButton._button voiceControls/muteAll/button
+new voiceControls/connection ConnectionStateDisplay
+new voiceControls/connection/connectedImage Image
+new voiceControls/connection/disconnectedImage Image
+set voiceControls/connection.ConnectionStateDisplay.connectedImage voiceControls/connection/connectedImage
+set voiceControls/connection.ConnectionStateDisplay.disconnectedImage voiceControls/connection/disconnectedImage
 
 # Login: e-mail registration, event login, guest; then the name and ID of a new user
 new welcome WelcomeUI
@@ -339,6 +413,11 @@ set roomController.RoomController.firstTimeUserHelpUI help
 set roomController.RoomController.playerSpawner spawner
 set roomController.RoomController.SyncvarSyncerPrefab prefabs/syncvarSyncer
 set roomController.RoomController.WorkspaceSyncerPrefab prefabs/workspaceSyncer
+# the megaphone's group on the voice client, joined on every room load: made after the room controller, which it
+# finds when enabled
+new network/megaphone MegaphoneSubscriptionManager
+set network/megaphone.MegaphoneSubscriptionManager.voiceConnection network
+set network/megaphone.MegaphoneSubscriptionManager.megaphoneGroup 2
 
 # Room services, media centre and journal (what the code finds through FindObjectOfType, singletons, the room
 # controller's events and inspector fields).
@@ -360,10 +439,28 @@ set roomServices.LinkButtonSpawner.VRButtonPrefab prefabs/vrLink
 new prefabs/screenCapture uWindowCaptureRecorder
 new prefabs/sharedScreen NetworkObject ScreenSharingAutoSpawnSetupController ScreenSharingController
 new prefabs/sharedScreen/emitter SpacesEmitterMenu
-new prefabs/sharedScreen/startButton VRButton
+new prefabs/sharedScreen/startButton VRButton SpriteRenderer BoxCollider
+new prefabs/sharedScreen/startButton/touch SpriteRenderer
+set prefabs/sharedScreen/startButton.VRButton.touchSpriteRenderer prefabs/sharedScreen/startButton/touch
 new prefabs/sharedScreen/startButton/text TextMeshPro
 set prefabs/sharedScreen.ScreenSharingController.EmitterMenu prefabs/sharedScreen/emitter
 set prefabs/sharedScreen.ScreenSharingController.RecorderPrefab prefabs/screenCapture
+# the start button its setup wires to sharing, the camera it sizes, the receiver with its note, the desktop start and
+# delete buttons (deleting asks first), its focus
+new prefabs/sharedScreen/camera Camera
+new prefabs/sharedScreen/receiver
+new prefabs/sharedScreen/infoText
+new prefabs/sharedScreen/desktopStartButton Button
+new prefabs/sharedScreen/deleteButton Button
+new prefabs/sharedScreen/focus ScreenSharingFocusManager Interactable
+set prefabs/sharedScreen.ScreenSharingAutoSpawnSetupController.startButton prefabs/sharedScreen/startButton
+set prefabs/sharedScreen.ScreenSharingController.Receiver prefabs/sharedScreen/receiver
+set prefabs/sharedScreen.ScreenSharingController.infoText prefabs/sharedScreen/infoText
+set prefabs/sharedScreen.ScreenSharingController.startButton prefabs/sharedScreen/desktopStartButton
+set prefabs/sharedScreen.ScreenSharingController.confirmDialog confirm
+set prefabs/sharedScreen/desktopStartButton.Button.onClick prefabs/sharedScreen.ScreenSharingController.InitScreenShare
+set prefabs/sharedScreen/deleteButton.Button.onClick prefabs/sharedScreen.ScreenSharingController.OnDeleteButton
+set prefabs/sharedScreen/focus.ScreenSharingFocusManager.interactable prefabs/sharedScreen/focus
 set roomServices.ScreenSharingAutoSpawner.screenSharingAutoSpawnPrefab prefabs/sharedScreen
 new prefabs/wallPage ImageController
 new prefabs/wallVideo VideoController
@@ -394,6 +491,46 @@ set roomServices.DrawingPenSpawner._2DPenPrefab prefabs/pen
 set roomServices.DrawingPenSpawner._3DPenPrefab prefabs/pen3D
 set roomServices.DrawingPenSpawner._2DPenColorChangeablePrefab prefabs/pen
 set roomServices.DrawingPenSpawner._3DPenColorChangeablePrefab prefabs/pen3D
+# the whiteboard's parts: its pen, which also draws with the mouse on the focused board (ScreenDrawing, seen from 1 m
+# before it); the focus the desktop mouse enters by hovering the board (its Interactable) and letting go, with the
+# board's buttons; the camera of the board's picture; deleting the board despawns the board itself
+new prefabs/whiteboard Interactable
+set prefabs/whiteboard.layer 8
+set prefabs/whiteboard.BoxCollider.size 2,1,0.02
+set prefabs/whiteboard.BoxCollider.isTrigger true
+set prefabs/whiteboard.WhiteboardController.rootObject prefabs/whiteboard
+set prefabs/whiteboard.WhiteboardController.deleteConfirmationMessage {""m_TableEntryReference"":""Delete this whiteboard?""}
+set prefabs/whiteboard.WhiteboardController.noButtonText {""m_TableEntryReference"":""No""}
+set prefabs/whiteboard.WhiteboardController.yesButtonText {""m_TableEntryReference"":""Yes""}
+new prefabs/whiteboard/recordCamera Camera
+set prefabs/whiteboard.WhiteboardController.recordCamera prefabs/whiteboard/recordCamera
+set prefabs/whiteboard.Board.recordCamera prefabs/whiteboard/recordCamera
+asset boardPenPaint Material
+set prefabs/whiteboard.WhiteboardController.colorMaterial boardPenPaint
+new prefabs/whiteboard/pen NetworkObject Drawer Grabbable Rigidbody
+set prefabs/whiteboard/pen.Drawer.drawPrefab prefabs/stroke2D
+set prefabs/whiteboard/pen.Drawer.tip prefabs/whiteboard/pen
+set prefabs/whiteboard.WhiteboardController.drawerList prefabs/whiteboard/pen
+new prefabs/whiteboard/screenDrawing ScreenDrawing
+new prefabs/whiteboard/screenDrawing/view
+set prefabs/whiteboard/screenDrawing/view.Transform.localPosition 0,0,-1
+set prefabs/whiteboard/screenDrawing.ScreenDrawing.drawer prefabs/whiteboard/pen
+set prefabs/whiteboard/screenDrawing.ScreenDrawing.board prefabs/whiteboard
+set prefabs/whiteboard/screenDrawing.ScreenDrawing.focusView prefabs/whiteboard/screenDrawing/view
+set prefabs/whiteboard.WhiteboardController.screenDrawing prefabs/whiteboard/screenDrawing
+new prefabs/whiteboard/buttons Canvas
+new prefabs/whiteboard/buttons/closeFocusButton Button
+new prefabs/whiteboard/buttons/deleteButton Button
+set prefabs/whiteboard/buttons/deleteButton.Button.onClick prefabs/whiteboard.WhiteboardController.OnDeleteButton
+new prefabs/whiteboard/handle Grabbable
+new prefabs/whiteboard/focus WhiteboardFocusManager MeshRenderer
+set prefabs/whiteboard/focus.WhiteboardFocusManager.interactable prefabs/whiteboard
+set prefabs/whiteboard/focus.WhiteboardFocusManager.meshRenderer prefabs/whiteboard/focus
+set prefabs/whiteboard/focus.WhiteboardFocusManager.whiteboardController prefabs/whiteboard
+set prefabs/whiteboard/focus.WhiteboardFocusManager.screenDrawing prefabs/whiteboard/screenDrawing
+set prefabs/whiteboard/focus.WhiteboardFocusManager.actionButtonCanvas prefabs/whiteboard/buttons
+set prefabs/whiteboard/focus.WhiteboardFocusManager.closeFocusButton prefabs/whiteboard/buttons/closeFocusButton
+set prefabs/whiteboard/focus.WhiteboardFocusManager.grabHandle prefabs/whiteboard/handle
 new prefabs/audioZone NetworkObject Zone
 set roomServices.AudioZoneSpawner.ChatBubblePrefab prefabs/audioZone
 new prefabs/npcState NetworkObject SpacesNPCNetworkObject SpacesNPCVoiceBroadcaster
