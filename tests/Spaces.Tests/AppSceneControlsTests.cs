@@ -18,8 +18,6 @@ namespace Spaces.Tests
         static string Say(string text) => $"type playerMenu/chatPanel/inputField {text}\nkey Return\n";
         const string ChatLog = "print playerMenu/chatPanel/messageLog.TextMeshProUGUI.text\n";
 
-        void NothingFailed() => Assert.DoesNotContain(Logs, l => l.StartsWith("Error") || l.StartsWith("Exception"));
-
         [Fact] // issue 24
         public void AUserChatsMutesSendsAnEmoteDrawsOnAWhiteboardDeletesItAndPlacesASharedScreen()
         {

@@ -36,7 +36,7 @@ namespace Spaces.Tests
             Assert.Equal(3.6f, SpacesRigManager.Instance.CurrentRig.transform.position.z, 1); // 1 s at 0.8 of 2 m/s
             Assert.True(GameObject.Find("playerMenu/menuPanel").activeSelf);
             Assert.DoesNotContain("error", log);
-            Assert.DoesNotContain(Logs, l => l.StartsWith("Error") || l.StartsWith("Exception"));
+            NothingFailed();
         }
     }
 }

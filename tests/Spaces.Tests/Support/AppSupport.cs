@@ -104,6 +104,9 @@ namespace Spaces.Tests
 
         protected static T Find<T>() where T : Object => Object.FindObjectOfType<T>(true);
 
+        /// <summary>No error or exception was logged.</summary>
+        protected void NothingFailed() => Xunit.Assert.DoesNotContain(Logs, l => l.StartsWith("Error") || l.StartsWith("Exception"));
+
         protected const string Email = "welcome/container_loginScreen/container_appUserlogin/emailButton";
         protected const string Code = "welcome/container_loginScreen/container_appUserlogin/codeButton";
         protected const string Guest = "welcome/container_loginScreen/container_guestLogin/guestButton";
