@@ -415,6 +415,7 @@ namespace CrazyMinnow.SALSA
 		/// <param name="isPersistent">If set to <c>true</c> then the controller is in persistent mode.</param>
 		public float GetNewDelta(bool isActive, bool isPersistent)
 		{
+			_isPersistent = isPersistent;
 			// save state as start for conflict resolution/new calculation
 			if (isPersistent) { start = previous; 
 			}
