@@ -333,11 +333,11 @@ namespace CrazyMinnow.SALSA
         /// </summary>
         public static bool IsVersionGreaterThan(int maj, int min, int pat = 0)
         {
-            if (SalsaUtil.versionMajor >= maj && SalsaUtil.versionMinor > min)
+            if (SalsaUtil.versionMajor > maj || (SalsaUtil.versionMajor == maj && SalsaUtil.versionMinor > min))
             {
                 return true;
             }
-            else if (SalsaUtil.versionMinor == min && SalsaUtil.versionPatch >= pat)
+            else if (SalsaUtil.versionMajor == maj && SalsaUtil.versionMinor == min && SalsaUtil.versionPatch >= pat)
             {
                 return true;
             }
