@@ -62,11 +62,12 @@ namespace Melritec.Spaces.Clara.Context
         /// </summary>
         private void Awake()
         {
-            // A duplicate returns before loading the flag and injecting the guest checks, but
-            // still runs OnEnable and Start and subscribes to room events.
+            // A duplicate disables itself and returns before loading the flag and injecting the
+            // guest checks, so it runs neither OnEnable nor Start and never pushes state.
             if (Instance != null && Instance != this)
             {
                 Debug.LogError("[ClaraFeatureGate] Multiple instances detected.", this);
+                enabled = false;
                 return;
             }
             Instance = this;
