@@ -190,6 +190,10 @@ namespace Melritec.Spaces.Clara.Context
             DisableBeam();
             // Cleared last so that an enqueue during the stop event still sees an active worker.
             activePointingCoroutine = null;
+            if (pointingQueue.Count > 0)
+            {
+                activePointingCoroutine = StartCoroutine(ProcessPointingQueue());
+            }
         }
 
         private void EnableBeam(Transform target)
