@@ -37,10 +37,11 @@ namespace Melritec.Spaces.Clara.Context
             public Outline.Mode mode;
             public Color color;
             public float width;
+            public bool isPulsating;
 
             /// <summary>
-            /// Pulse settings are not captured, so a target that was pulsing comes back with
-            /// pulsing turned off.
+            /// The pulse flag is captured too, so a target that was pulsing comes back
+            /// pulsing.
             /// </summary>
             public static OutlineSnapshot Capture(Outline o) => new OutlineSnapshot
             {
@@ -48,6 +49,7 @@ namespace Melritec.Spaces.Clara.Context
                 mode = o.OutlineMode,
                 color = o.OutlineColor,
                 width = o.OutlineWidth,
+                isPulsating = o.IsPulsating,
             };
 
             public void RestoreTo(Outline o)
@@ -55,6 +57,7 @@ namespace Melritec.Spaces.Clara.Context
                 o.OutlineMode = mode;
                 o.OutlineColor = color;
                 o.OutlineWidth = width;
+                o.IsPulsating = isPulsating;
                 o.enabled = wasEnabled;
                 if (wasEnabled) o.UpdateMaterialProperties();
             }
