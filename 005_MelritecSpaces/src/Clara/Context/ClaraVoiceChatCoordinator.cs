@@ -305,6 +305,10 @@ namespace Melritec.Spaces.Clara.Context
                 // the delay stops the coroutine before TransmitEnabled is turned off.
                 StopCoroutine(muteTransitionCoroutine);
                 muteTransitionCoroutine = null;
+                if (shouldEnableTransmit && micPusher != null)
+                {
+                    micPusher.SuppressAudio = false;
+                }
             }
 
             // Only real state changes act. When transmit already matches, nothing happens apart
