@@ -309,8 +309,8 @@ namespace Melritec.Spaces.Clara.Networking
         // cannot override the zeroing below.
         private void LateUpdate()
         {
-            // Only the authority re-zeroes the avatar's local pose.
-            if (!HasStateAuthority || avatarTransform == null)
+            // Every client re-zeroes the avatar's local position; the authority its rotation too.
+            if (avatarTransform == null)
             {
                 return;
             }
@@ -318,7 +318,10 @@ namespace Melritec.Spaces.Clara.Networking
             // Keep the avatar's local transform zeroed (position and rotation)
             // Animator root motion can displace both, causing the avatar to slide away or spin
             avatarTransform.localPosition = Vector3.zero;
-            avatarTransform.localRotation = Quaternion.identity;
+            // A proxy's attention turns the avatar itself (it has no move target), so its
+            // rotation is left to the attention controller, which steers it back to the players.
+            if (HasStateAuthority)
+                avatarTransform.localRotation = Quaternion.identity;
         }
 
         private void OnPlayerJoinedZone(PlayerRef player)
