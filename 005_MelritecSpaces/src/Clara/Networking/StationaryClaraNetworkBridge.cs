@@ -220,8 +220,13 @@ namespace Melritec.Spaces.Clara.Networking
                 }
             }
 
-            // Rebuild chat since we may have missed events during deferral
-            RebuildChatFromHistory();
+            // Rebuild chat since we may have missed events during deferral; a turn still running
+            // keeps its chat, which streams on and already holds every message.
+            if (chatManager != null && !chatManager.IsConversationActive)
+            {
+                chatManager.ClearForRebuild();
+                RebuildChatFromHistory();
+            }
         }
 
         /// <summary>
