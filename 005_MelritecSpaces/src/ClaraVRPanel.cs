@@ -159,6 +159,7 @@ namespace Melritec.Spaces
             }
             NotifyVisibilityControllerChatClosed();
             // Reset streaming state so next open starts clean
+            scrollPending = false;
             isStreaming = false;
             expectInitialStreamingMessage = false;
             streamingMessageUI = null;
