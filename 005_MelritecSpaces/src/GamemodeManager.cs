@@ -54,8 +54,13 @@ namespace Melritec.Spaces
                 return;
             }
             
-            // runner is found once in Start, so this throws if no NetworkRunner existed then.
-            if (!runner.IsConnectedToServer)
+            // runner is looked up again here if no NetworkRunner existed in Start.
+            if (!runner)
+            {
+                runner = FindObjectOfType<NetworkRunner>();
+            }
+
+            if (!runner || !runner.IsConnectedToServer)
             {
                 return;
             }
@@ -98,7 +103,12 @@ namespace Melritec.Spaces
         /// </summary>
         public void DisableEditMode()
         {
-            if (!runner.IsConnectedToServer)
+            if (!runner)
+            {
+                runner = FindObjectOfType<NetworkRunner>();
+            }
+
+            if (!runner || !runner.IsConnectedToServer)
             {
                 return;
             }
