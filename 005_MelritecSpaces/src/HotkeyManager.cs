@@ -770,7 +770,7 @@ namespace Melritec.Spaces
                 return;
             }
 
-            if (XRSettings.isDeviceActive && playerMenu.GetPlayerMenuDown && enableMenuHotkey)
+            if (XRSettings.isDeviceActive && playerMenu != null && playerMenu.GetPlayerMenuDown && enableMenuHotkey)
             {
                 ToggleMenu();
             }
