@@ -195,8 +195,11 @@ namespace Melritec.Spaces {
                 activeJournal = journals[0];
             }
 
-            // reload journal entries when open
-            LoadJournal();
+            // reload journal entries when open; while a save is unconfirmed the local content is newer
+            if (!journalModifiedSinceLastSave || !initialLoadCompleted)
+            {
+                LoadJournal();
+            }
         }
 
 
@@ -279,10 +282,9 @@ namespace Melritec.Spaces {
             string json = JsonUtility.ToJson(saveData, true);
 
             // The server is only called when the serialized JSON differs from the last cached
-            // JSON. The cache is updated before the request completes, so a failed upload still
-            // counts as the current content and an identical later save is skipped, while
-            // journalModifiedSinceLastSave stays true until a save succeeds.
-            if (!string.Equals(cachedJournalJson, json))
+            // JSON or an earlier save has not yet succeeded. The cache is updated before the
+            // request completes, and journalModifiedSinceLastSave stays true until a save succeeds.
+            if (!string.Equals(cachedJournalJson, json) || journalModifiedSinceLastSave)
             {
                 cachedJournalJson = json;
                 journalModifiedSinceLastSave = true;
@@ -637,8 +639,8 @@ namespace Melritec.Spaces {
         }
 
         /// <summary>
-        /// The id is set together with the texture, so an entry only counts as filled once its
-        /// image has actually loaded. With no active image field nothing happens.
+        /// The id is set on the field when the image is chosen, so closing the media browser while
+        /// the image downloads keeps the entry. With no active image field nothing happens.
         /// </summary>
         public void SetImageContent(string mediaObjectID)
         {
@@ -657,13 +659,14 @@ namespace Melritec.Spaces {
                 return;
             }
 
+            JournalImageField imageField = activeImageField;
+            imageField.SetImageID(mediaObjectID);
             StartCoroutine(LoadImageContent(mediaObjectID,
                 (Texture2D texture) =>
                 {
-                    // activeImageField is read when the download finishes, not when it was
-                    // started, so the texture goes to whichever field is active at that moment.
-                    activeImageField.SetImage(texture);
-                    activeImageField.SetImageID(mediaObjectID);
+                    // The field is captured when the download starts, so the texture goes to the
+                    // entry it was chosen for.
+                    imageField.SetImage(texture);
                     Debug.Log("Texture loaded successfully!");
                 },
                 () =>
