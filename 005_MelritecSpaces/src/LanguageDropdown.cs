@@ -31,6 +31,8 @@ namespace Melritec.Spaces
 
         private bool isInitialized = false;
 
+        private readonly List<int> optionListIndexes = new();
+
         public void Awake()
         {
             // Subscribe to locale changes
@@ -72,7 +74,7 @@ namespace Melritec.Spaces
             {
                 // Setting value fires onValueChanged, which sets the same locale again and raises
                 // another change event.
-                dropdown.value = preferredIndex;
+                dropdown.value = optionListIndexes.IndexOf(preferredIndex);
                 Debug.Log($"Set dropdown selection to index {preferredIndex} for locale {preferredLocale}");
             }
             else
@@ -83,7 +85,7 @@ namespace Melritec.Spaces
                 int enIndex = supportedLanguages.FindIndex(lang => lang.localeCode == DEFAULT_LANGUAGE);
                 if (enIndex >= 0)
                 {
-                    dropdown.value = enIndex;
+                    dropdown.value = optionListIndexes.IndexOf(enIndex);
                 }
             }
         }
@@ -123,6 +125,7 @@ namespace Melritec.Spaces
             // Cleared before the empty check, so an empty list leaves an empty dropdown with no
             // listener.
             dropdown.ClearOptions();
+            optionListIndexes.Clear();
 
             if (supportedLanguages.Count == 0)
             {
@@ -142,6 +145,7 @@ namespace Melritec.Spaces
                 }
                     
                 options.Add(new TMP_Dropdown.OptionData(lang.displayName, lang.flagSprite));
+                optionListIndexes.Add(supportedLanguages.IndexOf(lang));
                 Debug.Log($"Added language option: {lang.displayName} ({lang.localeCode})");
             }
 
@@ -155,6 +159,8 @@ namespace Melritec.Spaces
         private void OnLanguageSelectedByDropdown(int index)
         {
             // Out-of-range indexes are ignored silently.
+            if (index < 0 || index >= optionListIndexes.Count) return;
+            index = optionListIndexes[index];
             if (index >= 0 && index < supportedLanguages.Count)
             {
                 string localeCode = supportedLanguages[index].localeCode;
