@@ -398,6 +398,7 @@ namespace Melritec.Spaces
             // The profile is reset before events fire so listeners read the logged-out state.
             Instance.localAppUser = new AppUser();
             PlayerPrefs.DeleteKey(PPREF_CAMPUS_ASSETBUNDLEIDENTIFIER);
+            PlayerPrefs.DeleteKey(APP_USER_JSON);
             OnCampusChanged?.Invoke();
             OnAppUserUpated?.Invoke();
             if (UserAccessCache.Instance != null)
