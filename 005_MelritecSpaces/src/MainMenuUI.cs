@@ -153,6 +153,7 @@ namespace Melritec.Spaces
         private void Start()
         {
             FindObjectOfType<FusionConnectionManager>().OnConnectionStatusChanged += UpdateScreen;
+            // The same handler is removed again in OnDestroy.
             LocalPlayer.OnLocalDisplayNameChanged += UpdateDisplayname;
             LocalPlayer.OnLocalUniqueNameChanged += UpdateUniqueUsername;
 
@@ -167,6 +168,11 @@ namespace Melritec.Spaces
             LocalPlayer.OnLocalDisplayNameChanged -= UpdateDisplayname;
             LocalPlayer.OnLocalUniqueNameChanged -= UpdateUniqueUsername;
             LocalPlayer.OnAppUserUpated -= UpdateCI;
+            var connectionManager = FindObjectOfType<FusionConnectionManager>();
+            if (connectionManager != null)
+            {
+                connectionManager.OnConnectionStatusChanged -= UpdateScreen;
+            }
 
             // Cancels pending avatar loads so they do not finish after this menu is gone.
             avatarLoader.cancelTokenSource.Cancel();
@@ -347,8 +353,17 @@ namespace Melritec.Spaces
                 // Disable buttonCampus
                 button_Campus.gameObject.SetActive(false);
 
-                // Move to workspace
-                OnButtonWorkpaces();
+                CustomizationAdjustments();
+
+                // Move to workspace, or to the avatar page for guests
+                if (LocalPlayer.IsGuest)
+                {
+                    OnButtonAvatar();
+                }
+                else
+                {
+                    OnButtonWorkpaces();
+                }
                 return;
             }
 
