@@ -196,9 +196,9 @@ namespace Melritec.Spaces
 
             if (runner == null || runner.IsShutdown)
             {
-                // Offline there is no runner to despawn through, so the component is destroyed
-                // locally; this removes only the ModifiableObject component, not its GameObject.
-                Destroy(modifiableObject);
+                // Offline there is no runner to despawn through, so the object is destroyed
+                // locally; this removes the whole GameObject of the ModifiableObject.
+                Destroy(modifiableObject.gameObject);
                 return;
             }
 
