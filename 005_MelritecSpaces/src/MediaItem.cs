@@ -29,10 +29,9 @@ namespace Melritec.Spaces
             // Remove any newlines and trim
             string cleanUrl = url.Replace("\n", "").Replace("\r", "").Trim();
 
-            // Check if URL already starts with https://, http:// or www.
+            // Check if URL already starts with https:// or http://
             if (cleanUrl.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase) || 
-                cleanUrl.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) || 
-                cleanUrl.StartsWith("www.", System.StringComparison.OrdinalIgnoreCase))
+                cleanUrl.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase))
             {
                 return cleanUrl;
             }
