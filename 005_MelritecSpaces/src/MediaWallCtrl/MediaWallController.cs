@@ -74,6 +74,8 @@ namespace Melritec.Spaces.MediaWallCtrl {
 
         bool isSettingUp = false;
 
+        Coroutine preparePagesCoroutine;
+
         List<GameObject> contentPages = new List<GameObject>();
 
         private static SpacesAvatarSyncFusion _localPlayer;
@@ -288,6 +290,10 @@ namespace Melritec.Spaces.MediaWallCtrl {
             Debug.Log($"MW PreparePages called. mediaWallContent: {(mediaWallContent != null ? "exists" : "null")}, content count: {(mediaWallContent != null ? mediaWallContent.mediaContent.Count : 0)}");
             
             // Clear existing content first
+            if (preparePagesCoroutine != null) {
+                StopCoroutine(preparePagesCoroutine);
+                preparePagesCoroutine = null;
+            }
             if (contentPages != null && contentPages.Count > 0) {
                 // Old pages and dots are destroyed before rebuilding so a refresh does not
                 // duplicate them.
@@ -336,7 +342,7 @@ namespace Melritec.Spaces.MediaWallCtrl {
             // Only non-workspace walls resolve media IDs through the platform; workspace content
             // is used as stored.
             if (!IsWorkspaceMediaWall) {
-                StartCoroutine(PreparePagesAsync());
+                preparePagesCoroutine = StartCoroutine(PreparePagesAsync());
             } else {
                 PreparePagesSync();
             }
@@ -447,13 +453,18 @@ namespace Melritec.Spaces.MediaWallCtrl {
         }
 
         void FinalizePagesSetup(bool containsVideo) {
+            preparePagesCoroutine = null;
+            int shownPage = Mathf.Clamp(ActivePage, 0, Mathf.Max(contentPages.Count - 1, 0));
             for (int i = 0; i < contentPages.Count; i++) {
                 // Only the shared ActivePage stays visible; one dot per page, white for the active
                 // one.
-                contentPages[i].SetActive(i == ActivePage);
+                contentPages[i].SetActive(i == shownPage);
                 Image point = Instantiate(listPointPrefab, pointListHolder, false).GetComponent<Image>();
                 points.Add(point);
-                point.color = i == ActivePage ? Color.white : Color.grey;
+                point.color = i == shownPage ? Color.white : Color.grey;
+            }
+            if (shownPage != ActivePage && Object.HasStateAuthority) {
+                ActivePage = shownPage;
             }
 
             if (containsVideo) {
