@@ -73,11 +73,13 @@ namespace Melritec.Spaces
         private void Awake()
         {
             addButton.onClick.AddListener(SpawnMedium);
+            accessChangeButton.onClick.AddListener(OnAccessChangeButton);
         }
 
         private void OnDestroy()
         {
             addButton.onClick.RemoveListener(SpawnMedium);
+            accessChangeButton.onClick.RemoveListener(OnAccessChangeButton);
         }
 
         private void Start()
