@@ -96,7 +96,7 @@ namespace Melritec.Spaces
             m_object = IOC.Resolve<IRTE>().Object;
             // This event fires for every exposed object, so the handler filters by game object
             // before destroying.
-            m_object.MarkAsDestroyedChanged += OnForwardDelete;
+            if (m_object != null) m_object.MarkAsDestroyedChanged += OnForwardDelete;
             
             // Registration comes last, after all listeners are attached, so the list entry sees a
             // fully wired object.
