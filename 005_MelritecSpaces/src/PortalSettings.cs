@@ -150,6 +150,7 @@ namespace Melritec.Spaces
         public void RefreshIdentifier()
         {
             workspaceIdentifier = wo.portalWSIdentifier;
+            RefreshPortalAccessCheck();
             // The name arrives asynchronously and lands in the field directly, without refreshing
             // the inspector, so an open editor shows it only on its next redraw.
             SpacesPlatformClient.instance.GetSingleWorkspaceInfo((SpacesPlatformClient.ApiMessage msg) =>
@@ -197,6 +198,7 @@ namespace Melritec.Spaces
         public void SetWorkspace(SpacesPlatformClient.Workspace workspace)
         {
             workspaceIdentifier = workspace.identifier;
+            RefreshPortalAccessCheck();
             // A title the user already typed is kept; only an empty one falls back to the
             // workspace name.
             if (PortalTitle == null || PortalTitle == "") PortalTitle = workspace.name;
