@@ -308,6 +308,11 @@ namespace Melritec.Spaces.RPM
             }
 
             CompletionEventArgs args = await avatarLoader.GetAvatar(avatarID, Lod.Medium, TextureAtlas.Medium);
+            if (args == null || args.Avatar == null)
+            {
+                previewLoadingCircle.SetActive(false);
+                return;
+            }
             // The ID is set after the await, so a slower earlier request finishing last can
             // overwrite a newer preview.
             currentPreviewAvatarID = avatarID;
@@ -494,6 +499,11 @@ namespace Melritec.Spaces.RPM
         {
             previewLoadingCircle.SetActive(true);
             CompletionEventArgs args = await avatarLoader.GetAvatar(avatarID, Lod.Medium, TextureAtlas.Medium);
+            if (args == null || args.Avatar == null)
+            {
+                previewLoadingCircle.SetActive(false);
+                return;
+            }
             // Half-body custom avatars are discarded instead of previewed; the spinner is hidden
             // and the previous preview stays.
             if (args.Metadata.BodyType == BodyType.HalfBody)
