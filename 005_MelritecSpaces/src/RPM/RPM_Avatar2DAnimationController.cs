@@ -98,9 +98,9 @@ namespace Melritec.Spaces.RPM
 
         public void SwitchFlightMode(bool toFlight)
         {
-            // Only the owning client in third-person view changes its own camera. The flight flag
-            // below is set on every path.
-            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView)
+            // Only the owning client in third-person view changes its own camera, and only when the
+            // flight state changes. The flight flag below is set on every path.
+            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView && toFlight != (bool)isFlightMode)
             {
                 PlayerViewChanger.Instance.ToggleCameraZoom();
                 PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
@@ -192,7 +192,10 @@ namespace Melritec.Spaces.RPM
             }
             // The default material is saved so the flight look can be undone. DisableFlightVisuals
             // checks for null in case this never ran.
-            defaultMaterial = renderer.material;
+            if (defaultMaterial == null)
+            {
+                defaultMaterial = renderer.material;
+            }
             renderer.material = flightCamHeadMaterial;
 
             // The head is moved out from under the armature before the armature is scaled to zero.
@@ -249,6 +252,7 @@ namespace Melritec.Spaces.RPM
             head = args.Avatar.transform.FindChildRecursive("Head");
             neck = head.parent;
             renderer = args.Avatar.GetMeshRenderer();
+            defaultMaterial = null;
             trail.gameObject.SetActive(false);
 
             spacesPlayerController = SceneSingleton<SpacesPlayerRig>.Instance.GetComponent<ISpaces2DPlayerController>();
@@ -260,7 +264,14 @@ namespace Melritec.Spaces.RPM
             }
             
             gender = args.Metadata.OutfitGender;
-            animator.runtimeAnimatorController = args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M : animController_F;
+            if (HasInputAuthority || (bool)isFirstPerson)
+            {
+                animator.runtimeAnimatorController = args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M : animController_F;
+            }
+            else
+            {
+                animator.runtimeAnimatorController = args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M_3P : animController_F_3P;
+            }
             animator.applyRootMotion = false;
 
             localCharacterController = SceneSingleton<SpacesPlayerRig>.Instance.GetComponent<CharacterController>();
