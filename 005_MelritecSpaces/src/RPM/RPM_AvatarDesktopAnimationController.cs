@@ -264,7 +264,11 @@ namespace Melritec.Spaces.RPM
             {
                 var visualsPos = new Vector3(0, -0.2f, 0.1f);
                 interactionVisualsInstance.transform.localPosition = visualsPos;
-                interactionParticles.SetActive(false);
+                SetupParticles();
+                if (interactionParticles != null)
+                {
+                    interactionParticles.SetActive(false);
+                }
                 
                 trail.gameObject.SetActive(false);
             }
