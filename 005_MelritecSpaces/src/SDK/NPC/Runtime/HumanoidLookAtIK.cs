@@ -452,6 +452,7 @@ namespace Melritec.Spaces.SDK.NPC.Runtime
 
             // Body weight goes to the chest (spine if there is no chest bone), head weight to the head.
             Transform chestBone = animator.GetBoneTransform(HumanBodyBones.Chest) ?? animator.GetBoneTransform(HumanBodyBones.Spine);
+            Quaternion appliedBodyDelta = Quaternion.identity;
             // Weights at or below 0.01 skip the bone write entirely, leaving the animated pose
             // untouched.
             if (chestBone != null && effectiveBodyWeight > 0.01f)
@@ -461,11 +462,14 @@ namespace Melritec.Spaces.SDK.NPC.Runtime
                 // The Slerp then scales how much of it is used, from 0 (pure animation) to 1 (full
                 // delta).
                 chestBone.rotation = Quaternion.Slerp(chestBone.rotation, lookRotation * chestBone.rotation, bodyWeight);
+                appliedBodyDelta = Quaternion.Slerp(Quaternion.identity, lookRotation, bodyWeight);
             }
             if (effectiveHeadWeight > 0.01f)
             {
                 float headWeight = Mathf.Clamp01(currentWeight * effectiveHeadWeight);
-                headBone.rotation = Quaternion.Slerp(headBone.rotation, lookRotation * headBone.rotation, headWeight);
+                // The head already inherits the chest turn, so only the remaining delta is applied.
+                Quaternion headDelta = lookRotation * Quaternion.Inverse(appliedBodyDelta);
+                headBone.rotation = Quaternion.Slerp(headBone.rotation, headDelta * headBone.rotation, headWeight);
             }
 
             // This hint is logged once per component instance, not every frame.
