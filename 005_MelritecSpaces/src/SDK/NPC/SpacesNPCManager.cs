@@ -192,8 +192,9 @@ namespace Melritec.Spaces.SDK.NPC
 
                 NPCInstance instance = new NPCInstance();
                 instance.Config = npc;
-                // Use the GameObject's instance ID as a unique NPC identifier.
-                instance.NpcId = "npc_" + npc.gameObject.GetInstanceID();
+                // Use a hash of the GameObject's scene hierarchy path, which is the same on every
+                // client, as the NPC identifier.
+                instance.NpcId = "npc_" + GetStableNpcHash(npc.transform).ToString("x8");
 
                 // Create AI service with current auth (use getters so token refresh is picked up)
                 IClaraGatewayConfig capturedGatewayConfig = coordinatorConfig;
@@ -364,6 +365,24 @@ namespace Melritec.Spaces.SDK.NPC
             {
                 var ik = npcGo.AddComponent<Melritec.Spaces.SDK.NPC.Runtime.HumanoidLookAtIK>();
                 ik.DebugLog = humanoidLookAtIKDebugLog;
+            }
+        }
+
+        private static int GetStableNpcHash(Transform t)
+        {
+            string path = t.name + "#" + t.GetSiblingIndex();
+            while (t.parent != null)
+            {
+                t = t.parent;
+                path = t.name + "#" + t.GetSiblingIndex() + "/" + path;
+            }
+            path = t.gameObject.scene.name + ":" + path;
+            unchecked
+            {
+                int hash = 17;
+                foreach (char c in path)
+                    hash = hash * 31 + c;
+                return hash;
             }
         }
 
