@@ -14,6 +14,7 @@ namespace Melritec.Spaces{
         private bool contentCacheValid = false;
         private bool workspaceFetchInProgress = false;
         private bool contentFetchInProgress = false;
+        private int workspaceFetchGeneration = 0;
         /// <summary>
         /// Starts true so that "not yet fetched" is not treated as a failure; callers only read it
         /// after a fetch finishes.
@@ -104,6 +105,7 @@ namespace Melritec.Spaces{
             }
             
             workspaceFetchInProgress = true;
+            int generation = ++workspaceFetchGeneration;
             lastWorkspaceFetchSucceeded = true;
             // The set is emptied before the request, so during a fetch every lookup returns null
             // rather than stale data.
@@ -113,11 +115,17 @@ namespace Melritec.Spaces{
             // Fetch from both primary and shared repositories
             SpacesPlatformClient.instance.GetWorkspaceList(
                 ( SpacesPlatformClient.ApiMessage msg ) =>{
+                    if ( generation != workspaceFetchGeneration ){
+                        return;
+                    }
                     AddWorkspacesToCache( msg.workspaces );
                     // Continue with shared repository fetch
                     FetchSharedWorkspaces();
                 },
                 ( string error ) =>{
+                    if ( generation != workspaceFetchGeneration ){
+                        return;
+                    }
                     Debug.LogError( $"UserAccessCache: Failed to fetch workspace list: {error}" );
                     lastWorkspaceFetchSucceeded = false;
                     workspaceFetchInProgress = false;
@@ -136,8 +144,12 @@ namespace Melritec.Spaces{
         private void FetchSharedWorkspaces(){
             // Second request of the chain. The in-progress flag stays true until this one returns,
             // so waiters see both lists merged.
+            int generation = workspaceFetchGeneration;
             SpacesPlatformClient.instance.GetWorkspaceList(
                 ( SpacesPlatformClient.ApiMessage msg ) =>{
+                    if ( generation != workspaceFetchGeneration ){
+                        return;
+                    }
                     AddWorkspacesToCache( msg.workspaces );
                     workspaceCacheValid = true;
                     workspaceFetchInProgress = false;
@@ -146,6 +158,9 @@ namespace Melritec.Spaces{
                 },
                 ( string error ) =>{
                     // Still mark cache as valid since the primary workspaces were fetched
+                    if ( generation != workspaceFetchGeneration ){
+                        return;
+                    }
                     Debug.LogError( $"UserAccessCache: Failed to fetch shared workspace list: {error}" );
                     // A shared-list failure still validates the cache and keeps the success flag
                     // true, so shared workspaces read as a plain denial rather than a closed
@@ -223,14 +238,18 @@ namespace Melritec.Spaces{
         /// Invalidates the cache, forcing a refresh on next access check.
         /// </summary>
         public void InvalidateCache(){
-            // Does not cancel fetches in flight; one finishing afterwards refills and revalidates
-            // the cache.
+            // A workspace fetch in flight is restarted from scratch; a content fetch in flight
+            // finishing afterwards refills and revalidates the cache.
             workspaceCacheValid = false;
             contentCacheValid = false;
             accessibleWorkspaceIdentifiers.Clear();
             accessibleContentIdentifiers.Clear();
             lastWorkspaceFetchSucceeded = true;
             lastContentFetchSucceeded = true;
+            if ( workspaceFetchInProgress ){
+                workspaceFetchInProgress = false;
+                FetchWorkspaceAccess();
+            }
             Debug.Log( "UserAccessCache: Cache invalidated." );
         }
         
@@ -238,8 +257,8 @@ namespace Melritec.Spaces{
         /// Manually refreshes the cache.
         /// </summary>
         public void RefreshCache(){
-            // Invalidating first empties both sets; each Fetch still exits without refetching if
-            // its own fetch is already running.
+            // Invalidating first empties both sets and restarts a running workspace fetch; each
+            // Fetch still exits without refetching if its own fetch is already running.
             InvalidateCache();
             FetchWorkspaceAccess();
             FetchContentAccess();
