@@ -103,13 +103,12 @@ namespace Melritec.Spaces.Utils
             thumbnailObject.transform.ResetTransform();
             // Offsets by the mesh centre so the model's visual centre lands on ObjectPosition,
             // whatever its pivot.
-            thumbnailObject.transform.position = thumbnailObject.transform.parent.position - MediaController.CalculateCombinedMeshCenterWorld(thumbnailObject);
+            thumbnailObject.transform.position += thumbnailObject.transform.parent.position - MediaController.CalculateCombinedMeshCenterWorld(thumbnailObject);
         }
 
         /// <summary>
         /// Without gltfData, the model is fetched from the media URL for identifier. Returns false
-        /// only when the URL or load fails; a failed binary parse still renders an empty object and
-        /// returns true.
+        /// when the URL, load or binary parse fails.
         /// </summary>
         public async UniTask<bool> CreateNewThumbnail(string identifier, byte[] gltfData = null, string name = null)
         {
@@ -156,6 +155,8 @@ namespace Melritec.Spaces.Utils
                 else
                 {
                     Debug.LogError("Loading mesh from new object failed, abort thumbnail creation.");
+                    ClearThumbnailObject();
+                    return false;
                 }
             }
             await DoRender(identifier);
