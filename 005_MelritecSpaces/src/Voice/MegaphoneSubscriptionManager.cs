@@ -43,6 +43,14 @@ namespace Melritec.Spaces.Voice
 	        _subscribed = false;
         }
 
+        private void Update()
+        {
+	        if (!_subscribed)
+	        {
+		        EnsureSubscribed();
+	        }
+        }
+
         private void OnRoomLoaded(string _)
         {
 	        // Clears the flag so every new room subscribes again.
@@ -57,8 +65,8 @@ namespace Melritec.Spaces.Voice
 		        return;
 	        }
 
-	        // If voice has not joined when the room loads, no subscription happens, and nothing
-	        // here retries.
+	        // If voice has not joined when the room loads, no subscription happens yet; Update
+	        // retries each frame until it does.
 	        if (voiceConnection == null || voiceConnection.Client == null || voiceConnection.Client.State != ClientState.Joined)
 	        {
 		        return;
