@@ -12,6 +12,8 @@ namespace Melritec.Spaces.Voice
 		[SerializeField] private Image _buttonImage;
 		[SerializeField] private Color _defaultColor;
 		[SerializeField] private Color _activeColor;
+
+		private bool _isTalking;
 		
 		protected override void OnEnable()
 		{
@@ -28,6 +30,13 @@ namespace Melritec.Spaces.Voice
 			base.OnDisable();
 
 			PushToTalkController.MicEnabledChanged -= OnMicEnabledChanged;
+
+			if (_isTalking)
+			{
+				_isTalking = false;
+				if (PushToTalkController.PushToTalkEnabled)
+					PushToTalkController.StopTalking();
+			}
 		}
 
 		private void OnMicEnabledChanged()
@@ -44,6 +53,7 @@ namespace Melritec.Spaces.Voice
 				return;
 			
 			PushToTalkController.StartTalking();
+			_isTalking = true;
 		}
 
 		void IPointerUpHandler.OnPointerUp(PointerEventData eventData)
@@ -51,9 +61,13 @@ namespace Melritec.Spaces.Voice
 			if (eventData.button != PointerEventData.InputButton.Left)
 				return;
 
+			if (!_isTalking)
+				return;
+			_isTalking = false;
+
 			// If push-to-talk is switched off while held, the release is ignored;
 			// UpdatePushToTalkEnabled has already reset the talking state.
-			if (!IsActive() || !IsInteractable() || !PushToTalkController.PushToTalkEnabled)
+			if (!PushToTalkController.PushToTalkEnabled)
 				return;
 			
 			PushToTalkController.StopTalking();
