@@ -81,7 +81,8 @@ namespace Melritec.Spaces.Voice
 			}
 			
 			// Enabling push-to-talk mutes the mic until the button is held; disabling it unmutes.
-			_muteVar.ChangeValue(_pushToTalkEnabled);
+			if (_pushToTalkEnabled || wasEnabled)
+				_muteVar.ChangeValue(_pushToTalkEnabled);
 			
 			// A setting or rig change mid-talk drops the talk state and cancels pending start and
 			// stop delays.
