@@ -61,6 +61,7 @@ namespace Melritec.Spaces
 
         protected override void OnDestroy()
         {
+            if (controller != null) controller.OnGripUp -= ActivateFocus;
             ResetFocus();
             
             if (interactable != null)
@@ -167,9 +168,13 @@ namespace Melritec.Spaces
             if (!isFocusActive) return;
             
             allowHover = true;
+            interactable.IsInteractable = true;
             isFocusActive = false;
 
-            actionButtonCanvas.worldCamera = focusManager.DesktopCamera;
+            if (actionButtonCanvas != null)
+            {
+                actionButtonCanvas.worldCamera = focusManager.DesktopCamera;
+            }
             
             whiteboardController.confirmDialog.GetComponentInChildren<Canvas>(true).worldCamera =
                 focusManager.DesktopCamera;
