@@ -120,10 +120,10 @@ namespace Melritec.Spaces
                 return;
             }
             UpdateWorkspaceObjectsById();
+            Dictionary<uint, WorkspaceObjectProperties> previousProperties = propertiesById;
             UpdatePropertiesById();
             Debug.Log(string.Format("{0} objects to serialize found.", propertiesById.Count));
-            // The baseline is refreshed before the upload, so if the post fails the workspace will
-            // still read as clean until the next edit.
+            // The baseline is refreshed before the upload and put back if the post fails.
             string json = JsonUtility.ToJson(new WorkspaceContainer(propertiesById.Values.ToList()));
             // The popup is looked up now and used in both callbacks; if none exists, the callbacks
             // throw on ShowText.
@@ -145,6 +145,7 @@ namespace Melritec.Spaces
             }, (string msg) =>
             {
                 IsSaving = false;
+                propertiesById = previousProperties;
                 infoPopup.ShowText("Workspace saving failed!", 3f);
                 LogMessageCallback(msg);
             },
@@ -337,8 +338,9 @@ namespace Melritec.Spaces
                 if (callback != null) callback(isDirty);
                 yield break;
             }
-            foreach (WorkspaceObject wo in workspaceObjectsById.Values)
+            foreach (WorkspaceObject wo in workspaceObjectsById.Values.ToList())
             {
+                if (wo == null) continue;
                 // Any id missing from the baseline or any property difference by Equals makes the
                 // workspace dirty; the first mismatch ends the check.
                 if (!propertiesById.ContainsKey(wo.workspaceObjectId) || !wo.GetProperties().Equals(propertiesById[wo.workspaceObjectId]))
