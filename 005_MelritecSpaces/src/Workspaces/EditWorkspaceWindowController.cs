@@ -469,6 +469,7 @@ namespace Melritec.Spaces.Workspaces
             {
                 Platform.SpacesPlatformClient.instance.UpdateWorkspaceAccess(msg =>
                     { 
+                        SaveWorkspaceSettings();
                     },
                     null, 
                     currentWorkspace.identifier,
@@ -476,8 +477,14 @@ namespace Melritec.Spaces.Workspaces
                     removedUsers
                 );
             }
+            else
+            {
+                SaveWorkspaceSettings();
+            }
 
             // update workspace
+            void SaveWorkspaceSettings()
+            {
             Platform.SpacesPlatformClient.instance.UpdateWorkspace(
                 msg =>
                 {
@@ -491,6 +498,7 @@ namespace Melritec.Spaces.Workspaces
                 currentWorkspace.identifier,
                 isPublic: workspacePublicToggle.isOn
             );
+            }
         }
 
         
