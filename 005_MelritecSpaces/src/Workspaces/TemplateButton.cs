@@ -15,11 +15,11 @@ namespace Melritec.Spaces.Workspaces
         private Platform.SpacesPlatformClient.Template template;
 
         /// <summary>
-        /// Color takes components from 0 to 1, so these values are clamped and both colors end up
-        /// near white.
+        /// Color takes components from 0 to 1, so these values are given as bytes through Color32
+        /// and converted.
         /// </summary>
-        [SerializeField] private Color selectedColor = new Color(245, 245, 184);
-        [SerializeField] private Color defaultColor = new Color(25, 30, 35);
+        [SerializeField] private Color selectedColor = new Color32(245, 245, 184, 255);
+        [SerializeField] private Color defaultColor = new Color32(25, 30, 35, 255);
 
         [SerializeField] [Header("Template fields")] private Button templateButton;
         [SerializeField] private Image thumbnail;
