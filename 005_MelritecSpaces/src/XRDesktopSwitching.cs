@@ -135,13 +135,17 @@ namespace Melritec.Spaces
 
             localPlayerDesktop.SetActive(false);
             dummyCamera.gameObject.SetActive(false);
-            // The VR rig takes the desktop rig's pose, so switching modes doesn't teleport the
-            // player.
-            localPlayerVR.transform.position = new Vector3(localPlayerDesktop.transform.position.x, localPlayerDesktop.transform.position.y, localPlayerDesktop.transform.position.z);
+            // The VR rig takes the desktop rig's pose, minus the half-height lift, so switching
+            // modes doesn't teleport the player.
+            localPlayerVR.transform.position = new Vector3(localPlayerDesktop.transform.position.x, localPlayerDesktop.transform.position.y - localPlayerDesktop.GetComponent<CharacterController>().height * 0.5f, localPlayerDesktop.transform.position.z);
             localPlayerVR.transform.rotation = localPlayerDesktop.transform.rotation;
             localPlayerVR.SetActive(true);
 
             buttonVR.SetActive(false);
+            if (buttonDesktop != null)
+            {
+                buttonDesktop.SetActive(true);
+            }
             localHandsController.SetHideHandsForLocalPlayer(false);
 
             
@@ -217,8 +221,8 @@ namespace Melritec.Spaces
             localPlayerVR.SetActive(false);
             dummyCamera.gameObject.SetActive(false);
             // The desktop rig takes the VR rig's pose. The half-height offset applied at startup
-            // is not applied here.
-            localPlayerDesktop.transform.position = localPlayerVR.transform.position;
+            // is applied here as well.
+            localPlayerDesktop.transform.position = localPlayerVR.transform.position + Vector3.up * (localPlayerDesktop.GetComponent<CharacterController>().height * 0.5f);
             localPlayerDesktop.transform.rotation = localPlayerVR.transform.rotation;
             localPlayerDesktop.SetActive(true);
 
