@@ -22,6 +22,7 @@ public class AutoFlip : MonoBehaviour
     bool isUpsideDown;
     float timer = 0;
     Quaternion targetRotation;
+    Quaternion initialRotation;
     Coroutine flipCoroutine;
     Rigidbody rb;
     BaseGrabbable grabbable;
@@ -30,7 +31,7 @@ public class AutoFlip : MonoBehaviour
     {
         grabbable = GetComponent<BaseGrabbable>();
         rb = GetComponent<Rigidbody>();
-        targetRotation = transform.rotation;
+        initialRotation = transform.rotation;
     }
 
     private void FixedUpdate()
@@ -77,9 +78,13 @@ public class AutoFlip : MonoBehaviour
         Vector3 targetPos = startPos + Vector3.up * jumpHeight;
 
         Quaternion startRotation = transform.rotation;
-        targetRotation = Quaternion.LookRotation(Camera.main.transform.position - transform.position, Vector3.up);
-        // Keeps only the yaw toward the camera so the object ends level and facing the player.
-        targetRotation = Quaternion.Euler(new Vector3(0, targetRotation.eulerAngles.y, 0));
+        targetRotation = initialRotation;
+        if (facePlayerAfterFlip)
+        {
+            targetRotation = Quaternion.LookRotation(Camera.main.transform.position - transform.position, Vector3.up);
+            // Keeps only the yaw toward the camera so the object ends level and facing the player.
+            targetRotation = Quaternion.Euler(new Vector3(0, targetRotation.eulerAngles.y, 0));
+        }
 
 
         float timeElapsed = 0;
