@@ -61,7 +61,11 @@ public class BedienkastenCableConnection
 
                 WireEndController snappedWireEnd;
 
-                sameScrewSnapfield.snappedObject.TryGetComponent<WireEndController>(out snappedWireEnd);
+                if (!sameScrewSnapfield.snappedObject.TryGetComponent<WireEndController>(out snappedWireEnd))
+                {
+                    wrongPlacedObjects.Add(sameScrewSnapfield.snappedObject.gameObject);
+                    return false;
+                }
 
                 // The wire on the same screw must end at connection2; only then is its colour
                 // compared with cableColor.
@@ -107,7 +111,11 @@ public class BedienkastenCableConnection
 
             WireEndController snappedWireEnd;
 
-            sameScrewSnapfield.snappedObject.TryGetComponent<WireEndController>(out snappedWireEnd);
+            if (!sameScrewSnapfield.snappedObject.TryGetComponent<WireEndController>(out snappedWireEnd))
+            {
+                wrongPlacedObjects.Add(sameScrewSnapfield.snappedObject.gameObject);
+                return false;
+            }
 
             if(connection1.isObjectPlacedInAnySnapField(snappedWireEnd.OtherEnd.gameObject, out sameScrewSnapfield))
             {
