@@ -77,7 +77,8 @@ public class CableMeshController : MonoBehaviour
 
         if (TwinCableMeshController != null && TwinCableMeshController.isMissing)
         {
-            TwinCableMeshController.SetMeshAsMissing(false);
+            TwinCableMeshController._isMissing = false;
+            TwinCableMeshController.MeshRenderer.material = CableManager.GetWireMaterial(wireColor);
             return TwinCableMeshController;
         }
 
