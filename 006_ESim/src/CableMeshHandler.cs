@@ -190,6 +190,12 @@ public class CableMeshHandler : MonoBehaviour
                         .RemoveListener(connectedMeshHandler.meshController1.UnHighlightCableMesh);
                 }
 
+                if (meshController1Tmp == null && connectedMeshHandler.meshController1 != null)
+                {
+                    meshController1Tmp = connectedMeshHandler.meshController1;
+                    meshController2Tmp = connectedMeshHandler.meshController2;
+                }
+
                 // The wire reference is dropped so a later UpdateCableMeshState with nothing
                 // snapped does not deactivate again.
                 connectedMeshHandler.wire = null;
