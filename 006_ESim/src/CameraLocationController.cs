@@ -29,6 +29,9 @@ public class CameraLocationController : MonoBehaviour
         if (moveToPoseRoutine != null)
         {
             StopCoroutine(moveToPoseRoutine);
+            moveToPoseRoutine = null;
+            camera.GetComponent<Collider>().enabled = true;
+            modeSelector.enabled = true;
         }
 
         // Skips the move when the camera is already within 0.1 units and 0.1 degrees of the target
