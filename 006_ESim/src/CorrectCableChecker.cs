@@ -53,7 +53,7 @@ public class CorrectCableChecker : MonoBehaviour
 
         // A tight screw with the wrong cable or nothing snapped raises no event and leaves the
         // state unchanged.
-        if (snapField.snappedObject != null)
+        if (screwBehaviour.IsTightlyScrewed && snapField.snappedObject != null)
         {
             if (snapField.snappedObject.gameObject == correctObject)
             {
