@@ -228,6 +228,10 @@ public class DesktopCabelingManager : MonoBehaviour
                 currentHitSnapField = null;
             }
         }
+        else
+        {
+            currentHitSnapField = null;
+        }
         // Clearing the highlight whenever nothing is hovered keeps at most one screw marked.
         if (currentHitSnapField == null && currentHighlightController != null)
         {
@@ -273,6 +277,10 @@ public class DesktopCabelingManager : MonoBehaviour
                 currentHighlightController = highlightController;
                 currentHighlightController.MarkObject();
             }
+            else
+            {
+                currentHitSnapField = null;
+            }
         }
         else if (newHitSnapField.IsLocked)
         {
@@ -317,7 +325,11 @@ public class DesktopCabelingManager : MonoBehaviour
                     // snappedObject.
                     TightenScrews();
 
-                    currentHighlightController = null;
+                    if (currentHighlightController != null)
+                    {
+                        UnmarkHighlightController();
+                    }
+                    currentHitSnapField = null;
                 }
             }
             firstHitSnapField = null;
