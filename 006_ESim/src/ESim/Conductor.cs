@@ -40,6 +40,11 @@ namespace ESim
         bool _isClosed = true;
 
         /// <summary>
+        /// True while this conductor is distributing, so a call coming back round is skipped.
+        /// </summary>
+        bool _isDistributing;
+
+        /// <summary>
         /// Are you closed yet?
         /// </summary>
         public bool isClosed => _isClosed;
@@ -165,18 +170,28 @@ namespace ESim
             }
             
             
+            if (_isDistributing)
+                return;
+            _isDistributing = true;
+            try
+            {
             // When open, the out node falls back to Phase.None (0), which has 0 V.
             _outNode.phase = _isClosed ? _inNode.phase : 0;
              _outNode.distributionNode = _inNode.distributionNode;
              _outNode.OnNodeDataChanged?.Invoke(_outNode);
              
-             // The change spreads recursively to every other conductor on the out node. A loop of
-             // closed conductors has no guard against going round forever.
+             // The change spreads recursively to every other conductor on the out node. A conductor
+             // already distributing skips a call that comes back round to it.
              foreach (var c in outNode.conductorList)
              {
                  if (c != this)
                      c.DistributePower();
              }
+            }
+            finally
+            {
+                _isDistributing = false;
+            }
         }
 
         /// <summary>
