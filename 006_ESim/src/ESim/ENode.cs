@@ -207,8 +207,8 @@ namespace ESim
         }
         
         /// <summary>
-        /// Walks only through inNode links toward endNode. It returns the result of the first
-        /// conductor it follows and never tries the sibling conductors after it.
+        /// Walks only through inNode links toward endNode. It tries each sibling conductor in turn
+        /// until one of them leads to endNode.
         /// </summary>
         bool checkCircuitForConnectionUpwards(ENode endNode, LinkedList<Conductor> visitedConductors)
         {
@@ -217,13 +217,13 @@ namespace ESim
 
             foreach (var c in conductorList)
             {
-                // This check comes before the visited and isClosed checks, so a conductor whose
-                // inNode is endNode counts even when it is open.
-                if (c.inNode == endNode)
-                    return true;
-                
                 if (visitedConductors.Contains(c) || !c.isClosed)
                     continue;
+
+                // This check comes after the visited and isClosed checks, so a conductor whose
+                // inNode is endNode counts only when it is closed.
+                if (c.inNode == endNode)
+                    return true;
                 
                 // The node's own outgoing conductors are skipped; only its incoming conductors
                 // lead upward.
@@ -232,7 +232,8 @@ namespace ESim
 
                 visitedConductors.AddLast(c);
 
-                return c.inNode.checkCircuitForConnectionUpwards(endNode, visitedConductors);
+                if (c.inNode.checkCircuitForConnectionUpwards(endNode, visitedConductors))
+                    return true;
             }
 
             return false;
