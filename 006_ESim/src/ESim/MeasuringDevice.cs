@@ -99,7 +99,7 @@ namespace ESim {
                     measuredValue = node1.GetResistanceToNode(node2);
                     // An uncalibrated device adds the probe resistance, e.g. 2.00 plus 0.45 reads
                     // 2.45.
-                    if (!isCalibrated) { measuredValue += inherentResistance; }
+                    if (!isCalibrated && measuredValue >= 0f) { measuredValue += inherentResistance; }
                 } else {
                     measuredValue = -1f;
                 }
