@@ -40,6 +40,7 @@ public class KinematicJoint : MonoBehaviour
     {
         // Setup is retried each frame so a target assigned after enabling is still picked up.
         Setup();
+        if (!isSetup) return;
         MoveThisJoint();
 
     }
