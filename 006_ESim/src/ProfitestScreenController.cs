@@ -95,8 +95,8 @@ public class ProfitestScreenController : MonoBehaviour
             return noValueString;
         }
 
-        // Scaling by 1000 either drops a milli prefix (1500 mS becomes 1.5 S) or adds mega (2500 Ω
-        // becomes 2.5 MΩ).
+        // Scaling by 1000 either drops a milli prefix (1500 mS becomes 1.5 S) or adds kilo (2500 Ω
+        // becomes 2.5 kΩ).
         if (value >= 1000)
         {
             value = value / 1000;
@@ -112,7 +112,7 @@ public class ProfitestScreenController : MonoBehaviour
                 // Only a fallback; the unit chain above always sets a unit, so this never fires
                 // with the shown modes.
                 if (unit == "") unit = mode.ToString();
-                unit = "M" + unit;
+                unit = "k" + unit;
             }
         }
         
