@@ -101,9 +101,8 @@ namespace Spaces.Demo
             {
                 float dist = totalLen / (reqCollCount - 1);
 
-                // Only min(colliders, points) colliders get placed; any extra keep their old
-                // centre and radius.
-                for (int i = 0; i < Mathf.Min(lineColliders.Count, pos.Length); i++)
+                // Every collider gets placed, interpolated between the line points.
+                for (int i = 0; i < lineColliders.Count; i++)
                 {
                     lineColliders[i].radius = drawCable.CableWidth * 0.5f;
 
