@@ -10,10 +10,19 @@ public class SyncButton : MonoBehaviour
 
     public UnityEvent onClick;
 
+    private UnityAction clickListener;
+
     void OnEnable()
     {
-        // Each enable adds another listener; in edit mode too, because of ExecuteInEditMode.
-        this.GetComponent<Button>().onClick.AddListener(delegate { onClick.Invoke(); });
+        // Each enable adds a listener, removed again on disable; in edit mode too, because of ExecuteInEditMode.
+        if (clickListener == null) clickListener = delegate { onClick.Invoke(); };
+        this.GetComponent<Button>().onClick.AddListener(clickListener);
+    }
+
+    void OnDisable()
+    {
+        Button button = this.GetComponent<Button>();
+        if (button != null && clickListener != null) button.onClick.RemoveListener(clickListener);
     }
 
 }
