@@ -401,32 +401,31 @@ public class WireController : MonoBehaviour
 
     /// <summary>
     /// Branch order sets priority: a single held end wins over both, both over the body, else
-    /// nothing is held. Each branch also requires a different current state, so a repeated state
-    /// falls through to the next branch.
+    /// nothing is held. The state only counts as changed when the chosen state differs from the
+    /// current one.
     /// </summary>
     private void ManageCableState()
     {
         var stateChanged = false;
         var oldState = grabState;
+        var newState = WIREGRABSTATE.NoEndsGrabbed;
 
-        if (oneEndGrab.IsGrabbed != otherEndGrab.IsGrabbed && grabState != WIREGRABSTATE.OneEndGrabbed)
+        if (oneEndGrab.IsGrabbed != otherEndGrab.IsGrabbed)
         {
-            grabState = WIREGRABSTATE.OneEndGrabbed;
-            stateChanged = true;
+            newState = WIREGRABSTATE.OneEndGrabbed;
         }
-        else if (oneEndGrab.IsGrabbed == true && otherEndGrab.IsGrabbed == true && grabState != WIREGRABSTATE.BothEndsGrabbed)
+        else if (oneEndGrab.IsGrabbed == true && otherEndGrab.IsGrabbed == true)
         {
-            grabState = WIREGRABSTATE.BothEndsGrabbed;
-            stateChanged = true;
+            newState = WIREGRABSTATE.BothEndsGrabbed;
         }
-        else if (wireGrab.IsGrabbed == true && grabState != WIREGRABSTATE.WireBodyGrabbed)
+        else if (wireGrab.IsGrabbed == true)
         {
-            grabState = WIREGRABSTATE.WireBodyGrabbed;
-            stateChanged = true;
+            newState = WIREGRABSTATE.WireBodyGrabbed;
         }
-        else if (grabState != WIREGRABSTATE.NoEndsGrabbed)
+
+        if (newState != grabState)
         {
-            grabState = WIREGRABSTATE.NoEndsGrabbed;
+            grabState = newState;
             stateChanged = true;
         }
         
