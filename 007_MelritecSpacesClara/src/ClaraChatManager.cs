@@ -455,6 +455,7 @@ namespace Melritec.Spaces.Clara
             {
                 // Cleanup still runs when suppressed, but no error bubble is shown because the
                 // network side reports errors itself.
+                errorReporter.TryConsumeAIErrorSuppression();
                 FinishAILifecycle();
                 return;
             }
