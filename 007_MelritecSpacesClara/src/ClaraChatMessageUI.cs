@@ -48,6 +48,13 @@ namespace Melritec.Spaces.Clara
             ConfigureInputFieldForDisplay();
         }
 
+        private void OnEnable()
+        {
+            // A deferred height update cut short by deactivation is resumed here.
+            if (heightUpdatePending)
+                StartCoroutine(DeferredHeightUpdate());
+        }
+
         /// <summary>
         /// Forward scroll events to the parent ScrollRect so that scrolling
         /// works even when hovering over the message content.
