@@ -167,6 +167,11 @@ namespace Melritec.Spaces.Clara.Avatar
         public void ResumeAfterGrab(float delay)
         {
             grabResumeTimer = delay;
+            if (delay <= 0f && isGrabPaused)
+            {
+                isGrabPaused = false;
+                ResetAnchorToCurrent();
+            }
         }
 
         /// <summary>
@@ -491,12 +496,12 @@ namespace Melritec.Spaces.Clara.Avatar
                 // Bend the target around the player's personal space so the
                 // path does not pass through it.
                 targetPosition = ClaraObstacleAvoidance.AdjustPathAroundPlayer(
-                    transform.position, targetPosition, PlayerPosition, config);
+                    MovementPosition, targetPosition, PlayerPosition, config);
             }
 
             // Check for obstacles and adjust position if needed (always check during retreat)
             targetPosition = ClaraObstacleAvoidance.AvoidObstacles(
-                transform.position, targetPosition, config, playerTracker.SingleTarget, ref obstacleSlowdown);
+                MovementPosition, targetPosition, config, playerTracker.SingleTarget, ref obstacleSlowdown);
 
             MoveToTarget(targetPosition, retreatResult.IsRetreating);
 
@@ -915,7 +920,7 @@ namespace Melritec.Spaces.Clara.Avatar
         {
             if (!HasPlayerTarget) return false;
 
-            Vector3 toClara = transform.position - PlayerPosition;
+            Vector3 toClara = MovementPosition - PlayerPosition;
             toClara.y = 0;
 
             // Standing on the player horizontally counts as in view, so the out-of-view timer does
@@ -1183,7 +1188,7 @@ namespace Melritec.Spaces.Clara.Avatar
         private void ApplyStuckTeleportIfNeeded(Vector3 targetPosition)
         {
             ClaraStuckTeleporter.TeleportResult stuckResult = stuckTeleporter.CheckAndTeleport(
-                transform.position, targetPosition, PlayerPosition, PlayerForward, config,
+                MovementPosition, targetPosition, PlayerPosition, PlayerForward, config,
                 isInView, obstacleSlowdown);
 
             // When nothing teleports, the anchor and velocity are left untouched.
