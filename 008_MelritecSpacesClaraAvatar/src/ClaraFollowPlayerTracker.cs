@@ -49,12 +49,12 @@ namespace Melritec.Spaces.Clara.Avatar
         /// <summary>Multi-target list. Null when tracker is in Single mode.</summary>
         public IReadOnlyList<Transform> MultiTargets => multiTargets;
 
-        /// <summary>Sets the single target. Any Multi-target list is left in place.</summary>
+        /// <summary>Sets the single target and switches to Single mode, dropping any Multi-target list.</summary>
         public void SetSingle(Transform target)
         {
             singleTarget = target;
-            // Keep multiTargets intact — a smooth transition may be in progress,
-            // and the centroid blend needs the previous list to lerp from.
+            // Single mode: the centroid list no longer applies.
+            multiTargets = null;
         }
 
         /// <summary>
@@ -106,8 +106,7 @@ namespace Melritec.Spaces.Clara.Avatar
         /// </summary>
         public Vector3 GetPosition()
         {
-            // The Multi list wins over the single target, so SetSingle has no visible effect while
-            // a non-empty list is set.
+            // The Multi list wins over the single target while a non-empty list is set.
             if (multiTargets != null && multiTargets.Count > 0)
             {
                 return GetBlendedCentroid();
