@@ -61,11 +61,10 @@ namespace Melritec.Spaces.Clara.Avatar
             set
             {
                 suppressVisuals = value;
-                if (value)
+                if (value || currentState != ThinkingState.Idle)
                 {
-                    // Only hiding is applied at once. Clearing the flag leaves the spinner
-                    // inactive until the next state change, since Update skips nothing that would
-                    // reactivate it.
+                    // Hiding is applied at once. Clearing the flag during an active turn shows
+                    // the spinner again right away, since Update does not reactivate it.
                     ApplyState();
                 }
             }
