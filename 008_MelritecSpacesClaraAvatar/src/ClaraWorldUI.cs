@@ -208,7 +208,11 @@ namespace Melritec.Spaces.Clara.Avatar
 
             if (active)
             {
-                SubscribeToEvents();
+                // While disabled, OnEnable attaches the handlers when the component is enabled again
+                if (isActiveAndEnabled)
+                {
+                    SubscribeToEvents();
+                }
                 UpdateVisibility();
                 RepopulateFromHistory();
                 SyncPinToggleState();
