@@ -102,7 +102,8 @@ namespace Melritec.Spaces.Clara.STT
 
         private void Start()
         {
-            EnsureInternalSource();
+            if (externalProvider == null)
+                EnsureInternalSource();
         }
 
         /// <summary>
