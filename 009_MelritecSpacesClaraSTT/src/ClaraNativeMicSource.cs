@@ -112,6 +112,10 @@ namespace Melritec.Spaces.Clara.STT
 
             // The position must be read before Microphone.End, which ends the capture.
             int position = Microphone.GetPosition(recordingDevice);
+            // A full non-looping clip stops the device by itself and reports 0, so the whole clip
+            // counts as captured.
+            if (position <= 0 && recordingClip != null && !Microphone.IsRecording(recordingDevice))
+                position = recordingClip.samples;
             Microphone.End(recordingDevice);
             isRecording = false;
 
