@@ -115,14 +115,16 @@ namespace Melritec.Spaces.Clara.TTS {
     public void Clear() {
       // Stop any running coroutine
       if (playbackCoroutine != null) {
-        // Stopping the coroutine drops the current clip without firing OnClipFinished or
-        // destroying it; only clips still in the queue are destroyed below.
+        // Stopping the coroutine drops the current clip without firing OnClipFinished; it is
+        // destroyed below along with the clips still in the queue.
         StopCoroutine(playbackCoroutine);
         playbackCoroutine = null;
       }
 
       // Stop current audio
       if (audioSource != null && audioSource.isPlaying) audioSource.Stop();
+      // While the loop was running, the source holds the clip the loop dequeued and owned
+      if (isPlaying && audioSource != null && audioSource.clip != null) Destroy(audioSource.clip);
       
       // Clear all clips and free memory
       while (clipQueue.Count > 0) { 
