@@ -107,7 +107,10 @@ namespace Melritec.Spaces
 					// location, so the batch is recorded against that location.
 					Flush();
 				}
-				ClearInternal();
+				// With no old location, the cache holds only unpushed local writes; keep them so
+				// the next Flush pushes them against the new location.
+				if (!string.IsNullOrEmpty(CurrentLocationIdentifier))
+					ClearInternal();
 				// This assignment comes after the flush on purpose. Swapping the order would push
 				// the old location's changes against the new one.
 				CurrentLocationIdentifier = locationIdentifier;
@@ -130,8 +133,8 @@ namespace Melritec.Spaces
 				locationIdentifier,
 				(LearningRecord[] records) =>
 				{
-					// Populate the cache from Visor.
-					if (records != null)
+					// Populate the cache from Visor, only if still bound to the same location.
+					if (records != null && CurrentLocationIdentifier == locationIdentifier)
 					{
 						foreach (LearningRecord record in records)
 						{
