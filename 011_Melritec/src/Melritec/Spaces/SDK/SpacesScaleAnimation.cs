@@ -54,6 +54,7 @@ namespace Melritec.Spaces.SDK
 
             // Only the finished animation clears the flags; a stopped one leaves its flag, which
             // the next start clears.
+            isScalingDown = false;
             isScalingUp = true;
             StartCoroutine(ScalingAnimation(transform.localScale, this.big));
         }
@@ -69,6 +70,7 @@ namespace Melritec.Spaces.SDK
             if (this.isScalingUp)
                 StopAllCoroutines();
 
+            isScalingUp = false;
             isScalingDown = true;
             StartCoroutine(ScalingAnimation(transform.localScale, this.small));
         }
