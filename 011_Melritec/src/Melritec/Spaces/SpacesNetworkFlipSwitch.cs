@@ -102,8 +102,13 @@ namespace Melritec.Spaces
 		}
 		private void FlipDown()
 		{
-			isFlippedUp = false;
-			LocalToNetwork();
+			bool newValue = false;
+			// Skips the send when already down, so repeated down events do nothing.
+			if (newValue != isFlippedUp)
+			{
+				isFlippedUp = newValue;
+				LocalToNetwork();
+			}
 		}
 
 		public void OnAuthorityChanged()
