@@ -45,6 +45,12 @@ namespace Melritec.Spaces
             Setup();
         }
 
+        private void OnDisable()
+        {
+            // Coroutines stop when the object is disabled, so a pending re-snap cannot clear the flag itself.
+            _isResetting = false;
+        }
+
         /// <summary>
         /// Performs some initial setup on this object.
         /// </summary>
