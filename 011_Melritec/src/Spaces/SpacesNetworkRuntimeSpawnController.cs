@@ -136,6 +136,7 @@ namespace Spaces
             // look through all spawn controllers to find the one that has the spawnable
             foreach (SpacesNetworkRuntimeSpawnController spawnController in spawnControllers)
             {
+                if (spawnController.prefabTable == null) continue;
                 foreach (SpacesNetworkSpawnable spawnableInTable in spawnController.prefabTable.spacesNetworkSpawnables)
                 {
                     if (spawnableInTable.spawnableId == spawnableId)
