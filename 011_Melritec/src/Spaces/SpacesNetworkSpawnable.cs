@@ -44,6 +44,8 @@ namespace Spaces
         //Serializes as a string
         public void OnBeforeSerialize()
         {
+            if (spawnableId == Guid.Empty)
+                spawnableId = Guid.NewGuid();
             spawnableIdString = spawnableId.ToString();
         }
 
