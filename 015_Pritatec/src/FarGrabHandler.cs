@@ -45,6 +45,7 @@ namespace Pritatec
         private Quaternion m_InitialObjectRotation;
         private Transform m_FarGrabRbTransform;
         private Vector3 m_GrabLocalOffsetToHandle;
+        private bool m_RestoreNonKinematic;
 
         // Proxy  Far Grab
         private Transform m_ProxyTransform;
@@ -227,9 +228,10 @@ namespace Pritatec
 
             if (grabbable.connectedRigidbody != null && !grabbable.connectedRigidbody.isKinematic)
             {
-                // Made kinematic so physics does not fight the transform writes. Nothing here
+                // Made kinematic so physics does not fight the transform writes. EndFarGrab
                 // turns it back on after release.
                 grabbable.connectedRigidbody.isKinematic = true;
+                m_RestoreNonKinematic = true;
             }
         }
 
@@ -319,6 +321,10 @@ namespace Pritatec
                     if (grabbable != null)
                     {
                         grabbable.isFarGrabbed = false;
+                        if (m_RestoreNonKinematic && grabbable.connectedRigidbody != null)
+                        {
+                            grabbable.connectedRigidbody.isKinematic = false;
+                        }
                     }
                 }
                 else
@@ -334,6 +340,7 @@ namespace Pritatec
 
             m_FarGrabbedObject = null;
             m_FarGrabRbTransform = null;
+            m_RestoreNonKinematic = false;
             m_ProxyGrabPoint = null;
             m_FarInteractor.IsFarGrabActive = false;
             m_Controller.IsJoystickOverridden = false;
