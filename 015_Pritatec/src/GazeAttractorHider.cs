@@ -24,7 +24,7 @@ namespace Pritatec
 
         void Awake()
         {
-            if (Renderers == null)
+            if (Renderers == null || Renderers.Length == 0)
                 Renderers = GetComponentsInChildren<MeshRenderer>();
         }
 
