@@ -506,7 +506,7 @@ namespace Pritatec
                 // Without a preset pose, the body keeps its current offset from the far point or
                 // the hand, so it does not jump when grabbed.
                 deltaGrabPosition = rbToApplyForceOn.transform.position - (
-                    m_FarCursorAttachWorld.HasValue ? m_FarCursorAttachWorld.Value : interactor.transform.position);
+                    m_FarCursorAttachWorld.HasValue ? m_FarCursorAttachWorld.Value : interactor.attachTransform.position);
                 grabBodyRotation = rbToApplyForceOn.transform.rotation;
             }
 
@@ -924,7 +924,7 @@ namespace Pritatec
         private void OnReleaseSettingsForceAndNewton()
         {
             //If it's force grabbing, destroy the force grab gameobj created upon grab
-            if (useDynamicAttachPoint && grabType == GRAB_TYPE.FORCE)
+            if (useForceGrabReference && grabType == GRAB_TYPE.FORCE)
             {
                 UngrabNewForcegrab();
             }
