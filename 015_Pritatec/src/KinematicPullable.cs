@@ -116,11 +116,11 @@ namespace Pritatec
             initialGrabOffset = transform.position - _controller.attachTransform.position;
 
             // Calculate the initial grab position along the interaction direction
-            Vector3 worldDirection = transform.TransformDirection(pullDirectionLocal);
+            Vector3 worldDirection = transform.parent != null ? transform.parent.TransformDirection(pullDirectionLocal) : pullDirectionLocal;
             // Projects the controller-driven point onto the pull axis relative to the rest
             // position; this baseline is subtracted every frame so the object does not jump on
             // grab.
-            Vector3 offsetChange = interactor.attachTransform.position + initialGrabOffset - transform.parent.TransformPoint(initialPosition);
+            Vector3 offsetChange = interactor.attachTransform.position + initialGrabOffset - (transform.parent != null ? transform.parent.TransformPoint(initialPosition) : initialPosition);
             grabDistance = Vector3.Dot(offsetChange, worldDirection.normalized);
 
             // Track the current distance at the moment of grabbing
@@ -150,8 +150,8 @@ namespace Pritatec
         /// </summary>
         public override void GrabbedFixedUpdate()
         {
-            Vector3 worldDirection = transform.TransformDirection(pullDirectionLocal);
-            Vector3 offsetChange = interactor.attachTransform.position + initialGrabOffset - transform.parent.TransformPoint(initialPosition);
+            Vector3 worldDirection = transform.parent != null ? transform.parent.TransformDirection(pullDirectionLocal) : pullDirectionLocal;
+            Vector3 offsetChange = interactor.attachTransform.position + initialGrabOffset - (transform.parent != null ? transform.parent.TransformPoint(initialPosition) : initialPosition);
             // Example: with grabDistance 0.1, hand projection 0.3, sensitivity 1 and a start of
             // 0.2, the new distance is 0.4 before clamping.
             float newDistance = (Vector3.Dot(offsetChange, worldDirection.normalized) - grabDistance) * sensitivity + distanceAtGrabStart;
