@@ -298,7 +298,8 @@ namespace Pritatec
             {
                 // The first step found within flipAngle wins. If flipAngle is at least half the
                 // gap between two steps, the lower index takes the overlap.
-                if (CurrentStepId != i && Mathf.Abs(totalTurnedAngle - steps[i].angle) <= flipAngle)
+                float angleDiff = useLimits ? totalTurnedAngle - steps[i].angle : Mathf.DeltaAngle(totalTurnedAngle, steps[i].angle);
+                if (CurrentStepId != i && Mathf.Abs(angleDiff) <= flipAngle)
                 {
                     updateStep(i);
                     playAudio();
@@ -353,9 +354,9 @@ namespace Pritatec
         /// <returns>A vector perpendicular to the provided one.</returns>
         protected virtual Vector3 GetPerpendicularVector(Vector3 a)
         {
-            // Crossing with up fails when the axis is parallel to it, so forward is used then. An
-            // axis pointing straight down still gives a zero vector.
-            return a.normalized == Vector3.up ? Vector3.Cross(a, Vector3.forward) : Vector3.Cross(a, Vector3.up);
+            // Crossing with up fails when the axis is parallel to it, so forward is used then,
+            // whether the axis points straight up or straight down.
+            return (a.normalized == Vector3.up || a.normalized == Vector3.down) ? Vector3.Cross(a, Vector3.forward) : Vector3.Cross(a, Vector3.up);
         }
     }
 }
