@@ -166,8 +166,8 @@ namespace Pritatec
             localRotOnStart = transform.localRotation;
             // The limit rotations are fixed poses relative to the start, used to snap exactly when
             // a limit is reached.
-            localLowerLimitRot = Quaternion.AngleAxis(lowerLimit, GetRotationNormal(true)) * localRotOnStart;
-            localUpperLimitRot = Quaternion.AngleAxis(upperLimit, GetRotationNormal(true)) * localRotOnStart;
+            localLowerLimitRot = localRotOnStart * Quaternion.AngleAxis(lowerLimit, GetRotationNormal(true));
+            localUpperLimitRot = localRotOnStart * Quaternion.AngleAxis(upperLimit, GetRotationNormal(true));
             areRotationValuesSetup = true;
             ManageStates();
         }
@@ -205,9 +205,9 @@ namespace Pritatec
                         tempAngle = 0;
                     }
                 }
-                else if (isLowerAreaBlocked && totalTurnedAngle < lowerLimit * springDirectionThresholdToLowerLimit)
+                else if (isLowerAreaBlocked && totalTurnedAngle < lowerLimit + Mathf.Abs(upperLimit - lowerLimit) * springDirectionThresholdToLowerLimit)
                 {
-                    totalTurnedAngle = lowerLimit * springDirectionThresholdToLowerLimit;
+                    totalTurnedAngle = lowerLimit + Mathf.Abs(upperLimit - lowerLimit) * springDirectionThresholdToLowerLimit;
                     tempAngle = 0;
                 }
 
@@ -277,8 +277,8 @@ namespace Pritatec
             {
                 time += Time.deltaTime;
                 // Speed grows with the time since the spring started, so the spring speeds up. It
-                // also scales with frame time, so the result depends on frame rate.
-                changeAngle = springForce * time * (-1);
+                // step is scaled by frame time, so the result doesn't depend on frame rate.
+                changeAngle = springForce * time * Time.deltaTime * (-1);
                 totalTurnedAngle += changeAngle;
                 if (totalTurnedAngle < lowerLimit)
                 {
@@ -304,7 +304,7 @@ namespace Pritatec
             while (totalTurnedAngle < upperLimit)
             {
                 time += Time.deltaTime;
-                changeAngle = springForce * time;
+                changeAngle = springForce * time * Time.deltaTime;
                 totalTurnedAngle += changeAngle;
                 if (totalTurnedAngle > upperLimit)
                 {
@@ -406,17 +406,17 @@ namespace Pritatec
         /// <param name="setToUpperLimit">Whether to set it to upper (true) or lower (false) limit.</param>
         public void SetToLimit(bool setToUpperLimit)
         {
+            if (IsGrabbed)
+            {
+                // Releasing first makes sure the hand no longer sets the angle. A spring that
+                // OnRelease starts is stopped by the check below.
+                OnRelease();
+            }
+
             if (springRoutine != null)
             {
                 StopCoroutine(springRoutine);
                 springRoutine = null;
-            }
-
-            if (IsGrabbed)
-            {
-                // Releasing first makes sure the hand no longer sets the angle. OnRelease may
-                // start a spring after the check above has already stopped one.
-                OnRelease();
             }
 
             if (setToUpperLimit)
