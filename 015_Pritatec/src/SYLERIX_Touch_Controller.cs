@@ -368,6 +368,12 @@ namespace Pritatec
                     mouseButtonUp = false;
                 }
             }
+            else
+            {
+                mouseButton = false;
+                mouseButtonDown = false;
+                mouseButtonUp = false;
+            }
 
             // A finger can only go down with nothing held, because release runs on every up and
             // when the touch disappears. Reaching the else branch means that sequence was broken.
@@ -483,7 +489,7 @@ namespace Pritatec
                 // object stops in front of scene geometry instead of passing into it.
                 var boxcastHitsCount = Physics.BoxCastNonAlloc(
                     ray.origin + (grabbedBaseGrabbable.transform.TransformVector(-grabbableAttachPoint + grabbedObjectBounds.center)),
-                    grabbedObjectBounds.extents,
+                    Vector3.Scale(grabbedObjectBounds.extents, grabbedBaseGrabbable.transform.lossyScale),
                     ray.direction,
                     hitBuffer,
                     grabbedBaseGrabbable.transform.rotation,
