@@ -386,8 +386,8 @@ namespace Pritatec
 
 		private Snappable GetSnappableFromCollider(Collider other)
 		{
-			return other.GetComponent<Snappable>()
-				   ?? other.GetComponentInParent<Snappable>();
+			Snappable snappable = other.GetComponent<Snappable>();
+			return snappable != null ? snappable : other.GetComponentInParent<Snappable>();
 		}
 
 		private bool IsOnValidLayer(Collider other)
@@ -485,6 +485,7 @@ namespace Pritatec
 			{
 				Debug.LogWarning("There is already an object in this Snapfield - replacing it!", snappedObject);
 				ReleaseObject();
+				prevSnappedObject.Grabbable.OnReleasedEvent.RemoveListener(SnapObject);
 			}
 			if (snappedObject != null && snappedObject == snappable)
 			{
