@@ -164,7 +164,7 @@ namespace Pritatec
 		{
 			if (currentTouchedSnapfield != null)
 			{
-				Debug.DrawLine(grabbable.transform.position, currentTouchedSnapfield.transform.position, Color.magenta);
+				Debug.DrawLine(Grabbable.transform.position, currentTouchedSnapfield.transform.position, Color.magenta);
 			}
 		}
 
