@@ -128,6 +128,7 @@ namespace Pritatec
         }
 
         visibleCurve = curvePoints;
+        if (destinationTeleportSpot != null) System.Array.Resize(ref visibleCurve, endPoint + 1);
 
         // This may cut visibleCurve at the first obstacle and clear the destination.
         hitsSomething = DetectHit(pritatec_controller, ref visibleCurve, ref destinationTeleportSpot, rayCastLayerMask);
@@ -136,7 +137,7 @@ namespace Pritatec
         {
             List<Vector3> temp = new List<Vector3>();
             float f = 0.000100f;
-            float length = (endPoint * plottingStepSize);
+            float length = (Mathf.Max(endPoint, 1) * plottingStepSize);
             // The offset at sample i is (Position − hit) × i² × 0.0001 / length², with length =
             // endPoint × 0.01. So the last sample moves by exactly Position − hit and ends on the
             // spot centre, and the halfway sample moves a quarter of that.
