@@ -425,7 +425,7 @@ namespace Pritatec.Teleporter
             // below turns the head onto forward.
             float snapAngle = Vector3.SignedAngle(forward, playerCamera.transform.forward, Vector3.up); //figures out the angle between the spot facing forward and the camera's facing forward
             playArea.RotateAround(pos, Vector3.up, -snapAngle);
-            playArea.RotateAround(pos + diffFromCenter, Vector3.up, destinationAngle); //this is for rotating the player with the transform
+            playArea.RotateAround(pos, Vector3.up, destinationAngle); //this is for rotating the player with the transform
 
 
             if (roomShapeInstance != null)
@@ -678,7 +678,7 @@ namespace Pritatec.Teleporter
         /// </summary>
         private bool IsGoodSpot(RaycastHit hit)
         {
-            if (hit.transform == null && destinationResult == null)
+            if (hit.transform == null)
             {
                 teleportHighlightInstance.gameObject.SetActive(false);
                 return false;
@@ -746,7 +746,9 @@ namespace Pritatec.Teleporter
                 spot.onDeactivateTeleportBeam?.Invoke();
             }
 
-            if (goodSpot)
+            // goodSpot keeps its last value after the arc is gone, so it only counts while an arc
+            // is shown.
+            if (goodSpot && teleportActive)
             {
                 // The ghost room position is passed on, but MoveToTarget recomputes from
                 // destination; it is only reported through OnTeleportEnd.
@@ -941,9 +943,8 @@ namespace Pritatec.Teleporter
                 newPosition.y = 0;
             }
             playArea.position = newPosition;
-            // Vector3.Angle is unsigned, so this always turns the same way whichever side the
-            // point faces.
-            float d2 = Vector3.Angle(p.destination.transform.forward, playerCamera.transform.forward);
+            // Signed yaw about world up, so the turn follows whichever side the point faces.
+            float d2 = Vector3.SignedAngle(p.destination.transform.forward, playerCamera.transform.forward, Vector3.up);
             playArea.RotateAround(playerCamera.transform.position, Vector3.up, -d2);
             playArea.RotateAround(newPosition, Vector3.up, destinationAngle);
 
