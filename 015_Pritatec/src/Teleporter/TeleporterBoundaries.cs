@@ -124,7 +124,7 @@ namespace Pritatec.Teleporter
         public Collider[] GetExcludeColliders()
         {
             // if nothing's cached (i.e. this is the first time we're finding it in the scene), we need to add any possible child colliders
-            if (transform.childCount > 0 && excludeBoundaryCollidersCached == null)
+            if ((transform.childCount > 0 || (AdditionalColliders != null && AdditionalColliders.Length > 0)) && excludeBoundaryCollidersCached == null)
             {
                 // We add any additonal collider inside a list
                 System.Collections.Generic.List<Collider> additionalExcludeColliders = new System.Collections.Generic.List<Collider>();
