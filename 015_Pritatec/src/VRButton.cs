@@ -180,6 +180,7 @@ namespace Pritatec
 			m_FarPressures.Clear();
 
 			StopAllCoroutines();
+			springBehaviourRoutine = null;
 			ToDisabledColorAndSprite();
 		}
 
@@ -463,11 +464,12 @@ namespace Pritatec
 			else
 			{
 				isClicked = false;
+				registeredColliders.Clear();
 				ToDisabledColorAndSprite();
 				CurrentButtonHeight = 0;
 			}
 
-			if (touchSpriteTransform == null)
+			if (touchSpriteTransform == null && touchSpriteRenderer != null)
 			{
 				touchSpriteTransform = touchSpriteRenderer.transform;
 			}
