@@ -146,9 +146,9 @@ namespace Pritatec
 			if( UnityEngine.XR.Management.XRGeneralSettings.Instance.Manager.activeLoader == null )
 			{
 				UnityEngine.XR.Management.XRGeneralSettings.Instance.Manager.InitializeLoaderSync();
-				// This waits frames until a loader becomes active. If initialisation never
-				// succeeds, the loop never ends and the failure branch below is not reached.
-				while( UnityEngine.XR.Management.XRGeneralSettings.Instance.Manager.activeLoader == null )
+				// Initialisation is synchronous. If no loader became active, one frame passes
+				// and the failure branch below reports it.
+				if( UnityEngine.XR.Management.XRGeneralSettings.Instance.Manager.activeLoader == null )
 				{
 					yield return null;
 				}
