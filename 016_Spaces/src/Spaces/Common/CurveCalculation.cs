@@ -90,7 +90,7 @@ namespace Spaces.Common
             // Distance is normalised by maxSegmentsLength; for example with 5 to 50 segments and
             // length 1, a distance of 0.5 without a curve gives 27 segments, and anything beyond 1
             // gives 50.
-            if (segmentsCurve != null)
+            if (segmentsCurve != null && segmentsCurve.length > 0)
                 segments = (int)Mathf.Lerp(minSegments, maxSegments, segmentsCurve.Evaluate(anchorDistance / maxSegmentsLength));
             else
                 segments = (int)Mathf.Lerp(minSegments, maxSegments, anchorDistance / maxSegmentsLength);
