@@ -44,7 +44,10 @@ public class DrawCable : MonoBehaviour
             return;
         }
 
-        positions = new Vector3[]{};
+        if (positions == null)
+        {
+            positions = new Vector3[]{};
+        }
         
         line = gameObject.AddComponent<LineRenderer>();
 
