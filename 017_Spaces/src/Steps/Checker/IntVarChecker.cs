@@ -66,10 +66,10 @@ namespace Spaces.Steps.Checker
                 case IntConditionTypes.InBetween:
                     return variable.Value >= minRequiredValue && !(variable.Value > maxRequiredValue);
 
-                // Inclusive as well, so min and max satisfy both InBetween and OutsideOf, e.g. 1
+                // Exclusive, so min and max satisfy only InBetween, not OutsideOf, e.g. 1
                 // with the default range.
                 case IntConditionTypes.OutsideOf:
-                    return variable.Value <= minRequiredValue || !(variable.Value < maxRequiredValue);
+                    return variable.Value < minRequiredValue || variable.Value > maxRequiredValue;
 
                 default:
                     return false;
