@@ -254,7 +254,7 @@ namespace Spaces.Demo
 
             // Without state authority the shared value cannot be written here, so the authority is
             // asked to release and its change comes back through SnappedObjectSync.
-            if(!Object.HasStateAuthority)
+            if(Object != null && !Object.HasStateAuthority)
             {
                 // network RPC - request for state authority (could be also done directly)
                 RPC_Release();
@@ -264,7 +264,8 @@ namespace Spaces.Demo
                 // state authority - local event for release
                 OnItemRemoved?.Invoke();
                 // Fusion Networking Support - send network message to others
-                SyncOnItemReleased();
+                if (Object != null)
+                    SyncOnItemReleased();
             }
         }
 
@@ -325,6 +326,7 @@ namespace Spaces.Demo
                 return;
             }
             
+            snappedObject = i.GetComponent<Grabbable>();
             SnapObject(null, i);
         }
 
@@ -379,7 +381,19 @@ namespace Spaces.Demo
             // Zero is the "nothing snapped" value written by SyncOnItemReleased.
             if (SnappedObjectSync.Raw == 0) // nullptr
             {
-                ReleaseObject(null, null);
+                // The release was already done by the authority; only clear the local hold here.
+                if (isItemInPlace && snappedObject != null)
+                {
+                    snappedObject.OnGrabbed -= ReleaseObject;
+                    if (positioningRoutine != null)
+                    {
+                        StopCoroutine(positioningRoutine);
+                        positioningRoutine = null;
+                    }
+                    isItemInPlace = false;
+                    justReleased = true;
+                    holdInPlace = false;
+                }
                 snappedNetworkObject = null;
                 return;
             }
