@@ -44,7 +44,10 @@ namespace Spaces.Fusion
     {
       if (!SpacesConfig.OfflineMode && Object != null && !Object.HasStateAuthority)
       {
-        Debug.Log("Rigidbody is kinematic: " + grabbable.connectedRigidbody.isKinematic);
+        if (grabbable.connectedRigidbody != null)
+        {
+          Debug.Log("Rigidbody is kinematic: " + grabbable.connectedRigidbody.isKinematic);
+        }
         Object.RequestStateAuthority();
         requestOwnershipTime = Time.time;
         Debug.Log("NetworkGrabbableFusion: Requested Ownership.", this);
