@@ -907,7 +907,7 @@ namespace HutongGames.PlayMaker.Actions
         protected bool conditionWasMetOnce;
         /// <summary>
         /// The cache is static, so it is shared by every check in every FSM. It holds one combined
-        /// result per FSM-and-state name for the current frame.
+        /// result per FSM owner, FSM name and state name for the current frame.
         /// </summary>
         protected static Dictionary<string, bool> currentFrameCache = new Dictionary<string, bool>();
         protected static int lastFrameCount = -1;
@@ -1010,14 +1010,15 @@ namespace HutongGames.PlayMaker.Actions
             }
 
             // Check if the calculation for the curent frame is already done
-            if (currentFrameCache.TryGetValue(State.Fsm.Name + State.Name, out var result))
+            var cacheKey = State.Fsm.GameObject.GetInstanceID() + "/" + State.Fsm.Name + "/" + State.Name;
+            if (currentFrameCache.TryGetValue(cacheKey, out var result))
             {
                 return result;
             }
 
             var conditionMet = AreAllRequiredConditionsMet();
 
-            currentFrameCache[State.Fsm.Name + State.Name] = conditionMet;
+            currentFrameCache[cacheKey] = conditionMet;
 
             return conditionMet;
         }
