@@ -129,9 +129,12 @@ namespace Melritec.Spaces.Common.Playmaker
             // the restart see IsResetting as true.
             _isResetting = true;
 
-            // The FSM is fetched every time here, so a reset always acts on the PlayMakerFSM on
-            // this GameObject, not on one assigned in the inspector.
-            fsm = GetComponent<PlayMakerFSM>();
+            // The FSM is fetched here only when none is set, so a reset acts on the same
+            // PlayMakerFSM as the other calls, including one assigned in the inspector.
+            if (fsm == null)
+            {
+                fsm = GetComponent<PlayMakerFSM>();
+            }
             // Stopping before starting returns the machine to its start state instead of leaving
             // it in its current one.
             fsm.Fsm.Stop();
