@@ -56,7 +56,7 @@ namespace Melritec.Spaces.Emote
                     transform.LookAt(mainCam.transform, Vector3.up); 
                     // Spin is applied after LookAt, because LookAt overwrites the whole rotation
                     // each frame.
-                    transform.Rotate(transform.forward,  zRotationOverLifetime.Evaluate(evaluationPos));
+                    transform.Rotate(transform.forward,  zRotationOverLifetime.Evaluate(evaluationPos), Space.World);
                 }   
             }
             else
