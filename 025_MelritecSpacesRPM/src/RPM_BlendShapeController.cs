@@ -123,8 +123,8 @@ namespace Melritec.Spaces.RPM
             // defaults the eyes close at t=4, reopen at t=4.2, and close again at t=8.
             if (eyesAreOpen && Time.time >= lastTimeBlinked + blinkInterval)
             {
-                // Weight 1 means closed, even though the method is named for open eyes.
-                SetOpenEyesValue(1);
+                // Weight 100 means closed, even though the method is named for open eyes.
+                SetOpenEyesValue(100);
                 eyesAreOpen = false;
                 lastTimeBlinked = Time.time;
             }
@@ -136,7 +136,7 @@ namespace Melritec.Spaces.RPM
         }
 
         /// <summary>
-        /// Value is passed straight to SetBlendShapeWeight, on the same scale as the 0 and 1 used
+        /// Value is passed straight to SetBlendShapeWeight, on the same scale as the 0 and 100 used
         /// above.
         /// </summary>
         private void SetOpenEyesValue(float value)
