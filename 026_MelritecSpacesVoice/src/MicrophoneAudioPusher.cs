@@ -366,7 +366,7 @@ namespace Melritec.Spaces.Voice
                 captureCoroutine = null;
             }
 
-            if (micClip != null && !string.IsNullOrEmpty(micDevice))
+            if (micClip != null)
             {
                 Microphone.End(micDevice);
                 Debug.Log($"[MicrophoneAudioPusher] Microphone.End('{micDevice}')");
