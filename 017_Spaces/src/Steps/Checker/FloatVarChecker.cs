@@ -103,9 +103,9 @@ namespace Spaces.Steps.Checker
                 case FloatConditionTypes.InBetween:
                     return variable.Value >= minRequiredValue && variable.Value <= maxRequiredValue;
 
-                // Also inclusive, so the bounds themselves count as both inside and outside.
+                // Exclusive, so the bounds themselves count only as inside.
                 case FloatConditionTypes.OutsideOf:
-                    return variable.Value <= minRequiredValue || variable.Value >= maxRequiredValue;
+                    return variable.Value < minRequiredValue || variable.Value > maxRequiredValue;
 
                 default:
                     return false;
