@@ -85,7 +85,7 @@ namespace Spaces.Tests
             var flat = Cable(Vector3.zero, new Vector3(2, 0, 0), new AnimationCurve());
             var noCurve = Cable(Vector3.zero, new Vector3(0.5f, 0, 0), null);
             Engine.Step(1);
-            Assert.Equal(6, Line(flat).Length);
+            Assert.Equal(51, Line(flat).Length);
             Assert.Equal(28, Line(noCurve).Length);
 
             var before = Line(flat);
