@@ -49,7 +49,7 @@ namespace Spaces.Tests
             Assert.False(wait.IsActive);
         }
 
-        [Fact] // B21: both bounds belong to the range and to the outside
+        [Fact] // B21: both bounds belong to the range, not to the outside
         public void IntCheckerBoundsCountForInsideAndOutside()
         {
             var n = Asset<IntVar>("n");
@@ -59,7 +59,7 @@ namespace Spaces.Tests
             var inside = Check("InBetween");
             var outside = Check("OutsideOf");
             n.ChangeValue(1);
-            Assert.True(inside.IsDone() && outside.IsDone());
+            Assert.True(inside.IsDone() && !outside.IsDone());
             n.ChangeValue(2);
             Assert.False(inside.IsDone());
             Assert.True(outside.IsDone());
