@@ -39,8 +39,8 @@ namespace Spaces.Tests
             Assert.Equal(0.5f, emote.transform.localScale.x, 1);
             Assert.Equal(2f, emote.transform.localPosition.y, 1);
             Assert.True(emote.transform.forward.z < -0.9f); // faces the camera
-            // the spin axis (the world forward) is taken in the emote's own space, where it is its back: -45 degrees about its forward
-            Assert.InRange(Vector3.SignedAngle(Vector3.up, emote.transform.up, emote.transform.forward), -46f, -44.5f);
+            // the spin turns about the emote's own facing direction: 45 degrees about its forward
+            Assert.InRange(Vector3.SignedAngle(Vector3.up, emote.transform.up, emote.transform.forward), 44.5f, 46f);
             Engine.Wait(2.6f);
             Assert.True(emote == null);
         }
