@@ -124,17 +124,17 @@ namespace Spaces.Tests
             Engine.Wait(3.98f);
             Assert.Equal("0/0", Eyes());
             Engine.Wait(0.02f);
-            Assert.Equal("1/1", Eyes()); // weight 1 on the mesh's weight scale
+            Assert.Equal("100/100", Eyes()); // fully closed on the mesh's 0..100 weight scale
             Engine.Wait(0.18f);
-            Assert.Equal("1/1", Eyes());
+            Assert.Equal("100/100", Eyes());
             Engine.Wait(0.02f);
             Assert.Equal("0/0", Eyes());
             Engine.Wait(3.8f);
-            Assert.Equal("1/1", Eyes());
+            Assert.Equal("100/100", Eyes());
 
             blinks.SetMouthOpenValue(0.5f);
             Assert.Equal(0.5f, mesh.GetBlendShapeWeight(0));
-            Assert.Equal(1f, blinks.GetBlendshapeWeight(RPM_BlendShapeController.BlendShapeTag.EYELEFTCLOSED));
+            Assert.Equal(100f, blinks.GetBlendshapeWeight(RPM_BlendShapeController.BlendShapeTag.EYELEFTCLOSED));
             blinks.enabled = false;
             Assert.Equal("0/0", Eyes());
             Assert.Empty(Logs);
