@@ -114,6 +114,25 @@ print plug.Grabbable.IsGrabbed");
             Assert.Equal(0u, Get<NetworkId>(snap, "SnappedObjectSync").Raw);
         }
 
+        [Fact] // D15: offline, without a spawned network object, an item snapped from outside is placed and released again
+        public void OfflineNetworkSnapFieldSnapsAnItemFromOutsideAndReleasesIt()
+        {
+            Engine.BeginLoad();
+            var snap = new GameObject("field").AddComponent<NetworkSnapField>();
+            var ball = new GameObject("ball");
+            var grabbable = ball.AddComponent<Grabbable>();
+            grabbable.connectedRigidbody = ball.AddComponent<Rigidbody>();
+            Engine.EndLoad();
+            int removed = 0;
+            snap.OnItemRemoved.AddListener(() => removed++);
+
+            snap.ExtSnapObject(grabbable);
+            Assert.True(snap.IsItemInPlace);
+            snap.ExtReleaseObject();
+            Assert.False(snap.IsItemInPlace);
+            Assert.Equal(1, removed);
+        }
+
         [Fact] // A6, D16 through Host: a BoolVar listed in a NetworkVarSyncer is mirrored into the syncer's networked array
         public void ListedBoolVarIsMirroredIntoTheNetworkedArrayFromHost()
         {
