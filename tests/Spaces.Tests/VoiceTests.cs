@@ -51,6 +51,7 @@ namespace Spaces.Tests
             Assert.True(pusher.IsCapturing);
             pusher.Shutdown();
             Assert.False(pusher.IsCapturing);
+            Assert.False(Microphone.IsRecording(null));
         }
 
         [Fact]
