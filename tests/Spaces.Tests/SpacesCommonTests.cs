@@ -99,6 +99,15 @@ namespace Spaces.Tests
             Assert.Equal(3f, CurveCalculation.CalculateCurveLength(new[] { Vector3.zero, Vector3.right, 2 * Vector3.right, 3 * Vector3.right }, 4), 4);
         }
 
+        [Fact]
+        public void CablePositionsSetBeforeStartAreDrawn()
+        {
+            var draw = new GameObject("cable").AddComponent<DrawCable>();
+            draw.SetPositions(new[] { Vector3.zero, Vector3.up, Vector3.right });
+            draw.UpdateCable();
+            Assert.Equal(new[] { Vector3.zero, Vector3.up, Vector3.right }, Line(draw));
+        }
+
         [Fact] // B12
         public void LongCableAddsASegmentWhenAnEndIsPulledAwayAndCollapsesWhenTheEndsMeet()
         {
