@@ -406,6 +406,13 @@ print voiceChat.Recorder.IsCurrentlyTransmitting");
             Assert.False(recorder.TransmitEnabled);
             muted.ChangeValue(false);
             Assert.True(recorder.TransmitEnabled);
+            muted.ChangeValue(true);
+            muted.ChangeValue(false); // unmuted again within the delay: the voice is sent again, not silence
+            Engine.Wait(0.12f);
+            Assert.True(recorder.TransmitEnabled);
+            var pusher = (Melritec.Spaces.Voice.MicrophoneAudioPusher)typeof(ClaraVoiceChatCoordinator)
+                .GetField("micPusher", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(coordinator);
+            Assert.False(pusher.SuppressAudio);
 
             coordinator.StartRecording(16000, 20);
             Engine.Wait(0.1f);
