@@ -139,6 +139,33 @@ step 2");
         }
 
         [Fact] // F10 rules
+        public void ComingBackBeforeTheAnswerIsHandedOnShowsEveryMessageOnce()
+        {
+            Host(ZoneScene() + @"
+set LocalPlayerHead.Transform.localPosition 10,1.6,0
+step 2");
+            var zone = ZoneObject;
+            var head = GameObject.Find("LocalPlayerHead").transform;
+            var chat = Find<ClaraChatManager>();
+            chat.SubmitMessage("Eins");
+            Engine.StepUntil(() => zone.IsResponding, 2f, 5);
+            head.position = Vector3.zero;
+            Engine.Step(2);
+            head.position = new Vector3(10, 1.6f, 0); // back while she still answers
+            Assert.True(StepUntil(() => !zone.IsResponding));
+            var welcome = ClaraStrings.Get("Clara.Chat.Welcome");
+            Assert.Equal(new[] { welcome, "Eins", "Du hast „Eins“ gesagt." }, Bubbles());
+
+            chat.SubmitMessage("Zwei");
+            Engine.StepUntil(() => zone.IsResponding, 2f, 5);
+            head.position = Vector3.zero;
+            Assert.True(StepUntil(() => !zone.IsResponding)); // answered while she still speaks it
+            head.position = new Vector3(10, 1.6f, 0);
+            Engine.Step(2);
+            Assert.Equal(new[] { "Eins", "Du hast „Eins“ gesagt.", "Zwei", "Du hast „Zwei“ gesagt. Wir haben schon 2 Nachrichten gewechselt." }, Bubbles());
+        }
+
+        [Fact] // F10 rules
         public void ZoneIdsFitTheNetworkedStringAndAZoneTriggerNeedsItsZone()
         {
             var registry = new StationaryClaraZoneRegistry();
