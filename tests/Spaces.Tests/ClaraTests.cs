@@ -126,6 +126,29 @@ print chat/messageInputField.TMP_InputField.text");
         }
 
         [Fact]
+        public void ALimitHitWhileTheZoneAnswersDoesNotSwallowALaterError()
+        {
+            using var server = new GatewayServer("--Gateway:Limit=1");
+            BuildScene(server.Url);
+            var chat = Find<ClaraChatManager>();
+            var ai = Find<ClaraAIService>();
+            chat.SubmitMessage("Eins");
+            Assert.True(StepUntil(() => !chat.IsConversationActive));
+            bool failed = false;
+            ai.OnError += e => failed = true;
+            chat.SuppressAIProcessing = true; // a zone's Clara answers, so the bridge asks for her
+            ai.ProcessMessage("Zwei");
+            Assert.True(StepUntil(() => failed));
+            chat.SuppressAIProcessing = false;
+
+            server.Dispose(); // the gateway is gone: a real error
+            chat.SubmitMessage("Drei");
+            Assert.True(StepUntil(() => !chat.IsConversationActive));
+            Assert.StartsWith("Entschuldigung, das hat nicht geklappt", Bubbles().Last());
+            Assert.True(Get<bool>(Find<ClaraChatUI>(), "isSendingEnabled"));
+        }
+
+        [Fact]
         public void GatewayFailuresAreReportedInTheChat()
         {
             // No key configured: the client refuses to send.
