@@ -407,6 +407,13 @@ click clara down"));
             Head.position = new Vector3(0, 1.6f, -1.5f);
             Engine.Wait(2f);
             Assert.InRange(Flat(clara.transform.position, dropped), 0f, 0.15f); // the drop spot is her new anchor
+
+            var follow = clara.GetComponent<ClaraFollowBehavior>();
+            follow.PauseForGrab();
+            follow.ResumeAfterGrab(0f); // released with no rest: she follows again at once
+            Head.position = new Vector3(0, 1.6f, -4f);
+            Engine.Wait(2f);
+            Assert.True(Flat(clara.transform.position, dropped) > 1f);
         }
     
         /// <summary>The texts of the avatar's speech bubbles, oldest first.</summary>
