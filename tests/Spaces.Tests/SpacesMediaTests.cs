@@ -271,7 +271,7 @@ set wall/screen.MediaWallController.linkButton wall/screen/link
             Assert.Equal("https://example.com", wo.mediaWallURLs[0]);
             Assert.Contains("Warning: URL for Image 1 was automatically corrected from 'example.com\n' to 'https://example.com'", Logs);
             Assert.Equal("https://example.com", Find<UILinkButton>().url);
-            Assert.Equal("www.x.de", new MediaItem("i", "www.x.de").GetValidatedUrl());
+            Assert.Equal("https://www.x.de", new MediaItem("i", "www.x.de").GetValidatedUrl());
 
             wo.Object.ReleaseStateAuthority(); // someone else held the wall: clearing asks for authority and waits for it
             wall.ResetMediaList();
