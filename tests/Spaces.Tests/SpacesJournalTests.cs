@@ -67,6 +67,7 @@ call journal.JournalController.SetTitle Day1
 call journal.JournalController.AddImageFieldOnTop
 print journal/mediaBrowser
 call journal.JournalController.SetImageContent {id}
+call journal.JournalController.CloseMediaBrowser
 wait 0.5
 print journal/contentParent/#0/picture.RectTransform.sizeDelta
 call journal.JournalController.ToggleJournal
@@ -75,7 +76,7 @@ call StandaloneFileBrowser.SelectedPaths.Enqueue {pdf}
 call journal.JournalController.DownloadPDF
 wait 1
 ");
-            Assert.Contains("journal/mediaBrowser: active", output);
+            Assert.Contains("journal/mediaBrowser: active", output); // closed again while the image still loads
             Assert.Contains("journal/contentParent/#0/picture.RectTransform.sizeDelta = (400, 200)", output); // a 4×2 image at width 400
             string json = Server.Store.Journals.Values.Single().JSON;
             Assert.Equal("{\"title\":\"Day1\",\"entries\":[{\"type\":\"image\",\"content\":\"" + id + "\"},{\"type\":\"text\",\"content\":\"Met the team\"}]}",
