@@ -133,7 +133,7 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
         [Fact] // H8 through Host: an image medium is placed and shown at its aspect; a PDF is saved; participants may not place
         public void MediumButtonPlacesAnImageAndSavesAPdfFromHost()
         {
-            Host(Workspace(MediaScene) + "call LocalPlayer.set_HasLoggedIn true");
+            Host(Workspace(MediaScene + "new confirm ConfirmDialog\nset menu/library.MediaListManager.confirmDialog confirm") + "call LocalPlayer.set_HasLoggedIn true");
             Upload(Bytes(Poster), ".png", "poster.png");
             Upload(Encoding.ASCII.GetBytes("%PDF-1.4 plan"), ".pdf", "plan.pdf");
             Buttons(2);
@@ -145,6 +145,9 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
             Assert.Equal(4, quad.material.mainTexture.width);
             Assert.Equal("%PDF-1.4 plan", File.ReadAllText(saveAs));
             File.Delete(saveAs);
+
+            Host("click menu/library/#0/button/accessChangeButton\nset confirm/dropdown.TMP_Dropdown.value 1\nclick confirm/confirmButton\nwait 0.5"); // the owner shares the image with the team
+            Assert.True(Server.Store.Media.Single(m => m.name == "poster.png").is_public);
 
             LocalPlayer.Instance.SetLocalAppUser(new Melritec.Spaces.Platform.SpacesPlatformClient.AppUser
                 { uuid = "p1", event_user = new Melritec.Spaces.Platform.SpacesPlatformClient.EventUser { event_role = "participant" } });
