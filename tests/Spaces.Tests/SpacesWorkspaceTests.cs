@@ -303,6 +303,15 @@ print Chair.Grabbable.IsInteractable
             Assert.False(row.GetComponent<UnityEngine.UI.Image>().enabled);
         }
 
+        [Fact] // H6: the game modes started before the session's runner existed still leave edit mode
+        public void EditModeIsLeftWhenTheRunnerCameAfterTheGameModes()
+        {
+            Host(Workspace("step"));
+            GamemodeManager.Instance.ChangeGamemode(GamemodeManager.Gamemode.Edit);
+            GamemodeManager.Instance.DisableEditMode();
+            Assert.Equal(GamemodeManager.Gamemode.Default, GamemodeManager.Instance.gameMode);
+        }
+
         [Fact] // H6: the editor's scaling and the colour property are kept on the workspace object
         public void ScaleAndColourEditsAreKeptOnTheWorkspaceObject()
         {
