@@ -212,7 +212,11 @@ namespace Melritec.Spaces.RPM
             {
                 Vector3 pos = new Vector3(0, -0.2f, 0.1f);
                 interactionVisualsInstance.transform.localPosition = pos;
-                interactionParticles.SetActive(false);
+                SetupParticles();
+                if ((interactionParticles != null))
+                {
+                    interactionParticles.SetActive(false);
+                }
                 trail.gameObject.SetActive(false);
             }
             else
