@@ -113,7 +113,7 @@ namespace Melritec.Spaces.RPM
         /// </summary>
         public void SwitchFlightMode(bool toFlight)
         {
-            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView)
+            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView && toFlight != (bool)isFlightMode)
             {
                 PlayerViewChanger.Instance.ToggleCameraZoom();
                 PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
