@@ -243,7 +243,7 @@ namespace Melritec.Spaces.RPM
             if (armature == null) return;
             
             // The current head material is stored first so DisableFlightVisuals can restore it.
-            defaultMaterial = renderer.material;
+            if (defaultMaterial == null) defaultMaterial = renderer.material;
             renderer.material = flightCamHeadMaterial;
             
             // The head is moved out of the armature before the armature is scaled to zero, so only
@@ -323,6 +323,7 @@ namespace Melritec.Spaces.RPM
             head = args.Avatar.transform.FindChildRecursive("Head");
             neck = head.parent;
             renderer = args.Avatar.GetMeshRenderer(MeshType.HeadMesh);
+            defaultMaterial = null;
             
             trail.gameObject.SetActive(false);
             
