@@ -337,7 +337,14 @@ namespace Melritec.Spaces.RPM
             
             gender = args.Metadata.OutfitGender;
             
-            animator.runtimeAnimatorController =  args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M : animController_F;
+            if (HasInputAuthority || isFirstPerson)
+            {
+                animator.runtimeAnimatorController =  args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M : animController_F;
+            }
+            else
+            {
+                animator.runtimeAnimatorController =  args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M_3P : animController_F_3P;
+            }
             animator.applyRootMotion = false;
            localCharacterController =  FindObjectOfType<CharacterController>();
             armIK = args.Avatar.GetComponent<ArmIK>();
