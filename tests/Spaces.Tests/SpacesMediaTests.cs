@@ -183,6 +183,13 @@ set thumbs.ThumbnailCreator.delay 0.1
             Engine.StepUntil(() => made != null, 5f);
             Assert.False(made);
             Assert.Contains("Error: Could not retrieve url, abort thumbnail creation.", Logs);
+
+            made = null; // model bytes that are no GLB: no thumbnail, and the load object is cleared
+            Find<ThumbnailCreator>().CreateNewThumbnail(null, System.Text.Encoding.ASCII.GetBytes("not a model file"), "broken").ContinueWith(ok => made = ok);
+            Engine.StepUntil(() => made != null, 5f);
+            Engine.Step(1);
+            Assert.False(made);
+            Assert.Null(GameObject.Find("broken"));
         }
 
         [Fact] // H14: the countdown blinks, then the main camera's picture is uploaded as a dated JPG
