@@ -52,6 +52,29 @@ call shared.PortalHandler.EnterPortal
             Assert.Equal("bob-shared", helper.workspaceIdentifier);
             Assert.True(helper.loadRoomOnStartup);
         }
+
+        [Fact] // H15: a saved restricted portal is checked with the workspace it restores
+        public void SavedRestrictedPortalIsCheckedWithItsRestoredWorkspace()
+        {
+            var server = PlatformServer.Shared;
+            var (ann, token) = server.SignIn("Ann");
+            lock (server.Store)
+                server.Store.Workspaces.Add(new PlatformStore.Workspace { identifier = "ann-saved", owner_uuid = ann.uuid, org = server.Store.DefaultOrg.id });
+            PlayerPrefs.SetString(Melritec.Spaces.Platform.SpacesPlatformClient.PPREF_AUTH_TOKEN, token);
+            string output = Run(Room("new access UserAccessCache") + @"
+new saved WorkspaceObject PortalSettings
+set saved.WorkspaceObject.portalWSIdentifier ann-saved
+set saved.WorkspaceObject.portalAllowPublicAccess false
+new saved/door Portal PortalHandler
+set saved/door.Portal.allowPublicAccess false
+new saved/door/denied
+set saved/door.PortalHandler.accessDeniedIndicator saved/door/denied
+wait 1
+call saved/door.PortalHandler.EnterPortal
+");
+            Assert.False(GameObject.Find("saved/door").transform.Find("denied").gameObject.activeSelf);
+            Assert.Contains("EnterWorkspace, workspace_identifier: ann-saved", output);
+        }
     
         [Fact] // H16
         public void LinkButtonPlaceholdersBecomeButtonsThatOpenTheirLinkAfterConfirmation()
