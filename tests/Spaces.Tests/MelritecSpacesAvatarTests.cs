@@ -55,6 +55,12 @@ wait 2
             Assert.True(failed);
             Assert.Contains("Error: Avatar ID does not match known id pattern. ID: abc", Logs);
             Assert.Equal("RPM Custom Avatar: " + B, avatar.AvatarGO.name);
+
+            // A custom avatar that cannot be had is not previewed: the spinner goes, the preview stays.
+            _ = LocalPlayer.Instance.SetLocalAvatarIdentifier("abc");
+            Engine.Wait(2);
+            Assert.False(Get<GameObject>(Find<ProfileWindowController>(), "previewLoadingCircle").activeSelf);
+            Assert.Equal("RPM Custom Avatar: " + B, GameObject.Find("previewAvatarHolder").transform.GetChild(0).name);
         }
     
         [Fact] // G27
