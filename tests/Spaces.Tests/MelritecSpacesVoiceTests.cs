@@ -50,6 +50,14 @@ new pttButton PushToTalkButton
             Host("click pttButton up");
             Assert.True(Muted);
             Assert.False(Find<Recorder>().TransmitEnabled);
+
+            // Released after the button stopped taking input while held: talking still ends.
+            Host("click pttButton down");
+            Engine.Wait(0.35f);
+            Assert.False(Muted);
+            Find<PushToTalkButton>().interactable = false;
+            Host("click pttButton up");
+            Assert.True(Muted);
         }
     
         const string Host_ = "{\"username\":\"Ann\",\"event_user\":{\"event_role\":\"host\"}}";
