@@ -131,6 +131,13 @@ set global.SwitchToGlobalZone.globalInterestGroup 1
             Assert.Equal(new byte[] { 3, 4 }, zones.Select(z => z.PhotonVoiceInterestGroup));
             Assert.Equal(new[] { 8f, 5f }, zones.Select(z => z.size).OrderByDescending(x => x));
             Assert.Equal(new byte[] { 9 }, Find<Photon.Voice.Fusion.FusionVoiceClient>().Client.Groups);
+            // A room that loads before voice has joined gets the megaphone group once voice joins.
+            var client = Find<Photon.Voice.Fusion.FusionVoiceClient>().Client;
+            client.State = Photon.Realtime.ClientState.Disconnected;
+            ((System.Action<string>)typeof(RoomController).GetField("OnRoomLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))("next");
+            client.State = Photon.Realtime.ClientState.Joined;
+            Engine.Step(1);
+            Assert.Equal(new byte[] { 9 }, client.Groups);
 
             var recorder = Find<Recorder>();
             var globalChat = Find<SwitchToGlobalZone>().useGlobalChat;
