@@ -164,6 +164,7 @@ new mouse SYLERIX_Mouse_Controller
             Assert.False(focus.isFocusActive);
             Assert.True(HotkeyManager.Instance.HotkeysEnabled);
             Assert.True(focus.grabHandle.IsInteractable);
+            Assert.True(focus.interactable.IsInteractable); // the board can be hovered and focused again
             focus.ResetFocus(); // closing twice changes nothing
             Assert.True(HotkeyManager.Instance.HotkeysEnabled);
         }
