@@ -142,6 +142,7 @@ new dialog ModalInputDialog
             Assert.Contains("WWWCallback message: Workspace not found.", Logs);
             Assert.Equal("Workspace saving failed!", Find<global::Spaces.Common.InfoPopup>().GetComponentInChildren<TMPro.TMP_Text>(true).text);
             Assert.False(Find<WorkspaceObject>().isPersisted);
+            Assert.True(IsDirty(workspace)); // the unsaved note still reads as a change
             Assert.Null(Server.Store.WorkspaceById("demo-workspace").snapshot);
         }
 
