@@ -114,6 +114,13 @@ new dialog ModalInputDialog
             PlaceNote("b", Vector3.zero);
             Assert.True(IsDirty(workspace));
             Assert.Contains("Warning: Workspace Is Dirty! (Object Count)", Logs);
+
+            // A note placed while a throttled check runs through the objects leaves later checks working.
+            workspace.MarkClean();
+            Assert.False(workspace.WorkspaceIsDirty());
+            Engine.Step(1);
+            PlaceNote("c", Vector3.up);
+            Assert.True(Engine.StepUntil(() => workspace.WorkspaceIsDirty(), 2f));
         }
 
         [Fact] // H7: who may save, and a save the server refuses
