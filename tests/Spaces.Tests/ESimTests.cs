@@ -367,7 +367,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
         public void MultifunctionTesterFormatsItsValuesAndChecksThePhaseOrder()
         {
             var screen = Built<ProfitestScreenController>("screen");
-            Assert.Equal(new[] { "0.5 Ω", "---", "> 1MΩ", "1.5 S", "2.5 MΩ", "23.7 mA", "230 V" }, new[] {
+            Assert.Equal(new[] { "0.5 Ω", "---", "> 1MΩ", "1.5 S", "2.5 kΩ", "23.7 mA", "230 V" }, new[] {
                 screen.formatMeasuredValue(0.5f, FlukeController.SampleMode.RLO), screen.formatMeasuredValue(-1f, FlukeController.SampleMode.V),
                 screen.formatMeasuredValue(-1f, FlukeController.SampleMode.RISO), screen.formatMeasuredValue(1500f, FlukeController.SampleMode.DELTA_T),
                 screen.formatMeasuredValue(2500f, FlukeController.SampleMode.RISO), screen.formatMeasuredValue(23.7f, FlukeController.SampleMode.I_DELTA_N),
