@@ -95,12 +95,12 @@ public class SnapField_Wire : SnapField
         {
             snappedObject.TryGetComponent<WireEndController>(out temp);
             if (temp == null) Debug.Log(snappedObject.name + " WireENd is null!");
-            if (temp.OtherEnd == null) Debug.Log(temp.name + " OtherEnd is null!");
-            if (temp.OtherEnd.gameObject == null) Debug.Log(temp.OtherEnd.name + " GameObject is null!");
+            else if (temp.OtherEnd == null) Debug.Log(temp.name + " OtherEnd is null!");
+            else if (temp.OtherEnd.gameObject == null) Debug.Log(temp.OtherEnd.name + " GameObject is null!");
 
 
             SnapField_Wire t;
-            if (Snapfield.isObjectPlacedInAnySnapField(temp.OtherEnd.gameObject, out t))
+            if (temp != null && Snapfield.isObjectPlacedInAnySnapField(temp.OtherEnd.gameObject, out t))
             {
                 connectingWire = temp.OwnWire;
                 return true;
@@ -112,11 +112,11 @@ public class SnapField_Wire : SnapField
         {
             sameScrewSnapField.snappedObject.TryGetComponent<WireEndController>(out temp);
             if (temp == null) Debug.Log(sameScrewSnapField.snappedObject.name + " WireENd is null!");
-            if (temp.OtherEnd == null) Debug.Log(temp.name + " OtherEnd is null!");
-            if (temp.OtherEnd.gameObject == null) Debug.Log(temp.OtherEnd.name + " GameObject is null!");
+            else if (temp.OtherEnd == null) Debug.Log(temp.name + " OtherEnd is null!");
+            else if (temp.OtherEnd.gameObject == null) Debug.Log(temp.OtherEnd.name + " GameObject is null!");
 
             SnapField_Wire t;
-            if (Snapfield.isObjectPlacedInAnySnapField(temp.OtherEnd.gameObject, out t))
+            if (temp != null && Snapfield.isObjectPlacedInAnySnapField(temp.OtherEnd.gameObject, out t))
             {
                 connectingWire = temp.OwnWire;
                 return true;
