@@ -79,6 +79,19 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal((24f, -1f), (b.voltagePotential, b.phaseAngle));
         }
 
+        [Fact]
+        public void ParallelWiresToOneNodeKeepItLiveWhenOneOpens()
+        {
+            var supply = Node("S", L1, source: true);
+            var a = Node("A");
+            var first = Wire(supply, a);
+            Wire(supply, a);
+            Engine.Step(1);
+            Assert.Equal(L1, a.phase);
+            first.SwitchConductor(false);
+            Assert.Equal(L1, a.phase); // still fed through the second wire
+        }
+
         [Fact] // C1: a switch device with a lamp watching its output
         public void PowerCheckLightsTheLampWhileTheSwitchDeviceConducts()
         {
