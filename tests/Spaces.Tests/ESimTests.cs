@@ -134,6 +134,17 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(L1, guarded.phase);
         }
 
+        [Fact] // C1
+        public void RcdGuardsANodeThatIsAlsoWiredFromOutsideIt()
+        {
+            var (rcd, _, guarded) = RcdCircuit();
+            var lamp = Node("lamp");
+            Wire(Node("spare"), lamp);
+            Wire(guarded, lamp);
+            Engine.Step(1);
+            Assert.True(rcd.checkRCDCircuitForMeasurePoint(lamp));
+        }
+
         [Fact]
         public void MisbuiltPartsOfTheNetworkAreReported()
         {
