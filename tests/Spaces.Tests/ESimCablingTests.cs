@@ -567,6 +567,15 @@ namespace Spaces.Tests
             Assert.True(x.screw.GetComponent<HighlightController>().IsMarked);
             EngineInput.Press(KeyCode.Mouse0);
             Engine.Step(1);
+            MouseAt(new Vector3(0.5f, 0, 0)); // over Y, then released over nothing: no cable
+            MouseAt(new Vector3(0.25f, 0.3f, 0));
+            EngineInput.Release(KeyCode.Mouse0);
+            Engine.Step(1);
+            Assert.Empty(Object.FindObjectsOfType<WireController>());
+            Assert.False(y.screw.GetComponent<HighlightController>().IsMarked);
+            MouseAt(Vector3.zero);
+            EngineInput.Press(KeyCode.Mouse0);
+            Engine.Step(1);
             MouseAt(new Vector3(0.25f, 0.3f, 0)); // over nothing: the preview follows the mouse
             Assert.True(Get<LineRenderer>(desk, "lineRenderer").enabled);
             Assert.Equal(40, Get<LineRenderer>(desk, "lineRenderer").positionCount);
