@@ -228,6 +228,11 @@ namespace Spaces.Tests
             Engine.Wait(1.1f);
             Assert.Equal(pose.position, cam.transform.position);
             Assert.True(modes.enabled && cam.GetComponent<BoxCollider>().enabled);
+            cam.transform.position = Vector3.zero;
+            flyer.MoveToPose(0);
+            Engine.Wait(0.95f);
+            flyer.MoveToPose(0); // asked again when nearly there: the move ends and control comes back
+            Assert.True(modes.enabled && cam.GetComponent<BoxCollider>().enabled);
 
             var zoom = Built<ZoomCamera>("zoom");
             var menu = Built<MenueController>("menu", ("zoomController", zoom));
