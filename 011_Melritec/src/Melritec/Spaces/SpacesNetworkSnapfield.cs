@@ -83,6 +83,11 @@ namespace Melritec.Spaces
                 LocalToNetwork();
             }
         }
+        private void OnDisable()
+        {
+            // Coroutines stop when the object is disabled, so a pending re-snap cannot clear the flag itself.
+            _isResetting = false;
+        }
         private void OnDestroy()
         {
             snapField.OnItemPlaced.RemoveListener(ItemPlaced);
