@@ -139,6 +139,7 @@ namespace Melritec.Spaces
             // Find the appropriate SpacesNetworkSpawnable and spawn it with the controller that holds it
             foreach (SpacesNetworkRuntimeSpawnController spawnController in spawnControllers)
             {
+                if (spawnController.prefabTable == null) continue;
                 foreach (SpacesNetworkSpawnable n in spawnController.prefabTable.spacesNetworkSpawnables)
                 {
                     if (n.spawnableId == spawnableIdSync)
