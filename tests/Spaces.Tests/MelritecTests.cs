@@ -408,6 +408,24 @@ namespace Spaces.Tests
         }
 
         [Fact] // G9
+        public void LearningRecordCacheKeepsEarlyWritesAndDropsAnotherLocationsLateAnswer()
+        {
+            var pushed = new List<(string location, string key)>();
+            LearningRecordCache.PushBatchDelegate = (loc, batch) => pushed.AddRange(batch.Select(r => (loc, r.key)));
+            LearningRecordCache.SetScore("q1", 5); // written before any location is bound
+            LearningRecordCache.Preload("loc-1", null);
+            LearningRecordCache.Flush();
+            Assert.Equal(new[] { ("loc-1", "q1") }, pushed);
+
+            Action<LearningRecord[]> answer = null;
+            LearningRecordCache.LoadAllDelegate = (loc, ok, fail) => answer ??= ok;
+            LearningRecordCache.Preload("loc-2", null);
+            LearningRecordCache.Preload("loc-3", null);
+            answer(new[] { new LearningRecord { key = "a", score = 1 } }); // loc-2's answer arrives late
+            Assert.False(LearningRecordCache.Has("a"));
+        }
+
+        [Fact] // G9
         public void LearningRecordHelperSubmitsThroughTheCache()
         {
             var helper = Make<SpacesLearningRecordHelper>("helper");
