@@ -156,6 +156,25 @@ namespace Spaces.Tests
             Assert.Contains("Warning: Could not find NetworkSnappable with ID: 7", Logs);
         }
 
+        [Fact] // G4
+        public void SnappableResetCutShortByDisablingCanRunAgain()
+        {
+            var field = Networked("field", 10, typeof(BoxCollider), typeof(SnapField));
+            field.GetComponent<BoxCollider>().isTrigger = true;
+            var plug = Networked("plug", 42, typeof(Rigidbody), typeof(BoxCollider), typeof(Snappable), typeof(SpacesNetworkTransform), typeof(SpacesNetworkSnappable));
+            plug.GetComponent<Rigidbody>().isKinematic = true;
+            field.GetComponent<SnapField>().ExtSnapObject(plug.GetComponent<Snappable>());
+            Engine.Step(4);
+
+            field.GetComponent<SnapField>().ExtReleaseObject();
+            plug.GetComponent<SpacesNetworkSnappable>().ResetObject();
+            plug.SetActive(false); // disabled before the re-snap ran
+            plug.SetActive(true);
+            plug.GetComponent<SpacesNetworkSnappable>().ResetObject();
+            Engine.Wait(1f);
+            Assert.Same(plug.GetComponent<Snappable>(), field.GetComponent<SnapField>().snappedObject);
+        }
+
         [Fact] // G5
         public void SwitchesAndPullablesSendWithAuthorityAndFollowTheNetworkWithout()
         {
