@@ -286,6 +286,7 @@ namespace Spaces.Tests
         {
             var prefab = Spawnable("crate", "6f1c1b1e-1111-4222-8333-944455556666");
             var table = Asset<SpacesNetworkPrefabTable>("table", ("spacesNetworkSpawnables", new[] { prefab }));
+            Make<SpacesNetworkRuntimeSpawnController>("spare"); // a controller without a table is skipped
             var controller = Make<SpacesNetworkRuntimeSpawnController>("controller", ("prefabTable", table));
             var spawned = new List<SpacesNetworkIdentity>();
             var despawned = new List<SpacesNetworkIdentity>();
