@@ -946,7 +946,7 @@ namespace Pritatec.Teleporter
             // Signed yaw about world up, so the turn follows whichever side the point faces.
             float d2 = Vector3.SignedAngle(p.destination.transform.forward, playerCamera.transform.forward, Vector3.up);
             playArea.RotateAround(playerCamera.transform.position, Vector3.up, -d2);
-            playArea.RotateAround(newPosition, Vector3.up, destinationAngle);
+            playArea.RotateAround(playerCamera.transform.position, Vector3.up, destinationAngle);
 
             if (roomShapeInstance != null)
             {
