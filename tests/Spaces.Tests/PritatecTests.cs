@@ -109,6 +109,14 @@ print plug.Transform.position");
             Assert.Null(force.GetComponent<FixedJoint>());
             Assert.Null(GameObject.Find("GrabPoint: Force Grab"));
 
+            var preset = Body<Grabbable>("preset", new Vector3(0, 1, 0), ("grabType", Grabbable.GRAB_TYPE.FORCE), ("useDynamicAttachPoint", false));
+            Engine.Step(1);
+            hand.Grab(preset);
+            hand.Release();
+            Engine.Step(1);
+            Assert.Null(preset.GetComponent<FixedJoint>()); // a preset attach point lets go of its grab point as well
+            Assert.Null(GameObject.Find("GrabPoint: Force Grab"));
+
             var newton = Body<Grabbable>("newton", new Vector3(0, 1, 0), ("grabType", Grabbable.GRAB_TYPE.NEWTON));
             Engine.Step(1);
             hand.Grab(newton);
