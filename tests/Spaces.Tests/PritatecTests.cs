@@ -232,6 +232,11 @@ print bell.VRButton.IsClicked");
 
             var button = Bell(Vector3.zero, ("useSpriteSwap", true), ("defaultSprite", Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero)));
             Assert.False(Get<bool>(button, "useSpriteSwap"));
+
+            var plain = Bell(Vector3.zero, ("touchSpriteRenderer", null));
+            plain.enabled = false;
+            plain.enabled = true;
+            Assert.DoesNotContain(Logs, l => l.StartsWith("Exception"));
         }
 
         [Fact] // D4
