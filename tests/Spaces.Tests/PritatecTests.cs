@@ -358,6 +358,13 @@ print bell.VRButton.IsClicked");
             hand.Release();
             Engine.Wait(3f);
             Assert.Equal(0f, drawer.distance); // released below 0.2 of the travel: pulled shut
+
+            var loose = Body<KinematicPullable>("loose", new Vector3(2, 0, 0)); // at the scene root
+            hand.transform.position = new Vector3(2, 0, 0);
+            hand.Grab(loose);
+            hand.transform.position = new Vector3(2, 0, -0.5f);
+            Engine.Step(1);
+            Assert.Equal(0.5f, loose.distance, 3);
         }
 
         [Fact] // D7
