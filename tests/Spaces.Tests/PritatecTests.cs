@@ -750,6 +750,13 @@ print bell.VRButton.IsClicked");
             Assert.Equal(1, toDesktop);
             Assert.Equal(0, PlayerPrefs.GetInt("isFirstRun", 1));
             Assert.False(switcher.IsVRActive);
+
+            int toVR = 0;
+            switcher.OnSwitchToVR.AddListener(() => toVR++);
+            switcher.StartXR();
+            Engine.Step(2);
+            Assert.Contains("Error: Initializing XR Failed. Check Editor or Player log for details.", Logs);
+            Assert.Equal(1, toVR); // no headset: the switch still ends
         }
 
         [Fact] // D12
