@@ -102,7 +102,7 @@ namespace Pritatec
 
 		private bool positionUpdated = false;
 
-		private List<Collider> registeredColliders = new List<Collider>();
+		protected List<Collider> registeredColliders = new List<Collider>();
 
 		protected SpriteRenderer bgSprite;
 		protected Transform touchSpriteTransform;

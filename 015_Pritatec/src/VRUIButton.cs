@@ -123,6 +123,7 @@ namespace Pritatec
 			else
 			{
 				isClicked = false;
+				registeredColliders.Clear();
 				ToDisabledColorAndSprite();
 				CurrentButtonHeight = 0;
 			}
