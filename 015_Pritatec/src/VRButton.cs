@@ -102,7 +102,7 @@ namespace Pritatec
 
 		private bool positionUpdated = false;
 
-		private List<Collider> registeredColliders = new List<Collider>();
+		protected List<Collider> registeredColliders = new List<Collider>();
 
 		protected SpriteRenderer bgSprite;
 		protected Transform touchSpriteTransform;
@@ -180,6 +180,7 @@ namespace Pritatec
 			m_FarPressures.Clear();
 
 			StopAllCoroutines();
+			springBehaviourRoutine = null;
 			ToDisabledColorAndSprite();
 		}
 
@@ -463,11 +464,12 @@ namespace Pritatec
 			else
 			{
 				isClicked = false;
+				registeredColliders.Clear();
 				ToDisabledColorAndSprite();
 				CurrentButtonHeight = 0;
 			}
 
-			if (touchSpriteTransform == null)
+			if (touchSpriteTransform == null && touchSpriteRenderer != null)
 			{
 				touchSpriteTransform = touchSpriteRenderer.transform;
 			}

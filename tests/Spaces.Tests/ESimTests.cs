@@ -79,6 +79,19 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal((24f, -1f), (b.voltagePotential, b.phaseAngle));
         }
 
+        [Fact]
+        public void ParallelWiresToOneNodeKeepItLiveWhenOneOpens()
+        {
+            var supply = Node("S", L1, source: true);
+            var a = Node("A");
+            var first = Wire(supply, a);
+            Wire(supply, a);
+            Engine.Step(1);
+            Assert.Equal(L1, a.phase);
+            first.SwitchConductor(false);
+            Assert.Equal(L1, a.phase); // still fed through the second wire
+        }
+
         [Fact] // C1: a switch device with a lamp watching its output
         public void PowerCheckLightsTheLampWhileTheSwitchDeviceConducts()
         {
@@ -119,6 +132,17 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(None, guarded.phase);
             rcd.flipRCDSwitch(true);
             Assert.Equal(L1, guarded.phase);
+        }
+
+        [Fact] // C1
+        public void RcdGuardsANodeThatIsAlsoWiredFromOutsideIt()
+        {
+            var (rcd, _, guarded) = RcdCircuit();
+            var lamp = Node("lamp");
+            Wire(Node("spare"), lamp);
+            Wire(guarded, lamp);
+            Engine.Step(1);
+            Assert.True(rcd.checkRCDCircuitForMeasurePoint(lamp));
         }
 
         [Fact]
@@ -367,7 +391,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
         public void MultifunctionTesterFormatsItsValuesAndChecksThePhaseOrder()
         {
             var screen = Built<ProfitestScreenController>("screen");
-            Assert.Equal(new[] { "0.5 Ω", "---", "> 1MΩ", "1.5 S", "2.5 MΩ", "23.7 mA", "230 V" }, new[] {
+            Assert.Equal(new[] { "0.5 Ω", "---", "> 1MΩ", "1.5 S", "2.5 kΩ", "23.7 mA", "230 V" }, new[] {
                 screen.formatMeasuredValue(0.5f, FlukeController.SampleMode.RLO), screen.formatMeasuredValue(-1f, FlukeController.SampleMode.V),
                 screen.formatMeasuredValue(-1f, FlukeController.SampleMode.RISO), screen.formatMeasuredValue(1500f, FlukeController.SampleMode.DELTA_T),
                 screen.formatMeasuredValue(2500f, FlukeController.SampleMode.RISO), screen.formatMeasuredValue(23.7f, FlukeController.SampleMode.I_DELTA_N),

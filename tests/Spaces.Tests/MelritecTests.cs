@@ -156,6 +156,25 @@ namespace Spaces.Tests
             Assert.Contains("Warning: Could not find NetworkSnappable with ID: 7", Logs);
         }
 
+        [Fact] // G4
+        public void SnappableResetCutShortByDisablingCanRunAgain()
+        {
+            var field = Networked("field", 10, typeof(BoxCollider), typeof(SnapField));
+            field.GetComponent<BoxCollider>().isTrigger = true;
+            var plug = Networked("plug", 42, typeof(Rigidbody), typeof(BoxCollider), typeof(Snappable), typeof(SpacesNetworkTransform), typeof(SpacesNetworkSnappable));
+            plug.GetComponent<Rigidbody>().isKinematic = true;
+            field.GetComponent<SnapField>().ExtSnapObject(plug.GetComponent<Snappable>());
+            Engine.Step(4);
+
+            field.GetComponent<SnapField>().ExtReleaseObject();
+            plug.GetComponent<SpacesNetworkSnappable>().ResetObject();
+            plug.SetActive(false); // disabled before the re-snap ran
+            plug.SetActive(true);
+            plug.GetComponent<SpacesNetworkSnappable>().ResetObject();
+            Engine.Wait(1f);
+            Assert.Same(plug.GetComponent<Snappable>(), field.GetComponent<SnapField>().snappedObject);
+        }
+
         [Fact] // G5
         public void SwitchesAndPullablesSendWithAuthorityAndFollowTheNetworkWithout()
         {
@@ -267,6 +286,7 @@ namespace Spaces.Tests
         {
             var prefab = Spawnable("crate", "6f1c1b1e-1111-4222-8333-944455556666");
             var table = Asset<SpacesNetworkPrefabTable>("table", ("spacesNetworkSpawnables", new[] { prefab }));
+            Make<SpacesNetworkRuntimeSpawnController>("spare"); // a controller without a table is skipped
             var controller = Make<SpacesNetworkRuntimeSpawnController>("controller", ("prefabTable", table));
             var spawned = new List<SpacesNetworkIdentity>();
             var despawned = new List<SpacesNetworkIdentity>();
@@ -405,6 +425,24 @@ namespace Spaces.Tests
             Assert.Equal("loc-1", pushed.Last().location);
             LearningRecordCache.SetScore("", 1);
             Assert.Contains("Warning: LearningRecordCache: ignoring write with an empty key.", Logs);
+        }
+
+        [Fact] // G9
+        public void LearningRecordCacheKeepsEarlyWritesAndDropsAnotherLocationsLateAnswer()
+        {
+            var pushed = new List<(string location, string key)>();
+            LearningRecordCache.PushBatchDelegate = (loc, batch) => pushed.AddRange(batch.Select(r => (loc, r.key)));
+            LearningRecordCache.SetScore("q1", 5); // written before any location is bound
+            LearningRecordCache.Preload("loc-1", null);
+            LearningRecordCache.Flush();
+            Assert.Equal(new[] { ("loc-1", "q1") }, pushed);
+
+            Action<LearningRecord[]> answer = null;
+            LearningRecordCache.LoadAllDelegate = (loc, ok, fail) => answer ??= ok;
+            LearningRecordCache.Preload("loc-2", null);
+            LearningRecordCache.Preload("loc-3", null);
+            answer(new[] { new LearningRecord { key = "a", score = 1 } }); // loc-2's answer arrives late
+            Assert.False(LearningRecordCache.Has("a"));
         }
 
         [Fact] // G9

@@ -109,6 +109,14 @@ print plug.Transform.position");
             Assert.Null(force.GetComponent<FixedJoint>());
             Assert.Null(GameObject.Find("GrabPoint: Force Grab"));
 
+            var preset = Body<Grabbable>("preset", new Vector3(0, 1, 0), ("grabType", Grabbable.GRAB_TYPE.FORCE), ("useDynamicAttachPoint", false));
+            Engine.Step(1);
+            hand.Grab(preset);
+            hand.Release();
+            Engine.Step(1);
+            Assert.Null(preset.GetComponent<FixedJoint>()); // a preset attach point lets go of its grab point as well
+            Assert.Null(GameObject.Find("GrabPoint: Force Grab"));
+
             var newton = Body<Grabbable>("newton", new Vector3(0, 1, 0), ("grabType", Grabbable.GRAB_TYPE.NEWTON));
             Engine.Step(1);
             hand.Grab(newton);
@@ -224,6 +232,11 @@ print bell.VRButton.IsClicked");
 
             var button = Bell(Vector3.zero, ("useSpriteSwap", true), ("defaultSprite", Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero)));
             Assert.False(Get<bool>(button, "useSpriteSwap"));
+
+            var plain = Bell(Vector3.zero, ("touchSpriteRenderer", null));
+            plain.enabled = false;
+            plain.enabled = true;
+            Assert.DoesNotContain(Logs, l => l.StartsWith("Exception"));
         }
 
         [Fact] // D4
@@ -345,6 +358,13 @@ print bell.VRButton.IsClicked");
             hand.Release();
             Engine.Wait(3f);
             Assert.Equal(0f, drawer.distance); // released below 0.2 of the travel: pulled shut
+
+            var loose = Body<KinematicPullable>("loose", new Vector3(2, 0, 0)); // at the scene root
+            hand.transform.position = new Vector3(2, 0, 0);
+            hand.Grab(loose);
+            hand.transform.position = new Vector3(2, 0, -0.5f);
+            Engine.Step(1);
+            Assert.Equal(0.5f, loose.distance, 3);
         }
 
         [Fact] // D7
@@ -730,6 +750,13 @@ print bell.VRButton.IsClicked");
             Assert.Equal(1, toDesktop);
             Assert.Equal(0, PlayerPrefs.GetInt("isFirstRun", 1));
             Assert.False(switcher.IsVRActive);
+
+            int toVR = 0;
+            switcher.OnSwitchToVR.AddListener(() => toVR++);
+            switcher.StartXR();
+            Engine.Step(2);
+            Assert.Contains("Error: Initializing XR Failed. Check Editor or Player log for details.", Logs);
+            Assert.Equal(1, toVR); // no headset: the switch still ends
         }
 
         [Fact] // D12

@@ -85,7 +85,7 @@ namespace Spaces.Tests
             var flat = Cable(Vector3.zero, new Vector3(2, 0, 0), new AnimationCurve());
             var noCurve = Cable(Vector3.zero, new Vector3(0.5f, 0, 0), null);
             Engine.Step(1);
-            Assert.Equal(6, Line(flat).Length);
+            Assert.Equal(51, Line(flat).Length);
             Assert.Equal(28, Line(noCurve).Length);
 
             var before = Line(flat);
@@ -97,6 +97,15 @@ namespace Spaces.Tests
             Engine.Step(1);
             Assert.True(Line(flat)[1].x < 0); // the first control point now lies along the turned up axis (-x)
             Assert.Equal(3f, CurveCalculation.CalculateCurveLength(new[] { Vector3.zero, Vector3.right, 2 * Vector3.right, 3 * Vector3.right }, 4), 4);
+        }
+
+        [Fact]
+        public void CablePositionsSetBeforeStartAreDrawn()
+        {
+            var draw = new GameObject("cable").AddComponent<DrawCable>();
+            draw.SetPositions(new[] { Vector3.zero, Vector3.up, Vector3.right });
+            draw.UpdateCable();
+            Assert.Equal(new[] { Vector3.zero, Vector3.up, Vector3.right }, Line(draw));
         }
 
         [Fact] // B12

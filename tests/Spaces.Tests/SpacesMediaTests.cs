@@ -133,7 +133,7 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
         [Fact] // H8 through Host: an image medium is placed and shown at its aspect; a PDF is saved; participants may not place
         public void MediumButtonPlacesAnImageAndSavesAPdfFromHost()
         {
-            Host(Workspace(MediaScene) + "call LocalPlayer.set_HasLoggedIn true");
+            Host(Workspace(MediaScene + "new confirm ConfirmDialog\nset menu/library.MediaListManager.confirmDialog confirm") + "call LocalPlayer.set_HasLoggedIn true");
             Upload(Bytes(Poster), ".png", "poster.png");
             Upload(Encoding.ASCII.GetBytes("%PDF-1.4 plan"), ".pdf", "plan.pdf");
             Buttons(2);
@@ -145,6 +145,9 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
             Assert.Equal(4, quad.material.mainTexture.width);
             Assert.Equal("%PDF-1.4 plan", File.ReadAllText(saveAs));
             File.Delete(saveAs);
+
+            Host("click menu/library/#0/button/accessChangeButton\nset confirm/dropdown.TMP_Dropdown.value 1\nclick confirm/confirmButton\nwait 0.5"); // the owner shares the image with the team
+            Assert.True(Server.Store.Media.Single(m => m.name == "poster.png").is_public);
 
             LocalPlayer.Instance.SetLocalAppUser(new Melritec.Spaces.Platform.SpacesPlatformClient.AppUser
                 { uuid = "p1", event_user = new Melritec.Spaces.Platform.SpacesPlatformClient.EventUser { event_role = "participant" } });
@@ -180,6 +183,13 @@ set thumbs.ThumbnailCreator.delay 0.1
             Engine.StepUntil(() => made != null, 5f);
             Assert.False(made);
             Assert.Contains("Error: Could not retrieve url, abort thumbnail creation.", Logs);
+
+            made = null; // model bytes that are no GLB: no thumbnail, and the load object is cleared
+            Find<ThumbnailCreator>().CreateNewThumbnail(null, System.Text.Encoding.ASCII.GetBytes("not a model file"), "broken").ContinueWith(ok => made = ok);
+            Engine.StepUntil(() => made != null, 5f);
+            Engine.Step(1);
+            Assert.False(made);
+            Assert.Null(GameObject.Find("broken"));
         }
 
         [Fact] // H14: the countdown blinks, then the main camera's picture is uploaded as a dated JPG
@@ -271,7 +281,7 @@ set wall/screen.MediaWallController.linkButton wall/screen/link
             Assert.Equal("https://example.com", wo.mediaWallURLs[0]);
             Assert.Contains("Warning: URL for Image 1 was automatically corrected from 'example.com\n' to 'https://example.com'", Logs);
             Assert.Equal("https://example.com", Find<UILinkButton>().url);
-            Assert.Equal("www.x.de", new MediaItem("i", "www.x.de").GetValidatedUrl());
+            Assert.Equal("https://www.x.de", new MediaItem("i", "www.x.de").GetValidatedUrl());
 
             wo.Object.ReleaseStateAuthority(); // someone else held the wall: clearing asks for authority and waits for it
             wall.ResetMediaList();

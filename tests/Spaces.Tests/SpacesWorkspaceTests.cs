@@ -114,6 +114,13 @@ new dialog ModalInputDialog
             PlaceNote("b", Vector3.zero);
             Assert.True(IsDirty(workspace));
             Assert.Contains("Warning: Workspace Is Dirty! (Object Count)", Logs);
+
+            // A note placed while a throttled check runs through the objects leaves later checks working.
+            workspace.MarkClean();
+            Assert.False(workspace.WorkspaceIsDirty());
+            Engine.Step(1);
+            PlaceNote("c", Vector3.up);
+            Assert.True(Engine.StepUntil(() => workspace.WorkspaceIsDirty(), 2f));
         }
 
         [Fact] // H7: who may save, and a save the server refuses
@@ -142,6 +149,7 @@ new dialog ModalInputDialog
             Assert.Contains("WWWCallback message: Workspace not found.", Logs);
             Assert.Equal("Workspace saving failed!", Find<global::Spaces.Common.InfoPopup>().GetComponentInChildren<TMPro.TMP_Text>(true).text);
             Assert.False(Find<WorkspaceObject>().isPersisted);
+            Assert.True(IsDirty(workspace)); // the unsaved note still reads as a change
             Assert.Null(Server.Store.WorkspaceById("demo-workspace").snapshot);
         }
 
@@ -301,6 +309,15 @@ print Chair.Grabbable.IsInteractable
             Assert.Equal((false, true), (edit.canvas.activeSelf, Get<Camera>(edit, "playerCamera").gameObject.activeSelf));
             Assert.Empty(Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>().Selection.objects);
             Assert.False(row.GetComponent<UnityEngine.UI.Image>().enabled);
+        }
+
+        [Fact] // H6: the game modes started before the session's runner existed still leave edit mode
+        public void EditModeIsLeftWhenTheRunnerCameAfterTheGameModes()
+        {
+            Host(Workspace("step"));
+            GamemodeManager.Instance.ChangeGamemode(GamemodeManager.Gamemode.Edit);
+            GamemodeManager.Instance.DisableEditMode();
+            Assert.Equal(GamemodeManager.Gamemode.Default, GamemodeManager.Instance.gameMode);
         }
 
         [Fact] // H6: the editor's scaling and the colour property are kept on the workspace object

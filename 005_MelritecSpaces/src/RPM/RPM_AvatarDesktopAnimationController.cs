@@ -113,7 +113,7 @@ namespace Melritec.Spaces.RPM
         /// </summary>
         public void SwitchFlightMode(bool toFlight)
         {
-            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView)
+            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView && toFlight != (bool)isFlightMode)
             {
                 PlayerViewChanger.Instance.ToggleCameraZoom();
                 PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
@@ -243,7 +243,7 @@ namespace Melritec.Spaces.RPM
             if (armature == null) return;
             
             // The current head material is stored first so DisableFlightVisuals can restore it.
-            defaultMaterial = renderer.material;
+            if (defaultMaterial == null) defaultMaterial = renderer.material;
             renderer.material = flightCamHeadMaterial;
             
             // The head is moved out of the armature before the armature is scaled to zero, so only
@@ -264,7 +264,11 @@ namespace Melritec.Spaces.RPM
             {
                 var visualsPos = new Vector3(0, -0.2f, 0.1f);
                 interactionVisualsInstance.transform.localPosition = visualsPos;
-                interactionParticles.SetActive(false);
+                SetupParticles();
+                if (interactionParticles != null)
+                {
+                    interactionParticles.SetActive(false);
+                }
                 
                 trail.gameObject.SetActive(false);
             }
@@ -319,6 +323,7 @@ namespace Melritec.Spaces.RPM
             head = args.Avatar.transform.FindChildRecursive("Head");
             neck = head.parent;
             renderer = args.Avatar.GetMeshRenderer(MeshType.HeadMesh);
+            defaultMaterial = null;
             
             trail.gameObject.SetActive(false);
             
@@ -332,7 +337,14 @@ namespace Melritec.Spaces.RPM
             
             gender = args.Metadata.OutfitGender;
             
-            animator.runtimeAnimatorController =  args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M : animController_F;
+            if (HasInputAuthority || isFirstPerson)
+            {
+                animator.runtimeAnimatorController =  args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M : animController_F;
+            }
+            else
+            {
+                animator.runtimeAnimatorController =  args.Metadata.OutfitGender == OutfitGender.Masculine ? animController_M_3P : animController_F_3P;
+            }
             animator.applyRootMotion = false;
            localCharacterController =  FindObjectOfType<CharacterController>();
             armIK = args.Avatar.GetComponent<ArmIK>();
