@@ -10,13 +10,13 @@ using Xunit;
 
 namespace Spaces.Tests
 {
-    /// <summary>Issue 19: the assistant in the application's first scene, run from Host against the stand-in servers.</summary>
+    /// <summary>The assistant in the application's first scene, run from Host against the stand-in servers.</summary>
     public class AppSceneClaraTests : AppTest
     {
         static string Say(string text) => $"type claraChat/messageInputField {text}\nclick claraChat/sendButton\n";
         static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0; return Vector3.Distance(a, b); }
 
-        [Fact] // issue 19
+        [Fact]
         public void InARoomQOpensTheChatHoldingItTalksTheAvatarFollowsAndAScreenshotIsUploaded()
         {
             var user = SignedIn("Uta");
@@ -40,7 +40,7 @@ namespace Spaces.Tests
             Assert.InRange(Flat(clara.position, head.position), 1.5f, 2.5f); // 7 m behind him before
         }
 
-        [Fact] // issue 19
+        [Fact]
         public void AGuestInARoomGetsNoChat()
         {
             App("wait 1\nclick " + Guest + "\nwait 1\ncall roomController.RoomController.EnterCampus\nwait 5\nkey Q\nwait 0.5");

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Spaces.Tests
 {
-    /// <summary>Issue 24: text chat, voice and emote controls, whiteboard and shared screen in the application's first scene.</summary>
+    /// <summary>Text chat, voice and emote controls, whiteboard and shared screen in the application's first scene.</summary>
     public class AppSceneControlsTests : AppTest
     {
         /// <summary>From the main menu into a room with others; the lines run while the room loads.</summary>
@@ -18,7 +18,7 @@ namespace Spaces.Tests
         static string Say(string text) => $"type playerMenu/chatPanel/inputField {text}\nkey Return\n";
         const string ChatLog = "print playerMenu/chatPanel/messageLog.TextMeshProUGUI.text\n";
 
-        [Fact] // issue 24
+        [Fact]
         public void AUserChatsMutesSendsAnEmoteDrawsOnAWhiteboardDeletesItAndPlacesASharedScreen()
         {
             Workspace(SignedIn("Paul"), "Atelier");
@@ -65,7 +65,7 @@ namespace Spaces.Tests
             NothingFailed();
         }
 
-        [Fact] // issue 24
+        [Fact]
         public void AnEventHostListsTheCommandsTalksWhileHoldingTheButtonAndLiftsMuteAll()
         {
             SignedIn("Hanna", "host");

@@ -7,10 +7,10 @@ using Xunit;
 
 namespace Spaces.Tests
 {
-    /// <summary>Issue 23: the player and rigs in the application's first scene, run from Host against the stand-in servers.</summary>
+    /// <summary>The player and rigs in the application's first scene, run from Host against the stand-in servers.</summary>
     public class AppScenePlayerTests : AppTest
     {
-        [Fact] // issue 23
+        [Fact]
         public void APickedAvatarIsLoadedOntoThePlayerWhoWalksCarriesAndWalksAgainInTouchMode()
         {
             Workspace(SignedIn("Paul"), "Atelier");

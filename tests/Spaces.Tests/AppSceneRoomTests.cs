@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace Spaces.Tests
 {
-    /// <summary>Part 005 in the app: the room services, media centre, journal, rig and voice parts of the first scene (issue 18's run).</summary>
+    /// <summary>Part 005 in the app: the room services, media centre, journal, rig and voice parts of the first scene, as README's run types them.</summary>
     public class AppSceneRoomTests : AppTest
     {
         static readonly string Data = Path.Combine(System.AppContext.BaseDirectory, "Data");

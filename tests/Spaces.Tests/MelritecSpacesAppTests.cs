@@ -16,7 +16,7 @@ namespace Spaces.Tests
     /// <summary>Part 005: the application's start, login, main menu, rooms and workspaces, run from Host as the app.</summary>
     public class MelritecSpacesAppTests : AppTest
     {
-        [Fact] // H1 (and the run: register, menu, content list, a room, a workspace)
+        [Fact] // H1 (and README's run: register, menu, content list, a room, a workspace)
         public void TypedInputRegistersReachesTheMenuAndEntersARoomAndAWorkspace()
         {
             string log = App("wait 1\nclick " + EmailLogin + "\n" + Typed(Code, "WRONG1") + "print welcome/messageText.TextMeshProUGUI.text");
