@@ -70,7 +70,6 @@ namespace Spaces.Tests
             LocalPlayer.HasLoggedIn = false;
             LearningRecordCache.Clear();
             Melritec.Spaces.SettingsManager.UsePushToTalk = false;
-            typeof(Melritec.Spaces.PlayerRig.SpacesRigManager).GetField("touchModeOnDesktopActive", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             typeof(RoomController).GetProperty("InStartroom").SetValue(null, true);
             typeof(RoomController).GetMethod("ResetRoomTransitionDepth", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
             global::Host.AppScene.ServerUrl = Server.Url;

@@ -20,6 +20,8 @@ namespace Spaces.Tests
         {
             Debug.Output = TextWriter.Null;
             Engine.Reset();
+            // The rig manager keeps touch mode in a static across scene loads; every test starts on the desktop.
+            typeof(Melritec.Spaces.PlayerRig.SpacesRigManager).GetField("touchModeOnDesktopActive", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             onLog = (msg, _, type) => Logs.Add(type == LogType.Log ? msg : type + ": " + msg);
             Application.logMessageReceived += onLog;
         }
