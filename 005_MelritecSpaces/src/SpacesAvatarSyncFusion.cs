@@ -65,7 +65,7 @@ namespace Melritec.Spaces
     {
       InitializeWhenSpawned();
 
-      // issue A09T1: emit player_joined.
+      // Emit player_joined.
       GlobalEvents.SendPlayerJoinedEvent(GetComponent<SpacesPlayer>());
     }
 
@@ -150,7 +150,7 @@ namespace Melritec.Spaces
       Debug.Log("AvatarSync UpdateAvatarModel: " + avatarID);
 
       //
-      // issue A07T1: Hide the local player hands as the remote avatar finished loading.
+      // Hide the local player hands as the remote avatar finished loading.
       //
       transform.GetComponentInChildren<RPM_AvatarManager>().LoadAvatar(avatarID, () =>
       {
@@ -292,7 +292,7 @@ namespace Melritec.Spaces
     {
       return Object != null && Object.HasInputAuthority;
     }
-    // issue A07T1: idempotent helper to drive avatar mesh hand visibility.
+    // Idempotent helper to drive avatar mesh hand visibility.
     // Called from the PlayerInfo change callback.
     private void UpdateHandVisiblility(bool hideHands)
     {
@@ -333,7 +333,7 @@ namespace Melritec.Spaces
 
         Destroy(spacesAvatar.gameObject);
       }
-      // issue C1T1: defensive cleanup. OnDestroy can fire on scene teardown even
+      // Defensive cleanup. OnDestroy can fire on scene teardown even
       // when Despawned never ran, leaving the mute-event subscription dangling.
       MuteBoolVar.onValueChanged -= OnMuteBoolVarChanged;
       SpacesVoiceSyncFusion.muteAllChanged -= OnMuteAllChanged;
@@ -347,12 +347,12 @@ namespace Melritec.Spaces
         LocalPlayer.OnLocalAvatarIDChanged -= SetAvatarIdentifier;
         LocalPlayer.OnLocalUniqueNameChanged -= SetUniqueUsername;
         LocalPlayer.OnEventRoleChanged -= SetEventRole;
-        // issue C1T1: unsubscribe mute-change listeners on despawn.
+        // Unsubscribe mute-change listeners on despawn.
         MuteBoolVar.onValueChanged -= OnMuteBoolVarChanged;
         SpacesVoiceSyncFusion.muteAllChanged -= OnMuteAllChanged;
       }
 
-      // issue A09T1: emit player_left with the player's identity.
+      // Emit player_left with the player's identity.
       GlobalEvents.SendPlayerLeftEvent(GetComponent<SpacesPlayer>());
 
       base.Despawned(runner, hasState);
