@@ -38,7 +38,7 @@ namespace Melritec.Spaces
         {
             MediaController.MediaType[] types = (MediaController.MediaType[])Enum.GetValues(typeof(MediaController.MediaType));
 
-            for (int n = 0; n < (int)types.Length; n++)
+            for (int n = 0; n < types.Length; n++)
             {
                 Toggle toggle = Instantiate(filterTogglePrefab, filterPanel).GetComponent<Toggle>();
                 toggle.name = types[n].ToString();

@@ -668,15 +668,13 @@ namespace Melritec.Spaces
         {
             if (workspaceObject.TryGetComponent<StickyNote>(out StickyNote stickyNote))
             {
-                StickyNoteProperties noteProps = new StickyNoteProperties(stickyNote.textObject.text, stickyNote.color, stickyNote.size);
-                return noteProps;
+                return new StickyNoteProperties(stickyNote.textObject.text, stickyNote.color, stickyNote.size);
             }
             else
             {
                 // Without a StickyNote component, default note properties are returned, so sticky
                 // note snapshots never carry null here.
-                StickyNoteProperties noteProps = new StickyNoteProperties();
-                return noteProps;
+                return new StickyNoteProperties();
             }
         }
 
