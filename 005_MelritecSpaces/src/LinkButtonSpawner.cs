@@ -30,30 +30,30 @@ namespace Melritec.Spaces
             {
                 foreach (var holder in holders)
                 {
-                    GameObject tmpQuiz;
+                    GameObject buttonObject;
 
                     if (holder.type == LinkButton.ButtonType._3D)
                     {
-                        tmpQuiz = Instantiate(VRButtonPrefab, holder.transform.position, holder.transform.rotation);
-                        tmpQuiz.transform.SetParent(holder.transform);
+                        buttonObject = Instantiate(VRButtonPrefab, holder.transform.position, holder.transform.rotation);
+                        buttonObject.transform.SetParent(holder.transform);
 
                         // Runs after the new button is parented, so GetChild(0) still points to
                         // the old placeholder, because Destroy takes effect at the end of the
                         // frame.
                         Destroy(holder.transform.GetChild(0).gameObject);
 
-                        InitValues(tmpQuiz, holder);
+                        InitValues(buttonObject, holder);
                     }
                     else
                     {
-                        tmpQuiz = Instantiate(UIButtonPrefab, holder.transform.position, holder.transform.rotation);
-                        tmpQuiz.transform.SetParent(holder.transform);
+                        buttonObject = Instantiate(UIButtonPrefab, holder.transform.position, holder.transform.rotation);
+                        buttonObject.transform.SetParent(holder.transform);
                         // The UI prefab's scale is reset to one after parenting.
-                        tmpQuiz.transform.localScale = Vector3.one;
+                        buttonObject.transform.localScale = Vector3.one;
                         
                         Destroy(holder.transform.GetChild(0).gameObject);
 
-                        InitValues(tmpQuiz, holder);
+                        InitValues(buttonObject, holder);
                     }
                 }
             }
