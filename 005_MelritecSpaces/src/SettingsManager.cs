@@ -140,10 +140,10 @@ namespace Melritec.Spaces
         private const string SETTINGS_MUSIC_VOLUME = "MusicVolume";
         private const string SETTINGS_UI_VOLUME = "UXVolume";
         /// <summary>
-        /// Despite the name, this key stores render scale as an integer percent, for example 0.75
-        /// is stored as 75.
+        /// The key keeps its old name "RenderDistance"; it stores render scale as an integer
+        /// percent, for example 0.75 is stored as 75.
         /// </summary>
-        private const string SETTINGS_RENDER_DISTANCE = "RenderDistance";
+        private const string SETTINGS_RENDER_SCALE = "RenderDistance";
 
         void Awake()
         {
@@ -616,28 +616,28 @@ namespace Melritec.Spaces
 
         private void SaveVideoSettings(float renderScaling)
         {
-            PlayerPrefs.SetInt(SETTINGS_RENDER_DISTANCE, Mathf.RoundToInt(renderScaling * 100f));
+            PlayerPrefs.SetInt(SETTINGS_RENDER_SCALE, Mathf.RoundToInt(renderScaling * 100f));
             PlayerPrefs.Save();
         }
 
         private void LoadVideoSettings()
         { 
-            int vol = PlayerPrefs.HasKey(SETTINGS_RENDER_DISTANCE) ? PlayerPrefs.GetInt(SETTINGS_RENDER_DISTANCE, 0) : 100 ;
+            int renderScalePercent = PlayerPrefs.HasKey(SETTINGS_RENDER_SCALE) ? PlayerPrefs.GetInt(SETTINGS_RENDER_SCALE, 0) : 100 ;
             
             if (urpAsset != null)
             {
-                urpAsset.renderScale = vol / 100f;
+                urpAsset.renderScale = renderScalePercent / 100f;
                 // Read back from the asset, because the asset may clamp the value it accepts.
                 renderScaling = urpAsset.renderScale;
             }
             else
             {
-                renderScaling = vol / 100f;
+                renderScaling = renderScalePercent / 100f;
             }
 
             if (renderScalingText)
             {
-                renderScalingText.text = Mathf.RoundToInt(vol).ToString() + "%";
+                renderScalingText.text = Mathf.RoundToInt(renderScalePercent).ToString() + "%";
             }
         }
 
