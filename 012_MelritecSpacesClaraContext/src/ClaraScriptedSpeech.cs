@@ -170,14 +170,14 @@ namespace Melritec.Spaces.ClaraContext
 
             // The token is already spent when no service is found, so a missing service still
             // costs rate-limit budget.
-            var clarinOnly = FindService();
-            if (clarinOnly == null)
+            var service = FindService();
+            if (service == null)
             {
                 Debug.LogWarning("[ClaraScriptedSpeech] No IClaraScriptedSpeechService available — scripted speech cannot be delivered.");
                 return;
             }
             onSpeechStarted?.Invoke();
-            clarinOnly.Speak(request);
+            service.Speak(request);
             onSpeechCompleted?.Invoke();
         }
 

@@ -102,7 +102,7 @@ namespace Melritec.Spaces.AC.ClaraContext
             // The extended recall category is requested only when NPC conversation context is
             // present.
             var recallCategory = string.IsNullOrEmpty(request.NpcConversationsContext) ? null : "extended";
-            bool retixGrounding = ((request.Layers & Melritec.Spaces.ClaraContext.ClaraScriptedContextLayers.OwnHistory) != 0);
+            bool includeOwnHistory = ((request.Layers & Melritec.Spaces.ClaraContext.ClaraScriptedContextLayers.OwnHistory) != 0);
             // Stationary speech is marked as coming from a global NPC; every other route as from
             // the user.
             var origin = route == Melritec.Spaces.ClaraContext.SpeechClipTarget.StationaryClara
@@ -112,7 +112,7 @@ namespace Melritec.Spaces.AC.ClaraContext
             // stops any persona.
             var systemPrompt = request.IncludeDefaultSystemPrompt ? null : MinimalSystemPrompt;
 
-            aiService.ProcessScriptedMessage(request.Instruction, runtime, recallCategory, recallable, retixGrounding, origin, systemPrompt);
+            aiService.ProcessScriptedMessage(request.Instruction, runtime, recallCategory, recallable, includeOwnHistory, origin, systemPrompt);
         }
 
         /// <summary>
