@@ -59,10 +59,10 @@ namespace Melritec.Spaces.Clara
             public string system_prompt;  // Per-scene system prompt
             public string voice_preset;  // Per-scene TTS voice override (e.g. Chatterbox voice_id)
             public bool skip_rag;  // Skip RAG
-            public Melritec.Spaces.ClaraContext.ContextSlices context_slices;  // RIF-26: per-slice system prompt assembly
-            public string context_mode;  // RIF-38: context mode selector ("default", "full", "local", or variant)
-            public RecallableContext[] recallable_contexts;  // RIF-54: demand-paged contexts
-            public string[] enabled_tools;  // RIF-55: per-message enabled tools from plugin config
+            public Melritec.Spaces.ClaraContext.ContextSlices context_slices;  // Per-slice system prompt assembly
+            public string context_mode;  // Context mode selector ("default", "full", "local", or variant)
+            public RecallableContext[] recallable_contexts;  // Demand-paged contexts
+            public string[] enabled_tools;  // Per-message enabled tools from plugin config
             public string content_id;  // Spaces: UUID of current content (for gateway-side content lookup)
             public string workspace_id;  // Spaces: UUID of current workspace (for tool access)
         }
@@ -203,7 +203,7 @@ namespace Melritec.Spaces.Clara
             string runtimeContextOverride = null,
             Action<GatewayLimitError> onLimitReached = null,
             Action onMessageEnd = null,
-            // RIF-38: context mode ("default", "full", "local", or variant name),
+            // Context mode ("default", "full", "local", or variant name),
             // recallable contexts available on that variant, and enabled tools
             // filtered for the variant.
             string contextMode = null,
@@ -266,7 +266,7 @@ namespace Melritec.Spaces.Clara
                         {
                             Debug.Log($"[ClaraGateway] Runtime context: local_function_tools={localFunctionTools?.Length ?? 0}, world={world?.Length ?? 0}, situation={situation?.Length ?? 0}");
                         }
-                        // RIF-26: populate ContextSlices when available
+                        // Populate ContextSlices when available
                         contextSlices = aggregator.GetContextSlices();
                     }
                 }
