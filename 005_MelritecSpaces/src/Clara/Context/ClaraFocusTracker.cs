@@ -496,8 +496,7 @@ namespace Melritec.Spaces.Clara.Context
 
             // TrimEnd removes the trailing newline from AppendLine. The "no object" sentence is
             // always present, so the result is never empty.
-            string result = sb.ToString().TrimEnd();
-            return result;
+            return sb.ToString().TrimEnd();
         }
 
         /// <summary>

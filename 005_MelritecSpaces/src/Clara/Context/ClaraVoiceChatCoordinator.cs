@@ -207,7 +207,7 @@ namespace Melritec.Spaces.Clara.Context
                 this,
                 sessionRecorderRate,
                 sessionFrameSize,
-                ((VoiceComponent)primaryRecorder).Logger);
+                primaryRecorder.Logger);
             // A failure here shows up through Error rather than an exception, so it is checked
             // right after the call.
             micPusher.StartMicCapture(microphoneDevice);
