@@ -177,7 +177,7 @@ namespace Melritec.Spaces.Clara.STT
             }
 
             monitoringDevice = device;
-            monitoringClip = Microphone.Start(device, true, 1, ClaraNativeMicSource.MonitoringSampleRate);
+            monitoringClip = Microphone.Start(device, true, ClaraNativeMicSource.MonitoringClipSeconds, ClaraNativeMicSource.MonitoringSampleRate);
             if (monitoringClip == null)
             {
                 log("Microphone.Start returned null — monitoring not started");
@@ -286,8 +286,6 @@ namespace Melritec.Spaces.Clara.STT
 
         private IEnumerator WaitForMicReadyCoroutine()
         {
-            // Timeout for mic warmup.
-            const float timeout = 1.0f;
             float elapsed = 0f;
 
             // A position of 0 means the device is open but has not delivered samples yet.
@@ -295,7 +293,7 @@ namespace Melritec.Spaces.Clara.STT
             {
                 // Unscaled time lets warmup finish even when Time.timeScale is 0.
                 elapsed += Time.unscaledDeltaTime;
-                if (elapsed >= timeout)
+                if (elapsed >= MicWarmupTimeoutSeconds)
                 {
                     log($"Microphone warmup timed out — device failed to start delivering audio");
                     Microphone.End(recordingDevice);

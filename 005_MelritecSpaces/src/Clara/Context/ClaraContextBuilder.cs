@@ -641,7 +641,7 @@ namespace Melritec.Spaces.Clara.Context
 
             // Append course-progress block (own XML tag, intentionally separate from <workspace>).
             // Empty when no lectures are configured.
-            int activeIndex = ClaraStepTracker.Instance?.ActiveLectureIndex ?? -1;
+            int activeIndex = ClaraStepTracker.Instance?.ActiveLectureIndex ?? ClaraWorkspaceContext.NoActiveLectureIndex;
             HashSet<int> completed = ClaraStepTracker.Instance?.GetCompletedLecturesSet() ?? new HashSet<int>();
             // The course-progress block is built only when lectures exist, and it stays a separate
             // block after the workspace text.

@@ -35,7 +35,7 @@ namespace Melritec.Spaces.Clara.Context
         private StepHistoryEntry currentStep;
 
         // Lecture tracking
-        private int activeLectureIndex = -1;
+        private int activeLectureIndex = ClaraWorkspaceContext.NoActiveLectureIndex;
         /// <summary>
         /// Lesson indices completed through forward moves or CompleteLecture; a HashSet keeps
         /// repeated completions from counting twice.
@@ -225,7 +225,7 @@ namespace Melritec.Spaces.Clara.Context
             Log("Lecture progress reset");
             // Clears progress before resetting the index, so moving to -1 completes nothing;
             // lecture-changed events fire only if a lesson was active.
-            SetActiveLecture(-1);
+            SetActiveLecture(ClaraWorkspaceContext.NoActiveLectureIndex);
         }
 
         #endregion
@@ -274,7 +274,7 @@ namespace Melritec.Spaces.Clara.Context
             // Clears state without raising any events or writing to the event stream.
             stepHistory.Clear();
             currentStep = null;
-            activeLectureIndex = -1;
+            activeLectureIndex = ClaraWorkspaceContext.NoActiveLectureIndex;
             completedLectures.Clear();
             Log("Step tracker reset");
         }
