@@ -37,8 +37,7 @@ namespace Melritec.Spaces.Drawing
         /// </summary>
         public override int GetHashCode()
         {
-            int hash = HashCode.Combine(CurrentColor, PointCount);
-            return hash;
+            return HashCode.Combine(CurrentColor, PointCount);
         }
     }
 }
