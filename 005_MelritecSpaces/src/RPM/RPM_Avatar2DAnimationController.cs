@@ -501,15 +501,15 @@ namespace Melritec.Spaces.RPM
             {
                 return;
             }
-            // The IK target pose is published only in game mode 0. In other modes, remote clients
+            // The IK target pose is published only in Default mode. In other modes, remote clients
             // keep the last pose they received.
-            if ((int)Utils.Singleton<GamemodeManager>.Instance.gameMode == 0)
+            if (Utils.Singleton<GamemodeManager>.Instance.gameMode == GamemodeManager.Gamemode.Default)
             {
                 PlayerIkVectorsRef.TargetPosition = desktopIkTarget.position;
                 PlayerIkVectorsRef.TargetRotation = desktopIkTarget.rotation;
             }
 
-            if ((int)Utils.Singleton<GamemodeManager>.Instance.gameMode == 0 && spacesPlayerController.IsMoving)
+            if (Utils.Singleton<GamemodeManager>.Instance.gameMode == GamemodeManager.Gamemode.Default && spacesPlayerController.IsMoving)
             {
                 // Upward speed above 5 counts as jumping and downward speed below -10 counts as
                 // falling. Between these values, both flags are false.
