@@ -289,10 +289,10 @@ namespace Melritec.Spaces.RPM
             // Setup expects bones named "Spine2", "RightShoulder", "RightArm", "RightForeArm" and
             // "RightHand", each found under the previous one.
             Transform spine = args.Avatar.transform.FindChildRecursive("Spine2");
-            Transform leftShoulder = args.Avatar.transform.FindChildRecursive("RightShoulder");
-            Transform leftArm = leftShoulder.FindChildRecursive("RightArm");
-            Transform leftForeArm = leftArm.FindChildRecursive("RightForeArm");
-            hand = leftForeArm.FindChildRecursive("RightHand");
+            Transform shoulder = args.Avatar.transform.FindChildRecursive("RightShoulder");
+            Transform upperArm = shoulder.FindChildRecursive("RightArm");
+            Transform foreArm = upperArm.FindChildRecursive("RightForeArm");
+            hand = foreArm.FindChildRecursive("RightHand");
             Transform root = args.Avatar.transform;
 
             desktopIkTarget = transform.parent.Find("IK Target");
@@ -300,7 +300,7 @@ namespace Melritec.Spaces.RPM
 
             // The order is chest, shoulder, upper arm, forearm, hand, root. IK weights start at 0,
             // so the arm follows the animation until a point or grab blends them up.
-            armIK.solver.SetChain(spine, leftShoulder, leftArm, leftForeArm, hand, root);
+            armIK.solver.SetChain(spine, shoulder, upperArm, foreArm, hand, root);
             armIK.solver.IKRotationWeight = 0;
             armIK.solver.IKPositionWeight = 0;
             armIK.solver.arm.positionWeight = 1;
@@ -330,38 +330,38 @@ namespace Melritec.Spaces.RPM
             // Rotation limits are copied from the serialized rightShoulder hierarchy. Its first
             // child, that child's child, and the next child serve as templates for the shoulder,
             // upper arm, forearm and hand limits.
-            var leftshoulderSpline = leftShoulder.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitSpline>();
-            CopySplineLimitData(leftshoulderSpline, rightShoulder.GetComponent<RootMotion.FinalIK.RotationLimitSpline>());
-            shoulderLimitEnforcer = leftShoulder.gameObject.AddComponent<IKLimitEnforcer>();
+            var shoulderSpline = shoulder.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitSpline>();
+            CopySplineLimitData(shoulderSpline, rightShoulder.GetComponent<RootMotion.FinalIK.RotationLimitSpline>());
+            shoulderLimitEnforcer = shoulder.gameObject.AddComponent<IKLimitEnforcer>();
 
-            Transform spine3 = rightShoulder.GetChild(0);
-            var leftArmSpline = leftArm.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitSpline>();
-            CopySplineLimitData(leftArmSpline, spine3.GetComponent<RootMotion.FinalIK.RotationLimitSpline>());
-            armLimitEnforcer = leftArm.gameObject.AddComponent<IKLimitEnforcer>();
+            Transform refUpperArm = rightShoulder.GetChild(0);
+            var upperArmSpline = upperArm.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitSpline>();
+            CopySplineLimitData(upperArmSpline, refUpperArm.GetComponent<RootMotion.FinalIK.RotationLimitSpline>());
+            armLimitEnforcer = upperArm.gameObject.AddComponent<IKLimitEnforcer>();
 
-            Transform spine4 = spine3.GetChild(0);
-            var leftForeArmHinge = leftForeArm.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitHinge>();
-            var refHinge = spine4.GetComponent<RootMotion.FinalIK.RotationLimitHinge>();
-            ((RootMotion.FinalIK.RotationLimit)leftForeArmHinge).axis = ((RootMotion.FinalIK.RotationLimit)refHinge).axis;
-            ((RootMotion.FinalIK.RotationLimit)leftForeArmHinge).defaultLocalRotation = ((RootMotion.FinalIK.RotationLimit)refHinge).defaultLocalRotation;
-            ((UnityEngine.Behaviour)leftForeArmHinge).enabled = ((UnityEngine.Behaviour)refHinge).enabled;
-            leftForeArmHinge.max = refHinge.max;
-            leftForeArmHinge.min = refHinge.min;
-            leftForeArmHinge.useLimits = refHinge.useLimits;
-            leftForeArmHinge.zeroAxisDisplayOffset = refHinge.zeroAxisDisplayOffset;
-            foreArmLimitEnforcer = leftForeArm.gameObject.AddComponent<IKLimitEnforcer>();
+            Transform refForeArm = refUpperArm.GetChild(0);
+            var foreArmHinge = foreArm.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitHinge>();
+            var refHinge = refForeArm.GetComponent<RootMotion.FinalIK.RotationLimitHinge>();
+            ((RootMotion.FinalIK.RotationLimit)foreArmHinge).axis = ((RootMotion.FinalIK.RotationLimit)refHinge).axis;
+            ((RootMotion.FinalIK.RotationLimit)foreArmHinge).defaultLocalRotation = ((RootMotion.FinalIK.RotationLimit)refHinge).defaultLocalRotation;
+            ((UnityEngine.Behaviour)foreArmHinge).enabled = ((UnityEngine.Behaviour)refHinge).enabled;
+            foreArmHinge.max = refHinge.max;
+            foreArmHinge.min = refHinge.min;
+            foreArmHinge.useLimits = refHinge.useLimits;
+            foreArmHinge.zeroAxisDisplayOffset = refHinge.zeroAxisDisplayOffset;
+            foreArmLimitEnforcer = foreArm.gameObject.AddComponent<IKLimitEnforcer>();
 
-            Transform palm = spine4.GetChild(0); ;
-            var lefthandPolygonal = hand.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitPolygonal>();
+            Transform palm = refForeArm.GetChild(0); ;
+            var handPolygonal = hand.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitPolygonal>();
             var refPolygonal = palm.GetComponent<RootMotion.FinalIK.RotationLimitPolygonal>();
-            ((RootMotion.FinalIK.RotationLimit)lefthandPolygonal).axis = ((RootMotion.FinalIK.RotationLimit)refPolygonal).axis;
-            ((RootMotion.FinalIK.RotationLimit)lefthandPolygonal).defaultLocalRotation = ((RootMotion.FinalIK.RotationLimit)refPolygonal).defaultLocalRotation;
-            ((UnityEngine.Behaviour)lefthandPolygonal).enabled = ((UnityEngine.Behaviour)refPolygonal).enabled;
-            lefthandPolygonal.P = refPolygonal.P;
-            lefthandPolygonal.points = refPolygonal.points;
-            lefthandPolygonal.reachCones = refPolygonal.reachCones;
-            lefthandPolygonal.smoothIterations = refPolygonal.smoothIterations;
-            lefthandPolygonal.twistLimit = refPolygonal.twistLimit;
+            ((RootMotion.FinalIK.RotationLimit)handPolygonal).axis = ((RootMotion.FinalIK.RotationLimit)refPolygonal).axis;
+            ((RootMotion.FinalIK.RotationLimit)handPolygonal).defaultLocalRotation = ((RootMotion.FinalIK.RotationLimit)refPolygonal).defaultLocalRotation;
+            ((UnityEngine.Behaviour)handPolygonal).enabled = ((UnityEngine.Behaviour)refPolygonal).enabled;
+            handPolygonal.P = refPolygonal.P;
+            handPolygonal.points = refPolygonal.points;
+            handPolygonal.reachCones = refPolygonal.reachCones;
+            handPolygonal.smoothIterations = refPolygonal.smoothIterations;
+            handPolygonal.twistLimit = refPolygonal.twistLimit;
             handLimitEnforcer = hand.gameObject.AddComponent<IKLimitEnforcer>();
 
             // Limits start at zero strength so they do not fight the animation while IK is off.

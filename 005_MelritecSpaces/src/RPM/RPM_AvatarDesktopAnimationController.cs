@@ -354,16 +354,16 @@ namespace Melritec.Spaces.RPM
             }
             
           var  spine2 = args.Avatar.transform.FindChildRecursive("Spine2");
-          var  rightArm = args.Avatar.transform.FindChildRecursive("RightShoulder");
-          var  rightForeArm = rightArm.FindChildRecursive("RightArm");
-          var  rightForeArm2 = rightForeArm.FindChildRecursive("RightForeArm");
-            hand = rightForeArm2.FindChildRecursive("RightHand");
+          var  shoulder = args.Avatar.transform.FindChildRecursive("RightShoulder");
+          var  upperArm = shoulder.FindChildRecursive("RightArm");
+          var  foreArm = upperArm.FindChildRecursive("RightForeArm");
+            hand = foreArm.FindChildRecursive("RightHand");
             var  rightEndTransform = args.Avatar.transform;
             
             desktopIkTarget = transform.parent.Find("IK Target");
             handIkTarget = transform.parent.Find("IK Hand Target");
             
-            armIK.solver.SetChain(spine2,rightArm,rightForeArm ,rightForeArm2, hand, rightEndTransform);
+            armIK.solver.SetChain(spine2,shoulder,upperArm ,foreArm, hand, rightEndTransform);
             // IK weights start at 0, so the arm follows the animation until pointing or grabbing
             // blends the weights up.
             armIK.solver.IKRotationWeight = 0;
@@ -397,15 +397,15 @@ namespace Melritec.Spaces.RPM
             // Each limit is copied from the matching bone of the reference rig under
             // rightShoulder. The reference hierarchy has to mirror shoulder, arm, forearm, hand
             // through GetChild(0).
-            CopySplineLimitData(rightArm.gameObject.AddComponent<RotationLimitSpline>(), rightShoulder.GetComponent<RotationLimitSpline>());
-            shoulderLimitEnforcer = rightArm.gameObject.AddComponent<IKLimitEnforcer>();
+            CopySplineLimitData(shoulder.gameObject.AddComponent<RotationLimitSpline>(), rightShoulder.GetComponent<RotationLimitSpline>());
+            shoulderLimitEnforcer = shoulder.gameObject.AddComponent<IKLimitEnforcer>();
             
             var rightShoulderChild = rightShoulder.GetChild(0);
-            CopySplineLimitData(rightForeArm.gameObject.AddComponent<RotationLimitSpline>(), rightShoulderChild.GetComponent<RotationLimitSpline>());
-            armLimitEnforcer = rightForeArm.gameObject.AddComponent<IKLimitEnforcer>();
+            CopySplineLimitData(upperArm.gameObject.AddComponent<RotationLimitSpline>(), rightShoulderChild.GetComponent<RotationLimitSpline>());
+            armLimitEnforcer = upperArm.gameObject.AddComponent<IKLimitEnforcer>();
             
             var rightArmChild = rightShoulderChild.GetChild(0);
-            var rightForeArmLimit =  rightForeArm2.gameObject.AddComponent<RotationLimitHinge>();
+            var rightForeArmLimit =  foreArm.gameObject.AddComponent<RotationLimitHinge>();
             var rightArmChildLimit = rightArmChild.GetComponent<RotationLimitHinge>();
             rightForeArmLimit.axis = rightArmChildLimit.axis;
             rightForeArmLimit.defaultLocalRotation = rightArmChildLimit.defaultLocalRotation;
@@ -414,7 +414,7 @@ namespace Melritec.Spaces.RPM
             rightForeArmLimit.min = rightArmChildLimit.min;
             rightForeArmLimit.useLimits = rightArmChildLimit.useLimits;
             rightForeArmLimit.zeroAxisDisplayOffset = rightArmChildLimit.zeroAxisDisplayOffset;
-            foreArmLimitEnforcer = rightForeArm2.gameObject.AddComponent<IKLimitEnforcer>();
+            foreArmLimitEnforcer = foreArm.gameObject.AddComponent<IKLimitEnforcer>();
             
             var rightForeArmChild = rightArmChild.GetChild(0);
             var handLimit =  hand.gameObject.AddComponent<RotationLimitPolygonal>();
