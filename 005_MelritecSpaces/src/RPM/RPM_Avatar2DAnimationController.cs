@@ -145,18 +145,18 @@ namespace Melritec.Spaces.RPM
             // Assigning a new RuntimeAnimatorController resets the animator parameters to their
             // defaults. That is why the movement parameters are applied again right after the
             // swap.
-            var p_this = changed.Behaviour;
-            if (p_this.animator == null)
+            var behaviour = changed.Behaviour;
+            if (behaviour.animator == null)
             {
                 return;
             }
-            if ((bool)p_this.isFirstPerson)
+            if ((bool)behaviour.isFirstPerson)
             {
-                p_this.animator.runtimeAnimatorController = p_this.gender == OutfitGender.Masculine ? p_this.animController_M : p_this.animController_F;
+                behaviour.animator.runtimeAnimatorController = behaviour.gender == OutfitGender.Masculine ? behaviour.animController_M : behaviour.animController_F;
             }
             else
             {
-                p_this.animator.runtimeAnimatorController = p_this.gender == OutfitGender.Masculine ? p_this.animController_M_3P : p_this.animController_F_3P;
+                behaviour.animator.runtimeAnimatorController = behaviour.gender == OutfitGender.Masculine ? behaviour.animController_M_3P : behaviour.animController_F_3P;
             }
 
             ApplyMovementToAnimation(changed);
@@ -168,14 +168,14 @@ namespace Melritec.Spaces.RPM
         [Preserve]
         protected static void SwitchFlightModeProxies(Fusion.Changed<RPM_Avatar2DAnimationController> changed)
         {
-            var p_this = changed.Behaviour;
-            if ((bool)p_this.isFlightMode)
+            var behaviour = changed.Behaviour;
+            if ((bool)behaviour.isFlightMode)
             {
-                p_this.EnableFlightVisuals();
+                behaviour.EnableFlightVisuals();
             }
             else
             {
-                p_this.DisableFlightVisuals();
+                behaviour.DisableFlightVisuals();
             }
         }
 
