@@ -108,9 +108,9 @@ namespace Melritec.Spaces.RPM
         private void OnDisable()
         {
             // Weight 0 is fully open; this leaves the eyes open while the component is off.
-            SetOpenEyesValue(0);
+            SetEyesClosedValue(0);
             eyesAreOpen = true;
-            SetOpenEyesValue(0);
+            SetEyesClosedValue(0);
         }
 
         private void ManageEyeBlinking()
@@ -123,14 +123,14 @@ namespace Melritec.Spaces.RPM
             // defaults the eyes close at t=4, reopen at t=4.2, and close again at t=8.
             if (eyesAreOpen && Time.time >= lastTimeBlinked + blinkInterval)
             {
-                // Weight 100 means closed, even though the method is named for open eyes.
-                SetOpenEyesValue(100);
+                // Weight 100 means closed.
+                SetEyesClosedValue(100);
                 eyesAreOpen = false;
                 lastTimeBlinked = Time.time;
             }
             else if (!eyesAreOpen && Time.time >= lastTimeBlinked + blinkDuration)
             {
-                SetOpenEyesValue(0);
+                SetEyesClosedValue(0);
                 eyesAreOpen = true;
             }
         }
@@ -139,7 +139,7 @@ namespace Melritec.Spaces.RPM
         /// Value is passed straight to SetBlendShapeWeight, on the same scale as the 0 and 100 used
         /// above.
         /// </summary>
-        private void SetOpenEyesValue(float value)
+        private void SetEyesClosedValue(float value)
         {
             SetBlendshape(BlendShapeTag.EYELEFTCLOSED, value);
             SetBlendshape(BlendShapeTag.EYERIGHTCLOSED, value);
