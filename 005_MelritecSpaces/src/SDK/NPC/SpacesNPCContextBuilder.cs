@@ -94,11 +94,11 @@ namespace Melritec.Spaces.SDK.NPC
             // components.
             if (layers.HasFlag(NPCContextLayers.Objects))
             {
-                string eventsCtx = GetObjectsContext();
-                if (!string.IsNullOrEmpty(eventsCtx))
+                string objectsCtx = GetObjectsContext();
+                if (!string.IsNullOrEmpty(objectsCtx))
                 {
                     sb.AppendLine("\n### Objekte");
-                    sb.AppendLine(eventsCtx);
+                    sb.AppendLine(objectsCtx);
                 }
             }
 
