@@ -173,8 +173,8 @@ namespace Melritec.Spaces.Workspaces
             // cleared currentWorkspaceUsers.
             for (int i = 0; i < accessUsers.Length; i++)
             {
-                UserUIElement suggestion = CreateUserUIElement(accessUsers[i]);
-                currentWorkspaceUsers.Add(suggestion);
+                UserUIElement accessUser = CreateUserUIElement(accessUsers[i]);
+                currentWorkspaceUsers.Add(accessUser);
             }
         }
 
