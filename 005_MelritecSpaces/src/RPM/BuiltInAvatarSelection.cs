@@ -19,7 +19,7 @@ namespace Melritec.Spaces.RPM
 	    [SerializeField] private Button nextPageButton;
 	    [SerializeField] private TMP_Text pageCounter;
 
-        private List<List<BuiltInAvatar>> templatePagesData = new List<List<BuiltInAvatar>>();
+        private List<List<BuiltInAvatar>> avatarPagesData = new List<List<BuiltInAvatar>>();
 
 	    private List<GameObject> pages = new List<GameObject>();
 	    private List<List<GameObject>> thumbnailButtons = new List<List<GameObject>>();
@@ -36,7 +36,7 @@ namespace Melritec.Spaces.RPM
 	    }
 	    private void SplitIntoPages(List<BuiltInAvatar> bAvatars)
         {
-            templatePagesData = new List<List<BuiltInAvatar>>();
+            avatarPagesData = new List<List<BuiltInAvatar>>();
 
             int index = 0;
             while (index < bAvatars.Count)
@@ -44,31 +44,31 @@ namespace Melritec.Spaces.RPM
                 // Last page takes the remainder, e.g. 30 avatars at 12 per page gives pages of 12,
                 // 12 and 6.
                 var newPage = bAvatars.GetRange(index, Mathf.Min(maxThumbnailsPerPage, bAvatars.Count - index));
-                templatePagesData.Add(newPage);
+                avatarPagesData.Add(newPage);
                 index += maxThumbnailsPerPage;
             }
         }
         private void SetupPages(Action<string> avatarSelectionCallback) 
         {
-            for (int i = 0; i < templatePagesData.Count; i++)
+            for (int i = 0; i < avatarPagesData.Count; i++)
             {
                 var page = Instantiate(pageTemplate, pageContainer);
 	            pages.Add(page);
 
                 thumbnailButtons.Add(new List<GameObject>());
 
-	            foreach(var data in templatePagesData[i])
+	            foreach(var data in avatarPagesData[i])
 		        {
-                    var template = Instantiate(thumbnailPrefab, page.transform);
+                    var thumbnailButton = Instantiate(thumbnailPrefab, page.transform);
 		            // The object is named after the thumbnail asset, which is the avatar id the
 		            // lookups below compare with.
-		            template.name = data.thumbnail.name;
-                    template.GetComponent<AvatarThumbnailBehaviour>().AssignThumbnail(data.thumbnail);
-		            thumbnailButtons[i].Add(template);
+		            thumbnailButton.name = data.thumbnail.name;
+                    thumbnailButton.GetComponent<AvatarThumbnailBehaviour>().AssignThumbnail(data.thumbnail);
+		            thumbnailButtons[i].Add(thumbnailButton);
 
 		            // Copied into a local so each listener keeps its own id.
 		            string id = data.thumbnail.name;
-		            template.GetComponent<Button>().onClick.AddListener(() => 
+		            thumbnailButton.GetComponent<Button>().onClick.AddListener(() => 
 			        {
 				        avatarSelectionCallback.Invoke(id);
 			        });
