@@ -296,8 +296,8 @@ namespace Melritec.Spaces.Lobby
                 // Only an ArgumentException is turned into a failure callback. Any other
                 // exception, including one thrown by callbackOnSuccess, propagates out of the
                 // coroutine.
-                var session = JsonUtility.FromJson<T>(data);
-                callbackOnSuccess?.Invoke(session);
+                var response = JsonUtility.FromJson<T>(data);
+                callbackOnSuccess?.Invoke(response);
             }
             catch (ArgumentException parseException)
             {
