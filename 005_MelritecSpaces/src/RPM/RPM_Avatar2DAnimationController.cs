@@ -342,9 +342,9 @@ namespace Melritec.Spaces.RPM
             Transform refForeArm = refUpperArm.GetChild(0);
             var foreArmHinge = foreArm.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitHinge>();
             var refHinge = refForeArm.GetComponent<RootMotion.FinalIK.RotationLimitHinge>();
-            ((RootMotion.FinalIK.RotationLimit)foreArmHinge).axis = ((RootMotion.FinalIK.RotationLimit)refHinge).axis;
-            ((RootMotion.FinalIK.RotationLimit)foreArmHinge).defaultLocalRotation = ((RootMotion.FinalIK.RotationLimit)refHinge).defaultLocalRotation;
-            ((UnityEngine.Behaviour)foreArmHinge).enabled = ((UnityEngine.Behaviour)refHinge).enabled;
+            foreArmHinge.axis = refHinge.axis;
+            foreArmHinge.defaultLocalRotation = refHinge.defaultLocalRotation;
+            foreArmHinge.enabled = refHinge.enabled;
             foreArmHinge.max = refHinge.max;
             foreArmHinge.min = refHinge.min;
             foreArmHinge.useLimits = refHinge.useLimits;
@@ -354,9 +354,9 @@ namespace Melritec.Spaces.RPM
             Transform palm = refForeArm.GetChild(0); ;
             var handPolygonal = hand.gameObject.AddComponent<RootMotion.FinalIK.RotationLimitPolygonal>();
             var refPolygonal = palm.GetComponent<RootMotion.FinalIK.RotationLimitPolygonal>();
-            ((RootMotion.FinalIK.RotationLimit)handPolygonal).axis = ((RootMotion.FinalIK.RotationLimit)refPolygonal).axis;
-            ((RootMotion.FinalIK.RotationLimit)handPolygonal).defaultLocalRotation = ((RootMotion.FinalIK.RotationLimit)refPolygonal).defaultLocalRotation;
-            ((UnityEngine.Behaviour)handPolygonal).enabled = ((UnityEngine.Behaviour)refPolygonal).enabled;
+            handPolygonal.axis = refPolygonal.axis;
+            handPolygonal.defaultLocalRotation = refPolygonal.defaultLocalRotation;
+            handPolygonal.enabled = refPolygonal.enabled;
             handPolygonal.P = refPolygonal.P;
             handPolygonal.points = refPolygonal.points;
             handPolygonal.reachCones = refPolygonal.reachCones;
@@ -407,7 +407,7 @@ namespace Melritec.Spaces.RPM
             newLimits.twistLimit = referenceLimits.twistLimit;
             newLimits.axis = referenceLimits.axis;
             newLimits.defaultLocalRotation = referenceLimits.defaultLocalRotation;
-            ((UnityEngine.Behaviour)newLimits).enabled = ((UnityEngine.Behaviour)referenceLimits).enabled;
+            newLimits.enabled = referenceLimits.enabled;
         }
 
         private void SetLimitEnforecment(float strength)
