@@ -162,7 +162,7 @@ namespace ESim {
             if (roundToDigits < 0) { formattedMeasuredValue = measuredValue.ToString(); return; }
             // Rounding goes through decimal, so 1.005 with 2 digits gives 1.00 or 1.01 depending
             // on the float's stored value.
-            formattedMeasuredValue = System.Math.Round((decimal)measuredValue, (int)roundToDigits).ToString();
+            formattedMeasuredValue = System.Math.Round((decimal)measuredValue, roundToDigits).ToString();
         }
     }
 }
