@@ -778,8 +778,7 @@ public class FlukeQuizManager : MonoBehaviour
         }
         // Example: value -2 gives a result in the range 0 to 1000. The result can therefore also
         // fall near the measured value.
-        float randomValue = lowerBound * UnityEngine.Random.Range(0f,500f);
-        return randomValue;
+        return lowerBound * UnityEngine.Random.Range(0f,500f);
     }
 
     /// <summary>

@@ -34,8 +34,7 @@ public class WriteCableConnectionsToCSV : MonoBehaviour
             terminal_list.Append(TranslateCableColor(list.cableColor) + ";");
             foreach (var conn in list.cableMeshes)
             {
-                var ExrtactedName = ExtractNameFromCableMesh(conn.name);
-                terminal_list.Append(ExrtactedName + ";");
+                terminal_list.Append(ExtractNameFromCableMesh(conn.name) + ";");
             }
             terminal_list.AppendLine();
         }
@@ -120,8 +119,7 @@ public class WriteCableConnectionsToCSV : MonoBehaviour
         if (parts.Length >= 3)
         {
             // Nimmt alle Teile ab dem dritten Wort
-            string extractedName = string.Join(" ", parts, 2, parts.Length - 2);
-            return extractedName;
+            return string.Join(" ", parts, 2, parts.Length - 2);
         }
         else
         {
