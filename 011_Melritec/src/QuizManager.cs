@@ -101,8 +101,7 @@ public class QuizManager : MonoBehaviour
     {
         // Negative indices -1 and -2 are handled as start and end screens and skip loading a
         // question.
-        var quizEnded = StartAndEndScreenViaLoadQuestion(questionIndex);
-        if (quizEnded) return;
+        if (StartAndEndScreenViaLoadQuestion(questionIndex)) return;
         if (questionIndex == 0) RandomizeSeed();
         // Stops any loading or delayed-audio routine still running so an older load cannot
         // overwrite the new question.
@@ -112,8 +111,7 @@ public class QuizManager : MonoBehaviour
 
     public void LoadQuestion(int questionIndex, bool randomize)
     {
-        var quizEnded = StartAndEndScreenViaLoadQuestion(questionIndex);
-        if (quizEnded) return;
+        if (StartAndEndScreenViaLoadQuestion(questionIndex)) return;
         if (randomize && questionIndex == 0) RandomizeSeed();
         StopAllCoroutines();
         StartCoroutine(LoadQuestionRoutine(questionIndex));

@@ -20,9 +20,7 @@ namespace Melritec.Spaces
             get
             {
                 // The true argument includes inactive children.
-                var elemets = GetComponentsInChildren<SpacesNetworkResettable>(true);
-
-                return elemets;
+                return GetComponentsInChildren<SpacesNetworkResettable>(true);
             }
         }
 

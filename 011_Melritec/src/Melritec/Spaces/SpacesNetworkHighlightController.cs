@@ -84,8 +84,7 @@ namespace Melritec.Spaces
 			// authority and sends on a later frame.
 			if (identity.HasAuthority)
 			{
-				bool changed = ChangedLocally();
-				if (changed)
+				if (ChangedLocally())
 				{
 					CaptureFromLive();
 					sendUpdateDelegate?.Invoke();

@@ -33,11 +33,9 @@ namespace Melritec.Spaces.SDK
 
 		private void OnConsumerSnapped(SnapField snapField, Snappable snappable)
 		{
-			// The snap field is expected to carry a SpacesElectricalConsumer; without one the next
-			// line throws.
-			Melritec.Spaces.SpacesElectricalConsumer toCheck = snapField.GetComponent<Melritec.Spaces.SpacesElectricalConsumer>();
-
-			this.consumer = toCheck;
+			// The snap field is expected to carry a SpacesElectricalConsumer; without one the
+			// subscription below throws.
+			this.consumer = snapField.GetComponent<Melritec.Spaces.SpacesElectricalConsumer>();
 			this.consumer.OnCurrentChanged += OnCurrentChanged;
 			this.consumer.resistance = resistance;
 			SpacesElectricalCircuitUpdateEventAggregator.BroadcastCallForUpdate();

@@ -34,9 +34,7 @@ namespace Melritec.Spaces.SDK
 
 		private void OnVoltageSourceSnapped(SnapField snapField, Snappable snappable)
 		{
-			Melritec.Spaces.SpacesElectricalVoltageSource toCheck = snapField.GetComponent<Melritec.Spaces.SpacesElectricalVoltageSource>();
-
-			this.voltageSource = toCheck;
+			this.voltageSource = snapField.GetComponent<Melritec.Spaces.SpacesElectricalVoltageSource>();
 			this.voltageSource.OnShortCircuitChange += OnShortCircuitChanged;
 			this.voltageSource.voltage = voltage;
 			this.voltageSource.shortCircuitCurrentThreshold = shortCircuitCurrentThreshold;
