@@ -150,7 +150,7 @@ namespace Melritec.Spaces
                 return;
             }
 
-            if (!((Component)SpacesNetworkIdentity.GetByID(snappedObjectID)).TryGetComponent<Snappable>(out Snappable snappableObject))
+            if (!SpacesNetworkIdentity.GetByID(snappedObjectID).TryGetComponent<Snappable>(out Snappable snappableObject))
             {
                 Debug.LogError("Snapped object does not have a Snappable component.");
                 return;

@@ -230,7 +230,7 @@ namespace Melritec.Spaces{
 
                     if (networkGrabbable != null)
                     {
-                        lastIsGrabbed = targetIsGrabbed = ((BaseGrabbable)networkGrabbable.grabbable).IsGrabbed;
+                        lastIsGrabbed = targetIsGrabbed = networkGrabbable.grabbable.IsGrabbed;
                     }
 
                     sendUpdateDelegate?.Invoke();
@@ -292,14 +292,14 @@ namespace Melritec.Spaces{
                 return  this.transform.position != lastSetPosition ||
                         this.transform.rotation != lastSetRotation ||
                         this.transform.localScale != lastSetScale ||
-                       (networkGrabbable!=null && ((BaseGrabbable)networkGrabbable.grabbable).IsGrabbed != lastIsGrabbed);
+                       (networkGrabbable!=null && networkGrabbable.grabbable.IsGrabbed != lastIsGrabbed);
             }
             else // syncMode == SyncMode.LocalSpace
             {
                 return  this.transform.localPosition != lastSetPosition ||
                         this.transform.localRotation != lastSetRotation ||
                         this.transform.localScale != lastSetScale ||
-                       (networkGrabbable != null && ((BaseGrabbable)networkGrabbable.grabbable).IsGrabbed != lastIsGrabbed);
+                       (networkGrabbable != null && networkGrabbable.grabbable.IsGrabbed != lastIsGrabbed);
             }
         }
         #endregion
