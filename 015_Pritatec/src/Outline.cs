@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Pritatec;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 /// <summary>
 /// Draws an outline around the meshes of this object and its children: while enabled, each
@@ -87,11 +88,11 @@ public class Outline : MonoBehaviour
         if (fillMaterial == null) return;
         fillMaterial.SetColor("_OutlineColor", outlineColor);
         fillMaterial.SetFloat("_OutlineWidth", outlineMode == Mode.SilhouetteOnly ? 0f : outlineWidth);
-        // Compare functions: 4 = LessEqual (in front of other geometry), 5 = Greater (behind it), 8 = Always.
+        // LessEqual draws in front of other geometry, Greater behind it.
         bool silhouette = outlineMode == Mode.OutlineAndSilhouette || outlineMode == Mode.SilhouetteOnly;
-        maskMaterial.SetFloat("_ZTest", silhouette ? 4f : 8f);
-        fillMaterial.SetFloat("_ZTest", outlineMode == Mode.OutlineVisible ? 4f
-            : outlineMode == Mode.OutlineHidden || outlineMode == Mode.SilhouetteOnly ? 5f : 8f);
+        maskMaterial.SetFloat("_ZTest", silhouette ? (float)CompareFunction.LessEqual : (float)CompareFunction.Always);
+        fillMaterial.SetFloat("_ZTest", outlineMode == Mode.OutlineVisible ? (float)CompareFunction.LessEqual
+            : outlineMode == Mode.OutlineHidden || outlineMode == Mode.SilhouetteOnly ? (float)CompareFunction.Greater : (float)CompareFunction.Always);
     }
 
     /// <summary>
