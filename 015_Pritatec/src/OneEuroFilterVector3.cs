@@ -43,17 +43,17 @@ namespace Pritatec
             // Filter the derivative.
             var derivative = (rawValue - m_PrevValue) / deltaTime;
             // The derivative is always smoothed at a fixed 1 Hz, whatever minCutoff and beta are.
-            var prevDerivative = Vector3.Lerp(m_PrevDerivative, derivative, Alpha(k_DerivativeCutoff, deltaTime));
+            var filteredDerivative = Vector3.Lerp(m_PrevDerivative, derivative, Alpha(k_DerivativeCutoff, deltaTime));
 
             // Filter the value based on the speed of change.
-            var cutoff = m_MinCutoff + m_Beta * prevDerivative.magnitude;
-            var prevValue = Vector3.Lerp(m_PrevValue, rawValue, Alpha(cutoff, deltaTime));
+            var cutoff = m_MinCutoff + m_Beta * filteredDerivative.magnitude;
+            var filteredValue = Vector3.Lerp(m_PrevValue, rawValue, Alpha(cutoff, deltaTime));
 
             // Save the state.
-            m_PrevValue = prevValue;
-            m_PrevDerivative = prevDerivative;
+            m_PrevValue = filteredValue;
+            m_PrevDerivative = filteredDerivative;
 
-            return prevValue;
+            return filteredValue;
         }
 
         /// <summary>

@@ -405,10 +405,10 @@ namespace Pritatec
 
 		protected virtual void HandleClick( Collider fingerColl )
 		{
-			var confComp = fingerColl.GetComponentInParent<SYLERIX_Controller>();
-			if (confComp != null)
+			var controller = fingerColl.GetComponentInParent<SYLERIX_Controller>();
+			if (controller != null)
 			{
-				confComp.TriggerHapticPulse(1000, 0.1f);
+				controller.TriggerHapticPulse(1000, 0.1f);
 			}
 
 			HandleClick();
