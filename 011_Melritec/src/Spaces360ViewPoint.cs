@@ -289,10 +289,10 @@ public class Spaces360ViewPoint : MonoBehaviour
 
         if (Camera.main != null)
         {
-            int non360VisibleLayer = LayerMask.NameToLayer("360-Visible");
+            int visible360Layer = LayerMask.NameToLayer("360-Visible");
             // Shows only the "360-Visible" layer, so markers and canvases must sit on that layer
             // to stay visible inside the panorama.
-            Camera.main.cullingMask = 1 << non360VisibleLayer;
+            Camera.main.cullingMask = 1 << visible360Layer;
             Camera.main.clearFlags = CameraClearFlags.Skybox;
         }
 
@@ -472,7 +472,7 @@ public class Spaces360ViewPoint : MonoBehaviour
             return;
         }
 
-        string[] playerListString2 = string.IsNullOrEmpty(playerListString) ? new string[0] : playerListString.Split(';', System.StringSplitOptions.RemoveEmptyEntries);
+        string[] playerNames = string.IsNullOrEmpty(playerListString) ? new string[0] : playerListString.Split(';', System.StringSplitOptions.RemoveEmptyEntries);
 
         var existingEntries = new List<GameObject>();
         for (int i = 0; i < playerList.transform.childCount; i++)
@@ -480,7 +480,7 @@ public class Spaces360ViewPoint : MonoBehaviour
             existingEntries.Add(playerList.transform.GetChild(i).gameObject);
         }
 
-        for (int i = 0; i < playerListString2.Length; i++)
+        for (int i = 0; i < playerNames.Length; i++)
         {
             GameObject entry;
             if (i < existingEntries.Count)
@@ -497,19 +497,19 @@ public class Spaces360ViewPoint : MonoBehaviour
             TextMeshProUGUI textComponent = entry.GetComponent<TextMeshProUGUI>();
             if (textComponent != null)
             {
-                textComponent.text = playerListString2[i];
+                textComponent.text = playerNames[i];
             }
             else
             {
                 textComponent = entry.GetComponentInChildren<TextMeshProUGUI>();
                 if (textComponent != null)
                 {
-                    textComponent.text = playerListString2[i];
+                    textComponent.text = playerNames[i];
                 }
             }
         }
 
-        for (int i = playerListString2.Length; i < existingEntries.Count; i++)
+        for (int i = playerNames.Length; i < existingEntries.Count; i++)
         {
             existingEntries[i].SetActive(false);
         }
