@@ -61,7 +61,7 @@ wait 1.6");
         static string State(ClaraAvatar clara) => clara.GetComponent<ClaraAnimationController>().GetComponentInChildren<Animator>().CurrentStateName();
         static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0; return Vector3.Distance(a, b); }
 
-        [Fact] // F1, F3
+        [Fact]
         public void AvatarSpawnsBesideThePlayerFollowsAndTalksWhileHerReplyPlays()
         {
             string output = Host(Scene(GatewayServer.Shared.Url, Avatar) + @"
@@ -88,7 +88,7 @@ call clara/body.Animator.CurrentStateName");
             Assert.Equal(0f, mouth.GetTextureOffset("_MainTex").x);
         }
 
-        [Fact] // F1 rules
+        [Fact]
         public void SheStaysWithinTheRepositionRingFollowsBeyondItAndTeleportsWhenFarBehind()
         {
             var clara = Alone(new Vector3(1, 1.6f, 2), new Vector3(0, 1.6f, 0));
@@ -106,7 +106,7 @@ call clara/body.Animator.CurrentStateName");
             Assert.Contains(Logs, l => l.StartsWith("[ClaraStuckTeleporter] Teleported to clear position at angle 0"));
         }
 
-        [Fact] // F1 rules
+        [Fact]
         public void APlayerBumpingIntoHerMakesHerStumbleAndBackOff()
         {
             var clara = Alone(new Vector3(0, 1.6f, 2), new Vector3(0, 1.6f, 0));
@@ -118,7 +118,7 @@ call clara/body.Animator.CurrentStateName");
             Assert.InRange(Flat(clara.transform.position, Head.position), 1.15f, 1.5f);
         }
 
-        [Fact] // F1 errors
+        [Fact]
         public void WithoutConfigOrPlayerSheSaysSoAndStaysPut()
         {
             Host(@"
@@ -130,7 +130,7 @@ wait 2");
             Assert.Equal(new Vector3(1, 0, 1), Find<ClaraAvatar>().transform.position);
         }
 
-        [Fact] // F2
+        [Fact]
         public void SheTurnsToThePlayerOnceHeMovesAway()
         {
             var clara = Alone(Vector3.zero, new Vector3(0, 0, 2));
@@ -144,7 +144,7 @@ wait 2");
             Assert.InRange(Vector3.Angle(clara.transform.forward, Vector3.back), 0f, 10f);
         }
 
-        [Fact] // F2 rules
+        [Fact]
         public void AttentionGoesToThePointedTargetThenTheSpeakerThenCyclesThePlayers()
         {
             var clara = Alone(Vector3.zero, new Vector3(0, 0, 5));
@@ -172,7 +172,7 @@ wait 2");
             Assert.Equal(2, seen.Count);
         }
 
-        [Fact] // F3 rules
+        [Fact]
         public void ExpressionsMapToSheetFramesInBothModelStyles()
         {
             Host(Scene(GatewayServer.Shared.Url, Avatar));
@@ -193,7 +193,7 @@ wait 2");
             Assert.DoesNotContain(Logs, l => l.StartsWith("Exception"));
         }
 
-        [Fact] // F3 rules
+        [Fact]
         public void SheBlinksWithClosedEyesAndOpensThemAgain()
         {
             Host(Scene(GatewayServer.Shared.Url, Avatar));
@@ -210,7 +210,7 @@ wait 2");
                 Melritec.Spaces.Clara.Context.ClaraFunctionExecutor.Instance.Execute(call);
         }
 
-        [Fact] // F4
+        [Fact]
         public void ADanceAskedForInTheReplyLoopsForItsDurationThenSheIdles()
         {
             Host(Scene(GatewayServer.Shared.Url, Avatar + @"
@@ -232,7 +232,7 @@ new clara/queue ClaraAnimationQueueController"));
             Assert.False(body.SuppressIdleAnimations);
         }
 
-        [Fact] // F4 rules
+        [Fact]
         public void GesturesPlayOneAfterAnotherWithPausesAndStopEmptiesTheQueue()
         {
             Host(Scene(GatewayServer.Shared.Url, Avatar + @"
@@ -253,7 +253,7 @@ new clara/queue ClaraAnimationQueueController"));
             Assert.Contains("Warning: [ClaraAnimationQueueController] animate: unknown animation 'moonwalk'", Logs);
         }
 
-        [Fact] // F4 rules
+        [Fact]
         public void LeftAloneSheSometimesPlaysAnIdleAnimationWhichTalkingEnds()
         {
             var clara = Alone(new Vector3(0, 1.6f, 2), new Vector3(0, 1.6f, 0));
@@ -268,7 +268,7 @@ new clara/queue ClaraAnimationQueueController"));
             Assert.Null(body.CurrentPlayingAnimation);
         }
 
-        [Fact] // F5
+        [Fact]
         public void SwitchingToTheHumanoidModelMovesBodyFaceAndBeamAndIsRemembered()
         {
             Host(Scene(GatewayServer.Shared.Url, AvatarWith(@"
@@ -328,7 +328,7 @@ set clara.ClaraModelSwitcher.humanoidMouthRenderer clara/humanoid/mouth")));
             Assert.Equal("Wave0", GameObject.Find("humanoid").GetComponent<Animator>().CurrentStateName());
         }
 
-        [Fact] // F6
+        [Fact]
         public void SheDisappearsAMinuteAfterTheChatClosedAndWavesWhenShowingAgain()
         {
             Host(Scene(GatewayServer.Shared.Url, Avatar));
@@ -350,7 +350,7 @@ set clara.ClaraModelSwitcher.humanoidMouthRenderer clara/humanoid/mouth")));
             Assert.Equal("Hello", State(Find<ClaraAvatar>()));
         }
 
-        [Fact] // F6 rules
+        [Fact]
         public void GuestsMenusAndAPinnedAvatarLeftBehindHideHer()
         {
             Host(Scene(GatewayServer.Shared.Url, Avatar));
@@ -381,7 +381,7 @@ set clara.ClaraModelSwitcher.humanoidMouthRenderer clara/humanoid/mouth")));
             Assert.False(visibility.IsVisible);
         }
     
-        [Fact] // F7
+        [Fact]
         public void GrabbedSheStopsFollowingAndStaysWhereSheWasDropped()
         {
             Host(Scene(GatewayServer.Shared.Url, AvatarWith(@"
@@ -425,7 +425,7 @@ new prefabs/worldBubble ClaraWorldMessageBubble
 new clara/ui ClaraWorldUI
 set clara/ui.ClaraWorldUI.messageBubblePrefab prefabs/worldBubble";
 
-        [Fact] // F8
+        [Fact]
         public void TheConversationShowsInSpeechBubblesOverHerHead()
         {
             string output = Host(Scene(GatewayServer.Shared.Url, AvatarWith(WorldUI)) + @"
@@ -441,7 +441,7 @@ print clara/ui/messageContainer/#1/messageInput.TMP_InputField.text");
             Assert.Contains("#1/messageInput.TMP_InputField.text = Du hast „Hallo“ gesagt.", output);
         }
 
-        [Fact] // F8 rules
+        [Fact]
         public void TwoBubblesAtMostLongTextsCutAndTheSpinnerFollowsTheTurn()
         {
             Host(Scene(GatewayServer.Shared.Url, AvatarWith(WorldUI + "\nnew clara/ui/spinner ClaraThinkingIndicator")));

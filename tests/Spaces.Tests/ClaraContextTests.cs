@@ -38,7 +38,7 @@ namespace Spaces.Tests
             public ConversationHistoryMessage[] GetConversationHistory() => new ConversationHistoryMessage[0];
         }
 
-        [Fact] // E8
+        [Fact]
         public void ProvidersGetStableIdsAndRegisterWithTheAggregator()
         {
             var aggregator = Make<TestContextAggregator>("context");
@@ -85,7 +85,7 @@ namespace Spaces.Tests
             Assert.Equal("", ClaraContextXml.EscapeAttribute(null));
         }
 
-        [Fact] // E9
+        [Fact]
         public void EventTriggerDescribesItselfAndParsesTheValueItIsGiven()
         {
             var trigger = Make<ClaraEventTrigger>("door", ("eventName", "Open Door!"), ("parameterType", ClaraEventParameterType.Bool),
@@ -114,7 +114,7 @@ namespace Spaces.Tests
             Assert.Empty(ClaraEventTrigger.ActiveTriggers);
         }
 
-        [Fact] // E10
+        [Fact]
         public void CourseProgressListsEveryLectureAndActivationIsClamped()
         {
             var workspace = Asset<ClaraWorkspaceContext>("ws", ("workspaceName", "Werkstatt"), ("lectures", new List<ClaraLectureContext>
@@ -152,7 +152,7 @@ namespace Spaces.Tests
             return lecture;
         }
 
-        [Fact] // E11
+        [Fact]
         public void ScriptedSpeechIsRateLimitedAndCarriesTheNpcConversations()
         {
             var service = Make<SpeechService>("speech");
@@ -174,7 +174,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "Warning: [ClaraScriptedSpeech] 'evaluation': dropped — global token bucket exhausted." }, Logs);
         }
 
-        [Fact] // E12
+        [Fact]
         public void StationaryZoneKeepsItsPlaceholderPoseOnceThePlaceholderIsGone()
         {
             var zone = Make<StationaryClaraZone>("zone", ("role", "Receptionist at the front"));
@@ -191,7 +191,7 @@ namespace Spaces.Tests
             Assert.Equal("Receptionist at the ", zone.Role);
         }
 
-        [Fact] // E13
+        [Fact]
         public void RecallCacheKeepsTheFiftyMostRecentlyUsedEntries()
         {
             string first = ClaraResponseContextCache.Store("c0", "l0");

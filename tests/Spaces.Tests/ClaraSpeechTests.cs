@@ -22,7 +22,7 @@ namespace Spaces.Tests
 
         static string Pcm(int bytes) => Convert.ToBase64String(new byte[bytes]);
 
-        [Fact] // E5
+        [Fact]
         public void RecordedClipIsTranscribedAndSentAsTheNextMessage()
         {
             string output = Host(Scene(GatewayServer.Shared.Url) + @"
@@ -127,7 +127,7 @@ print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
             Assert.Equal(HybridMicButton.MicAction.None, mic.HandlePointerDown(false, true));
         }
 
-        [Fact] // E6
+        [Fact]
         public void AudioChunkBecomesAClipWhoseMarkFiresAtItsTimeIntoTheSpeech()
         {
             BuildScene();
@@ -221,7 +221,7 @@ print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
             Assert.False(tts.IsPlaying);
         }
 
-        [Fact] // E7
+        [Fact]
         public void SpeechClipIsShownAndSpokenThroughTtsAndCompletesAfterPlaying()
         {
             BuildScene();

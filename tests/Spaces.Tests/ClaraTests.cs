@@ -14,7 +14,7 @@ namespace Spaces.Tests
     /// <summary>Part 007: the chat with Clara, its panel, inline function calls and the request dump, against the gateway stand-in.</summary>
     public class ClaraTests : ClaraTest
     {
-        [Fact] // E1
+        [Fact]
         public void TypedMessageStreamsBackIntoTheChatAndItsAudioIsPlayed()
         {
             string output = Host(Scene(GatewayServer.Shared.Url) + @"
@@ -237,7 +237,7 @@ step");
             finally { ClaraStrings.SetStrings(null); }
         }
 
-        [Fact] // E2
+        [Fact]
         public void ChatPanelSubmitsTrimmedInputAndPlacesBubblesBySender()
         {
             BuildScene();
@@ -308,7 +308,7 @@ step");
             Assert.Equal(new[] { ClaraStrings.Get("Clara.Chat.Welcome") }, Bubbles());
         }
 
-        [Fact] // E3
+        [Fact]
         public void ParserStripsCallsSplitAcrossChunksAndReadsTheirParameters()
         {
             var parser = new ClaraFunctionParser();
@@ -370,7 +370,7 @@ set Tür.ClaraEventTrigger.triggerTiming EndOfSpeech");
             Assert.Equal(new[] { ("[[point:target=Lampe]]", completed) }, Find<TestFunctionExecutor>().Executed);
         }
 
-        [Fact] // E4
+        [Fact]
         public void DebugLogCommandDumpsTheNextRequestsToFiles()
         {
             BuildScene();
@@ -390,7 +390,7 @@ set Tür.ClaraEventTrigger.triggerTiming EndOfSpeech");
             Assert.False(ClaraDebugLog.Active);
         }
 
-        [Fact] // E14
+        [Fact]
         public void TheChatAndVoiceServicesAreFoundThroughTheirContracts()
         {
             BuildScene();

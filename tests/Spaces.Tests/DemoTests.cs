@@ -99,7 +99,7 @@ print battery/in.SnapField.snappedObject
 print isShortCircuit.Value
 ";
 
-        [Fact] // A7 through Host: closed loop lights the lamp, one cable across the battery is a short
+        [Fact] // through Host: closed loop lights the lamp, one cable across the battery is a short
         public void HostCircuitClosesThroughTheLampThenShorts()
         {
             string output = Host(CircuitScene);
@@ -263,7 +263,7 @@ print isShortCircuit.Value
             return hand.transform;
         }
 
-        [Fact] // A8
+        [Fact]
         public void FingerPushingTheSpriteToThePlateClicksAndItSpringsBackAfter()
         {
             var button = Button();
@@ -325,7 +325,7 @@ print isShortCircuit.Value
             Assert.False(button.GetComponent<AudioSource>().isPlaying);
         }
 
-        [Fact] // A9
+        [Fact]
         public void BlobShadowFollowsTheCasterShrinkingAndFadingWithHeight()
         {
             var clear = new Material(Shader.Find("Standard")) { color = new Color(0, 0, 0, 0) };
@@ -374,7 +374,7 @@ print isShortCircuit.Value
             Assert.Equal(Vector3.one, pop.transform.localScale);
         }
 
-        [Fact] // A10
+        [Fact]
         public void AmbientSoundStartsWithinItsWindowAndHitsSoundByImpactSpeed()
         {
             var source = new GameObject("speaker").AddComponent<AudioSource>();
@@ -416,7 +416,7 @@ print isShortCircuit.Value
             return (body, sound);
         }
 
-        [Fact] // A11
+        [Fact]
         public void DelayedChangeAppliesOnlyTheLastRequestAndMultipleResetsRepeat()
         {
             var flag = Asset<BoolVar>("flag");

@@ -8,7 +8,7 @@ namespace Spaces.Tests
     /// <summary>Part 020: drawing placeholders and the touch/click switch for screen drawing.</summary>
     public class DrawingTests : EngineTest
     {
-        [Fact] // A12
+        [Fact]
         public void WhiteboardPlaceholderHidesItsRendererAndPenKeepsItsSettings()
         {
             Engine.BeginLoad();
@@ -21,7 +21,7 @@ namespace Spaces.Tests
             Assert.Equal((DrawingPen.Mode._2D, false, Color.black), (pen.mode, pen.allowColorChange, pen.color));
         }
 
-        [Fact] // A13 through Host: a mouse click toggles the switch and plays its touch sound
+        [Fact] // through Host: a mouse click toggles the switch and plays its touch sound
         public void ClickTogglesTheSwitchWithItsSoundFromHost()
         {
             string output = Host(@"

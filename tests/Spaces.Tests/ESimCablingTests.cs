@@ -13,7 +13,7 @@ namespace Spaces.Tests
     /// <summary>Part 006: cables, cutting, wire ends, screw terminals and the wiring checks.</summary>
     public class ESimCablingTests : ESimTest
     {
-        [Fact] // C6
+        [Fact]
         public void LyingCableIsWeldedAndFollowsTheEndThatIsHeld()
         {
             var wire = NewWire("wire", Vector3.zero, new Vector3(0.5f, 0, 0));
@@ -87,9 +87,9 @@ namespace Spaces.Tests
             Assert.Contains("Error: WireScrewedPoint not registered", Logs);
         }
 
-        // ---------------- C7: dispensing and cutting ----------------
+        // ---------------- dispensing and cutting ----------------
 
-        [Fact] // C7
+        [Fact]
         public void CuttingTheDispenserWireFreesItAndFeedsANewOne()
         {
             var dispenser = Dispenser();
@@ -117,7 +117,7 @@ namespace Spaces.Tests
             Assert.Single(cut);
         }
 
-        [Fact] // C7: the VR cutter cuts where its jaws are when the trigger is pressed while held
+        [Fact] // the VR cutter cuts where its jaws are when the trigger is pressed while held
         public void HeldCutterCutsOnTheTrigger()
         {
             var dispenser = Dispenser();
@@ -146,7 +146,7 @@ namespace Spaces.Tests
             Assert.Equal(0.4f, dispenser.CurrentWire.transform.position.y, 2);
         }
 
-        [Fact] // C7
+        [Fact]
         public void CableMachineFeedsOneFinishedCableAtATime()
         {
             var black = NewWire("black cable", new Vector3(0, 1, 0), new Vector3(0.1f, 1, 0), active: false);
@@ -170,9 +170,9 @@ namespace Spaces.Tests
             Assert.Equal(2, Object.FindObjectsOfType<WireController>().Length);
         }
 
-        // ---------------- C8: wire ends ----------------
+        // ---------------- wire ends ----------------
 
-        [Fact] // C8
+        [Fact]
         public void WireEndIsStrippedFittedAndCrimpedInThatOrder()
         {
             var end = NewWire("wire", Vector3.zero, Vector3.right).OneEnd;
@@ -207,7 +207,7 @@ namespace Spaces.Tests
             Assert.True(end.ChangeEndState(FerrulePlaced));
         }
 
-        [Fact] // C8
+        [Fact]
         public void FerruleDispenserHandsOutAFreshFerrule()
         {
             Engine.BeginLoad();
@@ -232,9 +232,9 @@ namespace Spaces.Tests
             Assert.Equal("ferrule(Clone)", held.name);
         }
 
-        // ---------------- C9, C10: screw terminals ----------------
+        // ---------------- screw terminals ----------------
 
-        [Fact] // C9
+        [Fact]
         public void TighteningTheScrewFixesTheSnappedWireAndLooseningFreesIt()
         {
             var point = Terminal("X1", Vector3.zero);
@@ -330,7 +330,7 @@ namespace Spaces.Tests
             Assert.True(porter.enabled);
         }
 
-        [Fact] // C9
+        [Fact]
         public void DrillTurnsTheScrewItTouches()
         {
             var screw = Make<ScrewBehaviour>("screw");
@@ -354,7 +354,7 @@ namespace Spaces.Tests
             Assert.True(animator.IsTriggerSet("CounterClockwise"));
         }
 
-        [Fact] // C9
+        [Fact]
         public void WireFixedAtBothPointsIsSwappedForThePlacedOne()
         {
             var (a, b) = (Terminal("A", Vector3.zero), Terminal("B", Vector3.right));
@@ -387,7 +387,7 @@ namespace Spaces.Tests
             Assert.True(wire.gameObject.activeSelf && !placed.activeSelf);
         }
 
-        [Fact] // C10
+        [Fact]
         public void TerminalCheckersReportTheRightCableAndJoinTwoEndsOfOne()
         {
             var (a, b) = (Terminal("A", Vector3.zero), Terminal("B", Vector3.right));
@@ -418,9 +418,9 @@ namespace Spaces.Tests
             Assert.True(wire == null);
         }
 
-        // ---------------- C11, C12: wiring checks ----------------
+        // ---------------- wiring checks ----------------
 
-        [Fact] // C11
+        [Fact]
         public void FixedWireBecomesACableMeshThatIsCheckedAgainstTheExpectedWiring()
         {
             var cabinet = new Cabinet();
@@ -459,7 +459,7 @@ namespace Spaces.Tests
             Assert.False(cabinet.k1.screw.IsTightlyScrewed);
         }
 
-        [Fact] // C11
+        [Fact]
         public void ExpectedWiringIsExportedAsCsv()
         {
             var cabinet = new Cabinet();
@@ -474,7 +474,7 @@ namespace Spaces.Tests
             System.IO.File.Delete(export.filePath);
         }
 
-        [Fact] // C12
+        [Fact]
         public void ControlBoxChecksItsOneEndedCables()
         {
             var cabinet = new Cabinet();
@@ -503,9 +503,9 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "wrong", "correct", "wrong" }, results);
         }
 
-        // ---------------- C13, C14: desktop tools and cabling ----------------
+        // ---------------- desktop tools and cabling ----------------
 
-        [Fact] // C13
+        [Fact]
         public void PickedToolFollowsTheMouseAndIsUsedWithAClick()
         {
             var cam = Camera();
@@ -548,7 +548,7 @@ namespace Spaces.Tests
             Assert.Equal(2, Logs.Count(l => l.StartsWith("What is happening?")));
         }
 
-        [Fact] // C14
+        [Fact]
         public void DraggingFromOneTerminalToAnotherLaysAScrewedCable()
         {
             var cam = Camera();

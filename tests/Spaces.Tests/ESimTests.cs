@@ -38,7 +38,7 @@ call switch.SwitchDevice.SwitchAllConductors true
 print tester/PhaseDisplay.TextMeshProUGUI.text
 ";
 
-        [Fact] // C1, C2 through Host: the phase reaches the lamp only with the switch closed, and the tester reads it
+        [Fact] // through Host: the phase reaches the lamp only with the switch closed, and the tester reads it
         public void SwitchedSupplyReachesTheLampAndTheTesterReadsItFromHost()
         {
             string output = Host(Circuit);
@@ -92,7 +92,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(L1, a.phase); // still fed through the second wire
         }
 
-        [Fact] // C1: a switch device with a lamp watching its output
+        [Fact] // a switch device with a lamp watching its output
         public void PowerCheckLightsTheLampWhileTheSwitchDeviceConducts()
         {
             var supply = Node("S", L1, source: true);
@@ -117,7 +117,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(new[] { "met", "off", "not met" }, events);
         }
 
-        [Fact] // C1: the RCD's switch opens its conductors only through the switch's events, as the scene wires them
+        [Fact] // the RCD's switch opens its conductors only through the switch's events, as the scene wires them
         public void TrippedRcdCutsItsCircuitAndKnowsWhichNodesItGuards()
         {
             var (rcd, supply, guarded) = RcdCircuit();
@@ -134,7 +134,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(L1, guarded.phase);
         }
 
-        [Fact] // C1
+        [Fact]
         public void RcdGuardsANodeThatIsAlsoWiredFromOutsideIt()
         {
             var (rcd, _, guarded) = RcdCircuit();
@@ -164,9 +164,9 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Contains(Logs, l => l.StartsWith("Resistance between <color=yellow> T</color> and <color=yellow>far</color>"));
         }
 
-        // ---------------- C2: two-pole tester ----------------
+        // ---------------- two-pole tester ----------------
 
-        [Fact] // C2
+        [Fact]
         public void TwoPoleTesterShowsVoltageStepsAndTheRotatingField()
         {
             var (l1, l2, l3, n) = Phases();
@@ -232,9 +232,9 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(398.37f.ToString(), tester.formattedMeasuredValue); // nothing read until told so
         }
 
-        // ---------------- C3: installation tester ----------------
+        // ---------------- installation tester ----------------
 
-        [Fact] // C3
+        [Fact]
         public void InstallationTesterReadsVoltageLiveAndTheLoopImpedanceOnStart()
         {
             var (l1, l2, _, n) = Phases();
@@ -344,9 +344,9 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.False(rcd.isSwitchedOn);
         }
 
-        // ---------------- C4, C5: multifunction tester with snap-on probes, and its quiz ----------------
+        // ---------------- multifunction tester with snap-on probes, and its quiz ----------------
 
-        [Fact] // C4
+        [Fact]
         public void MultifunctionTesterReadsTheNodesItsProbesAreSnappedTo()
         {
             var b = new FlukeBench();
@@ -410,7 +410,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.True(fluke.EvaluateVoltage(Node("plus2", plus), Node("minus", minus)));
         }
 
-        [Fact] // C5
+        [Fact]
         public void MeasurementQuizAsksForTheReadingAndPassesTheTaskState()
         {
             var b = new FlukeBench();

@@ -18,7 +18,7 @@ namespace Spaces.Tests
     /// <summary>Part 006: the workshop around the circuits (scene set-up, machines, star–delta task, instruments, settings, camera, UI, chapters, expiry, hints, helpers).</summary>
     public class ESimWorkshopTests : ESimTest
     {
-        [Fact] // C15
+        [Fact]
         public void SpacesSceneIsSetUpForDesktopAndReloadsOnce()
         {
             var point = Terminal("X", Vector3.zero);
@@ -64,7 +64,7 @@ namespace Spaces.Tests
             Assert.Equal("lobby", late.scene.name);
         }
 
-        [Fact] // C16
+        [Fact]
         public void MachineRunsOnlyWithPowerStartAndClosedCover()
         {
             var m = new Machine();
@@ -91,7 +91,7 @@ namespace Spaces.Tests
             Assert.False(m.belt.isAnimating || m.power.startPressed);
         }
 
-        [Fact] // C17
+        [Fact]
         public void StarDeltaStarterEngagesAfterTheTimeRelay()
         {
             var supply = new[] { "distribution", "f2", "f3" }.Select(n => Make<SwitchDevice>(n)).ToArray();
@@ -124,7 +124,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "Dreieck engaged", "Pressed off too late", "Pressed off in time", "Pressed off too late", "Dreieck engaged" }, fsm.Fsm.ReceivedEvents);
         }
 
-        [Fact] // C18
+        [Fact]
         public void MeasuringInstrumentsShowWhatTheirPartsDo()
         {
             var dial = Body<Rotatable>("dial", ("useLimits", true), ("lowerLimit", 0f), ("upperLimit", 360f));
@@ -164,7 +164,7 @@ namespace Spaces.Tests
             Assert.True(!Get<GameObject>(arrows, "arrow1").activeSelf && Get<GameObject>(arrows, "arrow2").activeSelf);
         }
 
-        [Fact] // C19
+        [Fact]
         public void SettingsAreSavedClampedAndAppliedToMixerRendererAndFlight()
         {
             PlayerPrefs.DeleteAll();
@@ -207,7 +207,7 @@ namespace Spaces.Tests
             Assert.Contains("Error: SettingsManager not found", Logs);
         }
 
-        [Fact] // C20
+        [Fact]
         public void DesktopCameraFliesToItsPosesAndTheZoomPanelFollowsTheCursor()
         {
             Engine.BeginLoad();
@@ -252,7 +252,7 @@ namespace Spaces.Tests
             Assert.True(zoom.isActive && !Get<GameObject>(menu, "mainMenue").activeSelf);
         }
 
-        [Fact] // C21
+        [Fact]
         public void StyledButtonTintsItsChildrenByPointerState()
         {
             Engine.BeginLoad();
@@ -290,7 +290,7 @@ namespace Spaces.Tests
             Assert.Equal(1, clicks);
         }
 
-        [Fact] // C22, C23
+        [Fact]
         public void ChapterStartsInTheNextSceneAndAnExpiredBuildStops()
         {
             var chooser = Make<ChapterSelection>("menu");
@@ -319,7 +319,7 @@ step
             Assert.Equal("Scene1", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         }
 
-        [Fact] // C24
+        [Fact]
         public void ControllerHintStaysUntilTheHighlightedButtonIsUsed()
         {
             var (hand, device) = Hand(Vector3.zero);
@@ -342,7 +342,7 @@ step
             Assert.Same(Get<Material>(hints, "transparentMat"), trigger.GetComponent<MeshRenderer>().sharedMaterials[0]);
         }
 
-        [Fact] // C25
+        [Fact]
         public void ObjectHelpersResetOpenAndToggleTheirObjects()
         {
             var root = Make<ChildTransformResetter>("cabinet");
@@ -390,7 +390,7 @@ step
             Assert.False(knob.IsInteractable);
         }
 
-        [Fact] // C26
+        [Fact]
         public void EventGlueCountsAndLogs()
         {
             var counter = Make<EventCounter>("counter");

@@ -22,7 +22,7 @@ namespace Spaces.Tests
             return emote;
         }
 
-        [Fact] // A14
+        [Fact]
         public void EmoteRisesShrinksAndTurnsToTheCameraOverItsLifetimeThenGoes()
         {
             var cam = new GameObject("cam") { tag = "MainCamera" }.AddComponent<Camera>();

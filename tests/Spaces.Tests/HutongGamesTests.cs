@@ -13,7 +13,7 @@ namespace Spaces.Tests
     /// <summary>Part 019 and the FSM sync of 018: the Pritatec condition actions, networked PlayMaker FSMs.</summary>
     public class HutongGamesTests : SpacesTest
     {
-        [Fact] // D19, through Host: a grab check on the plug finishes with its event once the mouse takes the plug, then a release check
+        [Fact] // through Host: a grab check on the plug finishes with its event once the mouse takes the plug, then a release check
         public void GrabCheckOnTheGrabbedPlugFinishesWithItsEventFromHost()
         {
             string output = Host(MouseHand + @"
@@ -52,7 +52,7 @@ print task.PlayMakerFSM.ActiveStateName");
             Assert.EndsWith("task.PlayMakerFSM.ActiveStateName = Dropped\n", output);
         }
 
-        [Fact] // D19: required checks wait for each other (a met one may stay met), a sufficient one goes alone and stores its result
+        [Fact] // required checks wait for each other (a met one may stay met), a sufficient one goes alone and stores its result
         public void RequiredChecksWaitForEachOtherAndASufficientOneGoesAlone()
         {
             Engine.BeginLoad();
@@ -83,7 +83,7 @@ print task.PlayMakerFSM.ActiveStateName");
             Assert.True(result.Value);
         }
 
-        [Fact] // D19: position within tolerance; missing references are reported when the state is entered
+        [Fact] // position within tolerance; missing references are reported when the state is entered
         public void PositionCheckMeasuresTheDistanceAndMissingReferencesAreReported()
         {
             var a = new GameObject("a");
@@ -119,7 +119,7 @@ print task.PlayMakerFSM.ActiveStateName");
             return (fsm, syncer);
         }
 
-        [Fact] // D17: a synced state goes on once its index is shared; events from a peer without authority reach the FSM
+        [Fact] // a synced state goes on once its index is shared; events from a peer without authority reach the FSM
         public void SyncedStateGoesOnOnceSharedAndEventsGoToTheAuthority()
         {
             var (fsm, syncer) = NetworkedFsm(null,
@@ -144,7 +144,7 @@ print task.PlayMakerFSM.ActiveStateName");
             Assert.Equal(1, fsm.Fsm.ReceivedEvents.Count(e => e == "Next"));
         }
 
-        [Fact] // D17: every variable type marked NetworkSync goes out from the authority and comes back in elsewhere
+        [Fact] // every variable type marked NetworkSync goes out from the authority and comes back in elsewhere
         public void FsmVariablesOfEveryTypeAreMirroredBothWays()
         {
             T Synced<T>(T variable) where T : NamedVariable { variable.NetworkSync = true; return variable; }

@@ -10,7 +10,7 @@ namespace Spaces.Tests
 {
     public class MelritecElectricalTests : MelritecTest
     {
-        [Fact] // G12: battery, switch, cable and lamp snapped into their places on a board
+        [Fact] // battery, switch, cable and lamp snapped into their places on a board
         public void SnappedBatteryLightsTheSnappedLampThroughCableAndSwitch()
         {
             var plus = Place<SpacesElectricalSocket>("plus", 0);
@@ -47,7 +47,7 @@ namespace Spaces.Tests
             Assert.Equal(0, lampHolder.GetComponent<SpacesElectricalConsumer>().current);
         }
 
-        [Fact] // G12: a path without resistance between the poles is a short circuit
+        [Fact] // a path without resistance between the poles is a short circuit
         public void ZeroResistancePathRaisesTheShortCircuitUntilItIsGone()
         {
             var plus = Place<SpacesElectricalSocket>("plus", 0);

@@ -9,7 +9,7 @@ namespace Spaces.Tests
 {
     public class MelritecFusionTests : MelritecTest
     {
-        [Fact] // D20: a variable changed locally is written to the networked state; its OnChanged handler updates the listeners
+        [Fact] // a variable changed locally is written to the networked state; its OnChanged handler updates the listeners
         public void NetworkBoolGoesThroughTheVariableSyncerFromHost()
         {
             var output = Host(@"
@@ -57,7 +57,7 @@ print light.Value
             Assert.Equal(new string('x', 128), go.GetComponent<SpacesNetworkString>().Value);
         }
 
-        [Fact] // D20
+        [Fact]
         public void ComponentSyncerWritesAFlipAndAppliesOnlyWhatArrivesWithoutAuthority()
         {
             var runner = Session();
@@ -143,7 +143,7 @@ print light.Value
             Assert.Contains("Error: Could not find SpacesNetworkIdentity for netID: 99", Logs);
         }
 
-        [Fact] // D20
+        [Fact]
         public void NetworkEventRunsOnItsListenersThroughTheEventSyncer()
         {
             var runner = Session();
@@ -162,7 +162,7 @@ print light.Value
             Assert.Contains("<color=cyan>bell: Event triggered from network</color>", Logs);
         }
 
-        [Fact] // D20 from Host, authority held: the broadcast goes to the proxies only; the syncer named itself with spaces (quoted path)
+        [Fact] // from Host, authority held: the broadcast goes to the proxies only; the syncer named itself with spaces (quoted path)
         public void NetworkEventInvokedInASessionFiresItsListenerOnce()
         {
             string output = Host(@"
@@ -183,7 +183,7 @@ print ""EVENT-SYNCER - bell"".SpacesNetworkEventSyncFusion.HasStateAuthority
             Assert.Contains("\"EVENT-SYNCER - bell\".SpacesNetworkEventSyncFusion.HasStateAuthority = True", output);
         }
 
-        [Fact] // D21
+        [Fact]
         public void ActiveStateSyncerCarriesActiveStatesBothWays()
         {
             var runner = Session();
@@ -221,7 +221,7 @@ print ""EVENT-SYNCER - bell"".SpacesNetworkEventSyncFusion.HasStateAuthority
             Assert.True(syncer.hasCapacity);
         }
 
-        [Fact] // D22
+        [Fact]
         public void KeyboardInputIsGivenToTheRunnerEachTick()
         {
             var runner = Session();

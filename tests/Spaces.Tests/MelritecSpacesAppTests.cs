@@ -16,7 +16,7 @@ namespace Spaces.Tests
     /// <summary>Part 005: the application's start, login, main menu, rooms and workspaces, run from Host as the app.</summary>
     public class MelritecSpacesAppTests : AppTest
     {
-        [Fact] // H1 (and README's run: register, menu, content list, a room, a workspace)
+        [Fact] // the README's run: register, menu, content list, a room, a workspace
         public void TypedInputRegistersReachesTheMenuAndEntersARoomAndAWorkspace()
         {
             string log = App("wait 1\nclick " + EmailLogin + "\n" + Typed(Code, "WRONG1") + "print welcome/messageText.TextMeshProUGUI.text");
@@ -55,7 +55,7 @@ namespace Spaces.Tests
             Assert.Equal(id, WorkspaceController.Instance.workspaceIdentifier);
         }
     
-        [Fact] // H2
+        [Fact]
         public void EventLoginSignsInTheParticipantAndReturnsToTheStartRoom()
         {
             var (eventCode, loginCode) = Server.EventCodes("participant");
@@ -111,7 +111,7 @@ namespace Spaces.Tests
             Assert.Equal("Dora", Find<MainMenuUI>().displayNameText.text);
         }
     
-        [Fact] // H3
+        [Fact]
         public void TheMenuListsTheRoomsWithTheUsersProgressAndOpensTheirPopup()
         {
             var user = SignedIn("Emil");
@@ -143,7 +143,7 @@ namespace Spaces.Tests
     
         const string Editor = "menu/content_Workspaces/editWindow";
 
-        [Fact] // G16
+        [Fact]
         public void TheOwnerRenamesSharesAndDeletesAWorkspace()
         {
             var owner = SignedIn("Hanna");
@@ -171,7 +171,7 @@ namespace Spaces.Tests
         protected string EnterLab(bool multiUser) => App("click menu/button_Content\nwait 0.5\nclick menu/content_LearningSpaces/rooms/#0\nclick menu/roomEnteringPopup/"
             + (multiUser ? "enterMultiUserButton\nwait 5" : "enterSingleUserButton\nwait 3"));
 
-        [Fact] // G33
+        [Fact]
         public void AMultiUserRoomJoinsItsSharedSessionAndALostConnectionLeadsBackToTheStartRoom()
         {
             SignedIn("Jan");
@@ -192,7 +192,7 @@ namespace Spaces.Tests
             Assert.True(Find<MainMenuUI>().gameObject.activeSelf); // back in the menu, still signed in
         }
 
-        [Fact] // H20
+        [Fact]
         public void TheBatchTestWritesFetchesAndDeletesRecordsOfTheRoom()
         {
             var user = SignedIn("Kai");
@@ -206,7 +206,7 @@ namespace Spaces.Tests
             Assert.Contains("=== FETCH DONE: 0/3 found on backend -> SOME MISSING ===", Run("Fetch"));
         }
 
-        [Fact] // G9
+        [Fact]
         public void AHelperSubmitsItsRecordForTheRoomAndDeletesIt()
         {
             var user = SignedIn("Lea");
@@ -221,7 +221,7 @@ namespace Spaces.Tests
             lock (Server.Store) Assert.False(Server.Store.LearningRecords.ContainsKey((user.uuid, "lab", "step1")));
         }
 
-        [Fact] // H21
+        [Fact]
         public void TrackingEventsAreSentForTalritroUsersOnly()
         {
             var user = SignedIn("Mia", "participant");
@@ -236,7 +236,7 @@ namespace Spaces.Tests
                 App("call tracking.TalritroTrackingHelper.SubmitTracking lab FINISH_QUIZ quiz1 7 10 2"));
         }
     
-        [Fact] // G22
+        [Fact]
         public void TheCustomizationPointsAtTheServersAndColoursTheButtons()
         {
             var owner = SignedIn("Nele");
@@ -255,7 +255,7 @@ namespace Spaces.Tests
             Assert.Null(Find<CustomizationLoader>().CurrentContentId);
         }
 
-        [Fact] // G23
+        [Fact]
         public void TheMenuSwitchesFromTheTouchRigBackToTheDesktopRig()
         {
             SignedIn("Ole");

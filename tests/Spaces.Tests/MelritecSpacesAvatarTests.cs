@@ -27,7 +27,7 @@ set profile/builtIns.BuiltInAvatarSelection.thumbnailPrefab prefabs/thumbnail
 set profile.ProfileWindowController.builtInAvatarWindow profile/builtIns
 ";
 
-        [Fact] // G25
+        [Fact]
         public void AChosenBuiltInAvatarIsLoadedOntoThePlayerAndPreviewed()
         {
             string output = Run(Room(Profile()) + $@"
@@ -42,7 +42,7 @@ wait 2
             Assert.Equal("RPM Custom Avatar: " + B, GameObject.Find("previewAvatarHolder").transform.GetChild(0).name);
             Assert.True(GameObject.Find(B).transform.Find("selectionBorder").gameObject.activeSelf);
 
-            // G26: walking on the desktop rig drives the avatar's animator through the networked flags.
+            // Walking on the desktop rig drives the avatar's animator through the networked flags.
             Find<Melritec.Spaces.MobileControls.Spaces2DPlayerController>().moveInput = new Vector2(0, 1);
             Engine.Wait(0.2f);
             Assert.True(avatar.AvatarGO.GetComponent<Animator>().GetBool("IsWalking"));
@@ -63,7 +63,7 @@ wait 2
             Assert.Equal("RPM Custom Avatar: " + B, GameObject.Find("previewAvatarHolder").transform.GetChild(0).name);
         }
     
-        [Fact] // G27
+        [Fact]
         public void AnEmoteClickedInTheListAppearsInFrontOfTheFirstPersonCameraWithACooldown()
         {
             PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, $"{{\"username\":\"Ann\",\"rpm_avatar_id\":\"{A}\"}}");
@@ -98,7 +98,7 @@ click emoteList/emoteContentHolder/#1
             Assert.Equal("Error: Emote 'Dance' not found in container for language en", Logs.Last());
         }
     
-        [Fact] // G26
+        [Fact]
         public void AVrUsersAvatarGetsIkAndIsScaledToTheBodyHeight()
         {
             PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, $"{{\"username\":\"Ann\",\"rpm_avatar_id\":\"{A}\"}}");

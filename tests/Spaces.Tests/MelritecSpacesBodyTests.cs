@@ -11,7 +11,7 @@ namespace Spaces.Tests
     /// <summary>Part 005: the local body (rigs, IK helpers), flight, object tools and small utilities.</summary>
     public class MelritecSpacesBodyTests : RoomTest
     {
-        [Fact] // H24
+        [Fact]
         public void AnObjectHeldWithTheMouseIsDeletedWithTheDeleteKey()
         {
             Run(Room(@"
@@ -48,7 +48,7 @@ set box.Grabbable.rbToApplyForceOn box
             Assert.Equal(((1 - t) * (1 - t) * Vector3.zero + 2 * (1 - t) * t * control + t * t * target.position).x, line.GetPosition(10).x, 4);
         }
 
-        [Fact] // H23
+        [Fact]
         public void TheLocalBodysHelpersPlaceRigsHandsAndLimitJoints()
         {
             // The desktop rig stands on its capsule's centre: half the height above the start pose.
@@ -92,7 +92,7 @@ set box.Grabbable.rbToApplyForceOn box
             Assert.Equal(0f, Quaternion.Angle(Quaternion.AngleAxis(105, Vector3.right), joint.transform.localRotation), 2);
         }
 
-        [Fact] // G24
+        [Fact]
         public void TheFlightCameraAcceleratesFliesFasterWithShiftAndSlowsDown()
         {
             Engine.BeginLoad();
@@ -120,7 +120,7 @@ set box.Grabbable.rbToApplyForceOn box
             Assert.Equal(at, body.transform.position);
         }
 
-        [Fact] // G36
+        [Fact]
         public void SampleUtilitiesCheckTheGroundAndLockTheCursor()
         {
             new GameObject("floor").AddComponent<BoxCollider>().size = new Vector3(10, 0.2f, 10);
@@ -136,7 +136,7 @@ set box.Grabbable.rbToApplyForceOn box
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         }
     
-        [Fact] // H26
+        [Fact]
         public void TheFusionSampleHostSpawnsAPlayerThatWalksDiagonallyWithWAndD()
         {
             Run(@"
@@ -159,7 +159,7 @@ call spawner.BasicSpawner.StartGame Host
             Assert.Equal(moved.x, moved.z, 3);
         }
     
-        [Fact] // G34
+        [Fact]
         public void TheMobileMenuButtonTogglesTheMainMenuInTheStartRoom()
         {
             Run(@"

@@ -13,7 +13,7 @@ namespace Spaces.Tests
     {
         const string Host_ = "{\"username\":\"Ann\",\"event_user\":{\"event_role\":\"host\"}}";
 
-        [Fact] // G31
+        [Fact]
         public void AHostsCommandsInviteTheOtherChatUsersToTheRoom()
         {
             PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, Host_);
@@ -48,7 +48,7 @@ namespace Spaces.Tests
             Assert.Equal(count, sent.Count);
         }
     
-        [Fact] // G31
+        [Fact]
         public void TheSearchTestFindsUsersByNameOrIdOnOneTrimmedLine()
         {
             string output = Run(@"

@@ -22,7 +22,7 @@ namespace Spaces.Tests
 
         static bool Done(ServerCommunicationCore.PlatformRequest request) => Engine.StepUntil(() => request.isDone, 5);
 
-        [Fact] // G14
+        [Fact]
         public void RequestsCarryTheTokenAndFailuresReachTheFailCallbackWithTheServersMessage()
         {
             var client = Client();
@@ -50,7 +50,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "Journal not found." }, failures);
         }
 
-        [Fact] // G15
+        [Fact]
         public void TheLobbyCreatesListsJoinsAndLeavesSessionsOneRequestAtATime()
         {
             var lobby = Make<ServerCommunication>("lobby", ("TestBaseURL", Server.Url + "/lobby/"));

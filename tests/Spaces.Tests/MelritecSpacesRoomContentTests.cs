@@ -12,7 +12,7 @@ namespace Spaces.Tests
     /// <summary>Part 005: what a loaded room gets from the spawners: portals, link buttons, quizzes, sync components.</summary>
     public class MelritecSpacesRoomContentTests : RoomTest
     {
-        [Fact] // H15
+        [Fact]
         public void PortalsCheckTheSignedInUsersWorkspaceAccess()
         {
             var server = PlatformServer.Shared;
@@ -53,7 +53,7 @@ call shared.PortalHandler.EnterPortal
             Assert.True(helper.loadRoomOnStartup);
         }
 
-        [Fact] // H15: a saved restricted portal is checked with the workspace it restores
+        [Fact] // a saved restricted portal is checked with the workspace it restores
         public void SavedRestrictedPortalIsCheckedWithItsRestoredWorkspace()
         {
             var server = PlatformServer.Shared;
@@ -76,7 +76,7 @@ call saved/door.PortalHandler.EnterPortal
             Assert.Contains("EnterWorkspace, workspace_identifier: ann-saved", output);
         }
     
-        [Fact] // H16
+        [Fact]
         public void LinkButtonPlaceholdersBecomeButtonsThatOpenTheirLinkAfterConfirmation()
         {
             Run(Room(@"
@@ -119,7 +119,7 @@ click dialog/confirmButton
             Assert.Equal("Error: No url was assigned to open", Logs.Last());
         }
     
-        [Fact] // H17
+        [Fact]
         public void EachQuizHolderGetsANetworkedQuizWithItsQuestionsAndOnePopupExists()
         {
             Run(Room(@"
@@ -149,7 +149,7 @@ set stationB.QuizHolder.quizData q1
             Assert.Contains("QuizHandler (quiz(Clone)): No players anymore, end quiz.", Logs);
         }
     
-        [Fact] // H18, G32
+        [Fact]
         public void TheFirstUserSpawnsOneSyncerOfTheRightKindPerNetworkedComponent()
         {
             string states = string.Concat(Enumerable.Range(0, 65).Select(i => $"new state{i} SpacesNetworkActiveState\nset state{i}.SpacesNetworkActiveState.netId {i + 100}\n"));

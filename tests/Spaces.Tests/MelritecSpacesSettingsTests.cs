@@ -10,7 +10,7 @@ namespace Spaces.Tests
     public class MelritecSpacesSettingsTests : RoomTest
     {
 
-        [Fact] // H4
+        [Fact]
         public void MasterSliderInARoomSetsTheMixerAndStoresDecibels()
         {
             string output = Run(Room(SettingsPanel) + @"
@@ -33,7 +33,7 @@ print settings/renderScalingText.TextMeshProUGUI.text
             Assert.Contains("settings/renderScalingText.TextMeshProUGUI.text = 105%", output);
         }
     
-        [Fact] // H5, H22, H25
+        [Fact]
         public void HotkeysMuteFlyEditAndToggleClaraButNotWhileAnInputFieldHasFocus()
         {
             Run(Room(@"

@@ -16,7 +16,7 @@ namespace Spaces.Tests
     {
         static bool Muted => Find<MuteRecorder>().muteBool.Value;
 
-        [Fact] // G18
+        [Fact]
         public void PushToTalkOpensTheMicOnlyWhileHeldAndNeverOnTheDesktopRig()
         {
             Run(Room(SettingsPanel + @"
@@ -62,7 +62,7 @@ new pttButton PushToTalkButton
     
         const string Host_ = "{\"username\":\"Ann\",\"event_user\":{\"event_role\":\"host\"}}";
 
-        [Fact] // G19, H19
+        [Fact]
         public void TheEventHostMutesEveryoneElseAndOnlyTheHostCanLiftIt()
         {
             PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, Host_);
@@ -107,7 +107,7 @@ set row.PlayerInfo.globalVoiceChatBoolVarDisplay row/global
             Assert.Equal(0f, button.alpha);
         }
     
-        [Fact] // G20
+        [Fact]
         public void AudioZonesGetTheirOwnGroupsTheMegaphoneGroupIsJoinedAndGlobalChatSwitchesTheRecorder()
         {
             Run(Room(@"
@@ -146,7 +146,7 @@ set global.SwitchToGlobalZone.globalInterestGroup 1
             Assert.Equal(1, recorder.InterestGroup);
             globalChat.ChangeValue(false);
             Assert.Equal(4, recorder.InterestGroup);
-            // H19: a player in global chat is heard everywhere alike.
+            // A player in global chat is heard everywhere alike.
             var avatar = Find<SpacesAvatarSyncFusion>();
             avatar.SetPlayerIsInGlobalChat(true);
             Engine.Step(2);

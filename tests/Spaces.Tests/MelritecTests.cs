@@ -13,7 +13,7 @@ namespace Spaces.Tests
 {
     public class MelritecTests : MelritecTest
     {
-        [Fact] // G1
+        [Fact]
         public void IdentityOwnsOfflineAndWaitsForAuthorityItIsNotGiven()
         {
             var box = Networked("box", 5).GetComponent<SpacesNetworkIdentity>();
@@ -42,7 +42,7 @@ namespace Spaces.Tests
             Assert.Equal(1, clears);
         }
 
-        [Fact] // G1
+        [Fact]
         public void AuthorityVisualizerShowsWhoOwnsTheObject()
         {
             var go = Networked("box", 1, typeof(MeshRenderer));
@@ -59,7 +59,7 @@ namespace Spaces.Tests
             Assert.NotSame(owned, go.GetComponent<MeshRenderer>().material);
         }
 
-        [Fact] // G2
+        [Fact]
         public void NetworkVariablesApplyAtOnceOfflineAndWaitForTheNetworkOtherwise()
         {
             var go = Networked("counter", 1, typeof(SpacesNetworkInt));
@@ -86,7 +86,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "inverted False", "true" }, events);
         }
 
-        [Fact] // G2
+        [Fact]
         public void NetworkEventRelaysRoomLoadingAndItsOwnLifeCycle()
         {
             Engine.BeginLoad();
@@ -105,7 +105,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "start", "loaded", "disabled" }, heard);
         }
 
-        [Fact] // G3
+        [Fact]
         public void NetworkTransformSendsTheOwnersMovesAndEasesTheOthersToTheTarget()
         {
             var go = Networked("box", 1, typeof(Rigidbody), typeof(SpacesNetworkTransform));
@@ -128,7 +128,7 @@ namespace Spaces.Tests
             Assert.Equal(1, sent);
         }
 
-        [Fact] // G4
+        [Fact]
         public void NetworkSnapfieldReportsLocalSnapsAndFollowsRemoteOnes()
         {
             var field = Networked("field", 10, typeof(BoxCollider), typeof(SnapField), typeof(SpacesNetworkSnapfield));
@@ -156,7 +156,7 @@ namespace Spaces.Tests
             Assert.Contains("Warning: Could not find NetworkSnappable with ID: 7", Logs);
         }
 
-        [Fact] // G4
+        [Fact]
         public void SnappableResetCutShortByDisablingCanRunAgain()
         {
             var field = Networked("field", 10, typeof(BoxCollider), typeof(SnapField));
@@ -175,7 +175,7 @@ namespace Spaces.Tests
             Assert.Same(plug.GetComponent<Snappable>(), field.GetComponent<SnapField>().snappedObject);
         }
 
-        [Fact] // G5
+        [Fact]
         public void SwitchesAndPullablesSendWithAuthorityAndFollowTheNetworkWithout()
         {
             var go = Networked("switch", 1, typeof(FlipSwitch), typeof(SpacesNetworkFlipSwitch));
@@ -208,7 +208,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { (false, 33u) }, reported);
         }
 
-        [Fact] // G5
+        [Fact]
         public void HighlightOwnerSendsMarkings()
         {
             var go = Networked("valve", 1, typeof(HighlightController), typeof(SpacesNetworkHighlightController));
@@ -226,7 +226,7 @@ namespace Spaces.Tests
             Assert.False(go.GetComponent<HighlightController>().IsMarked);
         }
 
-        [Fact] // G6: reset of listed objects
+        [Fact] // reset of listed objects
         public void ListResetterResetsTheListedObjectsOnly()
         {
             var box = Networked("box", 1, typeof(Rigidbody), typeof(SpacesNetworkTransform), typeof(SpacesNetworkResettable));
@@ -259,7 +259,7 @@ namespace Spaces.Tests
             Assert.StartsWith("Error: Directly resetting inactive GameObjects", Logs.Last());
         }
 
-        [Fact] // G6
+        [Fact]
         public void ChildrenResetterWaitsForAuthorityBeforeResettingAChild()
         {
             Engine.BeginLoad();
@@ -281,7 +281,7 @@ namespace Spaces.Tests
             Assert.Equal(0, counter.GetComponent<SpacesNetworkInt>().newSyncValue);
         }
 
-        [Fact] // G7: spawn and despawn by prefab id
+        [Fact] // spawn and despawn by prefab id
         public void SpawnerSpawnsByPrefabIdAndTheDespawnerShrinksAndRemoves()
         {
             var prefab = Spawnable("crate", "6f1c1b1e-1111-4222-8333-944455556666");
@@ -326,7 +326,7 @@ namespace Spaces.Tests
             Assert.Contains("Error: Spawnable not found in any prefab table referenced in any SpacesNetworkRuntimeSpawnController!", Logs);
         }
 
-        [Fact] // G8: quiz scoring
+        [Fact] // quiz scoring
         public void QuizCountsCorrectAnswersAndScoresTheEnd()
         {
             var quiz = Quiz(new QuizManager.Question("2+2?", new List<string> { "3", "4", "5" }, 1),
@@ -364,7 +364,7 @@ namespace Spaces.Tests
             Assert.StartsWith("Don't Give Up!", Get<TextMeshProUGUI>(quiz, "endScreenText").text);
         }
 
-        [Fact] // G8
+        [Fact]
         public void NetworkQuizSendsAnswersAndReplaysReceivedOnes()
         {
             var quiz = Quiz(new QuizManager.Question("2+2?", new List<string> { "3", "4" }, 1));
@@ -395,7 +395,7 @@ namespace Spaces.Tests
             Assert.Contains("<color=red>Incorrect Answer</color>", Logs);
         }
 
-        [Fact] // G9: learning-record caching
+        [Fact] // learning-record caching
         public void LearningRecordCacheBatchesWritesAfterAQuietSecond()
         {
             var pushed = new List<(string location, string[] keys)>();
@@ -427,7 +427,7 @@ namespace Spaces.Tests
             Assert.Contains("Warning: LearningRecordCache: ignoring write with an empty key.", Logs);
         }
 
-        [Fact] // G9
+        [Fact]
         public void LearningRecordCacheKeepsEarlyWritesAndDropsAnotherLocationsLateAnswer()
         {
             var pushed = new List<(string location, string key)>();
@@ -445,7 +445,7 @@ namespace Spaces.Tests
             Assert.False(LearningRecordCache.Has("a"));
         }
 
-        [Fact] // G9
+        [Fact]
         public void LearningRecordHelperSubmitsThroughTheCache()
         {
             var helper = Make<SpacesLearningRecordHelper>("helper");
@@ -471,7 +471,7 @@ namespace Spaces.Tests
             Assert.False(LearningRecordCache.Has("step1"));
         }
 
-        [Fact] // G10
+        [Fact]
         public void PanoramaSpotTakesThePlayerIntoThe360ViewAndBack()
         {
             var cam = new GameObject("cam") { tag = "MainCamera" }.AddComponent<Camera>();
@@ -525,7 +525,7 @@ namespace Spaces.Tests
             Assert.Contains("Error: Neither Panoramic Texture nor Custom Skybox Material assigned.", Logs);
         }
 
-        [Fact] // G11
+        [Fact]
         public void InputReceiverFallsBackWhenTheHostGivesNothing()
         {
             var receiver = Make<SpacesInputReceiver>("receiver");
@@ -557,7 +557,7 @@ namespace Spaces.Tests
             Assert.Same(receiver.transform, target);
         }
 
-        [Fact] // G13
+        [Fact]
         public void ScenePlaceholdersHoldWhatTheHostReads()
         {
             Assert.True(new MediaWall.MediaContent { fileURL = "HTTPS://x" }.IsURL());

@@ -53,7 +53,7 @@ namespace Spaces.Tests
             return (stick, pad, walk);
         }
 
-        [Fact] // A15
+        [Fact]
         public void ThumbstickDragWalksThePlayerAndTouchpadDragTurnsIt()
         {
             var player = Player(new Vector3(0, 1, 0));
@@ -199,7 +199,7 @@ namespace Spaces.Tests
             Assert.Equal(1, jumps);
         }
 
-        [Fact] // A16: the player's walking is the motion mode the controller switches
+        [Fact] // the player's walking is the motion mode the controller switches
         public void MotionControllerActivatesThePlayersWalkingAndSwitchesItOff()
         {
             string output = Host(@"

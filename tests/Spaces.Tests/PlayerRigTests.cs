@@ -12,7 +12,7 @@ namespace Spaces.Tests
     /// <summary>Part 024: choosing and switching the player rig, and moving the player through it.</summary>
     public class PlayerRigTests : EngineTest
     {
-        [Fact] // A17
+        [Fact]
         public void ManagerStartsTheDesktopRigWithoutAHeadsetAndTheAnchorsFollowTheActiveRig()
         {
             var (manager, desk, mobile, vr) = Rigs();
@@ -81,7 +81,7 @@ namespace Spaces.Tests
             Assert.Same(manager, SpacesRigManager.Instance);
         }
 
-        [Fact] // A18
+        [Fact]
         public void TurningPivotsAroundTheHeadAndPlacingKeepsTheHeadOffset()
         {
             var rig = Rig<SpacesVRPlayerRig>("vr", new Vector3(0, 1.6f, 1));

@@ -26,7 +26,7 @@ set socket.BoxCollider.isTrigger true
 set socket.SnapField.idsThatFit plugTag
 ";
 
-        [Fact] // D3, D7 through Host: the mouse takes the plug and drops it into the socket
+        [Fact] // through Host: the mouse takes the plug and drops it into the socket
         public void MouseGrabsThePlugAndTheSocketHoldsItFromHost()
         {
             string output = Host(SnapScene + @"
@@ -43,7 +43,7 @@ print plug.Transform.position");
             Assert.Contains("plug.Transform.position = (1, 1, 0)", output);
         }
 
-        [Fact] // D1
+        [Fact]
         public void XrHandGrabsWithTheTriggerCarriesAndReleases()
         {
             var cube = Body<Grabbable>("cube", new Vector3(0, 1, 0), ("grabType", Grabbable.GRAB_TYPE.KINEMATIC));
@@ -149,7 +149,7 @@ print plug.Transform.position");
             Assert.Contains("Error: Interactor not set!", Logs);
         }
 
-        [Fact] // D3: the throw key, an input action of the mouse hand, throws what it holds along the mouse ray
+        [Fact] // the throw key, an input action of the mouse hand, throws what it holds along the mouse ray
         public void ThrowKeyThrowsTheHeldObjectAlongTheMouseRayFromHost()
         {
             string output = Host(SnapScene + @"
@@ -190,7 +190,7 @@ click plug down");
             Assert.InRange(mouse.ThrowForce, 7.3f, 7.7f); // over the top at 2 s and back down
         }
 
-        [Fact] // D4, D5 through Host: a click flips the switch down, the button's click flips it back up
+        [Fact] // through Host: a click flips the switch down, the button's click flips it back up
         public void ClickFlipsTheSwitchAndPressesTheButtonFromHost()
         {
             string output = Host(@"
@@ -239,7 +239,7 @@ print bell.VRButton.IsClicked");
             Assert.DoesNotContain(Logs, l => l.StartsWith("Exception"));
         }
 
-        [Fact] // D4
+        [Fact]
         public void PressableGoesInOnMouseDownAndSpringsBackOnMouseUp()
         {
             var p = Pressable(0.02f);
@@ -279,7 +279,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(Vector3.zero, flat.transform.localPosition);
         }
 
-        [Fact] // D5
+        [Fact]
         public void TurningAGrabbedKnobStopsAtItsLimits()
         {
             var knob = Body<Rotatable>("knob", Vector3.zero, ("useLimits", true), ("lowerLimit", -30f), ("upperLimit", 90f), ("dontHideOnGrabOverride", true));
@@ -329,7 +329,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(1, knob.CurrentStepId);
         }
 
-        [Fact] // D6
+        [Fact]
         public void DrawerFollowsThePullWithinItsTravelAndSpringsShut()
         {
             Engine.BeginLoad();
@@ -367,7 +367,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(0.5f, loose.distance, 3);
         }
 
-        [Fact] // D7
+        [Fact]
         public void SnapFieldTakesOnlyItemsWithAFittingTagAndLocksOnSnap()
         {
             var plugTag = Asset<IdentificationTag>("plug");
@@ -441,7 +441,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(-1f, body.velocity.y, 3); // an impulse of mass x 1 downwards
         }
 
-        [Fact] // D2
+        [Fact]
         public void FarBeamHoversAGrabbableAtADistanceAndPressesAButtonWithTheTrigger()
         {
             var box = Body<Grabbable>("box", new Vector3(0, 0, 5));
@@ -507,7 +507,7 @@ print bell.VRButton.IsClicked");
             Assert.Null(hand.grabbedBaseGrabbable);
         }
 
-        [Fact] // D8
+        [Fact]
         public void MarkingOutlinesTheMeshAndHoverTintsItByPriority()
         {
             var cfg = Asset<HighlightingEffectConfiguration>("cfg",
@@ -554,7 +554,7 @@ print bell.VRButton.IsClicked");
             Assert.False(outline.enabled); // no effect while the controller is disabled
         }
 
-        [Fact] // D9
+        [Fact]
         public void StickForwardAimsTheArcReleaseTeleportsAndSidewaysTurnsAroundTheHead()
         {
             Floor(0f);
@@ -618,7 +618,7 @@ print bell.VRButton.IsClicked");
             static SYLERIX_Controller hand(GameObject o) => o.GetComponentInChildren<SYLERIX_Controller>();
         }
 
-        [Fact] // D10
+        [Fact]
         public void AHandInAPointZoneBlendsToPointAndFallsBackToIdleAfterLeaving()
         {
             Engine.BeginLoad();
@@ -667,7 +667,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(0.3f, gestures.grabValue);
         }
 
-        [Fact] // D11
+        [Fact]
         public void HeadNearAWallFadesToBlackByDistance()
         {
             Engine.BeginLoad();
@@ -759,7 +759,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(1, toVR); // no headset: the switch still ends
         }
 
-        [Fact] // D12
+        [Fact]
         public void TouchGivesHapticAndSoundFeedbackUnlessSomethingIsHeld()
         {
             var dev = Device(true);
@@ -788,7 +788,7 @@ print bell.VRButton.IsClicked");
             Assert.Equal(new Vector3(5, 0, 0), filter.Filter(new Vector3(5, 0, 0), 0f)); // no time: starts over
         }
 
-        [Fact] // D13
+        [Fact]
         public void SceneHelpersMoveToggleHideAndReturn()
         {
             Engine.BeginLoad();

@@ -16,7 +16,7 @@ namespace Spaces.Tests
             return t;
         }
 
-        [Fact] // B26
+        [Fact]
         public void ThumbnailTileShowsLoadingPreviewAndSelection()
         {
             var tile = Make<AvatarThumbnailBehaviour>("tile", ("thumbnail", new GameObject("img").AddComponent<Image>()),
@@ -36,7 +36,7 @@ namespace Spaces.Tests
             Assert.Equal("sprite", State());
         }
 
-        [Fact] // B27
+        [Fact]
         public void JointRotationsFollowTheSourceThroughTheOffsetEveryFrame()
         {
             var hand = Bone("hand");
@@ -62,7 +62,7 @@ namespace Spaces.Tests
             Assert.Equal(2, Logs.Count);
         }
 
-        [Fact] // B27
+        [Fact]
         public void HandTransferKeepsTheRestPoseRelationOfEveryFinger()
         {
             var fingers = new[] { "index", "middle", "pinky", "ring", "thumb" }.SelectMany(f => new[] { 1, 2, 3 }.Select(n => (f, n))).ToList();
@@ -90,7 +90,7 @@ namespace Spaces.Tests
             Assert.True(Quaternion.Angle(Quaternion.Euler(0, 90, 0), pairs[1].dst.rotation) < 0.01f);
         }
 
-        [Fact] // B28
+        [Fact]
         public void RigReferencesFindDeepBonesCacheThemAndRetryMissingOnes()
         {
             var refs = Make<RPM_AvatarRigReferences>("avatar");
@@ -114,7 +114,7 @@ namespace Spaces.Tests
             return smr;
         }
 
-        [Fact] // B29
+        [Fact]
         public void AutoBlinkClosesEveryIntervalForTheDurationAndMouthOpens()
         {
             var mesh = Avatar("mouthOpen", "x", "eyeBlinkRight", "eyeBlinkLeft");
@@ -140,7 +140,7 @@ namespace Spaces.Tests
             Assert.Empty(Logs);
         }
 
-        [Fact] // B29
+        [Fact]
         public void MissingBlendShapeDisablesTheControllerButKnownOnesStillWork()
         {
             var mesh = Avatar("eyeBlinkLeft", "eyeBlinkRight");

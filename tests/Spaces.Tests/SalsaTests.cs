@@ -34,7 +34,7 @@ namespace Spaces.Tests
             return e;
         }
 
-        [Fact] // B1 (from Host: the expression's ShapeController at frac 0.5, driven by the queue)
+        [Fact] // from Host: the expression's ShapeController at frac 0.5, driven by the queue
         public void HostShapeExpressionEasesToTheFracWeightAndBack()
         {
             var output = Host(@"
@@ -64,7 +64,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Equal(new[] { "8.2443", "40", "20", "0" }, weights);
         }
 
-        [Fact] // B1
+        [Fact]
         public void ShapeControllerWritesTheFracWeightAndSpotsOutsideWrites()
         {
             var smr = Face("a", "b", "c");
@@ -150,7 +150,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.True(c.HasInvalidController());
         }
 
-        [Fact] // B1, B4: the queue eases a persistent bone expression after its delay and keeps it on
+        [Fact] // the queue eases a persistent bone expression after its delay and keeps it on
         public void QueueRunsDelayAndCubicOutAndLeavesAPersistentExpressionOn()
         {
             var bone = new GameObject("brow").transform;
@@ -174,7 +174,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Equal(0f, bone.localPosition.y);
         }
 
-        [Fact] // B2
+        [Fact]
         public void FlipBooksPickTheFrameForTheLerperAndRestOnTheFirstOrNone()
         {
             var sr = new GameObject("mouth").AddComponent<SpriteRenderer>();
@@ -199,7 +199,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Null(image.sprite);
         }
 
-        [Fact] // B2
+        [Fact]
         public void MaterialAndTextureFlipBooksSwapTheSlotTheyOwn()
         {
             var mr = new GameObject("eye").AddComponent<MeshRenderer>();
@@ -229,7 +229,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.True(mc.HasInvalidController());
         }
 
-        [Fact] // B3
+        [Fact]
         public void EventControllerFiresEachPhaseOnceAndClosesAnOpenPhaseFirst()
         {
             var go = new GameObject("npc");
@@ -263,7 +263,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             }
         }
 
-        [Fact] // B3
+        [Fact]
         public void AnimatorControllerSetsEachParameterTypeAtItsPhase()
         {
             var animator = new GameObject("body").AddComponent<Animator>();
@@ -293,7 +293,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Equal(new[] { true, false, true, false }, set);
         }
 
-        [Fact] // B4
+        [Fact]
         public void RuntimeUpdateBuildsEachControllerFromItsInspectorData()
         {
             var smr = Face("a", "b", "c", "d");
@@ -315,7 +315,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Equal(new[] { "no controller type found. AA component #2" }, Logs);
         }
 
-        [Fact] // B4
+        [Fact]
         public void LipsyncTemplateAndInvalidComponentCheck()
         {
             var lips = new LipsyncExpression("AA", (InspectorControllerHelperData)null, 0.5f);
@@ -342,7 +342,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Single(Logs);
         }
 
-        [Fact] // B5: amplitude of a stereo clip made here, left channel only
+        [Fact] // amplitude of a stereo clip made here, left channel only
         public void AnalysersReadTheFirstChannelOfAClipAndKeepRunningTotals()
         {
             var clip = AudioClip.Create("voice", 4, 2, 8000, false);
@@ -363,7 +363,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Equal(0.2f, SalsaAudioAnalyzer.CalcSampleThreshold(1, new[] { -0.2f }));
         }
 
-        [Fact] // B6
+        [Fact]
         public void UtilitiesScaleColourIdsAndPoseSnapBack()
         {
             Assert.Equal(50f, SalsaUtil.ScaleRange(5, 0, 10, 0, 100));
@@ -388,7 +388,7 @@ call face.SkinnedMeshRenderer.GetBlendShapeWeight 1
             Assert.Equal(Quaternion.identity, bone.localRotation);
         }
 
-        [Fact] // B6
+        [Fact]
         public void SuiteVersionIsReadFromTheEditorFileWhenPresent()
         {
             Assert.Equal("not-configured", SalsaUtil.SuiteVersion);

@@ -36,7 +36,7 @@ new clara/queue ClaraAnimationQueueController";
 
         static void Run(string markup) => ClaraAvatarTests.Run(markup);
 
-        [Fact] // F15
+        [Fact]
         public void AskedForTheMicroscopeSheNamesItPointsAtItAndOutlinesIt()
         {
             string output = Host(Manager + Scene(GatewayServer.Shared.Url, ClaraAvatarTests.AvatarWith(Pointer)) + @"
@@ -60,7 +60,7 @@ print clara/pointer/beam.activeSelf");
             Assert.False(GameObject.Find("microscope").GetComponent<Outline>().enabled); // the outline she added is off again
         }
 
-        [Fact] // F15 rules
+        [Fact]
         public void TargetsAndEventsAreFoundByLooseNamesAndMissesAreReported()
         {
             BuildAssistant(@"
@@ -98,7 +98,7 @@ set sample.Transform.localPosition 0.5,1.6,2");
             Assert.Equal(0, pointer.QueuedPointingCount);
         }
 
-        [Fact] // F15 rules
+        [Fact]
         public void WithTheAvatarHiddenTheTargetIsOnlyOutlinedForAWhile()
         {
             BuildAssistant();
@@ -120,7 +120,7 @@ set microscope.Rigidbody.isKinematic true
 set microscope.Grabbable.connectedRigidbody microscope
 set microscope.Grabbable.rbToApplyForceOn microscope";
 
-        [Fact] // F13
+        [Fact]
         public void WhatTheUserPicksUpIsWhatSheHearsAbout()
         {
             BuildAssistant(Mouse);
@@ -137,7 +137,7 @@ set microscope.Grabbable.rbToApplyForceOn microscope";
                 ClaraEventStream.Instance.BuildContextDescription().Replace("\r", ""));
         }
 
-        [Fact] // F13 rules
+        [Fact]
         public void HoversCountAfterHalfASecondAndOldActionsAreSummedUp()
         {
             BuildAssistant();
@@ -163,7 +163,7 @@ set microscope.Grabbable.rbToApplyForceOn microscope";
                 focus.BuildContextDescription().Replace("\r", ""));
         }
 
-        [Fact] // F14
+        [Fact]
         public void TheRequestCarriesWhoTheUserIsTheStepAndTheFunctions()
         {
             BuildAssistant();
@@ -181,7 +181,7 @@ set microscope.Grabbable.rbToApplyForceOn microscope";
             Assert.Contains("- [gerade] Schritt gestartet: Kabel anschließen", slices.event_stream);
         }
 
-        [Fact] // F14 rules
+        [Fact]
         public void OverBudgetTheLeastImportantSectionsGoFirstAndVisitsAreListed()
         {
             BuildAssistant(@"
@@ -215,7 +215,7 @@ set rig/pivot/moves.DesktopMovementModeController.flightController rig/pivot/mov
             Assert.EndsWith(" | asset_bundle_identifier=bundle-7", lines[2]);
         }
 
-        [Fact] // F16
+        [Fact]
         public void ABuiltInRoomSheNamesOpensInTheEnteringPopup()
         {
             BuildAssistant(@"
@@ -239,7 +239,7 @@ call popup.SetActive false");
         static void Raise(string roomEvent) =>
             ((System.Action)typeof(RoomController).GetField(roomEvent, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))();
 
-        [Fact] // F17
+        [Fact]
         public void SwitchedOffByTheCustomizationClaraComesBackInARoomThatUsesHer()
         {
             BuildAssistant(@"
@@ -267,7 +267,7 @@ new room RoomController RoomLoadingHelper");
             Assert.False(tab.activeSelf);
         }
 
-        [Fact] // F17 rules
+        [Fact]
         public void AGuestHasNoPersonalClaraOutsideAStationaryZone()
         {
             Host(Manager.Replace("call PlayerPrefs.SetString Spaces.User.Email nutzer@example.org", "") + Scene(GatewayServer.Shared.Url, ClaraAvatarTests.Avatar));
@@ -282,7 +282,7 @@ new room RoomController RoomLoadingHelper");
             Assert.False(ClaraGuestGate.IsPersonalClaraBlocked());
         }
 
-        [Fact] // F19
+        [Fact]
         public void AScriptedMomentMakesHerSpeakWithTheSessionAndAuthorData()
         {
             string output = Host(Manager + Scene(GatewayServer.Shared.Url, ClaraAvatarTests.AvatarWith(@"
@@ -297,7 +297,7 @@ print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
             Assert.True(Object.FindObjectOfType<ClaraVisibilityController>(true).IsVisible);
         }
 
-        [Fact] // F19 rules
+        [Fact]
         public void ScriptedSpeechCarriesTheLayersAndAuthorDataAndSkipsEmptyRequests()
         {
             BuildAssistant("new speech ClaraScriptedSpeechService");
@@ -316,7 +316,7 @@ print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
             Assert.False(Find<ClaraChatUI>().IsChatOpen);
         }
 
-        [Fact] // F20
+        [Fact]
         public void HerMemoryKeepsTheExchangeAndDropsTheOldestOverItsLimit()
         {
             BuildAssistant();
@@ -339,7 +339,7 @@ print chat/messagesContainer/#-1/messageInput.TMP_InputField.text");
             Assert.Equal("m0", history.GetHistory()[0].Content);
         }
 
-        [Fact] // F20 rules
+        [Fact]
         public void ASnapshotBringsThePersonalConversationBackIntoTheChat()
         {
             BuildAssistant();
@@ -373,7 +373,7 @@ set voiceChat.MuteRecorder.enabled false
 new micShare ClaraVoiceChatCoordinator
 ";
 
-        [Fact] // F18
+        [Fact]
         public void WhileInVoiceChatHerSpeechInputRecordsFromTheSameMicrophone()
         {
             string output = Host(Manager + VoiceChat + Scene(GatewayServer.Shared.Url) + @"
@@ -391,7 +391,7 @@ print voiceChat.Recorder.IsCurrentlyTransmitting");
             Assert.InRange(Find<Recorder>().FramesSent, 200, 260); // 20 ms frames all along
         }
 
-        [Fact] // F18 rules
+        [Fact]
         public void MutingStopsTransmittingAMomentLaterAndUnmutingResumesAtOnce()
         {
             Host(Manager + VoiceChat + Scene(GatewayServer.Shared.Url) + "step 5");

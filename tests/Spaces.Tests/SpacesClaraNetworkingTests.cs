@@ -77,7 +77,7 @@ step 5";
         static List<ClaraNetMessageObject> Messages() => Object.FindObjectsOfType<ClaraNetMessageObject>()
             .Where(m => m.Object != null && m.Object.IsValid).OrderBy(m => m.MessageIndex).ToList();
 
-        [Fact] // F10
+        [Fact]
         public void WalkingIntoTheReceptionTheZonesClaraTakesOverTheChatAndAnswers()
         {
             string output = Host(ZoneScene() + @"
@@ -110,7 +110,7 @@ step 2");
             Assert.Equal(0, zone.MessageCounter);
         }
     
-        [Fact] // F10 rules
+        [Fact]
         public void LongMessagesAreSplitOnlySixteenAreKeptAndLeavingMidAnswerWaitsForIt()
         {
             Host(ZoneScene() + @"
@@ -138,7 +138,7 @@ step 2");
             Assert.Equal(ClaraRequestOrigin.Personal, chat.RequestOrigin);
         }
 
-        [Fact] // F10 rules
+        [Fact]
         public void ComingBackBeforeTheAnswerIsHandedOnShowsEveryMessageOnce()
         {
             Host(ZoneScene() + @"
@@ -165,7 +165,7 @@ step 2");
             Assert.Equal(new[] { "Eins", "Du hast „Eins“ gesagt.", "Zwei", "Du hast „Zwei“ gesagt. Wir haben schon 2 Nachrichten gewechselt." }, Bubbles());
         }
 
-        [Fact] // F10 rules
+        [Fact]
         public void ZoneIdsFitTheNetworkedStringAndAZoneTriggerNeedsItsZone()
         {
             var registry = new StationaryClaraZoneRegistry();
@@ -181,7 +181,7 @@ step 2");
             Assert.Contains("Error: [StationaryClaraZoneTrigger] No StationaryClaraZone found on loose trigger or its parents.", Logs);
         }
 
-        [Fact] // F11
+        [Fact]
         public void TheZoneOwnersGesturesArePlayedOnTheOtherClientsAvatar()
         {
             Host(ZoneScene() + @"
@@ -208,7 +208,7 @@ step 2");
             Assert.Equal("Hit", body.GetComponentInChildren<Animator>().CurrentStateName());
         }
 
-        [Fact] // F12
+        [Fact]
         public void HerSpokenAnswerIsSentThroughTheZonesVoiceAndMarkedAsSpeaking()
         {
             Host(ZoneScene() + @"
@@ -233,7 +233,7 @@ key Return");
             Assert.False(recorder.IsCurrentlyTransmitting);
         }
 
-        [Fact] // F9
+        [Fact]
         public void OthersSeeAGhostOfThePersonalClaraThatMirrorsHerGesturesAndModel()
         {
             Host(Scene(GatewayServer.Shared.Url, ClaraAvatarTests.AvatarWith(@"

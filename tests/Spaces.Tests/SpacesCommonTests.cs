@@ -14,7 +14,7 @@ namespace Spaces.Tests
     /// <summary>Part 016: spawn points, cables, grid snapping, resetters, trigger events, popups, config, helpers, data assets.</summary>
     public class SpacesCommonTests : EngineTest
     {
-        [Fact] // B10
+        [Fact]
         public void SpawnLocationWithoutRadiusGivesItsOwnPose()
         {
             var spawn = Make<PlayerCircleSpawnLocation>("spawn", ("spawnRadius", 0f));
@@ -65,7 +65,7 @@ namespace Spaces.Tests
             return points;
         }
 
-        [Fact] // B11
+        [Fact]
         public void CableIsDrawnAsABezierBulgingAlongTheAnchorsUp()
         {
             var cable = Cable(Vector3.zero, new Vector3(2, 0, 0), AnimationCurve.Linear(0, 0, 1, 1));
@@ -108,7 +108,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { Vector3.zero, Vector3.up, Vector3.right }, Line(draw));
         }
 
-        [Fact] // B12
+        [Fact]
         public void LongCableAddsASegmentWhenAnEndIsPulledAwayAndCollapsesWhenTheEndsMeet()
         {
             Engine.BeginLoad();
@@ -176,7 +176,7 @@ namespace Spaces.Tests
             return (part, hand);
         }
 
-        [Fact] // B13
+        [Fact]
         public void PartReleasedOverTheGridLandsOnTheNearestCell()
         {
             Grid();
@@ -236,7 +236,7 @@ namespace Spaces.Tests
             Assert.Equal(Pose.identity.rotation, none.rotation);
         }
 
-        [Fact] // B14
+        [Fact]
         public void TransformResetterPutsObjectsBackWhereTheyStarted()
         {
             var cube = new GameObject("cube");
@@ -310,7 +310,7 @@ namespace Spaces.Tests
             return go;
         }
 
-        [Fact] // B15
+        [Fact]
         public void TriggerZoneRaisesEnterAndExitForTheNamedObject()
         {
             var zone = Zone(("compare", TriggerEvents.CompareMethod.NAME), ("triggerName", "Ball"), ("logEvents", true));
@@ -372,7 +372,7 @@ namespace Spaces.Tests
             return popup;
         }
 
-        [Fact] // B16
+        [Fact]
         public void PopupShowsTheTextSizedToItForItsDuration()
         {
             var popup = Popup();
@@ -433,7 +433,7 @@ namespace Spaces.Tests
             Assert.False(label.activeSelf);
         }
 
-        [Fact] // B17
+        [Fact]
         public void OfflineModeIsLoadedFromTheSavedSettingAndReadByTheStaticAccessor()
         {
             PlayerPrefs.SetInt("Spaces.OfflineMode", 1);
@@ -463,7 +463,7 @@ namespace Spaces.Tests
             Assert.True(second == null);
         }
 
-        [Fact] // B18
+        [Fact]
         public void SpinnerTurnsBySpeedPerSecondAndBillboardFacesAwayFromTheCamera()
         {
             var spinner = Make<Rotate>("spinner", ("speed", new Vector3(0, 90, 0)));
@@ -482,7 +482,7 @@ namespace Spaces.Tests
             Assert.True(Vector3.Distance(Vector3.up, upright.transform.up) < 0.5f && upright.transform.forward.x < -0.9f);
         }
 
-        [Fact] // B19
+        [Fact]
         public void QuizHolderListsItsQuestions()
         {
             var q1 = Asset<QuizData>("q1", ("QuizQuestion", "Q1"), ("QuizAnswers", new List<QuizData.QuizAnswer> { new QuizData.QuizAnswer { Answer = "A", IsCorrect = true } }));
@@ -495,7 +495,7 @@ namespace Spaces.Tests
             Assert.True(q1.QuizAnswers[0].IsCorrect);
         }
 
-        [Fact] // B20
+        [Fact]
         public void SpeechClipAndVoiceProfileStartFromTheSameVoiceDefaults()
         {
             var clip = Asset<SpeechClip>("clip");

@@ -17,7 +17,7 @@ namespace Spaces.Tests
     /// <summary>Part 018: networked grab and snap, SyncVar replication, the quiz station.</summary>
     public class SpacesFusionTests : SpacesTest
     {
-        [Fact] // D14, through Host: a peer without authority grabs, gets authority, and gives it up after the release
+        [Fact] // through Host: a peer without authority grabs, gets authority, and gives it up after the release
         public void GrabbingTakesStateAuthorityAndReleasingGivesItBackFromHost()
         {
             string output = Host(MouseHand + @"
@@ -47,7 +47,7 @@ print plug.Grabbable.IsGrabbed");
             Assert.EndsWith("plug.Grabbable.IsGrabbed = False\n", output);
         }
 
-        [Fact] // D15: a local snap is sent as the snapped object's id; ids from other peers snap and release here
+        [Fact] // a local snap is sent as the snapped object's id; ids from other peers snap and release here
         public void SnapFieldSyncSendsLocalSnapsAndAppliesRemoteOnes()
         {
             Engine.BeginLoad();
@@ -79,7 +79,7 @@ print plug.Grabbable.IsGrabbed");
             Assert.Null(snapField.snappedObject);
         }
 
-        [Fact] // D15: the standalone networked field glides the ball in and shares its id
+        [Fact] // the standalone networked field glides the ball in and shares its id
         public void NetworkSnapFieldPlacesTheBallAndSharesIt()
         {
             Engine.BeginLoad();
@@ -114,7 +114,7 @@ print plug.Grabbable.IsGrabbed");
             Assert.Equal(0u, Get<NetworkId>(snap, "SnappedObjectSync").Raw);
         }
 
-        [Fact] // D15: offline, without a spawned network object, an item snapped from outside is placed and released again
+        [Fact] // offline, without a spawned network object, an item snapped from outside is placed and released again
         public void OfflineNetworkSnapFieldSnapsAnItemFromOutsideAndReleasesIt()
         {
             Engine.BeginLoad();
@@ -133,7 +133,7 @@ print plug.Grabbable.IsGrabbed");
             Assert.Equal(1, removed);
         }
 
-        [Fact] // A6, D16 through Host: a BoolVar listed in a NetworkVarSyncer is mirrored into the syncer's networked array
+        [Fact] // through Host: a BoolVar listed in a NetworkVarSyncer is mirrored into the syncer's networked array
         public void ListedBoolVarIsMirroredIntoTheNetworkedArrayFromHost()
         {
             string output = Host(@"
@@ -155,7 +155,7 @@ print doorOpen.Value");
             Assert.EndsWith("OnNetBoolArrayChanged\ndoorOpen.Value = False\n", output);
         }
 
-        [Fact] // A6: each type has its own slots, in list order over the syncers; empty entries take none
+        [Fact] // each type has its own slots, in list order over the syncers; empty entries take none
         public void EachVariableTakesTheNextSlotOfItsTypeAndEmptyEntriesTakeNone()
         {
             var a = Asset<IntVar>("a");
@@ -189,7 +189,7 @@ print doorOpen.Value");
 
         // ---------------- quiz station ----------------
 
-        [Fact] // D18: one player answers through the popup, sees the evaluation, and goes through to the end
+        [Fact] // one player answers through the popup, sees the evaluation, and goes through to the end
         public void PlayerAnswersThroughThePopupSeesTheEvaluationAndFinishesTheQuiz()
         {
             var quiz = Station(1);
@@ -223,7 +223,7 @@ print doorOpen.Value");
             Assert.True(finished > 0);
         }
 
-        [Fact] // D18: each player's answer counts once; the evaluation waits for every player in the zone
+        [Fact] // each player's answer counts once; the evaluation waits for every player in the zone
         public void EachPlayersAnswerCountsOnceAndTheEvaluationWaitsForAll()
         {
             var quiz = Station(2);

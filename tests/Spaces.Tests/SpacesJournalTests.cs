@@ -51,7 +51,7 @@ new hotkeys HotkeyManager"));
             Assert.True(LocalPlayer.IsEventUser);
         }
 
-        [Fact] // H13 through Host: the journal's title, text and image are saved as JSON, then exported as the server's PDF
+        [Fact] // through Host: the journal's title, text and image are saved as JSON, then exported as the server's PDF
         public void JournalIsSavedAsTitledEntriesAndExportedAsPdfFromHost()
         {
             EventUserScene();
@@ -88,7 +88,7 @@ wait 1
             File.Delete(pdf);
         }
 
-        [Fact] // H13: nothing is saved before the journal was loaded; a reopened journal is read from memory; only event users open it
+        [Fact] // nothing is saved before the journal was loaded; a reopened journal is read from memory; only event users open it
         public void JournalSavesOnlyAfterItsLoadAndOpensOnlyForEventUsers()
         {
             EventUserScene();
@@ -110,7 +110,7 @@ wait 1
             Assert.False(Get<GameObject>(journal, "onScreenJournalPanel").activeSelf);
         }
 
-        [Fact] // H13: one entry menu is open at a time, its icon turned to -45°; the journal's button shows only for event users
+        [Fact] // one entry menu is open at a time, its icon turned to -45°; the journal's button shows only for event users
         public void OneEntryMenuIsOpenAtATimeAndTheButtonShowsForEventUsers()
         {
             Host(Workspace(@"

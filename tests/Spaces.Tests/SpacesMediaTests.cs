@@ -79,7 +79,7 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
             return list.GetComponentsInChildren<MediumButton>(true);
         }
 
-        [Fact] // H8: an upload checks size and data, shows its progress, then lists the new medium
+        [Fact] // an upload checks size and data, shows its progress, then lists the new medium
         public void UploadChecksSizeAndDataAndShowsItsProgress()
         {
             Host(Workspace(MediaScene) + "call LocalPlayer.set_HasLoggedIn true");
@@ -103,7 +103,7 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
             Assert.Equal("poster.png", Buttons(1, false).Single().mediumName); // the open list is refreshed
         }
 
-        [Fact] // H8: the list shows own and public media by date, with thumbnails by type, and filters them by type
+        [Fact] // the list shows own and public media by date, with thumbnails by type, and filters them by type
         public void MediaListShowsMediaByDateAndFiltersThemByType()
         {
             Host(Workspace(MediaScene) + "call LocalPlayer.set_HasLoggedIn true");
@@ -130,7 +130,7 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
             Assert.Equal(new[] { 8, 2, 2, 1 }, new[] { "image/jpeg", "model/gltf-binary", "application/octet-stream", "text/plain" }.Select(MediaController.Instance.ParseMimeToEnum));
         }
 
-        [Fact] // H8 through Host: an image medium is placed and shown at its aspect; a PDF is saved; participants may not place
+        [Fact] // through Host: an image medium is placed and shown at its aspect; a PDF is saved; participants may not place
         public void MediumButtonPlacesAnImageAndSavesAPdfFromHost()
         {
             Host(Workspace(MediaScene + "new confirm ConfirmDialog\nset menu/library.MediaListManager.confirmDialog confirm") + "call LocalPlayer.set_HasLoggedIn true");
@@ -156,7 +156,7 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
             Assert.Equal("permission denied", Find<global::Spaces.Common.InfoPopup>().GetComponentInChildren<TMPro.TMP_Text>(true).text);
         }
 
-        [Fact] // G35: an uploaded model gets a rendered 256×256 thumbnail as its preview image
+        [Fact] // an uploaded model gets a rendered 256×256 thumbnail as its preview image
         public void UploadedModelGetsARenderedThumbnail()
         {
             Host(Workspace(MediaScene + @"
@@ -174,7 +174,7 @@ set thumbs.ThumbnailCreator.delay 0.1
             Assert.Null(GameObject.Find("box.glb")); // the model was only there for the picture
         }
 
-        [Fact] // G35: a thumbnail of a stored model whose URL cannot be had is not made
+        [Fact] // a thumbnail of a stored model whose URL cannot be had is not made
         public void ThumbnailOfAnUnknownModelIsNotMade()
         {
             Host(Workspace(MediaScene + "new thumbs ThumbnailCreator"));
@@ -192,7 +192,7 @@ set thumbs.ThumbnailCreator.delay 0.1
             Assert.Null(GameObject.Find("broken"));
         }
 
-        [Fact] // H14: the countdown blinks, then the main camera's picture is uploaded as a dated JPG
+        [Fact] // the countdown blinks, then the main camera's picture is uploaded as a dated JPG
         public void ScreenshotIsUploadedAsADatedJpg()
         {
             Host(Workspace(MediaScene + @"
@@ -221,7 +221,7 @@ set cam.Camera.clearFlags SolidColor
             Assert.False(shots.visuals.activeSelf);
         }
 
-        [Fact] // H14: without a main camera nothing is taken after the countdown
+        [Fact] // without a main camera nothing is taken after the countdown
         public void ScreenshotWithoutCameraTakesNothing()
         {
             Host(Workspace(MediaScene + "new ui Spaces_UI_Settings\nnew shots ScreenshotController"));
@@ -246,7 +246,7 @@ new avatar NetworkObject SpacesAvatarSyncFusion
 set avatar.SpacesAvatarSyncFusion.MuteBoolVar mute
 ";
 
-        [Fact] // H9: the wall's images and links are kept on its workspace object; only 32-character ids are looked up
+        [Fact] // the wall's images and links are kept on its workspace object; only 32-character ids are looked up
         public void MediaWallKeepsItsImagesAndLinksOnTheWorkspaceObject()
         {
             Host(Workspace(WallPrefabs + @"
@@ -291,7 +291,7 @@ set wall/screen.MediaWallController.linkButton wall/screen/link
             Assert.Equal(0, pages.childCount);
         }
 
-        [Fact] // G17 through Host: a room's wall placeholder gets a networked wall with a page per item, paged for everyone
+        [Fact] // through Host: a room's wall placeholder gets a networked wall with a page per item, paged for everyone
         public void PlaceholderWallShowsAPagePerItemNearThePlayerFromHost()
         {
             Host(Workspace(WallPrefabs + @"
@@ -336,7 +336,7 @@ set placeholder.Transform.localPosition 0,1,20
             Assert.Equal(new[] { true, false }, Enumerable.Range(0, 2).Select(i => pages.GetChild(i).gameObject.activeSelf)); // wrapped to the first page
         }
 
-        [Fact] // H9: the culler turns off the walls farther than 50 m from the camera, checked every half second
+        [Fact] // the culler turns off the walls farther than 50 m from the camera, checked every half second
         public void WallsFarFromTheCameraAreCulled()
         {
             Host(Workspace(@"

@@ -50,7 +50,7 @@ namespace Spaces.Tests
             return widest;
         }
 
-        [Fact] // B8
+        [Fact]
         public void BinderMapsAmplitudeVisemesOntoTheRigAndTheAudioLevelPicksTheShape()
         {
             Engine.BeginLoad();
@@ -128,7 +128,7 @@ namespace Spaces.Tests
             return (config, eyes, lashes);
         }
 
-        [Fact] // B9
+        [Fact]
         public void BlinkOnTheEyesIsMirroredToTheEyelashes()
         {
             var (config, eyes, lashes) = Eyes("Blink_L", "Blink_R");

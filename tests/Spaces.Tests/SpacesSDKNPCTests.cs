@@ -80,7 +80,7 @@ step 2
 
         static bool Idle() => !Npc.NetworkObject.IsResponding && !Npc.NetworkObject.IsSpeaking && !Npc.AIService.IsProcessing;
 
-        [Fact] // G28, G29 (from Host: a message, then a spoken one through the NPC's mic button; the reply streams into its bubble and its audio moves the mouth)
+        [Fact] // from Host: a message, then a spoken one through the NPC's mic button; the reply streams into its bubble and its audio moves the mouth
         public void HostSpokenMessageGetsStreamedReplyInBubbleWhileTheMouthMoves()
         {
             string output = Host(NpcScene(GatewayServer.Shared.Url) + $@"
@@ -105,7 +105,7 @@ print npc.AudioSource.isPlaying");
             Engine.Wait(1);
             Assert.Equal(2, BubbleTexts().Count);
         }
-            [Fact] // B7 (a line said through the SpacesNPC API: the manager's handler speaks it with the gateway's TTS)
+            [Fact] // a line said through the SpacesNPC API: the manager's handler speaks it with the gateway's TTS
         public void SaidLineIsSpokenThroughTheNpcAudioAndShownOnce()
         {
             Host(NpcScene(GatewayServer.Shared.Url));
@@ -253,7 +253,7 @@ set npc.SpacesNPC.contextLayers Functions"));
             Assert.True(speaker.IsLinked);
         }
 
-        [Fact] // G29 (error popup: a usage limit refuses the NPC's reply and the voice input)
+        [Fact] // error popup: a usage limit refuses the NPC's reply and the voice input
         public void UsageLimitIsShownInTheNpcPopupForSixSecondsAndDropsTheReply()
         {
             using var limited = new GatewayServer("--Gateway:Limit=0");
@@ -277,7 +277,7 @@ set npc.SpacesNPC.contextLayers Functions"));
         }
             static AudioClip Clip(float seconds) => AudioClip.Create("speech", (int)(24000 * seconds), 1, 24000, false);
 
-        [Fact] // G30 (the gaze driver the manager adds to an NPC with eyes)
+        [Fact] // the gaze driver the manager adds to an NPC with eyes
         public void GazeTurnsToWhoeverSpeaksStaysWhileTheNpcAnswersThenWanders()
         {
             SpacesPlayer.allPlayers = null;

@@ -30,7 +30,7 @@ namespace Spaces.Tests
             return s;
         }
 
-        [Fact] // B21: the first step waits for its variable, then hands over to the next, which waits its time
+        [Fact] // the first step waits for its variable, then hands over to the next, which waits its time
         public void StepCompletesWhenItsCheckerIsDoneAndActivatesTheNext()
         {
             var plugged = Asset<BoolVar>("plugged");
@@ -49,7 +49,7 @@ namespace Spaces.Tests
             Assert.False(wait.IsActive);
         }
 
-        [Fact] // B21: both bounds belong to the range, not to the outside
+        [Fact] // both bounds belong to the range, not to the outside
         public void IntCheckerBoundsCountForInsideAndOutside()
         {
             var n = Asset<IntVar>("n");
@@ -65,7 +65,7 @@ namespace Spaces.Tests
             Assert.True(outside.IsDone());
         }
 
-        [Fact] // B21: a float condition must hold for longer than the delay; a false reading starts the wait again
+        [Fact] // a float condition must hold for longer than the delay; a false reading starts the wait again
         public void FloatCheckerWaitsForTheConditionToHold()
         {
             var level = Asset<FloatVar>("level");
@@ -82,7 +82,7 @@ namespace Spaces.Tests
             Assert.False(step.IsActive);
         }
 
-        [Fact] // B21: waiting for the tutorial clip, or the fallback time without one
+        [Fact] // waiting for the tutorial clip, or the fallback time without one
         public void AudioCheckerWaitsForTheClipOrTheFallback()
         {
             var clip = AudioClip.Create("talk", 25, 1, 10, false); // 2.5 s
@@ -105,7 +105,7 @@ namespace Spaces.Tests
         static InfoPopup Popup() => Make<InfoPopup>("info", ("root", new GameObject("popupRoot")), ("lable", new GameObject("label").AddComponent<TextMeshPro>()),
             ("backgroundRenderer", new GameObject("background").AddComponent<SpriteRenderer>()));
 
-        [Fact] // B22: on activation the clip plays on the parent's source (stopping the one before), the text is shown and shared; events fire
+        [Fact] // on activation the clip plays on the parent's source (stopping the one before), the text is shown and shared; events fire
         public void ActivationPlaysTheTutorialShowsItsTextAndFiresTheEvents()
         {
             var popup = Popup();
@@ -144,7 +144,7 @@ namespace Spaces.Tests
             Assert.Contains("<color=blue>Step grabOnStepDeactivated Event fired!</color>", Logs);
         }
 
-        [Fact] // B22: a step without text leaves the popup and the variable as they are; the standalone player plays when told
+        [Fact] // a step without text leaves the popup and the variable as they are; the standalone player plays when told
         public void StepWithoutTextLeavesPopupAndVariableAndStandalonePlaysOnCall()
         {
             var popup = Popup();
@@ -162,7 +162,7 @@ namespace Spaces.Tests
             Assert.Equal("Well done", Get<TMP_Text>(popup, "lable").text);
         }
 
-        [Fact] // B23: leave and join events reach their listeners after their delays, at once without an instance
+        [Fact] // leave and join events reach their listeners after their delays, at once without an instance
         public void PlayerEventsAreDelayedByTheInstanceAndImmediateWithoutIt()
         {
             var player = Make<SpacesPlayer>("player");
@@ -186,7 +186,7 @@ namespace Spaces.Tests
             Assert.Equal(new[] { "left player", "any left" }, seen);
         }
 
-        [Fact] // B23: the local player is the one with input authority
+        [Fact] // the local player is the one with input authority
         public void LocalPlayerIsTheOneWithInputAuthority()
         {
             Assert.Null(SpacesPlayer.LocalPlayer);
@@ -204,7 +204,7 @@ namespace Spaces.Tests
             Assert.Same(local.GetComponent<SpacesPlayer>(), SpacesPlayer.LocalPlayer);
         }
 
-        [Fact] // B24: the body hangs below the neck and turns only with the head's yaw
+        [Fact] // the body hangs below the neck and turns only with the head's yaw
         public void BodyFollowsTheHeadAndKeepsUpright()
         {
             var head = new GameObject("head").transform;
@@ -219,7 +219,7 @@ namespace Spaces.Tests
             Assert.Equal(0f, body.transform.eulerAngles.x, 3);
         }
 
-        [Fact] // B25
+        [Fact]
         public void MaterialFollowsTheBoolVar()
         {
             var on = new Material(Shader.Find("Standard")) { name = "on" };

@@ -69,7 +69,7 @@ new mouse SYLERIX_Mouse_Controller
             Engine.Step();
         }
 
-        [Fact] // G21, H11: with the board in focus the mouse draws a stroke in the pen's colour; it is saved and restored
+        [Fact] // with the board in focus the mouse draws a stroke in the pen's colour; it is saved and restored
         public void MouseDrawsAStrokeOnTheFocusedBoardThatIsSavedAndRestored()
         {
             Host(Workspace(BoardScene));
@@ -104,7 +104,7 @@ new mouse SYLERIX_Mouse_Controller
             Assert.Equal((false, true, false), (cam.enabled, Find<Camera>("cam").enabled, Find<Drawer>().IsScreenDrawer));
         }
 
-        [Fact] // G21: a saved stroke longer than a stroke can hold is cut with a warning
+        [Fact] // a saved stroke longer than a stroke can hold is cut with a warning
         public void RestoredStrokeIsCutToItsCapacity()
         {
             Host(Workspace(BoardScene));
@@ -119,7 +119,7 @@ new mouse SYLERIX_Mouse_Controller
             Assert.Equal(new Vector3(1, 0.001f, 0.001f), draw.GetComponent<BoxCollider>().size); // a free stroke gets a thin collider
         }
 
-        [Fact] // H11: background and lighting swap the board's material and shader; erase and move mode set every stroke's handle
+        [Fact] // background and lighting swap the board's material and shader; erase and move mode set every stroke's handle
         public void BoardSwapsItsLookAndSetsItsStrokesModes()
         {
             Host(Workspace(BoardScene));
@@ -144,7 +144,7 @@ new mouse SYLERIX_Mouse_Controller
             Assert.True(stroke.GetComponent<Grabbable>().IsInteractable);
         }
 
-        [Fact] // H11: a mouse hovering the board and letting go of the grip focuses it; grabbing and hotkeys are off until it closes
+        [Fact] // a mouse hovering the board and letting go of the grip focuses it; grabbing and hotkeys are off until it closes
         public void FocusOnTheBoardTurnsOffGrabbingAndHotkeysUntilClosed()
         {
             Host(Workspace(BoardScene));
@@ -172,7 +172,7 @@ new mouse SYLERIX_Mouse_Controller
         static void RaiseNewRoomLoaded() =>
             ((System.Action)typeof(RoomController).GetField("OnNewRoomLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))();
 
-        [Fact] // G21 through Host: a new room's pen and board placeholders get networked ones, the pen in its colour
+        [Fact] // through Host: a new room's pen and board placeholders get networked ones, the pen in its colour
         public void RoomPlaceholdersGetNetworkedPensAndBoardsFromHost()
         {
             Host(Workspace(@"
@@ -243,7 +243,7 @@ set fixed/button.Transform.localPosition 1,-1,0
 set fixed.SpacesFixedScreenSharingScreen.vrStartButton fixed/button
 ";
 
-        [Fact] // H12: each fixed screen gets a networked screen turned to face the room, sized for every peer; its button starts sharing
+        [Fact] // each fixed screen gets a networked screen turned to face the room, sized for every peer; its button starts sharing
         public void FixedScreensGetNetworkedScreensThatShareTheDesktop()
         {
             Host(Workspace(ScreenScene));
@@ -275,7 +275,7 @@ set fixed.SpacesFixedScreenSharingScreen.vrStartButton fixed/button
             Assert.True(setup == null);
         }
 
-        [Fact] // H12: participants may not share when the customization forbids it; a fixed screen is never despawned
+        [Fact] // participants may not share when the customization forbids it; a fixed screen is never despawned
         public void SharingIsRefusedToParticipantsWhenForbiddenAndFixedScreensStay()
         {
             Host(Workspace(ScreenScene + "new popup2 InfoPopup"));

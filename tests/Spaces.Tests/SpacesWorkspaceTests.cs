@@ -35,7 +35,7 @@ namespace Spaces.Tests
             return output.ToString();
         }
 
-        [Fact] // H7, H8, H9, H10 through Host: the README's run — upload, note, wall, save, re-entry
+        [Fact] // through Host: the README's run — upload, note, wall, save, re-entry
         public void NoteAndWallAreSavedWithTheSnapshotAndRestoredOnReentryFromHost()
         {
             string output = Piped(ReadmeScript(Server.Url));
@@ -93,7 +93,7 @@ new dialog ModalInputDialog
             return dirty;
         }
 
-        [Fact] // H7: the dirty check compares the live objects with the last save, within the snapshot's tolerances
+        [Fact] // the dirty check compares the live objects with the last save, within the snapshot's tolerances
         public void DirtyCheckComparesObjectsWithTheLastSave()
         {
             Host(Workspace(NotePrefab));
@@ -123,7 +123,7 @@ new dialog ModalInputDialog
             Assert.True(Engine.StepUntil(() => workspace.WorkspaceIsDirty(), 2f));
         }
 
-        [Fact] // H7: who may save, and a save the server refuses
+        [Fact] // who may save, and a save the server refuses
         public void SavingNeedsAWorkspaceARoleThatMaySaveAndTheServersConsent()
         {
             Host(Workspace(NotePrefab));
@@ -153,7 +153,7 @@ new dialog ModalInputDialog
             Assert.Null(Server.Store.WorkspaceById("demo-workspace").snapshot);
         }
 
-        [Fact] // H7: restoring skips an id already restored; new ids avoid those in use
+        [Fact] // restoring skips an id already restored; new ids avoid those in use
         public void RestoreSkipsARepeatedIdAndNewIdsAvoidUsedOnes()
         {
             Host(Workspace(NotePrefab));
@@ -173,7 +173,7 @@ new dialog ModalInputDialog
             Assert.NotEqual(first, workspace.GetNewUniqueId());
         }
 
-        [Fact] // H7: the auto-save saves a dirty workspace once five minutes passed since the last save; all peers then read clean
+        [Fact] // the auto-save saves a dirty workspace once five minutes passed since the last save; all peers then read clean
         public void AutoSaveSavesADirtyWorkspaceFiveMinutesAfterTheLastSave()
         {
             Host(Workspace(NotePrefab + "new syncer NetworkObject WorkspaceSyncer"));
@@ -193,7 +193,7 @@ new dialog ModalInputDialog
             Assert.False(IsDirty(WorkspaceController.Instance));
         }
 
-        [Fact] // H10: hover shows the actions; holding delete for two seconds despawns the note, letting go earlier keeps it
+        [Fact] // hover shows the actions; holding delete for two seconds despawns the note, letting go earlier keeps it
         public void HoldingDeleteForTwoSecondsDespawnsTheNote()
         {
             Host(Workspace(NotePrefab));
@@ -220,7 +220,7 @@ new dialog ModalInputDialog
             Assert.Empty(WorkspaceController.workspaceObjectsById);
         }
 
-        [Fact] // H10: colour, size and text go through the networked properties; an empty text is ignored
+        [Fact] // colour, size and text go through the networked properties; an empty text is ignored
         public void ColourSizeAndTextOfANoteAreSynced()
         {
             Host(Workspace(NotePrefab));
@@ -278,7 +278,7 @@ new edit EditModeController
 set edit.EditModeController.playerMenu playerMenu
 ";
 
-        [Fact] // H6 through Host: a placed object gets a row; edit mode, selection from the row and the lock toggle
+        [Fact] // through Host: a placed object gets a row; edit mode, selection from the row and the lock toggle
         public void PlacedObjectIsListedAndEditedFromItsRowInEditModeFromHost()
         {
             string output = Host(Workspace(EditorScene) + @"
@@ -311,7 +311,7 @@ print Chair.Grabbable.IsInteractable
             Assert.False(row.GetComponent<UnityEngine.UI.Image>().enabled);
         }
 
-        [Fact] // H6: the game modes started before the session's runner existed still leave edit mode
+        [Fact] // the game modes started before the session's runner existed still leave edit mode
         public void EditModeIsLeftWhenTheRunnerCameAfterTheGameModes()
         {
             Host(Workspace("step"));
@@ -320,7 +320,7 @@ print Chair.Grabbable.IsInteractable
             Assert.Equal(GamemodeManager.Gamemode.Default, GamemodeManager.Instance.gameMode);
         }
 
-        [Fact] // H6: the editor's scaling and the colour property are kept on the workspace object
+        [Fact] // the editor's scaling and the colour property are kept on the workspace object
         public void ScaleAndColourEditsAreKeptOnTheWorkspaceObject()
         {
             Host(Workspace(EditorScene) + @"
@@ -350,7 +350,7 @@ step 2");
             Assert.False(chair.hasColorProperty);
         }
 
-        [Fact] // H27: the placeholder components hold data only
+        [Fact] // the placeholder components hold data only
         public void PlaceholderComponentsDoNothing()
         {
             var go = Make<EditModeToolbar>("toolbar");

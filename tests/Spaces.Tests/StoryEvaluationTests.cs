@@ -36,7 +36,7 @@ namespace Spaces.Tests
             return r;
         }
 
-        [Fact] // A21
+        [Fact]
         public void MustRuleTurnsRedWhenBComesBeforeA()
         {
             var logger = Logger(Rule<EvaluationRule_A_before_B>(EvaluationRule.RuleType.MUST, ("eventType_A", a), ("eventType_B", b)));
@@ -125,7 +125,7 @@ namespace Spaces.Tests
             Assert.Empty(first.eventLog);
         }
 
-        [Fact] // A22
+        [Fact]
         public void DisplaysFollowAchievementLogAndState()
         {
             var logger = Logger(Rule<EvaluationRule_A_has_happened>(EvaluationRule.RuleType.SHOULDNOT, ("eventType_A", a)));
@@ -155,7 +155,7 @@ namespace Spaces.Tests
             Assert.Equal("", log.GetComponent<Text>().text);
         }
 
-        [Fact] // A23
+        [Fact]
         public void StopwatchDisplayShowsMinutesAndWholeSeconds()
         {
             Engine.Wait(10f);

@@ -9,7 +9,7 @@ namespace Spaces.Tests
 {
     public class SyncVarsTests : EngineTest
     {
-        [Fact] // A1
+        [Fact]
         public void BoolVarTogglesFromItsDefaultAndNotifiesOnlyRealChanges()
         {
             var door = Asset<BoolVar>("Door", ("defaultValue", true));
@@ -36,7 +36,7 @@ namespace Spaces.Tests
             Assert.Equal(5, score.Value);
         }
 
-        [Fact] // A2
+        [Fact]
         public void BoolVarUnityEventsSendsInvertedValueButRawTrueFalse()
         {
             var v = Asset<BoolVar>("V");
@@ -82,7 +82,7 @@ namespace Spaces.Tests
             Assert.Equal(1, fired);
         }
 
-        [Fact] // A3
+        [Fact]
         public void ListObjectActivatorShowsOnlyTheIndexedObject()
         {
             var no = Asset<IntVar>("No", ("defaultValue", 1));
@@ -110,7 +110,7 @@ namespace Spaces.Tests
             Assert.Contains(Logs, l => l.StartsWith("Exception: System.IndexOutOfRangeException"));
         }
 
-        [Fact] // A4, as Host joins it
+        [Fact] // as Host joins it
         public void DisplaysWriteTheVariableIntoTheirTextFromHost()
         {
             string output = Host(@"
@@ -140,7 +140,7 @@ print label/displayText.TextMeshProUGUI.text");
             Assert.Equal("false", bt.text);
         }
 
-        [Fact] // A5
+        [Fact]
         public void SyncVarResetterResetsEveryListedVariableAndSkipsEmptySlots()
         {
             var b = Asset<BoolVar>("b");

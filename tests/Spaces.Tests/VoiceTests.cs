@@ -31,7 +31,7 @@ namespace Spaces.Tests
             finally { Microphone.SourceWavPath = null; File.Delete(path); }
         }
 
-        [Fact] // A19
+        [Fact]
         public void RecorderTakesThePusherAndGetsWholeFramesWhileCaptureOutlivesDispose()
         {
             var recorder = Make<Recorder>("recorder");
@@ -125,7 +125,7 @@ namespace Spaces.Tests
             Assert.Equal("Pusher has been disposed", pusher.Error);
         }
 
-        [Fact] // A20
+        [Fact]
         public void VoiceIndicatorShowsTheLoudSpriteWhileTheSpeakerPlaysAndMuteButtonFollowsItsSetting()
         {
             var sprites = Enumerable.Range(0, 4).Select(_ => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero)).ToArray();
