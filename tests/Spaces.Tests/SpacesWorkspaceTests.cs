@@ -198,7 +198,7 @@ new dialog ModalInputDialog
         {
             Host(Workspace(NotePrefab));
             var note = PlaceNote("a", Vector3.one);
-            var actions = (GameObject)Get<GameObject>(note, "actionButtons");
+            var actions = Get<GameObject>(note, "actionButtons");
             Assert.False(actions.activeSelf);
             note.OnPointerEnter(null);
             Assert.True(actions.activeSelf);
