@@ -22,11 +22,11 @@ namespace Spaces.SyncVars.UI
         {
             if (variable != null)
             {
-                variable.onValueChanged += OnStringChanged;
+                variable.onValueChanged += OnValueChanged;
 
                 // Shows the current value at once, so the text is correct on enable and not only
                 // after the next change.
-                OnStringChanged(variable.Value);
+                OnValueChanged(variable.Value);
             }
         }
 
@@ -36,11 +36,11 @@ namespace Spaces.SyncVars.UI
             {
                 // Pairs with the subscription in OnEnable, so a disabled component stops writing
                 // to the text.
-                variable.onValueChanged -= OnStringChanged;
+                variable.onValueChanged -= OnValueChanged;
             }
         }
 
-        private void OnStringChanged(bool value)
+        private void OnValueChanged(bool value)
         {
             if (displayText != null)
             {

@@ -22,10 +22,10 @@ namespace Spaces.SyncVars.UI
         {
             if (variable != null)
             {
-                variable.onValueChanged += OnStringChanged;
+                variable.onValueChanged += OnValueChanged;
 
                 // Fills the text immediately instead of waiting for the first change.
-                OnStringChanged(variable.Value);
+                OnValueChanged(variable.Value);
             }
         }
 
@@ -34,11 +34,11 @@ namespace Spaces.SyncVars.UI
             if (variable != null)
             {
                 // Removes the handler added in OnEnable so updates stop while disabled.
-                variable.onValueChanged -= OnStringChanged;
+                variable.onValueChanged -= OnValueChanged;
             }
         }
 
-        private void OnStringChanged(float value)
+        private void OnValueChanged(float value)
         {
             if (displayText != null)
             {

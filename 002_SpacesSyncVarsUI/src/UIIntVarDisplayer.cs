@@ -18,10 +18,10 @@ namespace Spaces.SyncVars.UI
             if (variable != null)
             {
                 // Subscribe before the initial refresh so the text stays up to date from now on.
-                variable.onValueChanged += OnStringChanged;
+                variable.onValueChanged += OnValueChanged;
 
                 // Shows the current value at once, so the text is correct on enable.
-                OnStringChanged(variable.Value);
+                OnValueChanged(variable.Value);
             }
         }
 
@@ -31,11 +31,11 @@ namespace Spaces.SyncVars.UI
             {
                 // Removes the handler added in OnEnable, so a disabled component stops updating
                 // its text.
-                variable.onValueChanged -= OnStringChanged;
+                variable.onValueChanged -= OnValueChanged;
             }
         }
 
-        private void OnStringChanged(int value)
+        private void OnValueChanged(int value)
         {
             if (displayText != null)
             {

@@ -16,10 +16,10 @@ namespace Spaces.SyncVars.UI
         {
             if (variable != null)
             {
-                variable.onValueChanged += OnStringChanged;
+                variable.onValueChanged += OnValueChanged;
 
                 // Shows the current value at once, so the text is correct on enable.
-                OnStringChanged(variable.Value);
+                OnValueChanged(variable.Value);
             }
         }
 
@@ -27,11 +27,11 @@ namespace Spaces.SyncVars.UI
         {
             if (variable != null)
             {
-                variable.onValueChanged -= OnStringChanged;
+                variable.onValueChanged -= OnValueChanged;
             }
         }
 
-        private void OnStringChanged(Vector3 value)
+        private void OnValueChanged(Vector3 value)
         {
             if (displayText != null)
             {
