@@ -396,7 +396,7 @@ print voiceChat.Recorder.IsCurrentlyTransmitting");
         {
             Host(Manager + VoiceChat + Scene(GatewayServer.Shared.Url) + "step 5");
             var recorder = Find<Recorder>();
-            var muted = (global::Spaces.SyncVars.BoolVar)Find<Melritec.Spaces.MuteRecorder>().muteBool;
+            var muted = Find<Melritec.Spaces.MuteRecorder>().muteBool;
             var coordinator = Find<ClaraVoiceChatCoordinator>();
             Assert.Same(coordinator, Find<Melritec.Spaces.Clara.STT.ClaraMicrophoneService>().ExternalProvider);
 
