@@ -134,7 +134,7 @@ set global.SwitchToGlobalZone.globalInterestGroup 1
             // A room that loads before voice has joined gets the megaphone group once voice joins.
             var client = Find<Photon.Voice.Fusion.FusionVoiceClient>().Client;
             client.State = Photon.Realtime.ClientState.Disconnected;
-            ((System.Action<string>)typeof(RoomController).GetField("OnRoomLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(RoomController.instance))("next");
+            Get<System.Action<string>>(RoomController.instance, "OnRoomLoaded")("next");
             client.State = Photon.Realtime.ClientState.Joined;
             Engine.Step(1);
             Assert.Equal(new byte[] { 9 }, client.Groups);
