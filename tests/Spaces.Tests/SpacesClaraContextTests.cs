@@ -410,9 +410,7 @@ print voiceChat.Recorder.IsCurrentlyTransmitting");
             muted.ChangeValue(false); // unmuted again within the delay: the voice is sent again, not silence
             Engine.Wait(0.12f);
             Assert.True(recorder.TransmitEnabled);
-            var pusher = (Melritec.Spaces.Voice.MicrophoneAudioPusher)typeof(ClaraVoiceChatCoordinator)
-                .GetField("micPusher", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(coordinator);
-            Assert.False(pusher.SuppressAudio);
+            Assert.False(Get<Melritec.Spaces.Voice.MicrophoneAudioPusher>(coordinator, "micPusher").SuppressAudio);
 
             coordinator.StartRecording(16000, 20);
             Engine.Wait(0.1f);
