@@ -7,7 +7,7 @@ namespace Spaces.SyncVars.UI
     public class UIQuaternionVarDisplayer : MonoBehaviour
     {
         [SerializeField]
-        private StringVar variable;
+        private QuaternionVar variable;
 
         [SerializeField]
         private TMP_Text displayText;
@@ -16,10 +16,10 @@ namespace Spaces.SyncVars.UI
         {
             if (variable != null)
             {
-                variable.onValueChanged += OnStringChanged;
+                variable.onValueChanged += OnValueChanged;
 
                 // Shows the current value at once, so the text is correct on enable.
-                OnStringChanged(variable.Value);
+                OnValueChanged(variable.Value);
             }
         }
 
@@ -29,16 +29,17 @@ namespace Spaces.SyncVars.UI
             {
                 // Removes the handler added in OnEnable, so a disabled component leaves its text
                 // untouched.
-                variable.onValueChanged -= OnStringChanged;
+                variable.onValueChanged -= OnValueChanged;
             }
         }
 
-        private void OnStringChanged(string text)
+        private void OnValueChanged(Quaternion value)
         {
             if (displayText != null)
             {
-                // The text is shown as received, with no formatting.
-                displayText.text = text;
+                // Uses the current culture's number format. For example, the identity shows as
+                // "(x:0, y:0, z:0, w:1)".
+                displayText.text = string.Format("(x:{0}, y:{1}, z:{2}, w:{3})", value.x, value.y, value.z, value.w);
             }
         }
     }

@@ -141,6 +141,15 @@ print label/displayText.TextMeshProUGUI.text");
         }
 
         [Fact]
+        public void QuaternionDisplayShowsItsQuaternionVar()
+        {
+            var q = Asset<QuaternionVar>("Q", ("defaultValue", Quaternion.identity));
+            var qt = new GameObject("t").AddComponent<TextMeshProUGUI>();
+            Make<UIQuaternionVarDisplayer>("q", ("variable", q), ("displayText", qt));
+            Assert.Equal("(x:0, y:0, z:0, w:1)", qt.text);
+        }
+
+        [Fact]
         public void SyncVarResetterResetsEveryListedVariableAndSkipsEmptySlots()
         {
             var b = Asset<BoolVar>("b");
