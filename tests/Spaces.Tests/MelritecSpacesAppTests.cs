@@ -256,6 +256,15 @@ namespace Spaces.Tests
         }
 
         [Fact]
+        public void TheMainBackgroundSelectionPaintsTheMainColours()
+        {
+            App("wait 1\nnew panel Image CustomColor\nset panel.CustomColor.colorSelection MainBackgroundColor\nnew panel/label TextMeshProUGUI\nstep");
+            var setting = Find<CustomizationLoader>().customizationSetting;
+            Assert.Equal(setting.mainBackgroundColor, GameObject.Find("panel").GetComponent<Image>().color);
+            Assert.Equal(setting.mainForegroundColor, GameObject.Find("panel/label").GetComponent<TMPro.TextMeshProUGUI>().color);
+        }
+
+        [Fact]
         public void TheMenuSwitchesFromTheTouchRigBackToTheDesktopRig()
         {
             SignedIn("Ole");

@@ -23,8 +23,7 @@ namespace Melritec.Spaces.Customization
 
         void Start()
         {
-            // Fallbacks stay green on black for any selection without a case below, currently both
-            // main colours.
+            // Fallbacks only: every selection has a case below.
             Color theColor = Color.green;
             Color textColor = Color.black;
 
@@ -39,6 +38,14 @@ namespace Melritec.Spaces.Customization
                 case ColorSelection.SecondaryButtonColor:
                     theColor = CustomizationLoader.Instance.customizationSetting.secondaryButtonColor;
                     textColor = CustomizationLoader.Instance.customizationSetting.secondaryButtonTextColor;
+                    break;
+                case ColorSelection.MainBackgroundColor:
+                    theColor = CustomizationLoader.Instance.customizationSetting.mainBackgroundColor;
+                    textColor = CustomizationLoader.Instance.customizationSetting.mainForegroundColor;
+                    break;
+                case ColorSelection.MainForegroundColor:
+                    theColor = CustomizationLoader.Instance.customizationSetting.mainForegroundColor;
+                    textColor = CustomizationLoader.Instance.customizationSetting.mainForegroundColor;
                     break;
             }
 
