@@ -336,6 +336,7 @@ namespace Melritec.Spaces
             if (hintCoroutine != null)
             {
                 StopCoroutine(hintCoroutine);
+                hintCoroutine = null;
             }
 
             if (hintGameObject != null)

@@ -144,5 +144,20 @@ new openJournal JournalToggleButton") + JournalScene);
             LocalPlayer.Instance.SetLocalAppUser(new SpacesPlatformClient.AppUser { uuid = "e1", event_user = new SpacesPlatformClient.EventUser { event_role = "host" } });
             Assert.True(Object.FindObjectsOfType<JournalToggleButton>(true).Single().gameObject.activeSelf);
         }
+
+        [Fact] // disabled while a hint slides in, then enabled: the next hovered button's hint still shows
+        public void AHintShowsAgainAfterTheMenuIsDisabledMidAnimation()
+        {
+            Host("new menu JournalMenuInteraction\nstep");
+            var menu = Find<JournalMenuInteraction>("menu");
+            menu.ShowHint("Delete");
+            Engine.Step(1);
+            menu.enabled = false;
+            menu.enabled = true;
+            menu.ShowHint("Edit");
+            Engine.Wait(0.5f);
+            Assert.Equal("Edit", Get<TextMeshProUGUI>(menu, "hintText").text);
+            Assert.True(Get<GameObject>(menu, "hintGameObject").activeSelf);
+        }
     }
 }
