@@ -64,6 +64,19 @@ wait 2
         }
     
         [Fact]
+        public void TheLocalAvatarPointsAtAnInteractableUnderTheMouse()
+        {
+            PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, $"{{\"username\":\"Ann\",\"rpm_avatar_id\":\"{A}\"}}");
+            Run(Room());
+            var cam = Camera.main.transform;
+            var at = cam.position + cam.forward * 2;
+            Run($"new box BoxCollider Rigidbody Grabbable\nset box.layer 8\nset box.Transform.localPosition {at.x},{at.y},{at.z}\nset box.Rigidbody.isKinematic true\nwait 1\n");
+            var animation = Find<RPM_Avatar2DAnimationController>();
+            Assert.True(Get<RPM_Avatar2DAnimationController.PlayerIkNetworkStruct>(animation, "PlayerIkRef").IsPointing);
+            Assert.Equal(0.9f, Get<RootMotion.FinalIK.ArmIK>(animation, "armIK").solver.IKPositionWeight, 3);
+        }
+
+        [Fact]
         public void AnEmoteClickedInTheListAppearsInFrontOfTheFirstPersonCameraWithACooldown()
         {
             PlayerPrefs.SetString(LocalPlayer.APP_USER_JSON, $"{{\"username\":\"Ann\",\"rpm_avatar_id\":\"{A}\"}}");

@@ -390,9 +390,10 @@ namespace Melritec.Spaces.RPM
             DesktopAvatarIKTarget ikTargetScript = desktopIkTarget.GetComponent<DesktopAvatarIKTarget>();
             ikTargetScript.targetToFollow = localCharacterController.GetComponentInChildren<SYLERIX_Controller>().transform;
             ikTargetScript.controller = ikTargetScript.targetToFollow.GetComponent<SYLERIX_Controller>();
-            // Events arriving from the target can only reset or grab. Pointing is entered through
-            // the networked IK callback.
+            // The target's events point, reset or grab. Remote avatars follow through the networked
+            // IK callback.
             ikTargetScript.targetLost += ResetIKTarget;
+            ikTargetScript.targetAcquired += EnablePointIK;
             ikTargetScript.targetGrabbed += EnableGrabIK;
         }
 
