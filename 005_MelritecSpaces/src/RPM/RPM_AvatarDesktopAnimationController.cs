@@ -453,6 +453,7 @@ namespace Melritec.Spaces.RPM
             ikTarget.targetToFollow = localCharacterController.transform.Find("SYLERIX_Mouse_Controller");
             ikTarget.controller = ikTarget.targetToFollow.GetComponent<SYLERIX_Controller>();
             ikTarget.targetLost += ResetIKTarget;
+            ikTarget.targetAcquired += EnablePointIK;
             ikTarget.targetGrabbed += EnableGrabIK;
         }
 
