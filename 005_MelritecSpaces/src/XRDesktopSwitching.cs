@@ -239,6 +239,17 @@ namespace Melritec.Spaces
             localHandsController.SetHideHandsForLocalPlayer(true);
             
             OnSwitchToDesktop?.Invoke();
+
+            //Change camera on all canvases that are in world space from a VR rig camera back to desktop camera
+            var canvasesInWorldSpace = FindObjectsOfType<Canvas>().Where(c => c.renderMode == RenderMode.WorldSpace);
+
+            foreach (var canvas in canvasesInWorldSpace)
+            {
+                if (canvas.worldCamera != null && canvas.worldCamera.transform.IsChildOf(localPlayerVR.transform))
+                {
+                    canvas.worldCamera = cameraDesktop;
+                }
+            }
         }
 
         /// <summary>

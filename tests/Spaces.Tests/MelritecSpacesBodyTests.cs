@@ -93,6 +93,33 @@ set box.Grabbable.rbToApplyForceOn box
         }
 
         [Fact]
+        public void AWorldSpaceCanvasFollowsTheCameraIntoVrAndBackToTheDesktop()
+        {
+            var desktop = new GameObject("desktop", typeof(CharacterController));
+            var desktopCamera = new GameObject("cam").AddComponent<Camera>();
+            desktopCamera.transform.SetParent(desktop.transform);
+            desktopCamera.tag = "MainCamera";
+            var vr = new GameObject("vr");
+            vr.SetActive(false);
+            var vrCamera = new GameObject("vrCam", typeof(Camera), typeof(OVRScreenFade), typeof(SYLERIX_Oculus_ScreenFader)).GetComponent<Camera>();
+            vrCamera.transform.SetParent(vr.transform);
+            vrCamera.tag = "MainCamera";
+            var canvas = new GameObject("panel").AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.WorldSpace;
+            canvas.worldCamera = desktopCamera;
+            var switching = Make<XRDesktopSwitching>("switching", ("localPlayerDesktop", desktop), ("localPlayerVR", vr),
+                ("localPlayerRoot", new GameObject("root").transform), ("localPlayerHead", new GameObject("head").transform),
+                ("localPlayerHeadParentDesktop", desktopCamera.transform), ("localPlayerHeadParentVR", vrCamera.transform), ("cameraDesktop", desktopCamera),
+                ("buttonVR", new GameObject("vrButton")), ("dummyCamera", new GameObject("dummy").AddComponent<Camera>()), ("localHandsController", new GameObject("hands").AddComponent<LocalPlayerHandsController>()));
+            switching.StartXR();
+            Engine.Step(3);
+            Assert.Same(vrCamera, canvas.worldCamera);
+            switching.StopXR();
+            Engine.Step(2);
+            Assert.Same(desktopCamera, canvas.worldCamera);
+        }
+
+        [Fact]
         public void TheFlightCameraAcceleratesFliesFasterWithShiftAndSlowsDown()
         {
             Engine.BeginLoad();
