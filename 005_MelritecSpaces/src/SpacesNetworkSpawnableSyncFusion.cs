@@ -168,8 +168,8 @@ namespace Melritec.Spaces
         }
 
         /// <summary>
-        /// Only despawns syncers that match this object's ID, and does nothing once the runner is
-        /// gone or shut down.
+        /// Only despawns syncers that match this object's ID (its active state by the pooled ID),
+        /// and does nothing once the runner is gone or shut down.
         /// </summary>
         private void DespawnComponentSyncers(NetworkRunner runner)
         {
@@ -204,6 +204,16 @@ namespace Melritec.Spaces
                 if (variableSyncFusion.NetworkId == networkIdSync)
                 {
                     runner.Despawn(variableSyncFusion.Object);
+                }
+            }
+
+            // Find SpacesNetworkActiveStateSyncFusion holding the active state and remove it
+            foreach (SpacesNetworkActiveStateSyncFusion activeStateSyncFusion in FindObjectsByType<SpacesNetworkActiveStateSyncFusion>(FindObjectsSortMode.None))
+            {
+                // A syncer is shared by up to 64 states, so only one left empty is despawned
+                if (activeStateSyncFusion.ActiveStatesDictionary.Remove(pooledComponentIdSync) && activeStateSyncFusion.ActiveStatesDictionary.Count == 0)
+                {
+                    runner.Despawn(activeStateSyncFusion.Object);
                 }
             }
         }

@@ -207,5 +207,36 @@ step 2
             Find<PlayMakerFSMSyncSpawner>().SpawnStuffDuringRuntime(lamp);
             Assert.Equal("Error: Component is null!", Logs.Last());
         }
+
+        [Fact] // the room's syncer is full, so the spawned ball's active state gets a syncer of its own
+        public void DespawningASpawnedObjectDespawnsTheActiveStateSyncerLeftEmpty()
+        {
+            string states = string.Concat(Enumerable.Range(0, 64).Select(i => $"new state{i} SpacesNetworkActiveState\nset state{i}.SpacesNetworkActiveState.netId {i + 100}\n"));
+            Run(Room(states + @"
+new syncers SpacesNetworkActiveStateSyncSpawner SpacesNetworkSpawnableSyncSpawner
+new prefabs/activeSync NetworkObject SpacesNetworkActiveStateSyncFusion
+new prefabs/spawnableSync NetworkObject SpacesNetworkSpawnableSyncFusion
+set syncers.SpacesNetworkActiveStateSyncSpawner.spacesNetworkActiveStateSyncPrefab prefabs/activeSync
+set syncers.SpacesNetworkSpawnableSyncSpawner.spacesNetworkSpawnableSyncPrefab prefabs/spawnableSync
+new spawnControl SpacesNetworkRuntimeSpawnController
+") + @"
+new prefabs/ball SpacesNetworkIdentity SpacesNetworkSpawnable SpacesNetworkActiveState
+set prefabs/ball.SpacesNetworkSpawnable.spawnableIdString 6f1c1b1e-1111-4222-8333-944455556666
+asset table SpacesNetworkPrefabTable
+set table.spacesNetworkSpawnables prefabs/ball
+set spawnControl.SpacesNetworkRuntimeSpawnController.prefabTable table
+new ballSpawner SpacesNetworkRuntimeSpawner
+set ballSpawner.SpacesNetworkRuntimeSpawner.prefab prefabs/ball
+step
+call ballSpawner.SpacesNetworkRuntimeSpawner.Spawn 1
+step 2
+");
+            Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Length);
+            var ball = Object.FindObjectsOfType<SpacesNetworkIdentity>().Single(b => b.gameObject.activeInHierarchy && b.GetComponent<SpacesNetworkSpawnable>() != null);
+            Find<SpacesNetworkRuntimeSpawnController>().DespawnSpacesNetworkSpawnable(ball);
+            Engine.Step(2);
+            Assert.Empty(Object.FindObjectsOfType<SpacesNetworkSpawnableSyncFusion>());
+            Assert.Equal(64, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Single().ActiveStatesDictionary.Count);
+        }
     }
 }
