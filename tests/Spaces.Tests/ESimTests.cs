@@ -270,6 +270,28 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Contains("Impedance socket -> HAK -> trafo -> HAK -> pe: 1", Logs);
         }
 
+        [Fact] // mended: Z_LN measured nothing and showed whatever value was left from before
+        public void InstallationTesterMeasuresTheLineNeutralLoopOnStart()
+        {
+            var supply = Node("supply", L1, source: true);
+            var socket = Node("socket");
+            Wire(supply, socket).resistance = 0.1f;
+            var pen = Node("pen", NPE, source: true);
+            var neutral = Node("neutral");
+            Wire(pen, neutral).resistance = 0.1f;
+            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            var p = Profitest(null, Node("ground", ground));
+            Engine.Step(1);
+            p.SetNode1(socket);
+            p.SetNode2(neutral);
+            p.SetMeasurement(11);
+            p.startButton();
+            Engine.Wait(0.3f);
+            p.startButton();
+            Engine.Wait(1.1f);
+            Assert.Equal(("1", "153.33", "230"), (Value(p, "zLN", 0), Value(p, "zLN", 1), Value(p, "zLN", 3)));
+        }
+
         [Fact]
         public void InstallationTesterRefusesLiveDeadOrNeutralProbesWithItsPopups()
         {

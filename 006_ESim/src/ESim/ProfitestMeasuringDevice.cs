@@ -977,6 +977,7 @@ namespace ESim
                 case Measurements.IF:
                     checkVoltageBeforeMeasuring();
                     break;
+                case Measurements.ZLN:
                 case Measurements.ZLPE:
                     // Evaluating phase and voltage leaves the loop voltage in measuredValue, and
                     // it is saved in uz before measuredValue is overwritten by the impedance.
