@@ -292,6 +292,25 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             Assert.Equal(("1", "153.33", "230"), (Value(p, "zLN", 0), Value(p, "zLN", 1), Value(p, "zLN", 3)));
         }
 
+        [Fact] // mended: with the second probe unplugged, the earth test threw while logging the third probe's loop
+        public void InstallationTesterEarthTestRunsWithTheSecondProbeUnplugged()
+        {
+            var supply = Node("supply", L1, source: true);
+            var socket = Node("socket");
+            Wire(supply, socket).resistance = 0.1f;
+            var earth = Node("earth", PE, source: true);
+            var pe = Node("pe");
+            Wire(earth, pe).resistance = 0.1f;
+            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            var p = Profitest(null, null);
+            Engine.Step(1);
+            p.SetMeasurement(0);
+            p.SetNode1(socket);
+            p.SetNode3(pe);
+            p.Evaluate();
+            Assert.Contains("Impedance socket -> HAK -> trafo -> HAK -> pe: 1", Logs);
+        }
+
         [Fact]
         public void InstallationTesterRefusesLiveDeadOrNeutralProbesWithItsPopups()
         {
