@@ -176,6 +176,23 @@ namespace Spaces.Tests
         }
 
         [Fact]
+        public void ReleasingAPhysicsTrayHandsBackWhatIsSnappedIntoIt()
+        {
+            var tray = Networked("tray", 1, typeof(Rigidbody), typeof(Grabbable), typeof(SpacesNetworkTransform), typeof(SnapField), typeof(SpacesNetworkPhysicsObject), typeof(SpacesNetworkGrabbable));
+            var cup = Networked("cup", 2, typeof(Rigidbody), typeof(Snappable), typeof(SpacesNetworkTransform), typeof(SpacesNetworkPhysicsObject));
+            tray.GetComponent<SnapField>().snappedObject = cup.GetComponent<Snappable>();
+            var hand = Make<SYLERIX_XR_Controller>("hand");
+            Engine.Step(1);
+
+            tray.GetComponent<Grabbable>().OnGrab(hand);
+            Assert.False(cup.GetComponent<SpacesNetworkPhysicsObject>().enabled);
+            tray.GetComponent<Grabbable>().OnRelease();
+            Assert.True(cup.GetComponent<SpacesNetworkPhysicsObject>().enabled);
+            Assert.False(cup.GetComponent<SpacesNetworkIdentity>().KeepAuthority);
+            Assert.Empty(Get<List<SpacesNetworkIdentity>>(tray.GetComponent<SpacesNetworkGrabbable>(), "snappableNetIDs"));
+        }
+
+        [Fact]
         public void SwitchesAndPullablesSendWithAuthorityAndFollowTheNetworkWithout()
         {
             var go = Networked("switch", 1, typeof(FlipSwitch), typeof(SpacesNetworkFlipSwitch));

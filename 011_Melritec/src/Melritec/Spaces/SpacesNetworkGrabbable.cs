@@ -132,12 +132,6 @@ namespace Melritec.Spaces
 		private void OnReleased(SYLERIX_Controller c, Interactable i)
 		{
 			//used instead of OnStopInteractingWithController, because the controller might be null if grabbed IK etc.
-			if (physicsObject != null)
-			{
-				identity.KeepAuthority = false;
-				return;
-			}
-
 			foreach (var snappableNetId in snappableNetIDs)
 			{
 				// Only children still owned here are handed back; ownership taken away meanwhile
@@ -150,6 +144,12 @@ namespace Melritec.Spaces
 				}
 			}
 			snappableNetIDs.Clear();
+
+			if (physicsObject != null)
+			{
+				identity.KeepAuthority = false;
+				return;
+			}
 
 			Debug.Log("SpacesNetworkGrabbable.OnReleased", gameObject);
 			Debug.Log("Rigidbody is kinematic: " + grabbable.connectedRigidbody.isKinematic);
