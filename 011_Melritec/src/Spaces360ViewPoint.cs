@@ -218,8 +218,13 @@ public class Spaces360ViewPoint : MonoBehaviour
             return;
         }
 
-        // Joins the list before the previous spot is deactivated below, and that deactivation
-        // removes this player's name from the shared list it was just added to.
+        // Partial deactivation keeps the 360 input mode and skybox so moving between spots does
+        // not flash the normal scene.
+        if (currentViewPoint != null && currentViewPoint != this)
+        {
+            DeactivateViewPoint(false);
+        }
+
         AddToPlayerList();
 
         if (playerList != null && playerListOnSpotCanvas != null)
@@ -258,13 +263,6 @@ public class Spaces360ViewPoint : MonoBehaviour
                 defaultClearFlags = Camera.main.clearFlags;
             }
             defaultsSaved = true;
-        }
-
-        // Partial deactivation keeps the 360 input mode and skybox so moving between spots does
-        // not flash the normal scene.
-        if (currentViewPoint != null && currentViewPoint != this)
-        {
-            DeactivateViewPoint(false);
         }
 
         if (customSkyboxMaterial == null)

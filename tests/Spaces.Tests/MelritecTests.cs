@@ -543,6 +543,42 @@ namespace Spaces.Tests
         }
 
         [Fact]
+        public void JumpingBetweenSpotsKeepsThePlayerOnTheNewSpotsList()
+        {
+            new GameObject("cam") { tag = "MainCamera" }.AddComponent<Camera>();
+            var receiver = Make<SpacesInputReceiver>("receiver");
+            receiver.GetPlayerNameDelegate = () => "Ann";
+            var names = Networked("names", 4, typeof(SpacesNetworkString)).GetComponent<SpacesNetworkString>();
+            var list = new GameObject("list", typeof(RectTransform));
+            var overview = new GameObject("overview").transform;
+            Spaces360ViewPoint Spot(string name)
+            {
+                Engine.BeginLoad();
+                var spot = new GameObject(name);
+                new GameObject("marker").transform.SetParent(spot.transform);
+                var vp = spot.AddComponent<Spaces360ViewPoint>();
+                vp.jumpCanvas = new GameObject("jump").AddComponent<Canvas>();
+                vp.inputReceiver = receiver;
+                vp.panoramicTexture = new Texture2D(2, 1);
+                Set(vp, "playerList", list);
+                Set(vp, "nameObjectPrefab", new GameObject("name"));
+                Set(vp, "playerListSync", names);
+                Set(vp, "playerListCanvas", overview);
+                Set(vp, "playerListOnSpotCanvas", new GameObject("onSpot").transform);
+                Engine.EndLoad();
+                return vp;
+            }
+            var (a, b) = (Spot("a"), Spot("b"));
+            SpacesHelper.NotifyRoomFullyLoaded();
+            Engine.Wait(1.1f);
+
+            a.ActivateViewPoint();
+            b.ActivateViewPoint();
+            Assert.Same(Get<Transform>(b, "playerListOnSpotCanvas"), list.transform.parent);
+            Assert.Equal("Ann", names.Value);
+        }
+
+        [Fact]
         public void InputReceiverFallsBackWhenTheHostGivesNothing()
         {
             var receiver = Make<SpacesInputReceiver>("receiver");
