@@ -218,6 +218,7 @@ public class Spaces360ViewPoint : MonoBehaviour
             return;
         }
 
+        bool tourStarting = currentViewPoint == null;
         // Partial deactivation keeps the 360 input mode and skybox so moving between spots does
         // not flash the normal scene.
         if (currentViewPoint != null && currentViewPoint != this)
@@ -296,7 +297,7 @@ public class Spaces360ViewPoint : MonoBehaviour
 
         // Only when starting from no active spot: reveals every spot's marker and jump canvas and
         // raises onTourStarted once per tour.
-        if (currentViewPoint == null)
+        if (tourStarting)
         {
             foreach (Spaces360ViewPoint vp in viewPoints)
             {

@@ -543,7 +543,7 @@ namespace Spaces.Tests
         }
 
         [Fact]
-        public void JumpingBetweenSpotsKeepsThePlayerOnTheNewSpotsList()
+        public void JumpingBetweenSpotsKeepsThePlayerListedAndTheTourRunning()
         {
             new GameObject("cam") { tag = "MainCamera" }.AddComponent<Camera>();
             var receiver = Make<SpacesInputReceiver>("receiver");
@@ -569,6 +569,9 @@ namespace Spaces.Tests
                 return vp;
             }
             var (a, b) = (Spot("a"), Spot("b"));
+            int started = 0;
+            a.onTourStarted.AddListener(() => started++);
+            b.onTourStarted.AddListener(() => started++);
             SpacesHelper.NotifyRoomFullyLoaded();
             Engine.Wait(1.1f);
 
@@ -576,6 +579,7 @@ namespace Spaces.Tests
             b.ActivateViewPoint();
             Assert.Same(Get<Transform>(b, "playerListOnSpotCanvas"), list.transform.parent);
             Assert.Equal("Ann", names.Value);
+            Assert.Equal(1, started); // a jump is no new tour
         }
 
         [Fact]
