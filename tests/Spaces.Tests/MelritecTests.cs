@@ -193,6 +193,27 @@ namespace Spaces.Tests
         }
 
         [Fact]
+        public void PushingAnotherPhysicsObjectKeepsTheMomentumOfBoth()
+        {
+            Rigidbody Body(string name, uint id, float x, float mass)
+            {
+                var go = Networked(name, id, typeof(Rigidbody), typeof(BoxCollider), typeof(SpacesNetworkTransform), typeof(SpacesNetworkPhysicsObject));
+                go.transform.position = new Vector3(x, 0, 0);
+                var body = go.GetComponent<Rigidbody>();
+                (body.useGravity, body.mass) = (false, mass);
+                return body;
+            }
+            var pusher = Body("pusher", 1, 0, 2);
+            var ball = Body("ball", 2, 1.015f, 1);
+            pusher.GetComponent<SpacesNetworkIdentity>().requestAuthorityDelegate = () => { };
+            Engine.Step(1);
+            pusher.velocity = new Vector3(0.1f, 0, 0);
+            Engine.StepUntil(() => ball.velocity != Vector3.zero, 1);
+
+            Assert.Equal(0.2f, 2 * pusher.velocity.x + ball.velocity.x, 4);
+        }
+
+        [Fact]
         public void SwitchesAndPullablesSendWithAuthorityAndFollowTheNetworkWithout()
         {
             var go = Networked("switch", 1, typeof(FlipSwitch), typeof(SpacesNetworkFlipSwitch));

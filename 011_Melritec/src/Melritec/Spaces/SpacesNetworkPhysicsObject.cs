@@ -90,12 +90,12 @@ namespace Melritec.Spaces
 
                     float coefficientOfRestitution = 1.0f;
                     // Impulse of an elastic collision (restitution 1) along the contact normal;
-                    // each velocity is then set to it divided by twice that body's mass, not
-                    // added.
+                    // each body's velocity changes by it over that body's mass, in opposite
+                    // directions.
                     Vector3 impulseVector = -(1 + coefficientOfRestitution) * Vector3.Dot(relativeVelocity, collisionNormal) / (1 / mass1 + 1 / mass2) * collisionNormal;
 
-                    rb.velocity = -impulseVector / (mass1 * 2);
-                    otherPhysicsObject.rb.velocity = impulseVector / (mass2 * 2);
+                    rb.velocity -= impulseVector / mass1;
+                    otherPhysicsObject.rb.velocity += impulseVector / mass2;
 
                     otherPhysicsObject.rb.isKinematic = false;
                 }
