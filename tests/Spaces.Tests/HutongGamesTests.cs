@@ -144,6 +144,17 @@ print task.PlayMakerFSM.ActiveStateName");
             Assert.Equal(1, fsm.Fsm.ReceivedEvents.Count(e => e == "Next"));
         }
 
+        [Fact] // a state index from another peer moves the FSM into a state that has no action to finish
+        public void SyncedIndexEntersAStateWithoutActions()
+        {
+            var (fsm, syncer) = NetworkedFsm(null, State("Idle", new FsmStateAction[0]), State("Task", new FsmStateAction[0]));
+            Engine.Step(1);
+            syncer.ActiveStateIndex = 1; // written by the authority elsewhere
+            Engine.Step(1);
+            Assert.Equal("Task", fsm.ActiveStateName);
+            Assert.DoesNotContain(Logs, l => l.StartsWith("Exception"));
+        }
+
         [Fact] // every variable type marked NetworkSync goes out from the authority and comes back in elsewhere
         public void FsmVariablesOfEveryTypeAreMirroredBothWays()
         {

@@ -236,9 +236,8 @@ namespace Melritec.Spaces.Common.Playmaker
                 playMakerFSM.SetState(stateName);
             }
 
-            // This throws if the active state has no running action, unlike TryFinishSyncState,
-            // which checks first.
-            playMakerFSM.Fsm.ActiveState.ActiveAction.Finish();
+            // A state without a running action has nothing to finish.
+            playMakerFSM.Fsm.ActiveState?.ActiveAction?.Finish();
         }
 
         /// <summary>
