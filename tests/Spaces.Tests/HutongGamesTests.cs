@@ -155,6 +155,27 @@ print task.PlayMakerFSM.ActiveStateName");
             Assert.DoesNotContain(Logs, l => l.StartsWith("Exception"));
         }
 
+        [Fact] // an FSM the registry missed when the syncer spawned is bound by the backup scan and jumps to the synced state
+        public void FsmFoundOnlyByTheBackupScanIsBoundAndSynced()
+        {
+            var runner = Session();
+            var prefab = new GameObject("syncer");
+            prefab.AddComponent<NetworkObject>();
+            prefab.AddComponent<PlayMakerFsmSyncFusion>();
+            var syncer = runner.Spawn(prefab, onBeforeSpawned: (r, o) =>
+            {
+                o.GetComponent<PlayMakerFsmSyncFusion>().FSMNetId = 9;
+                o.GetComponent<PlayMakerFsmSyncFusion>().ActiveStateIndex = 1;
+            }).GetComponent<PlayMakerFsmSyncFusion>();
+            var fsm = Machine(Networked("panel", 9, typeof(PlayMakerFSM), typeof(SpacesNetworkPlayMakerFSM)),
+                State("Idle", new FsmStateAction[0]), State("Task", new FsmStateAction[0]));
+            fsm.FsmVariables.BoolVariables = new[] { new FsmBool { Value = true, NetworkSync = true } };
+            Engine.Wait(0.6f);
+            Assert.Equal("Task", fsm.ActiveStateName);
+            Engine.Step(1);
+            Assert.True(Get<NetworkArray<NetworkBool>>(syncer, "NetBoolArray")[0]);
+        }
+
         [Fact] // every variable type marked NetworkSync goes out from the authority and comes back in elsewhere
         public void FsmVariablesOfEveryTypeAreMirroredBothWays()
         {

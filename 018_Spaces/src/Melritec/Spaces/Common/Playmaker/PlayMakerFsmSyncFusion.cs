@@ -259,25 +259,31 @@ namespace Melritec.Spaces.Common.Playmaker
         }
 
         /// <summary>
-        /// After half a second of real time, unaffected by time scale, re-applies the synced state
-        /// and looks up the identity again by scanning the scene.
+        /// After half a second of real time, unaffected by time scale, looks up the identity again
+        /// by scanning the scene, binds it if the registry missed it, and re-applies the synced
+        /// state.
         /// </summary>
         private IEnumerator BackupJumpToSyncState()
         {
             yield return new WaitForSecondsRealtime(0.5f);
-            TryJumpToSyncState(ActiveStateIndex);
 
-            // This loop runs after the jump above, so the jump uses whatever FSM was bound before
-            // the scan.
             foreach (var identity in FindObjectsOfType<SpacesNetworkIdentity>())
             {
                 if (identity.netId == FSMNetId)
                 {
-                    playMakerFSM = identity.gameObject.GetComponent<PlayMakerFSM>();
-                    this.identity = identity;
+                    // ConnectTo looks the identity up in the registry, so one found only here is
+                    // registered first.
+                    if (!SpacesNetworkIdentity.Exists(FSMNetId))
+                    {
+                        identity.SpawnedDuringRuntime(FSMNetId);
+                    }
+
+                    ConnectTo(FSMNetId);
                     break;
                 }
             }
+
+            TryJumpToSyncState(ActiveStateIndex);
         }
 
         /// <summary>
