@@ -219,9 +219,8 @@ public class QuizHandler : NetworkBehaviour
         {
             return;
         }
-        // The key sent is the Fusion player id. In offline mode ClientID returns 0, so
-        // PlayerHasAnswered looks up a different key than the one stored here.
-        RPC_SubmitAnswer(Runner.LocalPlayer.PlayerId, answerId);
+        // The key sent is ClientID, the one PlayerHasAnswered looks up.
+        RPC_SubmitAnswer(ClientID(), answerId);
     }
 
     // RPC to synchronize the answers across all clients

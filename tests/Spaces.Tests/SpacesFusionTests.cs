@@ -245,6 +245,18 @@ print doorOpen.Value");
             Assert.Equal(new[] { "0", "2", "0" }, panel.GetComponent<AnswerInterface>().AntwortCount.Select(t => t.text));
         }
 
+        [Fact] // offline (a single-player runner) the local answer is stored under the id the quiz looks up, so no second popup opens
+        public void OfflineTheLocalAnswerIsFoundAgainAndNoSecondPopupOpens()
+        {
+            PlayerPrefs.SetInt("Spaces.OfflineMode", 1);
+            Station(2);
+            Engine.Step(1);
+
+            Get<Button[]>(QuizPopup.Instance, "answerButtons")[1].onClick.Invoke();
+            Engine.Step(1);
+            Assert.False(QuizPopup.Instance.IsPopupActive);
+        }
+
         /// <summary>A quiz station with two questions, its zone, the popup, and players standing in the zone (the first is local).</summary>
         QuizHandler Station(int players)
         {
