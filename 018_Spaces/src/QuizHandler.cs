@@ -106,10 +106,18 @@ public class QuizHandler : NetworkBehaviour
     {
         if (!ShowEvaluation)
         {
-            // Evaluation opens once the number of stored answers reaches the number of players in
-            // the zone. With an empty zone the count 0 is already reached, so ShowEvaluation is
-            // set before the empty zone ends the quiz below.
-            if (PlayerAnswers.Count >= QuizZone.PlayerCount())
+            // Evaluation opens once the number of answers from players in the zone reaches the
+            // number of players there; the answer of one who left stays stored but no longer
+            // counts. With an empty zone the count 0 is already reached, so ShowEvaluation is set
+            // before the empty zone ends the quiz below.
+            int answersInZone = 0;
+            foreach (var item in PlayerAnswers)
+            {
+                // The local answer is stored under ClientID, every other under its player's id.
+                if (item.Key == ClientID() ? QuizZone.IamInside() : QuizZone.IsInside(item.Key))
+                    answersInZone++;
+            }
+            if (answersInZone >= QuizZone.PlayerCount())
             {
                 Debug.Log($"QuizHandler ({name}): All players have answered, showing evaluation.");
                 // Only the state authority writes networked properties. Other clients just read

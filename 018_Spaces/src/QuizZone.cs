@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Fusion;
 using Spaces.Common;
 using UnityEngine;
 
@@ -28,6 +29,15 @@ public class QuizZone : MonoBehaviour
     {
         var localPlayer = SpacesPlayer.LocalPlayer;
         return localPlayer != null && playersInside.Contains(localPlayer);
+    }
+
+    /// <summary>
+    /// Whether the player with this Fusion player id, the input authority of its avatar, stands in
+    /// the zone.
+    /// </summary>
+    public bool IsInside(int playerId)
+    {
+        return playersInside.Exists(p => p != null && p.GetComponent<NetworkObject>().InputAuthority.PlayerId == playerId);
     }
 
     private void OnTriggerEnter(Collider other)

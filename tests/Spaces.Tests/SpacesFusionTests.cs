@@ -245,6 +245,25 @@ print doorOpen.Value");
             Assert.Equal(new[] { "0", "2", "0" }, panel.GetComponent<AnswerInterface>().AntwortCount.Select(t => t.text));
         }
 
+        [Fact] // an answer stops counting once its player leaves the zone, so the evaluation still waits for those inside
+        public void AnswerOfAPlayerWhoLeftTheZoneNoLongerCounts()
+        {
+            var quiz = Station(3);
+            Engine.Step(1);
+            var panel = Get<List<GameObject>>(quiz, "EvaluationPanels")[2];
+
+            quiz.RPC_SubmitAnswer(7, 1);
+            quiz.RPC_SubmitAnswer(8, 0);
+            Engine.Step(1);
+            GameObject.Find("player1").transform.position = new Vector3(5, 0, 0); // player 7 walks away
+            Engine.Step(2);
+            Assert.False(panel.activeSelf);
+
+            Get<Button[]>(QuizPopup.Instance, "answerButtons")[1].onClick.Invoke();
+            Engine.Step(1);
+            Assert.True(panel.activeSelf);
+        }
+
         [Fact] // offline (a single-player runner) the local answer is stored under the id the quiz looks up, so no second popup opens
         public void OfflineTheLocalAnswerIsFoundAgainAndNoSecondPopupOpens()
         {
@@ -257,7 +276,7 @@ print doorOpen.Value");
             Assert.False(QuizPopup.Instance.IsPopupActive);
         }
 
-        /// <summary>A quiz station with two questions, its zone, the popup, and players standing in the zone (the first is local).</summary>
+        /// <summary>A quiz station with two questions, its zone, the popup, and players standing in the zone (the first is local, the others have ids 7, 8, ...).</summary>
         QuizHandler Station(int players)
         {
             QuizData Question(string q, params (string a, bool ok)[] answers) => Asset<QuizData>(q, ("QuizQuestion", q),
@@ -309,7 +328,12 @@ print doorOpen.Value");
             }
             Engine.EndLoad();
             Session();
-            for (int i = 1; i < players; i++) Set(GameObject.Find("player" + i).GetComponent<NetworkObject>(), "inputAuthority", PlayerRef.None);
+            for (int i = 1; i < players; i++)
+            {
+                object remote = PlayerRef.None;
+                Set(remote, "raw", 7 + i); // player ids 7, 8, ...
+                Set(GameObject.Find("player" + i).GetComponent<NetworkObject>(), "inputAuthority", remote);
+            }
             return quiz;
         }
     }
