@@ -177,18 +177,7 @@ new door SpacesNetworkIdentity SpacesNetworkPlayMakerFSM PlayMakerFSM
 set door.SpacesNetworkIdentity.netId 14
 set door.PlayMakerFSM.FsmName DoorFSM
 new spawnControl SpacesNetworkRuntimeSpawnController
-") + @"
-new prefabs/ball SpacesNetworkIdentity SpacesNetworkSpawnable SpacesNetworkBool
-set prefabs/ball.SpacesNetworkSpawnable.spawnableIdString 6f1c1b1e-1111-4222-8333-944455556666
-asset table SpacesNetworkPrefabTable
-set table.spacesNetworkSpawnables prefabs/ball
-set spawnControl.SpacesNetworkRuntimeSpawnController.prefabTable table
-new ballSpawner SpacesNetworkRuntimeSpawner
-set ballSpawner.SpacesNetworkRuntimeSpawner.prefab prefabs/ball
-step
-call ballSpawner.SpacesNetworkRuntimeSpawner.Spawn 1
-step 2
-");
+") + BallSpawnedAtRuntime("SpacesNetworkBool"));
             string[] Names<T>() where T : Component => Object.FindObjectsOfType<T>().Select(c => c.name).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "SYNCER - crate" }, Names<SpacesNetworkComponentSyncFusion>());
             Assert.Equal(new[] { "EVENT-SYNCER - bell" }, Names<SpacesNetworkEventSyncFusion>());
@@ -219,8 +208,18 @@ new prefabs/spawnableSync NetworkObject SpacesNetworkSpawnableSyncFusion
 set syncers.SpacesNetworkActiveStateSyncSpawner.spacesNetworkActiveStateSyncPrefab prefabs/activeSync
 set syncers.SpacesNetworkSpawnableSyncSpawner.spacesNetworkSpawnableSyncPrefab prefabs/spawnableSync
 new spawnControl SpacesNetworkRuntimeSpawnController
-") + @"
-new prefabs/ball SpacesNetworkIdentity SpacesNetworkSpawnable SpacesNetworkActiveState
+") + BallSpawnedAtRuntime("SpacesNetworkActiveState"));
+            Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Length);
+            var ball = Object.FindObjectsOfType<SpacesNetworkIdentity>().Single(b => b.gameObject.activeInHierarchy && b.GetComponent<SpacesNetworkSpawnable>() != null);
+            Find<SpacesNetworkRuntimeSpawnController>().DespawnSpacesNetworkSpawnable(ball);
+            Engine.Step(2);
+            Assert.Empty(Object.FindObjectsOfType<SpacesNetworkSpawnableSyncFusion>());
+            Assert.Equal(64, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Single().ActiveStatesDictionary.Count);
+        }
+
+        /// <summary>A ball prefab with the given networked component, listed in the room's spawn controller and spawned once.</summary>
+        private static string BallSpawnedAtRuntime(string component) => @"
+new prefabs/ball SpacesNetworkIdentity SpacesNetworkSpawnable " + component + @"
 set prefabs/ball.SpacesNetworkSpawnable.spawnableIdString 6f1c1b1e-1111-4222-8333-944455556666
 asset table SpacesNetworkPrefabTable
 set table.spacesNetworkSpawnables prefabs/ball
@@ -230,13 +229,6 @@ set ballSpawner.SpacesNetworkRuntimeSpawner.prefab prefabs/ball
 step
 call ballSpawner.SpacesNetworkRuntimeSpawner.Spawn 1
 step 2
-");
-            Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Length);
-            var ball = Object.FindObjectsOfType<SpacesNetworkIdentity>().Single(b => b.gameObject.activeInHierarchy && b.GetComponent<SpacesNetworkSpawnable>() != null);
-            Find<SpacesNetworkRuntimeSpawnController>().DespawnSpacesNetworkSpawnable(ball);
-            Engine.Step(2);
-            Assert.Empty(Object.FindObjectsOfType<SpacesNetworkSpawnableSyncFusion>());
-            Assert.Equal(64, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Single().ActiveStatesDictionary.Count);
-        }
+";
     }
 }
