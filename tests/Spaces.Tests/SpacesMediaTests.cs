@@ -108,7 +108,9 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
         {
             Host(Workspace(MediaScene) + "call LocalPlayer.set_HasLoggedIn true");
             string pdfId = Upload(Encoding.ASCII.GetBytes("%PDF-1.4 plan"), ".pdf", "plan.pdf");
+            Buttons(1, false); // each upload's own refresh lands before the list is asked again
             Upload(Bytes(Poster), ".png", "poster.png");
+            Buttons(2, false);
             var other = Server.Store.NewUser("x@example.com", "melritec");
             Server.Store.Media.Add(new Servers.PlatformStore.Medium { identifier = new string('b', 32), name = "model.glb", mime_type = "model/gltf-binary",
                 owner_uuid = other.uuid, org = "melritec", is_public = true, updated_at = "2099-01-01" });
@@ -135,8 +137,9 @@ set menu/library.MediaListManager.mediaListFilter menu/filter
         {
             Host(Workspace(MediaScene + "new confirm ConfirmDialog\nset menu/library.MediaListManager.confirmDialog confirm") + "call LocalPlayer.set_HasLoggedIn true");
             Upload(Bytes(Poster), ".png", "poster.png");
+            Buttons(1, false);
             Upload(Encoding.ASCII.GetBytes("%PDF-1.4 plan"), ".pdf", "plan.pdf");
-            Buttons(2);
+            Buttons(2, false);
             string saveAs = Path.Combine(Path.GetTempPath(), "spaces-plan-" + Guid.NewGuid().ToString("N") + ".pdf");
             StandaloneFileBrowser.SelectedPaths.Enqueue(new[] { saveAs });
             Host("click menu/library/#0/button/addButton\nclick menu/library/#1/button/addButton\nwait 1");
