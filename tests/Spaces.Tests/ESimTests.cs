@@ -249,13 +249,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
             p.SetNode2(l2);
             Assert.Equal("398.37", Value(p, "u1", 0));
 
-            var supply = Node("supply", L1, source: true);
-            var socket = Node("socket");
-            Wire(supply, socket).resistance = 0.1f;
-            var earth = Node("earth", PE, source: true);
-            var pe = Node("pe");
-            Wire(earth, pe).resistance = 0.1f;
-            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            var (socket, pe) = Loop("earth", PE, "pe");
             Engine.Step(1);
             p.SetNode1(socket);
             p.SetNode2(pe);
@@ -273,13 +267,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
         [Fact] // mended: Z_LN measured nothing and showed whatever value was left from before
         public void InstallationTesterMeasuresTheLineNeutralLoopOnStart()
         {
-            var supply = Node("supply", L1, source: true);
-            var socket = Node("socket");
-            Wire(supply, socket).resistance = 0.1f;
-            var pen = Node("pen", NPE, source: true);
-            var neutral = Node("neutral");
-            Wire(pen, neutral).resistance = 0.1f;
-            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            var (socket, neutral) = Loop("pen", NPE, "neutral");
             var p = Profitest(null, Node("ground", ground));
             Engine.Step(1);
             p.SetNode1(socket);
@@ -295,13 +283,7 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
         [Fact] // mended: with the second probe unplugged, the earth test threw while logging the third probe's loop
         public void InstallationTesterEarthTestRunsWithTheSecondProbeUnplugged()
         {
-            var supply = Node("supply", L1, source: true);
-            var socket = Node("socket");
-            Wire(supply, socket).resistance = 0.1f;
-            var earth = Node("earth", PE, source: true);
-            var pe = Node("pe");
-            Wire(earth, pe).resistance = 0.1f;
-            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            var (socket, pe) = Loop("earth", PE, "pe");
             var p = Profitest(null, null);
             Engine.Step(1);
             p.SetMeasurement(0);
@@ -647,6 +629,19 @@ print tester/PhaseDisplay.TextMeshProUGUI.text
         }
 
         internal static (ENode l1, ENode l2, ENode l3, ENode n) Phases() => (Node("L1", L1), Node("L2", L2), Node("L3", L3), Node("N", N));
+
+        /// <summary>A socket fed from L1 and a return node fed from the given source, each over a fixed 0.1 Ω: the loop measurements' circuit.</summary>
+        static (ENode socket, ENode back) Loop(string source, ENode.Phase phase, string back)
+        {
+            var supply = Node("supply", L1, source: true);
+            var socket = Node("socket");
+            Wire(supply, socket).resistance = 0.1f;
+            var from = Node(source, phase, source: true);
+            var end = Node(back);
+            Wire(from, end).resistance = 0.1f;
+            foreach (var w in Object.FindObjectsOfType<Conductor>()) w.calculateResistance = false;
+            return (socket, end);
+        }
 
         static string Text(Component c, string field) => Get<TMP_Text>(c, field).text;
         static bool[] Halos(Component c, params string[] fields) => fields.Select(f => Get<GameObject>(c, f).activeSelf).ToArray();
