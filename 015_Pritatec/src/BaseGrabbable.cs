@@ -22,10 +22,10 @@ namespace Pritatec
 
         protected bool isGrabbed;
 
-        [Tooltip("Event for when this Interactable is grabbed by an interactor")]
+        /// <summary>Event for when this Interactable is grabbed by an interactor</summary>
         public event ControllerInteraction OnGrabbed;
 
-        [Tooltip("Event for when this Interactable is released by an interactor")]
+        /// <summary>Event for when this Interactable is released by an interactor</summary>
         public event ControllerInteraction OnReleased;
 
 
@@ -33,7 +33,7 @@ namespace Pritatec
         [Tooltip("Which button is used on the controller to grab this object?")]
         public INTERACTIONBUTTON grabButton = INTERACTIONBUTTON.TriggerAndGrip;
 
-        [Tooltip("Is this BaseGrabbable currently grabbed by an interactor?")]
+        /// <summary>Is this BaseGrabbable currently grabbed by an interactor?</summary>
         public bool IsGrabbed
         {
             get { return isGrabbed; }

@@ -114,12 +114,12 @@ namespace Pritatec
 
         [Tooltip("The audio source component for this Interactable")]
         public AudioSource audioSource;
-        [Tooltip("Delegate for when this Interactable is interacted by an interactor")]
+        /// <summary>Delegate for when this Interactable is interacted by an interactor</summary>
         public delegate void ControllerInteraction(SYLERIX_Controller controller, Interactable interactable);
         
-        [Tooltip("Event for when a controller starts hovering over this Interactable")]
+        /// <summary>Event for when a controller starts hovering over this Interactable</summary>
         public event ControllerInteraction OnHoverStart;
-        [Tooltip("Event for when a controller stops hovering over this Interactable")]
+        /// <summary>Event for when a controller stops hovering over this Interactable</summary>
         public event ControllerInteraction OnHoverEnd;
         
         [Tooltip("Event for when a controller starts hovering over this Interactable")]

@@ -10,21 +10,21 @@ namespace Pritatec
 	/// </summary>
 	public abstract class SYLERIX_Controller : MonoBehaviour
 	{
-		[Tooltip("The velocity of the controller in m/s")]
+		/// <summary>The velocity of the controller in m/s</summary>
 		public abstract Vector3 Velocity { get; }
-		[Tooltip("The angular velocity of the controller in rad/s")]
+		/// <summary>The angular velocity of the controller in rad/s</summary>
 		public abstract Vector3 AngularVelocity { get; }
 		
-		[Tooltip("The direction of the Touchpad or Joystick")]
+		/// <summary>The direction of the Touchpad or Joystick</summary>
 		public abstract Vector2 GetAxis { get; }
 		
-		[Tooltip("Whether the controller is the right hand controller")]
+		/// <summary>Whether the controller is the right hand controller</summary>
 		public abstract bool isRight { get; }
 		
-		[Tooltip("Whether the controller is the Oculus Rift controller")]
+		/// <summary>Whether the controller is the Oculus Rift controller</summary>
 		public abstract bool isRift { get; }
 
-		[Tooltip("Whether the controller is the local player's controller")]
+		/// <summary>Whether the controller is the local player's controller</summary>
 		public bool isLocal { get { return true; } }
 
 		/// <summary>Whether the trigger is pressed and was pressed down within the grace time</summary>
@@ -66,74 +66,74 @@ namespace Pritatec
 		[Tooltip("Whether the controller will be hidden when it grabs an object")]
 		public bool hideOnGrab;
 
-		[Tooltip("Whether the trigger is currently pressed")]
+		/// <summary>Whether the trigger is currently pressed</summary>
 		public abstract bool TriggerDown { get; }
-		[Tooltip("Whether the trigger is currently released")]
+		/// <summary>Whether the trigger is currently released</summary>
 		public abstract bool TriggerUp { get; }
-		[Tooltip("Whether the trigger is currently being pressed")]
+		/// <summary>Whether the trigger is currently being pressed</summary>
 		public abstract bool TriggerPressed { get; }
-		[Tooltip("The current value of the trigger")]
+		/// <summary>The current value of the trigger</summary>
 		public abstract float TriggerValue { get; }
-		[Tooltip("Event triggered when the trigger is pressed")]
+		/// <summary>Event triggered when the trigger is pressed</summary>
 		public event Action OnTriggerDown;
-		[Tooltip("Event triggered when the trigger is released")]
+		/// <summary>Event triggered when the trigger is released</summary>
 		public event Action OnTriggerUp;
 
-		[Tooltip("Whether the grip is currently pressed")]
+		/// <summary>Whether the grip is currently pressed</summary>
 		public abstract bool GripDown { get; }
-		[Tooltip("Whether the grip is currently released")]
+		/// <summary>Whether the grip is currently released</summary>
 		public abstract bool GripUp { get; }
-		[Tooltip("Whether the grip is currently being pressed")]
+		/// <summary>Whether the grip is currently being pressed</summary>
 		public abstract bool GripPressed { get; }
-		[Tooltip("The current value of the grip")]
+		/// <summary>The current value of the grip</summary>
 		public abstract float GripValue { get; }
-		[Tooltip("Event triggered when the grip is pressed")]
+		/// <summary>Event triggered when the grip is pressed</summary>
 		public event Action OnGripDown;
-		[Tooltip("Event triggered when the grip is released")]
+		/// <summary>Event triggered when the grip is released</summary>
 		public event Action OnGripUp;
 
-		[Tooltip("Whether the Touchpad was pressed down in the current frame")]
+		/// <summary>Whether the Touchpad was pressed down in the current frame</summary>
 		public abstract bool TouchpadDown { get; }
-		[Tooltip("Whether the Touchpad was released in the current frame")]
+		/// <summary>Whether the Touchpad was released in the current frame</summary>
 		public abstract bool TouchpadUp { get; }
-		[Tooltip("Whether the Touchpad is currently pressed")]
+		/// <summary>Whether the Touchpad is currently pressed</summary>
 		public abstract bool TouchpadPressed { get; }
-		[Tooltip("Event triggered when the touchpad is pressed")]
+		/// <summary>Event triggered when the touchpad is pressed</summary>
 		public event Action OnTouchpadDown;
-		[Tooltip("Event triggered when the touchpad is released")]
+		/// <summary>Event triggered when the touchpad is released</summary>
 		public event Action OnTouchpadUp;
 
-		[Tooltip("Whether the Primary Button is currently pressed")]
+		/// <summary>Whether the Primary Button is currently pressed</summary>
 		public abstract bool PrimaryButtonDown { get; }
-		[Tooltip("Whether the Primary Button was released in the current frame")]
+		/// <summary>Whether the Primary Button was released in the current frame</summary>
 		public abstract bool PrimaryButtonUp { get; }
-		[Tooltip("Whether the Primary Button is currently pressed")]
+		/// <summary>Whether the Primary Button is currently pressed</summary>
 		public abstract bool PrimaryButtonPressed { get; }
-		[Tooltip("Event triggered when the primary button is pressed")]
+		/// <summary>Event triggered when the primary button is pressed</summary>
 		public event Action OnPrimaryButtonDown;
-		[Tooltip("Event triggered when the primary button is released")]
+		/// <summary>Event triggered when the primary button is released</summary>
 		public event Action OnPrimaryButtonUp;
 
-		[Tooltip("Whether the Secondary Button is currently pressed")]
+		/// <summary>Whether the Secondary Button is currently pressed</summary>
 		public abstract bool SecondaryButtonDown { get; }
-		[Tooltip("Whether the Secondary Button was released in the current frame")]
+		/// <summary>Whether the Secondary Button was released in the current frame</summary>
 		public abstract bool SecondaryButtonUp { get; }
-		[Tooltip("Whether the Secondary Button is currently pressed")]
+		/// <summary>Whether the Secondary Button is currently pressed</summary>
 		public abstract bool SecondaryButtonPressed { get; }
-		[Tooltip("Event triggered when the secondary button is pressed")]
+		/// <summary>Event triggered when the secondary button is pressed</summary>
 		public event Action OnSecondaryButtonDown;
-		[Tooltip("Event triggered when the secondary button is released")]
+		/// <summary>Event triggered when the secondary button is released</summary>
 		public event Action OnSecondaryButtonUp;
 
-		[Tooltip("Whether the Menu Button is currently pressed")]
+		/// <summary>Whether the Menu Button is currently pressed</summary>
 		public abstract bool MenuButtonDown { get; }
-		[Tooltip("Whether the Menu Button was released in the current frame")]
+		/// <summary>Whether the Menu Button was released in the current frame</summary>
 		public abstract bool MenuButtonUp { get; }
-		[Tooltip("Whether the Menu Button is currently pressed")]
+		/// <summary>Whether the Menu Button is currently pressed</summary>
 		public abstract bool MenuButtonPressed { get; }
-		[Tooltip("Event triggered when the menu button is pressed")]
+		/// <summary>Event triggered when the menu button is pressed</summary>
 		public event Action OnMenuButtonDown;
-		[Tooltip("Event triggered when the menu button is released")]
+		/// <summary>Event triggered when the menu button is released</summary>
 		public event Action OnMenuButtonUp;
 
 
@@ -667,7 +667,7 @@ namespace Pritatec
 				renderer.enabled = visible;
 		}
 
-		[Tooltip("Sends a haptic pulse to the controller")]
+		/// <summary>Sends a haptic pulse to the controller</summary>
 		public virtual void TriggerHapticPulse(ushort pulse, float delay = 0)
 		{
 		}

@@ -60,6 +60,8 @@ namespace HutongGames.PlayMaker
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActionCategoryAttribute : Attribute { public ActionCategoryAttribute(string category) { } }
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string text) { } }
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RequiredFieldAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Field)]

@@ -9,7 +9,7 @@ namespace HutongGames.PlayMaker.Actions
     /// authority is gained, and offline SyncState finishes it at once.
     /// </summary>
     [ActionCategory("Spaces")]
-    [Tooltip("Syncs this state to the other players; the state goes on once the sync is done.")]
+    [HutongGames.PlayMaker.Tooltip("Syncs this state to the other players; the state goes on once the sync is done.")]
     public class SyncFsmStateAction : FsmStateAction
     {
         public override void OnEnter()

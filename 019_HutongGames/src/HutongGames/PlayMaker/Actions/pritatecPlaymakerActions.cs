@@ -8,7 +8,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      Grabbable related conditions that need to be met.
      */
-    [Tooltip("Grabbable related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("Grabbable related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class GrabbableCheck : PritatecCheck
     {
@@ -96,7 +96,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      Pressable related conditions that need to be met.
      */
-    [Tooltip("Pressable related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("Pressable related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class PressableCheck : PritatecCheck
     {
@@ -161,7 +161,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      Rotatable related conditions that need to be met.
     */
-    [Tooltip("Rotatable related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("Rotatable related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class RotatableCheck : PritatecCheck
     {
@@ -255,7 +255,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      FlipSwitch related conditions that need to be met.
      */
-    [Tooltip("FlipSwitch related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("FlipSwitch related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class FlipSwitchCheck : PritatecCheck
     {
@@ -322,7 +322,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      RotarySwitch related conditions that need to be met.
      */
-    [Tooltip("RotarySwitch related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("RotarySwitch related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class RotarySwitchCheck : PritatecCheck
     {
@@ -400,7 +400,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      KinematicPullable related conditions that need to be met.
      */
-    [Tooltip("Checks conditions related to a KinematicPullable object.")]
+    [HutongGames.PlayMaker.Tooltip("Checks conditions related to a KinematicPullable object.")]
     [ActionCategory("Pritatec")]
     public class KinematicPullableCheck : PritatecCheck
     {
@@ -486,7 +486,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      Pritatec check	
      */
-    [Tooltip("Snappable related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("Snappable related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class SnappableCheck : PritatecCheck
     {
@@ -594,7 +594,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      SnapField related conditions that need to be met.
      */
-    [Tooltip("SnapField related conditions that need to be met.")]
+    [HutongGames.PlayMaker.Tooltip("SnapField related conditions that need to be met.")]
     [ActionCategory("Pritatec")]
     public class SnapFieldCheck : PritatecCheck
     {
@@ -703,7 +703,7 @@ namespace HutongGames.PlayMaker.Actions
     /*
      Pritatec check	
      */
-    [Tooltip("Compares the world position of of a GameObject to another GameObject, Vector3 or specified Coordinate.")]
+    [HutongGames.PlayMaker.Tooltip("Compares the world position of of a GameObject to another GameObject, Vector3 or specified Coordinate.")]
     [ActionCategory("Pritatec")]
     public class PositionCheck : PritatecCheck
     {
