@@ -513,9 +513,10 @@ namespace Pritatec
             isLocked = false;
             if (resetTurnedAngle)
             {
-                // Only the number is reset here. The object's rotation and event states stay as
-                // they are.
+                // Back to the start pose, from which the limits are measured.
                 totalTurnedAngle = 0;
+                transform.localRotation = localRotOnStart;
+                ManageStates();
             }
             else if (useSpring)
             {

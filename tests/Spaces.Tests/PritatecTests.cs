@@ -308,6 +308,24 @@ print bell.VRButton.IsClicked");
             Assert.True(knob.IsLowerLimitReached);
         }
 
+        [Fact] // a knob locked at its upper limit and unlocked with a reset turns back to its start, where its limits are measured from
+        public void UnlockingALockedKnobWithAResetTurnsItBackToItsStart()
+        {
+            var knob = Body<Rotatable>("knob", Vector3.zero, ("useLimits", true), ("lowerLimit", -30f), ("upperLimit", 90f), ("lockOnUpperLimit", true));
+            var hand = Hand(new Vector3(0, 0.1f, 0));
+            Engine.Step(1);
+            hand.Grab(knob);
+            hand.transform.position = new Vector3(-0.1f, -0.1f, 0);
+            Engine.Step(1);
+            Assert.True(knob.IsUpperLimitReached);
+            hand.Release();
+
+            knob.Unlock(true);
+            Assert.Equal(0f, knob.TotalTurnedAngle);
+            Assert.Equal(0f, knob.transform.localEulerAngles.z, 2);
+            Assert.False(knob.IsUpperLimitReached);
+        }
+
         [Fact]
         public void RotarySwitchStepsWithSoundAndIgnoresBadOrGrabbedSteps()
         {
