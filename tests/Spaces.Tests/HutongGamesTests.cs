@@ -176,6 +176,16 @@ print task.PlayMakerFSM.ActiveStateName");
             Assert.True(Get<NetworkArray<NetworkBool>>(syncer, "NetBoolArray")[0]);
         }
 
+        [Fact] // a synced string variable after the eighth of its FSM goes out like the first ones
+        public void StringVariablesPastTheEighthAreMirrored()
+        {
+            var strings = Enumerable.Range(0, 9).Select(i => new FsmString { Value = "s" + i }).ToArray();
+            strings[8].NetworkSync = true;
+            var (_, syncer) = NetworkedFsm(v => v.StringVariables = strings, State("Idle", new FsmStateAction[0]));
+            Engine.Step(1);
+            Assert.Equal("s8", Get<NetworkArray<NetworkString<_128>>>(syncer, "NetStringArray")[8].Value);
+        }
+
         [Fact] // every variable type marked NetworkSync goes out from the authority and comes back in elsewhere
         public void FsmVariablesOfEveryTypeAreMirroredBothWays()
         {

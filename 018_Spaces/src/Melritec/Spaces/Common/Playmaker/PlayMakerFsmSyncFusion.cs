@@ -36,7 +36,7 @@ namespace Melritec.Spaces.Common.Playmaker
         [SerializeField] private FsmString[] stringVars;
 
         /// <summary>
-        /// Each networked array holds 64 slots and string arrays hold 8, so an FSM with more synced
+        /// Each networked array, strings included, holds 64 slots, so an FSM with more synced
         /// variables of one type than this overflows the arrays when synced.
         /// </summary>
         [Networked(OnChanged = nameof(OnNetBoolArrayChanged)), Capacity(64)]
@@ -59,7 +59,7 @@ namespace Melritec.Spaces.Common.Playmaker
         /// Each string slot is a NetworkString&lt;_128&gt;, so the networked copy holds at most 128
         /// characters per string.
         /// </summary>
-        [Networked(OnChanged = nameof(OnNetStringArrayChanged)), Capacity(8)]
+        [Networked(OnChanged = nameof(OnNetStringArrayChanged)), Capacity(64)]
         NetworkArray<NetworkString<_128>> NetStringArray { get; }
 
 
